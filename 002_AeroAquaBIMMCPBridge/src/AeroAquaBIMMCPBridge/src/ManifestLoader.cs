@@ -102,7 +102,7 @@ internal static class ManifestLoader
                     destructive: destructive,
                     idempotent: idempotent,
                     openWorld: openWorld,
-                    acceptsRevitInstanceId: acceptsRevitInstanceId,
+                    hasRevitInstanceId: acceptsRevitInstanceId,
                     timeoutSeconds: timeoutSeconds,
                     outputSchema: outputSchemaEl));
             }

@@ -379,7 +379,7 @@ internal class Program
         var record = new
         {
             product,
-            year,
+            revitYear = year,
             port,
             url = $"http://127.0.0.1:{port}/",
             pipeName,
