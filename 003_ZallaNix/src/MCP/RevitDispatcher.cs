@@ -57,8 +57,8 @@ namespace ZallaNix.MCP
                 // 调用者立刻收到失败，而不是等到自己的超时。
                 ExternalEventRequest raised = _event.Raise();
                 if (raised is ExternalEventRequest.Denied or ExternalEventRequest.TimedOut)
-                    ((request as IFailableRequest)?.Fail(new InvalidOperationException(
-                        $"Revit refused to schedule the MCP ExternalEvent (Raise returned {raised}); the request was not run.")));
+                    (request as IFailableRequest)?.Fail(new InvalidOperationException(
+                        $"Revit refused to schedule the MCP ExternalEvent (Raise returned {raised}); the request was not run."));
             }
             else
             {

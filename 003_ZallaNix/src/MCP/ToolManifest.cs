@@ -152,7 +152,7 @@ namespace ZallaNix.MCP
                 "occupancySchedule / lightingSchedule / powerSchedule name one of the schedules in use (describe_load_settings sections ['space_types'] lists them). A NEW type has no schedules unless duplicateFrom (which copies them) or these fields give them, and Systems Analysis fails in EnergyPlus on any space using a type without them (the result's warning says so). One undo entry. " +
                 $"Returns {{created?|before, after, warning?{(space ? ", assignedSpaceIds?" : "")}}} as describe_load_settings complete rows, or {{deleted}}.",
                 Schema(props, "revitInstanceId", "action"),
-                exampleArgs: space
+                example: space
                     ? @"{""op"":""space_type"",""action"":""edit"",""name"":""Office - Enclosed"",""areaPerPerson"":150,""assignSpaceIds"":[12345]}"
                     : @"{""op"":""building_type"",""action"":""edit"",""name"":""Office"",""heatingSetPoint"":70,""coolingSetPoint"":75,""openingTime"":""07:00"",""closingTime"":""18:00""}");
         }

@@ -10,6 +10,7 @@ internal static partial class ToolManifest
     internal enum ToolGate
     {
         None = 0,
+        Normal = None,
         Dangerous = 1,
     }
 

@@ -33,7 +33,7 @@ namespace ZallaNix.MCP.Tools
                 return Task.FromResult((JToken)BuildResult(pid, McpServerHost.ActiveDocSnapshotJson()));
 
             return RevitDispatcher.RunAsync(uiapp =>
-                BuildResult(pid, McpServerHost.CaptureActiveDocSnapshot(uiapp)));
+                (JToken)BuildResult(pid, McpServerHost.CaptureActiveDocSnapshot(uiapp)));
         }
 
         private static JArray BuildResult(int processId, JToken activeDocument)

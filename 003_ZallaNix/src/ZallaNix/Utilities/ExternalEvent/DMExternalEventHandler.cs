@@ -10,26 +10,29 @@ namespace ZallaNix.Utilities
 	}
 
 	/// <summary>
-	/// Wrap DMRequest and make it atomically gettable to IDMRequest
+	/// Wrap DMRequest and make it atomically gettable to IDMRequest; requests made before Revit runs
+	/// them wait in order, none replacing another
 	/// </summary>
 	public class DMRequest
 	{
 		//-------------------<Atomically gettable interface>-------------\\
-		private IDMRequest requestObj;
+		private readonly System.Collections.Concurrent.ConcurrentQueue<IDMRequest> requestQueue = new System.Collections.Concurrent.ConcurrentQueue<IDMRequest>();
 
 		public DMRequest(IDMRequest request)
 		{
-			requestObj = request;
+			Make(request);
 		}
+
+		public bool IsEmpty => requestQueue.IsEmpty;
 
 		public IDMRequest Take()
 		{
-			return System.Threading.Interlocked.Exchange(ref this.requestObj, new NoneRequest());
+			return requestQueue.TryDequeue(out IDMRequest next) ? next : new NoneRequest();
 		}
 
 		public void Make(IDMRequest requestObj)
 		{
-			System.Threading.Interlocked.Exchange(ref this.requestObj, requestObj);
+			requestQueue.Enqueue(requestObj);
 		}
 	}
 
@@ -68,13 +71,10 @@ namespace ZallaNix.Utilities
 			{
 				CurrentUIApplication = uiapp;
 			
-				//  Retrieve the request
+				//  Retrieve each request made since the last run, and execute it
 				//
-				IDMRequest request = Request.Take();
-
-				//Execute the request
-				//
-				request.Execute();
+				while (!Request.IsEmpty)
+					Request.Take().Execute();
 			}
 			finally
 			{

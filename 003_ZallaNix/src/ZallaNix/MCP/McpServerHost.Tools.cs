@@ -1,0 +1,34 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using ZallaNix.MCP.Tools;
+
+namespace ZallaNix.MCP
+{
+    internal static partial class McpServerHost
+    {
+        /// <summary>The dispatch table: each tool of the manifest to its handler.</summary>
+        static readonly Dictionary<string, Func<JObject, Task<JToken>>> Handlers = new Dictionary<string, Func<JObject, Task<JToken>>>(StringComparer.Ordinal)
+        {
+            // Session and documents
+            ["get_running_revit_instances"] = args => GetRunningRevitInstancesTool.ExecuteAsync(),
+            ["list_documents"] = args => ListDocumentsTool.ExecuteAsync(),
+            ["list_levels"] = ListLevelsTool.ExecuteAsync,
+
+            // MEP runs
+
+            // MEP systems, types and settings
+
+            // Pipe sizing
+
+            // Views, sheets, schedules and annotation
+
+            // Elements, parameters, families and model geometry
+
+            // Energy model and loads
+
+            // Dialogs and the ribbon
+        };
+    }
+}

@@ -1,0 +1,62 @@
+// Stand-in for Autodesk.Windows (AdWindows, Revit's ribbon framework): the ribbon tree the add-in reads.
+// The stand-in's ribbon is empty until something adds tabs to it.
+using System.Collections.ObjectModel;
+
+namespace Autodesk.Windows
+{
+    public static class ComponentManager
+    {
+        public static RibbonControl Ribbon { get; } = new RibbonControl();
+    }
+
+    public class RibbonControl
+    {
+        public ObservableCollection<RibbonTab> Tabs { get; } = new ObservableCollection<RibbonTab>();
+    }
+
+    public class RibbonTab
+    {
+        public string Id { get; set; }
+        public string Name { get; set; }
+        public string Title { get; set; }
+        public bool IsVisible { get; set; } = true;
+        public bool IsContextualTab { get; set; }
+        public bool IsActive { get; set; }
+        public ObservableCollection<RibbonPanel> Panels { get; } = new ObservableCollection<RibbonPanel>();
+    }
+
+    public class RibbonPanel
+    {
+        public RibbonPanelSource Source { get; set; } = new RibbonPanelSource();
+        public bool IsVisible { get; set; } = true;
+    }
+
+    public class RibbonPanelSource
+    {
+        public string Id { get; set; }
+        public string Title { get; set; }
+        public RibbonItemCollection Items { get; } = new RibbonItemCollection();
+    }
+
+    public class RibbonItemCollection : ObservableCollection<RibbonItem> { }
+
+    public class RibbonItem
+    {
+        public string Id { get; set; }
+        public string Text { get; set; }
+        public string Name { get; set; }
+        public object ToolTip { get; set; }
+        public bool IsVisible { get; set; } = true;
+        public bool IsEnabled { get; set; } = true;
+    }
+
+    public class RibbonRowPanel : RibbonItem
+    {
+        public RibbonItemCollection Items { get; } = new RibbonItemCollection();
+    }
+
+    public class RibbonListButton : RibbonItem
+    {
+        public RibbonItemCollection Items { get; } = new RibbonItemCollection();
+    }
+}
