@@ -13,15 +13,19 @@ internal static class Programs
 
     public static string McpDir(string dataHome) => Path.Combine(dataHome, "DorleRa Software", "MCP");
 
-    public static Process Start(string program, string args, string dataHome, StringBuilder? stderr = null)
+    public static Process Start(string program, string args, string dataHome, StringBuilder? stderr = null) =>
+        Run(new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, program + ".dll")}\" {args}"), dataHome, stderr);
+
+    // The Revit stand-in runs as its own executable: the shim counts only a process named Revit as alive.
+    public static Process StartRevit(string dataHome, StringBuilder? stderr = null) =>
+        Run(new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "Revit")), dataHome, stderr);
+
+    static Process Run(ProcessStartInfo psi, string dataHome, StringBuilder? stderr)
     {
-        var psi = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, program + ".dll")}\" {args}")
-        {
-            RedirectStandardInput = true,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            UseShellExecute = false,
-        };
+        psi.RedirectStandardInput = true;
+        psi.RedirectStandardOutput = true;
+        psi.RedirectStandardError = true;
+        psi.UseShellExecute = false;
         psi.Environment["XDG_DATA_HOME"] = dataHome;
         var p = Process.Start(psi)!;
         p.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (p) stderr?.AppendLine(e.Data); };

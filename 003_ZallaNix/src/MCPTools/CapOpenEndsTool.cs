@@ -19,11 +19,11 @@ internal static class CapOpenEndsTool
 {
     public static Task<JToken> ExecuteAsync(JObject? args)
     {
-        if (args == null) throw new McpException(McpError.InvalidParams, "request is required.");
+        if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
         var ids = ArgParse.ReadIdList(args["elementIds"]);
         var systemIds = ArgParse.ReadIdList(args["systemIds"]);
         if (ids.Count == 0 && systemIds.Count == 0)
-            throw new McpException(McpError.InvalidParams, "Pass elementIds and/or systemIds.");
+            throw new McpException(McpErrorCodes.InvalidParams, "Pass elementIds and/or systemIds.");
         var capTypeId = args.Value<long?>("capTypeId");
 
         return RevitDispatcher.RunAsync(uiapp =>

@@ -120,7 +120,7 @@ namespace ZallaNix.MCP.Tools
         private static McpException Conflict(string path, string given, string other, string why)
         {
             return new McpException(
-                JsonRpc.InvalidParamsCode,
+                McpErrorCodes.InvalidParamsCode,
                 "Pass '" + path + given + "' or '" + path + other + "', not both: " + why + ".",
                 new JObject
                 {

@@ -37,13 +37,13 @@ namespace ZallaNix.MCP.Tools
             bool? vol = args?.Value<bool?>("computeVolumes");
             string where = args?.Value<string>("roomBoundaryLocation");
             if (vol == null && string.IsNullOrWhiteSpace(where))
-                throw new McpException(JsonRpc.InvalidParams,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "Nothing to change: pass computeVolumes and/or roomBoundaryLocation.");
             SpatialElementBoundaryLocation? boundary = null;
             if (!string.IsNullOrWhiteSpace(where))
             {
                 if (!Enum.TryParse(where.Trim(), true, out SpatialElementBoundaryLocation b))
-                    throw new McpException(JsonRpc.InvalidParams,
+                    throw new McpException(McpErrorCodes.InvalidParams,
                         "roomBoundaryLocation: Finish (wall finish), Center (wall center), CoreBoundary or CoreCenter.");
                 boundary = b;
             }

@@ -49,14 +49,14 @@ namespace ZallaNix.MCP.Tools
             args = args ?? new JObject();
             string[] changes = { "placeName", "latitudeDegrees", "longitudeDegrees", "timeZoneHours", "angleToTrueNorthDegrees" };
             if (!changes.Any(k => args[k] != null))
-                throw new McpException(McpErrors.InvalidParams, "Nothing to change: pass " + string.Join(", ", changes) + ".");
+                throw new McpException(McpErrorCodes.InvalidParams, "Nothing to change: pass " + string.Join(", ", changes) + ".");
             double? lat = args.Value<double?>("latitudeDegrees");
             double? lon = args.Value<double?>("longitudeDegrees");
             double? tz = args.Value<double?>("timeZoneHours");
             double? north = args.Value<double?>("angleToTrueNorthDegrees");
-            if (lat < -90 || lat > 90) throw new McpException(McpErrors.InvalidParams, "latitudeDegrees must be -90 to 90 (north positive).");
-            if (lon < -180 || lon > 180) throw new McpException(McpErrors.InvalidParams, "longitudeDegrees must be -180 to 180 (east positive).");
-            if (tz < -12 || tz > 14) throw new McpException(McpErrors.InvalidParams, "timeZoneHours must be -12 to 14 (UTC offset).");
+            if (lat < -90 || lat > 90) throw new McpException(McpErrorCodes.InvalidParams, "latitudeDegrees must be -90 to 90 (north positive).");
+            if (lon < -180 || lon > 180) throw new McpException(McpErrorCodes.InvalidParams, "longitudeDegrees must be -180 to 180 (east positive).");
+            if (tz < -12 || tz > 14) throw new McpException(McpErrorCodes.InvalidParams, "timeZoneHours must be -12 to 14 (UTC offset).");
 
             return RevitDispatcher.RunAsync(uiapp =>
             {

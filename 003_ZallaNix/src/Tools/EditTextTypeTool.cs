@@ -22,7 +22,7 @@ namespace ZallaNix.MCP.Tools
             long? id = args.Value<long?>("textTypeId");
             string name = args.Value<string>("name")?.Trim();
             if (!id.HasValue && string.IsNullOrEmpty(name))
-                throw new McpException(JsonRpc.InvalidParams,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "Pass textTypeId (change it) or name (change the type of that name, or make it).");
 
             return RevitDispatcher.RunAsync<JToken>(uiapp =>
@@ -42,7 +42,7 @@ namespace ZallaNix.MCP.Tools
                 {
                     t = doc.GetElement(DmExtensions.MakeElementId(id.Value)) as TextNoteType;
                     if (t == null)
-                        throw new McpException(JsonRpc.InvalidParams,
+                        throw new McpException(McpErrorCodes.InvalidParams,
                             $"textTypeId {id.Value} is not a text type (got {AnnotationShared.Describe(doc, id.Value)}).",
                             new JObject { ["kind"] = "NotATextNoteType" });
                 }
@@ -64,7 +64,7 @@ namespace ZallaNix.MCP.Tools
                 string newName = args.Value<string>("newName")?.Trim();
                 if (!string.IsNullOrEmpty(newName)
                     && types.Any(x => x.Id != t?.Id && string.Equals(x.Name, newName, StringComparison.OrdinalIgnoreCase)))
-                    throw new McpException(JsonRpc.InvalidParams, $"A text type named '{newName}' already exists.",
+                    throw new McpException(McpErrorCodes.InvalidParams, $"A text type named '{newName}' already exists.",
                         new JObject { ["kind"] = "NameInUse" });
 
                 // Validated before the write.
@@ -75,13 +75,13 @@ namespace ZallaNix.MCP.Tools
                 double? size    = ProjectSettingsShared.InchesOrMm(args, "size");
                 double? offset  = ProjectSettingsShared.InchesOrMm(args, "leaderBorderOffset");
                 double? tab     = ProjectSettingsShared.InchesOrMm(args, "tabSize");
-                if (size <= 0) throw new McpException(JsonRpc.InvalidParams, "size must be greater than 0.");
+                if (size <= 0) throw new McpException(McpErrorCodes.InvalidParams, "size must be greater than 0.");
                 double? width = args.Value<double?>("widthFactor");
                 if (width != null && (width <= 0 || width > 100))
-                    throw new McpException(JsonRpc.InvalidParams, "widthFactor must be greater than 0 (1 = normal width).");
+                    throw new McpException(McpErrorCodes.InvalidParams, "widthFactor must be greater than 0 (1 = normal width).");
                 string background = args.Value<string>("background")?.Trim().ToLowerInvariant();
                 if (background != null && background != "opaque" && background != "transparent")
-                    throw new McpException(JsonRpc.InvalidParams, "background: opaque or transparent.");
+                    throw new McpException(McpErrorCodes.InvalidParams, "background: opaque or transparent.");
 
                 ElementId arrow = null;
                 if (args["leaderArrowhead"] != null)
@@ -97,7 +97,7 @@ namespace ZallaNix.MCP.Tools
                 {
                     Parameter p = t.get_Parameter(b);
                     if (p == null || p.IsReadOnly)
-                        throw new McpException(JsonRpc.InvalidParams,
+                        throw new McpException(McpErrorCodes.InvalidParams,
                             $"{arg}: this text type has no settable {b} parameter.",
                             new JObject { ["kind"] = "NotSettable" });
                     act(p);
@@ -203,7 +203,7 @@ namespace ZallaNix.MCP.Tools
                 heads.GroupBy(x => x.Name).OrderBy(g => g.Key)
                      .Select(g => g.Count() == 1 ? g.Key
                                                  : g.Key + " (ids " + string.Join(", ", g.Select(x => x.Id.GetIdValue())) + ")"));
-            throw new McpException(JsonRpc.InvalidParams,
+            throw new McpException(McpErrorCodes.InvalidParams,
                 named.Count > 1
                     ? $"leaderArrowhead: {named.Count} arrowhead types are named '{s}'; pass one's id ({string.Join(", ", named.Select(x => x.Id.GetIdValue()))})."
                     : $"leaderArrowhead: no arrowhead type '{s}'. Arrowheads: {all}, or 'none'.",

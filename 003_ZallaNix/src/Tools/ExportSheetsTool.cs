@@ -30,23 +30,23 @@ namespace ZallaNix.MCP.Tools
         public static Task<JToken> ExecuteAsync(JObject? args)
         {
             if (args == null)
-                throw new McpException(McpJsonRpc.InvalidParams, "request is required.");
+                throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
 
             List<long> sheetIds = ArgParse.ReadIdList(args["sheetIds"]);
             List<long> viewIds = ArgParse.ReadIdList(args["viewIds"]);
             if (sheetIds.Count + viewIds.Count == 0)
-                throw new McpException(McpJsonRpc.InvalidParams,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "Pass sheetIds and/or viewIds (list_views viewType:'DrawingSheet' lists the sheets).");
             if (sheetIds.Count + viewIds.Count > 500)
-                throw new McpException(McpJsonRpc.InvalidParams, "At most 500 sheets and views per call.");
+                throw new McpException(McpErrorCodes.InvalidParams, "At most 500 sheets and views per call.");
 
             string format = (args.Value<string>("format") ?? "pdf").Trim().ToLowerInvariant();
             if (format != "pdf" && format != "dwg")
-                throw new McpException(McpJsonRpc.InvalidParams, $"format '{format}' is not pdf or dwg.");
+                throw new McpException(McpErrorCodes.InvalidParams, $"format '{format}' is not pdf or dwg.");
 
             bool combine = args.Value<bool?>("combine") ?? false;
             if (combine && format != "pdf")
-                throw new McpException(McpJsonRpc.InvalidParams, "combine applies to PDF only.");
+                throw new McpException(McpErrorCodes.InvalidParams, "combine applies to PDF only.");
             string? fileName = args.Value<string>("fileName");
 
             string colorDepthName = (args.Value<string>("colorDepth") ?? "color").Trim().ToLowerInvariant();
@@ -55,7 +55,7 @@ namespace ZallaNix.MCP.Tools
                 "color" => ColorDepthType.Color,
                 "grayscale" => ColorDepthType.GrayScale,
                 "blackline" => ColorDepthType.BlackLine,
-                _ => throw new McpException(McpJsonRpc.InvalidParams, $"colorDepth '{colorDepthName}' is not color, grayscale or blackLine."),
+                _ => throw new McpException(McpErrorCodes.InvalidParams, $"colorDepth '{colorDepthName}' is not color, grayscale or blackLine."),
             };
 
             string? dwgSetup = args.Value<string>("dwgSetupName");
@@ -64,7 +64,7 @@ namespace ZallaNix.MCP.Tools
             // invalidParams result.
             string? folderArg = args.Value<string>("folder");
             if (!string.IsNullOrWhiteSpace(folderArg) && !Path.IsPathRooted(folderArg.Trim()))
-                throw new McpException(McpJsonRpc.InvalidParams, $"folder '{folderArg}' is not an absolute path.",
+                throw new McpException(McpErrorCodes.InvalidParams, $"folder '{folderArg}' is not an absolute path.",
                     new JObject { ["kind"] = "FolderNotAbsolute" });
 
             bool overwrite = args.Value<bool?>("overwrite") ?? false;
@@ -84,7 +84,7 @@ namespace ZallaNix.MCP.Tools
                 foreach (View view in views)
                 {
                     if (!view.CanBePrinted)
-                        throw new McpException(McpJsonRpc.InvalidParams,
+                        throw new McpException(McpErrorCodes.InvalidParams,
                             $"'{view.Name}' ({view.ViewType}) cannot be printed or exported on its own"
                             + (view is ViewSchedule ? "; edit_sheets op place it and export the sheet." : "."),
                             new JObject { ["kind"] = "NotPrintable", ["viewId"] = view.Id.GetIdValue() });
@@ -100,7 +100,7 @@ namespace ZallaNix.MCP.Tools
                 }
                 catch (Exception ex)
                 {
-                    throw new McpException(McpJsonRpc.InvalidParams,
+                    throw new McpException(McpErrorCodes.InvalidParams,
                         $"Could not create or open folder '{folder}': {ex.Message}", new JObject { ["kind"] = "FolderUnavailable" });
                 }
 
@@ -171,7 +171,7 @@ namespace ZallaNix.MCP.Tools
                             try { opts = DWGExportOptions.GetPredefinedOptions(doc, dwgSetup!); }
                             catch { opts = null; }
                             if (opts == null)
-                                throw new McpException(McpJsonRpc.InvalidParams,
+                                throw new McpException(McpErrorCodes.InvalidParams,
                                     $"No DWG export setup named '{dwgSetup}' in this project.",
                                     new JObject { ["kind"] = "UnknownExportSetup" });
                         }

@@ -15,7 +15,7 @@ namespace ZallaNix.MCP.Tools
         {
             if (args?[key] is JArray array && array.Count > 0)
                 return array;
-            throw new McpException(JsonRpc.InvalidParamsCode, $"{key} is required and must contain at least one entry.");
+            throw new McpException(McpErrorCodes.InvalidParamsCode, $"{key} is required and must contain at least one entry.");
         }
         
         /// <summary>The named positive number, or a <c>-32602</c> naming the field.</summary>
@@ -23,9 +23,9 @@ namespace ZallaNix.MCP.Tools
         {
             double? value = o.Value<double?>(key);
             if (value == null)
-                throw new McpException(JsonRpc.InvalidParamsCode, (where != null ? where + "." : "") + key + " is required.");
+                throw new McpException(McpErrorCodes.InvalidParamsCode, (where != null ? where + "." : "") + key + " is required.");
             if (!(value.Value > 1e-6))
-                throw new McpException(JsonRpc.InvalidParamsCode, (where != null ? where + "." : "") + key + " must be greater than 0.");
+                throw new McpException(McpErrorCodes.InvalidParamsCode, (where != null ? where + "." : "") + key + " must be greater than 0.");
             return value.Value;
         }
         
@@ -43,7 +43,7 @@ namespace ZallaNix.MCP.Tools
             bool barePresent = bareToken != null && bareToken.Type != JTokenType.Null && bareToken.Type != JTokenType.Undefined;
             int given = (inches != null ? 1 : 0) + (mm != null ? 1 : 0) + (barePresent ? 1 : 0);
             if (given > 1)
-                throw new McpException(JsonRpc.InvalidParamsCode,
+                throw new McpException(McpErrorCodes.InvalidParamsCode,
                     barePresent
                         ? $"pass one of {name}Inches, {name}Mm or {name}, not several."
                         : $"pass {name}Inches OR {name}Mm, not both.");

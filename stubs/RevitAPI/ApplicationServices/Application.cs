@@ -69,7 +69,7 @@ namespace Autodesk.Revit.ApplicationServices
 
     public enum LanguageType { English_USA = 0, English_GB = 13 }
 
-    public class ControlledApplication
+    public partial class ControlledApplication
     {
         readonly Application _app;
         internal ControlledApplication(Application app) { _app = app; }
@@ -90,7 +90,7 @@ namespace Autodesk.Revit.ApplicationServices
 
 namespace Autodesk.Revit.DB
 {
-    public class DocumentSet : APIObject, System.Collections.IEnumerable
+    public partial class DocumentSet : APIObject, System.Collections.IEnumerable
     {
         readonly List<Document> _docs;
         internal DocumentSet(IEnumerable<Document> docs) { _docs = docs.ToList(); }

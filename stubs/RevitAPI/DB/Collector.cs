@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public abstract class ElementFilter : IDisposable
+    public abstract partial class ElementFilter : IDisposable
     {
         internal abstract bool Passes(Element e);
         public bool PassesFilter(Element element) => Passes(element);
@@ -15,11 +15,11 @@ namespace Autodesk.Revit.DB
         public void Dispose() { }
     }
 
-    public abstract class ElementQuickFilter : ElementFilter { }
-    public abstract class ElementSlowFilter : ElementFilter { }
-    public abstract class ElementLogicalFilter : ElementFilter { }
+    public abstract partial class ElementQuickFilter : ElementFilter { }
+    public abstract partial class ElementSlowFilter : ElementFilter { }
+    public abstract partial class ElementLogicalFilter : ElementFilter { }
 
-    public class ElementClassFilter : ElementQuickFilter
+    public partial class ElementClassFilter : ElementQuickFilter
     {
         readonly Type _type;
         public ElementClassFilter(Type type) : this(type, false) { }
@@ -27,7 +27,7 @@ namespace Autodesk.Revit.DB
         internal override bool Passes(Element e) => _type.IsInstanceOfType(e) != Inverted;
     }
 
-    public class ElementCategoryFilter : ElementQuickFilter
+    public partial class ElementCategoryFilter : ElementQuickFilter
     {
         readonly ElementId _cat;
         public ElementCategoryFilter(BuiltInCategory category) : this(new ElementId(category), false) { }
@@ -37,7 +37,7 @@ namespace Autodesk.Revit.DB
         internal override bool Passes(Element e) => (e.Category?.Id == _cat) != Inverted;
     }
 
-    public class ElementMulticategoryFilter : ElementQuickFilter
+    public partial class ElementMulticategoryFilter : ElementQuickFilter
     {
         readonly HashSet<ElementId> _cats;
         public ElementMulticategoryFilter(ICollection<BuiltInCategory> categories) : this(categories, false) { }
@@ -47,14 +47,14 @@ namespace Autodesk.Revit.DB
         internal override bool Passes(Element e) => (e.Category != null && _cats.Contains(e.Category.Id)) != Inverted;
     }
 
-    public class ElementIsElementTypeFilter : ElementQuickFilter
+    public partial class ElementIsElementTypeFilter : ElementQuickFilter
     {
         public ElementIsElementTypeFilter() : this(false) { }
         public ElementIsElementTypeFilter(bool inverted) { Inverted = inverted; }
         internal override bool Passes(Element e) => (e is ElementType) != Inverted;
     }
 
-    public class LogicalOrFilter : ElementLogicalFilter
+    public partial class LogicalOrFilter : ElementLogicalFilter
     {
         readonly List<ElementFilter> _filters;
         public LogicalOrFilter(ElementFilter filter1, ElementFilter filter2) { _filters = new List<ElementFilter> { filter1, filter2 }; }
@@ -62,7 +62,7 @@ namespace Autodesk.Revit.DB
         internal override bool Passes(Element e) => _filters.Any(f => f.Passes(e));
     }
 
-    public class LogicalAndFilter : ElementLogicalFilter
+    public partial class LogicalAndFilter : ElementLogicalFilter
     {
         readonly List<ElementFilter> _filters;
         public LogicalAndFilter(ElementFilter filter1, ElementFilter filter2) { _filters = new List<ElementFilter> { filter1, filter2 }; }
@@ -70,14 +70,14 @@ namespace Autodesk.Revit.DB
         internal override bool Passes(Element e) => _filters.All(f => f.Passes(e));
     }
 
-    public class ExclusionFilter : ElementQuickFilter
+    public partial class ExclusionFilter : ElementQuickFilter
     {
         readonly HashSet<ElementId> _ids;
         public ExclusionFilter(ICollection<ElementId> idsToExclude) { _ids = idsToExclude.ToHashSet(); }
         internal override bool Passes(Element e) => !_ids.Contains(e.Id);
     }
 
-    public class ElementOwnerViewFilter : ElementQuickFilter
+    public partial class ElementOwnerViewFilter : ElementQuickFilter
     {
         readonly ElementId _view;
         public ElementOwnerViewFilter(ElementId viewId) : this(viewId, false) { }
@@ -92,7 +92,7 @@ namespace Autodesk.Revit.DB
         internal override bool Passes(Element e) => _pred(e);
     }
 
-    public class FilteredElementCollector : IEnumerable<Element>, IDisposable
+    public partial class FilteredElementCollector : IEnumerable<Element>, IDisposable
     {
         readonly Document _doc;
         readonly List<ElementFilter> _filters = new();
@@ -156,7 +156,7 @@ namespace Autodesk.Revit.DB
         public void Dispose() { }
     }
 
-    public class FilteredElementIterator : IEnumerator<Element>
+    public partial class FilteredElementIterator : IEnumerator<Element>
     {
         readonly List<Element> _list; int _i = -1;
         internal FilteredElementIterator(List<Element> list) { _list = list; }

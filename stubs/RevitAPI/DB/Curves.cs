@@ -3,7 +3,7 @@ using System;
 
 namespace Autodesk.Revit.DB
 {
-    public abstract class GeometryObject : APIObject
+    public abstract partial class GeometryObject : APIObject
     {
         public ElementId GraphicsStyleId { get; internal set; } = ElementId.InvalidElementId;
         public Visibility Visibility => Visibility.Visible;
@@ -11,7 +11,7 @@ namespace Autodesk.Revit.DB
 
     public enum Visibility { Invisible = 0, Visible = 1 }
 
-    public abstract class Curve : GeometryObject
+    public abstract partial class Curve : GeometryObject
     {
         internal XYZ P0, P1;
         internal bool Bound = true;
@@ -37,7 +37,7 @@ namespace Autodesk.Revit.DB
         public virtual System.Collections.Generic.IList<XYZ> Tessellate() => new System.Collections.Generic.List<XYZ> { P0, P1 };
     }
 
-    public class Line : Curve
+    public partial class Line : Curve
     {
         Line(XYZ a, XYZ b) { P0 = a; P1 = b; }
 
@@ -68,7 +68,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class IntersectionResult : APIObject
+    public partial class IntersectionResult : APIObject
     {
         internal IntersectionResult(XYZ point, double parameter, double distance) { XYZPoint = point; Parameter = parameter; Distance = distance; }
         public XYZ XYZPoint { get; }
@@ -77,7 +77,7 @@ namespace Autodesk.Revit.DB
         public UV UVPoint => null;
     }
 
-    public class UV
+    public partial class UV
     {
         public UV() { }
         public UV(double u, double v) { U = u; V = v; }
@@ -89,7 +89,7 @@ namespace Autodesk.Revit.DB
 
 namespace Autodesk.Revit.Exceptions
 {
-    public class ArgumentsInconsistentException : ArgumentException
+    public partial class ArgumentsInconsistentException : ArgumentException
     {
         public ArgumentsInconsistentException() { }
         public ArgumentsInconsistentException(string message) : base(message) { }

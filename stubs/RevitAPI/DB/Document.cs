@@ -141,7 +141,7 @@ namespace Autodesk.Revit.DB
         public void Dispose() { }
     }
 
-    public class Settings
+    public partial class Settings
     {
         readonly Document _doc;
         Categories _categories;

@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public class APIObject : IDisposable
+    public partial class APIObject : IDisposable
     {
         public virtual bool IsReadOnly => false;
         public void Dispose() { }
@@ -159,7 +159,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class Category : APIObject
+    public partial class Category : APIObject
     {
         internal Category(Document doc, BuiltInCategory bic, string name, CategoryType type)
         {
@@ -190,7 +190,7 @@ namespace Autodesk.Revit.DB
         public override int GetHashCode() => Id.GetHashCode();
     }
 
-    public class CategoryNameMap : System.Collections.IEnumerable
+    public partial class CategoryNameMap : System.Collections.IEnumerable
     {
         internal readonly Dictionary<string, Category> Map = new(StringComparer.OrdinalIgnoreCase);
         public int Size => Map.Count;
@@ -200,7 +200,7 @@ namespace Autodesk.Revit.DB
         public System.Collections.IEnumerator GetEnumerator() => Map.Values.GetEnumerator();
     }
 
-    public class Categories : CategoryNameMap
+    public partial class Categories : CategoryNameMap
     {
         readonly Document _doc;
         readonly Dictionary<BuiltInCategory, Category> _byId = new();
@@ -222,7 +222,7 @@ namespace Autodesk.Revit.DB
     }
 
     // The display name and kind of each built-in category, read off its enum name.
-    internal static class CategoryNames
+    internal static partial class CategoryNames
     {
         static readonly Dictionary<BuiltInCategory, string> Named = new()
         {

@@ -6,13 +6,13 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public class Location : APIObject
+    public partial class Location : APIObject
     {
         public virtual bool Move(XYZ translation) => false;
         public virtual bool Rotate(Line axis, double angle) => false;
     }
 
-    public class LocationPoint : Location
+    public partial class LocationPoint : Location
     {
         readonly Element _owner;
         XYZ _point;
@@ -35,7 +35,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class Reference : APIObject
+    public partial class Reference : APIObject
     {
         public Reference(Element element) { ElementId = element.Id; }
         internal Reference(ElementId id, string stable = null) { ElementId = id; Stable = stable; }
@@ -51,12 +51,12 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public abstract class DatumPlane : Element
+    public abstract partial class DatumPlane : Element
     {
         public ICollection<ElementId> GetPropagationViews(View view) => new List<ElementId>();
     }
 
-    public class Level : DatumPlane
+    public partial class Level : DatumPlane
     {
         double _elevation;
         protected Level() { }
@@ -174,14 +174,14 @@ namespace Autodesk.Revit.DB
         internal override bool DependsOn(Element other) => base.DependsOn(other) || other == GenLevel;
     }
 
-    public class Instance : Element
+    public partial class Instance : Element
     {
         internal Transform TransformInternal = Transform.Identity;
         public Transform GetTransform() => new Transform(TransformInternal);
         public virtual Transform GetTotalTransform() => new Transform(TransformInternal);
     }
 
-    public class RevitLinkInstance : Instance
+    public partial class RevitLinkInstance : Instance
     {
         internal Document LinkDocument;
         internal override BuiltInCategory? BuiltInCategoryInternal => BuiltInCategory.OST_RvtLinks;
@@ -191,7 +191,7 @@ namespace Autodesk.Revit.DB
 
 namespace Autodesk.Revit.DB
 {
-    public class LocationCurve : Location
+    public partial class LocationCurve : Location
     {
         readonly Element _owner;
         Curve _curve;
@@ -217,7 +217,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class WorksetId : IEquatable<WorksetId>
+    public partial class WorksetId : IEquatable<WorksetId>
     {
         public WorksetId(int id) { IntegerValue = id; }
         public int IntegerValue { get; }

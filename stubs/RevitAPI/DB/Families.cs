@@ -12,7 +12,7 @@ namespace Autodesk.Revit.DB
         CurveBased = 5, CurveBasedDetail = 6, CurveDrivenStructural = 7, Adaptive = 8, Invalid = 9,
     }
 
-    public class Family : Element
+    public partial class Family : Element
     {
         internal BuiltInCategory FamilyBuiltInCategory = BuiltInCategory.OST_GenericModel;
         protected Family() { }
@@ -34,7 +34,7 @@ namespace Autodesk.Revit.DB
             Document.Elements.Values.OfType<FamilySymbol>().Where(s => s.Family == this).Select(s => s.Id).ToHashSet();
     }
 
-    public class FamilySymbol : ElementType
+    public partial class FamilySymbol : ElementType
     {
         bool _active;
         protected FamilySymbol() { }
@@ -121,7 +121,7 @@ namespace Autodesk.Revit.Creation
         internal Document(Autodesk.Revit.DB.Document doc) { Doc = doc; }
     }
 
-    public class ItemFactoryBase { }
+    public partial class ItemFactoryBase { }
 }
 
 namespace Autodesk.Revit.DB

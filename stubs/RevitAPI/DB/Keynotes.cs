@@ -10,22 +10,22 @@ namespace Autodesk.Revit.DB
     public enum LinkedFileStatus { Invalid = 0, Loaded = 1, Unloaded = 2, NotFound = 3, LocallyUnloaded = 4, InClosedWorkset = 5 }
     public enum ExternalResourceLoadStatus { Uninitialized = 0, Success = 1, Failure = 2, ResourceAlreadyCurrent = 3, Cancelled = 4 }
 
-    public class ModelPath
+    public partial class ModelPath
     {
         internal ModelPath(string path) { Path = path ?? ""; }
         internal string Path;
         public bool Empty => Path.Length == 0;
     }
 
-    public class FilePath : ModelPath { public FilePath(string path) : base(path) { } }
+    public partial class FilePath : ModelPath { public FilePath(string path) : base(path) { } }
 
-    public static class ModelPathUtils
+    public static partial class ModelPathUtils
     {
         public static string ConvertModelPathToUserVisiblePath(ModelPath path) => path?.Path ?? "";
         public static ModelPath ConvertUserVisiblePathToModelPath(string strPath) => new ModelPath(strPath);
     }
 
-    public class ExternalFileReference
+    public partial class ExternalFileReference
     {
         internal ExternalFileReference(string path, PathType type) { Path = path; PathType = type; }
         internal string Path;
@@ -35,7 +35,7 @@ namespace Autodesk.Revit.DB
         public LinkedFileStatus GetLinkedFileStatus() => System.IO.File.Exists(Path) ? LinkedFileStatus.Loaded : LinkedFileStatus.NotFound;
     }
 
-    public class ExternalResourceType
+    public partial class ExternalResourceType
     {
         internal ExternalResourceType(string name) { Name = name; }
         internal string Name;
@@ -43,7 +43,7 @@ namespace Autodesk.Revit.DB
         public override int GetHashCode() => Name.GetHashCode();
     }
 
-    public static class ExternalResourceTypes
+    public static partial class ExternalResourceTypes
     {
         public static class BuiltInExternalResourceTypes
         {
@@ -52,7 +52,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class ExternalResourceReference
+    public partial class ExternalResourceReference
     {
         internal ExternalResourceReference(string path) { InSessionPath = path; }
         public string InSessionPath { get; }
@@ -70,21 +70,21 @@ namespace Autodesk.Revit.DB
             ExternalFile == null ? null : new ExternalResourceReference(ExternalFile.Path);
     }
 
-    public class KeyBasedTreeEntry
+    public partial class KeyBasedTreeEntry
     {
         internal KeyBasedTreeEntry(string key, string parentKey) { Key = key; ParentKey = parentKey; }
         public string Key { get; }
         public string ParentKey { get; }
     }
 
-    public class KeynoteEntry : KeyBasedTreeEntry
+    public partial class KeynoteEntry : KeyBasedTreeEntry
     {
         public KeynoteEntry(string key, string parentKey, string keynoteText) : base(key, parentKey) { KeynoteText = keynoteText; }
         public KeynoteEntry(string key, string keynoteText) : this(key, "", keynoteText) { }
         public string KeynoteText { get; }
     }
 
-    public class KeyBasedTreeEntries : IEnumerable<KeyBasedTreeEntry>
+    public partial class KeyBasedTreeEntries : IEnumerable<KeyBasedTreeEntry>
     {
         readonly List<KeyBasedTreeEntry> _list;
         internal KeyBasedTreeEntries(IEnumerable<KeyBasedTreeEntry> list) { _list = list.ToList(); }
@@ -93,7 +93,7 @@ namespace Autodesk.Revit.DB
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => _list.GetEnumerator();
     }
 
-    public class KeyBasedTreeEntryTable : Element
+    public partial class KeyBasedTreeEntryTable : Element
     {
         internal readonly List<KeyBasedTreeEntry> Entries = new();
         protected KeyBasedTreeEntryTable() { }
@@ -116,7 +116,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class KeynoteTable : KeyBasedTreeEntryTable
+    public partial class KeynoteTable : KeyBasedTreeEntryTable
     {
         internal KeynoteTable() { }
         public static KeynoteTable GetKeynoteTable(Document document) => document.Elements.Values.OfType<KeynoteTable>().FirstOrDefault();
@@ -125,7 +125,7 @@ namespace Autodesk.Revit.DB
 
 namespace Autodesk.Revit.DB.ExternalService
 {
-    public class ExternalServiceId
+    public partial class ExternalServiceId
     {
         internal ExternalServiceId(Guid guid) { Guid = guid; }
         public Guid Guid { get; }

@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public abstract class Definition : APIObject
+    public abstract partial class Definition : APIObject
     {
         public virtual string Name { get; internal set; } = "";
         internal ForgeTypeId DataType = new ForgeTypeId();
@@ -16,7 +16,7 @@ namespace Autodesk.Revit.DB
         public ForgeTypeId GetGroupTypeId() => GroupType;
     }
 
-    public class InternalDefinition : Definition
+    public partial class InternalDefinition : Definition
     {
         internal InternalDefinition(string name, BuiltInParameter bip, ForgeTypeId dataType)
         {
@@ -134,7 +134,7 @@ namespace Autodesk.Revit.DB
             new Parameter(e, new InternalDefinition(name, bip, spec), st, get, set);
     }
 
-    public class ParameterSet : APIObject, IEnumerable<Parameter>
+    public partial class ParameterSet : APIObject, IEnumerable<Parameter>
     {
         readonly List<Parameter> _list;
         internal ParameterSet(IEnumerable<Parameter> list) { _list = list.ToList(); }

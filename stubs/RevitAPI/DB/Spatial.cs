@@ -13,7 +13,7 @@ namespace Autodesk.Revit.DB
     public enum TagMode { TM_ADDBY_CATEGORY = 0, TM_ADDBY_MULTICATEGORY = 1, TM_ADDBY_MATERIAL = 2 }
     public enum LeaderEndCondition { Attached = 0, Free = 1 }
 
-    public class SpatialElement : Element
+    public partial class SpatialElement : Element
     {
         internal XYZ PointInternal = XYZ.Zero;
         internal double AreaInternal, PerimeterInternal, VolumeInternal;
@@ -35,7 +35,7 @@ namespace Autodesk.Revit.DB
         internal override bool DependsOn(Element other) => base.DependsOn(other) || other == LevelInternal;
     }
 
-    public class SpatialElementTag : Element
+    public partial class SpatialElementTag : Element
     {
         protected SpatialElementTag() { }
         internal XYZ HeadInternal = XYZ.Zero;
@@ -47,20 +47,20 @@ namespace Autodesk.Revit.DB
         internal override bool DependsOn(Element other) => base.DependsOn(other) || other == TaggedInternal;
     }
 
-    public class AreaTag : SpatialElementTag
+    public partial class AreaTag : SpatialElementTag
     {
         internal AreaTag() { }
         public Area Area => TaggedInternal as Area;
         internal override BuiltInCategory? BuiltInCategoryInternal => BuiltInCategory.OST_AreaTags;
     }
 
-    public class Area : SpatialElement
+    public partial class Area : SpatialElement
     {
         protected Area() { }
         internal override BuiltInCategory? BuiltInCategoryInternal => BuiltInCategory.OST_Areas;
     }
 
-    public class LinkElementId
+    public partial class LinkElementId
     {
         public LinkElementId(ElementId hostElementId) { HostElementId = hostElementId; LinkInstanceId = ElementId.InvalidElementId; LinkedElementId = ElementId.InvalidElementId; }
         public LinkElementId(ElementId linkInstanceId, ElementId linkedElementId) { LinkInstanceId = linkInstanceId; LinkedElementId = linkedElementId; HostElementId = ElementId.InvalidElementId; }
@@ -69,7 +69,7 @@ namespace Autodesk.Revit.DB
         public ElementId LinkedElementId { get; }
     }
 
-    public class IndependentTag : Element
+    public partial class IndependentTag : Element
     {
         internal readonly List<ElementId> Tagged = new();
         protected IndependentTag() { }
@@ -96,7 +96,7 @@ namespace Autodesk.Revit.DB
 
 namespace Autodesk.Revit.DB.Architecture
 {
-    public class Room : SpatialElement
+    public partial class Room : SpatialElement
     {
         protected Room() { }
         internal override BuiltInCategory? BuiltInCategoryInternal => BuiltInCategory.OST_Rooms;
@@ -104,7 +104,7 @@ namespace Autodesk.Revit.DB.Architecture
         public bool IsPointInRoom(XYZ point) => false;
     }
 
-    public class RoomTag : SpatialElementTag
+    public partial class RoomTag : SpatialElementTag
     {
         internal RoomTag() { }
         public Room Room => TaggedInternal as Room;
@@ -123,7 +123,7 @@ namespace Autodesk.Revit.DB.Mechanical
         public double Volume => VolumeInternal;
     }
 
-    public class SpaceTag : SpatialElementTag
+    public partial class SpaceTag : SpatialElementTag
     {
         internal SpaceTag() { }
         public Space Space => TaggedInternal as Space;

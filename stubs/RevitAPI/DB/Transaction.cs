@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public class Transaction : IDisposable
+    public partial class Transaction : IDisposable
     {
         readonly Document _doc;
         string _name;
@@ -82,7 +82,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class SubTransaction : IDisposable
+    public partial class SubTransaction : IDisposable
     {
         readonly Document _doc;
         int _mark;
@@ -102,7 +102,7 @@ namespace Autodesk.Revit.DB
         public void Dispose() { if (_status == TransactionStatus.Started) RollBack(); }
     }
 
-    public class TransactionGroup : IDisposable
+    public partial class TransactionGroup : IDisposable
     {
         readonly Document _doc;
         string _name;
@@ -184,7 +184,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class FailureHandlingOptions : IDisposable
+    public partial class FailureHandlingOptions : IDisposable
     {
         internal IFailuresPreprocessor Preprocessor;
         internal bool ClearAfterRollback;
@@ -203,13 +203,13 @@ namespace Autodesk.Revit.DB
         FailureProcessingResult PreprocessFailures(FailuresAccessor failuresAccessor);
     }
 
-    public class FailureDefinitionId
+    public partial class FailureDefinitionId
     {
         public FailureDefinitionId(Guid guid) { Guid = guid; }
         public Guid Guid { get; }
     }
 
-    public class FailureMessage : IDisposable
+    public partial class FailureMessage : IDisposable
     {
         readonly List<ElementId> _failing = new();
         public FailureMessage(FailureDefinitionId id) { Id = id; }
@@ -229,7 +229,7 @@ namespace Autodesk.Revit.DB
         public void Dispose() { }
     }
 
-    public class FailureMessageAccessor : IDisposable
+    public partial class FailureMessageAccessor : IDisposable
     {
         internal readonly FailureMessage Message;
         internal FailureMessageAccessor(FailureMessage message) { Message = message; }
@@ -241,7 +241,7 @@ namespace Autodesk.Revit.DB
         public void Dispose() { }
     }
 
-    public class FailuresAccessor : IDisposable
+    public partial class FailuresAccessor : IDisposable
     {
         readonly Document _doc;
         internal readonly List<FailureMessage> Pending;
@@ -266,7 +266,7 @@ namespace Autodesk.Revit.DB
         public void Dispose() { }
     }
 
-    internal static class Failures
+    internal static partial class Failures
     {
         // True when the transaction may commit: no error is left unresolved.
         internal static bool Process(Document doc, FailureHandlingOptions options)

@@ -7,7 +7,7 @@ using System.Globalization;
 
 namespace Autodesk.Revit.DB
 {
-    public class ForgeTypeId : IEquatable<ForgeTypeId>
+    public partial class ForgeTypeId : IEquatable<ForgeTypeId>
     {
         public ForgeTypeId() { TypeId = ""; }
         public ForgeTypeId(string typeId) { TypeId = typeId ?? ""; }
@@ -115,7 +115,7 @@ namespace Autodesk.Revit.DB
         internal static string SymbolOf(ForgeTypeId unitTypeId) => Of(unitTypeId).Symbol;
     }
 
-    public class FormatOptions
+    public partial class FormatOptions
     {
         public FormatOptions() { UseDefault = true; }
         public FormatOptions(ForgeTypeId unitTypeId) { SetUnitTypeId(unitTypeId); }
@@ -181,7 +181,7 @@ namespace Autodesk.Revit.DB
 
     public enum DecimalSymbol { Dot = 0, Comma = 1 }
 
-    public static class UnitFormatUtils
+    public static partial class UnitFormatUtils
     {
         public static string Format(Units units, ForgeTypeId specTypeId, double value, bool forEditing)
         {

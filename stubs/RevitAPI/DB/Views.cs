@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public class BoundingBoxXYZ : APIObject
+    public partial class BoundingBoxXYZ : APIObject
     {
         public BoundingBoxXYZ() { }
         public XYZ Min { get; set; } = XYZ.Zero;
@@ -69,7 +69,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class ViewOrientation3D
+    public partial class ViewOrientation3D
     {
         public ViewOrientation3D(XYZ eyePosition, XYZ upDirection, XYZ forwardDirection)
         {
@@ -80,7 +80,7 @@ namespace Autodesk.Revit.DB
         public XYZ ForwardDirection { get; }
     }
 
-    public class View3D : View
+    public partial class View3D : View
     {
         bool _locked;
         bool _sectionBoxActive;
@@ -134,7 +134,7 @@ namespace Autodesk.Revit.DB
         public void Unlock() { bool old = _locked; Document.Changed(this, () => _locked = old); _locked = false; }
     }
 
-    public class Material : Element
+    public partial class Material : Element
     {
         protected Material() { }
         internal static Material Template(Document doc, string name)

@@ -3,7 +3,7 @@ using System;
 
 namespace Autodesk.Revit.DB
 {
-    public class XYZ
+    public partial class XYZ
     {
         const double Tolerance = 1e-9;
 
@@ -59,7 +59,7 @@ namespace Autodesk.Revit.DB
         public override string ToString() => FormattableString.Invariant($"({X:0.000000000}, {Y:0.000000000}, {Z:0.000000000})");
     }
 
-    public class Transform : IDisposable
+    public partial class Transform : IDisposable
     {
         public Transform(Transform source)
         {
@@ -126,7 +126,7 @@ namespace Autodesk.Revit.DB
         public void Dispose() { }
     }
 
-    public class Plane
+    public partial class Plane
     {
         Plane(XYZ normal, XYZ origin, XYZ xVec)
         {

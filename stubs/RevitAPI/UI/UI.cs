@@ -26,7 +26,7 @@ namespace Autodesk.Revit.UI
 
     public enum ExternalEventRequest { Accepted = 0, Pending = 1, Denied = 2, TimedOut = 3 }
 
-    public class ExternalEvent : IDisposable
+    public partial class ExternalEvent : IDisposable
     {
         // Raised events, run in order on Revit's main thread when it is idle.
         internal static readonly ConcurrentQueue<ExternalEvent> Raised = new();
@@ -68,7 +68,7 @@ namespace Autodesk.Revit.UI
         public void Dispose() => _disposed = true;
     }
 
-    public class UIApplication : IDisposable
+    public partial class UIApplication : IDisposable
     {
         UIDocument _active;
 
@@ -101,7 +101,7 @@ namespace Autodesk.Revit.UI
         public void Dispose() { }
     }
 
-    public class UIDocument : IDisposable
+    public partial class UIDocument : IDisposable
     {
         public UIDocument(Document document) { Document = document; }
         public Document Document { get; }
@@ -124,7 +124,7 @@ namespace Autodesk.Revit.UI
         public void Dispose() { }
     }
 
-    public class UIControlledApplication
+    public partial class UIControlledApplication
     {
         internal UIControlledApplication(UIApplication uiapp) { UIApplication = uiapp; }
         internal UIApplication UIApplication { get; }
@@ -137,14 +137,14 @@ namespace Autodesk.Revit.UI
 
 namespace Autodesk.Revit.UI.Events
 {
-    public class RevitAPIEventArgs : EventArgs { }
+    public partial class RevitAPIEventArgs : EventArgs { }
 
-    public class IdlingEventArgs : RevitAPIEventArgs
+    public partial class IdlingEventArgs : RevitAPIEventArgs
     {
         public void SetRaiseWithoutDelay() { }
     }
 
-    public class ViewActivatedEventArgs : RevitAPIEventArgs
+    public partial class ViewActivatedEventArgs : RevitAPIEventArgs
     {
         internal ViewActivatedEventArgs(View previous, View current) { PreviousActiveView = previous; CurrentActiveView = current; }
         public View PreviousActiveView { get; }
@@ -153,7 +153,7 @@ namespace Autodesk.Revit.UI.Events
         public Autodesk.Revit.DB.Events.RevitAPIEventStatus Status => Autodesk.Revit.DB.Events.RevitAPIEventStatus.Succeeded;
     }
 
-    public class DialogBoxShowingEventArgs : RevitAPIEventArgs
+    public partial class DialogBoxShowingEventArgs : RevitAPIEventArgs
     {
         internal DialogBoxShowingEventArgs(string dialogId) { DialogId = dialogId; }
         internal int Result;
@@ -161,13 +161,13 @@ namespace Autodesk.Revit.UI.Events
         public bool OverrideResult(int resultCode) { Result = resultCode; return true; }
     }
 
-    public class TaskDialogShowingEventArgs : DialogBoxShowingEventArgs
+    public partial class TaskDialogShowingEventArgs : DialogBoxShowingEventArgs
     {
         internal TaskDialogShowingEventArgs(string dialogId, string message) : base(dialogId) { Message = message; }
         public string Message { get; }
     }
 
-    public class MessageBoxShowingEventArgs : DialogBoxShowingEventArgs
+    public partial class MessageBoxShowingEventArgs : DialogBoxShowingEventArgs
     {
         internal MessageBoxShowingEventArgs(string message) : base("") { Message = message; }
         public string Message { get; }

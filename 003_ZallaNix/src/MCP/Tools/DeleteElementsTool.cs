@@ -24,7 +24,7 @@ namespace ZallaNix.MCP.Tools
     {
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            if (args == null) throw new McpException(ErrorCodes.InvalidParams, "request is required.", null);
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.", null);
             var requestedIds = ArgParse.RequireElementIds(args, "elementIds");
             bool deleteOrphanedCircuits = args.Value<bool?>("deleteOrphanedCircuits") ?? false;
             bool dryRun = args.Value<bool?>("dryRun") ?? false;

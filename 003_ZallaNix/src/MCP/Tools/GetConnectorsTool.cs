@@ -22,7 +22,7 @@ namespace ZallaNix.MCP.Tools
     {
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            if (args == null) throw new McpException(ErrorCodes.InvalidParams, "request is required.");
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
 
             var ids = ArgParse.ReadIdList(args["elementIds"]);
             var categoryNames = new List<string>();
@@ -34,13 +34,13 @@ namespace ZallaNix.MCP.Tools
             bool scoped = categoryNames.Count > 0 || systemId.HasValue || levelId.HasValue;
 
             if (ids.Count > 0 && scoped)
-                throw new McpException(ErrorCodes.InvalidParams,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "Pass elementIds OR a scope (categories / systemId / levelId), not both.");
             if (ids.Count == 0 && !scoped)
-                throw new McpException(ErrorCodes.InvalidParams,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "Pass elementIds, or a scope: categories (e.g. [\"OST_PipeFitting\"]), systemId and/or levelId.");
             if (levelId.HasValue && categoryNames.Count == 0 && !systemId.HasValue)
-                throw new McpException(ErrorCodes.InvalidParams,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "levelId narrows categories or systemId; pass one of them too.");
 
             bool openOnly = args.Value<bool?>("openOnly") ?? false;
@@ -56,7 +56,7 @@ namespace ZallaNix.MCP.Tools
                 {
                     if (tok == null || tok.Type == JTokenType.Null
                         || !int.TryParse(tok.ToString(), out int cidVal))
-                        throw new McpException(ErrorCodes.InvalidParams,
+                        throw new McpException(McpErrorCodes.InvalidParams,
                             $"connectorIds entry {(tok == null || tok.Type == JTokenType.Null ? "null" : $"'{tok}'")} is not a connector id (integer).");
                     connectorIdFilter.Add(cidVal);
                 }
@@ -280,7 +280,7 @@ namespace ZallaNix.MCP.Tools
             var n = (name ?? "").Trim();
             if (!n.StartsWith("OST_", StringComparison.OrdinalIgnoreCase)) n = "OST_" + n;
             if (Enum.TryParse(n, true, out BuiltInCategory bic) && (long)bic != -1L) return bic;
-            throw new McpException(ErrorCodes.InvalidParams,
+            throw new McpException(McpErrorCodes.InvalidParams,
                 $"categories entry '{name}' is not a Revit category name. Use the BuiltInCategory name, e.g. OST_PipeFitting, OST_PipeCurves, OST_DuctTerminal, OST_PlumbingFixtures, OST_MechanicalEquipment, OST_ElectricalFixtures.",
                 new JObject { ["kind"] = "UnknownCategory" });
         }

@@ -19,7 +19,7 @@ namespace ZallaNix.MCP.Tools
         {
             long? idIn = args?.Value<long?>("elementId");
             if (!idIn.HasValue)
-                throw new McpException(McpErrors.InvalidParams, "elementId is required.");
+                throw new McpException(McpErrorCodes.InvalidParams, "elementId is required.");
             long elementId = idIn.Value;
             long? linkInstanceId = args.Value<long?>("linkInstanceId");
             bool verticalOnly = args.Value<bool?>("verticalOnly") ?? false;

@@ -31,14 +31,14 @@ namespace ZallaNix.MCP.Tools
             int maxResults = ArgParse.ReadMaxResults(args, DefaultMax);
             string detail = (args.Value<string>("detail") ?? "standard").Trim().ToLowerInvariant();
             if (detail != "families" && detail != "ids" && detail != "standard")
-                throw new McpException(ErrorCode.InvalidParams,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "Unknown detail '" + detail + "'. Use 'families' (one entry per FAMILY with its typeCount — the cheapest way to see what is loaded), 'ids' (symbolId + family/type name only), or 'standard' (default — adds category, isActive and placementType).");
 
             BuiltInCategory? bicFilter = null;
             if (!string.IsNullOrEmpty(category))
             {
                 if (!Enum.TryParse(category, true, out BuiltInCategory parsed))
-                    throw new McpException(ErrorCode.InvalidParams, "Unknown BuiltInCategory '" + category + "'. Use enum names like OST_Doors, OST_LightingFixtures.");
+                    throw new McpException(McpErrorCodes.InvalidParams, "Unknown BuiltInCategory '" + category + "'. Use enum names like OST_Doors, OST_LightingFixtures.");
                 bicFilter = parsed;
             }
 

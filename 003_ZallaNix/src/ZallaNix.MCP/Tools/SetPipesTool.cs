@@ -24,7 +24,7 @@ internal static class SetPipesTool
 {
     public static Task<JToken> ExecuteAsync(JObject args)
     {
-        if (args is null) throw new McpException(ErrorCodes.InvalidParams, "request is required.");
+        if (args is null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
 
         var ids = ArgParse.RequireElementIds(args, "pipeIds");
         var diameterFt = PipeShared.ReadDiameterFeet(args, out var unit);
@@ -32,7 +32,7 @@ internal static class SetPipesTool
         var offset = ArgParse.ReadNamedLength(args, "offsetFromLevel");
         var fromLevelId = args.Value<long?>("offsetLevelId");
         if (fromLevelId.HasValue && !offset.HasValue)
-            throw new McpException(ErrorCodes.InvalidParams,
+            throw new McpException(McpErrorCodes.InvalidParams,
                 "offsetLevelId is the level offsetFromLevel is measured from; pass offsetFromLevel too.");
         var pipeTypeId = args.Value<long?>("pipeTypeId");
         var systemTypeId = args.Value<long?>("systemTypeId");
@@ -41,7 +41,7 @@ internal static class SetPipesTool
 
         if (!diameterFt.HasValue && !slope.HasValue && !offset.HasValue && !pipeTypeId.HasValue
             && !systemTypeId.HasValue && !sizing.Any)
-            throw new McpException(ErrorCodes.InvalidParams,
+            throw new McpException(McpErrorCodes.InvalidParams,
                 "Nothing to set: pass at least one of diameter (or diameterInches/diameterMm), "
                 + "slopePercent/slopeInchesPerFoot, offsetFromLevel (or offsetFromLevelFeet/Meters), "
                 + "pipeTypeId, systemTypeId, sizingTableId, sizeLocked, recirculation.");
@@ -49,7 +49,7 @@ internal static class SetPipesTool
         return RevitDispatcher.RunAsync(ui =>
         {
             var doc = ui.ActiveUIDocument?.Document
-                ?? throw new McpException(ErrorCodes.NoActiveView, "No active Revit document.");
+                ?? throw new McpException(McpErrorCodes.NoActiveView, "No active Revit document.");
 
             var pipes = ids.Select(id => PipeShared.RequirePipe(doc, id, "pipeIds entry")).ToList();
 

@@ -29,7 +29,7 @@ internal static class FlexShared
 
     public static Task<JToken> Insert(JObject? args, Spec spec)
     {
-        if (args == null) throw new McpException(McpError.InvalidParams, "request is required.");
+        if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
         var points = MepCurveShared.ReadPoints(args["points"], "points");
         var startElementId = args.Value<long?>("startElementId");
         var endElementId = args.Value<long?>("endElementId");
@@ -42,7 +42,7 @@ internal static class FlexShared
             + (startElementId.HasValue ? 1 : 0)
             + (endElementId.HasValue ? 1 : 0);
         if (fixedPoints < 2)
-            throw new McpException(McpError.InvalidParams, "A " + spec.Noun + " needs at least 2 points in total (points, plus the start/end element's connector when given).");
+            throw new McpException(McpErrorCodes.InvalidParams, "A " + spec.Noun + " needs at least 2 points in total (points, plus the start/end element's connector when given).");
 
         return RevitDispatcher.RunAsync(uiapp =>
         {
@@ -65,7 +65,7 @@ internal static class FlexShared
             foreach (var p in points) if (pts.Count == 0 || pts[pts.Count - 1].DistanceTo(p) > 0.01) pts.Add(p);
             if (endCon != null && pts[pts.Count - 1].DistanceTo(endCon.Origin) > 0.01) pts.Add(endCon.Origin);
             if (pts.Count < 2)
-                throw new McpException(McpError.InvalidParams, "The points collapse to a single location; a " + spec.Noun + " needs length.");
+                throw new McpException(McpErrorCodes.InvalidParams, "The points collapse to a single location; a " + spec.Noun + " needs length.");
 
             var startTangent = startCon != null ? Direction(startCon) : (pts[1] - pts[0]).Normalize();
             var endTangent = endCon != null ? Direction(endCon).Negate() : (pts[pts.Count - 1] - pts[pts.Count - 2]).Normalize();
@@ -137,7 +137,7 @@ internal static class FlexShared
     {
         var p = m.get_Parameter(bip);
         if (p == null || p.IsReadOnly || !p.Set(value))
-            throw new McpException(McpError.ParameterNotSet, $"Revit would not set {field} on the {noun}; nothing was changed (rolled back).",
+            throw new McpException(McpErrorCodes.ParameterNotSet, $"Revit would not set {field} on the {noun}; nothing was changed (rolled back).",
                 new JObject { ["kind"] = "ParameterNotSet", ["field"] = field });
     }
 

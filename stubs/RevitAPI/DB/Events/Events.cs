@@ -8,27 +8,27 @@ namespace Autodesk.Revit.DB.Events
     public enum RevitAPIEventStatus { Cancelled = -1, Succeeded = 0, Failed = 1 }
     public enum UndoOperation { TransactionCommitted = 0, TransactionUndone = 1, TransactionRedone = 2, TransactionGroupRolledBack = 3, TransactionRolledBack = 4 }
 
-    public class RevitAPIEventArgs : EventArgs
+    public partial class RevitAPIEventArgs : EventArgs
     {
         public bool Cancellable => false;
         public bool IsCancelled() => false;
     }
 
-    public class RevitAPIPostDocEventArgs : RevitAPIEventArgs
+    public partial class RevitAPIPostDocEventArgs : RevitAPIEventArgs
     {
         internal RevitAPIPostDocEventArgs(Document doc) { Document = doc; }
         public Document Document { get; }
         public RevitAPIEventStatus Status => RevitAPIEventStatus.Succeeded;
     }
 
-    public class RevitAPIPreDocEventArgs : RevitAPIEventArgs
+    public partial class RevitAPIPreDocEventArgs : RevitAPIEventArgs
     {
         internal RevitAPIPreDocEventArgs(Document doc) { Document = doc; }
         public Document Document { get; }
         public void Cancel() { }
     }
 
-    public class DocumentChangedEventArgs : RevitAPIEventArgs
+    public partial class DocumentChangedEventArgs : RevitAPIEventArgs
     {
         readonly Document _doc;
         readonly string _name;
@@ -48,13 +48,13 @@ namespace Autodesk.Revit.DB.Events
         public UndoOperation Operation { get; }
     }
 
-    public class DocumentSynchronizedWithCentralEventArgs : RevitAPIPostDocEventArgs { internal DocumentSynchronizedWithCentralEventArgs(Document d) : base(d) { } }
-    public class DocumentReloadedLatestEventArgs : RevitAPIPostDocEventArgs { internal DocumentReloadedLatestEventArgs(Document d) : base(d) { } }
-    public class DocumentOpenedEventArgs : RevitAPIPostDocEventArgs { internal DocumentOpenedEventArgs(Document d) : base(d) { } }
-    public class DocumentClosingEventArgs : RevitAPIPreDocEventArgs { internal DocumentClosingEventArgs(Document d) : base(d) { } }
-    public class DocumentSavingEventArgs : RevitAPIPreDocEventArgs { internal DocumentSavingEventArgs(Document d) : base(d) { } }
+    public partial class DocumentSynchronizedWithCentralEventArgs : RevitAPIPostDocEventArgs { internal DocumentSynchronizedWithCentralEventArgs(Document d) : base(d) { } }
+    public partial class DocumentReloadedLatestEventArgs : RevitAPIPostDocEventArgs { internal DocumentReloadedLatestEventArgs(Document d) : base(d) { } }
+    public partial class DocumentOpenedEventArgs : RevitAPIPostDocEventArgs { internal DocumentOpenedEventArgs(Document d) : base(d) { } }
+    public partial class DocumentClosingEventArgs : RevitAPIPreDocEventArgs { internal DocumentClosingEventArgs(Document d) : base(d) { } }
+    public partial class DocumentSavingEventArgs : RevitAPIPreDocEventArgs { internal DocumentSavingEventArgs(Document d) : base(d) { } }
 
-    public class FailuresProcessingEventArgs : RevitAPIEventArgs
+    public partial class FailuresProcessingEventArgs : RevitAPIEventArgs
     {
         readonly FailuresAccessor _accessor;
         FailureProcessingResult _result = FailureProcessingResult.Continue;

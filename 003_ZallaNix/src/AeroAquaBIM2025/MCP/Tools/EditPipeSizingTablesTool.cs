@@ -27,7 +27,7 @@ namespace ZallaNix.MCP.Tools
         public static Task<JToken> ExecuteAsync(string op, JObject args)
         {
             if (args == null)
-                throw new McpException(McpJsonRpcErrors.InvalidParams, "request is required.");
+                throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
 
             return RevitDispatcher.RunAsync<JToken>(uiapp =>
             {
@@ -91,7 +91,7 @@ namespace ZallaNix.MCP.Tools
                             r = DeleteDemandCurve(doc, data, args);
                             break;
                         default:
-                            throw new McpException(McpJsonRpcErrors.InvalidParams, "Unknown op '" + op + "'.");
+                            throw new McpException(McpErrorCodes.InvalidParams, "Unknown op '" + op + "'.");
                     }
                     ProjectData.WritePipeSizing(doc, data);
                     return r;
@@ -132,7 +132,7 @@ namespace ZallaNix.MCP.Tools
         private static JObject CreateTable(Document doc, PipeSizingProjectData data, JObject args)
         {
             PipingSystemType systemType = PipeSizingShared.RequireSystemType(doc, args);
-            long segmentId = args.Value<long?>("segmentId") ?? throw new McpException(McpJsonRpcErrors.InvalidParams, "segmentId is required (list_pipe_segments).");
+            long segmentId = args.Value<long?>("segmentId") ?? throw new McpException(McpErrorCodes.InvalidParams, "segmentId is required (list_pipe_segments).");
             PipeSegment segment = MepSettingsShared.Require<PipeSegment>(doc, segmentId, "segmentId", "list_pipe_segments");
             PipeSizingShared.RequireSizeableHere(systemType, data);
 
@@ -367,7 +367,7 @@ namespace ZallaNix.MCP.Tools
             if (PipeSizingShared.ApplySchedule(args, table))
                 changed = true;
             if (!changed)
-                throw new McpException(McpJsonRpcErrors.InvalidParams, "Nothing to change: pass name, active, horizontalOnly, verticalAngle, minDrainFraction, waterDemandCalculator, sortOrder, rows, removeRows and/or schedule.");
+                throw new McpException(McpErrorCodes.InvalidParams, "Nothing to change: pass name, active, horizontalOnly, verticalAngle, minDrainFraction, waterDemandCalculator, sortOrder, rows, removeRows and/or schedule.");
 
             PipeSizingShared.RequireValid(table);
 
@@ -386,7 +386,7 @@ namespace ZallaNix.MCP.Tools
         private static JArray RemoveRows(Document doc, SizingTableData table, JToken tok)
         {
             if (!(tok is JArray arr))
-                throw new McpException(McpJsonRpcErrors.InvalidParams, "removeRows must be an array of {nominalInches|nominalMm|nominal}.");
+                throw new McpException(McpErrorCodes.InvalidParams, "removeRows must be an array of {nominalInches|nominalMm|nominal}.");
             PipeSegment segment = PipeSizingShared.Find<PipeSegment>(doc, table.Segment, out _)
                 ?? throw new McpException(RefusedError, $"The segment of \"{table.Name}\" ({table.Segment?.Name}) is not in this project, so its sizes can't be checked.",
                     new JObject { ["kind"] = "SegmentMissing" });
@@ -397,9 +397,9 @@ namespace ZallaNix.MCP.Tools
             for (int i = 0; i < arr.Count; i++)
             {
                 if (!(arr[i] is JObject entry))
-                    throw new McpException(McpJsonRpcErrors.InvalidParams, $"removeRows[{i}] must be an object.");
+                    throw new McpException(McpErrorCodes.InvalidParams, $"removeRows[{i}] must be an object.");
                 double nominal = MepCurveShared.ReadLengthFeet(entry, "nominal", 200, SpecTypeId.PipeSize)
-                    ?? throw new McpException(McpJsonRpcErrors.InvalidParams, $"removeRows[{i}] needs nominalInches, nominalMm or nominal (the document's pipe size unit).");
+                    ?? throw new McpException(McpErrorCodes.InvalidParams, $"removeRows[{i}] needs nominalInches, nominalMm or nominal (the document's pipe size unit).");
                 if (sizes.Any(s => Math.Abs(s - nominal) < 0.0005))
                 {
                     stillInSegment.Add(PipeSizingShared.FormatSize(nominal));
@@ -412,7 +412,7 @@ namespace ZallaNix.MCP.Tools
                     toRemove.Add(row);
             }
             if (stillInSegment.Count > 0)
-                throw new McpException(McpJsonRpcErrors.InvalidParams,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     $"Still sizes of segment \"{segment.Name}\": {string.Join(", ", stillInSegment)}. Only a row whose size has left the segment (inSegment false) is removed; a segment size's row stays, and standardSize false stops it being picked.",
                     new JObject { ["kind"] = "SizeInSegment" });
             foreach (SizingRow row in toRemove)
@@ -433,7 +433,7 @@ namespace ZallaNix.MCP.Tools
                     new JObject { ["kind"] = "ViewCantHoldSchedule", ["viewId"] = view.Id.GetIdValue() });
             XYZ point = ArgParse.ReadPoint(args["location"], "location", true, 0, true);
             if (Math.Abs(point.X) > 50000 || Math.Abs(point.Y) > 50000)
-                throw new McpException(McpJsonRpcErrors.InvalidParams, "location is too far from the project origin to draw at. Insert the table closer to the origin.",
+                throw new McpException(McpErrorCodes.InvalidParams, "location is too far from the project origin to draw at. Insert the table closer to the origin.",
                     new JObject { ["kind"] = "TooFarFromOrigin" });
 
             bool labelled = args["schedule"] != null;
@@ -537,7 +537,7 @@ namespace ZallaNix.MCP.Tools
         {
             bool? value = args.Value<bool?>("waterDemandCalculator");
             if (value.HasValue && !FeatureFlags.IsOn(FeatureFlag.ABIM_WaterDemandCalculator))
-                throw new McpException(McpJsonRpcErrors.InvalidParams, "Unknown field 'waterDemandCalculator'.",
+                throw new McpException(McpErrorCodes.InvalidParams, "Unknown field 'waterDemandCalculator'.",
                     new JObject { ["kind"] = "UnknownField" });
             return value;
         }
@@ -577,7 +577,7 @@ namespace ZallaNix.MCP.Tools
         {
             PipingSystemType systemType = PipeSizingShared.RequireSystemType(doc, args);
             if (!(args["categories"] is JArray categories))
-                throw new McpException(McpJsonRpcErrors.InvalidParams, "categories is required: an array, base category first ([] removes them all).");
+                throw new McpException(McpErrorCodes.InvalidParams, "categories is required: an array, base category first ([] removes them all).");
             bool calculator = FeatureFlags.IsOn(FeatureFlag.ABIM_WaterDemandCalculator);
             var list = new List<LoadCategory>();
             var renames = new List<LoadCategoryRename>();
@@ -585,33 +585,33 @@ namespace ZallaNix.MCP.Tools
             for (int i = 0; i < categories.Count; i++)
             {
                 if (!(categories[i] is JObject entry))
-                    throw new McpException(McpJsonRpcErrors.InvalidParams, $"categories[{i}] must be an object.");
+                    throw new McpException(McpErrorCodes.InvalidParams, $"categories[{i}] must be an object.");
                 string name = entry.Value<string>("name")?.Trim();
                 if (string.IsNullOrEmpty(name))
-                    throw new McpException(McpJsonRpcErrors.InvalidParams, $"categories[{i}] needs a name.");
+                    throw new McpException(McpErrorCodes.InvalidParams, $"categories[{i}] needs a name.");
                 if (list.Any(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase)))
-                    throw new McpException(McpJsonRpcErrors.InvalidParams, "Two categories are named \"" + name + "\".");
+                    throw new McpException(McpErrorCodes.InvalidParams, "Two categories are named \"" + name + "\".");
                 string conversion = (entry.Value<string>("conversion") ?? (i == 0 ? "none" : "")).Trim().ToLowerInvariant();
                 if (i > 0 && (conversion == "none" || conversion == ""))
-                    throw new McpException(McpJsonRpcErrors.InvalidParams, $"categories[{i}] ({name}) needs a conversion: multiplier, lookup, hunter{(calculator ? " or waterDemand" : "")}. Only the first category, the sizing unit, has none.");
+                    throw new McpException(McpErrorCodes.InvalidParams, $"categories[{i}] ({name}) needs a conversion: multiplier, lookup, hunter{(calculator ? " or waterDemand" : "")}. Only the first category, the sizing unit, has none.");
                 if (!Conversions.Contains(conversion) || (conversion == "waterdemand" && !calculator))
-                    throw new McpException(McpJsonRpcErrors.InvalidParams, $"categories[{i}].conversion must be one of {(i == 0 ? "none" : "multiplier, lookup, hunter" + (calculator ? ", waterDemand" : ""))}.");
+                    throw new McpException(McpErrorCodes.InvalidParams, $"categories[{i}].conversion must be one of {(i == 0 ? "none" : "multiplier, lookup, hunter" + (calculator ? ", waterDemand" : ""))}.");
                 LoadConversion parsed = conversion == "multiplier" ? LoadConversion.Multiplier
                     : conversion == "lookup" ? LoadConversion.Lookup
                     : conversion == "hunter" ? LoadConversion.Hunter
                     : conversion == "waterdemand" ? LoadConversion.WaterDemand
                     : LoadConversion.None;
                 if (i == 0 && parsed != LoadConversion.None)
-                    throw new McpException(McpJsonRpcErrors.InvalidParams, "categories[0] is the sizing unit: it counts as is, so its conversion is 'none'.");
+                    throw new McpException(McpErrorCodes.InvalidParams, "categories[0] is the sizing unit: it counts as is, so its conversion is 'none'.");
                 if (parsed == LoadConversion.WaterDemand && !PipeSizingClassification.IsDomesticWater(PipeSizingShared.Classification(systemType)))
-                    throw new McpException(McpJsonRpcErrors.InvalidParams, $"categories[{i}] ({name}): {"the Water Demand Calculator is for domestic cold and hot water system types only."}");
+                    throw new McpException(McpErrorCodes.InvalidParams, $"categories[{i}] ({name}): {"the Water Demand Calculator is for domestic cold and hot water system types only."}");
                 var category = new LoadCategory { Name = name, Conversion = parsed };
                 string renamedFrom = entry.Value<string>("renamedFrom")?.Trim();
                 if (!string.IsNullOrEmpty(renamedFrom) && !ConnectorLoadNames.SameName(renamedFrom, name))
                 {
                     List<LoadCategory> before = data.CategoriesFor(systemType.UniqueId)?.Categories ?? new List<LoadCategory>();
                     if (!before.Any(c => ConnectorLoadNames.SameName(c.Name, renamedFrom)))
-                        throw new McpException(McpJsonRpcErrors.InvalidParams,
+                        throw new McpException(McpErrorCodes.InvalidParams,
                             $"categories[{i}].renamedFrom: \"{systemType.Name}\" has no load category \"{renamedFrom}\" (list_pipe_sizing_tables).");
                     renames.Add(new LoadCategoryRename
                     {
@@ -626,26 +626,26 @@ namespace ZallaNix.MCP.Tools
                 {
                     double multiplier = entry.Value<double?>("multiplier") ?? 0;
                     if (multiplier <= 0)
-                        throw new McpException(McpJsonRpcErrors.InvalidParams, $"categories[{i}] ({name}) has conversion 'multiplier' and needs a multiplier greater than 0.");
+                        throw new McpException(McpErrorCodes.InvalidParams, $"categories[{i}] ({name}) has conversion 'multiplier' and needs a multiplier greater than 0.");
                     category.Multiplier = multiplier;
                 }
                 if (parsed == LoadConversion.Lookup)
                 {
                     var rows = entry["lookup"] as JArray;
                     if (rows == null || rows.Count == 0)
-                        throw new McpException(McpJsonRpcErrors.InvalidParams, $"categories[{i}] ({name}) has conversion 'lookup' and needs lookup rows [{{count, load, minNominalInches?}}].");
+                        throw new McpException(McpErrorCodes.InvalidParams, $"categories[{i}] ({name}) has conversion 'lookup' and needs lookup rows [{{count, load, minNominalInches?}}].");
                     for (int r = 0; r < rows.Count; r++)
                     {
                         if (!(rows[r] is JObject row))
-                            throw new McpException(McpJsonRpcErrors.InvalidParams, $"categories[{i}].lookup[{r}] must be an object.");
+                            throw new McpException(McpErrorCodes.InvalidParams, $"categories[{i}].lookup[{r}] must be an object.");
                         double count = row.Value<double?>("count") ?? 0;
                         if (count <= 0)
-                            throw new McpException(McpJsonRpcErrors.InvalidParams, $"categories[{i}].lookup[{r}].count must be greater than 0 (use eachAdditional for the amount per count above the last row).");
+                            throw new McpException(McpErrorCodes.InvalidParams, $"categories[{i}].lookup[{r}].count must be greater than 0 (use eachAdditional for the amount per count above the last row).");
                         if (category.Lookup.Any(x => x.Count == count))
-                            throw new McpException(McpJsonRpcErrors.InvalidParams, $"categories[{i}].lookup has two rows for count {count}.");
+                            throw new McpException(McpErrorCodes.InvalidParams, $"categories[{i}].lookup has two rows for count {count}.");
                         double? amount = row.Value<double?>("load");
                         if (amount == null)
-                            throw new McpException(McpJsonRpcErrors.InvalidParams, $"categories[{i}].lookup[{r}] needs load.");
+                            throw new McpException(McpErrorCodes.InvalidParams, $"categories[{i}].lookup[{r}] needs load.");
                         category.Lookup.Add(new LookupRow { Count = count, Load = amount.Value, MinNominalFt = MepCurveShared.ReadLengthFeet(row, "minNominal", 200, SpecTypeId.PipeSize), MinNominalVerticalFt = MepCurveShared.ReadLengthFeet(row, "minNominalVertical", 200, SpecTypeId.PipeSize) });
                     }
                     category.Lookup = category.Lookup.OrderBy(x => x.Count).ToList();
@@ -654,7 +654,7 @@ namespace ZallaNix.MCP.Tools
                         category.Lookup.Add(new LookupRow { Count = -1, Load = each.Value });
                 }
                 else if (entry["lookup"] != null || entry["eachAdditional"] != null)
-                    throw new McpException(McpJsonRpcErrors.InvalidParams, $"categories[{i}] ({name}): lookup and eachAdditional need conversion 'lookup'.");
+                    throw new McpException(McpErrorCodes.InvalidParams, $"categories[{i}] ({name}): lookup and eachAdditional need conversion 'lookup'.");
                 if (parsed == LoadConversion.Hunter)
                 {
                     string curveName = entry.Value<string>("curve")?.Trim();
@@ -666,27 +666,27 @@ namespace ZallaNix.MCP.Tools
                         if (string.Equals(curveName, "Hunter", StringComparison.OrdinalIgnoreCase))
                             data.DemandCurves.Add(DemandCurve.Hunter());
                         else
-                            throw new McpException(McpJsonRpcErrors.InvalidParams, $"categories[{i}] ({name}): the project has no demand curve \"{curveName}\" (list_pipe_sizing_tables demandCurves; op set_demand_curve makes one).");
+                            throw new McpException(McpErrorCodes.InvalidParams, $"categories[{i}] ({name}): the project has no demand curve \"{curveName}\" (list_pipe_sizing_tables demandCurves; op set_demand_curve makes one).");
                     }
                     category.Curve = data.Curve(curveName).Name;
                 }
                 else if (entry["curve"] != null)
-                    throw new McpException(McpJsonRpcErrors.InvalidParams, $"categories[{i}] ({name}): curve needs conversion 'hunter'.");
+                    throw new McpException(McpErrorCodes.InvalidParams, $"categories[{i}] ({name}): curve needs conversion 'hunter'.");
                 if (parsed == LoadConversion.WaterDemand)
                 {
-                    category.Flow = entry.Value<double?>("flow") ?? throw new McpException(McpJsonRpcErrors.InvalidParams, $"categories[{i}] ({name}) has conversion 'waterDemand' and needs flow (in the sizing unit, per fixture).");
-                    category.Probability = entry.Value<double?>("probability") ?? throw new McpException(McpJsonRpcErrors.InvalidParams, $"categories[{i}] ({name}) has conversion 'waterDemand' and needs probability (of use, 0 to 1).");
+                    category.Flow = entry.Value<double?>("flow") ?? throw new McpException(McpErrorCodes.InvalidParams, $"categories[{i}] ({name}) has conversion 'waterDemand' and needs flow (in the sizing unit, per fixture).");
+                    category.Probability = entry.Value<double?>("probability") ?? throw new McpException(McpErrorCodes.InvalidParams, $"categories[{i}] ({name}) has conversion 'waterDemand' and needs probability (of use, 0 to 1).");
                     category.Multiplier = entry.Value<double?>("multiplier") ?? 0;
                 }
                 else if (entry["flow"] != null || entry["probability"] != null)
-                    throw new McpException(McpJsonRpcErrors.InvalidParams, $"categories[{i}] ({name}): flow and probability need conversion 'waterDemand'.");
+                    throw new McpException(McpErrorCodes.InvalidParams, $"categories[{i}] ({name}): flow and probability need conversion 'waterDemand'.");
                 if (parsed != LoadConversion.Multiplier && parsed != LoadConversion.WaterDemand && entry["multiplier"] != null)
-                    throw new McpException(McpJsonRpcErrors.InvalidParams, $"categories[{i}] ({name}): multiplier needs conversion 'multiplier' (or 'waterDemand', its fixture units each).");
+                    throw new McpException(McpErrorCodes.InvalidParams, $"categories[{i}] ({name}): multiplier needs conversion 'multiplier' (or 'waterDemand', its fixture units each).");
                 string into = entry.Value<string>("into")?.Trim();
                 if (!string.IsNullOrEmpty(into))
                 {
                     if (parsed != LoadConversion.Multiplier && parsed != LoadConversion.Lookup && parsed != LoadConversion.WaterDemand)
-                        throw new McpException(McpJsonRpcErrors.InvalidParams, $"categories[{i}] ({name}): into needs conversion 'multiplier', 'lookup' or 'waterDemand'; Hunter adds to the base.");
+                        throw new McpException(McpErrorCodes.InvalidParams, $"categories[{i}] ({name}): into needs conversion 'multiplier', 'lookup' or 'waterDemand'; Hunter adds to the base.");
                     category.Into = into;
                 }
                 list.Add(category);
@@ -695,7 +695,7 @@ namespace ZallaNix.MCP.Tools
             {
                 string problem = LoadCategoryRules.Invalid(list, i, curveName => data.Curve(curveName) != null);
                 if (problem != null)
-                    throw new McpException(McpJsonRpcErrors.InvalidParams, $"categories[{i}] ({list[i].Name}): {problem}");
+                    throw new McpException(McpErrorCodes.InvalidParams, $"categories[{i}] ({list[i].Name}): {problem}");
             }
 
             // The categories belong to the system type: this replaces them all.
@@ -716,7 +716,7 @@ namespace ZallaNix.MCP.Tools
                 {
                     bool? lookup = args.Value<bool?>("renameValuesInFamilies");
                     if (!lookup.HasValue)
-                        throw new McpException(McpJsonRpcErrors.InvalidParams,
+                        throw new McpException(McpErrorCodes.InvalidParams,
                             "Renaming a load category leaves the families' values under the old name, where they stop counting. Ask the user whether to rename them too, then call again with renameValuesInFamilies true or false. Nothing was changed.",
                             new JObject { ["kind"] = "RenameValuesInFamiliesNeeded", ["renameInFamilies"] = RenamePlanJson(renaming) });
                     if (lookup == true)
@@ -837,13 +837,13 @@ namespace ZallaNix.MCP.Tools
         {
             string name = args.Value<string>("name")?.Trim();
             if (string.IsNullOrEmpty(name))
-                throw new McpException(McpJsonRpcErrors.InvalidParams, "name is required: the curve to make or replace.");
+                throw new McpException(McpErrorCodes.InvalidParams, "name is required: the curve to make or replace.");
             DemandCurve existing = data.Curve(name);
             string newName = args.Value<string>("newName")?.Trim();
             if (string.IsNullOrEmpty(newName))
                 newName = existing?.Name ?? name;
             if (!string.Equals(newName, existing?.Name ?? name, StringComparison.OrdinalIgnoreCase) && data.Curve(newName) != null)
-                throw new McpException(McpJsonRpcErrors.InvalidParams, "The project already has a demand curve \"" + newName + "\".");
+                throw new McpException(McpErrorCodes.InvalidParams, "The project already has a demand curve \"" + newName + "\".");
             JObject before = existing != null ? PipeSizingShared.CurveJson(doc, data, existing) : null;
             var curve = new DemandCurve
             {
@@ -852,7 +852,7 @@ namespace ZallaNix.MCP.Tools
                 FlushValve = ReadPoints("flushValve", required: false)
             };
             if (curve.FlushTank.Count == 0)
-                throw new McpException(McpJsonRpcErrors.InvalidParams, "flushTank needs at least one point.");
+                throw new McpException(McpErrorCodes.InvalidParams, "flushTank needs at least one point.");
             if (existing != null)
             {
                 // Categories that use the curve follow it across a rename.
@@ -879,24 +879,24 @@ namespace ZallaNix.MCP.Tools
                     if (existing != null)
                         return key == "flushTank" ? existing.FlushTank : existing.FlushValve;
                     if (required)
-                        throw new McpException(McpJsonRpcErrors.InvalidParams, key + " is required for a new curve: [{fixtureUnits, flow}].");
+                        throw new McpException(McpErrorCodes.InvalidParams, key + " is required for a new curve: [{fixtureUnits, flow}].");
                     return new List<CurvePoint>();
                 }
                 if (!(raw is JArray points))
-                    throw new McpException(McpJsonRpcErrors.InvalidParams, key + " must be an array of {fixtureUnits, flow}.");
+                    throw new McpException(McpErrorCodes.InvalidParams, key + " must be an array of {fixtureUnits, flow}.");
                 var list = new List<CurvePoint>();
                 for (int i = 0; i < points.Count; i++)
                 {
                     if (!(points[i] is JObject p))
-                        throw new McpException(McpJsonRpcErrors.InvalidParams, $"{key}[{i}] must be an object.");
-                    double fu = p.Value<double?>("fixtureUnits") ?? throw new McpException(McpJsonRpcErrors.InvalidParams, $"{key}[{i}] needs fixtureUnits.");
-                    double flow = p.Value<double?>("flow") ?? throw new McpException(McpJsonRpcErrors.InvalidParams, $"{key}[{i}] needs flow.");
+                        throw new McpException(McpErrorCodes.InvalidParams, $"{key}[{i}] must be an object.");
+                    double fu = p.Value<double?>("fixtureUnits") ?? throw new McpException(McpErrorCodes.InvalidParams, $"{key}[{i}] needs fixtureUnits.");
+                    double flow = p.Value<double?>("flow") ?? throw new McpException(McpErrorCodes.InvalidParams, $"{key}[{i}] needs flow.");
                     if (fu <= 0)
-                        throw new McpException(McpJsonRpcErrors.InvalidParams, $"{key}[{i}].fixtureUnits must be greater than 0.");
+                        throw new McpException(McpErrorCodes.InvalidParams, $"{key}[{i}].fixtureUnits must be greater than 0.");
                     if (flow < 0)
-                        throw new McpException(McpJsonRpcErrors.InvalidParams, $"{key}[{i}].flow can't be negative.");
+                        throw new McpException(McpErrorCodes.InvalidParams, $"{key}[{i}].flow can't be negative.");
                     if (list.Any(x => x.FixtureUnits == fu))
-                        throw new McpException(McpJsonRpcErrors.InvalidParams, $"{key} has two points at {fu} fixture units.");
+                        throw new McpException(McpErrorCodes.InvalidParams, $"{key} has two points at {fu} fixture units.");
                     list.Add(new CurvePoint { FixtureUnits = fu, Flow = flow });
                 }
                 return list.OrderBy(x => x.FixtureUnits).ToList();
@@ -907,7 +907,7 @@ namespace ZallaNix.MCP.Tools
         {
             string name = args.Value<string>("name")?.Trim();
             if (string.IsNullOrEmpty(name))
-                throw new McpException(McpJsonRpcErrors.InvalidParams, "name is required.");
+                throw new McpException(McpErrorCodes.InvalidParams, "name is required.");
             DemandCurve curve = data.Curve(name);
             if (curve == null)
                 return new JObject
@@ -932,9 +932,9 @@ namespace ZallaNix.MCP.Tools
         {
             string path = args.Value<string>("path")?.Trim();
             if (string.IsNullOrEmpty(path))
-                throw new McpException(McpJsonRpcErrors.InvalidParams, "path is required: the settings file's absolute path on the machine running Revit.");
+                throw new McpException(McpErrorCodes.InvalidParams, "path is required: the settings file's absolute path on the machine running Revit.");
             if (!Path.IsPathRooted(path))
-                throw new McpException(McpJsonRpcErrors.InvalidParams, "path must be absolute.");
+                throw new McpException(McpErrorCodes.InvalidParams, "path must be absolute.");
             path = Path.GetFullPath(path);
             if (forWrite && string.IsNullOrEmpty(Path.GetExtension(path)))
                 path += ".json";
@@ -1059,21 +1059,21 @@ namespace ZallaNix.MCP.Tools
         private static JObject SetFixtureMappings(Document doc, PipeSizingProjectData data, JObject args)
         {
             if (!(args["rows"] is JArray rows))
-                throw new McpException(McpJsonRpcErrors.InvalidParams, "rows is required: the whole fixture mapping table ([] empties it).");
+                throw new McpException(McpErrorCodes.InvalidParams, "rows is required: the whole fixture mapping table ([] empties it).");
             var built = new List<FixtureMappingRow>();
             for (int i = 0; i < rows.Count; i++)
             {
                 if (!(rows[i] is JObject entry))
-                    throw new McpException(McpJsonRpcErrors.InvalidParams, $"rows[{i}] must be an object.");
+                    throw new McpException(McpErrorCodes.InvalidParams, $"rows[{i}] must be an object.");
                 string family = entry.Value<string>("linkedFamily")?.Trim();
                 if (string.IsNullOrEmpty(family))
-                    throw new McpException(McpJsonRpcErrors.InvalidParams, $"rows[{i}] needs linkedFamily, the architect's fixture family name.");
+                    throw new McpException(McpErrorCodes.InvalidParams, $"rows[{i}] needs linkedFamily, the architect's fixture family name.");
                 string type = entry.Value<string>("linkedType")?.Trim();
                 if (string.IsNullOrEmpty(type))
                     type = null;
                 if (built.Any(r => LinkedFixtureCheck.SameName(r.LinkedFamily, family)
                     && LinkedFixtureCheck.SameName(r.LinkedType ?? "", type ?? "")))
-                    throw new McpException(McpJsonRpcErrors.InvalidParams, $"Two rows for linked family \"{family}\"{(type != null ? ", type \"" + type + "\"" : " (every type)")}.",
+                    throw new McpException(McpErrorCodes.InvalidParams, $"Two rows for linked family \"{family}\"{(type != null ? ", type \"" + type + "\"" : " (every type)")}.",
                         new JObject { ["kind"] = "DuplicateRow" });
                 var row = new FixtureMappingRow
                 {
@@ -1086,12 +1086,12 @@ namespace ZallaNix.MCP.Tools
                 if (row.Ignore)
                 {
                     if ((!string.IsNullOrEmpty(standInFamily) || entry["offset"] != null) || entry["rotation"] != null)
-                        throw new McpException(McpJsonRpcErrors.InvalidParams, $"rows[{i}] ({family}) has ignore true, so it takes no stand-in, offset or rotation.");
+                        throw new McpException(McpErrorCodes.InvalidParams, $"rows[{i}] ({family}) has ignore true, so it takes no stand-in, offset or rotation.");
                 }
                 else
                 {
                     if (string.IsNullOrEmpty(standInFamily) || string.IsNullOrEmpty(standInType))
-                        throw new McpException(McpJsonRpcErrors.InvalidParams, $"rows[{i}] ({family}) needs standInFamily and standInType (the stand-in family type in this project), or ignore true.");
+                        throw new McpException(McpErrorCodes.InvalidParams, $"rows[{i}] ({family}) needs standInFamily and standInType (the stand-in family type in this project), or ignore true.");
                     row.StandIn = new FamilyTypeName { Family = standInFamily, Type = standInType };
                     if (entry["offset"] != null && entry["offset"].Type != JTokenType.Null)
                     {

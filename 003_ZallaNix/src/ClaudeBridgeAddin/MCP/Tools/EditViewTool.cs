@@ -35,27 +35,27 @@ internal static class EditViewTool
     public static Task<JToken> ExecuteAsync(JObject args)
     {
         if (args is null)
-            throw new McpException(McpErrors.InvalidParams, "request is required.");
+            throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
 
         List<long> viewIds = ArgParse.RequireElementIds(args, "viewIds");
         if (viewIds.Count > 200)
-            throw new McpException(McpErrors.InvalidParams,
+            throw new McpException(McpErrorCodes.InvalidParams,
                 "viewIds: at most 200 per call.");
 
         if (!SettingKeys.Any(k => args[k] is not null))
-            throw new McpException(McpErrors.InvalidParams,
+            throw new McpException(McpErrorCodes.InvalidParams,
                 "Nothing to change: pass at least one setting (" + string.Join(", ", SettingKeys) + ").");
 
         if (args["name"] is not null && viewIds.Count != 1)
-            throw new McpException(McpErrors.InvalidParams,
+            throw new McpException(McpErrorCodes.InvalidParams,
                 "name can only be set on one view at a time.");
 
         if (args["cropRegion"] is not null && args["cropToElementIds"] is not null)
-            throw new McpException(McpErrors.InvalidParams,
+            throw new McpException(McpErrorCodes.InvalidParams,
                 "Pass cropRegion OR cropToElementIds, not both.");
 
         if (args["sectionBox"] is not null && args["sectionBoxToElementIds"] is not null)
-            throw new McpException(McpErrors.InvalidParams,
+            throw new McpException(McpErrorCodes.InvalidParams,
                 "Pass sectionBox OR sectionBoxToElementIds, not both.");
 
         return RevitDispatcher.RunAsync<JToken>(uiapp =>
@@ -131,7 +131,7 @@ internal static class EditViewTool
                         View tpl = ViewToolsShared.RequireView(doc,
                             args["applyTemplateId"]!.Value<long>(), "applyTemplateId", allowTemplate: true);
                         if (!tpl.IsTemplate)
-                            throw new McpException(McpErrors.InvalidParams,
+                            throw new McpException(McpErrorCodes.InvalidParams,
                                 $"applyTemplateId {tpl.Id.GetIdValue()} is not a view template.");
                         v.ApplyViewTemplateParameters(tpl);
                     });
@@ -142,7 +142,7 @@ internal static class EditViewTool
                     {
                         int scale = args["scale"]!.Value<int>();
                         if (scale <= 0)
-                            throw new McpException(McpErrors.InvalidParams, "scale must be a positive integer.");
+                            throw new McpException(McpErrorCodes.InvalidParams, "scale must be a positive integer.");
                         // Capture before the scale change: afterwards the tags already sit at
                         // their new size, which would make this view's own titles look too
                         // small and get them stretched.
@@ -167,7 +167,7 @@ internal static class EditViewTool
                     {
                         ElementId phaseId = args["phaseId"]!.Value<long>().MakeElementId();
                         if (doc.GetElement(phaseId) is not Phase)
-                            throw new McpException(McpErrors.InvalidParams,
+                            throw new McpException(McpErrorCodes.InvalidParams,
                                 $"phaseId {phaseId.GetIdValue()} is not a phase (list_phases).");
                         SetParam(v, BuiltInParameter.VIEW_PHASE, p => p.Set(phaseId));
                     });
@@ -175,7 +175,7 @@ internal static class EditViewTool
                     {
                         ElementId filterId = args["phaseFilterId"]!.Value<long>().MakeElementId();
                         if (doc.GetElement(filterId) is not PhaseFilter)
-                            throw new McpException(McpErrors.InvalidParams,
+                            throw new McpException(McpErrorCodes.InvalidParams,
                                 $"phaseFilterId {filterId.GetIdValue()} is not a phase filter.");
                         SetParam(v, BuiltInParameter.VIEW_PHASE_FILTER, p => p.Set(filterId));
                     });
@@ -192,7 +192,7 @@ internal static class EditViewTool
                             Element el = doc.GetElement(sbEl);
                             if (el?.Category is null ||
                                 (long)el.Category.GetBuiltInCategory() != (long)BuiltInCategory.OST_VolumeOfInterest)
-                                throw new McpException(McpErrors.InvalidParams,
+                                throw new McpException(McpErrorCodes.InvalidParams,
                                     $"scopeBoxId {sbId} is not a scope box.");
                         }
                         SetParam(v, BuiltInParameter.VIEWER_VOLUME_OF_INTEREST_CROP, p => p.Set(sbEl));
@@ -212,7 +212,7 @@ internal static class EditViewTool
                         JToken ulToken = args["underlayBaseLevelId"]!;
                         long levelId = ulToken.Type == JTokenType.Null ? 0 : ulToken.Value<long>();
                         if (levelId > 0 && doc.GetElement(levelId.MakeElementId()) is not Level)
-                            throw new McpException(McpErrors.InvalidParams, $"underlayBaseLevelId {levelId} is not a level.");
+                            throw new McpException(McpErrorCodes.InvalidParams, $"underlayBaseLevelId {levelId} is not a level.");
                         plan.SetUnderlayBaseLevel(levelId <= 0 ? ElementId.InvalidElementId : levelId.MakeElementId());
                     });
 
@@ -419,10 +419,10 @@ internal static class EditViewTool
     {
         Parameter p = v.get_Parameter(bip);
         if (p is null)
-            throw new McpException(McpErrors.InvalidState,
+            throw new McpException(McpErrorCodes.InvalidState,
                 $"View '{v.Name}' ({v.ViewType}) has no such setting.");
         if (p.IsReadOnly)
-            throw new McpException(McpErrors.InvalidState,
+            throw new McpException(McpErrorCodes.InvalidState,
                 $"It is read-only on '{v.Name}'" +
                 (v.ViewTemplateId is not null && v.ViewTemplateId != ElementId.InvalidElementId
                     ? " — its view template controls it."
@@ -433,7 +433,7 @@ internal static class EditViewTool
     private static ViewPlan RequirePlan(View v, string key)
     {
         if (v is not ViewPlan plan)
-            throw new McpException(McpErrors.InvalidParams,
+            throw new McpException(McpErrorCodes.InvalidParams,
                 $"{key} applies to plan views only ('{v.Name}' is {v.ViewType}).");
         return plan;
     }
@@ -441,14 +441,14 @@ internal static class EditViewTool
     private static View3D Require3D(View v, string key)
     {
         if (v is not View3D v3)
-            throw new McpException(McpErrors.InvalidParams,
+            throw new McpException(McpErrorCodes.InvalidParams,
                 $"{key} applies to 3D views only ('{v.Name}' is {v.ViewType}).");
         return v3;
     }
 
     private static void SetViewRange(Document doc, ViewPlan plan, JObject? o)
     {
-        if (o is null) throw new McpException(McpErrors.InvalidParams, "viewRange must be an object.");
+        if (o is null) throw new McpException(McpErrorCodes.InvalidParams, "viewRange must be an object.");
 
         PlanViewRange vr = plan.GetViewRange();
         void Plane(PlanViewPlane pl, string offStem, string? levelKey)
@@ -458,7 +458,7 @@ internal static class EditViewTool
             {
                 ElementId lid = o.Value<long>(levelKey).MakeElementId();
                 if (doc.GetElement(lid) is not Level)
-                    throw new McpException(McpErrors.InvalidParams, $"viewRange.{levelKey} is not a level.");
+                    throw new McpException(McpErrorCodes.InvalidParams, $"viewRange.{levelKey} is not a level.");
                 vr.SetLevelId(pl, lid);
             }
             double? off = ArgParse.ReadNamedLength(o, offStem);

@@ -26,13 +26,13 @@ namespace ZallaNix.MCP.Tools
 
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            if (args == null) throw new McpException(ErrorCodes.InvalidParams, "request is required.");
-            long sheetId = args.Value<long?>("sheetId") ?? throw new McpException(ErrorCodes.InvalidParams, "sheetId is required.");
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
+            long sheetId = args.Value<long?>("sheetId") ?? throw new McpException(McpErrorCodes.InvalidParams, "sheetId is required.");
             JArray items = args["items"] as JArray;
             if (items == null || items.Count == 0)
-                throw new McpException(ErrorCodes.InvalidParams, "items is required: [{viewId, center?, viewportTypeId?, detailNumber?, rotation?}, ...].");
+                throw new McpException(McpErrorCodes.InvalidParams, "items is required: [{viewId, center?, viewportTypeId?, detailNumber?, rotation?}, ...].");
             if (items.Count > 50)
-                throw new McpException(ErrorCodes.InvalidParams, "items: at most 50 per call.");
+                throw new McpException(McpErrorCodes.InvalidParams, "items: at most 50 per call.");
             double gap = ArgParse.ReadNamedLength(args, "gap") ?? DefaultGap;
 
             return RevitDispatcher.RunAsync(uiapp =>
@@ -51,8 +51,8 @@ namespace ZallaNix.MCP.Tools
                 var reserved = new HashSet<string>(StringComparer.OrdinalIgnoreCase); // numbers other items of THIS call will take explicitly
                 for (int i = 0; i < items.Count; i++)
                 {
-                    if (!(items[i] is JObject item)) throw new McpException(ErrorCodes.InvalidParams, $"items[{i}] must be an object.");
-                    long viewId = item.Value<long?>("viewId") ?? throw new McpException(ErrorCodes.InvalidParams, $"items[{i}].viewId is required.");
+                    if (!(items[i] is JObject item)) throw new McpException(McpErrorCodes.InvalidParams, $"items[{i}] must be an object.");
+                    long viewId = item.Value<long?>("viewId") ?? throw new McpException(McpErrorCodes.InvalidParams, $"items[{i}].viewId is required.");
                     View view = ViewToolsShared.RequireView(doc, viewId, $"items[{i}].viewId");
                     if (item["viewportTypeId"] != null) SheetShared.RequireViewportType(doc, item.Value<long>("viewportTypeId"), $"items[{i}].viewportTypeId");
                     if (item["rotation"] != null) SheetShared.ParseRotation(item.Value<string>("rotation"));
@@ -103,7 +103,7 @@ namespace ZallaNix.MCP.Tools
                     }
                     plan.Add((item, view, isSchedule, isPanelSchedule));
                 }
-                if (problems.Count > 0) throw new McpException(ErrorCodes.InvalidParams, $"{problems.Count} item(s) cannot be placed; nothing was placed.",
+                if (problems.Count > 0) throw new McpException(McpErrorCodes.InvalidParams, $"{problems.Count} item(s) cannot be placed; nothing was placed.",
                     new JObject { ["kind"] = "NotPlaceable", ["problems"] = problems });
 
                 // --- Layout region --------------------------------------------------------------

@@ -19,9 +19,9 @@ namespace ZallaNix.MCP.Tools
     {
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            if (args == null) throw new McpException(JsonRpcErrors.InvalidParams, "request is required.");
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
             if (args["tagTypeId"] != null)
-                throw new McpException(JsonRpcErrors.InvalidParams,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "tagTypeId was replaced by tagTypeIds (an array: one tag type per tagged category, e.g. a pipe size tag and a duct size tag).",
                     new JObject { ["kind"] = "ArgumentRenamed", ["replacement"] = "tagTypeIds" });
 
@@ -31,7 +31,7 @@ namespace ZallaNix.MCP.Tools
             JArray catArr = args["categories"] as JArray;
             bool hasCats = catArr != null && catArr.Count > 0;
             if (hasIds == hasCats)
-                throw new McpException(JsonRpcErrors.InvalidParams,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "Pass exactly one of elementIds (tag these elements) or categories (tag every element of these categories shown in the view).");
 
             List<long> requestedIds = hasIds ? ArgParse.RequireElementIds(args, "elementIds") : new List<long>();
@@ -40,7 +40,7 @@ namespace ZallaNix.MCP.Tools
             XYZ headOffset = null;
             if (args["headOffset"] != null && args["headOffset"].Type != JTokenType.Null)
                 headOffset = ArgParse.ReadVector(args["headOffset"] as JObject
-                    ?? throw new McpException(JsonRpcErrors.InvalidParams,
+                    ?? throw new McpException(McpErrorCodes.InvalidParams,
                         "headOffset must be an object {x, y} in the document's length unit."),
                     "headOffset", true, true);
             bool addLeader = args.Value<bool?>("addLeader") ?? (headOffset != null);
@@ -50,7 +50,7 @@ namespace ZallaNix.MCP.Tools
             string orientation = (args.Value<string>("orientation") ?? "horizontal").Trim();
             if (!new[] { "horizontal", "vertical", "alongElement" }.Contains(
                     orientation, StringComparer.OrdinalIgnoreCase))
-                throw new McpException(JsonRpcErrors.InvalidParams,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     $"orientation '{orientation}' is not one of horizontal, vertical, alongElement.");
             int maxResults = ArgParse.ReadMaxResults(args, 100);
 
@@ -95,7 +95,7 @@ namespace ZallaNix.MCP.Tools
                 {
                     TransformHelpers.SplitFoundNotFound(doc, requestedIds, out elementIds, out notFound);
                     if (elementIds.Count == 0)
-                        throw new McpException(JsonRpcErrors.InvalidParams,
+                        throw new McpException(McpErrorCodes.InvalidParams,
                             "None of the requested elementIds resolved in the target document; nothing to tag.",
                             new JObject { ["kind"] = "NoElements" });
                 }

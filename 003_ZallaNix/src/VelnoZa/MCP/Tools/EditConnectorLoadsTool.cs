@@ -18,7 +18,7 @@ internal static class EditConnectorLoadsTool
 {
     public static Task<JToken> ExecuteAsync(JObject? args)
     {
-        if (args is null) throw new McpException(ErrorCodes.InvalidParams, "request is required.");
+        if (args is null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
         ConnectorLoadsShared.CheckFlushValveProduct(args);   // fail fast, before any change
 
         return RevitDispatcher.RunAsync(uiapp =>
@@ -35,7 +35,7 @@ internal static class EditConnectorLoadsTool
             }
 
             if (onKey == null && (args["types"] == null || args["types"]!.Type == JTokenType.Null))
-                throw new McpException(ErrorCodes.InvalidParams, "With familyId, give types: the type names, or \"all\". (typeId edits that type by default.)",
+                throw new McpException(McpErrorCodes.InvalidParams, "With familyId, give types: the type names, or \"all\". (typeId edits that type by default.)",
                     new JObject { ["kind"] = "TypesRequired" });
             // refuse before any change when the family can't be checked out
             ConnectorLoadsProject.CheckoutRefusal? stop = ConnectorLoadsProject.CheckoutOrRefuse(project, family);
@@ -109,15 +109,15 @@ internal static class EditConnectorLoadsTool
 
             // connectors first: a rename applies before its own load edits
             if (args["connectors"] != null && args["connectors"] is not JArray)
-                throw new McpException(ErrorCodes.InvalidParams, "connectors must be an array of {connector, values?, description?}.");
+                throw new McpException(McpErrorCodes.InvalidParams, "connectors must be an array of {connector, values?, description?}.");
             JArray connectors = args["connectors"] as JArray ?? new JArray();
             for (int i = 0; i < connectors.Count; i++)
             {
                 if (connectors[i] is not JObject entry)
-                    throw new McpException(ErrorCodes.InvalidParams, $"connectors[{i}] must be an object.");
+                    throw new McpException(McpErrorCodes.InvalidParams, $"connectors[{i}] must be an object.");
                 string id = connectors[i]!["connector"]?.ToString() ?? "";
                 if (string.IsNullOrWhiteSpace(id))
-                    throw new McpException(ErrorCodes.InvalidParams, $"connectors[{i}] needs connector: its id or description (describe_connector_loads).");
+                    throw new McpException(McpErrorCodes.InvalidParams, $"connectors[{i}] needs connector: its id or description (describe_connector_loads).");
                 ConnectorRecord? connector = session.Find(id);
                 if (connector is null)
                     throw new McpException(-32002, $"connectors[{i}]: no pipe connector \"{id}\". Connectors: {string.Join(", ", session.Keyed.Select(r => $"{r.Id} \"{r.Description}\""))}.",
@@ -149,7 +149,7 @@ internal static class EditConnectorLoadsTool
                 if (entry["minimumSize"] != null)
                 {
                     if (entry["minimumSize"]!.Type != JTokenType.Boolean)
-                        throw new McpException(ErrorCodes.InvalidParams, $"connectors[{i}].minimumSize must be true or false.");
+                        throw new McpException(McpErrorCodes.InvalidParams, $"connectors[{i}].minimumSize must be true or false.");
                     bool on = entry.Value<bool>("minimumSize");
                     if (on != connector.MinimumSize)
                     {
@@ -261,7 +261,7 @@ internal static class EditConnectorLoadsTool
         if (spec == null || spec.Type == JTokenType.Null) return new List<string> { session.CurrentType ?? every.First() };
         if (spec.Type == JTokenType.String && string.Equals((string)spec, "all", StringComparison.OrdinalIgnoreCase)) return every;
         if (spec is not JArray list || list.Count == 0)
-            throw new McpException(ErrorCodes.InvalidParams, "types must be an array of type names, or \"all\".");
+            throw new McpException(McpErrorCodes.InvalidParams, "types must be an array of type names, or \"all\".");
         // a family's type names, spelled back exactly; refused with the types it has if none matches
         var picked = new List<string>();
         foreach (JToken? item in list)

@@ -17,7 +17,7 @@ namespace ZallaNix.MCP.Tools
     {
         public static Task<JToken> ExecuteAsync(string op, JObject args)
         {
-            if (args == null) throw new McpException(McpErrors.InvalidParams, "request is required.");
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
             return RevitDispatcher.RunAsync<JToken>(uiapp =>
             {
                 var doc = DocumentTarget.Resolve(uiapp, args).Document;
@@ -33,7 +33,7 @@ namespace ZallaNix.MCP.Tools
                         case "adopt": return Adopt(doc, args);
                         case "accept": return Accept(doc, args, locked);
                         case "unlink": return Unlink(doc, args);
-                        default: throw new McpException(McpErrors.InvalidParams, "Unknown op '" + op + "'.");
+                        default: throw new McpException(McpErrorCodes.InvalidParams, "Unknown op '" + op + "'.");
                     }
                 });
             });
@@ -92,7 +92,7 @@ namespace ZallaNix.MCP.Tools
         private static List<long> RequireIds(JObject args, string name)
         {
             var ids = ArgParse.ReadIdList(args[name]);
-            if (ids.Count == 0) throw new McpException(McpErrors.InvalidParams, name + " is required: the stand-ins (check_linked_fixtures standIns[].standInId).");
+            if (ids.Count == 0) throw new McpException(McpErrorCodes.InvalidParams, name + " is required: the stand-ins (check_linked_fixtures standIns[].standInId).");
             return ids.Distinct().ToList();
         }
 
@@ -116,7 +116,7 @@ namespace ZallaNix.MCP.Tools
             var linkInstanceId = args.Value<long?>("linkInstanceId");
             var linkedIds = ArgParse.ReadIdList(args["linkedElementIds"]);
             if (linkedIds.Count > 0 && !linkInstanceId.HasValue)
-                throw new McpException(McpErrors.InvalidParams, "linkedElementIds needs linkInstanceId: the link they are in (check_linked_fixtures unmatched[].linkInstanceId).");
+                throw new McpException(McpErrorCodes.InvalidParams, "linkedElementIds needs linkInstanceId: the link they are in (check_linked_fixtures unmatched[].linkInstanceId).");
             var scopes = linkInstanceId.HasValue ? new List<LinkScope> { LinkScope.Open(doc, linkInstanceId) } : LinkScope.AllLoaded(doc);
             var claimed = Claimed(doc);
             // Unstamped stand-ins already in the model; only looked at when no fixtures are named.
@@ -187,17 +187,17 @@ namespace ZallaNix.MCP.Tools
         private static JObject Adopt(Document doc, JObject args)
         {
             var pairs = args["pairs"] as JArray;
-            if (pairs == null || pairs.Count == 0) throw new McpException(McpErrors.InvalidParams, "pairs is required: [{standInId, linkInstanceId, linkedElementId}] (check_linked_fixtures unmatched[].adoptCandidate).");
+            if (pairs == null || pairs.Count == 0) throw new McpException(McpErrorCodes.InvalidParams, "pairs is required: [{standInId, linkInstanceId, linkedElementId}] (check_linked_fixtures unmatched[].adoptCandidate).");
             var claimed = Claimed(doc);
             var adopted = new JArray();
             var seen = new HashSet<long>();
             for (int i = 0; i < pairs.Count; i++)
             {
-                if (!(pairs[i] is JObject p)) throw new McpException(McpErrors.InvalidParams, $"pairs[{i}] must be an object.");
-                var standInId = p.Value<long?>("standInId") ?? throw new McpException(McpErrors.InvalidParams, $"pairs[{i}] needs standInId.");
-                var linkInstanceId = p.Value<long?>("linkInstanceId") ?? throw new McpException(McpErrors.InvalidParams, $"pairs[{i}] needs linkInstanceId.");
-                var linkedElementId = p.Value<long?>("linkedElementId") ?? throw new McpException(McpErrors.InvalidParams, $"pairs[{i}] needs linkedElementId.");
-                if (!seen.Add(standInId)) throw new McpException(McpErrors.InvalidParams, $"Stand-in {standInId} is in pairs twice.");
+                if (!(pairs[i] is JObject p)) throw new McpException(McpErrorCodes.InvalidParams, $"pairs[{i}] must be an object.");
+                var standInId = p.Value<long?>("standInId") ?? throw new McpException(McpErrorCodes.InvalidParams, $"pairs[{i}] needs standInId.");
+                var linkInstanceId = p.Value<long?>("linkInstanceId") ?? throw new McpException(McpErrorCodes.InvalidParams, $"pairs[{i}] needs linkInstanceId.");
+                var linkedElementId = p.Value<long?>("linkedElementId") ?? throw new McpException(McpErrorCodes.InvalidParams, $"pairs[{i}] needs linkedElementId.");
+                if (!seen.Add(standInId)) throw new McpException(McpErrorCodes.InvalidParams, $"Stand-in {standInId} is in pairs twice.");
                 var standIn = RequireStandIn(doc, standInId);
                 var scope = LinkScope.Open(doc, linkInstanceId);
                 if (!(scope.Doc.GetElement(DmExtensions.MakeElementId(linkedElementId)) is FamilyInstance linked) || !(linked.Location is LocationPoint))

@@ -15,7 +15,7 @@ namespace ZallaNix.MCP.Tools
     {
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            if (args == null) throw new McpException(McpErrors.InvalidParams, "request is required.");
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
             var points = MepCurveShared.ReadPoints(args["points"], "points");
             long? startElementId = args.Value<long?>("startElementId");
             long? endElementId   = args.Value<long?>("endElementId");
@@ -38,19 +38,19 @@ namespace ZallaNix.MCP.Tools
                 double wx = widthDirObj.Value<double?>("x").GetValueOrDefault();
                 double wy = widthDirObj.Value<double?>("y").GetValueOrDefault();
                 if (Math.Sqrt(wx * wx + wy * wy) < 1e-9)
-                    throw new McpException(McpErrors.InvalidParams,
+                    throw new McpException(McpErrorCodes.InvalidParams,
                         "widthDirection must be a plan direction {x, y} that is not zero, e.g. " +
                         "{x:1, y:0} for the width running east-west.");
                 widthDir = new DB.XYZ(wx, wy, 0).Normalize();
             }
             else if (args["widthDirection"] != null && args["widthDirection"].Type != JTokenType.Null)
-                throw new McpException(McpErrors.InvalidParams,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "widthDirection must be an object {x, y} (a plan direction).");
 
             int pointCount = points.Count
                            + (startElementId != null ? 1 : 0)
                            + (endElementId   != null ? 1 : 0);
-            if (pointCount < 2) throw new McpException(McpErrors.InvalidParams,
+            if (pointCount < 2) throw new McpException(McpErrorCodes.InvalidParams,
                 "A run needs at least 2 points in total (points, plus the start/end element's connector when given).");
 
             return RevitDispatcher.RunAsync(uiapp =>
@@ -68,7 +68,7 @@ namespace ZallaNix.MCP.Tools
                 var endTie = MepCurveShared.RunEndTie<Duct>(
                     endElement, endConnectorId, points.LastOrDefault());
                 if (startTie != null && endTie != null && startElement.Id == endElement.Id)
-                    throw new McpException(McpErrors.InvalidParams,
+                    throw new McpException(McpErrorCodes.InvalidParams,
                         $"The run would tee into duct {startElementId} at both ends; draw it to one " +
                         "end only, then connect_runs the other.",
                         new JObject { ["kind"] = "TeeAtBothEnds" });
@@ -111,7 +111,7 @@ namespace ZallaNix.MCP.Tools
                              ?? (endCon != null ? DuctShared.SystemTypeFromConnector(doc, endCon) : null)
                              ?? (startTie != null ? MepCurveShared.SystemTypeOf(startTie.Main) as MechanicalSystemType : null)
                              ?? (endTie != null ? MepCurveShared.SystemTypeOf(endTie.Main) as MechanicalSystemType : null)
-                                ?? throw new McpException(McpErrors.InvalidParams,
+                                ?? throw new McpException(McpErrorCodes.InvalidParams,
                                        "systemTypeId is required (it could not be taken from a start/end connector). " +
                                        "See list_duct_types.",
                                        new JObject { ["kind"] = "SystemTypeRequired" });
@@ -123,7 +123,7 @@ namespace ZallaNix.MCP.Tools
                 var pts = MepCurveShared.RunVertices(
                     points, startCon, endCon, level, offset, startTie, endTie);
                 if (pts.Count < 2)
-                    throw new McpException(McpErrors.InvalidParams,
+                    throw new McpException(McpErrorCodes.InvalidParams,
                         "The points collapse to a single location; a duct needs length.");
 
                 return McpWriteScope.Write(uiapp, doc, placeholder ? "Insert duct placeholders" : "Insert ducts",

@@ -18,20 +18,20 @@ namespace ZallaNix.MCP.Tools
     {
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            if (args == null) throw new McpException(McpErrors.InvalidParams, "request is required.");
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
             var ids = ArgParse.RequireElementIds(args, "ductIds");
             var size    = DuctShared.ReadSize(args);          // no size keys → plain re-type / re-level
             double? offset     = ArgParse.ReadNamedLength(args, "offsetFromLevel");
             long? fromLevelId  = args.Value<long?>("offsetLevelId");
             if (fromLevelId != null && offset == null)
-                throw new McpException(McpErrors.InvalidParams,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "offsetLevelId is the level offsetFromLevel is measured from; pass offsetFromLevel too.");
             long? ductTypeId   = args.Value<long?>("ductTypeId");
             long? systemTypeId = args.Value<long?>("systemTypeId");
             bool compact       = FieldEngine.ParseCompactResponse(args.Value<string>("response"));
 
             if (!size.Any && offset == null && ductTypeId == null && systemTypeId == null)
-                throw new McpException(McpErrors.InvalidParams,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "Nothing to set: pass at least one of a size (diameter, or width/height), " +
                     "offsetFromLevel (or offsetFromLevelFeet/Meters), ductTypeId, systemTypeId.");
 

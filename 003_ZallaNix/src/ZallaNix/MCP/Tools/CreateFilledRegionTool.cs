@@ -23,7 +23,7 @@ namespace ZallaNix.MCP.Tools
             // A masking region has no fill pattern at all, so naming one is an ignored argument - and the
             // quiet kind: the agent asked for two things, only one happened.
             if (masking && fillType is not null)
-                throw new McpException(McpErrorCode.InvalidParams,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "fillType does not apply to a masking region (it has no fill pattern).",
                     new JObject { ["kind"] = "ArgumentNotApplicable" });
 
@@ -90,13 +90,13 @@ namespace ZallaNix.MCP.Tools
         private static CurveLoop Loop(JObject? o, string name)
         {
             if (o is null)
-                throw new McpException(McpErrorCode.InvalidParams, $"{name} must be an object with `points` or `center` + `radius`.");
+                throw new McpException(McpErrorCodes.InvalidParams, $"{name} must be an object with `points` or `center` + `radius`.");
 
             var loop = new CurveLoop();
             if (o["points"] is JArray points)
             {
                 if (points.Count < 3)
-                    throw new McpException(McpErrorCode.InvalidParams, $"{name}.points needs at least 3 corners.");
+                    throw new McpException(McpErrorCodes.InvalidParams, $"{name}.points needs at least 3 corners.");
                 var pts = points.Select((t, i) => FamilyDrawingShared.Pt(t, $"{name}.points[{i}]")).ToList();
                 // Drop an explicit closing corner - the loop joins the last to the first either way, and a zero
                 // length segment is a boundary Revit refuses.
@@ -107,7 +107,7 @@ namespace ZallaNix.MCP.Tools
                     var a = pts[i];
                     var b = pts[(i + 1) % pts.Count];
                     if (a.IsAlmostEqualTo(b))
-                        throw new McpException(McpErrorCode.InvalidParams,
+                        throw new McpException(McpErrorCodes.InvalidParams,
                             $"{name}.points[{i}] repeats the next point.");
                     loop.Append(Line.CreateBound(a, b));
                 }
@@ -126,12 +126,12 @@ namespace ZallaNix.MCP.Tools
             if (o["segments"] is JArray segments)
             {
                 if (segments.Count == 0)
-                    throw new McpException(McpErrorCode.InvalidParams, $"{name}.segments is empty.");
+                    throw new McpException(McpErrorCodes.InvalidParams, $"{name}.segments is empty.");
                 for (int i = 0; i < segments.Count; i++)
                 {
                     var sname = $"{name}.segments[{i}]";
                     if (segments[i] is not JObject s)
-                        throw new McpException(McpErrorCode.InvalidParams, $"{sname} must be an object.");
+                        throw new McpException(McpErrorCodes.InvalidParams, $"{sname} must be an object.");
                     foreach (var curve in Segment(s, sname, segments.Count))
                     {
                         try
@@ -140,7 +140,7 @@ namespace ZallaNix.MCP.Tools
                         }
                         catch (Autodesk.Revit.Exceptions.ArgumentException)
                         {
-                            throw new McpException(McpErrorCode.InvalidParams,
+                            throw new McpException(McpErrorCodes.InvalidParams,
                                 $"{sname} does not start where the previous segment ended.",
                                 new JObject { ["kind"] = "BadBoundary" });
                         }
@@ -149,13 +149,13 @@ namespace ZallaNix.MCP.Tools
                 // The segments must meet end to end and close on themselves - Revit's "not closed" refusal,
                 // raised as the agent's mistake rather than ours.
                 if (loop.IsOpen())
-                    throw new McpException(McpErrorCode.InvalidParams,
+                    throw new McpException(McpErrorCodes.InvalidParams,
                         $"{name}.segments do not close: each segment must start where the previous one ended, and the last end where the first starts.",
                         new JObject { ["kind"] = "BadBoundary" });
                 return loop;
             }
 
-            throw new McpException(McpErrorCode.InvalidParams,
+            throw new McpException(McpErrorCodes.InvalidParams,
                 $"{name} must have `points` (polygon corners, closed for you), `center` + `radius` (circle), or " +
                 "`segments` (lines and arcs end to end, as describe_family_graphics reports a loop with arcs).");
         }
@@ -177,7 +177,7 @@ namespace ZallaNix.MCP.Tools
                     };
                 case "arc":
                     if (s["through"] is null)
-                        throw new McpException(McpErrorCode.InvalidParams,
+                        throw new McpException(McpErrorCodes.InvalidParams,
                             $"{name}: an arc segment needs start, end and through (a point on the arc).");
                     return new Curve[]
                     {
@@ -189,13 +189,13 @@ namespace ZallaNix.MCP.Tools
                     // A circle closes on itself, so it is a whole one-segment loop - a circle mid-loop would mean
                     // the loop crosses its own start.
                     if (segmentCount != 1)
-                        throw new McpException(McpErrorCode.InvalidParams,
+                        throw new McpException(McpErrorCodes.InvalidParams,
                             $"{name}: a circle is a whole loop; it cannot share a loop with other segments.");
                     return FamilyDrawingShared.Circle(
                         FamilyDrawingShared.Pt(s["center"], $"{name}.center"),
                         FamilyDrawingShared.Positive(s, "radius", name));
                 default:
-                    throw new McpException(McpErrorCode.InvalidParams,
+                    throw new McpException(McpErrorCodes.InvalidParams,
                         $"{name}: shape '{shape}' cannot be drawn here; a filled region boundary takes line, arc and circle segments.",
                         new JObject { ["kind"] = "UnsupportedSegment" });
             }
@@ -221,7 +221,7 @@ namespace ZallaNix.MCP.Tools
                 return id.MakeElementId();
 
             return types.FirstOrDefault(t => string.Equals(t.Name, fillType.Trim(), StringComparison.OrdinalIgnoreCase))?.Id
-                ?? throw new McpException(McpErrorCode.InvalidParams,
+                ?? throw new McpException(McpErrorCodes.InvalidParams,
                     $"fillType '{fillType}' is not a filled region type here. Available: " +
                     $"{string.Join(", ", types.Select(t => t.Name).OrderBy(s => s))}.",
                     new JObject { ["kind"] = "FillTypeNotFound" });

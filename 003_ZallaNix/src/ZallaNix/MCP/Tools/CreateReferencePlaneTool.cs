@@ -35,14 +35,14 @@ namespace ZallaNix.MCP.Tools
                         int index = i;
                         arr.Add(FamilyDrawingShared.Item("planes", index, () =>
                         {
-                            var p = items[index] as JObject ?? throw new McpException(McpErrorCode.InvalidParams, "must be an object.");
+                            var p = items[index] as JObject ?? throw new McpException(McpErrorCodes.InvalidParams, "must be an object.");
 
                             Autodesk.Revit.DB.XYZ a, b;
                             int kinds = (FamilyDrawingShared.Len(p, "x") is not null ? 1 : 0)
                                       + (FamilyDrawingShared.Len(p, "y") is not null ? 1 : 0)
                                       + (p["from"] is not null || p["to"] is not null ? 1 : 0);
                             if (kinds != 1)
-                                throw new McpException(McpErrorCode.InvalidParams,
+                                throw new McpException(McpErrorCodes.InvalidParams,
                                     "pass exactly one of `x` (a vertical plane at that x), `y` (a horizontal plane at that y), or `from` + `to`.");
 
                             var rangeFrom = FamilyDrawingShared.Len(p, "rangeFrom") ?? lo;
@@ -55,7 +55,7 @@ namespace ZallaNix.MCP.Tools
                                 b = FamilyDrawingShared.Pt(p["to"], "to");
                             }
                             if (a.IsAlmostEqualTo(b))
-                                throw new McpException(McpErrorCode.InvalidParams, "the plane's two ends coincide.");
+                                throw new McpException(McpErrorCodes.InvalidParams, "the plane's two ends coincide.");
 
                             // `elevation` makes the plane horizontal at that height; `heightAboveLevel` + `levelId`
                             // give the same height relative to a level.
@@ -65,13 +65,13 @@ namespace ZallaNix.MCP.Tools
                             if (heightAboveLevel is not null || levelIdArg is not null)
                             {
                                 if (heightAboveLevel is null || levelIdArg is null)
-                                    throw new McpException(McpErrorCode.InvalidParams,
+                                    throw new McpException(McpErrorCodes.InvalidParams,
                                         "heightAboveLevel and levelId go together (the plane's height above that level); or pass elevation alone.");
                                 if (elevation is not null)
-                                    throw new McpException(McpErrorCode.InvalidParams,
+                                    throw new McpException(McpErrorCodes.InvalidParams,
                                         "pass elevation OR heightAboveLevel + levelId, not both.");
                                 if (doc.GetElement(levelIdArg.Value.MakeElementId()) is not Level lvl)
-                                    throw new McpException(McpErrorCode.InvalidParams, $"levelId {levelIdArg.Value} is not a level.",
+                                    throw new McpException(McpErrorCodes.InvalidParams, $"levelId {levelIdArg.Value} is not a level.",
                                         new JObject { ["kind"] = "NotALevel" });
                                 elevation = lvl.Elevation + heightAboveLevel.Value;
                             }
@@ -201,7 +201,7 @@ namespace ZallaNix.MCP.Tools
             }
 
             if (!values.TryGetValue(Key(want), out int chosen))
-                throw new McpException(McpErrorCode.InvalidParams,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     $"isReference '{want}' is not a value Revit offers. Use one of the labels describe_family_graphics reports, " +
                     "e.g. \"Not a Reference\", \"Weak Reference\", \"Strong Reference\", \"Left\", \"Center (Left/Right)\", " +
                     "\"Right\", \"Top\", \"Bottom\".",

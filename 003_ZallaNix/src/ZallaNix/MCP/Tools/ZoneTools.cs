@@ -88,11 +88,11 @@ namespace ZallaNix.MCP.Tools
 
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            if (args == null) throw new McpException(McpErrors.InvalidParams, "request is required.");
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
             var includeDefault = args.Value<bool?>("includeDefault") ?? false;
             var detail = (args.Value<string>("detail") ?? "standard").Trim().ToLowerInvariant();
             if (detail != "standard" && detail != "complete")
-                throw new McpException(McpErrors.InvalidParams, "detail must be 'standard' (default) or 'complete'.");
+                throw new McpException(McpErrorCodes.InvalidParams, "detail must be 'standard' (default) or 'complete'.");
             long? levelId = args.Value<long?>("levelId");
             var nameFilter = args.Value<string>("nameFilter");
             var ids = args["zoneIds"] is JArray zids ? new HashSet<long>(zids.Select(x => x.Value<long>())) : null;
@@ -122,7 +122,7 @@ namespace ZallaNix.MCP.Tools
     {
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            if (args == null) throw new McpException(McpErrors.InvalidParams, "request is required.");
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
             var ids = ArgParse.RequireElementIds(args, "spaceIds");
             var name = args.Value<string>("name");
 
@@ -159,13 +159,13 @@ namespace ZallaNix.MCP.Tools
     {
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            if (args == null) throw new McpException(McpErrors.InvalidParams, "request is required.");
-            var zoneId = args.Value<long?>("zoneId") ?? throw new McpException(McpErrors.InvalidParams, "zoneId is required.");
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
+            var zoneId = args.Value<long?>("zoneId") ?? throw new McpException(McpErrorCodes.InvalidParams, "zoneId is required.");
             var add = args["addSpaceIds"] is JArray a ? a.Select(x => x.Value<long>()).ToList() : new List<long>();
             var remove = args["removeSpaceIds"] is JArray r ? r.Select(x => x.Value<long>()).ToList() : new List<long>();
             var name = args.Value<string>("name");
             if (add.Count == 0 && remove.Count == 0 && string.IsNullOrWhiteSpace(name))
-                throw new McpException(McpErrors.InvalidParams, "Nothing to change: pass addSpaceIds, removeSpaceIds and/or name.");
+                throw new McpException(McpErrorCodes.InvalidParams, "Nothing to change: pass addSpaceIds, removeSpaceIds and/or name.");
 
             return RevitDispatcher.RunAsync<JToken>(uiapp =>
             {

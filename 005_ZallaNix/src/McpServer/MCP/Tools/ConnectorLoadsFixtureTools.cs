@@ -25,12 +25,12 @@ namespace ZallaNix.MCP.Tools
 
             foreach (string id in new[] {"familyDocument", "familyId", "typeId"})
                 if (args[id] != null && args[id].Type != JTokenType.Null)
-                    throw new McpException(McpErrors.InvalidParams,
+                    throw new McpException(McpErrorCodes.InvalidParams,
                         "Give instanceIds (placed fixtures) or " + id + " (a family), not both.");
 
             JArray ids = args["instanceIds"] as JArray;
             if (ids == null || ids.Count == 0)
-                throw new McpException(McpErrors.InvalidParams,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "instanceIds must be a non-empty array of placed fixture ids.");
 
             doc = DocumentTarget.Resolve(uiapp, args).Document;
@@ -203,20 +203,20 @@ namespace ZallaNix.MCP.Tools
         public static JObject Edit(UIApplication uiapp, Document doc, List<FamilyInstance> fixtures, JObject args)
         {
             if (args["types"] != null)
-                throw new McpException(McpErrors.InvalidParams,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "types is the family's, not a fixture's: give familyId or typeId to change the family's "
                     + "values.", new JObject {["kind"] = "FamilyValue"});
 
             if (args["renameTotals"] != null || args["deleteTotals"] != null
                                              || ((args["connectors"] as JArray)?.OfType<JObject>().Any(c =>
                                                  c["renameValues"] != null || c["deleteValues"] != null) == true))
-                throw new McpException(McpErrors.InvalidParams,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "Value names are renamed and deleted in the family (familyId or typeId), for every "
                     + "type, not on a fixture. On a fixture, null clears an override.",
                     new JObject {["kind"] = "FamilyValue"});
 
             if (args["connectors"] != null && !(args["connectors"] is JArray))
-                throw new McpException(McpErrors.InvalidParams,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "connectors must be an array of {connector, values}.");
 
             ConnectorLoadsFixtures session = Open(doc, fixtures);
@@ -235,15 +235,15 @@ namespace ZallaNix.MCP.Tools
                 {
                     JObject c = connectors[i] as JObject;
                     if (c == null)
-                        throw new McpException(McpErrors.InvalidParams, $"connectors[{i}] must be an object.");
+                        throw new McpException(McpErrorCodes.InvalidParams, $"connectors[{i}] must be an object.");
 
                     if (c["description"] != null)
-                        throw new McpException(McpErrors.InvalidParams,
+                        throw new McpException(McpErrorCodes.InvalidParams,
                             $"connectors[{i}]: a connector is renamed in its family (familyId or typeId), not "
                             + "on a fixture.");
 
                     if (c["minimumSize"] != null)
-                        throw new McpException(McpErrors.InvalidParams,
+                        throw new McpException(McpErrorCodes.InvalidParams,
                             $"connectors[{i}]: minimumSize is the family's (familyId or typeId), the same for "
                             + "every fixture.", new JObject {["kind"] = "FamilyValue"});
 

@@ -27,7 +27,7 @@ internal static class RevitScheduleShared
         if (cat.Id.GetIdValue() != (long)BuiltInCategory.OST_Areas)
         {
             if (!string.IsNullOrWhiteSpace(areaScheme))
-                throw new McpException(McpErrors.InvalidParams,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     $"areaScheme is only for an Areas schedule, not {cat.Name}.",
                     new JObject { ["kind"] = "NotAnAreaSchedule" });
             return ViewSchedule.CreateSchedule(doc, cat.Id);
@@ -47,7 +47,7 @@ internal static class RevitScheduleShared
             var hit = schemes.FirstOrDefault(s => string.Equals(s.Name, want, StringComparison.OrdinalIgnoreCase)
                 || s.Id.GetIdValue().ToString(CultureInfo.InvariantCulture) == want);
             if (hit == null)
-                throw new McpException(McpErrors.InvalidParams,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     $"There is no area scheme '{want}'. Area schemes: {string.Join(", ", schemes.Select(s => s.Name))}.",
                     Pick("UnknownAreaScheme", schemes));
             scheme = hit;
@@ -56,7 +56,7 @@ internal static class RevitScheduleShared
         { scheme = schemes[0]; }
         else
         {
-            throw new McpException(McpErrors.InvalidParams,
+            throw new McpException(McpErrorCodes.InvalidParams,
                 "An Areas schedule lists one area scheme; pass areaScheme naming one of: "
                 + string.Join(", ", schemes.Select(s => s.Name)) + ".",
                 Pick("AreaSchemeRequired", schemes));
@@ -121,7 +121,7 @@ internal static class RevitScheduleShared
         List<(string Name, SchedulableField F)> fields, Category cat)
     {
         var available = fields.Select(f => f.Name).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-        return new McpException(McpErrors.InvalidParams,
+        return new McpException(McpErrorCodes.InvalidParams,
             $"{argName}: '{want}' is not a field a {cat?.Name ?? "this"} schedule can show. "
             + $"Available ({available.Count}): {string.Join(", ", available.Take(120))}"
             + (available.Count > 120 ? ", …" : "") + ".",
@@ -162,7 +162,7 @@ internal static class RevitScheduleShared
             case "hasvalue":          return ScheduleFilterType.HasValue;
             case "hasnovalue":        return ScheduleFilterType.HasNoValue;
             default:
-                throw new McpException(McpErrors.InvalidParams,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     $"filters[].comparison '{s}' is not one of equals, notEquals, contains, notContains, beginsWith, "
                     + "notBeginsWith, endsWith, notEndsWith, greaterThan, greaterThanOrEqual, lessThan, "
                     + "lessThanOrEqual, hasValue, hasNoValue.");
@@ -186,11 +186,11 @@ internal static class RevitScheduleShared
         var back = new JArray();
         if (filterArgs == null) return back;
         if (filterArgs.Count > 8)
-            throw new McpException(McpErrors.InvalidParams, "Revit allows at most 8 schedule filters.");
+            throw new McpException(McpErrorCodes.InvalidParams, "Revit allows at most 8 schedule filters.");
         foreach (var o in filterArgs.OfType<JObject>())
         {
             string fieldName = o.Value<string>("field")
-                ?? throw new McpException(McpErrors.InvalidParams, "filters[].field is required.");
+                ?? throw new McpException(McpErrorCodes.InvalidParams, "filters[].field is required.");
             var type = ParseComparison(o.Value<string>("comparison"));
             string value = o["value"]?.Type == JTokenType.Null ? null : o["value"]?.ToString();
 
@@ -200,18 +200,18 @@ internal static class RevitScheduleShared
             if (!TakesValue(type))
             {
                 if (!string.IsNullOrEmpty(value))
-                    throw new McpException(McpErrors.InvalidParams,
+                    throw new McpException(McpErrorCodes.InvalidParams,
                         $"filters[]: {ComparisonName(type)} on '{fieldName}' takes no value; drop value.",
                         new JObject { ["kind"] = "ValueNotTaken" });
                 try { def.AddFilter(new ScheduleFilter(field.FieldId, type)); }
-                catch (Exception ex) { throw new McpException(McpErrors.InvalidParams,
+                catch (Exception ex) { throw new McpException(McpErrorCodes.InvalidParams,
                     $"Could not filter '{field.GetName()}' by {ComparisonName(type)}: {ex.Message}",
                     new JObject { ["kind"] = "InvalidScheduleFilter", ["field"] = field.GetName() }); }
                 back.Add(new JObject { ["field"] = fieldName, ["comparison"] = ComparisonName(type) });
                 continue;
             }
             if (value == null)
-                throw new McpException(McpErrors.InvalidParams,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     $"filters[].value is required for {ComparisonName(type)} (hasValue / hasNoValue take none).");
 
             AddFilter(doc, def, field, type, value);
@@ -313,11 +313,11 @@ internal static class RevitScheduleShared
         foreach (var o in columns.OfType<JObject>())
         {
             var name = o.Value<string>("field")
-                ?? throw new McpException(McpErrors.InvalidParams, "columns[].field is required.");
+                ?? throw new McpException(McpErrorCodes.InvalidParams, "columns[].field is required.");
             var prop = $"columns['{name}']";
             var field = FieldByNameOrHeading(def, name);
             if (field == null)
-                throw new McpException(McpErrors.InvalidParams,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     $"{prop}: the schedule has no field or column heading '{name}'. Its fields: "
                     + string.Join(", ", def.GetFieldOrder().Select(id => def.GetField(id).GetName()))
                     + ". Add a field with fields / addFields first.",
@@ -331,7 +331,7 @@ internal static class RevitScheduleShared
             if (width != null)
             {
                 if (width.Value <= 0)
-                    throw new McpException(McpErrors.InvalidParams, $"{prop}: the width must be more than 0.");
+                    throw new McpException(McpErrorCodes.InvalidParams, $"{prop}: the width must be more than 0.");
                 field.SheetColumnWidth = width.Value / 12.0;
                 widthSet.Add(field.FieldId);
             }
@@ -345,7 +345,7 @@ internal static class RevitScheduleShared
                     case "centre": field.HorizontalAlignment = ScheduleHorizontalAlignment.Center; break;
                     case "right": field.HorizontalAlignment = ScheduleHorizontalAlignment.Right; break;
                     default:
-                        throw new McpException(McpErrors.InvalidParams,
+                        throw new McpException(McpErrorCodes.InvalidParams,
                             $"{prop}: alignment '{alignment}' is not left, center or right.");
                 }
         }
@@ -492,7 +492,7 @@ internal static class RevitScheduleShared
             try { def.AddFilter(make()); return; }
             catch (Exception ex) { last = ex; }
         }
-        throw new McpException(McpErrors.InvalidParams,
+        throw new McpException(McpErrorCodes.InvalidParams,
             $"Could not filter '{field.GetName()}' {type} '{value}': {last?.Message}. "
             + "Measured fields take a bare number in the reporting unit (ft / m, in / mm, CFM / L/s … — the unit "
             + "get_element_data reports) or a value with units (e.g. 2\" or 10' or 300 mm); "

@@ -28,9 +28,9 @@ namespace ZallaNix.MCP.Tools
     {
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            if (args == null) throw new McpException(McpErrorCode.InvalidParams, "request is required.");
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
             var scheduleId = args.Value<long?>("scheduleId")
-                ?? throw new McpException(McpErrorCode.InvalidParams,
+                ?? throw new McpException(McpErrorCodes.InvalidParams,
                     "scheduleId is required (list_views viewType='Schedule' lists them).");
             var fieldNames = NameList(args, "fields");
             var addNames = NameList(args, "addFields");
@@ -47,18 +47,18 @@ namespace ZallaNix.MCP.Tools
             int maxRows = ArgParse.ReadMaxResults(args, defaultValue: 20);
 
             if (fieldNames != null && (addNames != null || removeNames != null))
-                throw new McpException(McpErrorCode.InvalidParams,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "Pass fields (the whole column list, in order) OR addFields / removeFields, not both.",
                     new JObject { ["kind"] = "ConflictingArguments" });
             if (fieldNames != null && fieldNames.Count == 0)
-                throw new McpException(McpErrorCode.InvalidParams,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "fields: a schedule needs at least one column.");
             // This only refuses the call that asked for nothing at all.
             if (fieldNames == null && addNames == null && removeNames == null && sortNames == null
                 && totalNames == null && filterArgs == null && columnArgs == null && !autoWidth
                 && itemize == null && grandTotal == null && filterBySheet == null
                 && string.IsNullOrWhiteSpace(name))
-                throw new McpException(McpErrorCode.InvalidParams,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "Nothing to change: pass at least one of fields, addFields, removeFields, columns, "
                     + "autoWidth, filters, sortBy, totalFields, itemize, showGrandTotal, "
                     + "filterBySheet, name. read_schedule shows the schedule's fields, filters and sort.");
@@ -68,13 +68,13 @@ namespace ZallaNix.MCP.Tools
                 var doc = DocumentTarget.Resolve(uiapp, args).Document;
                 var vs = RevitScheduleShared.RequireSchedule(doc, scheduleId);
                 if (vs.IsTemplate)
-                    throw new McpException(McpErrorCode.InvalidParams,
+                    throw new McpException(McpErrorCodes.InvalidParams,
                         $"'{vs.Name}' is a view template, not a schedule.",
                         new JObject { ["kind"] = "IsTemplate" });
                 if (!string.IsNullOrWhiteSpace(name) && new FilteredElementCollector(doc)
                         .OfClass(typeof(ViewSchedule)).Any(v => v.Id != vs.Id
                             && string.Equals(v.Name, name.Trim(), StringComparison.OrdinalIgnoreCase)))
-                    throw new McpException(McpErrorCode.InvalidParams,
+                    throw new McpException(McpErrorCodes.InvalidParams,
                         $"A schedule named '{name.Trim()}' already exists.",
                         new JObject { ["kind"] = "DuplicateViewName" });
 
@@ -116,7 +116,7 @@ namespace ZallaNix.MCP.Tools
                         {
                             var f = FieldOrAdd(def, available, cat, fn, "fields", addHidden: false);
                             if (keep.Any(t => t.FieldId == f.FieldId))
-                                throw new McpException(McpErrorCode.InvalidParams,
+                                throw new McpException(McpErrorCodes.InvalidParams,
                                     $"fields lists '{fn}' twice.",
                                     new JObject { ["kind"] = "DuplicateField" });
                             f.IsHidden = false;
@@ -156,7 +156,7 @@ namespace ZallaNix.MCP.Tools
                         foreach (var fn in removeNames)
                         {
                             var f = RevitScheduleShared.FieldByNameOrHeading(def, fn)
-                                ?? throw new McpException(McpErrorCode.InvalidParams,
+                                ?? throw new McpException(McpErrorCodes.InvalidParams,
                                     $"removeFields: the schedule has no field or column heading "
                                     + $"'{fn}'.",
                                     new JObject { ["kind"] = "FieldNotInSchedule", ["field"] = fn });
@@ -183,7 +183,7 @@ namespace ZallaNix.MCP.Tools
                         removedNames.Add(fieldName);
                     }
                     if (def.GetFieldOrder().All(id => def.GetField(id).IsHidden))
-                        throw new McpException(McpErrorCode.InvalidParams,
+                        throw new McpException(McpErrorCodes.InvalidParams,
                             "That would leave the schedule with no visible column.",
                             new JObject { ["kind"] = "NoFields" });
 
@@ -193,7 +193,7 @@ namespace ZallaNix.MCP.Tools
                         {
                             var f = RevitScheduleShared.FieldByNameOrHeading(def, fn);
                             if (f == null || f.IsHidden || !f.CanTotal())
-                                throw new McpException(McpErrorCode.InvalidParams,
+                                throw new McpException(McpErrorCodes.InvalidParams,
                                     $"totalFields: '{fn}' is not a visible field that Revit can total.",
                                     new JObject { ["kind"] = "CannotTotal", ["field"] = fn });
                         }
@@ -218,7 +218,7 @@ namespace ZallaNix.MCP.Tools
                     if (filterBySheet != null)
                     {
                         if (filterBySheet.Value && !def.IsValidCategoryForFilterBySheet())
-                            throw new McpException(McpErrorCode.InvalidParams,
+                            throw new McpException(McpErrorCodes.InvalidParams,
                                 "filterBySheet: Revit cannot filter this schedule's category by sheet.",
                                 new JObject { ["kind"] = "CannotFilterBySheet" });
                         def.IsFilteredBySheet = filterBySheet.Value;
@@ -255,7 +255,7 @@ namespace ZallaNix.MCP.Tools
             var token = args[key];
             if (token == null || token.Type == JTokenType.Null) return null;
             if (!(token is JArray array))
-                throw new McpException(McpErrorCode.InvalidParams,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     key + " must be an array of field names.");
             return array.Select(t => t?.ToString())
                 .Where(s => !string.IsNullOrWhiteSpace(s))

@@ -33,7 +33,7 @@ namespace ZallaNix.MCP.Tools
                                 "showGrandTotal", "areaScheme" }
                 .Where(f => args[f] != null && args[f].Type != JTokenType.Null).ToList();
             if (extra.Count > 0)
-                throw new McpException(McpErrorCode.InvalidParams,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     $"A keynote legend does not take {string.Join(", ", extra)}: Revit makes its "
                     + "columns (Key Value, Keynote Text). It takes name, filterBySheet and maxResults.",
                     new JObject { ["kind"] = "FieldNotForKeynoteLegend", ["fields"] = new JArray(extra) });
@@ -48,7 +48,7 @@ namespace ZallaNix.MCP.Tools
                 if (!string.IsNullOrWhiteSpace(name) && new FilteredElementCollector(doc)
                         .OfClass(typeof(View)).Any(v => string.Equals(
                             v.Name, name.Trim(), StringComparison.OrdinalIgnoreCase)))
-                    throw new McpException(McpErrorCode.InvalidParams,
+                    throw new McpException(McpErrorCodes.InvalidParams,
                         $"A view named '{name.Trim()}' already exists. Pick another name, or read it "
                         + "with read_schedule.",
                         new JObject { ["kind"] = "DuplicateViewName" });

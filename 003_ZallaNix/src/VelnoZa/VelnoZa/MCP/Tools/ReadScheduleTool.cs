@@ -13,9 +13,9 @@ namespace ZallaNix.MCP.Tools
     {
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            if (args == null) throw new McpException(McpErrorCode.InvalidParams, "request is required.");
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
             var scheduleId = args.Value<long?>("scheduleId")
-                ?? throw new McpException(McpErrorCode.InvalidParams,
+                ?? throw new McpException(McpErrorCodes.InvalidParams,
                     "scheduleId is required (list_views viewType='Schedule' lists them).");
             int maxRows = ArgParse.ReadMaxResults(args, defaultValue: 200);
             return RevitDispatcher.RunAsync(uiapp =>

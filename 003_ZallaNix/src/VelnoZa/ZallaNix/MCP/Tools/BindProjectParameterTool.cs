@@ -16,28 +16,28 @@ namespace ZallaNix.MCP.Tools
     {
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            if (args == null) throw new McpException(McpError.ErrInvalidParams, "request is required.");
+            if (args == null) throw new McpException(McpErrorCodes.ErrInvalidParams, "request is required.");
 
             var sharedName = args.Value<string>("sharedParameterName");
             if (string.IsNullOrWhiteSpace(sharedName))
-                throw new McpException(McpError.ErrInvalidParams,
+                throw new McpException(McpErrorCodes.ErrInvalidParams,
                     "sharedParameterName is required (the name or GUID of a definition in the shared-parameter file). Only SHARED " +
                     "parameters can be bound through the API.");
 
             var bindingTypeText = args.Value<string>("bindingType");
             if (string.IsNullOrWhiteSpace(bindingTypeText))
-                throw new McpException(McpError.ErrInvalidParams,
+                throw new McpException(McpErrorCodes.ErrInvalidParams,
                     "bindingType is required — 'Instance' (each placed element carries its own value) or 'Type' (one value per element type). " +
                     "Deliberately not defaulted: it cannot be changed later without Revit discarding every value already entered.");
 
             var instance = bindingTypeText.Trim().Equals("Instance", StringComparison.OrdinalIgnoreCase);
             if (!instance && !bindingTypeText.Trim().Equals("Type", StringComparison.OrdinalIgnoreCase))
-                throw new McpException(McpError.ErrInvalidParams, "Unknown bindingType '" + bindingTypeText + "'. Use 'Instance' or 'Type'.");
+                throw new McpException(McpErrorCodes.ErrInvalidParams, "Unknown bindingType '" + bindingTypeText + "'. Use 'Instance' or 'Type'.");
 
             var modeText = (args.Value<string>("categoryMode") ?? "add").Trim();
             if (!modeText.Equals("add", StringComparison.OrdinalIgnoreCase)
                 && !modeText.Equals("replace", StringComparison.OrdinalIgnoreCase))
-                throw new McpException(McpError.ErrInvalidParams, "Unknown categoryMode '" + modeText + "'. Use 'add' or 'replace'.");
+                throw new McpException(McpErrorCodes.ErrInvalidParams, "Unknown categoryMode '" + modeText + "'. Use 'add' or 'replace'.");
             var replace = modeText.Equals("replace", StringComparison.OrdinalIgnoreCase);
 
             var sharedGroup = args.Value<string>("sharedParameterGroup");
@@ -49,7 +49,7 @@ namespace ZallaNix.MCP.Tools
                 var target = DocumentTarget.Resolve(uiapp, args);
                 var doc = target.Document;
                 if (doc.IsReadOnly)
-                    throw new McpException(McpError.ErrDocumentReadOnly, "'" + doc.Title + "' is read-only.",
+                    throw new McpException(McpErrorCodes.ErrDocumentReadOnly, "'" + doc.Title + "' is read-only.",
                         new JObject { ["kind"] = "DocumentReadOnly" });
 
                 var categories = ProjectParameterCommon.ResolveCategories(doc, args["categories"]);
@@ -100,7 +100,7 @@ namespace ZallaNix.MCP.Tools
                         var existingKind = ProjectParameterCommon.BindingKind(existing);
                         var existingInstance = existingKind == "Instance";
                         if (existingInstance != instance)
-                            throw new McpException(McpError.ErrDocumentReadOnly,
+                            throw new McpException(McpErrorCodes.ErrDocumentReadOnly,
                                 $"'{SharedParameterFileScope.SafeDefName(definition)}' is already bound in '{doc.Title}' as a {existingKind} parameter, and " +
                                 "switching between Instance and Type is not an edit — Revit drops every value already entered for it. " +
                                 "Unbind it first (manage_parameters op unbind), accepting that data loss deliberately, then bind it the other way.",
@@ -142,7 +142,7 @@ namespace ZallaNix.MCP.Tools
                                 catch (Exception ex)
                                 {
                                     try { tx.RollBack(); } catch { }
-                                    throw new McpException(McpError.ErrRevitApi,
+                                    throw new McpException(McpErrorCodes.ErrRevitApi,
                                         "Revit failed binding '" + SharedParameterFileScope.SafeDefName(definition) + "' in '" + doc.Title + "': " + ex.Message,
                                         FamilyManagerCommon.WithIntercepted(guard, new JObject { ["kind"] = "BindFailed" }));
                                 }
@@ -150,7 +150,7 @@ namespace ZallaNix.MCP.Tools
                                 {
                                     // Insert returns false, rather than throwing, when it refuses.
                                     try { tx.RollBack(); } catch { }
-                                    throw new McpException(McpError.ErrRevitApi,
+                                    throw new McpException(McpErrorCodes.ErrRevitApi,
                                         "Revit refused to bind '" + SharedParameterFileScope.SafeDefName(definition) + "' in '" + doc.Title +
                                         "' (Insert returned false and nothing was changed). Common causes: the parameter is already bound under a " +
                                         "different definition of the same name, or none of the requested categories accepts it.",

@@ -19,11 +19,11 @@ namespace ZallaNix.MCP.Tools
     {
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            if (args == null) throw new McpException(McpError.ErrInvalidParams, "request is required.");
+            if (args == null) throw new McpException(McpErrorCodes.ErrInvalidParams, "request is required.");
 
             var filePath = args.Value<string>("filePath");
             if (filePath == null)
-                throw new McpException(McpError.ErrInvalidParams,
+                throw new McpException(McpErrorCodes.ErrInvalidParams,
                     "filePath is required: an absolute path to a shared-parameter .txt, 'DorleRa', or \"\" for none.");
             filePath = filePath.Trim();
 
@@ -32,7 +32,7 @@ namespace ZallaNix.MCP.Tools
             var restore = args.Value<bool?>("restore") ?? false;
 
             if (restore && dorleRa)
-                throw new McpException(McpError.ErrInvalidParams,
+                throw new McpException(McpErrorCodes.ErrInvalidParams,
                     "restore takes the previousFilePath to put back, not 'DorleRa'.");
 
             return RevitDispatcher.RunAsync(uiapp =>
@@ -48,7 +48,7 @@ namespace ZallaNix.MCP.Tools
                     try { app.SharedParametersFilename = filePath; }
                     catch (Exception ex)
                     {
-                        throw new McpException(McpError.ErrRevitApi,
+                        throw new McpException(McpErrorCodes.ErrRevitApi,
                             "Revit would not set the shared-parameter file back to '" + filePath + "': " + ex.Message,
                             new JObject { ["kind"] = "SetFileFailed" });
                     }
@@ -63,7 +63,7 @@ namespace ZallaNix.MCP.Tools
                 if (dorleRa) filePath = DorleRaSharedParameterFile.StableCopy();
 
                 if (!Path.IsPathRooted(filePath))
-                    throw new McpException(McpError.ErrInvalidParams,
+                    throw new McpException(McpErrorCodes.ErrInvalidParams,
                         "filePath must be an absolute path on the machine running Revit; got '" + filePath + "'.",
                         new JObject { ["kind"] = "PathNotAbsolute" });
 
@@ -74,7 +74,7 @@ namespace ZallaNix.MCP.Tools
                 if (!File.Exists(filePath))
                 {
                     if (!create)
-                        throw new McpException(McpError.ErrInvalidParams,
+                        throw new McpException(McpErrorCodes.ErrInvalidParams,
                             "No file at '" + filePath + "'. Pass create:true to start a new (empty) shared-parameter file there, " +
                             "or give the path of an existing one.",
                             new JObject { ["kind"] = "FileNotFound" });
@@ -88,7 +88,7 @@ namespace ZallaNix.MCP.Tools
                     }
                     catch (Exception ex)
                     {
-                        throw new McpException(McpError.ErrRevitApi, "Could not create '" + filePath + "': " + ex.Message,
+                        throw new McpException(McpErrorCodes.ErrRevitApi, "Could not create '" + filePath + "': " + ex.Message,
                             new JObject { ["kind"] = "CreateFailed" });
                     }
                 }
@@ -96,7 +96,7 @@ namespace ZallaNix.MCP.Tools
                 try { app.SharedParametersFilename = filePath; }
                 catch (Exception ex)
                 {
-                    throw new McpException(McpError.ErrRevitApi,
+                    throw new McpException(McpErrorCodes.ErrRevitApi,
                         "Revit would not accept '" + filePath + "' as the shared-parameter file: " + ex.Message,
                         new JObject { ["kind"] = "SetFileFailed" });
                 }

@@ -17,11 +17,11 @@ namespace ZallaNix.MCP.Tools
     {
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            if (args == null) throw new McpException(McpError.ErrInvalidParams, "request is required.");
+            if (args == null) throw new McpException(McpErrorCodes.ErrInvalidParams, "request is required.");
 
             var want = args.Value<string>("parameter");
             if (string.IsNullOrWhiteSpace(want))
-                throw new McpException(McpError.ErrInvalidParams,
+                throw new McpException(McpErrorCodes.ErrInvalidParams,
                     "parameter is required (the project parameter's name, or a shared-parameter GUID). Resolved against the DOCUMENT's " +
                     "bindings, so no shared-parameter file is needed.");
             want = want.Trim();
@@ -31,7 +31,7 @@ namespace ZallaNix.MCP.Tools
                 var target = DocumentTarget.Resolve(uiapp, args);
                 var doc = target.Document;
                 if (doc.IsReadOnly)
-                    throw new McpException(McpError.ErrDocumentReadOnly, "'" + doc.Title + "' is read-only.",
+                    throw new McpException(McpErrorCodes.ErrDocumentReadOnly, "'" + doc.Title + "' is read-only.",
                         new JObject { ["kind"] = "DocumentReadOnly" });
 
                 var bindings = ProjectParameterCommon.All(doc);
@@ -44,11 +44,11 @@ namespace ZallaNix.MCP.Tools
                     matches = bindings.Where(e => string.Equals(e.Name, want, StringComparison.OrdinalIgnoreCase)).ToList();
 
                 if (matches.Count == 0)
-                    throw new McpException(McpError.ErrParamNotFound,
+                    throw new McpException(McpErrorCodes.ErrParamNotFound,
                         $"'{want}' is not a project parameter in '{doc.Title}'. Call list_project_parameters to see them.",
                         new JObject { ["kind"] = "ProjectParameterNotFound" });
                 if (matches.Count > 1)
-                    throw new McpException(McpError.ErrInvalidParams,
+                    throw new McpException(McpErrorCodes.ErrInvalidParams,
                         $"'{want}' matches {matches.Count} project parameters in '{doc.Title}'. Pass the GUID to say which.",
                         new JObject { ["kind"] = "ProjectParameterAmbiguous" });
 
@@ -57,7 +57,7 @@ namespace ZallaNix.MCP.Tools
                 // The product writes its computed values into its own shared parameters; unbinding one
                 // would delete those values from every element in the project, so it is refused.
                 if (bound.IsShared && bound.Guid != Guid.Empty && ManagedParameters.IsManagedGuid(bound.Guid))
-                    throw new McpException(McpError.ErrProjectParameterManaged,
+                    throw new McpException(McpErrorCodes.ErrProjectParameterManaged,
                         $"'{bound.Name}' is one of {McpServerHost.Product}'s own shared parameters. Unbinding it would " +
                         "delete it from every element in this project, and the product writes its computed values into it — the model " +
                         "would keep calculating with nowhere to put the answers, with nothing about the breakage pointing back here. Refused.",
@@ -80,13 +80,13 @@ namespace ZallaNix.MCP.Tools
                     catch (Exception ex)
                     {
                         try { tx.RollBack(); } catch { }
-                        throw new McpException(McpError.ErrRevitApi, "Revit failed removing '" + bound.Name + "': " + ex.Message,
+                        throw new McpException(McpErrorCodes.ErrRevitApi, "Revit failed removing '" + bound.Name + "': " + ex.Message,
                             FamilyManagerCommon.WithIntercepted(guard, new JObject { ["kind"] = "UnbindFailed" }));
                     }
                     if (!ok)
                     {
                         try { tx.RollBack(); } catch { }
-                        throw new McpException(McpError.ErrRevitApi,
+                        throw new McpException(McpErrorCodes.ErrRevitApi,
                             "Revit refused to remove the binding for '" + bound.Name + "' (Remove returned false; nothing changed).",
                             FamilyManagerCommon.WithIntercepted(guard, new JObject { ["kind"] = "UnbindRefused" }));
                     }

@@ -26,17 +26,17 @@ namespace ZallaNix.MCP.Tools
     {
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            if (args is null) throw new McpException(McpRpc.InvalidParams, "request is required.");
-            long ductId = args.Value<long?>("ductId") ?? throw new McpException(McpRpc.InvalidParams, "ductId is required.");
-            long symbolId = args.Value<long?>("symbolId") ?? throw new McpException(McpRpc.InvalidParams, "symbolId is required (the air terminal's family type).");
+            if (args is null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
+            long ductId = args.Value<long?>("ductId") ?? throw new McpException(McpErrorCodes.InvalidParams, "ductId is required.");
+            long symbolId = args.Value<long?>("symbolId") ?? throw new McpException(McpErrorCodes.InvalidParams, "symbolId is required (the air terminal's family type).");
             var pt = args["point"] as JObject;
             var where = pt != null ? ArgParse.ReadPoint(pt, "point") : (XYZ?)null;
             var dist = ArgParse.ReadNamedLength(args, "distanceFromStart");
             if ((where is null) == (dist is null))
-                throw new McpException(McpRpc.InvalidParams, "Pass exactly one of point {x,y,z} or distanceFromStart (distanceFromStartFeet / distanceFromStartMeters).");
+                throw new McpException(McpErrorCodes.InvalidParams, "Pass exactly one of point {x,y,z} or distanceFromStart (distanceFromStartFeet / distanceFromStartMeters).");
             string faceName = (args.Value<string>("face") ?? "bottom").Trim().ToLowerInvariant();
             if (faceName is not ("bottom" or "top" or "left" or "right"))
-                throw new McpException(McpRpc.InvalidParams,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "face must be 'bottom' (default), 'top', 'left' or 'right' (looking along the duct from its start to its end).");
 
             return RevitDispatcher.RunAsync(uiapp =>
@@ -52,21 +52,21 @@ namespace ZallaNix.MCP.Tools
                 try { ptype = symbol.Family.FamilyPlacementType; } catch { }
                 bool workPlaneBased = ptype == FamilyPlacementType.WorkPlaneBased;
                 if (ptype != FamilyPlacementType.OneLevelBased && !workPlaneBased && ptype != FamilyPlacementType.Invalid)
-                    throw new McpException(McpRpc.InvalidParams,
+                    throw new McpException(McpErrorCodes.InvalidParams,
                         $"'{symbol.FamilyName}' is a host-based family ({ptype}); it is placed on a ceiling or wall, not on a duct. Use a non-hosted or face-based air terminal, " +
                         "or place this one with insert_family_instance and run a branch to it (insert_ducts startElementId, then connect_runs).",
                         new JObject { ["kind"] = "HostedTerminal" });
                 // A level-based family always lies flat facing down, so it can only sit on the duct's
                 // BOTTOM face. A side face needs a work plane-based (face-based) family.
                 if (faceName != "bottom" && !workPlaneBased)
-                    throw new McpException(McpRpc.InvalidParams,
+                    throw new McpException(McpErrorCodes.InvalidParams,
                         $"'{symbol.FamilyName}' is level-based, so it always lies flat facing down: it can only go on the duct's bottom face. " +
                         $"A grille on the {faceName} face needs a face-based (work plane-based) air terminal family.",
                         new JObject { ["kind"] = "NotWorkPlaneBased" });
 
                 var line = MepCurveShared.CurveOf(duct);
                 if (Math.Abs(line.Direction.Z) > 1e-3)
-                    throw new McpException(McpRpc.InvalidParams, "The duct is not horizontal; a terminal goes on a face of a horizontal duct.",
+                    throw new McpException(McpErrorCodes.InvalidParams, "The duct is not horizontal; a terminal goes on a face of a horizontal duct.",
                         new JObject { ["kind"] = "DuctNotHorizontal" });
                 var p = MepCurveShared.SplitPoint(duct, kind, where, dist,
                     "a terminal goes along the duct, at least " + MepCurveShared.LenText(0.1) + " in from either end");
@@ -147,7 +147,7 @@ namespace ZallaNix.MCP.Tools
                     // A family that will not lie on the face it was asked for is refused (and rolled back)
                     // rather than leaving a terminal floating in space pretending to be on the duct.
                     if (c.Origin.DistanceTo(face) > 0.05)
-                        throw new McpException(McpRpc.InvalidParams,
+                        throw new McpException(McpErrorCodes.InvalidParams,
                             $"'{symbol.FamilyName}' could not be placed on the duct: it stays on its level / work plane (its connector ended up " +
                             $"{MepCurveShared.LenText(c.Origin.DistanceTo(face))} from the duct's {faceName} face). Use a level-based or face-based air terminal, or place this one with " +
                             "insert_family_instance and run a branch to it (insert_ducts startElementId = the terminal, then connect_runs to the main). Nothing was changed.",

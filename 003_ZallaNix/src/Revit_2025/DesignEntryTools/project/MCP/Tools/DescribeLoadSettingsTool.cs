@@ -37,7 +37,7 @@ namespace ZallaNix.MCP.Tools
                         string.Equals(x, s, StringComparison.OrdinalIgnoreCase));
                     if (hit == null)
                         throw new McpException(
-                            McpRpc.InvalidParams,
+                            McpErrorCodes.InvalidParams,
                             $"sections: unknown section '{s}'. Sections: {string.Join(", ", Sections)}.");
                     if (!sections.Contains(hit)) sections.Add(hit);
                 }

@@ -21,7 +21,7 @@ namespace ZallaNix.MCP.Tools
             var given = LoadShared.EnergyFields.Where(f => args?[f.Key] != null).ToList();
             if (given.Count == 0)
                 throw new McpException(
-                    McpRpc.InvalidParams,
+                    McpErrorCodes.InvalidParams,
                     "Nothing to change: pass at least one Energy Settings field ("
                     + string.Join(", ", LoadShared.EnergyFields.Select(f => f.Key)) + ").");
 

@@ -1,0 +1,47 @@
+using System.Text.Json.Nodes;
+using DorleRa.MCPBridge;
+using Xunit;
+
+namespace AeroAquaBIM.Tests;
+
+[Collection("Revit")]
+public class McpHostTests(RevitSession revit)
+{
+    [Fact]
+    public async Task Get_running_revit_instances_gives_the_Revit_pid_and_the_active_document()
+    {
+        var row = (await revit.Call("get_running_revit_instances"))[0]!;
+        Assert.Equal(revit.Revit.Id, row["processId"]!.GetValue<int>());
+        Assert.Equal("Project1", row["activeDocument"]!["title"]!.GetValue<string>());
+        Assert.False(row["readOnly"]!.GetValue<bool>());
+    }
+
+    [Fact]
+    public async Task List_documents_lists_the_open_project()
+    {
+        var docs = (await revit.Call("list_documents"))["documents"]!.AsArray();
+        Assert.Equal("Project1", Assert.Single(docs)!["title"]!.GetValue<string>());
+    }
+
+    [Fact]
+    public async Task List_levels_orders_the_levels_by_elevation()
+    {
+        var levels = (await revit.Call("list_levels"))["levels"]!.AsArray();
+        Assert.Equal(new[] { "Level 1", "Level 2" }, levels.Select(l => l!["name"]!.GetValue<string>()));
+        Assert.Equal(new[] { 0.0, 10.0 }, levels.Select(l => l!["elevation"]!.GetValue<double>()));
+        Assert.Equal("10' - 0\"", levels[1]!["elevationFormatted"]!.GetValue<string>());
+    }
+
+    // An error reply carries code, message, kind and data; the document argument is checked before Revit runs.
+    [Fact]
+    public async Task Refusals_come_back_as_code_kind_and_data()
+    {
+        var unknown = await Assert.ThrowsAsync<RevitPipeException>(() => revit.Call("no_such_tool"));
+        Assert.Equal((-32601, "UnknownTool"), (unknown.Code, unknown.Kind));
+        Assert.Equal("UnknownTool", unknown.ErrorData!["kind"]!.GetValue<string>());
+
+        var doc = await Assert.ThrowsAsync<RevitPipeException>(() => revit.Call("list_levels", """{"document":"Nope.rvt"}"""));
+        Assert.Equal((-32002, "DocumentNotFound"), (doc.Code, doc.Kind));
+        Assert.Contains("'Project1'", doc.Message);
+    }
+}
