@@ -115,12 +115,18 @@ namespace Autodesk.Revit.DB
             ViewPlan.Template(doc, level2, ViewType.CeilingPlan, "Level 2 Ceiling");
             doc.ActiveView = plan1;
             FillMep(doc, metric);
-            FillFamilies(doc, metric);
-            FillOther(doc, metric);
+            FillViews(doc, metric);
+            FillModel(doc, metric);
+            FillAnalysis(doc, metric);
         }
 
+        // MEP: pipe and duct types, system types, segments, fluids, MEP families (fittings, fixtures, terminals, accessories).
         static partial void FillMep(Document doc, bool metric);
-        static partial void FillFamilies(Document doc, bool metric);
-        static partial void FillOther(Document doc, bool metric);
+        // Views and annotation: view family types, text and tag types, title blocks, schedules' content.
+        static partial void FillViews(Document doc, bool metric);
+        // The model: wall, floor and ceiling types, materials, generic families, project information.
+        static partial void FillModel(Document doc, bool metric);
+        // Energy analysis and loads: energy settings, space and building types, constructions.
+        static partial void FillAnalysis(Document doc, bool metric);
     }
 }
