@@ -96,6 +96,12 @@ namespace ZallaNix
 			return sPath;
 		}
 
+		/// <summary>The singular or plural form for a count: MakePlural(1, "table", "tables") is "table".</summary>
+		public static string MakePlural( long count, string sSingular, string sPlural )
+		{
+			return count == 1 ? sSingular : sPlural;
+		}
+
 		/// <summary>
 		/// A scope in which worksharing answers (who owns an element, whether it was checked out) are
 		/// remembered instead of asked again; they are forgotten when the outermost scope ends.
