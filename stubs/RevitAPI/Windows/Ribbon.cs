@@ -4,17 +4,17 @@ using System.Collections.ObjectModel;
 
 namespace Autodesk.Windows
 {
-    public static class ComponentManager
+    public static partial class ComponentManager
     {
         public static RibbonControl Ribbon { get; } = new RibbonControl();
     }
 
-    public class RibbonControl
+    public partial class RibbonControl
     {
         public ObservableCollection<RibbonTab> Tabs { get; } = new ObservableCollection<RibbonTab>();
     }
 
-    public class RibbonTab
+    public partial class RibbonTab
     {
         public string Id { get; set; }
         public string Name { get; set; }
@@ -25,22 +25,22 @@ namespace Autodesk.Windows
         public ObservableCollection<RibbonPanel> Panels { get; } = new ObservableCollection<RibbonPanel>();
     }
 
-    public class RibbonPanel
+    public partial class RibbonPanel
     {
         public RibbonPanelSource Source { get; set; } = new RibbonPanelSource();
         public bool IsVisible { get; set; } = true;
     }
 
-    public class RibbonPanelSource
+    public partial class RibbonPanelSource
     {
         public string Id { get; set; }
         public string Title { get; set; }
         public RibbonItemCollection Items { get; } = new RibbonItemCollection();
     }
 
-    public class RibbonItemCollection : ObservableCollection<RibbonItem> { }
+    public partial class RibbonItemCollection : ObservableCollection<RibbonItem> { }
 
-    public class RibbonItem
+    public partial class RibbonItem
     {
         public string Id { get; set; }
         public string Text { get; set; }
@@ -50,12 +50,12 @@ namespace Autodesk.Windows
         public bool IsEnabled { get; set; } = true;
     }
 
-    public class RibbonRowPanel : RibbonItem
+    public partial class RibbonRowPanel : RibbonItem
     {
         public RibbonItemCollection Items { get; } = new RibbonItemCollection();
     }
 
-    public class RibbonListButton : RibbonItem
+    public partial class RibbonListButton : RibbonItem
     {
         public RibbonItemCollection Items { get; } = new RibbonItemCollection();
     }

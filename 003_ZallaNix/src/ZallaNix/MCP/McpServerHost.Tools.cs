@@ -29,6 +29,10 @@ namespace ZallaNix.MCP
             // Energy model and loads
 
             // Dialogs and the ribbon
+            ["capture_dialog"] = DialogCaptureTools.CaptureAsync,
+            ["dialog_layout"] = DialogCaptureTools.LayoutAsync,
+            ["capture_ribbon"] = DialogCaptureTools.CaptureRibbonAsync,
+            ["edit_label"] = Ops("edit_label", ("read", EditLabelTool.ReadAsync), ("set", EditLabelTool.SetAsync)),
         };
     }
 }
