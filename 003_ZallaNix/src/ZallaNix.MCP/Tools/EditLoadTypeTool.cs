@@ -38,7 +38,7 @@ namespace ZallaNix.MCP.Tools
             if (assign.Count > 0 && !isSpace)
                 throw new McpException(-32602, "assignSpaceIds is for op space_type.");
 
-            return RevitDispatcher.RunAsync(uiapp =>
+            return RevitDispatcher.RunAsync<JToken>(uiapp =>
             {
                 var doc = DocumentTarget.Resolve(uiapp, args).Document;
                 var spaces = assign.Distinct().Select(id => LoadShared.RequireSpace(doc, id, "assignSpaceIds entry")).ToList();
@@ -78,7 +78,7 @@ namespace ZallaNix.MCP.Tools
                             // 2) horaires
                             foreach (var sp in LoadShared.ScheduleParams)
                             {
-                                try { t.get_Parameter(sp.Id)?.Set(LoadShared.ScheduleOf(src, sp.Id)); }
+                                try { t.get_Parameter(sp.Bip)?.Set(LoadShared.ScheduleOf(src, sp.Bip)); }
                                 catch { }
                             }
                             // 3) specifiquement building type : plage d'occupation + consigne de nuit
@@ -100,7 +100,7 @@ namespace ZallaNix.MCP.Tools
                             ?? throw new McpException(-32602, $"{idKey} or name picks the {noun}.");
                         t = LoadShared.Resolve<T>(doc, id, args[idKey] != null ? idKey : "name",
                             x => LoadShared.TypeName(x));
-                        before = LoadShared.TypeJson(doc, t, includeReferences: true);
+                        before = LoadShared.TypeJson(doc, t, complete: true, usedBy: -1);
                     }
 
                     if (action == "delete")
@@ -126,7 +126,7 @@ namespace ZallaNix.MCP.Tools
                     foreach (var sp in LoadShared.ScheduleParams)
                         if (args[sp.Key] != null)
                         {
-                            var p = t.get_Parameter(sp.Id)
+                            var p = t.get_Parameter(sp.Bip)
                                 ?? throw new McpException(-32003, $"This {noun} has no {sp.Key}.", new JObject { ["kind"] = "NoSuchParameter" });
                             p.Set(LoadShared.ResolveSchedule(doc, args[sp.Key], sp.Key));
                         }
@@ -144,7 +144,7 @@ namespace ZallaNix.MCP.Tools
                     foreach (var s in spaces) s.SpaceTypeId = t.Id;
                     doc.Regenerate();
 
-                    var after = LoadShared.TypeJson(doc, t, includeReferences: true);
+                    var after = LoadShared.TypeJson(doc, t, complete: true, usedBy: -1);
                     var ret = new JObject();
                     if (action == "create") ret["created"] = true; else ret["before"] = before;
                     ret["after"] = after;

@@ -27,6 +27,20 @@ namespace ZallaNix.MCP
             // Elements, parameters, families and model geometry
 
             // Energy model and loads
+            ["describe_energy_model"] = DescribeEnergyModelTool.ExecuteAsync,
+            ["describe_load_settings"] = DescribeLoadSettingsTool.ExecuteAsync,
+            ["edit_load_settings"] = Ops("edit_load_settings",
+                ("energy_settings", EditEnergySettingsTool.ExecuteAsync),
+                ("space_type", EditLoadTypeTool.SpaceAsync),
+                ("building_type", EditLoadTypeTool.BuildingAsync),
+                ("building_construction", EditBuildingConstructionTool.ExecuteAsync),
+                ("analytical_system", EditAnalyticalSystemTool.ExecuteAsync),
+                ("zone_equipment", EditZoneEquipmentTool.ExecuteAsync)),
+            ["list_zones"] = ListZonesTool.ExecuteAsync,
+            ["create_zone"] = CreateZoneTool.ExecuteAsync,
+            ["edit_zone"] = EditZoneTool.ExecuteAsync,
+            ["run_load_analysis"] = RunLoadAnalysisTool.ExecuteAsync,
+            ["read_load_report"] = ReadLoadReportTool.ExecuteAsync,
 
             // Dialogs and the ribbon
         };

@@ -45,6 +45,237 @@ namespace ZallaNix.MCP
                 // Elements, parameters, families and model geometry
 
                 // Energy model and loads
+                Entry("describe_energy_model",
+                    "The energy model (analytical spaces, surfaces and openings) that run_load_analysis and Systems Analysis read. " +
+                    "The point of the tool is the per-space problem list: a space with no usable floor surface gets floor area 0, so its lights and " +
+                    "equipment are dropped. Per analytical space: its MEP space, area and volume, surfaces and openings by type with their areas, " +
+                    "exterior wall area by orientation, and problems; a summary counts spaces, surfaces and openings and names MEP spaces without an " +
+                    "analytical space. rebuild 'analysisMode' / 'spaces' / 'buildingElements' first (re)creates the energy model (one undo entry); " +
+                    "'no' (default) only reads it. includeSurfaces lists each surface (type, area, azimuth, tilt, adjacent space, openings).",
+                    false, false, Schema(new JObject
+                    {
+                        ["revitInstanceId"] = Int(PidDesc),
+                        ["rebuild"] = StrEnum("Recreate the energy model first: 'analysisMode' (as Energy Settings' analysis mode says), 'spaces' (from rooms or spaces), 'buildingElements'. Default 'no'.",
+                            new[] { "no", "analysisMode", "spaces", "buildingElements" }, "no"),
+                        ["simplifyCurtainSystems"] = Bool("With rebuild: simplify curtain systems to one opening."),
+                        ["includeShadingSurfaces"] = Bool("With rebuild: include shading surfaces."),
+                        ["includeSurfaces"] = Bool("List each space's surfaces and openings. Default false."),
+                        ["nameFilter"] = Str("Only analytical spaces whose name, number or space name contains this (case-insensitive)."),
+                        ["spaceIds"] = Arr("integer", "Only the analytical spaces of these MEP spaces."),
+                        ["maxResults"] = Int("Most spaces to return (default 50)."),
+                        ["document"] = Str(DocDesc),
+                    })),
+                Entry("describe_load_settings",
+                    "Read-only description of the document's energy-analysis configuration: checks (what a load calculation would hit: volume " +
+                    "computation, unenclosed or unplaced spaces, space types without schedules, a missing building type), energy_settings, " +
+                    "constructions (the building's construction set and the space construction sets), building_types, space_types (with the " +
+                    "schedules in use), zone_equipment, analytical_systems and systems_analysis (workflows and report views). sections picks them " +
+                    "(default ['checks','energy_settings']). Names only by default; names:['Office'] or detail 'complete' trade that for depth " +
+                    "(set points, occupancy, loads, outdoor air, schedules).",
+                    true, false, Schema(new JObject
+                    {
+                        ["revitInstanceId"] = Int(PidDesc),
+                        ["sections"] = new JObject
+                        {
+                            ["type"] = "array", ["description"] = "The sections to describe. Default ['checks','energy_settings'].",
+                            ["items"] = new JObject { ["type"] = "string", ["enum"] = new JArray(ZallaNix.MCP.Tools.DescribeLoadSettingsTool.Sections) },
+                        },
+                        ["names"] = Arr("string", "Only the building / space types with these names or ids, described completely."),
+                        ["detail"] = StrEnum("'standard' (names, default) or 'complete'.", new[] { "standard", "complete" }, "standard"),
+                        ["includeOptions"] = Bool("constructions: list each construction type's available constructions with U-values."),
+                        ["constructionTypes"] = new JObject
+                        {
+                            ["type"] = "array", ["description"] = "constructions: only these construction types.",
+                            ["items"] = StrEnumOf<Autodesk.Revit.DB.Analysis.ConstructionType>("A construction type."),
+                        },
+                        ["maxResults"] = Int("Most types / zone equipment to list per section (default 100)."),
+                        ["document"] = Str(DocDesc),
+                    })),
+                OpEntry("edit_load_settings",
+                    "Edits the project's load settings: op energy_settings writes Energy Settings fields (each value read before and after); " +
+                    "space_type and building_type create, edit or delete a space or building type; building_construction creates, edits or deletes a " +
+                    "construction set and points spaces at one; analytical_system creates, edits or deletes an air system or water loop; " +
+                    "zone_equipment creates, edits or deletes zone equipment and says which spaces it serves. Each call is one transaction " +
+                    "(one undo entry). describe_load_settings reads all of it.",
+                    false, true,
+                    new JObject { ["document"] = Str(DocDesc) },
+                    Op("energy_settings",
+                        "Writes the Energy Settings fields passed; the result says what each one was and is ({changedCount, changes:[{field, before, after}]}). " +
+                        "Lengths, airflows and airflow densities are a number in the reporting unit or text with its unit; …Percent fields are percentages 0–100.",
+                        Schema(new JObject
+                        {
+                            ["analysisMode"] = StrEnumOf<Autodesk.Revit.DB.Analysis.AnalysisMode>("The energy model's analysis mode."),
+                            ["buildingType"] = NumOrStr("The building type (name or id)."),
+                            ["buildingService"] = StrEnumOf<Autodesk.Revit.DB.Analysis.gbXMLServiceType>("Building service."),
+                            ["buildingHvacSystem"] = StrEnumOf<Autodesk.Revit.DB.Analysis.gbXMLBuildingHVACSystem>("Building HVAC system."),
+                            ["buildingOperatingSchedule"] = StrEnumOf<Autodesk.Revit.DB.Analysis.gbXMLBuildingOperatingSchedule>("Building operating schedule."),
+                            ["buildingInfiltrationClass"] = StrEnumOf<Autodesk.Revit.DB.Analysis.HVACLoadConstructionClass>("Building infiltration class."),
+                            ["reportType"] = StrEnumOf<Autodesk.Revit.DB.Analysis.HVACLoadLoadsReportType>("Loads report type."),
+                            ["useLoadCredits"] = Bool("Use load credits (heating credits)."),
+                            ["groundPlane"] = NumOrStr("The ground plane level (name or id)."),
+                            ["projectPhase"] = NumOrStr("The project phase (name or id)."),
+                            ["exportCategory"] = StrEnum("Export category.", new[] { "rooms", "spaces" }),
+                            ["exportComplexity"] = StrEnumOf<Autodesk.Revit.DB.Analysis.gbXMLExportComplexity>("Export complexity."),
+                            ["buildingEnvelope"] = StrEnumOf<Autodesk.Revit.DB.Analysis.gbXMLExportBuildingEnvelope>("How the building envelope is determined."),
+                            ["includeThermalProperties"] = Bool("Include thermal properties."),
+                            ["exportDefaults"] = Bool("Export default values."),
+                            ["useCurrentViewOnly"] = Bool("Use the current view only."),
+                            ["sliverSpaceTolerance"] = NumOrStr("Sliver space tolerance (length)."),
+                            ["analyticalGridCellSize"] = NumOrStr("Analytical grid cell size (length)."),
+                            ["useOutdoorAirPerPerson"] = Bool("Use outdoor air per person."),
+                            ["outdoorAirPerPerson"] = NumOrStr("Outdoor air per person (airflow)."),
+                            ["useOutdoorAirPerArea"] = Bool("Use outdoor air per area."),
+                            ["outdoorAirPerArea"] = NumOrStr("Outdoor air per area (airflow density)."),
+                            ["useAirChangesPerHour"] = Bool("Use air changes per hour."),
+                            ["airChangesPerHour"] = Num("Outdoor air changes per hour."),
+                            ["glazingPercent"] = NumOrStr("Target glazing percentage 0–95."),
+                            ["sillHeight"] = NumOrStr("Target sill height (length)."),
+                            ["isGlazingShaded"] = Bool("Glazing is shaded."),
+                            ["shadeDepth"] = NumOrStr("Shade depth (length)."),
+                            ["skylightPercent"] = NumOrStr("Target skylight percentage 0–95."),
+                            ["skylightWidth"] = NumOrStr("Skylight width and depth (length)."),
+                            ["dividePerimeter"] = Bool("Divide perimeter zones."),
+                            ["coreOffset"] = NumOrStr("Core offset (length)."),
+                        })),
+                    TypeOp("space_type", "Creates, edits or deletes a space type (the loads of the spaces that use it); assignSpaceIds gives spaces this type.", true),
+                    TypeOp("building_type", "Creates, edits or deletes a building type (the loads of spaces with no space type, and the building's hours).", false),
+                    Op("building_construction",
+                        "Creates, edits or deletes a construction set and (re)points spaces at one. action 'create' (name; duplicateFrom copies a set) and " +
+                        "'delete' need one existing space to reach the sets through; 'edit' (constructionSetId or name; default the building's set) needs none. " +
+                        "constructions picks per construction type one of the constructions offered (describe_load_settings sections ['constructions'] " +
+                        "includeOptions:true lists them), overrides sets whether the type overrides the building's. Returns {created?|before, after, assignedSpaceIds?} or {deleted}.",
+                        Schema(new JObject
+                        {
+                            ["action"] = StrEnum("What to do.", new[] { "create", "edit", "delete" }),
+                            ["constructionSetId"] = NumOrStr("edit / delete: the set (id or name)."),
+                            ["name"] = Str("create: the new set's name. Otherwise the set, by name."),
+                            ["duplicateFrom"] = NumOrStr("create: copy this set (id or name)."),
+                            ["constructions"] = Dict("Map of { constructionType: construction name or id }, e.g. {\"ExteriorWall\": \"Lightweight Construction - High Insulation\"}."),
+                            ["overrides"] = new JObject
+                            {
+                                ["type"] = "object", ["description"] = "Map of { constructionType: true|false }: whether the set overrides the building's construction of that type.",
+                                ["additionalProperties"] = new JObject { ["type"] = "boolean" },
+                            },
+                            ["assignSpaceIds"] = Arr("integer", "Spaces to give this construction set."),
+                        }, "action")),
+                    Op("analytical_system",
+                        "Creates, edits or deletes an analytical system (an air system or a water loop), which zone equipment can reference. " +
+                        "Returns {created?|before, after, warning?} or {deleted}.",
+                        Schema(new JObject
+                        {
+                            ["action"] = StrEnum("What to do.", new[] { "create", "edit", "delete" }),
+                            ["analyticalSystemId"] = NumOrStr("edit / delete: the system (id or name)."),
+                            ["name"] = Str("create: the new system's name. Otherwise the system, by name."),
+                            ["newName"] = Str("edit: rename."),
+                            ["domain"] = StrEnum("create: AirSystem or WaterLoop.", new[] { "AirSystem", "WaterLoop" }),
+                            ["fanType"] = StrEnumOf<Autodesk.Revit.DB.Mechanical.AirFanType>("Air system: fan type."),
+                            ["coolingCoilType"] = StrEnumOf<Autodesk.Revit.DB.Mechanical.AirCoolingCoilType>("Air system: cooling coil type."),
+                            ["heatingCoilType"] = StrEnumOf<Autodesk.Revit.DB.Mechanical.AirHeatingCoilType>("Air system: heating coil type."),
+                            ["preheatCoilType"] = StrEnumOf<Autodesk.Revit.DB.Mechanical.AirHeatingCoilType>("Air system: preheat coil type."),
+                            ["heatExchangerType"] = StrEnumOf<Autodesk.Revit.DB.Mechanical.AirHeatExchangerType>("Air system: heat exchanger type."),
+                            ["chilledWaterLoopId"] = Int("Air system: its chilled water loop (0 clears)."),
+                            ["heatingHotWaterLoopId"] = Int("Air system: its heating hot water loop (0 clears)."),
+                            ["preheatHotWaterLoopId"] = Int("Air system: its preheat hot water loop (0 clears)."),
+                            ["loopType"] = StrEnumOf<Autodesk.Revit.DB.Mechanical.WaterLoopType>("Water loop: loop type."),
+                            ["chillerType"] = StrEnumOf<Autodesk.Revit.DB.Mechanical.WaterChillerType>("Water loop: chiller type."),
+                            ["condenserWaterLoopId"] = Int("Water loop: its condenser water loop (0 clears)."),
+                        }, "action")),
+                    Op("zone_equipment",
+                        "Creates, edits or deletes zone equipment, and says which spaces it serves: assignSpaceIds moves spaces into it (the energy " +
+                        "model is rebuilt first when a space has no analytical space). Returns {created?|before, move?, after} or {deleted}.",
+                        Schema(new JObject
+                        {
+                            ["action"] = StrEnum("What to do.", new[] { "create", "edit", "delete" }),
+                            ["zoneEquipmentId"] = NumOrStr("edit / delete: the equipment (id or name)."),
+                            ["name"] = Str("create: the new equipment's name. Otherwise the equipment, by name."),
+                            ["newName"] = Str("edit: rename."),
+                            ["equipmentType"] = StrEnumOf<Autodesk.Revit.DB.Mechanical.ZoneEquipmentHvacType>("Equipment type (setting it resets the other fields)."),
+                            ["behavior"] = StrEnumOf<Autodesk.Revit.DB.Mechanical.ZoneEquipmentBehavior>("One per space, or grouping its spaces."),
+                            ["heatingCoilType"] = StrEnumOf<Autodesk.Revit.DB.Mechanical.AirHeatingCoilType>("Heating coil type."),
+                            ["coolingCoilType"] = StrEnumOf<Autodesk.Revit.DB.Mechanical.AirCoolingCoilType>("Cooling coil type."),
+                            ["airSystemId"] = Int("Its analytical air system (0 clears)."),
+                            ["hotWaterLoopId"] = Int("Its hot water loop (0 clears)."),
+                            ["chilledWaterLoopId"] = Int("Its chilled water loop (0 clears)."),
+                            ["condenserWaterLoopId"] = Int("Its condenser water loop (0 clears)."),
+                            ["vrfLoopId"] = Int("Its VRF loop (0 clears)."),
+                            ["assignSpaceIds"] = Arr("integer", "Spaces the equipment serves from now on."),
+                        }, "action"))),
+                Entry("list_zones",
+                    "HVAC zones other than the per-level default zone, ordered by name: id, name, level, space count and area, calculated loads " +
+                    "where Revit holds them, and the spaces' ids. includeDefault adds the per-level catch-all zone; zoneIds, levelId and nameFilter " +
+                    "narrow the view; detail 'complete' adds volumes, phase, service type, set points and each space's id, name and number.",
+                    true, false, Schema(new JObject
+                    {
+                        ["revitInstanceId"] = Int(PidDesc),
+                        ["includeDefault"] = Bool("Also list each level's default zone. Default false."),
+                        ["detail"] = StrEnum("'standard' (default) or 'complete'.", new[] { "standard", "complete" }, "standard"),
+                        ["levelId"] = Int("Only zones on this level."),
+                        ["nameFilter"] = Str("Only zones whose name contains this (case-insensitive)."),
+                        ["zoneIds"] = Arr("integer", "Only these zones (default zones included)."),
+                        ["maxResults"] = Int("Most zones to return (default 50)."),
+                        ["document"] = Str(DocDesc),
+                    })),
+                Entry("create_zone",
+                    "Groups the given spaces into one new HVAC zone (they leave the zone they were in). Level and phase follow the first space; " +
+                    "name names the zone. Returns the zone as list_zones detail 'complete' shows it. One undo entry.",
+                    false, false, Schema(new JObject
+                    {
+                        ["revitInstanceId"] = Int(PidDesc),
+                        ["spaceIds"] = Arr("integer", "The spaces of the zone (at least one)."),
+                        ["name"] = Str("The zone's name."),
+                        ["document"] = Str(DocDesc),
+                    }, "spaceIds")),
+                Entry("edit_zone",
+                    "Adds spaces to an HVAC zone, removes spaces from it (they go back to their level's default zone) and/or renames it, in one " +
+                    "transaction. Returns {before, after} as list_zones detail 'complete' shows the zone.",
+                    false, false, Schema(new JObject
+                    {
+                        ["revitInstanceId"] = Int(PidDesc),
+                        ["zoneId"] = Int("The zone (list_zones)."),
+                        ["addSpaceIds"] = Arr("integer", "Spaces to put in the zone."),
+                        ["removeSpaceIds"] = Arr("integer", "Spaces to take out of the zone."),
+                        ["name"] = Str("The zone's new name."),
+                        ["document"] = Str(DocDesc),
+                    }, "zoneId")),
+                Entry("run_load_analysis",
+                    "Runs one of Revit's load analyses and returns the report view's id; the results are on that view, read back by read_load_report. " +
+                    "engine 'systems' requests Systems Analysis (ViewSystemsAnalysisReport.RequestSystemsAnalysis), which runs in the background, so " +
+                    "the tool returns at once; engine 'loads' runs the Heating and Cooling Loads report (Revit 2027+). The energy model is rebuilt first " +
+                    "(rebuildEnergyModel, default true; always when there is none). A model that fails the readiness checks (no volumes computed, no " +
+                    "enclosed space) is refused unless ignoreChecks is true; the checks come back either way. Without outputFolder each Systems Analysis " +
+                    "run writes into its own temporary folder.",
+                    false, false, Schema(new JObject
+                    {
+                        ["revitInstanceId"] = Int(PidDesc),
+                        ["engine"] = StrEnum("'systems' (Systems Analysis) or 'loads' (the Heating and Cooling Loads report, Revit 2027+).", new[] { "systems", "loads" }),
+                        ["reportName"] = Str("The report view's name. Default 'Systems Analysis <date time>' / 'Loads Report <date time>'."),
+                        ["weatherFile"] = Str("systems: an EnergyPlus .epw weather file. Default: the project location's weather."),
+                        ["workflow"] = Str("systems: a workflow .osw file, or the name of one of Revit's Systems Analysis workflows (describe_load_settings sections ['systems_analysis'])."),
+                        ["outputFolder"] = Str("systems: where the run writes. Default: a new temporary folder."),
+                        ["reportStyle"] = StrEnumOf<Autodesk.Revit.DB.Analysis.SystemsAnalysisReportStyle>("systems: the report style."),
+                        ["ignoreChecks"] = Bool("Run even when the readiness checks fail. Default false."),
+                        ["rebuildEnergyModel"] = Bool("Rebuild the energy model first. Default true."),
+                        ["document"] = Str(DocDesc),
+                    }, "engine")),
+                Entry("read_load_report",
+                    "A cooling/heating analysis report's content: building-level peaks, each zone's (and with includeSpaces each space's) loads " +
+                    "(includeComponents adds the per-item components), the run's status (failed steps, EnergyPlus errors) and the generated report " +
+                    "as text (format 'text', default) or HTML, paged with offset / maxChars or searched with find. reportViewId picks the report " +
+                    "(default the newest); run_load_analysis makes one.",
+                    true, false, Schema(new JObject
+                    {
+                        ["revitInstanceId"] = Int(PidDesc),
+                        ["reportViewId"] = Int("The report view (run_load_analysis returns it). Default: the newest report."),
+                        ["format"] = StrEnum("'text' (default) strips the HTML to lines; 'html' is the document as Revit wrote it.", new[] { "text", "html" }, "text"),
+                        ["offset"] = Int("Where the content page starts (characters). Default 0."),
+                        ["maxChars"] = Int("Most characters of content to return (default 20000)."),
+                        ["find"] = Str("Return the lines around each match of this text instead of a page."),
+                        ["includeSpaces"] = Bool("Also list the spaces with their loads."),
+                        ["includeComponents"] = Bool("Add each load's components (people, lights, equipment…)."),
+                        ["nameFilter"] = Str("Only zones / spaces whose name contains this."),
+                        ["maxResults"] = Int("Most zones / spaces to return (default 20)."),
+                        ["document"] = Str(DocDesc),
+                    })),
 
                 // Dialogs and the ribbon
             };

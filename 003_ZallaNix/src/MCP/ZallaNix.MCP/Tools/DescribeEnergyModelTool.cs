@@ -64,7 +64,7 @@ internal static class DescribeEnergyModelTool
                 {
                     using var options = new EnergyAnalysisDetailModelOptions
                     {
-                        Tier = EnergyAnalysisDetailModelTier.FinalEnergyAnalysis,
+                        Tier = EnergyAnalysisDetailModelTier.Final,
                         EnergyModelType = type.Value,
                     };
                     if (simplifyCurtain != null) options.SimplifyCurtainSystems = simplifyCurtain.Value;

@@ -38,7 +38,7 @@ namespace ZallaNix.MCP.Tools
             if (action == "delete" && pick == null) throw new McpException(McpErrorCodes.InvalidParams, "delete needs constructionSetId or name (a space construction set; the building's cannot be deleted).");
             if (action == "edit" && cons == null && ovs == null && assign.Count == 0) throw new McpException(McpErrorCodes.InvalidParams, "Nothing to change: pass constructions, overrides and/or assignSpaceIds.");
 
-            return RevitDispatcher.RunAsync(uiapp =>
+            return RevitDispatcher.RunAsync<JToken>(uiapp =>
             {
                 Document doc = DocumentTarget.Resolve(uiapp, args).Document;
                 MEPBuildingConstruction building = LoadShared.BuildingConstruction(doc);

@@ -9,7 +9,7 @@ namespace ZallaNix.MCP.Tools
     /// The order the tools list things in: by name, numbers inside names compared as numbers
     /// ("Level 2" before "Level 10"), case-insensitively, invariant of the machine's culture.
     /// </summary>
-    internal static class McpSort
+    internal static partial class McpSort
     {
         /// <summary>A name comparer; dispose it when the sort is done.</summary>
         public static NameComparer New() => new NameComparer();

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Analysis;
-using ZallaNix.Mcp;
 using ZallaNix.Utilities.Extensions;
 using Newtonsoft.Json.Linq;
 
@@ -43,7 +42,7 @@ namespace ZallaNix.MCP.Tools
             var style = args.Value<string>("reportStyle")?.Trim();
             var force = args.Value<bool?>("ignoreChecks") == true;
 
-            return RevitDispatcher.RunAsync(uiapp =>
+            return RevitDispatcher.RunAsync<JToken>(uiapp =>
             {
                 Document doc = DocumentTarget.Resolve(uiapp, args).Document;
 

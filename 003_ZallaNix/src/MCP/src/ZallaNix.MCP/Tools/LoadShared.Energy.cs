@@ -331,7 +331,7 @@ namespace ZallaNix.MCP.Tools
 
         #region Mechanical zone equipment
 
-        public static JObject ZoneEquipmentJson(Document doc, ZoneEquipment z, IEnumerable<Autodesk.Revit.DB.Mechanical.Space> spaces)
+        public static JObject ZoneEquipmentJson(Document doc, ZoneEquipment z, IEnumerable<Autodesk.Revit.DB.Mechanical.Space> spaces = null)
         {
             var o = new JObject { ["zoneEquipmentId"] = z.Id.GetIdValue(), ["name"] = z.Name };
             try
@@ -413,7 +413,7 @@ namespace ZallaNix.MCP.Tools
             var o = new JObject { ["analyticalSystemId"] = a.Id.GetIdValue(), ["name"] = a.Name, ["domain"] = a.AnalyticalSystemDomain.ToString() };
             try
             {
-                if (a.AnalyticalSystemDomain == Autodesk.Revit.DB.Mechanical.AnalyticalSystemDomain.Air)
+                if (a.AnalyticalSystemDomain == Autodesk.Revit.DB.Mechanical.AnalyticalSystemDomain.AirSystem)
                     using (AirSystemData d = a.GetAirSystemData())
                     {
                         o["fanType"] = d.AirFanType.ToString();
@@ -428,7 +428,7 @@ namespace ZallaNix.MCP.Tools
                         var phhw = IdName(doc, d.PreheatHotWaterLoopId);
                         if (phhw != null) o["preheatHotWaterLoop"] = phhw;
                     }
-                else if (a.AnalyticalSystemDomain == Autodesk.Revit.DB.Mechanical.AnalyticalSystemDomain.Piping)
+                else if (a.AnalyticalSystemDomain == Autodesk.Revit.DB.Mechanical.AnalyticalSystemDomain.WaterLoop)
                     using (WaterLoopData d = a.GetWaterLoopData())
                     {
                         o["loopType"] = d.WaterLoopType.ToString();

@@ -5,11 +5,15 @@ using Autodesk.Revit.UI;
 using ZallaNix.Utilities.Extensions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 
 namespace ZallaNix.MCP.Tools;
 

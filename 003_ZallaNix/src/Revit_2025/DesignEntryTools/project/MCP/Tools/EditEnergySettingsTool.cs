@@ -25,7 +25,7 @@ namespace ZallaNix.MCP.Tools
                     "Nothing to change: pass at least one Energy Settings field ("
                     + string.Join(", ", LoadShared.EnergyFields.Select(f => f.Key)) + ").");
 
-            return RevitDispatcher.RunAsync(uiapp =>
+            return RevitDispatcher.RunAsync<JToken>(uiapp =>
             {
                 var doc = DocumentTarget.Resolve(uiapp, args).Document;
                 var es = LoadShared.Energy(doc);
