@@ -43,6 +43,7 @@ namespace Autodesk.Revit.DB
     public static partial class UnitUtils
     {
         // Display value = internal value * factor. Longer symbols come first, so "kW" is read before "W".
+#pragma warning disable CA2255 // the stand-in's unit table is complete before any caller reads it
         [ModuleInitializer]
         internal static void AddHvacUnits()
         {
@@ -64,6 +65,7 @@ namespace Autodesk.Revit.DB
             Table[UnitTypeId.CubicMetersPerHour] = (0.028316846592 * 3600, 0, "m³/h");
             Table[UnitTypeId.CubicMetersPerSecond] = (0.028316846592, 0, "m³/s");
         }
+#pragma warning restore CA2255
     }
 
     public partial class Units

@@ -141,7 +141,7 @@ namespace Autodesk.Revit.DB.Analysis
 
     internal static class SystemsAnalysisReportWriter
     {
-        static string N(double v, int digits = 2) => Math.Round(v, digits).ToString("0.##", CultureInfo.InvariantCulture);
+        static string N(double v, int digits = 2) => Math.Round(v, digits).ToString("0." + new string('#', digits), CultureInfo.InvariantCulture);
         static string H(string s) => WebUtility.HtmlEncode(s ?? "");
         static double C(double kelvin) => kelvin - 273.15;
 
@@ -180,7 +180,7 @@ namespace Autodesk.Revit.DB.Analysis
                 JsonObject Item(double s, double l) => new() { ["sensible"] = Math.Round(s, 3), ["latent"] = Math.Round(l, 3), ["total"] = Math.Round(s + l, 3) };
                 var cooling = new JsonObject
                 {
-                    ["peak_condition"] = new JsonObject { ["zone_dry_bulb_temperature"] = Math.Round(C(cool), 3), ["outside_air_flow"] = Math.Round(oa, 6) },
+                    ["peak_condition"] = new JsonObject { ["zone_dry_bulb_temperature"] = Math.Round(C(cool), 6), ["outside_air_flow"] = Math.Round(oa, 6) },
                     ["estimated_peak_load_component_table"] = new JsonObject
                     {
                         ["people"] = Item(sens, lat), ["lights"] = Item(light, 0), ["equipment"] = Item(equip, 0),
@@ -193,7 +193,7 @@ namespace Autodesk.Revit.DB.Analysis
                 };
                 var heating = new JsonObject
                 {
-                    ["peak_condition"] = new JsonObject { ["zone_dry_bulb_temperature"] = Math.Round(C(heat), 3), ["outside_air_flow"] = Math.Round(oa, 6) },
+                    ["peak_condition"] = new JsonObject { ["zone_dry_bulb_temperature"] = Math.Round(C(heat), 6), ["outside_air_flow"] = Math.Round(oa, 6) },
                 };
                 summaries[name] = new JsonObject { ["cooling"] = cooling, ["heating"] = heating };
 
