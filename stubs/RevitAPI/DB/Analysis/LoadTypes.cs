@@ -83,6 +83,7 @@ namespace Autodesk.Revit.DB.Analysis
 
         internal override void AddBuiltInParameters()
         {
+            base.AddBuiltInParameters();
             AddParameter(Parameter.BuiltIn(this, OccupancySchedule, "Occupancy Schedule", StorageType.ElementId, () => _occupancy, v => _occupancy = (ElementId)v));
             AddParameter(Parameter.BuiltIn(this, LightingSchedule, "Lighting Schedule", StorageType.ElementId, () => _lighting, v => _lighting = (ElementId)v));
             AddParameter(Parameter.BuiltIn(this, PowerSchedule, "Power Schedule", StorageType.ElementId, () => _power, v => _power = (ElementId)v));

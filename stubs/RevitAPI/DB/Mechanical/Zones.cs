@@ -81,6 +81,7 @@ namespace Autodesk.Revit.DB.Mechanical
 
         internal override void AddBuiltInParameters()
         {
+            base.AddBuiltInParameters();
             AddParameter(Parameter.BuiltIn(this, BuiltInParameter.ROOM_NAME, "Name", StorageType.String, () => Name, v => InitName((string)v)));
             AddParameter(Parameter.BuiltIn(this, BuiltInParameter.ROOM_NUMBER, "Number", StorageType.String, () => Number, v => InitNumber((string)v)));
             AddParameter(Parameter.BuiltIn(this, BuiltInParameter.ROOM_AREA, "Area", StorageType.Double, () => Area, null, SpecTypeId.Area));
