@@ -203,7 +203,7 @@ namespace Autodesk.Revit.DB.Analysis
                     .Append("</td><td>").Append(N(sens + lat + light + equip)).Append("</td><td>").Append(N(oa, 4)).Append("</td></tr>\n");
                 foreach (var r in g)
                     spaceTable.Append("<tr><td>").Append(H((r.Space.Number + " " + r.Space.Name).Trim())).Append("</td><td>").Append(H(name))
-                        .Append("</td><td>").Append(H(r.Type?.Name ?? "")).Append("</td><td>").Append(N(r.AreaM2)).Append("</td><td>").Append(N(r.VolumeM3))
+                        .Append("</td><td>").Append(H(r.Type is HVACLoadBuildingType ? r.Type.Name + " (building type)" : r.Type?.Name ?? "")).Append("</td><td>").Append(N(r.AreaM2)).Append("</td><td>").Append(N(r.VolumeM3))
                         .Append("</td><td>").Append(N(r.People)).Append("</td><td>").Append(N(r.SensibleW)).Append("</td><td>").Append(N(r.LatentW))
                         .Append("</td><td>").Append(N(r.LightingW)).Append("</td><td>").Append(N(r.EquipmentW)).Append("</td><td>").Append(N(r.OutdoorAirM3s, 4))
                         .Append("</td></tr>\n");
