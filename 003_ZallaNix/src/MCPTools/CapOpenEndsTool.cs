@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Plumbing;
 using ZallaNix.MCP.Tools;
 using ZallaNix.Utilities.Extensions;
 using Newtonsoft.Json;

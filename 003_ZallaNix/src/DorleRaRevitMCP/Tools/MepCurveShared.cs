@@ -157,7 +157,7 @@ namespace ZallaNix.MCP.Tools
         }
 
         /// <summary>A length as text in the document's display unit.</summary>
-        public static string LenText(double ft) => ZallaNix.MCP.McpUnits.LenText(ft);
+        public static string LenText(double ft) => ZallaNix.MCP.Tools.McpUnits.LenText(ft);
 
         /// <summary>Adds a length to <paramref name="o"/> as the structured size object of the given
         /// size spec (pipe size when none is given).</summary>

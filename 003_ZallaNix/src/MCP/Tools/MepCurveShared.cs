@@ -6,7 +6,6 @@ using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.UI;
-using ZallaNix.MCP.Mutations;
 using ZallaNix.Utilities.Extensions;
 using Newtonsoft.Json.Linq;
 

@@ -1,3 +1,4 @@
+using System;
 using Autodesk.Revit.DB;
 using ZallaNix.Utilities.Extensions;
 using Newtonsoft.Json;
@@ -15,6 +16,7 @@ internal sealed class MepCurveKind
     public string Key;
     /// <summary>The report key: <see cref="Key"/> when set, otherwise the noun.</summary>
     public string Id => Key ?? Noun;
+    public string Plural => Noun + "s";
     public string IdCap => char.ToUpperInvariant(Id[0]) + Id[1..];
     public string ListTool;
     public string ConnectTool;

@@ -44,7 +44,7 @@ internal static class FlexShared
         if (fixedPoints < 2)
             throw new McpException(McpErrorCodes.InvalidParams, "A " + spec.Noun + " needs at least 2 points in total (points, plus the start/end element's connector when given).");
 
-        return RevitDispatcher.RunAsync(uiapp =>
+        return RevitDispatcher.RunAsync<JToken>(uiapp =>
         {
             var doc = DocumentTarget.Resolve(uiapp, args).Document;
 

@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 
 namespace ZallaNix.MCP
 {
-    internal sealed class McpException : Exception
+    internal sealed partial class McpException : Exception
     {
         public int Code { get; }
         public JToken ErrorData { get; }

@@ -120,7 +120,7 @@ namespace ZallaNix.MCP.Tools
         {
             if (args is null) throw new McpException(-32602, "request is required.");
             List<long> ids = ArgParse.RequireElementIds(args, "elementIds");
-            return RevitDispatcher.RunAsync(uiapp =>
+            return RevitDispatcher.RunAsync<JToken>(uiapp =>
             {
                 Document doc = DocumentTarget.Resolve(uiapp, args).Document;
                 List<Element> elements = ids.Distinct()

@@ -53,7 +53,7 @@ namespace ZallaNix.MCP.Tools
             if (pointCount < 2) throw new McpException(McpErrorCodes.InvalidParams,
                 "A run needs at least 2 points in total (points, plus the start/end element's connector when given).");
 
-            return RevitDispatcher.RunAsync(uiapp =>
+            return RevitDispatcher.RunAsync<JToken>(uiapp =>
             {
                 var doc    = DocumentTarget.Resolve(uiapp, args).Document;
                 var kind   = DuctShared.Kind;

@@ -4,7 +4,6 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.UI;
-using ZallaNix.MCP.Geometry;
 using ZallaNix.Utilities.Extensions;
 using Newtonsoft.Json.Linq;
 
