@@ -30,6 +30,7 @@ internal static class CapOpenEndsTool
         return RevitDispatcher.RunAsync(uiapp =>
         {
             var doc = DocumentTarget.Resolve(uiapp, args).Document;
+            return (JToken)McpWriteScope.Write(uiapp, doc, "Cap open ends", () => {
             var targets = MepDiscovery.FromElementsAndSystems(doc, ids, systemIds);
             var capCats = new HashSet<long>(new[] { BuiltInCategory.OST_PipeCurves, BuiltInCategory.OST_PipeFitting,
                 BuiltInCategory.OST_PipeAccessory, BuiltInCategory.OST_DuctCurves, BuiltInCategory.OST_DuctFitting,
@@ -122,7 +123,8 @@ internal static class CapOpenEndsTool
                 }
             }
 
-            return (JToken)new JObject { ["targetCount"] = targets.Count, ["cappedCount"] = capped.Count, ["caps"] = capped, ["skipped"] = skipped };
+            return new JObject { ["targetCount"] = targets.Count, ["cappedCount"] = capped.Count, ["caps"] = capped, ["skipped"] = skipped };
+            });
         });
     }
 }

@@ -17,6 +17,18 @@ namespace ZallaNix.MCP
             ["list_levels"] = ListLevelsTool.ExecuteAsync,
 
             // MEP runs
+            ["insert_pipes"] = InsertPipesTool.ExecuteAsync,
+            ["insert_ducts"] = InsertDuctsTool.ExecuteAsync,
+            ["convert_pipe_placeholders"] = ConvertPipePlaceholdersTool.ExecuteAsync,
+            ["convert_duct_placeholders"] = ConvertDuctPlaceholdersTool.ExecuteAsync,
+            ["insert_flex_pipe"] = InsertFlexPipeTool.ExecuteAsync,
+            ["insert_flex_duct"] = InsertFlexDuctTool.ExecuteAsync,
+            ["insert_inline_accessory"] = InsertInlineAccessoryTool.ExecuteAsync,
+            ["insert_air_terminal_on_duct"] = InsertAirTerminalOnDuctTool.ExecuteAsync,
+            ["connect_runs"] = ConnectRunsTool.ExecuteAsync,
+            ["resize_fittings"] = ResizeFittingsTool.ExecuteAsync,
+            ["split_run"] = SplitRunTool.ExecuteAsync,
+            ["cap_open_ends"] = args => CapOpenEndsTool.ExecuteAsync(args),
 
             // MEP systems, types and settings
 

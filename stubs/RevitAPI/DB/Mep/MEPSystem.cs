@@ -141,7 +141,15 @@ namespace Autodesk.Revit.DB
 
             var network = Network(curve, domain);
             var systems = doc.Elements.Values.OfType<MEPSystem>().Where(s => s.DomainInternal == domain && s.GetTypeId() == type.Id).ToList();
-            var system = systems.FirstOrDefault(s => network.Any(e => s.MemberIds.Contains(e.Id)));
+            var touched = systems.Where(s => network.Any(e => s.MemberIds.Contains(e.Id))).ToList();
+            var system = touched.FirstOrDefault();
+            // Systems of the type the network now joins become one: the first takes the others' members.
+            foreach (var other in touched.Skip(1))
+            {
+                foreach (var id in other.MemberIds.ToList())
+                    if (doc.GetElement(id) is Element member) { other.RemoveMember(member); system.AddMember(member); }
+                doc.Delete(other.Id);
+            }
             if (system == null)
             {
                 system = domain == Domain.DomainPiping ? new Autodesk.Revit.DB.Plumbing.PipingSystem() : new Autodesk.Revit.DB.Mechanical.MechanicalSystem();
