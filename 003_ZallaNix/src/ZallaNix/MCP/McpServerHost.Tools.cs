@@ -19,6 +19,7 @@ namespace ZallaNix.MCP
             // MEP runs
             ["insert_pipes"] = InsertPipesTool.ExecuteAsync,
             ["insert_ducts"] = InsertDuctsTool.ExecuteAsync,
+            ["set_ducts"] = SetDuctsTool.ExecuteAsync,
             ["convert_pipe_placeholders"] = ConvertPipePlaceholdersTool.ExecuteAsync,
             ["convert_duct_placeholders"] = ConvertDuctPlaceholdersTool.ExecuteAsync,
             ["insert_flex_pipe"] = InsertFlexPipeTool.ExecuteAsync,

@@ -44,6 +44,10 @@ namespace ZallaNix.MCP
                     "Draws a duct run along points, one duct per span, with an elbow where it turns (from the duct type's routing preferences), sized by diameter (round) or width/height. " +
                     "It can start and end at an element's connector, continue a duct or tee into one. Returns the ducts, the fittings and the joins.",
                     false, false, InsertDuctsSchema()),
+                Entry("set_ducts",
+                    "Changes existing ducts in one undo step: re-types (ductTypeId, systemTypeId), resizes (diameter, or width/height) keeping the fittings at their joined ends, " +
+                    "and raises or lowers them (offsetFromLevel). A size that does not fit the type's shape is refused before anything changes. " + MepSetReturns("duct", false),
+                    false, false, SetDuctsSchema()),
                 Entry("convert_pipe_placeholders",
                     "Turns pipe placeholders into real pipes (pipeIds, or all=true), with the fittings the pipe type's routing preferences give at each joint.",
                     false, false, ConvertPlaceholdersSchema("pipeIds", "pipe")),

@@ -166,5 +166,20 @@ namespace ZallaNix.MCP
             ["systemIds"] = Arr("integer", "MEP systems: every member's open ends get caps."),
             ["capTypeId"] = Int("A duct cap family type to use instead of the duct type's routing preferences."),
         }));
+
+        private static JObject SetDuctsSchema()
+        {
+            var p = Props();
+            p["ductIds"] = Arr("integer", "The ducts to change.");
+            AddMepSize(p, "diameter", "A new size for round ducts; the fittings at their joined ends are placed again to match.");
+            AddMepSize(p, "width", "A new width for rectangular or oval ducts.");
+            AddMepSize(p, "height", "A new height for rectangular or oval ducts.");
+            AddNamedLength(p, "offsetFromLevel", "Raises or lowers each duct so its middle is this far above its level (or offsetLevelId).");
+            p["offsetLevelId"] = Int("The level offsetFromLevel is measured from; default each duct's own reference level.");
+            p["ductTypeId"] = Int("A new duct type (list_duct_types).");
+            p["systemTypeId"] = Int("A new mechanical system type; Revit keeps it on the system, so every duct of it takes it (reported in alsoRetyped).");
+            p["response"] = MepSetResponseArg("duct");
+            return Schema(WithDocument(p), "ductIds");
+        }
     }
 }

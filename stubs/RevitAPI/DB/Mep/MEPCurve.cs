@@ -156,11 +156,21 @@ namespace Autodesk.Revit.DB
         {
             if (!(Document.GetElement(id) is MEPSystemType t) || !kind.IsInstanceOfType(t))
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The id is not a system type of this kind of run.");
-            var old = SystemTypeIdInternal;
-            Document.Changed(this, () => SystemTypeIdInternal = old);
-            SystemTypeIdInternal = id;
-            // The run leaves a system of another type; the next regeneration places it again.
-            MEPSystem.Leave(this);
+            // Revit keeps the type on the system: every run of the system this one is in takes it.
+            var system = MEPSystem;
+            var runs = new List<MEPCurve> { this };
+            if (system != null && system.GetTypeId() != id)
+            {
+                system.ChangeTypeId(id);
+                runs.AddRange(system.Elements.List.OfType<MEPCurve>().Where(m => m.Id != Id && m.DomainInternal == DomainInternal));
+            }
+            foreach (var m in runs)
+            {
+                var run = m;
+                var old = run.SystemTypeIdInternal;
+                Document.Changed(run, () => run.SystemTypeIdInternal = old);
+                run.SystemTypeIdInternal = id;
+            }
         }
 
         // The middle elevation of the run above its reference level.

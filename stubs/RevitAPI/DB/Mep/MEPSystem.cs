@@ -122,13 +122,6 @@ namespace Autodesk.Revit.DB
             return doc.Elements.Values.OfType<MEPSystem>().FirstOrDefault(s => s.DomainInternal == domain && s.MemberIds.Contains(e.Id));
         }
 
-        // The run leaves the systems of its domain whose type is not its own.
-        internal static void Leave(MEPCurve curve)
-        {
-            foreach (var s in curve.Document.Elements.Values.OfType<MEPSystem>().Where(s => s.DomainInternal == curve.DomainInternal && s.MemberIds.Contains(curve.Id)).ToList())
-                if (s.GetTypeId() != curve.SystemTypeIdInternal) s.RemoveMember(curve);
-        }
-
         // A run drawn in a system type joins the system of that type its network belongs to, or a new one; the
         // elements joined to it come along.
         internal static void Place(MEPCurve curve)

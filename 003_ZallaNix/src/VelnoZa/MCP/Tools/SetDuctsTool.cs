@@ -35,7 +35,7 @@ namespace ZallaNix.MCP.Tools
                     "Nothing to set: pass at least one of a size (diameter, or width/height), " +
                     "offsetFromLevel (or offsetFromLevelFeet/Meters), ductTypeId, systemTypeId.");
 
-            return RevitDispatcher.RunAsync(uiapp =>
+            return RevitDispatcher.RunAsync<JToken>(uiapp =>
             {
                 var doc  = DocumentTarget.Resolve(uiapp, args).Document;
                 var kind = DuctShared.Kind;

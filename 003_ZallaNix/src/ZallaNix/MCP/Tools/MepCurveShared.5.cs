@@ -246,41 +246,53 @@ namespace ZallaNix.MCP.Tools
             public JToken Read(JObject record) => record?.SelectToken(Path) ?? NotApplicable;
         }
 
-        /// <summary>The result of a set_* call: per run, the asked fields as they are now (compact) or
-        /// the whole record before and after (full), the runs where nothing changed, and the fittings
-        /// placed again.</summary>
+        /// <summary>The result of a set_* call. Compact: the counts, which runs changed (their record
+        /// differs in anything after the write, a length moved by a re-made fitting included) and which
+        /// already had the values, the values each asked field now has grouped with counts (20 a
+        /// field, the rest counted in resultingOmitted), the notes, and how many fittings were placed
+        /// again. Full: every run's record before and after, and the re-made fittings.</summary>
         public static JObject SetResult(MepCurveKind k, int count, List<SetRow> rows, JArray fittings, bool compact, List<SetField> fields)
         {
-            var items = new JArray();
-            var unchanged = new JArray();
-            foreach (var row in rows)
-            {
-                bool changed = false;
-                var item = new JObject { ["elementId"] = row.Id };
-                foreach (var f in fields)
-                {
-                    JToken before = f.Read(row.Before), after = f.Read(row.After);
-                    if (!JToken.DeepEquals(before, after)) changed = true;
-                    if (compact) item[f.Path] = after?.DeepClone() ?? JValue.CreateNull();
-                }
-                if (!compact)
-                {
-                    item["before"] = row.Before;
-                    item["after"] = row.After;
-                }
-                if (row.Notes != null && row.Notes.Count > 0) item["notes"] = row.Notes;
-                if (!changed && fields.Count > 0) unchanged.Add(row.Id);
-                items.Add(item);
-            }
+            string cap = k.IdCap;
             var result = new JObject
             {
-                [k.Id + "Count"] = count,
-                ["changedCount"] = count - unchanged.Count,
-                [k.Id + "s"] = items,
-                ["fields"] = new JArray(fields.Select(f => (object)f.Path).ToArray()),
+                ["requestedCount"] = count,
+                ["updatedCount"] = rows.Count,
+                ["response"] = compact ? "compact" : "full",
             };
-            if (unchanged.Count > 0) result["unchanged"] = unchanged;
-            if (fittings != null && fittings.Count > 0) result["refittedFittings"] = fittings;
+            if (!compact)
+            {
+                result[k.Id + "s"] = new JArray(rows.Select(r =>
+                {
+                    var o = new JObject { [k.Id + "Id"] = r.Id, ["before"] = r.Before, ["after"] = r.After };
+                    if (r.Notes != null && r.Notes.Count > 0) o["notes"] = r.Notes;
+                    return (object)o;
+                }).ToArray());
+                result["refittedFittings"] = fittings ?? new JArray();
+                return result;
+            }
+            var changed = rows.Where(r => !JToken.DeepEquals(r.Before, r.After)).Select(r => r.Id).ToList();
+            var unchanged = rows.Where(r => JToken.DeepEquals(r.Before, r.After)).Select(r => r.Id).ToList();
+            result["changedCount"] = changed.Count;
+            result["changed" + cap + "Ids"] = McpJson.Ids(changed);
+            result["unchanged" + cap + "Ids"] = McpJson.Ids(unchanged);
+            var resulting = new JObject();
+            var omitted = new JObject();
+            foreach (var f in fields)
+            {
+                var groups = rows.Select(r => f.Read(r.After) ?? JValue.CreateNull())
+                    .GroupBy(v => v.ToString(Newtonsoft.Json.Formatting.None))
+                    .Select(g => new JObject { ["value"] = g.First().DeepClone(), ["count"] = g.Count() })
+                    .OrderByDescending(o => o.Value<int>("count")).ToList();
+                resulting[f.Path] = new JArray(groups.Take(20).ToArray());
+                if (groups.Count > 20) omitted[f.Path] = groups.Skip(20).Sum(o => o.Value<int>("count"));
+            }
+            if (resulting.Count > 0) result["resulting"] = resulting;
+            if (omitted.Count > 0) result["resultingOmitted"] = omitted;
+            var notes = new JArray(rows.Where(r => r.Notes != null && r.Notes.Count > 0)
+                .Select(r => (object)new JObject { [k.Id + "Id"] = r.Id, ["notes"] = r.Notes }).ToArray());
+            if (notes.Count > 0) result["notes"] = notes;
+            result["refittedFittingCount"] = fittings?.Count ?? 0;
             return result;
         }
 
