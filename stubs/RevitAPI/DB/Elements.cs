@@ -154,7 +154,7 @@ namespace Autodesk.Revit.DB
         public static ViewPlan Create(Document document, ElementId viewFamilyTypeId, ElementId levelId)
         {
             var level = document.GetElement(levelId) as Level ?? throw new Autodesk.Revit.Exceptions.ArgumentException("levelId is not a level.");
-            var view = new ViewPlan { GenLevel = level, ViewTypeInternal = ViewType.FloorPlan };
+            var view = new ViewPlan { GenLevel = level, ViewTypeInternal = PlanTypeOf(document, viewFamilyTypeId) };
             view.InitTypeId(viewFamilyTypeId);
             document.Add(view);
             string name = level.Name; int n = 1;

@@ -22,6 +22,7 @@ namespace Autodesk.Revit.DB
         // The box around the element's location; null for an element with no place in the model.
         public BoundingBoxXYZ get_BoundingBox(View view)
         {
+            if (OwnBox(view) is BoundingBoxXYZ own) return own;
             switch (Location)
             {
                 case LocationPoint lp:

@@ -20,7 +20,7 @@ namespace ZallaNix.MCP.Tools
                 throw new McpException(-32602, "name is required.");
             bool assign = args.Value<bool?>("assign") ?? false;
 
-            return RevitDispatcher.RunAsync(uiapp =>
+            return RevitDispatcher.RunAsync<JToken>(uiapp =>
             {
                 UIDocument uidoc = DocumentTarget.Resolve(uiapp, args);
                 Document doc = uidoc.Document;

@@ -5,9 +5,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.UI;
 using ZallaNix.Utilities.Extensions;
-using ZallaNix.Utilities.MCP;
-using ZallaNix.Utilities.MCP.McpConnection;
-using ZallaNix.Utilities.MCP.McpLog;
 using Newtonsoft.Json.Linq;
 
 // edit_viewports - the one way to change what is already on a sheet: where a
@@ -32,7 +29,7 @@ namespace ZallaNix.MCP.Tools
             if (items.Count > 200)
                 throw new McpException(-32602, "edits: at most 200 per call.");
 
-            return RevitDispatcher.RunAsync(uiapp =>
+            return RevitDispatcher.RunAsync<JToken>(uiapp =>
             {
                 var target = DocumentTarget.Resolve(uiapp, args);
                 var doc = target.Document;

@@ -6,9 +6,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.UI;
 using ZallaNix.Utilities.Extensions;
-using ZallaNix.Utilities.MCP;
-using ZallaNix.Utilities.MCP.McpConnection;
-using ZallaNix.Utilities.MCP.McpLog;
 using Newtonsoft.Json.Linq;
 
 namespace ZallaNix.MCP.Tools
@@ -20,7 +17,7 @@ namespace ZallaNix.MCP.Tools
             bool includeSheets = (bool?)args?["includeSheets"] ?? true;
             bool includeClouds = (bool?)args?["includeClouds"] ?? false;
 
-            return RevitDispatcher.RunAsync(uiapp =>
+            return RevitDispatcher.RunAsync<JToken>(uiapp =>
             {
                 var target = DocumentTarget.Resolve(uiapp, args);
                 var doc = target.Document;

@@ -23,6 +23,12 @@ namespace ZallaNix.MCP
             // Pipe sizing
 
             // Views, sheets, schedules and annotation
+            ["edit_views"] = Ops("edit_views", ("edit", EditViewTool.ExecuteAsync), ("duplicate", DuplicateViewTool.ExecuteAsync),
+                ("create", CreateViewTool.ExecuteAsync), ("create_template", CreateViewTemplateTool.ExecuteAsync)),
+            ["describe_view"] = DescribeViewTool.ExecuteAsync,
+            ["list_revisions"] = ListRevisionsTool.ExecuteAsync,
+            ["edit_sheets"] = Ops("edit_sheets", ("place", PlaceOnSheetTool.ExecuteAsync), ("viewports", EditViewportsTool.ExecuteAsync)),
+            ["export_sheets"] = args => ExportSheetsTool.ExecuteAsync(args),
 
             // Elements, parameters, families and model geometry
 

@@ -47,7 +47,7 @@ internal static partial class ToolManifest
     private static readonly HashSet<string> _writesOutsideModel = new(System.StringComparer.Ordinal)
     {
         // Exports, or UI a person is watching, not an edit.
-        "save_sheets_as_files", "get_view_image", "open_project", "revit_ui", "capture_dialog", "dialog_layout", "capture_ribbon",
+        "export_sheets", "get_view_image", "open_project", "revit_ui", "capture_dialog", "dialog_layout", "capture_ribbon",
     };
 
     private static readonly Lazy<Dictionary<string, double>> _timeoutByName = new(() =>

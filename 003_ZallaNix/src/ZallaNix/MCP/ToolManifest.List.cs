@@ -41,6 +41,69 @@ namespace ZallaNix.MCP
                 // Pipe sizing
 
                 // Views, sheets, schedules and annotation
+                OpEntry("edit_views",
+                    "Views: op create makes floor, ceiling and structural plans, sections, elevations, callouts and 3D views; " +
+                    "op duplicate duplicates each of viewIds (duplicate, withDetailing or asDependent) and optionally names each copy; " +
+                    "op edit changes the controls of EXISTING views (crop region, scope box, view range, section box, 3D orientation " +
+                    "and lock, name, view template, phase, phase filter, scale, detail level, display style, discipline, underlay), " +
+                    "a setting Revit refuses being reported per view; op create_template (named after CreateViewTemplateTool, as its " +
+                    "neighbours are) makes a view template from a view and optionally assigns it.",
+                    false, false,
+                    new JObject { ["document"] = Str(DocDesc) },
+                    Op("edit", "Change settings of existing views; at least one setting.", EditViewSchema()),
+                    Op("duplicate", "Duplicate views.", DuplicateViewSchema()),
+                    Op("create", "Create views of one kind.", CreateViewSchema()),
+                    Op("create_template", "Make a view template from a view.", CreateViewTemplateSchema())),
+                Entry("describe_view",
+                    "The read tool for a view: what it IS. Identity and type, template, detail level and display style, " +
+                    "discipline and phase, crop, scope box, view range, 3D orientation and section box, where it is placed, its " +
+                    "primary and dependent views, and with includeGraphics its hidden categories and filters. Without viewIds, the active view.",
+                    true, false, Schema(new JObject
+                    {
+                        ["revitInstanceId"] = Int(PidDesc),
+                        ["viewIds"] = Arr("integer", "The views, at most 50; default the active view."),
+                        ["includeGraphics"] = Bool("Also list hidden categories and view filters."),
+                        ["document"] = Str(DocDesc),
+                    })),
+                Entry("list_revisions",
+                    "The project's revisions in sequence order, each with its number, date, description and issue state, the sheets " +
+                    "it shows on (includeSheets, default true) and its revision clouds (includeClouds).",
+                    true, false, Schema(new JObject
+                    {
+                        ["revitInstanceId"] = Int(PidDesc),
+                        ["includeSheets"] = Bool("List the sheet numbers each revision shows on (default true)."),
+                        ["includeClouds"] = Bool("List each revision's clouds with their views and sheets (default false)."),
+                        ["document"] = Str(DocDesc),
+                    })),
+                OpEntry("edit_sheets",
+                    "Sheets: op place puts views, schedules and panel schedules on a sheet in one call (each item checked first, " +
+                    "nothing placed if one fails; items without a center laid out first-fit clear of what is on the sheet); " +
+                    "op viewports changes what is already on a sheet: re-center or nudge, viewport type, detail number, rotation, " +
+                    "label, another sheet, or remove.",
+                    false, false,
+                    new JObject { ["document"] = Str(DocDesc) },
+                    Op("place", "Place views and schedules on a sheet.", PlaceOnSheetSchema()),
+                    Op("viewports", "Edit viewports and schedules on sheets.", EditViewportsSchema())),
+                Entry("export_sheets",
+                    "Exports sheets and/or views, given by ElementId, to PDF or DWG. PDF writes one file per view, or with " +
+                    "combine:true a single file named fileName (default the document title) holding all of them in the order passed. " +
+                    "DWG writes one file per view with merged views, using the named export setup when dwgSetupName is given. folder " +
+                    "defaults to Documents\\Revit Exports\\<document title> and is created first. A view whose export fails, or whose " +
+                    "file exists while overwrite is false, is reported in failures; files lists what this call wrote.",
+                    false, false, Schema(new JObject
+                    {
+                        ["revitInstanceId"] = Int(PidDesc),
+                        ["sheetIds"] = Arr("integer", "The sheets, in output order."),
+                        ["viewIds"] = Arr("integer", "Views to export as well, after the sheets."),
+                        ["format"] = StrEnum("File format.", new[] { "pdf", "dwg" }, "pdf"),
+                        ["combine"] = Bool("PDF: one file holding every sheet (default false)."),
+                        ["fileName"] = Str("Combined PDF: the file name (default the document title)."),
+                        ["colorDepth"] = StrEnum("PDF colour.", new[] { "color", "grayscale", "blackLine" }, "color"),
+                        ["dwgSetupName"] = Str("DWG: a saved export setup."),
+                        ["folder"] = Str("Absolute folder to write to (default Documents\\Revit Exports\\<title>)."),
+                        ["overwrite"] = Bool("Replace files that exist (default false)."),
+                        ["document"] = Str(DocDesc),
+                    }), 300),
 
                 // Elements, parameters, families and model geometry
 

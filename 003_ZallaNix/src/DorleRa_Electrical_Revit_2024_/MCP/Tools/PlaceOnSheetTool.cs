@@ -35,7 +35,7 @@ namespace ZallaNix.MCP.Tools
                 throw new McpException(McpErrorCodes.InvalidParams, "items: at most 50 per call.");
             double gap = ArgParse.ReadNamedLength(args, "gap") ?? DefaultGap;
 
-            return RevitDispatcher.RunAsync(uiapp =>
+            return RevitDispatcher.RunAsync<JToken>(uiapp =>
             {
                 UIDocument uidoc = DocumentTarget.Resolve(uiapp, args);
                 Document doc = uidoc.Document;
