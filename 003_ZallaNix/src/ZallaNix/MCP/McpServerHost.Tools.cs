@@ -29,6 +29,10 @@ namespace ZallaNix.MCP
             ["list_revisions"] = ListRevisionsTool.ExecuteAsync,
             ["edit_sheets"] = Ops("edit_sheets", ("place", PlaceOnSheetTool.ExecuteAsync), ("viewports", EditViewportsTool.ExecuteAsync)),
             ["export_sheets"] = args => ExportSheetsTool.ExecuteAsync(args),
+            ["create_schedule"] = args => CreateScheduleTool.ExecuteAsync(args),
+            ["list_schedule_fields"] = args => ListScheduleFieldsTool.ExecuteAsync(args),
+            ["read_schedule"] = ReadScheduleTool.ExecuteAsync,
+            ["edit_revit_schedule"] = EditRevitScheduleTool.ExecuteAsync,
 
             // Elements, parameters, families and model geometry
 

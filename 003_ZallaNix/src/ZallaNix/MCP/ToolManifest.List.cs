@@ -104,6 +104,75 @@ namespace ZallaNix.MCP
                         ["overwrite"] = Bool("Replace files that exist (default false)."),
                         ["document"] = Str(DocDesc),
                     }), 300),
+                Entry("create_schedule",
+                    "Builds a whole schedule definition in one call: which fields, how they're totaled, sorted/grouped and filtered, " +
+                    "whether it filters by sheet and how its columns are sized, and returns rows in the same shape as read_schedule. " +
+                    "Leaving `fields` out takes off a default set of candidate fields that the category has, sorted by the non-total " +
+                    "ones and not itemized. A wrong request (a category Revit can't schedule, an unknown field, a field that can't be " +
+                    "totaled) is refused and rolled back. Category OST_KeynoteTags makes a keynote legend (name, filterBySheet, maxResults only).",
+                    false, false, Schema(new JObject
+                    {
+                        ["revitInstanceId"] = Int(PidDesc),
+                        ["category"] = ScheduleCategoryArg(),
+                        ["name"] = Str("The schedule's name (unique)."),
+                        ["fields"] = Arr("string", "Columns, in order: field names as list_schedule_fields gives them (or BuiltInParameter names). Omit for a takeoff."),
+                        ["areaScheme"] = Str("Areas schedules: the area scheme, by name or id."),
+                        ["sortBy"] = Arr("string", "Fields to sort and group by, ascending (added hidden when not a column)."),
+                        ["itemize"] = Bool("A row per element (default true with fields, false for a takeoff)."),
+                        ["totalFields"] = Arr("string", "Fields to total (default Length, Count, Area, Volume where present)."),
+                        ["showGrandTotal"] = Bool("Show a grand total row (default true)."),
+                        ["filters"] = ScheduleFiltersArg("Up to 8 filters, all of which an element must pass."),
+                        ["filterBySheet"] = Bool("List only what the sheet it is placed on shows."),
+                        ["columns"] = ScheduleColumnsArg(),
+                        ["autoWidth"] = Bool("Fit the column widths to their content (default true)."),
+                        ["maxResults"] = Int("Most rows returned (default 50)."),
+                        ["document"] = Str(DocDesc),
+                    }, "category")),
+                Entry("list_schedule_fields",
+                    "What you can schedule in a category or an existing schedule: every schedulable field name and type, " +
+                    "complementing create_schedule and edit_revit_schedule. Pass exactly one of category or scheduleId.",
+                    true, false, Schema(new JObject
+                    {
+                        ["revitInstanceId"] = Int(PidDesc),
+                        ["category"] = ScheduleCategoryArg(),
+                        ["scheduleId"] = Int("An existing schedule."),
+                        ["nameFilter"] = Str("Only fields whose name contains this."),
+                        ["document"] = Str(DocDesc),
+                    })),
+                Entry("read_schedule",
+                    "Read one schedule of the open project or family document: its definition (fields, filters, sorting) and the " +
+                    "rows Revit computes for it.",
+                    true, false, Schema(new JObject
+                    {
+                        ["revitInstanceId"] = Int(PidDesc),
+                        ["scheduleId"] = Int("The schedule."),
+                        ["maxResults"] = Int("Most rows returned (default 200)."),
+                        ["document"] = Str(DocDesc),
+                    }, "scheduleId")),
+                Entry("edit_revit_schedule",
+                    "Changes one schedule: its visible columns (fields, or addFields / removeFields), their order, filters, sort " +
+                    "order, column settings, itemize, the grand-total row, filter-by-sheet and the name. A field is found by its name " +
+                    "or column heading; one the schedule does not hold yet is added. Removing a field a filter or the sort uses hides " +
+                    "it instead. Returns the schedule as read_schedule does, the changes included.",
+                    false, false, Schema(new JObject
+                    {
+                        ["revitInstanceId"] = Int(PidDesc),
+                        ["scheduleId"] = Int("The schedule."),
+                        ["fields"] = Arr("string", "The whole column list, in order. Not with addFields / removeFields."),
+                        ["addFields"] = Arr("string", "Columns to add after the last visible one."),
+                        ["removeFields"] = Arr("string", "Columns to remove."),
+                        ["sortBy"] = Arr("string", "Replaces the sort: fields, ascending."),
+                        ["totalFields"] = Arr("string", "The visible fields that total (the others stop totaling)."),
+                        ["filters"] = ScheduleFiltersArg("Replaces the filters: up to 8."),
+                        ["columns"] = ScheduleColumnsArg(),
+                        ["autoWidth"] = Bool("Fit the column widths to their content."),
+                        ["itemize"] = Bool("A row per element."),
+                        ["showGrandTotal"] = Bool("Show a grand total row."),
+                        ["filterBySheet"] = Bool("List only what the sheet it is placed on shows."),
+                        ["name"] = Str("New name."),
+                        ["maxResults"] = Int("Most rows returned (default 20)."),
+                        ["document"] = Str(DocDesc),
+                    }, "scheduleId")),
 
                 // Elements, parameters, families and model geometry
 

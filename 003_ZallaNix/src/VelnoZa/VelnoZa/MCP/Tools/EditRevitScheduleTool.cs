@@ -229,7 +229,7 @@ namespace ZallaNix.MCP.Tools
                     var columnsSet = RevitScheduleShared.ApplyColumns(def, columnArgs);
 
                     // Autofit runs last, on a regenerated schedule.
-                    JObject autoWidthResult = null;
+                    JArray autoWidthResult = null;
                     if (autoWidth)
                     {
                         doc.Regenerate();
