@@ -79,7 +79,7 @@ namespace ZallaNix.MCP.Tools
             if (items.Count > 100)
                 throw new McpException(-32602, $"At most 100 images per call ({items.Count} asked, counting every page).");
 
-            return RevitDispatcher.RunAsync(uiapp =>
+            return RevitDispatcher.RunAsync<JToken>(uiapp =>
             {
                 UIDocument ui = DocumentTarget.Resolve(uiapp, args);
                 Document doc  = ui.Document;
@@ -240,7 +240,7 @@ namespace ZallaNix.MCP.Tools
             if (edits.Count > 200)
                 throw new McpException(-32602, "edits: at most 200 per call.");
 
-            return RevitDispatcher.RunAsync(uiapp =>
+            return RevitDispatcher.RunAsync<JToken>(uiapp =>
             {
                 Document doc = DocumentTarget.Resolve(uiapp, args).Document;
                 return McpWriteScope.Write(uiapp, doc, "Edit images", () =>

@@ -84,7 +84,7 @@ namespace Autodesk.Revit.DB
                     if (formatOptions != null && !formatOptions.UseDefault) units.SetFormatOptions(spec, formatOptions);
                     return spec.Empty() ? AsDouble().ToString(CultureInfo.InvariantCulture) : UnitFormatUtils.Format(units, spec, AsDouble(), false);
                 case StorageType.Integer:
-                    return Definition.GetDataType() == SpecTypeId.Boolean.YesNo ? (AsInteger() != 0 ? "Yes" : "No") : AsInteger().ToString(CultureInfo.InvariantCulture);
+                    return Definition.GetDataType() == SpecTypeId.Boolean.YesNo ? (AsInteger() != 0 ? "Yes" : "No") : ValueLabel?.Invoke(AsInteger()) ?? AsInteger().ToString(CultureInfo.InvariantCulture);
                 case StorageType.ElementId:
                     var id = AsElementId();
                     return id == ElementId.InvalidElementId ? "" : Element.Document.GetElement(id)?.Name ?? id.ToString();

@@ -1,5 +1,6 @@
 // Places a TextNote at a point in a graphical view. Text notes are view specific; the result reports the note,
 // its view, type, text and location, plus its style and box settings.
+using System;
 using System.Threading.Tasks;
 using Autodesk.Revit.DB;
 using ZallaNix.Utilities.Extensions;
@@ -21,7 +22,7 @@ namespace ZallaNix.MCP.Tools
             var point = ArgParse.ReadPoint(args["point"] as JObject, "point", true)!;
             var style = TextNoteStyle.Read(args);
 
-            return RevitDispatcher.RunAsync(uiapp =>
+            return RevitDispatcher.RunAsync<JToken>(uiapp =>
             {
                 var uiDoc = DocumentTarget.ResolveAny(uiapp, args);
                 var doc = uiDoc.Document;

@@ -1,5 +1,6 @@
 // Edits existing text notes: replace the whole text, or one word or phrase inside it, change the font/size by switching
 // to another TextNoteType, change alignment, leaders or box, or move it within its own view. Labels can change type or move.
+using System.Linq;
 using System.Threading.Tasks;
 using Autodesk.Revit.DB;
 using ZallaNix.Utilities.Extensions;
@@ -16,7 +17,7 @@ namespace ZallaNix.MCP.Tools
             if (!(args["edits"] is JArray edits) || edits.Count == 0)
                 throw new McpException(-32602, "edits is required: [{textNoteId, text? | find + replace?, typeId?, location?}].");
 
-            return RevitDispatcher.RunAsync(uiapp =>
+            return RevitDispatcher.RunAsync<JToken>(uiapp =>
             {
                 var doc = DocumentTarget.ResolveAny(uiapp, args).Document;
                 return McpWriteScope.Write(uiapp, doc, "Edit text notes", () =>

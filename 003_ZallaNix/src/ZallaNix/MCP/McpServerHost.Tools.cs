@@ -33,6 +33,13 @@ namespace ZallaNix.MCP
             ["list_schedule_fields"] = args => ListScheduleFieldsTool.ExecuteAsync(args),
             ["read_schedule"] = ReadScheduleTool.ExecuteAsync,
             ["edit_revit_schedule"] = EditRevitScheduleTool.ExecuteAsync,
+            ["annotate"] = Ops("annotate",
+                ("replace_text", ReplaceTextTool.ExecuteAsync),
+                ("reference_plane", args => CreateReferencePlaneTool.ExecuteAsync(args)),
+                ("filled_region", args => CreateFilledRegionTool.ExecuteAsync(args)),
+                ("keynote_legend", args => KeynoteLegend.CreateAsync(args, args.Value<string>("name"), args.Value<bool?>("filterBySheet"), ArgParse.ReadMaxResults(args, 50))),
+                ("place_images", PlaceImagesTool.ExecuteAsync),
+                ("edit_images", EditImagesTool.ExecuteAsync)),
 
             // Elements, parameters, families and model geometry
 

@@ -173,6 +173,21 @@ namespace ZallaNix.MCP
                         ["maxResults"] = Int("Most rows returned (default 20)."),
                         ["document"] = Str(DocDesc),
                     }, "scheduleId")),
+                OpEntry("annotate",
+                    "Annotation in a view: op replace_text renames a span in every text note at once (dryRun shows each change " +
+                    "first; tags are counted, not changed); op reference_plane draws reference planes; op filled_region draws a " +
+                    "filled (or masking) region; op keynote_legend makes the keynote legend schedule; op place_images places images " +
+                    "and PDF pages on a sheet or in a view; op edit_images resizes, moves, re-pages or reloads them. The ops " +
+                    "filled_region, keynote_legend, place_images and edit_images are named after their handlers (CreateFilledRegionTool, " +
+                    "KeynoteLegend, PlaceImagesTool, EditImagesTool) as their neighbours are.",
+                    false, false,
+                    new JObject { ["document"] = Str(DocDesc) },
+                    Op("replace_text", "Replace a span in every text note.", ReplaceTextSchema()),
+                    Op("reference_plane", "Draw reference planes.", ReferencePlaneSchema()),
+                    Op("filled_region", "Draw a filled or masking region.", FilledRegionSchema()),
+                    Op("keynote_legend", "Make the keynote legend.", KeynoteLegendSchema()),
+                    Op("place_images", "Place images or PDF pages.", PlaceImagesSchema()),
+                    Op("edit_images", "Edit placed images.", EditImagesSchema())),
 
                 // Elements, parameters, families and model geometry
 

@@ -67,6 +67,24 @@ namespace Autodesk.Revit.DB
             AreaScheme.Template(doc, "Rentable");
 
             Revision.Template(doc, "Revision 1");
+
+            // Text, regions and line styles.
+            var text = TextNoteType.Template(doc, metric ? "2.5mm Arial" : "3/32\" Arial", metric ? 2.5 / 304.8 : 3.0 / 32 / 12, "Arial");
+            TextNoteType.Template(doc, metric ? "5mm Arial" : "1/4\" Arial", metric ? 5 / 304.8 : 0.25 / 12, "Arial");
+            doc.DefaultTypes[ElementTypeGroup.TextNoteType] = text.Id;
+            var solid = FilledRegionType.Template(doc, "Solid Black");
+            FilledRegionType.Template(doc, "Diagonal Crosshatch");
+            doc.DefaultTypes[ElementTypeGroup.FilledRegionType] = solid.Id;
+            foreach (string style in new[] { "Thin Lines", "Medium Lines", "Wide Lines", "Hidden Lines", "<Invisible lines>" })
+                GraphicsStyle.Template(doc, style);
+
+            // Tags: pipe and duct size tags, a multi-category tag and the keynote tags.
+            FamilySymbol.Template(doc, Family.Template(doc, "Pipe Size Tag", BuiltInCategory.OST_PipeTags, FamilyPlacementType.ViewBased), "Pipe Size Tag");
+            FamilySymbol.Template(doc, Family.Template(doc, "Duct Size Tag", BuiltInCategory.OST_DuctTags, FamilyPlacementType.ViewBased), "Duct Size Tag");
+            FamilySymbol.Template(doc, Family.Template(doc, "Multi-Category Tag", BuiltInCategory.OST_MultiCategoryTags, FamilyPlacementType.ViewBased), "Multi-Category Tag");
+            var keynote = Family.Template(doc, "Keynote Tag", BuiltInCategory.OST_KeynoteTags, FamilyPlacementType.ViewBased);
+            FamilySymbol.Template(doc, keynote, "Keynote Number");
+            FamilySymbol.Template(doc, keynote, "Keynote Text");
         }
     }
 }

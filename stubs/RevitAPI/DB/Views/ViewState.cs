@@ -205,7 +205,9 @@ namespace Autodesk.Revit.DB
         // The parameters every graphical view has, on top of its name and scale.
         internal void AddViewParameters()
         {
-            AddParameter(Parameter.BuiltIn(this, BuiltInParameter.VIEW_DISCIPLINE, "Discipline", StorageType.Integer, () => _discipline, v => _discipline = (int)v));
+            var discipline = Parameter.BuiltIn(this, BuiltInParameter.VIEW_DISCIPLINE, "Discipline", StorageType.Integer, () => _discipline, v => _discipline = (int)v);
+            discipline.ValueLabel = i => Enum.IsDefined(typeof(ViewDiscipline), i) ? ((ViewDiscipline)i).ToString() : "";
+            AddParameter(discipline);
             AddParameter(Parameter.BuiltIn(this, BuiltInParameter.VIEW_PHASE, "Phase", StorageType.ElementId, () => PhaseOrLast(), v => _phase = (ElementId)v));
             AddParameter(Parameter.BuiltIn(this, BuiltInParameter.VIEW_PHASE_FILTER, "Phase Filter", StorageType.ElementId, () => _phaseFilter, v => _phaseFilter = (ElementId)v));
             AddParameter(Parameter.BuiltIn(this, BuiltInParameter.VIEWER_ANNOTATION_CROP_ACTIVE, "Annotation Crop", StorageType.Integer, () => _annotationCrop, v => _annotationCrop = (int)v));

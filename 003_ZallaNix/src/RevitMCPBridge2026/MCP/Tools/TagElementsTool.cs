@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using ZallaNix.MCP;
-using ZallaNix.MCP.Audit;
 using ZallaNix.Utilities.Extensions;
 using Newtonsoft.Json.Linq;
 

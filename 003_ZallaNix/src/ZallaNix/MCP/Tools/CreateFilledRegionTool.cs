@@ -27,7 +27,7 @@ namespace ZallaNix.MCP.Tools
                     "fillType does not apply to a masking region (it has no fill pattern).",
                     new JObject { ["kind"] = "ArgumentNotApplicable" });
 
-            return RevitDispatcher.RunAsync(uiapp =>
+            return RevitDispatcher.RunAsync<JToken>(uiapp =>
             {
                 var uidoc = FamilyDrawingShared.Resolve(uiapp, args!);
                 var doc = uidoc.Document;

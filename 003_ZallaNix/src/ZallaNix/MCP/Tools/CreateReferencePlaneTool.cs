@@ -18,7 +18,7 @@ namespace ZallaNix.MCP.Tools
         public static Task<JToken> ExecuteAsync(JObject? args)
         {
             var items = FamilyDrawingShared.RequireItems(args, "planes");
-            return RevitDispatcher.RunAsync(uiapp =>
+            return RevitDispatcher.RunAsync<JToken>(uiapp =>
             {
                 var uidoc = FamilyDrawingShared.Resolve(uiapp, args!);
                 var doc = uidoc.Document;
