@@ -7,7 +7,7 @@ namespace AeroAquaBIM.Tests;
 [Collection("Revit")]
 public class AnnotationTests(RevitSession revit)
 {
-    const string WaitsForTransformHelpers = "annotate ops add_text, edit_text and tag come in once TransformHelpers (issue 8) and, for tag, the Pipe/Duct/Conduit stand-ins (issue 4) compile.";
+    const string WaitsForMepStandIns = "annotate op tag comes in once SizeUnitCheck compiles: it needs the Pipe, Duct and Conduit stand-ins (the MEP issue).";
 
     async Task<long> SheetId()
     {
@@ -15,7 +15,7 @@ public class AnnotationTests(RevitSession revit)
         return e.ErrorData!["sheets"]![0]!["sheetId"]!.GetValue<long>();
     }
 
-    [Fact(Skip = WaitsForTransformHelpers)]
+    [Fact]
     public async Task Annotate_adds_a_text_note_and_replace_text_changes_its_words()
     {
         long note = (await revit.Call("annotate", """{"op":"add_text","text":"AT JE37 BREAKER","point":{"x":1,"y":2}}"""))["textNoteId"]!.GetValue<long>();
@@ -27,7 +27,19 @@ public class AnnotationTests(RevitSession revit)
         Assert.Equal(("AT JE371 BREAKER", "AT JE371 CB"), (edited["before"]!.GetValue<string>(), edited["after"]!.GetValue<string>()));
     }
 
-    [Fact(Skip = WaitsForTransformHelpers)]
+    // An edit that cannot apply is refused whole: a find that is not in the note, an id that is not a note.
+    [Fact]
+    public async Task Edit_text_refuses_a_missing_find_and_an_element_that_is_not_a_note()
+    {
+        long note = (await revit.Call("annotate", """{"op":"add_text","text":"AT PANEL A","point":{"x":3,"y":3}}"""))["textNoteId"]!.GetValue<long>();
+        var missing = await Assert.ThrowsAsync<RevitPipeException>(() => revit.Call("annotate", $$"""{"op":"edit_text","edits":[{"textNoteId":{{note}},"find":"PANEL B","replace":"x"}]}"""));
+        Assert.Equal("TextNotFound", missing.Kind);
+        long level = (await revit.Call("list_levels"))["levels"]![0]!["id"]!.GetValue<long>();
+        var notNote = await Assert.ThrowsAsync<RevitPipeException>(() => revit.Call("annotate", $$"""{"op":"edit_text","edits":[{"textNoteId":{{level}},"text":"x"}]}"""));
+        Assert.Equal("NotATextNote", notNote.Kind);
+    }
+
+    [Fact(Skip = WaitsForMepStandIns)]
     public async Task Annotate_tag_tags_a_pipe()
     {
         var drawn = (await revit.Call("insert_pipes", """{"points":[{"x":0,"y":0,"z":9},{"x":20,"y":0,"z":9}]}"""))["pipes"]![0]!;

@@ -34,6 +34,8 @@ namespace ZallaNix.MCP
             ["read_schedule"] = ReadScheduleTool.ExecuteAsync,
             ["edit_revit_schedule"] = EditRevitScheduleTool.ExecuteAsync,
             ["annotate"] = Ops("annotate",
+                ("add_text", args => AddTextNoteTool.ExecuteAsync(args)),
+                ("edit_text", args => EditTextNotesTool.ExecuteAsync(args)),
                 ("replace_text", ReplaceTextTool.ExecuteAsync),
                 ("reference_plane", args => CreateReferencePlaneTool.ExecuteAsync(args)),
                 ("filled_region", args => CreateFilledRegionTool.ExecuteAsync(args)),
