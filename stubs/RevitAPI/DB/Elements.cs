@@ -112,7 +112,12 @@ namespace Autodesk.Revit.DB
         public bool IsTemplate { get; internal set; }
         public bool CanBePrinted => !IsTemplate;
         public string Title => (ViewType == ViewType.FloorPlan ? "Floor Plan: " : ViewType == ViewType.CeilingPlan ? "Reflected Ceiling Plan: " : ViewType == ViewType.ThreeD ? "3D View: " : "") + Name;
-        public ElementId ViewTemplateId { get; set; } = ElementId.InvalidElementId;
+        ElementId _template = ElementId.InvalidElementId;
+        public ElementId ViewTemplateId
+        {
+            get => _template;
+            set { var old = _template; Document?.Changed(this, () => _template = old); _template = value ?? ElementId.InvalidElementId; }
+        }
         public Level GenLevel { get; internal set; }
         public int Scale
         {

@@ -290,13 +290,28 @@ namespace Autodesk.Revit.DB
             set { var old = _elbow; Owner.Document.Changed(Owner, () => _elbow = old); _elbow = value; }
         }
         public TextNoteLeaderStyles LeaderShape => Arc ? TextNoteLeaderStyles.Arc : TextNoteLeaderStyles.Straight;
+        internal void SetEnds(XYZ end, XYZ elbow) { _end = end; _elbow = elbow; }
     }
 
     public partial class TextNote : TextElement
     {
-        readonly List<Leader> _leaders = new();
+        List<Leader> _leaders = new();
         LeaderAtachement _left = LeaderAtachement.TopLine, _right = LeaderAtachement.TopLine;
         protected TextNote() { }
+
+        // A copy (a view duplicated with its detailing) has leaders of its own, ending where these end.
+        internal override Element MemberwiseCloneElement()
+        {
+            var copy = (TextNote)base.MemberwiseCloneElement();
+            copy._leaders = new List<Leader>();
+            foreach (var l in _leaders)
+            {
+                var c = new Leader(copy, l.Right, l.Arc);
+                c.SetEnds(l.End, l.Elbow);
+                copy._leaders.Add(c);
+            }
+            return copy;
+        }
 
         public static TextNote Create(Document document, ElementId viewId, XYZ position, string text, ElementId typeId) =>
             Create(document, viewId, position, text, new TextNoteOptions(typeId));

@@ -301,6 +301,17 @@ namespace Autodesk.Revit.DB
         }
 
         internal List<ScheduleField> Fields => _fields;
+
+        // A copy of another definition's fields, filters, sorting and settings, for a duplicated schedule.
+        internal void CopyFrom(ScheduleDefinition other)
+        {
+            _fields = other._fields.Select(f => f.Snapshot(this)).ToList();
+            _filters = other._filters.ToList();
+            _sorts = other._sorts.ToList();
+            _nextField = other._nextField;
+            (_itemized, _grandTotal, _grandTitle, _grandCount, _bySheet, _headers) =
+                (other._itemized, other._grandTotal, other._grandTitle, other._grandCount, other._bySheet, other._headers);
+        }
         public void Dispose() { }
     }
 
@@ -379,7 +390,7 @@ namespace Autodesk.Revit.DB
             var vs = (ViewSchedule)copy;
             vs.KeynoteLegend = KeynoteLegend;
             vs.Definition = new ScheduleDefinition(vs, Definition.CategoryId) { AreaSchemeId = Definition.AreaSchemeId };
-            foreach (var f in Definition.Fields) vs.Definition.Fields.Add(f.Snapshot(vs.Definition));
+            vs.Definition.CopyFrom(Definition);
         }
 
         // The schedule on paper: its columns' widths, a row height of 3/16" for the title, headings and each row.
