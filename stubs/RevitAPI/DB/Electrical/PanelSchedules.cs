@@ -14,9 +14,9 @@ namespace Autodesk.Revit.DB.Electrical
 {
     public partial class PanelScheduleView : TableView
     {
-        bool _template;
         protected PanelScheduleView() { ViewTypeInternal = ViewType.PanelSchedule; }
-        public bool IsPanelScheduleTemplate() => _template;
+        // A panel schedule template is kept as a template view.
+        public bool IsPanelScheduleTemplate() => IsTemplate;
     }
 
     public partial class PanelScheduleSheetInstance : Element
