@@ -112,7 +112,12 @@ namespace Autodesk.Revit.DB
         public bool IsTemplate { get; internal set; }
         public bool CanBePrinted => !IsTemplate;
         public string Title => (ViewType == ViewType.FloorPlan ? "Floor Plan: " : ViewType == ViewType.CeilingPlan ? "Reflected Ceiling Plan: " : ViewType == ViewType.ThreeD ? "3D View: " : "") + Name;
-        public ElementId ViewTemplateId { get; set; } = ElementId.InvalidElementId;
+        ElementId _template = ElementId.InvalidElementId;
+        public ElementId ViewTemplateId
+        {
+            get => _template;
+            set { var old = _template; Document?.Changed(this, () => _template = old); _template = value ?? ElementId.InvalidElementId; }
+        }
         public Level GenLevel { get; internal set; }
         public int Scale
         {
@@ -154,7 +159,7 @@ namespace Autodesk.Revit.DB
         public static ViewPlan Create(Document document, ElementId viewFamilyTypeId, ElementId levelId)
         {
             var level = document.GetElement(levelId) as Level ?? throw new Autodesk.Revit.Exceptions.ArgumentException("levelId is not a level.");
-            var view = new ViewPlan { GenLevel = level, ViewTypeInternal = ViewType.FloorPlan };
+            var view = new ViewPlan { GenLevel = level, ViewTypeInternal = PlanTypeOf(document, viewFamilyTypeId) };
             view.InitTypeId(viewFamilyTypeId);
             document.Add(view);
             string name = level.Name; int n = 1;

@@ -71,7 +71,7 @@ namespace Autodesk.Revit.DB
     public partial class Units
     {
         // The HVAC and energy units of Revit's default imperial and metric templates.
-        static partial void AddDefaults(Dictionary<ForgeTypeId, ForgeTypeId> map, bool metric)
+        static partial void AddHvacDefaults(Dictionary<ForgeTypeId, ForgeTypeId> map, bool metric)
         {
             map[SpecTypeId.HvacTemperature] = metric ? UnitTypeId.Celsius : UnitTypeId.Fahrenheit;
             map[SpecTypeId.HvacPower] = metric ? UnitTypeId.Watts : UnitTypeId.BritishThermalUnitsPerHour;

@@ -172,11 +172,18 @@ namespace Autodesk.Revit.DB
                 [SpecTypeId.Angle] = UnitTypeId.Degrees,
                 [SpecTypeId.Number] = UnitTypeId.General,
             };
-            AddDefaults(map, metric);
+            AddMepDefaults(map, metric);
+            AddHvacDefaults(map, metric);
+            AddModelDefaults(map, metric);
+            AddViewDefaults(map, metric);
             return map;
         }
 
-        static partial void AddDefaults(Dictionary<ForgeTypeId, ForgeTypeId> map, bool metric);
+        // Each area's specs, in its own file.
+        static partial void AddMepDefaults(Dictionary<ForgeTypeId, ForgeTypeId> map, bool metric);
+        static partial void AddHvacDefaults(Dictionary<ForgeTypeId, ForgeTypeId> map, bool metric);
+        static partial void AddModelDefaults(Dictionary<ForgeTypeId, ForgeTypeId> map, bool metric);
+        static partial void AddViewDefaults(Dictionary<ForgeTypeId, ForgeTypeId> map, bool metric);
     }
 
     public enum DecimalSymbol { Dot = 0, Comma = 1 }

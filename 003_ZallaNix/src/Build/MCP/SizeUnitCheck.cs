@@ -1,5 +1,7 @@
 // SizeUnitCheck: warns when a size tag will print a pipe, duct or conduit size that the project's display accuracy rounds,
 // i.e. the size lies off the accuracy grid and the tag's own text shows the rounded value.
+using System;
+using System.Linq;
 using System.Text.RegularExpressions;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;

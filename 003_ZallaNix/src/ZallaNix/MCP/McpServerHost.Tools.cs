@@ -36,6 +36,25 @@ namespace ZallaNix.MCP
             // Pipe sizing
 
             // Views, sheets, schedules and annotation
+            ["edit_views"] = Ops("edit_views", ("edit", EditViewTool.ExecuteAsync), ("duplicate", DuplicateViewTool.ExecuteAsync),
+                ("create", CreateViewTool.ExecuteAsync), ("create_template", CreateViewTemplateTool.ExecuteAsync)),
+            ["describe_view"] = DescribeViewTool.ExecuteAsync,
+            ["list_revisions"] = ListRevisionsTool.ExecuteAsync,
+            ["edit_sheets"] = Ops("edit_sheets", ("place", PlaceOnSheetTool.ExecuteAsync), ("viewports", EditViewportsTool.ExecuteAsync)),
+            ["export_sheets"] = args => ExportSheetsTool.ExecuteAsync(args),
+            ["create_schedule"] = args => CreateScheduleTool.ExecuteAsync(args),
+            ["list_schedule_fields"] = args => ListScheduleFieldsTool.ExecuteAsync(args),
+            ["read_schedule"] = ReadScheduleTool.ExecuteAsync,
+            ["edit_revit_schedule"] = EditRevitScheduleTool.ExecuteAsync,
+            ["annotate"] = Ops("annotate",
+                ("add_text", args => AddTextNoteTool.ExecuteAsync(args)),
+                ("edit_text", args => EditTextNotesTool.ExecuteAsync(args)),
+                ("replace_text", ReplaceTextTool.ExecuteAsync),
+                ("reference_plane", args => CreateReferencePlaneTool.ExecuteAsync(args)),
+                ("filled_region", args => CreateFilledRegionTool.ExecuteAsync(args)),
+                ("keynote_legend", args => KeynoteLegend.CreateAsync(args, args.Value<string>("name"), args.Value<bool?>("filterBySheet"), ArgParse.ReadMaxResults(args, 50))),
+                ("place_images", PlaceImagesTool.ExecuteAsync),
+                ("edit_images", EditImagesTool.ExecuteAsync)),
 
             // Elements, parameters, families and model geometry
 

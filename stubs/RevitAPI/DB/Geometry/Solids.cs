@@ -7,7 +7,6 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public enum ViewDetailLevel { Undefined = 0, Coarse = 1, Medium = 2, Fine = 3 }
 
     public enum SetComparisonResult { LeftEmpty = 2, RightEmpty = 4, Disjoint = 8, Overlap = 16, Subset = 32, Superset = 64, Equal = 128 }
 

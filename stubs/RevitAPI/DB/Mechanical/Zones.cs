@@ -12,8 +12,10 @@ namespace Autodesk.Revit.DB
     public partial class Phase : Element
     {
         protected Phase() { }
+        // A phase of the new project; the template's parts share one phase of a name.
         internal static Phase Template(Document doc, string name)
         {
+            if (doc.Elements.Values.OfType<Phase>().FirstOrDefault(x => x.Name == name) is Phase had) return had;
             var p = new Phase();
             p.InitName(name);
             doc.AddTemplate(p);

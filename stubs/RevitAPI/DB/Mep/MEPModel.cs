@@ -203,21 +203,6 @@ namespace Autodesk.Revit.DB
         internal FamilyMepModel(FamilyInstance instance) : base(instance) { }
     }
 
-    // A plane through a point, drawn by two ends and a cut direction; families are placed on it.
-    public partial class ReferencePlane : DatumPlane
-    {
-        protected ReferencePlane() { }
-        internal ReferencePlane(XYZ bubbleEnd, XYZ freeEnd, XYZ cutVec) { BubbleEnd = bubbleEnd; FreeEnd = freeEnd; CutVec = cutVec; }
-        internal XYZ CutVec;
-        public XYZ BubbleEnd { get; internal set; }
-        public XYZ FreeEnd { get; internal set; }
-        public XYZ Direction => (FreeEnd - BubbleEnd).Normalize();
-        public XYZ Normal => Direction.CrossProduct(CutVec).Normalize();
-        public Plane GetPlane() => Plane.CreateByNormalAndOrigin(Normal, BubbleEnd);
-        public Reference GetReference() => new Reference(this);
-        internal override BuiltInCategory? BuiltInCategoryInternal => BuiltInCategory.OST_CLines;
-    }
-
     public static partial class ElementTransformUtils
     {
         public static ICollection<ElementId> CopyElement(Document document, ElementId elementToCopy, XYZ translation)
@@ -311,17 +296,6 @@ namespace Autodesk.Revit.Creation
             fi.MepOrientation = m;
             Doc.Add(fi);
             return fi;
-        }
-
-        public ReferencePlane NewReferencePlane(XYZ bubbleEnd, XYZ freeEnd, XYZ cutVec, View pView)
-        {
-            if (bubbleEnd.DistanceTo(freeEnd) < 1e-6) throw new Autodesk.Revit.Exceptions.ArgumentException("The ends of the reference plane coincide.");
-            if ((freeEnd - bubbleEnd).Normalize().CrossProduct(cutVec).GetLength() < 1e-9)
-                throw new Autodesk.Revit.Exceptions.ArgumentException("cutVec is parallel to the reference plane's line.");
-            var plane = new ReferencePlane(bubbleEnd, freeEnd, cutVec);
-            Doc.Add(plane);
-            plane.InitName("Reference Plane");
-            return plane;
         }
 
         static void RequirePlaceable(FamilySymbol symbol)

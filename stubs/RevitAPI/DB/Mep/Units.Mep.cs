@@ -16,7 +16,7 @@ namespace Autodesk.Revit.DB
     public partial class Units
     {
         // MEP sizes show in inches (imperial) or millimetres (metric); piping temperatures in °F or °C.
-        static partial void AddDefaults(Dictionary<ForgeTypeId, ForgeTypeId> map, bool metric)
+        static partial void AddMepDefaults(Dictionary<ForgeTypeId, ForgeTypeId> map, bool metric)
         {
             ForgeTypeId size = metric ? UnitTypeId.Millimeters : UnitTypeId.Inches;
             map[SpecTypeId.PipeSize] = size;
