@@ -58,7 +58,7 @@ namespace ZallaNix.MCP.Tools
             if (lon < -180 || lon > 180) throw new McpException(McpErrorCodes.InvalidParams, "longitudeDegrees must be -180 to 180 (east positive).");
             if (tz < -12 || tz > 14) throw new McpException(McpErrorCodes.InvalidParams, "timeZoneHours must be -12 to 14 (UTC offset).");
 
-            return RevitDispatcher.RunAsync(uiapp =>
+            return RevitDispatcher.RunAsync<JToken>(uiapp =>
             {
                 var doc = DocumentTarget.Resolve(uiapp, args).Document;
                 var before = Row(doc);

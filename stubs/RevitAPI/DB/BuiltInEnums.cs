@@ -137,6 +137,15 @@ namespace Autodesk.Revit.DB
         WALL_USER_HEIGHT_PARAM = -1001129,
         WINDOW_WIDTH = -1001130,
         ZONE_LEVEL_PARAM = -1001131,
+        // Elements, parameters, families and model geometry
+        PROJECT_NAME = -1008001,
+        PROJECT_NUMBER = -1008002,
+        PROJECT_ADDRESS = -1008003,
+        CLIENT_NAME = -1008004,
+        PROJECT_BUILDING_NAME = -1008005,
+        PROJECT_AUTHOR = -1008006,
+        PROJECT_ISSUE_DATE = -1008007,
+        PROJECT_STATUS = -1008008,
     }
 
     public enum BuiltInCategory
@@ -204,5 +213,8 @@ namespace Autodesk.Revit.DB
         OST_PipeTags = -2000060,
         OST_DuctTags = -2000061,
         OST_MultiCategoryTags = -2000062,
+        // Elements, parameters, families and model geometry
+        OST_Furniture = -2008001,
+        OST_Materials = -2008002,
     }
 }

@@ -25,7 +25,7 @@ namespace Autodesk.Revit.DB
             return f;
         }
 
-        public Category FamilyCategory => Category.GetCategory(Document, FamilyBuiltInCategory);
+        public Category FamilyCategory { get => Category.GetCategory(Document, FamilyBuiltInCategory); set => SetFamilyCategory(value); }
         public FamilyPlacementType FamilyPlacementType { get; internal set; }
         public bool IsEditable => true;
         public bool IsInPlace => false;

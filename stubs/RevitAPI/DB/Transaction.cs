@@ -173,11 +173,14 @@ namespace Autodesk.Revit.DB
         {
             if (UndoStack.Count == 0 || OpenTransactions > 0) return false;
             var (name, undo) = UndoStack.Pop();
-            var addedBefore = Added.ToList();
+            var before = Elements.Keys.ToHashSet();
             OpenTransactions++;
             for (int i = undo.Count - 1; i >= 0; i--) undo[i]();
             OpenTransactions--;
-            var added = Added.ToList(); var modified = Modified.ToList(); var deleted = Deleted.ToList();
+            // The undo brings back what the step deleted and takes away what it added.
+            var added = Elements.Keys.Where(k => !before.Contains(k)).Select(k => new ElementId(k)).ToList();
+            var deleted = before.Where(k => !Elements.ContainsKey(k)).Select(k => new ElementId(k)).ToList();
+            var modified = Modified.ToList();
             Added.Clear(); Modified.Clear(); Deleted.Clear();
             Application.RaiseDocumentChanged(this, name, added, modified, deleted, undone: true);
             return true;

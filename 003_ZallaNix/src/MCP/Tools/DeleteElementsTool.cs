@@ -73,7 +73,7 @@ namespace ZallaNix.MCP.Tools
                     // returned ids are what the real call would remove, including dependents the
                     // caller never named.
                     List<ElementId> cascadeIds = null;
-                    using (new McpWriteScope(uiapp, silenceWarnings: true))
+                    using (new McpWriteScope(uiapp, 1))
                     using (var tx = new Transaction(doc, "Delete elements (probe)"))
                     {
                         tx.Start();
@@ -123,7 +123,7 @@ namespace ZallaNix.MCP.Tools
                     // the circuits are measured before the delete; afterwards those left with no
                     // loads are reported, and deleted on request in a second transaction
                     var circuits = CircuitsCarrying(doc, toDelete);
-                    using (scope = new McpWriteScope(uiapp, silenceWarnings: true))
+                    using (scope = new McpWriteScope(uiapp, 1))
                     using (var tg = new TransactionGroup(doc, "Delete elements"))
                     {
                         tg.Start();

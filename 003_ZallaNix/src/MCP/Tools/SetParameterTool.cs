@@ -104,7 +104,7 @@ namespace ZallaNix.MCP.Tools
                 throw new McpException(-32602, "value is required.", null);
             string valueText = ValueText(valueToken);
 
-            return RevitDispatcher.RunAsync(uiapp =>
+            return RevitDispatcher.RunAsync<JToken>(uiapp =>
             {
                 var uidoc = DocumentTarget.ResolveAny(uiapp, args);
                 var doc = uidoc.Document;
@@ -700,7 +700,7 @@ namespace ZallaNix.MCP.Tools
                     });
             }
 
-            return RevitDispatcher.RunAsync(uiapp =>
+            return RevitDispatcher.RunAsync<JToken>(uiapp =>
             {
                 var uidoc = DocumentTarget.ResolveAny(uiapp, args);
                 var doc = uidoc.Document;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Autodesk.Revit.DB;
-using ZallaNix.Commands;
 using ZallaNix.Utilities.Extensions;
 using Newtonsoft.Json.Linq;
 

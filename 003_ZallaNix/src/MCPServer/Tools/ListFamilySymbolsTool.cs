@@ -42,7 +42,7 @@ namespace ZallaNix.MCP.Tools
                 bicFilter = parsed;
             }
 
-            return RevitDispatcher.RunAsync(uiapp =>
+            return RevitDispatcher.RunAsync<JToken>(uiapp =>
             {
                 Document doc = DocumentTarget.ResolveAny(uiapp, args).Document;
                 var col = new FilteredElementCollector(doc).OfClass(typeof(FamilySymbol));

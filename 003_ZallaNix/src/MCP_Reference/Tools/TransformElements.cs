@@ -1,6 +1,9 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using ZallaNix.MCP.Internal;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
 using ZallaNix.Utilities.Extensions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

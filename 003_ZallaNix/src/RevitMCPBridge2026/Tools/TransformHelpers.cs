@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using Autodesk.Revit.DB;
 using ZallaNix.MCP;
-using ZallaNix.MCP.ParameterCoercion;
 using ZallaNix.Utilities.Extensions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -17,7 +16,7 @@ namespace ZallaNix.MCP.Tools
     /// as data, and all separate ids that are not in the document from the ones that are.
     /// Every element id a result carries is a bare JSON integer.
     /// </summary>
-    internal static class TransformHelpers
+    internal static partial class TransformHelpers
     {
         /// <summary>
         /// How far, in internal length units, an element may remain from its requested position
@@ -83,7 +82,7 @@ namespace ZallaNix.MCP.Tools
             {
                 var loc = e.Location;
                 if (loc is LocationPoint lp) return lp.Point;
-                if (loc is LocationCurve lc) return lc.Curve?.Evaluate(0.5, normalize: true);
+                if (loc is LocationCurve lc) return lc.Curve?.Evaluate(0.5, normalized: true);
             }
             catch
             {
@@ -647,7 +646,7 @@ namespace ZallaNix.MCP.Tools
                     case LocationPoint point:
                         return point.Point;
                     case LocationCurve curve:
-                        return curve.Curve.Evaluate(0.5, normalize: true);
+                        return curve.Curve.Evaluate(0.5, normalized: true);
                     default:
                         BoundingBoxXYZ bb = e.get_BoundingBox(null);
                         return bb != null ? (bb.Min + bb.Max) / 2 : null;

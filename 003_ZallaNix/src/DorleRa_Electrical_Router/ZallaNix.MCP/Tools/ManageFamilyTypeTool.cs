@@ -55,7 +55,7 @@ namespace ZallaNix.MCP.Tools
                 FamilyType created;
                 JArray copyWarnings;
 
-                using (var scope = new McpWriteScope(uiapp, transactionCount: 1))
+                using (var scope = new McpWriteScope(uiapp, 1))
                 using (var group = new TransactionGroup(famDoc, "Create family type (MCP)"))
                 {
                     group.Start();
@@ -252,7 +252,7 @@ namespace ZallaNix.MCP.Tools
                     return (JToken)result;
                 }
 
-                using (var scope = new McpWriteScope(uiapp, transactionCount: 1))
+                using (var scope = new McpWriteScope(uiapp, 1))
                 using (var txn = new Transaction(famDoc, "Set family category (MCP)"))
                 {
                     txn.Start();

@@ -41,7 +41,7 @@ namespace ZallaNix.MCP.Tools
                 if (FamilyManagerCommon.TypeList(famDoc).Any(t => !ReferenceEquals(t, type) && string.Equals(FamilyManagerCommon.NameOf(t), newName, StringComparison.OrdinalIgnoreCase)))
                     throw new McpException(-32602, $"'{famDoc.Title}' already has a family type named '{newName}'.", new JObject { ["kind"] = "FamilyTypeExists" });
 
-                using (var scope = new McpWriteScope(uiapp, transactionCount: 1))
+                using (var scope = new McpWriteScope(uiapp, 1))
                 using (var group = new TransactionGroup(famDoc, "Rename family type (MCP)"))
                 {
                     group.Start();
@@ -100,7 +100,7 @@ namespace ZallaNix.MCP.Tools
                 if (FamilyManagerCommon.TypeList(famDoc).Count <= 1)
                     throw new McpException(-32003, $"'{typeNameOld}' is the only family type in '{famDoc.Title}' and Revit will not delete a family's last type. Create the replacement type first (edit_family op create_type), then delete this one.", new JObject { ["kind"] = "LastFamilyType" });
 
-                using (var scope = new McpWriteScope(uiapp, transactionCount: 1))
+                using (var scope = new McpWriteScope(uiapp, 1))
                 using (var group = new TransactionGroup(famDoc, "Delete family type (MCP)"))
                 {
                     group.Start();

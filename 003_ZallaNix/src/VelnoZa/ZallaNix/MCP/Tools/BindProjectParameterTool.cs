@@ -44,7 +44,7 @@ namespace ZallaNix.MCP.Tools
             var sharedFile = args.Value<string>("sharedParameterFile");
             var groupName = args.Value<string>("group");
 
-            return RevitDispatcher.RunAsync(uiapp =>
+            return RevitDispatcher.RunAsync<JToken>(uiapp =>
             {
                 var target = DocumentTarget.Resolve(uiapp, args);
                 var doc = target.Document;
@@ -120,7 +120,7 @@ namespace ZallaNix.MCP.Tools
                         && (preservedGroup == null || !preservedGroup.Equals(desiredGroup));
                     var unchanged = existing != null && existingIds.SequenceEqual(unionIds) && !movingGroup;
 
-                    using (var guard = new McpWriteScope(uiapp, maxElements: 1))
+                    using (var guard = new McpWriteScope(uiapp, 1))
                     {
                         if (!unchanged)
                         {

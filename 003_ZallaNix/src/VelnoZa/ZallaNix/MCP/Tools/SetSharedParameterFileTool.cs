@@ -35,7 +35,7 @@ namespace ZallaNix.MCP.Tools
                 throw new McpException(McpErrorCodes.ErrInvalidParams,
                     "restore takes the previousFilePath to put back, not 'DorleRa'.");
 
-            return RevitDispatcher.RunAsync(uiapp =>
+            return RevitDispatcher.RunAsync<JToken>(uiapp =>
             {
                 var app = uiapp.Application;
 

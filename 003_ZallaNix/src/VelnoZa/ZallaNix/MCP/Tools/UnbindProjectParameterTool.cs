@@ -26,7 +26,7 @@ namespace ZallaNix.MCP.Tools
                     "bindings, so no shared-parameter file is needed.");
             want = want.Trim();
 
-            return RevitDispatcher.RunAsync(uiapp =>
+            return RevitDispatcher.RunAsync<JToken>(uiapp =>
             {
                 var target = DocumentTarget.Resolve(uiapp, args);
                 var doc = target.Document;
@@ -67,7 +67,7 @@ namespace ZallaNix.MCP.Tools
                 var removedCats = ProjectParameterCommon.CategoriesOf(bound.Binding);
                 var before = ProjectParameterCommon.BoundJson(bound, includeCategories: true);
 
-                using (var guard = new McpWriteScope(uiapp, maxElements: 1))
+                using (var guard = new McpWriteScope(uiapp, 1))
                 using (var tx = new Transaction(doc, "Unbind project parameter (MCP)"))
                 {
                     tx.Start();

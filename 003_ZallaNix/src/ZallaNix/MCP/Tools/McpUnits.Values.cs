@@ -1,0 +1,66 @@
+using System;
+using System.Globalization;
+using System.Text.RegularExpressions;
+using Autodesk.Revit.DB;
+using Newtonsoft.Json.Linq;
+
+namespace ZallaNix.MCP.Tools
+{
+    /// <summary>
+    /// Parameter values and lengths as the element tools read and report them.
+    /// </summary>
+    internal static partial class McpUnits
+    {
+        /// <summary>A Double parameter's value as {value, unit, display} in the reporting unit of its spec; null for a
+        /// parameter of another storage, or of a spec without a unit.</summary>
+        public static JToken ParamValue(Parameter p)
+        {
+            if (p == null || p.StorageType != StorageType.Double) return null;
+            ForgeTypeId spec = null;
+            try { spec = p.Definition?.GetDataType(); } catch { }
+            if (spec == null || spec.Empty() || !UnitUtils.IsMeasurableSpec(spec)) return null;
+            string display = null;
+            try { display = p.AsValueString(); } catch { }
+            return Quantity(p.Element?.Document, spec, p.AsDouble(), display);
+        }
+
+        /// <summary>A plain number ('.' as the decimal point), nothing else.</summary>
+        public static bool TryParseBareNumber(string text, out double value) =>
+            double.TryParse((text ?? "").Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out value);
+
+        static readonly Regex LengthWithUnit = new Regex(@"^\s*(-?\d+(?:\.\d+)?)\s*(mm|cm|m|ft|feet|foot|in|inch|inches|""|')\s*$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+
+        /// <summary>A length written with its unit ("150 mm", "6 in", "10 ft", "10' - 6\"") in feet.</summary>
+        public static bool TryParseLengthText(string text, out double feet)
+        {
+            feet = 0;
+            string s = (text ?? "").Trim();
+            var m = LengthWithUnit.Match(s);
+            if (m.Success)
+            {
+                double v = double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture);
+                switch (m.Groups[2].Value.ToLowerInvariant())
+                {
+                    case "mm": feet = v / 304.8; return true;
+                    case "cm": feet = v / 30.48; return true;
+                    case "m": feet = v / 0.3048; return true;
+                    case "in": case "inch": case "inches": case "\"": feet = v / 12; return true;
+                    default: feet = v; return true;
+                }
+            }
+            return s.Length > 0 && UnitFormatUtils.TryParse(new Units(UnitSystem.Imperial), SpecTypeId.Length, s, out feet) && s.IndexOf('\'') >= 0;
+        }
+
+        /// <summary>A length argument: a number in the call's length unit, or text with its unit; null when absent.</summary>
+        public static double? ReadLength(JToken tok, string name)
+        {
+            if (tok == null || tok.Type == JTokenType.Null) return null;
+            if (tok.Type == JTokenType.Integer || tok.Type == JTokenType.Float)
+                return ForInput().Length.ToInternal(tok.Value<double>());
+            if (TryParseBareNumber(tok.ToString(), out double bare)) return ForInput().Length.ToInternal(bare);
+            if (TryParseLengthText(tok.ToString(), out double ft)) return ft;
+            throw new McpException(-32602, $"{name}: '{tok}' is not a length; give a number in {LengthSymbol} or text with its unit (\"150 mm\", \"6 in\").",
+                new JObject { ["kind"] = "BadLength" });
+        }
+    }
+}
