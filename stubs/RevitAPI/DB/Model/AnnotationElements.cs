@@ -8,7 +8,7 @@ namespace Autodesk.Revit.DB
 {
     public enum ViewDiscipline { Architectural = 1, Structural = 2, Mechanical = 4, Electrical = 8, Plumbing = 16, Coordination = 4095 }
 
-    public partial class ReferencePlane : Element
+    public partial class ReferencePlane : DatumPlane
     {
         XYZ _bubble, _free, _cut;
         internal ReferencePlane() { }

@@ -1,138 +1,111 @@
 // Stand-in for the MEP connector and system API as far as the element tools reach it (Connector, ConnectorSet,
-// ConnectorManager, MEPModel, MEPCurve, MEPSystem, ElectricalSystem, FlexDuct): a family instance has an
-// MEP model only when its family has connectors, and the element tools' families have none.
+// ConnectorManager, MEPModel, MEPCurve, MEPSystem, ElementSet, FlexDuct): the same members, with the same
+// signatures, as the MEP part of the stand-in gives them; the element tools' families have no connectors, so a
+// family instance has no MEP model here.
+using System;
 using System.Collections.Generic;
 using System.Linq;
-using Autodesk.Revit.DB.Electrical;
 
 namespace Autodesk.Revit.DB
 {
-    public enum ConnectorType { Invalid = 0, End = 1, Curve = 2, MasterSurface = 4, Physical = 19, Reference = 64, Logical = 128 }
     public enum Domain { DomainUndefined = 0, DomainHvac = 1, DomainElectrical = 2, DomainPiping = 3, DomainCableTrayConduit = 4 }
 
-    public partial class Connector : APIObject
+    public enum ConnectorType
     {
-        internal Connector(Element owner, int id, Domain domain, XYZ origin) { Owner = owner; Id = id; Domain = domain; Origin = origin; }
-        internal readonly List<Connector> Joined = new();
+        Invalid = 0, End = 1, Curve = 2, Physical = 3, Reference = 4, Logical = 8, BlankEnd = 16, MasterSurface = 32,
+        EndSurface = 64, NodeReference = 128, AnyEnd = 129, Family = 256,
+    }
+
+    public partial class Connector : IDisposable
+    {
+        readonly List<Connector> _links = new List<Connector>();
+
+        internal Connector(Element owner, int id, Domain domain, ConnectorType type)
+        {
+            Owner = owner; Id = id; Domain = domain; ConnectorType = type;
+        }
+
         public Element Owner { get; }
         public int Id { get; }
         public Domain Domain { get; }
-        public XYZ Origin { get; }
-        public ConnectorType ConnectorType => ConnectorType.End;
-        public bool IsConnected => Joined.Count > 0;
-        public ConnectorSet AllRefs => new ConnectorSet(Joined);
-        public bool IsConnectedTo(Connector connector) => Joined.Contains(connector);
+        public ConnectorType ConnectorType { get; }
+        internal virtual Transform Frame => Transform.Identity;
+        public XYZ Origin => Frame.Origin;
+        public ConnectorSet AllRefs => new ConnectorSet(_links.Where(c => c.Owner.IsValidObject));
+        public bool IsConnected => _links.Any(c => c.Owner.IsValidObject);
+        public bool IsConnectedTo(Connector other) => other != null && _links.Any(c => c.Owner.Id == other.Owner.Id && c.Id == other.Id);
+
         public void ConnectTo(Connector connector)
         {
-            if (connector == null || connector == this || Joined.Contains(connector))
-                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The connectors cannot be connected.");
+            if (connector == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("connector");
+            if (IsConnectedTo(connector))
+                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The connectors are already connected.");
             var doc = Owner.Document;
-            doc.RequireModifiable();
-            Joined.Add(connector); connector.Joined.Add(this);
-            doc.Journal.Add(() => { Joined.Remove(connector); connector.Joined.Remove(this); });
+            _links.Add(connector); connector._links.Add(this);
+            doc?.Changed(Owner, () => { _links.Remove(connector); connector._links.Remove(this); });
         }
+
+        public void Dispose() { }
     }
 
     public partial class ConnectorSet : APIObject, System.Collections.IEnumerable
     {
-        readonly List<Connector> _list;
-        public ConnectorSet() { _list = new List<Connector>(); }
-        internal ConnectorSet(IEnumerable<Connector> list) { _list = list.ToList(); }
-        public int Size => _list.Count;
-        public bool IsEmpty => _list.Count == 0;
-        public void Insert(Connector item) { if (!_list.Contains(item)) _list.Add(item); }
-        public bool Contains(Connector item) => _list.Contains(item);
-        public System.Collections.IEnumerator GetEnumerator() => _list.GetEnumerator();
+        internal readonly List<Connector> List;
+        public ConnectorSet() { List = new List<Connector>(); }
+        internal ConnectorSet(IEnumerable<Connector> connectors) { List = connectors.ToList(); }
+        public int Size => List.Count;
+        public bool IsEmpty => List.Count == 0;
+        public System.Collections.IEnumerator GetEnumerator() => List.GetEnumerator();
     }
 
     public partial class ConnectorManager : APIObject
     {
-        internal readonly List<Connector> List = new();
-        internal ConnectorManager(Element owner) { Owner = owner; }
+        readonly Func<IEnumerable<Connector>> _connectors;
+        internal ConnectorManager(Element owner, Func<IEnumerable<Connector>> connectors) { Owner = owner; _connectors = connectors; }
         public Element Owner { get; }
-        public ConnectorSet Connectors => new ConnectorSet(List);
-        public ConnectorSet UnusedConnectors => new ConnectorSet(List.Where(c => !c.IsConnected));
+        public ConnectorSet Connectors => new ConnectorSet(_connectors());
     }
 
-    public partial class MEPModel : APIObject
+    public abstract partial class MEPModel : APIObject
     {
-        internal MEPModel(Element owner) { ConnectorManager = new ConnectorManager(owner); }
-        public ConnectorManager ConnectorManager { get; }
-
-        // The circuits the element is on: the electrical systems whose elements hold it.
-        public ISet<ElectricalSystem> GetElectricalSystems()
-        {
-            var owner = ConnectorManager.Owner;
-            return owner.Document.Elements.Values.OfType<ElectricalSystem>().Where(s => s.Members.Contains(owner.Id)).ToHashSet();
-        }
+        internal readonly FamilyInstance Instance;
+        internal MEPModel(FamilyInstance instance) { Instance = instance; }
+        public ConnectorManager ConnectorManager => new ConnectorManager(Instance, () => Enumerable.Empty<Connector>());
     }
 
     public partial class FamilyInstance
     {
-        MEPModel _mep;
-        internal readonly List<Connector> FamilyConnectors = new();
-
-        // The MEP side of the instance: present when its family has connectors.
-        public MEPModel MEPModel
-        {
-            get
-            {
-                if (FamilyConnectors.Count == 0) return null;
-                if (_mep == null)
-                {
-                    _mep = new MEPModel(this);
-                    _mep.ConnectorManager.List.AddRange(FamilyConnectors);
-                }
-                return _mep;
-            }
-        }
+        // The MEP side of the instance: none, for a family without connectors.
+        public MEPModel MEPModel => null;
     }
 
-    public partial class MEPCurve : Element
-    {
-        ConnectorManager _connectors;
-        protected MEPCurve() { }
-        public ConnectorManager ConnectorManager => _connectors ??= new ConnectorManager(this);
-    }
+    public partial class HostObject : Element { }
 
-    public partial class MEPSystem : Element
+    public partial class MEPCurve : HostObject
     {
-        internal readonly List<ElementId> Members = new();
-        protected MEPSystem() { }
-        public Element BaseEquipment { get; internal set; }
-        public ElementSet Elements => new ElementSet(Members.Select(id => Document.GetElement(id)).Where(e => e != null));
+        public ConnectorManager ConnectorManager => new ConnectorManager(this, () => Enumerable.Empty<Connector>());
     }
 
     public partial class ElementSet : APIObject, System.Collections.IEnumerable
     {
-        readonly List<Element> _list;
-        public ElementSet() { _list = new List<Element>(); }
-        internal ElementSet(IEnumerable<Element> list) { _list = list.ToList(); }
-        public int Size => _list.Count;
-        public bool IsEmpty => _list.Count == 0;
-        public bool Contains(Element item) => _list.Contains(item);
-        public void Insert(Element item) { if (!_list.Contains(item)) _list.Add(item); }
-        public System.Collections.IEnumerator GetEnumerator() => _list.GetEnumerator();
+        internal readonly List<Element> List;
+        public ElementSet() { List = new List<Element>(); }
+        internal ElementSet(IEnumerable<Element> elements) { List = elements.ToList(); }
+        public int Size => List.Count;
+        public bool IsEmpty => List.Count == 0;
+        public System.Collections.IEnumerator GetEnumerator() => List.GetEnumerator();
     }
-}
 
-namespace Autodesk.Revit.DB.Electrical
-{
-    public partial class ElectricalSystem : MEPSystem
+    public partial class MEPSystem : Element
     {
-        protected ElectricalSystem() { }
-        public string CircuitNumber { get; internal set; } = "";
-        public string PanelName => BaseEquipment?.Name ?? "";
-        public int StartSlot { get; internal set; }
-        public int PolesNumber { get; internal set; } = 1;
-        public CircuitType CircuitType { get; internal set; } = CircuitType.Circuit;
+        internal List<ElementId> MemberIds = new List<ElementId>();
+        protected MEPSystem() { }
+        public ElementSet Elements => new ElementSet(MemberIds.Select(id => Document.GetElement(id)).Where(e => e != null));
+        public Element BaseEquipment => Elements.List.OfType<FamilyInstance>().FirstOrDefault(fi => fi.MEPModel != null);
     }
 }
 
 namespace Autodesk.Revit.DB.Mechanical
 {
-    public partial class FlexDuct : MEPCurve
-    {
-        protected FlexDuct() { }
-    }
+    public partial class FlexDuct : MEPCurve { }
 }

@@ -8,7 +8,7 @@ namespace Autodesk.Revit.DB
 {
     public enum SpatialElementBoundaryLocation { Finish = 0, Center = 1, CoreBoundary = 2, CoreCenter = 3 }
 
-    public partial class SiteLocation : Element
+    public partial class SiteLocation : ElementType
     {
         string _place = "Boston, MA";
         double _lat = 42.3584 * System.Math.PI / 180, _lon = -71.0598 * System.Math.PI / 180, _tz = -5, _elev;

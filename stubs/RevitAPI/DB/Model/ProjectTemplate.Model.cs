@@ -34,9 +34,9 @@ namespace Autodesk.Revit.DB
             var ceiling = HostObjAttributes.Template(doc, new CeilingType(), "Generic", "Compound Ceiling", metric ? Mm(50) : In(2), gypsum.Id);
             HostObjAttributes.Template(doc, new CeilingType(), metric ? "600 x 600mm Grid" : "2' x 2' ACT System", "Compound Ceiling", metric ? Mm(20) : In(0.75), tile.Id);
 
-            doc.DefaultElementTypes[ElementTypeGroup.WallType] = generic.Id;
-            doc.DefaultElementTypes[ElementTypeGroup.FloorType] = floor.Id;
-            doc.DefaultElementTypes[ElementTypeGroup.CeilingType] = ceiling.Id;
+            doc.InitDefaultElementTypeId(ElementTypeGroup.WallType, generic.Id);
+            doc.InitDefaultElementTypeId(ElementTypeGroup.FloorType, floor.Id);
+            doc.InitDefaultElementTypeId(ElementTypeGroup.CeilingType, ceiling.Id);
 
             FamilyParamDef Len(string name, bool instance, double dflt, BuiltInParameter bip = BuiltInParameter.INVALID) =>
                 new FamilyParamDef { Name = name, Bip = bip, Storage = StorageType.Double, Spec = SpecTypeId.Length, IsInstance = instance, Default = dflt, Group = GroupTypeId.Dimensions };

@@ -104,7 +104,7 @@ namespace Autodesk.Revit.DB
         public int Size => List.Count;
         public bool IsEmpty => List.Count == 0;
         public bool Contains(Definition definition) => List.Contains(definition as ExternalDefinition);
-        public Definition this[string name] => List.FirstOrDefault(d => d.Name == name);
+        public Definition get_Item(string name) => List.FirstOrDefault(d => d.Name == name);
 
         public Definition Create(ExternalDefinitionCreationOptions options)
         {
@@ -141,7 +141,7 @@ namespace Autodesk.Revit.DB
         internal DefinitionGroups(DefinitionFile file) { _file = file; }
         public int Size => List.Count;
         public bool IsEmpty => List.Count == 0;
-        public DefinitionGroup this[string name] => List.FirstOrDefault(g => g.Name == name);
+        public DefinitionGroup get_Item(string name) => List.FirstOrDefault(g => g.Name == name);
         public DefinitionGroup Create(string name)
         {
             if (List.Any(g => g.Name == name))
