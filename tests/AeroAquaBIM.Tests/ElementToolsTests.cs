@@ -250,4 +250,19 @@ public class ElementToolsTests(RevitSession revit)
         Assert.Equal("KeynoteLoadFailed", unix.Kind);
         Assert.NotNull(unix.ErrorData!["lineEndingHint"]);
     }
+
+    [Fact]
+    public async Task Edit_project_settings_text_type_makes_a_text_type_and_refuses_a_bad_color()
+    {
+        var made = await revit.Call("edit_project_settings",
+            """{"op":"text_type","name":"Notes 1/8","sizeInches":0.125,"bold":true,"color":"#FF0000","leaderArrowhead":"Dot Filled 1/16\""}""");
+        Assert.True(made["created"]!.GetValue<bool>());
+        Assert.Equal(0.125, made["after"]!["sizeInches"]!.GetValue<double>(), 6);
+        Assert.Equal("#FF0000", made["after"]!["color"]!.GetValue<string>());
+        Assert.Equal("Dot Filled 1/16\"", made["after"]!["leaderArrowhead"]!.GetValue<string>());
+
+        var bad = await Assert.ThrowsAsync<RevitPipeException>(() =>
+            revit.Call("edit_project_settings", """{"op":"text_type","name":"Notes 1/8","color":"mauvish"}"""));
+        Assert.Equal("BadColor", bad.Kind);
+    }
 }

@@ -51,7 +51,8 @@ namespace ZallaNix.MCP
             ["edit_project_settings"] = Ops("edit_project_settings",
                 ("area_volume", EditAreaVolumeTool.ExecuteAsync),
                 ("location", EditLocationTool.ExecuteAsync),
-                ("keynote_file", EditKeynoteFileTool.ExecuteAsync)),
+                ("keynote_file", EditKeynoteFileTool.ExecuteAsync),
+                ("text_type", EditTextTypeTool.ExecuteAsync)),
 
             // Energy model and loads
 

@@ -327,7 +327,8 @@ namespace ZallaNix.MCP
                 OpEntry("edit_project_settings",
                     "Project-wide settings: area_volume (Area and Volume Computations: whether volumes are computed and where the room " +
                     "boundary is measured), location (the geographic location: place, latitude, longitude, time zone, angle to true " +
-                    "north), keynote_file (load the keynote table from a file, or reload it). Each returns {before, after}; one undo entry.",
+                    "north), keynote_file (load the keynote table from a file, or reload it), text_type (a text type's format, or a new " +
+                    "text type). Each returns {before, after}; one undo entry.",
                     false, false,
                     new JObject { ["document"] = Str(DocDesc) },
                     Op("area_volume",
@@ -359,6 +360,35 @@ namespace ZallaNix.MCP
                             ["path"] = Str("The keynote file (a full path on the Revit machine)."),
                             ["reload"] = Bool("true: read the current keynote file again (instead of path)."),
                             ["pathType"] = StrEnum("How the path is stored.", new[] { "absolute", "relative" }, "absolute"),
+                            ["document"] = Str(DocDesc),
+                        })),
+                    Op("text_type",
+                        "Change one text type's format, or create a text type of a given name (copying duplicateFromTextTypeId, else " +
+                        "the default text type): font, size, bold, italic, underline, width factor, color, line weight, background, " +
+                        "border, leader/border offset, tab size and leader arrowhead. Sizes are on paper, in inches or millimetres.",
+                        Schema(new JObject
+                        {
+                            ["textTypeId"] = Int("The text type to change."),
+                            ["name"] = Str("Instead of textTypeId: the text type of this name, made when there is none."),
+                            ["newName"] = Str("Rename it (or name the new one)."),
+                            ["duplicateFromTextTypeId"] = Int("A new type copies this one (default the project's default text type)."),
+                            ["font"] = Str("The font name."),
+                            ["sizeInches"] = Num("Text size on paper, inches."),
+                            ["sizeMm"] = Num("Text size on paper, millimetres."),
+                            ["bold"] = Bool("Bold."),
+                            ["italic"] = Bool("Italic."),
+                            ["underline"] = Bool("Underline."),
+                            ["widthFactor"] = Num("Width factor (1 = normal)."),
+                            ["color"] = Str("'#RRGGBB', 'R,G,B' or a color name."),
+                            ["lineWeight"] = Int("Line weight, 1 to 16."),
+                            ["background"] = StrEnum("The text's background.", new[] { "opaque", "transparent" }),
+                            ["showBorder"] = Bool("Draw a border around the text."),
+                            ["leaderBorderOffsetInches"] = Num("Leader/border offset on paper, inches."),
+                            ["leaderBorderOffsetMm"] = Num("Leader/border offset on paper, millimetres."),
+                            ["tabSizeInches"] = Num("Tab size on paper, inches."),
+                            ["tabSizeMm"] = Num("Tab size on paper, millimetres."),
+                            ["leaderArrowhead"] = Str("An arrowhead type by name or id, or 'none'."),
+                            ["makeDefault"] = Bool("Make it the project's default text type."),
                             ["document"] = Str(DocDesc),
                         }))),
 

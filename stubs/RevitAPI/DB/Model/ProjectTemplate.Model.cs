@@ -64,6 +64,13 @@ namespace Autodesk.Revit.DB
                 : new[] { ("36\" x 84\"", In(36), In(84)), ("30\" x 84\"", In(30), In(84)) })
                 Symbol(doc, door, name, ("Width", w), ("Height", h));
 
+            var arrow = ArrowheadType.Template(doc, "Arrow 30 Degree");
+            ArrowheadType.Template(doc, "Heavy End 1/8\"");
+            ArrowheadType.Template(doc, "Dot Filled 1/16\"");
+            var small = TextNoteType.Template(doc, metric ? "2.5mm Arial" : "3/32\" Arial", metric ? Mm(2.5) : In(3.0 / 32), arrow.Id);
+            TextNoteType.Template(doc, metric ? "5mm Arial" : "1/4\" Arial", metric ? Mm(5) : In(0.25), arrow.Id);
+            doc.InitDefaultElementTypeId(ElementTypeGroup.TextNoteType, small.Id);
+
             doc.AddTemplate(new ProjectInfo());
             doc.AddTemplate(new SiteLocation());
             var location = new ProjectLocation();
