@@ -216,5 +216,8 @@ namespace Autodesk.Revit.DB
         // Elements, parameters, families and model geometry
         OST_Furniture = -2008001,
         OST_Materials = -2008002,
+        OST_ShaftOpening = -2008003,
+        OST_SWallRectOpening = -2008004,
+        OST_FloorOpening = -2008005,
     }
 }

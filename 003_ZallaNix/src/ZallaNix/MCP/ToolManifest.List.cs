@@ -399,6 +399,120 @@ namespace ZallaNix.MCP
             return list;
         }
 
+        // edit_model_geometry: its entry, for the catalog once its handler (EditModelGeometryTool, with OpArgs and the
+        // MEP curve types it reads) is in the build.
+        private static JObject EditModelGeometryEntry()
+        {
+            JObject Pt2(string d) => WithDesc(XyStartSchema(), d);
+            JObject Len(string d) => NumOrStr(d + " In the document's length unit (ft or m), or with its unit.");
+            var wallProps = new JObject
+            {
+                ["points"] = ArrObj(XyStartSchema(), "The wall's location line, {x, y} in the document's length unit: 2 points for one wall, more for a chain."),
+                ["closed"] = Bool("Close the chain back to its first point."),
+                ["levelId"] = Int("The base level (default the active plan's level)."),
+                ["wallTypeId"] = Int("The wall type (default the project's default wall type)."),
+                ["wallType"] = Str("Instead of wallTypeId: the wall type's name."),
+                ["height"] = Len("Unconnected height (not with topLevelId)."),
+                ["topLevelId"] = Int("The top constraint level (not with height)."),
+                ["topOffset"] = Len("Top offset from topLevelId."),
+                ["baseOffset"] = Len("Base offset from the level."),
+                ["locationLine"] = StrEnum("Which line of the wall the points are.", new[] { "WallCenterline", "CoreCenterline", "FinishFaceExterior", "FinishFaceInterior", "CoreFaceExterior", "CoreFaceInterior" }),
+                ["structural"] = Bool("A structural wall."),
+                ["flip"] = Bool("Flip the wall's orientation."),
+                ["roomBounding"] = Bool("Room bounding (default the type's)."),
+            };
+            JObject Slab(bool ceiling) => Schema(new JObject
+            {
+                ["boundary"] = ArrObj(XyStartSchema(), "The outline, {x, y} corners in the document's length unit (closed automatically)."),
+                ["openings"] = Arr("array", "Holes: each an outline like boundary."),
+                ["levelId"] = Int("The level (default the active plan's level)."),
+                [ceiling ? "ceilingTypeId" : "floorTypeId"] = Int("The type (default the project's default)."),
+                [ceiling ? "ceilingType" : "floorType"] = Str("Instead of the id: the type's name."),
+                ["heightOffset"] = Len(ceiling ? "Height above the level." : "Top of the floor relative to the level."),
+                ["structural"] = Bool("Floors: structural."),
+            }, "boundary");
+            return OpEntry("edit_model_geometry",
+                "Model geometry edits: DirectShape solids, housekeeping pads under equipment, sleeves and openings where a straight " +
+                "pipe, duct, conduit or cable tray crosses a wall, floor or roof (measured on the run's centre line against the host's " +
+                "solids, in this model and in loaded links), and the architectural wall / floor / ceiling operations: draw walls, " +
+                "floors and ceilings, edit a wall (its ends, levels, heights, type, location line, flip), split a straight wall. " +
+                "Each call is one undo entry.",
+                false, false,
+                new JObject { ["document"] = Str(DocDesc) },
+                Op("wall", "Draw walls: each walls[] item is a chain of points on a level; walls drawn head to tail join as Revit's Wall tool joins them. " +
+                    "Keys given beside walls[] are the defaults of every item.",
+                    Schema(new JObject
+                    {
+                        ["walls"] = ArrObj(Schema(wallProps, "points"), "The walls to draw."),
+                        ["levelId"] = wallProps["levelId"], ["wallTypeId"] = wallProps["wallTypeId"], ["wallType"] = wallProps["wallType"],
+                        ["height"] = wallProps["height"], ["topLevelId"] = wallProps["topLevelId"], ["topOffset"] = wallProps["topOffset"],
+                        ["baseOffset"] = wallProps["baseOffset"], ["locationLine"] = wallProps["locationLine"], ["structural"] = wallProps["structural"],
+                        ["document"] = Str(DocDesc),
+                    }, "walls"),
+                    @"{""op"":""wall"",""walls"":[{""points"":[{""x"":0,""y"":0},{""x"":20,""y"":0}]}],""height"":10}"),
+                Op("floor", "Draw floors from their outlines (with holes).",
+                    Schema(new JObject { ["floors"] = ArrObj(Slab(false), "The floors."), ["levelId"] = Int("Default level."), ["heightOffset"] = Len("Default height offset."), ["document"] = Str(DocDesc) }, "floors")),
+                Op("ceiling", "Draw ceilings from their outlines (with holes).",
+                    Schema(new JObject { ["ceilings"] = ArrObj(Slab(true), "The ceilings."), ["levelId"] = Int("Default level."), ["heightOffset"] = Len("Default height offset."), ["document"] = Str(DocDesc) }, "ceilings")),
+                Op("edit_wall", "Change existing walls: move a straight wall's ends, its levels, offsets, height, type, location line, room bounding, or flip it.",
+                    Schema(new JObject
+                    {
+                        ["edits"] = ArrObj(Schema(new JObject
+                        {
+                            ["wallId"] = Int("The wall."), ["start"] = Pt2("New start point."), ["end"] = Pt2("New end point."),
+                            ["levelId"] = wallProps["levelId"], ["wallTypeId"] = wallProps["wallTypeId"], ["wallType"] = wallProps["wallType"],
+                            ["height"] = wallProps["height"], ["topLevelId"] = wallProps["topLevelId"], ["topOffset"] = wallProps["topOffset"],
+                            ["baseOffset"] = wallProps["baseOffset"], ["locationLine"] = wallProps["locationLine"],
+                            ["roomBounding"] = wallProps["roomBounding"], ["flip"] = wallProps["flip"],
+                        }, "wallId"), "One entry per wall."),
+                        ["document"] = Str(DocDesc),
+                    }, "edits")),
+                Op("split_wall", "Split one straight wall at a point (projected onto it) or at distanceFromStart: the original keeps the start, a new wall " +
+                    "the rest; doors and windows past the split move to the new wall (new ids reported).",
+                    Schema(new JObject
+                    {
+                        ["wallId"] = Int("The wall to split."),
+                        ["point"] = Pt2("Where to split (projected onto the wall)."),
+                        ["distanceFromStart"] = Len("Instead of point: how far from the wall's start."),
+                        ["document"] = Str(DocDesc),
+                    }, "wallId"),
+                    @"{""op"":""split_wall"",""wallId"":12345,""distanceFromStart"":8}"),
+                Op("solid", "DirectShape solids: fixed masses with no type and no parameters.",
+                    Schema(new JObject
+                    {
+                        ["solids"] = ArrObj(Schema(ShapeProps(new JObject { ["name"] = Str("A name for the shape.") }, false)), "Each a box, cylinder or prism."),
+                        ["category"] = Str("The model category (default OST_GenericModel)."),
+                        ["document"] = Str(DocDesc),
+                    }, "solids")),
+                Op("pad", "Housekeeping pads: a floor under each equipment instance, sized from its footprint plus a margin; the instance is raised onto it unless raiseEquipment is false.",
+                    Schema(new JObject
+                    {
+                        ["equipmentIds"] = Arr("integer", "The equipment instances."),
+                        ["thicknessInches"] = Num("Pad thickness, inches."), ["thicknessMm"] = Num("Pad thickness, millimetres."),
+                        ["marginInches"] = Num("Margin around the footprint, inches."), ["marginMm"] = Num("Margin, millimetres."),
+                        ["raiseEquipment"] = Bool("Raise the equipment onto the pad (default true)."),
+                        ["ignoreSubcategories"] = Arr("string", "Solids of these subcategories are not footprint (default Clearance)."),
+                        ["floorTypeId"] = Int("The pad's floor type (default a 'Housekeeping Pad' type made for it)."),
+                        ["document"] = Str(DocDesc),
+                    }, "equipmentIds")),
+                Op("sleeve", "Sleeves around round runs where they cross walls, floors or roofs: a DirectShape cylinder, or familyTypeId's work-plane-based family.",
+                    Schema(PenetrationScope(new JObject
+                    {
+                        ["clearanceInches"] = Num("Clearance around the run, inches."), ["clearanceMm"] = Num("Clearance, millimetres."),
+                        ["extendInches"] = Num("How far the sleeve sticks out each side, inches."), ["extendMm"] = Num("…millimetres."),
+                        ["roundUpToInches"] = Num("Round the sleeve diameter up to a multiple of this, inches."), ["roundUpToMm"] = Num("…millimetres."),
+                        ["familyTypeId"] = Int("A sleeve family type to place instead of a DirectShape."),
+                        ["category"] = Str("The DirectShape's category (default OST_GenericModel)."),
+                        ["diameterParameter"] = Str("The sleeve family's diameter parameter (default Diameter)."),
+                        ["lengthParameter"] = Str("The sleeve family's length parameter (default Length)."),
+                    }))),
+                Op("opening", "Openings where runs cross walls, floors and roofs of this model: a rectangle in a straight wall, a profile through a floor or roof.",
+                    Schema(PenetrationScope(new JObject
+                    {
+                        ["clearanceInches"] = Num("Clearance around the run, inches."), ["clearanceMm"] = Num("Clearance, millimetres."),
+                    }))));
+        }
+
         // One placement of insert_family_instances_batch: the insert request's fields this placement takes.
         private static JObject PlacementRequestSchema()
         {
