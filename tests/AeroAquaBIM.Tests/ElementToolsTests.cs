@@ -265,4 +265,14 @@ public class ElementToolsTests(RevitSession revit)
             revit.Call("edit_project_settings", """{"op":"text_type","name":"Notes 1/8","color":"mauvish"}"""));
         Assert.Equal("BadColor", bad.Kind);
     }
+
+    [Fact]
+    public async Task Edit_family_category_moves_between_model_categories_only()
+    {
+        var moved = await revit.Call("edit_family", """{"op":"category","familyDocument":"Box","category":"Furniture"}""");
+        Assert.Equal("OST_Furniture", moved["builtInCategory"]!.GetValue<string>());
+        var across = await Assert.ThrowsAsync<RevitPipeException>(() =>
+            revit.Call("edit_family", """{"op":"category","familyDocument":"Box","category":"OST_TextNotes"}"""));
+        Assert.Equal((-32003, "CategoryRejected"), (across.Code, across.Kind));
+    }
 }
