@@ -11,8 +11,8 @@ namespace ZallaNix.MCP.Tools
     /// <summary>
     /// One family instance placement, as insert_family_instances_batch runs it per request: a type (symbolId) at a
     /// point on a level, optionally hosted on a wall or another element of this document, turned about its own
-    /// position, with initial parameter values written and read back. Also the reference-plane helpers the
-    /// placements on work planes share.
+    /// position, with initial parameter values written and read back; and how a reference plane is described.
+    /// (WorkPlaneThrough, for placements on a work plane, is in the MEP part's piece of this class.)
     /// </summary>
     internal static partial class InsertFamilyInstanceTool
     {
@@ -197,17 +197,6 @@ namespace ZallaNix.MCP.Tools
                 o["direction"] = McpGeom.Direction(plane.Direction);
             }
             return o;
-        }
-
-        /// <summary>
-        /// A reference plane through <paramref name="point"/> facing <paramref name="normal"/>: a work plane for a
-        /// work-plane-based family placed off any host. Needs an open transaction.
-        /// </summary>
-        public static ReferencePlane WorkPlaneThrough(Document doc, XYZ point, XYZ normal)
-        {
-            XYZ n = normal.Normalize();
-            XYZ along = Math.Abs(n.Z) > 0.999 ? XYZ.BasisX : XYZ.BasisZ.CrossProduct(n).Normalize();
-            return doc.Create.NewReferencePlane(point, point + along, n.CrossProduct(along), doc.ActiveView);
         }
     }
 }
