@@ -150,6 +150,15 @@ namespace Autodesk.Revit.DB
         ZONE_HEATING_SET_POINT_PARAM = -1009010,
         ZONE_COOLING_AIR_TEMPERATURE_PARAM = -1009011,
         ZONE_HEATING_AIR_TEMPERATURE_PARAM = -1009012,
+        // Elements, parameters, families and model geometry
+        PROJECT_NAME = -1008001,
+        PROJECT_NUMBER = -1008002,
+        PROJECT_ADDRESS = -1008003,
+        CLIENT_NAME = -1008004,
+        PROJECT_BUILDING_NAME = -1008005,
+        PROJECT_AUTHOR = -1008006,
+        PROJECT_ISSUE_DATE = -1008007,
+        PROJECT_STATUS = -1008008,
     }
 
     public enum BuiltInCategory
@@ -217,5 +226,11 @@ namespace Autodesk.Revit.DB
         OST_PipeTags = -2000060,
         OST_DuctTags = -2000061,
         OST_MultiCategoryTags = -2000062,
+        // Elements, parameters, families and model geometry
+        OST_Furniture = -2008001,
+        OST_Materials = -2008002,
+        OST_ShaftOpening = -2008003,
+        OST_SWallRectOpening = -2008004,
+        OST_FloorOpening = -2008005,
     }
 }

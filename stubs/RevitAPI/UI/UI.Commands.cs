@@ -1,5 +1,4 @@
-// Stand-in for Revit's UI commands and selection (Revit API): RevitCommandId and posting a command, the
-// document's Selection, and a request to change the active view.
+// Stand-in for Revit's UI selection (Revit API): the document's Selection, and a request to change the active view.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -7,38 +6,6 @@ using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.UI
 {
-    public partial class RevitCommandId
-    {
-        // The commands this Revit has: the stand-in has no ribbon of Revit's own, so none until one is added.
-        internal static readonly Dictionary<string, RevitCommandId> Known = new(StringComparer.Ordinal);
-        internal static int NextId = 1;
-
-        internal RevitCommandId(string name) { Name = name; Id = NextId++; }
-        public string Name { get; }
-        public int Id { get; }
-        public bool HasBinding => false;
-        public bool CanHaveBinding => false;
-
-        public static RevitCommandId LookupCommandId(string name) =>
-            name != null && Known.TryGetValue(name, out var id) ? id : null;
-    }
-
-    public partial class UIApplication
-    {
-        // Posted commands wait here until Revit runs them, after the API call returns.
-        internal readonly Queue<RevitCommandId> PostedCommands = new();
-
-        public bool CanPostCommand(RevitCommandId commandId) =>
-            commandId != null && RevitCommandId.Known.ContainsValue(commandId) && ActiveUIDocument != null;
-
-        public void PostCommand(RevitCommandId commandId)
-        {
-            if (!CanPostCommand(commandId))
-                throw new Autodesk.Revit.Exceptions.ArgumentException("The command cannot be posted.");
-            PostedCommands.Enqueue(commandId);
-        }
-    }
-
     public partial class UIDocument
     {
         public Autodesk.Revit.UI.Selection.Selection Selection => new Autodesk.Revit.UI.Selection.Selection(Document);

@@ -16,7 +16,7 @@ namespace ZallaNix.MCP.Tools
     /// as data, and all separate ids that are not in the document from the ones that are.
     /// Every element id a result carries is a bare JSON integer.
     /// </summary>
-    internal static class TransformHelpers
+    internal static partial class TransformHelpers
     {
         /// <summary>
         /// How far, in internal length units, an element may remain from its requested position

@@ -65,37 +65,13 @@ namespace Autodesk.Revit.DB
         public override bool Move(XYZ translation) { _set(_get() + translation); return true; }
     }
 
-    public partial class TextElementType : ElementType
+    public partial class TextElementType
     {
-        protected TextElementType() { }
         internal override BuiltInCategory? BuiltInCategoryInternal => BuiltInCategory.OST_TextNotes;
     }
 
-    public partial class TextNoteType : TextElementType
+    public partial class TextNoteType
     {
-        protected TextNoteType() { }
-
-        // A text type: its size (on paper), font, background (0 opaque, 1 transparent) and look.
-        internal static TextNoteType Template(Document doc, string name, double size, string font)
-        {
-            var t = new TextNoteType();
-            t.InitName(name);
-            t.FamilyName = "Text";
-            doc.AddTemplate(t);
-            t.AddParameter(Parameter.BuiltIn(t, BuiltInParameter.TEXT_SIZE, "Text Size", StorageType.Double, size, SpecTypeId.Length));
-            t.AddParameter(Parameter.BuiltIn(t, BuiltInParameter.TEXT_FONT, "Text Font", StorageType.String, font));
-            t.AddParameter(Parameter.BuiltIn(t, BuiltInParameter.TEXT_BACKGROUND, "Background", StorageType.Integer, 0));
-            t.AddParameter(Parameter.BuiltIn(t, BuiltInParameter.TEXT_WIDTH_SCALE, "Width Factor", StorageType.Double, 1.0));
-            t.AddParameter(Parameter.BuiltIn(t, BuiltInParameter.TEXT_STYLE_BOLD, "Bold", StorageType.Integer, 0, SpecTypeId.Boolean.YesNo));
-            t.AddParameter(Parameter.BuiltIn(t, BuiltInParameter.TEXT_STYLE_ITALIC, "Italic", StorageType.Integer, 0, SpecTypeId.Boolean.YesNo));
-            t.AddParameter(Parameter.BuiltIn(t, BuiltInParameter.TEXT_STYLE_UNDERLINE, "Underline", StorageType.Integer, 0, SpecTypeId.Boolean.YesNo));
-            t.AddParameter(Parameter.BuiltIn(t, BuiltInParameter.TEXT_TAB_SIZE, "Tab Size", StorageType.Double, 0.5 / 12, SpecTypeId.Length));
-            t.AddParameter(Parameter.BuiltIn(t, BuiltInParameter.TEXT_BOX_VISIBILITY, "Show Border", StorageType.Integer, 0, SpecTypeId.Boolean.YesNo));
-            t.AddParameter(Parameter.BuiltIn(t, BuiltInParameter.LINE_COLOR, "Color", StorageType.Integer, 0));
-            t.AddParameter(Parameter.BuiltIn(t, BuiltInParameter.LINE_PEN, "Line Weight", StorageType.Integer, 1));
-            return t;
-        }
-
         internal double Size => get_Parameter(BuiltInParameter.TEXT_SIZE)?.AsDouble() ?? 3.0 / 32 / 12;
         internal double WidthFactor => get_Parameter(BuiltInParameter.TEXT_WIDTH_SCALE)?.AsDouble() ?? 1;
     }

@@ -115,9 +115,11 @@ namespace Autodesk.Revit.DB
         }
 
         // Turns the instance about an axis in the model; its connectors turn with it.
-        internal void RotateMep(Line axis, double angle)
+        internal void RotateMep(Line axis, double angle) => TransformMep(Transform.CreateRotationAtPoint(axis.Direction, angle, axis.Origin));
+
+        // Places the instance with a transform in any direction; its connectors go with it.
+        internal void TransformMep(Transform r)
         {
-            var r = Transform.CreateRotationAtPoint(axis.Direction, angle, axis.Origin);
             var lp = (LocationPoint)Location;
             var full = MepTransform;
             var turned = r.Multiply(full);
@@ -203,49 +205,6 @@ namespace Autodesk.Revit.DB
         internal FamilyMepModel(FamilyInstance instance) : base(instance) { }
     }
 
-    public static partial class ElementTransformUtils
-    {
-        public static ICollection<ElementId> CopyElement(Document document, ElementId elementToCopy, XYZ translation)
-        {
-            var e = document.GetElement(elementToCopy) ?? throw new Autodesk.Revit.Exceptions.ArgumentException("elementToCopy is not an element of the document.");
-            var copy = e.MemberwiseCloneElement();
-            document.Add(copy);
-            if (translation != null && !translation.IsZeroLength()) copy.Location?.Move(translation);
-            return new List<ElementId> { copy.Id };
-        }
-
-        public static void MoveElement(Document document, ElementId elementToMove, XYZ translation)
-        {
-            var e = document.GetElement(elementToMove) ?? throw new Autodesk.Revit.Exceptions.ArgumentException("elementToMove is not an element of the document.");
-            document.RequireModifiable();
-            if (e.Location == null || !e.Location.Move(translation))
-                throw new Autodesk.Revit.Exceptions.ArgumentException("The element cannot be moved.");
-        }
-
-        public static void RotateElement(Document document, ElementId elementToRotate, Line axis, double angle)
-        {
-            var e = document.GetElement(elementToRotate) ?? throw new Autodesk.Revit.Exceptions.ArgumentException("elementToRotate is not an element of the document.");
-            document.RequireModifiable();
-            switch (e)
-            {
-                case FamilyInstance fi when fi.Location is LocationPoint:
-                    fi.RotateMep(axis, angle);
-                    break;
-                case MEPCurve m:
-                    var r = Transform.CreateRotationAtPoint(axis.Direction, angle, axis.Origin);
-                    XYZ width = r.OfVector(m.WidthAxis());
-                    var old = m.WidthAxisInternal;
-                    document.Changed(m, () => m.WidthAxisInternal = old);
-                    m.WidthAxisInternal = width;
-                    m.Location.Rotate(axis, angle);
-                    break;
-                default:
-                    if (e.Location == null || !e.Location.Rotate(axis, angle))
-                        throw new Autodesk.Revit.Exceptions.ArgumentException("The element cannot be rotated.");
-                    break;
-            }
-        }
-    }
 }
 
 namespace Autodesk.Revit.DB.Mechanical
@@ -269,16 +228,6 @@ namespace Autodesk.Revit.Creation
 
     public partial class Document
     {
-        // A family instance at a point on a level.
-        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Level level, StructuralType structuralType)
-        {
-            RequirePlaceable(symbol);
-            if (level == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("level");
-            var fi = new FamilyInstance(symbol, location, level);
-            Doc.Add(fi);
-            return fi;
-        }
-
         // A family instance on a work plane: its Z along the plane's normal, its X along the reference direction.
         public FamilyInstance NewFamilyInstance(Reference reference, XYZ location, XYZ referenceDirection, FamilySymbol symbol)
         {

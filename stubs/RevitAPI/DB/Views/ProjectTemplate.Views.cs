@@ -69,8 +69,11 @@ namespace Autodesk.Revit.DB
             Revision.Template(doc, "Revision 1");
 
             // Text, regions and line styles.
-            var text = TextNoteType.Template(doc, metric ? "2.5mm Arial" : "3/32\" Arial", metric ? 2.5 / 304.8 : 3.0 / 32 / 12, "Arial");
-            TextNoteType.Template(doc, metric ? "5mm Arial" : "1/4\" Arial", metric ? 5 / 304.8 : 0.25 / 12, "Arial");
+            var arrow = ArrowheadType.Template(doc, "Arrow 30 Degree");
+            ArrowheadType.Template(doc, "Heavy End 1/8\"");
+            ArrowheadType.Template(doc, "Dot Filled 1/16\"");
+            var text = TextNoteType.Template(doc, metric ? "2.5mm Arial" : "3/32\" Arial", metric ? 2.5 / 304.8 : 3.0 / 32 / 12, arrow.Id);
+            TextNoteType.Template(doc, metric ? "5mm Arial" : "1/4\" Arial", metric ? 5 / 304.8 : 0.25 / 12, arrow.Id);
             doc.DefaultTypes[ElementTypeGroup.TextNoteType] = text.Id;
             var solid = FilledRegionType.Template(doc, "Solid Black");
             FilledRegionType.Template(doc, "Diagonal Crosshatch");
