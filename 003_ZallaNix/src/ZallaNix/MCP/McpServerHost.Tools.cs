@@ -50,6 +50,7 @@ namespace ZallaNix.MCP
                 ("add_text", args => AddTextNoteTool.ExecuteAsync(args)),
                 ("edit_text", args => EditTextNotesTool.ExecuteAsync(args)),
                 ("replace_text", ReplaceTextTool.ExecuteAsync),
+                ("tag", TagElementsTool.ExecuteAsync),
                 ("reference_plane", args => CreateReferencePlaneTool.ExecuteAsync(args)),
                 ("filled_region", args => CreateFilledRegionTool.ExecuteAsync(args)),
                 ("keynote_legend", args => KeynoteLegend.CreateAsync(args, args.Value<string>("name"), args.Value<bool?>("filterBySheet"), ArgParse.ReadMaxResults(args, 50))),

@@ -223,7 +223,8 @@ namespace ZallaNix.MCP
                 OpEntry("annotate",
                     "Annotation in a view: op add_text places a text note; op edit_text edits notes (the whole text, or find + " +
                     "replace inside it, type, alignment, leaders, width, background, location); op replace_text renames a span in " +
-                    "every text note at once (dryRun shows each change first; tags are counted, not changed); op reference_plane " +
+                    "every text note at once (dryRun shows each change first; tags are counted, not changed); op tag tags elements " +
+                    "in a view (by id or by category); op reference_plane " +
                     "draws reference planes; op filled_region draws a filled (or masking) region; op keynote_legend makes the keynote " +
                     "legend schedule; op place_images places images and PDF pages on a sheet or in a view; op edit_images resizes, " +
                     "moves, re-pages or reloads them. The ops add_text, filled_region, keynote_legend, place_images and edit_images " +
@@ -234,6 +235,7 @@ namespace ZallaNix.MCP
                     Op("add_text", "Place a text note at a point of a view.", TextNoteAddSchema()),
                     Op("edit_text", "Edit text notes (and move or retype labels).", TextNoteEditSchema()),
                     Op("replace_text", "Replace a span in every text note.", ReplaceTextSchema()),
+                    Op("tag", "Tag elements in a view.", TagElementsSchema()),
                     Op("reference_plane", "Draw reference planes.", ReferencePlaneSchema()),
                     Op("filled_region", "Draw a filled or masking region.", FilledRegionSchema()),
                     Op("keynote_legend", "Make the keynote legend.", KeynoteLegendSchema()),
