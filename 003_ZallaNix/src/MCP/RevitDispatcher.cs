@@ -71,6 +71,9 @@ namespace ZallaNix.MCP
         /// </summary>
         public static void MarkReadOnlyCall(bool readOnly) => _readOnlyCall.Value = readOnly;
 
+        /// <summary>True once Initialize has made the MCP ExternalEvent.</summary>
+        public static bool IsInitialized => _event != null;
+
         /// <summary>True when the calling thread is inside MCP-triggered main-thread work (IExternalEventHandler.Execute).</summary>
         public static bool InMcpCall => _mainThreadDepth > 0;
 

@@ -234,6 +234,13 @@ namespace ZallaNix.MCP
                 throw new McpException(McpErrorCodes.ReadOnly, $"{method} changes the model, and this MCP server is in READ-ONLY mode. Only a human can change that, in "
                     + Product + "'s Customization > User Options.", new JObject { ["kind"] = "ReadOnly" });
 
+            // The call's units are fixed before its handler reads its arguments: those of the document Revit last ran
+            // a call on (the first call of a session asks Revit for them).
+            McpUnits.CallState units = McpUnits.CaptureCall();
+            units.Profile ??= McpUnits.LastDocument;
+            if (units.Profile == null && RevitDispatcher.IsInitialized && !AsyncJob.IsRunning && !RevitModalState.IsModalDialogOpen(out _))
+                await RevitDispatcher.RunAsync(uiapp => true).ConfigureAwait(false);
+
             RevitDispatcher.MarkReadOnlyCall(ToolManifest.IsReadOnlyTool(method));
             double seconds = ToolManifest.TimeoutSecondsFor(method);
             Task<JToken> work = handler(args);

@@ -46,11 +46,16 @@ namespace ZallaNix.MCP.Tools
 
         static readonly AsyncLocal<CallState> _flowCall = new AsyncLocal<CallState>();
         [ThreadStatic] static CallState _running;
+        static volatile Profile _lastDocument;
 
         static readonly Profile Imperial = ProfileFor(null);
 
-        /// <summary>The units of the call running now (imperial feet outside any call).</summary>
-        public static Profile Current => _running?.Profile ?? Imperial;
+        /// <summary>The units of the call running now: on Revit's main thread the call's, before it the ones the call
+        /// fixed; imperial feet outside any call.</summary>
+        public static Profile Current => _running?.Profile ?? _flowCall.Value?.Profile ?? Imperial;
+
+        /// <summary>The units of the document Revit last ran a call on; null before the first.</summary>
+        internal static Profile LastDocument => _lastDocument;
 
         /// <summary>The units arguments are read in: the same as the call reports in.</summary>
         public static Profile ForInput() => Current;
@@ -65,7 +70,9 @@ namespace ZallaNix.MCP.Tools
         public static IDisposable Begin(UIApplication uiapp, CallState call)
         {
             call ??= new CallState();
-            call.Profile ??= ProfileFor(uiapp?.ActiveUIDocument?.Document);
+            Profile docProfile = ProfileFor(uiapp?.ActiveUIDocument?.Document);
+            _lastDocument = docProfile;
+            call.Profile ??= docProfile;
             CallState outer = _running;
             _running = call;
             return new Scope(() => _running = outer);
