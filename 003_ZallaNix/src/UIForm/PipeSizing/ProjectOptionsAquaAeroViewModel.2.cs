@@ -24,7 +24,7 @@ namespace ZallaNix.UIForm
             {
                 bool width = row.Kind == PipeSizingProjectOptions.RowKind.Width;
                 var editor = new ProjectOptionsAquaAeroRow(
-                    width ? ProjectOptionsAquaAeroRowType.WidthTextBox : ProjectOptionsAquaAeroRowType.ComboTextBox,
+                    width ? ProjectOptionsAquaAeroRowType.Text : ProjectOptionsAquaAeroRowType.TextWithBrowse,
                     width ? row.Label + " (in)" : row.Label,
                     row, row.Get(options));
 
