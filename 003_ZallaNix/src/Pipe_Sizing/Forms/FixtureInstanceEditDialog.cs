@@ -9,7 +9,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using ZallaNix.PipeSizing;
 using ZallaNix.Utilities.Extensions;
-using DMUtil = ZallaNix.Utilities.Global_Variables_Class;
+using DMUtil = ZallaNix.DMUtil;
 
 namespace ZallaNix.UIForm
 {
