@@ -134,3 +134,22 @@ namespace Autodesk.Revit.UI.Selection
         public XYZ PickPoint(string statusPrompt) => throw Cancelled();
     }
 }
+
+namespace Autodesk.Revit.UI
+{
+    public partial class UIDocument
+    {
+        // Revit zooms a view onto the elements; the stand-in draws nothing, so it only checks them.
+        public void ShowElements(ICollection<ElementId> elementIds)
+        {
+            if (elementIds == null || elementIds.Count == 0)
+                throw new Autodesk.Revit.Exceptions.ArgumentException("No elements to show.");
+            foreach (ElementId id in elementIds)
+                if (Document.GetElement(id) == null)
+                    throw new Autodesk.Revit.Exceptions.ArgumentException("An element to show is not in the document.");
+        }
+
+        public void ShowElements(ElementId elementId) => ShowElements(new List<ElementId> { elementId });
+        public void ShowElements(Element element) => ShowElements(new List<ElementId> { element?.Id });
+    }
+}

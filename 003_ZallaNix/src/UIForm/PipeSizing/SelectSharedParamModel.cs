@@ -24,7 +24,7 @@ namespace ZallaNix.UIForm
         {
             FamilyManager manager = doc?.FamilyManager;
             Parameters = manager == null ? new List<DMSharedParameterClass>()
-                : manager.GetParameters().Where(p => p.IsShared && Holds(p.StorageType))
+                : manager.Parameters.Where(p => p.IsShared && Holds(p.StorageType))
                     .Select(p => new DMSharedParameterClass(p.GUID.ToString(), p.Definition.Name, null, p.IsInstance))
                     .OrderBy(p => p.DialogDisplay, new DMUtil.NaturalComparer()).ToList();
             SelectedParameter = Parameters.FirstOrDefault(p => p.Name == currentName);

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Runtime.CompilerServices;
 
 namespace ZallaNix.UIForm
 {
@@ -10,8 +11,8 @@ namespace ZallaNix.UIForm
     {
         public event PropertyChangedEventHandler PropertyChanged;
 
-        /// <summary>An empty name tells the bindings that every property changed.</summary>
-        public void RaisePropertyChanged(string propertyName)
+        /// <summary>An empty name tells the bindings that every property changed; no name, the caller's own.</summary>
+        public void RaisePropertyChanged([CallerMemberName] string propertyName = null)
         {
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }

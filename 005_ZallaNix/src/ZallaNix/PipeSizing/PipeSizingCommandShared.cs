@@ -906,7 +906,7 @@ namespace ZallaNix
                 {
                     new PipeSizingSystemTypeItem { Key = systemType.UniqueId, Name = systemType.Name }
                 },
-                new List<PipeSizingTablePickerItem> { item }, table.Id, forEditing: true);
+                new List<PipeSizingTablePickerItem> { item }, table.Id, editing: true);
             if (new PipeSizingTablePicker(viewModel).ShowDialog() != true || !item.LabelsChanged)
                 return;
 

@@ -75,7 +75,7 @@ namespace ZallaNix.UIForm
     {
       Pipe = pipe;
       Settings = settings;
-      SystemType = pipe.SystemTypeOf() as Autodesk.Revit.DB.Plumbing.PipingSystemType;
+      SystemType = MepCurveShared.SystemTypeOf( pipe ) as Autodesk.Revit.DB.Plumbing.PipingSystemType;
       IsEnabled = isEnabled;
       ToolTip = toolTip;
       _isSelected = isEnabled;
