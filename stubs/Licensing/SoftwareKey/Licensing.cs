@@ -1,7 +1,8 @@
 // Stand-in for the SOLO Server client SDK's licensing core (Protection PLUS 5 .NET, com.softwarekey.Client.Licensing):
 // its errors, system identifier algorithms, the author's encryption key and the licence classes. A licence file is
 // encrypted and signed by SOLO Server; no signature can be verified here, so no licence content loads, and every call
-// to SOLO Server is refused (com.softwarekey.Client.WebService).
+// to SOLO Server is refused (com.softwarekey.Client.WebService). Names follow the SDK's public samples; the floating
+// option type's name is a guess.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -20,6 +21,7 @@ namespace com.softwarekey.Client.Licensing
         public const int ERROR_INVALID_PRODUCTID = 9021;
         public const int ERROR_WEBSERVICE_CALL_FAILED = 9101;
         public const int ERROR_COULD_NOT_LOAD_LICENSE = 9200;
+        public const int ERROR_COULD_NOT_SAVE_LICENSE = 9201;
         public const int ERROR_LICENSE_NOT_EFFECTIVE_YET = 9202;
         public const int ERROR_LICENSE_EXPIRED = 9203;
         public const int ERROR_NETWORK_CERTIFICATE_REQUIRED = 9208;
@@ -33,6 +35,7 @@ namespace com.softwarekey.Client.Licensing
             [ERROR_INVALID_PRODUCTID] = "The Product ID is not valid.",
             [ERROR_WEBSERVICE_CALL_FAILED] = "An unexpected failure occurred during an attempt to call a Web Service.",
             [ERROR_COULD_NOT_LOAD_LICENSE] = "License could not be loaded.",
+            [ERROR_COULD_NOT_SAVE_LICENSE] = "License could not be saved.",
             [ERROR_LICENSE_NOT_EFFECTIVE_YET] = "License is not yet effective.",
             [ERROR_LICENSE_EXPIRED] = "License has expired.",
             [ERROR_NETWORK_CERTIFICATE_REQUIRED] = "A valid network session certificate is required but is not present.",
@@ -115,6 +118,19 @@ namespace com.softwarekey.Client.Licensing
         public int ProductID { get; set; }
     }
 
+    /// <summary>How the licence is sold: for one computer, a volume licence, or a floating (network) licence.</summary>
+    public class LicenseProductOption
+    {
+        public enum ProductOptionType
+        {
+            FullNonExpiring,
+            VolumeLicense,
+            NetworkFloating,
+        }
+
+        public ProductOptionType OptionType { get; set; }
+    }
+
     /// <summary>A licence issued by SOLO Server: its content is read from a licence file and must carry the server's
     /// signature. The stand-in can verify none, so no content loads; its fields keep their empty values.</summary>
     public class License
@@ -145,6 +161,7 @@ namespace com.softwarekey.Client.Licensing
         public int QuantityOrdered { get; protected set; }
         public LicenseCustomer Customer { get; } = new LicenseCustomer();
         public LicenseProduct Product { get; } = new LicenseProduct();
+        public LicenseProductOption ProductOption { get; } = new LicenseProductOption();
 
         /// <summary>How many of the identifiers the licence was issued to this computer has now.</summary>
         public int NumberOfMatchingIdentifiers

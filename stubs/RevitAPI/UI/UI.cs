@@ -85,7 +85,7 @@ namespace Autodesk.Revit.UI
             {
                 var doc = Application.ActiveDocumentInternal;
                 if (doc == null) return null;
-                if (_active?.Document != doc) _active = new UIDocument(doc);
+                if (_active?.Document != doc) _active = new UIDocument(doc, this);
                 return _active;
             }
         }
@@ -104,8 +104,10 @@ namespace Autodesk.Revit.UI
     public partial class UIDocument : IDisposable
     {
         public UIDocument(Document document) { Document = document; }
+        internal UIDocument(Document document, UIApplication application) { Document = document; _application = application; }
+        readonly UIApplication _application;
         public Document Document { get; }
-        public Application Application => Document.Application;
+        public UIApplication Application => _application ?? new UIApplication(Document.Application);
         public bool IsValidObject => Document.IsValidObject;
 
         public View ActiveView
