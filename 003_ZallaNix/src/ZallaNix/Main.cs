@@ -153,16 +153,15 @@ namespace ZallaNix
             PushButtonData button
                 =   new PushButtonData( sInternalName,
                                                         sLabel,
-                                                        // Loader class is in Loader directory for symbol resolution
-                                                        Path.GetDirectoryName( Assembly.GetExecutingAssembly().Location ) + "\\Loader\\AeroAquaBIMLoader2025.dll",
-                                                        "DMLoader." + sCommand );
+                                                        Assembly.GetExecutingAssembly().Location,
+                                                        "ZallaNix." + sCommand );
             button.ToolTip = sTooltip;
             button.SetContextualHelp( new ContextualHelp( ContextualHelpType.ChmFile, sHelpUrl ) );
 
             if ( bAvailable )
             {
                 // All view types are to have these buttons
-                button.AvailabilityClassName = "DMLoader.AlwaysAvailable";
+                button.AvailabilityClassName = "ZallaNix.AlwaysAvailable";
             }
             return button;
         }
