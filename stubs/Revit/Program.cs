@@ -37,10 +37,13 @@ namespace RevitStandIn
             uiapp.RaiseViewActivated(null, doc.ActiveView);
             Say($"opened {doc.Title} ({(metric ? "metric" : "imperial")})");
 
-            // Until Main is in the add-in, or where its OnStartup stopped before its last step, the stand-in
-            // starts the add-in's MCP host itself, once the project is open (Start runs once however often called).
-            foreach (var (_, assembly) in loaded.Concat(LoadedWithoutApplication))
+            // OnStartup ends by starting the add-in's MCP host. Where it stopped before (here: at the ribbon's WPF
+            // images), or the add-in has no application class, the stand-in starts the host itself, saying why.
+            foreach (var (assembly, why) in HostNotStarted)
+            {
+                Say($"{why}: the MCP host was not started by it, so the stand-in starts ZallaNix.MCP.McpServerHost itself");
                 Invoke(assembly, "ZallaNix.MCP.McpServerHost", "Start");
+            }
 
             var stdinClosed = new ManualResetEventSlim();
             new Thread(() => { try { while (Console.In.ReadLine() != null) { } } catch { } stdinClosed.Set(); }) { IsBackground = true }.Start();
@@ -63,13 +66,14 @@ namespace RevitStandIn
                 try { ext.OnShutdown(ucapp); }
                 catch (Exception ex) { Say($"OnShutdown of {ext.GetType().FullName} threw: {ex.Message}"); }
             }
-            foreach (var (_, assembly) in loaded.Concat(LoadedWithoutApplication))
+            foreach (var assembly in loaded.Select(l => l.Assembly).Concat(HostNotStarted.Select(h => h.Assembly)).Distinct())
                 Invoke(assembly, "ZallaNix.MCP.McpServerHost", "Stop");
             return 0;
         }
 
-        // Add-in assemblies whose application class could not be made; their MCP host still starts.
-        static readonly List<(IExternalApplication, Assembly)> LoadedWithoutApplication = new();
+        // Add-in assemblies whose OnStartup did not reach its last step (or that have no application class), and why;
+        // their MCP host still starts.
+        static readonly List<(Assembly Assembly, string Why)> HostNotStarted = new();
 
         static IEnumerable<(IExternalApplication, Assembly)> Load(string manifest, UIControlledApplication ucapp)
         {
@@ -99,7 +103,7 @@ namespace RevitStandIn
                 if (type == null || !typeof(IExternalApplication).IsAssignableFrom(type))
                 {
                     Say($"{className} is not an external application in {Path.GetFileName(path)}");
-                    LoadedWithoutApplication.Add((null, assembly));
+                    HostNotStarted.Add((assembly, $"{Path.GetFileName(path)} has no {className} to start"));
                     continue;
                 }
                 var ext = (IExternalApplication)Activator.CreateInstance(type);
@@ -107,10 +111,13 @@ namespace RevitStandIn
                 {
                     Result r = ext.OnStartup(ucapp);
                     Say($"{className}.OnStartup returned {r}");
+                    if (r != Result.Succeeded)
+                        HostNotStarted.Add((assembly, $"{className}.OnStartup returned {r} before its last step"));
                 }
                 catch (Exception ex)
                 {
                     Say($"{className}.OnStartup threw: {ex.GetType().Name}: {ex.Message}");
+                    HostNotStarted.Add((assembly, $"{className}.OnStartup threw before its last step"));
                 }
                 result.Add((ext, assembly));
             }
