@@ -3,6 +3,7 @@
 // dialog is dismissed as with Esc (Cancel) unless an answer is set for it, and a pick is cancelled as Revit reports Esc.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.Attributes
@@ -93,6 +94,9 @@ namespace Autodesk.Revit.UI
         public TaskDialogResult Show()
         {
             lock (Shown) Shown.Add(this);
+            Console.Error.WriteLine($"[Revit] task dialog \"{Title}\": {MainInstruction}"
+                + (string.IsNullOrEmpty(MainContent) ? "" : "\n  " + MainContent.Replace("\n", "\n  "))
+                + string.Concat(CommandLinks.Select(l => $"\n  [{l.Id}] {l.Main}")));
             TaskDialogResult result = Answer?.Invoke(this) ?? TaskDialogResult.None;
             if (result != TaskDialogResult.None) return result;
             // Esc: Cancel where the dialog can be cancelled, else the way it offers to close.
