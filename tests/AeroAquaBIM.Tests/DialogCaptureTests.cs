@@ -67,6 +67,7 @@ public class DialogCaptureTests(RevitSession revit)
 }
 
 // edit_label's rows are parsed before Revit is reached: with the gate opened in this process, each bad row is refused.
+[Collection("Settings")]
 public class EditLabelRowTests
 {
     [Theory]

@@ -1,6 +1,9 @@
 using System.Text.Json.Nodes;
 using DorleRa.MCPBridge;
+using Newtonsoft.Json.Linq;
 using Xunit;
+using ZallaNix.Customization;
+using ZallaNix.MCP;
 
 namespace AeroAquaBIM.Tests;
 
@@ -43,5 +46,29 @@ public class McpHostTests(RevitSession revit)
         var doc = await Assert.ThrowsAsync<RevitPipeException>(() => revit.Call("list_levels", """{"document":"Nope.rvt"}"""));
         Assert.Equal((-32002, "DocumentNotFound"), (doc.Code, doc.Kind));
         Assert.Contains("'Project1'", doc.Message);
+    }
+}
+
+// The user's settings of this process (read-only mode, the dangerous-tools gate): tests that change them take turns.
+[CollectionDefinition("Settings")]
+public class SettingsCollection { }
+
+[Collection("Settings")]
+public class ReadOnlyModeTests
+{
+    // Read-only mode refuses a tool that changes the model before Revit is asked to run it.
+    [Fact]
+    public async Task Read_only_mode_refuses_a_tool_that_changes_the_model()
+    {
+        UserOptions.McpReadOnly = true;
+        try
+        {
+            var e = await Assert.ThrowsAsync<McpException>(() => McpServerHost.CallAsync("delete_elements", JObject.Parse("""{"elementIds":[1]}""")));
+            Assert.Equal((-32011, "ReadOnly"), (e.Code, (string)e.ErrorData["kind"]!));
+        }
+        finally
+        {
+            UserOptions.McpReadOnly = false;
+        }
     }
 }
