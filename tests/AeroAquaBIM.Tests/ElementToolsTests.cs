@@ -30,6 +30,17 @@ public class ElementToolsTests(RevitSession revit)
     }
 
     [Fact]
+    public async Task Edit_model_geometry_draws_a_wall_and_splits_it_in_two()
+    {
+        var drawn = await revit.Call("edit_model_geometry", """{"op":"wall","walls":[{"points":[{"x":-200,"y":-200},{"x":-180,"y":-200}]}],"height":10}""");
+        long wall = drawn["walls"]![0]!["wallId"]!.GetValue<long>();
+        var split = await revit.Call("edit_model_geometry", $$"""{"op":"split_wall","wallId":{{wall}},"distanceFromStart":8}""");
+        Assert.Equal((8.0, 12.0), (split["originalWall"]!["length"]!.GetValue<double>(), split["newWall"]!["length"]!.GetValue<double>()));
+        var bad = await Assert.ThrowsAsync<RevitPipeException>(() => revit.Call("edit_model_geometry", """{"op":"bend_wall"}"""));
+        Assert.Equal(-32602, bad.Code);
+    }
+
+    [Fact]
     public async Task Insert_family_instances_batch_places_each_request_and_stop_on_error_rolls_all_back()
     {
         long symbol = await Symbol("Desk", "OST_Furniture"), level = await Level("Level 1");

@@ -58,6 +58,7 @@ namespace ZallaNix.MCP
                 ("edit_images", EditImagesTool.ExecuteAsync)),
 
             // Elements, parameters, families and model geometry
+            ["edit_model_geometry"] = args => EditModelGeometryTool.ExecuteAsync(args.Value<string>("op"), args),
             ["set_parameter"] = SetParameterTool.ExecuteAsync,
             ["delete_elements"] = DeleteElementsTool.ExecuteAsync,
             ["undo"] = UndoTool.ExecuteAsync,

@@ -243,6 +243,7 @@ namespace ZallaNix.MCP
                     Op("edit_images", "Edit placed images.", EditImagesSchema())),
 
                 // Elements, parameters, families and model geometry
+                EditModelGeometryEntry(),
                 Entry("set_parameter",
                     "Write one parameter of one element, or the same parameter on several elements in one call. The write runs on " +
                     "Revit's main thread inside a transaction group that is assimilated on success and rolled back on failure (one " +
@@ -958,8 +959,7 @@ namespace ZallaNix.MCP
             return list;
         }
 
-        // edit_model_geometry: its entry, for the catalog once its handler (EditModelGeometryTool, with OpArgs and the
-        // MEP curve types it reads) is in the build.
+        // edit_model_geometry: its entry.
         private static JObject EditModelGeometryEntry()
         {
             JObject Pt2(string d) => WithDesc(XyStartSchema(), d);
