@@ -67,6 +67,15 @@ namespace ZallaNix
 			}
 		}
 
+		/// <summary>Asks for a folder, starting in sInitial; null when the user cancels.</summary>
+		public static string PickFolder( string sTitle, string sInitial )
+		{
+			var dlg = new Microsoft.Win32.OpenFolderDialog { Title = sTitle };
+			if( !string.IsNullOrEmpty( sInitial ) && System.IO.Directory.Exists( sInitial ) )
+				dlg.InitialDirectory = sInitial;
+			return dlg.ShowDialog() == true ? dlg.FolderName : null;
+		}
+
 		/// <summary>Asks for the user's e-mail address (a WPF window); false when the user cancels.</summary>
 		public static bool GetEmailFromUserDialog( out string sEmail )
 		{

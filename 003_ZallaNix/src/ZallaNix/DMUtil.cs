@@ -52,6 +52,20 @@ namespace ZallaNix
 			return RegGet( sRegKey, sName )?.ToString() ?? "";
 		}
 
+		/// <summary>A value the installer wrote for every user (HKLM); "" when absent.</summary>
+		public static string RegGetLMStr( string sName )
+		{
+			try
+			{
+				using( RegistryKey key = Registry.LocalMachine.OpenSubKey( sRegKey ) )
+					return key?.GetValue( sName )?.ToString() ?? "";
+			}
+			catch( Exception )
+			{
+				return "";
+			}
+		}
+
 		public static bool RegGetBool( string sName, bool bDefault )
 		{
 			object value = RegGet( sRegKey, sName );
