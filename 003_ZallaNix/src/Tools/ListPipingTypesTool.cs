@@ -19,7 +19,7 @@ namespace ZallaNix.MCP.Tools
         public static Task<JToken> ExecuteAsync(JObject args)
         {
             if (args == null) throw new McpException(-32602, "request is required.");
-            return RevitDispatcher.RunAsync(uiapp =>
+            return RevitDispatcher.RunAsync<JToken>(uiapp =>
             {
                 Document doc = DocumentTarget.Resolve(uiapp, args).Document;
                 ElementId defaultId = doc.GetDefaultElementTypeId(ElementTypeGroup.PipeType);

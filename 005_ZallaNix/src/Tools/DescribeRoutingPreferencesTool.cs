@@ -27,7 +27,7 @@ namespace ZallaNix.MCP.Tools
         {
             var g = Groups.FirstOrDefault(x => string.Equals(x.Key, key, StringComparison.OrdinalIgnoreCase));
             if (g.Key is null || !Enum.TryParse(g.Name, out RoutingPreferenceRuleGroupType r))
-                throw new McpException(McpProtocol.InvalidParams,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "Unknown group '" + key + "'. Use one of: " + string.Join(", ", Groups.Select(x => x.Key)) + ".");
             return r;
         }
@@ -89,9 +89,9 @@ namespace ZallaNix.MCP.Tools
     {
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            if (args == null) throw new McpException(McpProtocol.InvalidParams, "request is required.");
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
             long? curveTypeId = args.Value<long?>("curveTypeId");
-            if (curveTypeId is not long id) throw new McpException(McpProtocol.InvalidParams, "curveTypeId is required.");
+            if (curveTypeId is not long id) throw new McpException(McpErrorCodes.InvalidParams, "curveTypeId is required.");
             return RevitDispatcher.RunAsync<JToken>(uiapp =>
             {
                 Document doc = DocumentTarget.Resolve(uiapp, args).Document;
@@ -105,22 +105,22 @@ namespace ZallaNix.MCP.Tools
     {
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            if (args == null) throw new McpException(McpProtocol.InvalidParams, "request is required.");
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
             long? curveTypeId = args.Value<long?>("curveTypeId");
-            if (curveTypeId is not long id) throw new McpException(McpProtocol.InvalidParams, "curveTypeId is required.");
+            if (curveTypeId is not long id) throw new McpException(McpErrorCodes.InvalidParams, "curveTypeId is required.");
             string newTypeName = args.Value<string>("newTypeName");
             string junction = args.Value<string>("preferredJunction");
             if (junction is not null && junction != "tee" && junction != "tap")
-                throw new McpException(McpProtocol.InvalidParams, "preferredJunction must be 'tee' or 'tap'.");
+                throw new McpException(McpErrorCodes.InvalidParams, "preferredJunction must be 'tee' or 'tap'.");
             JArray changes = args["changes"] as JArray ?? new JArray();
             if (changes.Count == 0 && junction is null && string.IsNullOrWhiteSpace(newTypeName))
-                throw new McpException(McpProtocol.InvalidParams, "Nothing to change: pass changes, preferredJunction and/or newTypeName.");
+                throw new McpException(McpErrorCodes.InvalidParams, "Nothing to change: pass changes, preferredJunction and/or newTypeName.");
 
             return RevitDispatcher.RunAsync<JToken>(uiapp =>
             {
                 Document doc = DocumentTarget.Resolve(uiapp, args).Document;
                 MEPCurveType src = RoutingShared.RequireCurveType(doc, id);
-                return McpWriteScope.Write<JObject>(uiapp, doc, "Edit routing preferences", () =>
+                return McpWriteScope.Write(uiapp, doc, "Edit routing preferences", () =>
                 {
                     MEPCurveType target = src;
                     JObject before = null;
@@ -142,9 +142,9 @@ namespace ZallaNix.MCP.Tools
 
                     for (int i = 0; i < changes.Count; i++)
                     {
-                        if (changes[i] is not JObject c) throw new McpException(McpProtocol.InvalidParams, $"changes[{i}] must be an object.");
+                        if (changes[i] is not JObject c) throw new McpException(McpErrorCodes.InvalidParams, $"changes[{i}] must be an object.");
                         string where = $"changes[{i}]";
-                        RoutingPreferenceRuleGroupType group = RoutingShared.Group(c.Value<string>("group") ?? throw new McpException(McpProtocol.InvalidParams, where + ".group is required."));
+                        RoutingPreferenceRuleGroupType group = RoutingShared.Group(c.Value<string>("group") ?? throw new McpException(McpErrorCodes.InvalidParams, where + ".group is required."));
                         string action = (c.Value<string>("action") ?? "").Trim();
                         int count = rpm.GetNumberOfRules(group);
                         switch (action)
@@ -157,31 +157,31 @@ namespace ZallaNix.MCP.Tools
                                 int? index = c.Value<int?>("index");
                                 long? partId = c.Value<long?>("partId");
                                 if ((index is null) == (partId is null))
-                                    throw new McpException(McpProtocol.InvalidParams, where + ": remove takes index OR partId.");
+                                    throw new McpException(McpErrorCodes.InvalidParams, where + ": remove takes index OR partId.");
                                 if (index is not null)
                                 {
                                     if (index.Value < 0 || index.Value >= count)
-                                        throw new McpException(McpProtocol.InvalidParams, $"{where}: index {index} is out of range (the group has {count} rules).");
+                                        throw new McpException(McpErrorCodes.InvalidParams, $"{where}: index {index} is out of range (the group has {count} rules).");
                                     rpm.RemoveRule(group, index.Value);
                                 }
                                 else
                                 {
                                     bool removed = false;
                                     for (int r = count - 1; r >= 0; r--) if (rpm.GetRule(group, r).MEPPartId.GetIdValue() == partId.Value) { rpm.RemoveRule(group, r); removed = true; }
-                                    if (!removed) throw new McpException(McpProtocol.InvalidParams, $"{where}: no rule in that group uses part {partId}.", new JObject { ["kind"] = "NotFound" });
+                                    if (!removed) throw new McpException(McpErrorCodes.InvalidParams, $"{where}: no rule in that group uses part {partId}.", new JObject { ["kind"] = "NotFound" });
                                 }
                                 break;
                             }
                             case "add":
                             {
                                 long? partId = c.Value<long?>("partId");
-                                if (partId is null) throw new McpException(McpProtocol.InvalidParams, where + ": add needs partId.");
+                                if (partId is null) throw new McpException(McpErrorCodes.InvalidParams, where + ": add needs partId.");
                                 Element part = doc.GetElement(partId.Value.MakeElementId());
                                 bool isSegment = group == RoutingPreferenceRuleGroupType.Segments
                                     ? part is Segment && target is PipeType
                                     : part is FamilySymbol fs && fs.Category is not null && fs.Category.GetBuiltInCategory() == categoryWant;
                                 if (!isSegment)
-                                    throw new McpException(McpProtocol.InvalidParams,
+                                    throw new McpException(McpErrorCodes.InvalidParams,
                                         group == RoutingPreferenceRuleGroupType.Segments
                                             ? $"{where}: partId {partId} is not a pipe segment (list_pipe_segments)."
                                             : $"{where}: partId {partId} is not a {(target is PipeType ? "pipe" : "duct")} fitting family type (got {AnnotationShared.Describe(doc, partId.Value)}); list_family_symbols with category {categoryWant} lists them.",
@@ -194,12 +194,12 @@ namespace ZallaNix.MCP.Tools
                                     : new PrimarySizeCriterion(minSize ?? 0d, maxSize ?? PrimarySizeCriterion.All().MaximumSize));
                                 int index = c.Value<int?>("index") ?? count;
                                 if (index < 0 || index > count)
-                                    throw new McpException(McpProtocol.InvalidParams, $"{where}: index {index} is out of range (0–{count}).");
+                                    throw new McpException(McpErrorCodes.InvalidParams, $"{where}: index {index} is out of range (0–{count}).");
                                 rpm.AddRule(group, rule, index);
                                 break;
                             }
                             default:
-                                throw new McpException(McpProtocol.InvalidParams, where + ".action must be 'add', 'remove' or 'clear'.");
+                                throw new McpException(McpErrorCodes.InvalidParams, where + ".action must be 'add', 'remove' or 'clear'.");
                         }
                     }
 

@@ -15,7 +15,7 @@ namespace ZallaNix.MCP.Tools
     {
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            if (args == null) throw new McpException(McpProtocol.InvalidParams, "request is required.");
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
             long? segmentId = args.Value<long?>("segmentId");
             long? materialId = args.Value<long?>("materialId");
             long? scheduleTypeId = args.Value<long?>("scheduleTypeId");
@@ -25,16 +25,16 @@ namespace ZallaNix.MCP.Tools
             double? roughness = MepCurveShared.ReadLengthFeet(args, "roughness", 1.0, SpecTypeId.PipeSize);
 
             if (segmentId is not null && (materialId is not null || scheduleTypeId is not null || scheduleName is not null))
-                throw new McpException(McpProtocol.InvalidParams, "materialId / scheduleTypeId / scheduleName make a NEW segment; leave out segmentId for that.");
+                throw new McpException(McpErrorCodes.InvalidParams, "materialId / scheduleTypeId / scheduleName make a NEW segment; leave out segmentId for that.");
             if (segmentId is null && (materialId is null || (scheduleTypeId is null && string.IsNullOrWhiteSpace(scheduleName)) || add.Count == 0))
-                throw new McpException(McpProtocol.InvalidParams, "A new segment needs materialId, scheduleTypeId or scheduleName (made if missing), and addSizes (at least one).");
+                throw new McpException(McpErrorCodes.InvalidParams, "A new segment needs materialId, scheduleTypeId or scheduleName (made if missing), and addSizes (at least one).");
             if (segmentId is not null && add.Count == 0 && remove.Count == 0 && roughness is null)
-                throw new McpException(McpProtocol.InvalidParams, "Nothing to change: pass addSizes, removeSizes (or removeSizesInches / removeSizesMm) and/or roughness (or roughnessInches / roughnessMm).");
+                throw new McpException(McpErrorCodes.InvalidParams, "Nothing to change: pass addSizes, removeSizes (or removeSizesInches / removeSizesMm) and/or roughness (or roughnessInches / roughnessMm).");
 
             return RevitDispatcher.RunAsync<JToken>(uiapp =>
             {
                 Document doc = DocumentTarget.Resolve(uiapp, args).Document;
-                return McpWriteScope.Write<JObject>(uiapp, doc, "Edit pipe segment", () =>
+                return McpWriteScope.Write(uiapp, doc, "Edit pipe segment", () =>
                 {
                     bool created = segmentId is null;
                     PipeSegment segment;
@@ -97,7 +97,7 @@ namespace ZallaNix.MCP.Tools
             if (args[name + "Inches"] is JArray inches) sizes.AddRange(inches.Select(x => x.Value<double>() / 12d));
             if (args[name + "Mm"] is JArray mm) sizes.AddRange(mm.Select(x => x.Value<double>() / 304.8));
             if (sizes.Any(x => x <= 0d))
-                throw new McpException(McpProtocol.InvalidParams, name + " values must be positive.");
+                throw new McpException(McpErrorCodes.InvalidParams, name + " values must be positive.");
             return sizes;
         }
     }

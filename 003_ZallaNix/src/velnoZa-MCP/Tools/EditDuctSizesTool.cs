@@ -33,7 +33,7 @@ internal static class EditDuctSizesTool
             throw new McpException(-32602, "Nothing to change: pass add (or addInches / addMm) and/or remove " +
                 "(or removeInches / removeMm).");
 
-        return RevitDispatcher.RunAsync(uiapp =>
+        return RevitDispatcher.RunAsync<JToken>(uiapp =>
         {
             Document doc = DocumentTarget.Resolve(uiapp, args).Document;
             return McpWriteScope.Write(uiapp, doc, "Edit duct sizes", () =>

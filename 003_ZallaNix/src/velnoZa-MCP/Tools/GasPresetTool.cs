@@ -35,7 +35,7 @@ internal static class GasPresetTool
             color = new Color((byte)(rgb >> 16), (byte)(rgb >> 8 & 0xFF), (byte)(rgb & 0xFF));
         }
 
-        return RevitDispatcher.RunAsync(uiapp =>
+        return RevitDispatcher.RunAsync<JToken>(uiapp =>
         {
             Document doc = DocumentTarget.Resolve(uiapp, args).Document;
 
@@ -84,7 +84,7 @@ internal static class GasPresetTool
 
                 if (system is null)
                 {
-                    try { system = PipingSystemType.Create(doc, MEPSystemClassification.Gas, systemName); }
+                    try { system = PipingSystemType.Create(doc, MEPSystemClassification.OtherPipe, systemName); }
                     catch (Autodesk.Revit.Exceptions.ArgumentException ex)
                     {
                         throw new McpException(-32003, $"Revit would not create the system type '{systemName}': " +

@@ -59,7 +59,7 @@ namespace Autodesk.Revit.DB
         // The equipment the system starts from: a member that is not a run or a fitting and has a connector that sends flow out.
         public Element BaseEquipment => BaseEquipmentConnector?.Owner;
 
-        public Connector BaseEquipmentConnector =>
+        public Connector BaseEquipmentConnector => StoredBaseConnector() ??
             Elements.List.OfType<FamilyInstance>().Where(fi => !(fi.MEPModel is Autodesk.Revit.DB.Mechanical.MechanicalFitting))
                 .SelectMany(MepConnectors.Of).FirstOrDefault(c => c.Domain == DomainInternal && c.Direction == FlowDirectionType.Out);
 
@@ -69,7 +69,7 @@ namespace Autodesk.Revit.DB
         public bool Add(ConnectorSet connectors)
         {
             bool any = false;
-            foreach (Connector c in connectors) any |= AddMember(c.Owner);
+            foreach (Connector c in connectors) any |= Join(c.Owner);
             return any;
         }
 
@@ -158,7 +158,7 @@ namespace Autodesk.Revit.DB
                 // A run of another system type keeps its own system.
                 if (e is MEPCurve other && other.SystemTypeIdInternal != type.Id && doc.GetElement(other.SystemTypeIdInternal) is MEPSystemType) continue;
                 if (Of(e, domain) is MEPSystem had && had.GetTypeId() == type.Id) continue;
-                system.AddMember(e);
+                system.Join(e);
             }
         }
 

@@ -1,6 +1,7 @@
 // Stand-in for the MEP content of Revit's default MEP template: fluids, piping and duct system types, pipe segments
-// with their sizes, pipe, duct and flex types with their routing preferences, and the MEP families loaded in it
-// (pipe and duct fittings, a plumbing fixture, an air terminal, a pipe and a duct accessory).
+// with their sizes and materials, insulation and lining types, duct sizes, pipe, duct and flex types with their routing
+// preferences, and the MEP families loaded in it (pipe and duct fittings, a plumbing fixture, an air terminal, a pipe
+// and a duct accessory).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -67,6 +68,23 @@ namespace Autodesk.Revit.DB
             var typeL = PipeScheduleType.Template(doc, "L");
             var steelSeg = PipeSegment.Template(doc, "Carbon Steel - Schedule 40", sch40.Id, Sizes(steel));
             var copperSeg = PipeSegment.Template(doc, "Copper - L", typeL.Id, Sizes(copper));
+            steelSeg.MaterialIdInternal = Material.Template(doc, "Carbon Steel").Id;
+            copperSeg.MaterialIdInternal = Material.Template(doc, "Copper").Id;
+
+            // Insulation and lining types.
+            PipeInsulationType.Template(doc, "Fiberglass");
+            DuctInsulationType.Template(doc, "Fiberglass");
+            DuctLiningType.Template(doc, "Fiberglass");
+
+            // Duct sizes by shape, in inches (mm for metric).
+            IEnumerable<MEPSize> DuctSizes(double[] inches, double[] mm) =>
+                (metric ? mm.Select(v => v * Mm) : inches.Select(v => v * In)).Select(v => new MEPSize(v, v, v, true, true));
+            DuctSizeSettings.Template(doc, new Dictionary<DuctShape, IEnumerable<MEPSize>>
+            {
+                [DuctShape.Round] = DuctSizes(new double[] { 4, 5, 6, 8, 10, 12, 14, 16, 18, 20, 24 }, new double[] { 100, 125, 160, 200, 250, 315, 400, 500, 630 }),
+                [DuctShape.Rectangular] = DuctSizes(new double[] { 4, 6, 8, 10, 12, 14, 16, 18, 20, 24, 30, 36 }, new double[] { 100, 150, 200, 250, 300, 400, 500, 600, 800, 1000 }),
+                [DuctShape.Oval] = DuctSizes(new double[] { 6, 8, 10, 12, 14, 16, 18, 20, 24 }, new double[] { 150, 200, 250, 300, 400, 500 }),
+            });
 
             // MEP families.
             var elbow = Part(doc, "Elbow - Generic", BuiltInCategory.OST_PipeFitting, PartType.Elbow);

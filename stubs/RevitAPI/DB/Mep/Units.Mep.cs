@@ -24,6 +24,7 @@ namespace Autodesk.Revit.DB
             map[SpecTypeId.ConduitSize] = size;
             map[SpecTypeId.CableTraySize] = size;
             map[SpecTypeId.PipingTemperature] = metric ? UnitTypeId.Celsius : UnitTypeId.Fahrenheit;
+            AddSystemDefaults(map, metric);
         }
     }
 }

@@ -19,7 +19,7 @@ namespace ZallaNix.MCP.Tools
             var baseId = args.Value<long?>("baseEquipmentId");
             var name = args.Value<string>("name");
 
-            return RevitDispatcher.RunAsync(uiapp =>
+            return RevitDispatcher.RunAsync<JToken>(uiapp =>
             {
                 var doc = DocumentTarget.Resolve(uiapp, args).Document;
                 var type = MepSystemShared.RequireSystemType(doc, typeId.Value);

@@ -80,7 +80,7 @@ namespace ZallaNix.MCP.Tools
             if (calcLevel != null && !Enum.TryParse(calcLevel, true, out level))
                 throw new McpException(-32602, "calculationLevel must be All, Flow, Volume, Performance or None.");
 
-            return RevitDispatcher.RunAsync(uiapp =>
+            return RevitDispatcher.RunAsync<JToken>(uiapp =>
             {
                 Document doc = DocumentTarget.Resolve(uiapp, args).Document;
 

@@ -14,7 +14,7 @@ namespace ZallaNix.MCP.Tools
             if (args == null) throw new McpException(-32602, "request is required.");
             bool temps = args.Value<bool?>("includeTemperatures") ?? true;
 
-            return RevitDispatcher.RunAsync(uiapp =>
+            return RevitDispatcher.RunAsync<JToken>(uiapp =>
             {
                 Document doc = DocumentTarget.Resolve(uiapp, args).Document;
 

@@ -1,3 +1,7 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.UI;
@@ -21,7 +25,7 @@ internal static class EditFluidTypeTool
         if (fluidId != null && fromId != null)
             throw new McpException(McpErrorCodes.InvalidParams, "duplicateFromFluidTypeId is for making a new fluid; leave out fluidTypeId.");
         var addArr = args["addTemperatures"] as JArray;
-        return RevitDispatcher.RunAsync(uiapp =>
+        return RevitDispatcher.RunAsync<JToken>(uiapp =>
         {
             var doc = DocumentTarget.Resolve(uiapp, args).Document;
             var add = new List<FluidTemperature>();

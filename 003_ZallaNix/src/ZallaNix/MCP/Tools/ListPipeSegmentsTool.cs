@@ -1,3 +1,6 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.UI;
@@ -48,7 +51,7 @@ internal static class ListPipeSegmentsTool
         if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
         var ids = (args["segmentIds"] as JArray)?.Select(x => x.Value<long>()).ToHashSet();
         bool sizes = args.Value<bool?>("includeSizes") ?? ids != null;
-        return RevitDispatcher.RunAsync(uiapp =>
+        return RevitDispatcher.RunAsync<JToken>(uiapp =>
         {
             var doc = DocumentTarget.Resolve(uiapp, args).Document;
             var segments = new FilteredElementCollector(doc).OfClass(typeof(PipeSegment)).Cast<PipeSegment>().Where(s => ids == null || ids.Contains(s.Id.GetIdValue())).ToList();
