@@ -113,7 +113,8 @@ internal static partial class MepSystemShared
                 throw new McpException(-32003,
                     $"Element {id} ({AnnotationShared.Describe(doc, id)}) has no {(domain == Domain.DomainHvac ? "duct" : "piping")} connector, so it cannot join a system of type '{type.Name}'.",
                     new JObject { ["kind"] = "NoConnector", ["elementId"] = id });
-            var fit = ports.Where(c => MepCurveShared.Accepts(c, type)).ToList();
+            bool network = e is MEPCurve || e is FamilyInstance fi && fi.MEPModel is MechanicalFitting;
+            var fit = network ? ports : ports.Where(c => MepCurveShared.Accepts(c, type)).ToList();
             if (fit.Count == 0)
                 throw new McpException(-32003,
                     $"Element {id} ({AnnotationShared.Describe(doc, id)}) has no connector of {type.SystemClassification}, the classification of system type '{type.Name}' " +

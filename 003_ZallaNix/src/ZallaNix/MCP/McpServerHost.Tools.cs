@@ -32,6 +32,24 @@ namespace ZallaNix.MCP
             ["cap_open_ends"] = args => CapOpenEndsTool.ExecuteAsync(args),
 
             // MEP systems, types and settings
+            ["list_mep_systems"] = ListMepSystemsTool.ExecuteAsync,
+            ["describe_mep_system"] = DescribeMepSystemTool.ExecuteAsync,
+            ["create_mep_system"] = CreateMepSystemTool.ExecuteAsync,
+            ["edit_mep_system"] = EditMepSystemTool.ExecuteAsync,
+            ["move_to_mep_system"] = MoveToMepSystemTool.ExecuteAsync,
+            ["list_piping_types"] = ListPipingTypesTool.ExecuteAsync,
+            ["list_duct_types"] = ListDuctTypesTool.ExecuteAsync,
+            ["list_pipe_segments"] = ListPipeSegmentsTool.ExecuteAsync,
+            ["list_fluid_types"] = ListFluidTypesTool.ExecuteAsync,
+            ["list_insulation_types"] = ListInsulationTypesTool.ExecuteAsync,
+            ["describe_routing_preferences"] = DescribeRoutingPreferencesTool.ExecuteAsync,
+            ["edit_mep_settings"] = Ops("edit_mep_settings",
+                ("routing_preferences", EditRoutingPreferencesTool.ExecuteAsync),
+                ("pipe_segment", EditPipeSegmentTool.ExecuteAsync),
+                ("fluid_type", EditFluidTypeTool.ExecuteAsync),
+                ("system_type", EditSystemTypeTool.ExecuteAsync),
+                ("duct_sizes", EditDuctSizesTool.ExecuteAsync),
+                ("gas_preset", GasPresetTool.ExecuteAsync)),
 
             // Pipe sizing
 

@@ -84,6 +84,65 @@ namespace ZallaNix.MCP
                     false, false, CapOpenEndsSchema()),
 
                 // MEP systems, types and settings
+                Entry("list_mep_systems",
+                    "The piping and duct systems of the document, piping and duct together by default, each with its classification, type, base equipment, " +
+                    "member count and flow, and a roll-up by classification over the whole list.",
+                    true, false, ListMepSystemsSchema()),
+                Entry("describe_mep_system",
+                    "One system in full: its members, the open ends that keep it from closing, the members' flows against Revit's (flowCheck), and Revit's " +
+                    "section analysis with the critical path. For deciding whether a system is complete, sized or overrun.",
+                    true, false, DescribeMepSystemSchema()),
+                Entry("create_mep_system",
+                    "Makes a piping or duct system of a system type from elements (fixtures, terminals, equipment, or runs), optionally with base equipment and a name. " +
+                    "A system needs at least one member besides its base equipment. Returns the system's summary.",
+                    false, false, CreateMepSystemSchema()),
+                Entry("edit_mep_system",
+                    "Changes a system's membership (add / remove elements), its base (source) equipment and its name. Revit's rules are checked before anything is written: " +
+                    "a member still piped into the network, or a change that would empty the system, is refused with the way out. Returns {before, after}.",
+                    false, false, EditMepSystemSchema()),
+                Entry("move_to_mep_system",
+                    "Moves part of a piping or duct system onto another system type: the part beyond a joint (startElementId + boundaryElementId) or an explicit set " +
+                    "(elementIds). Its joints to the rest are cut, the source system is divided, and the part's runs take the target type (systemTypeId: a system of its own; " +
+                    "systemId: that system's type). dryRun (the default) only reports what would move and which joints would be cut.",
+                    false, false, MoveToMepSystemSchema()),
+                Entry("list_piping_types",
+                    "The pipe types (with their sizes, routing preference segments and fittings, and which is the default), the flex pipe types and the piping system types.",
+                    true, false, DocOnly()),
+                Entry("list_duct_types",
+                    "The duct types with their shape, default flag, preferred junction and routing fittings; the flex duct types; the mechanical system types; " +
+                    "and, with includeSizes, the project's duct sizes by shape.",
+                    true, false, ListDuctTypesSchema()),
+                Entry("list_pipe_segments",
+                    "The pipe segments (material, schedule, roughness, and with includeSizes each nominal, inside and outside diameter) and the pipe schedule types, ids included.",
+                    true, false, ListPipeSegmentsSchema()),
+                Entry("list_fluid_types",
+                    "The fluid types, each with whether a system type uses it and its temperature rows with viscosity and density.",
+                    true, false, ListFluidTypesSchema()),
+                Entry("list_insulation_types",
+                    "The pipe insulation, duct insulation and duct lining types, each sorted by name with its type id.",
+                    true, false, DocOnly()),
+                Entry("describe_routing_preferences",
+                    "A pipe or duct type's routing preferences: the preferred junction and, per group (segments, elbows, junctions, crosses, transitions, unions, " +
+                    "mechanical joints, caps), its rules in order with their part and size range.",
+                    true, false, CurveTypeSchema("The pipe or duct type (list_piping_types / list_duct_types).")),
+                OpEntry("edit_mep_settings",
+                    "MEP settings: routing_preferences (a pipe or duct type's rules: add, remove, clear, preferred junction, optionally on a copy), pipe_segment (a segment's " +
+                    "sizes and roughness, or a new segment), fluid_type (a fluid's temperature rows, or a new fluid), system_type (a system type's abbreviation, fluid, " +
+                    "graphics, material and calculation level, or a new one), duct_sizes (the project's duct sizes of a shape), gas_preset (a natural gas system type and " +
+                    "pipe type; the op name is derived from GasPresetTool, no string in the code names it). Each is one undo step.",
+                    false, false,
+                    new JObject { ["document"] = Str(DocDesc) },
+                    Op("routing_preferences", "Change a pipe or duct type's routing preference rules and preferred junction; newTypeName changes a copy.", RoutingPreferencesOpSchema()),
+                    Op("pipe_segment", "Add or remove a segment's sizes and set its roughness; without segmentId, make a new segment from a material and schedule. " +
+                        "A new segment is used once a pipe type's routing preferences list it.", PipeSegmentOpSchema()),
+                    Op("fluid_type", "Add or remove a fluid's temperature rows (viscosity and density), rename it, or make a new fluid (optionally a copy). " +
+                        "A row a system type rides on is not removed unless addTemperatures replaces it.", FluidTypeOpSchema()),
+                    Op("system_type", "Change a piping or duct system type (abbreviation, fluid and fluid temperature, line color, weight and pattern, material, " +
+                        "calculation level, name), or make one: a copy of duplicateFromSystemTypeId, or a new one of a classification.", SystemTypeOpSchema()),
+                    Op("duct_sizes", "Add or remove the project's duct sizes of one shape.", DuctSizesOpSchema()),
+                    Op("gas_preset", "A natural gas system type and a pipe type for it (a copy of the most steel-like pipe type, or fromPipeTypeId), reusing either " +
+                        "when it exists; the project's gas fluid if it has one.", GasPresetOpSchema())),
+
 
                 // Pipe sizing
 

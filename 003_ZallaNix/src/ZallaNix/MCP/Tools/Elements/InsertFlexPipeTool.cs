@@ -273,7 +273,7 @@ namespace ZallaNix.MCP.Tools
             var u = MepCurveShared.SizeUnit(sizeSpec ?? SpecTypeId.PipeSize);
             return u == null
                 ? new JObject { ["value"] = Math.Round(ft * 12.0, 6), ["unit"] = "in" }
-                : new JObject { ["value"] = Math.Round((ft - u.Offset) / u.Scale, 6), ["unit"] = u.Symbol };
+                : new JObject { ["value"] = Math.Round(ft * u.Scale + u.Offset, 6), ["unit"] = u.Symbol };
         }
 
         // ---------------- Shared resolution helpers --------------------
