@@ -1,5 +1,4 @@
 using System.Text.Json.Nodes;
-using System.Text.RegularExpressions;
 using DorleRa.MCPBridge;
 using Xunit;
 
@@ -10,29 +9,20 @@ namespace AeroAquaBIM.Tests;
 [Collection("Revit")]
 public class MepRunTests(RevitSession revit)
 {
-    static Dictionary<string, long>? _template;
-
-    // The template's MEP types and families by "Kind:Name", read off the refusal a non-run id gets from
-    // insert_inline_accessory ("got PipingSystemType 'Domestic Cold Water'"): the tools that list them belong to
-    // other areas. A family's one type is the element after it.
+    // The template's MEP types, levels and family types by "Kind:Name", read off the tools that list them.
     async Task<long> Id(string key)
     {
-        if (_template == null)
+        string kind = key[..key.IndexOf(':')], name = key[(key.IndexOf(':') + 1)..];
+        static long Named(JsonNode list, string idKey, string name) =>
+            list.AsArray().First(t => t!["name"]!.GetValue<string>() == name)![idKey]!.GetValue<long>();
+        return kind switch
         {
-            var found = new Dictionary<string, long>();
-            for (long id = 300000, misses = 0; misses < 40; id++)
-            {
-                var e = await Assert.ThrowsAsync<RevitPipeException>(() => revit.Call("insert_inline_accessory",
-                    $$"""{"curveId":{{id}},"symbolId":1,"distanceFromStart":1}"""));
-                var m = Regex.Match(e.Message, @"\(got (\w+) '(.*)'\)");
-                if (!m.Success) { misses++; continue; }
-                misses = 0;
-                found.TryAdd(m.Groups[1].Value + ":" + m.Groups[2].Value, id);
-                if (m.Groups[1].Value == "Family") found.TryAdd("Type:" + m.Groups[2].Value, id + 1);
-            }
-            _template = found;
-        }
-        return _template[key];
+            "PipingSystemType" => Named((await revit.Call("list_piping_types"))["pipingSystemTypes"]!, "systemTypeId", name),
+            "MechanicalSystemType" => Named((await revit.Call("list_duct_types"))["mechanicalSystemTypes"]!, "systemTypeId", name),
+            "DuctType" => Named((await revit.Call("list_duct_types"))["ductTypes"]!, "ductTypeId", name),
+            "Level" => Named((await revit.Call("list_levels"))["levels"]!, "id", name),
+            _ => (await revit.Call("list_family_symbols", $$"""{"familyNameFilter":"{{name}}","detail":"ids"}"""))["symbols"]![0]!["symbolId"]!.GetValue<long>(),
+        };
     }
 
     async Task<JsonNode> Pipes(string points, string extra = "")
