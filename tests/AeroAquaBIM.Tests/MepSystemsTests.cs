@@ -212,6 +212,24 @@ public class MepSystemsTests(RevitSession revit)
     }
 
     [Fact]
+    public async Task Create_mep_system_takes_a_fixture_by_its_connector_of_the_type_and_edit_reports_it_a_member_already()
+    {
+        long symbol = (await revit.Call("list_family_symbols", """{"familyNameFilter":"Lavatory","detail":"ids"}"""))["symbols"]![0]!["symbolId"]!.GetValue<long>();
+        var placed = await revit.Call("insert_family_instances_batch", $$$"""{"requests":[{"symbolId":{{{symbol}}},"levelId":{{{await Level1()}}},"location":{"x":0,"y":3600,"z":0}}]}""");
+        long lavatory = placed["results"]![0]!["elementId"]!.GetValue<long>();
+
+        var made = await revit.Call("create_mep_system", $$"""{"systemTypeId":{{await SystemType("Domestic Cold Water")}},"elementIds":[{{lavatory}}]}""");
+        Assert.Equal((1, 0), (made["memberCount"]!.GetValue<int>(), made["networkElementCount"]!.GetValue<int>()));
+        Assert.Null(made["baseEquipment"]);
+        var again = await revit.Call("edit_mep_system", $$"""{"systemId":{{made["systemId"]}},"addElementIds":[{{lavatory}}]}""");
+        Assert.Equal(lavatory, again["alreadyMembers"]![0]!.GetValue<long>());
+
+        long hws = await SystemType("Hydronic Supply");
+        var mismatch = await Assert.ThrowsAsync<RevitPipeException>(() => revit.Call("create_mep_system", $$"""{"systemTypeId":{{hws}},"elementIds":[{{lavatory}}]}"""));
+        Assert.Equal("ClassificationMismatch", mismatch.Kind);
+    }
+
+    [Fact]
     public async Task Edit_mep_system_renames_and_refuses_removing_a_piped_member_or_a_stranger()
     {
         var run = await Pipes(3200);
