@@ -7,7 +7,6 @@ namespace AeroAquaBIM.Tests;
 [Collection("Revit")]
 public class AnnotationTests(RevitSession revit)
 {
-    const string WaitsForMepStandIns = "annotate op tag comes in once SizeUnitCheck compiles: it needs the Pipe, Duct and Conduit stand-ins (the MEP issue).";
 
     async Task<long> SheetId()
     {
@@ -39,11 +38,14 @@ public class AnnotationTests(RevitSession revit)
         Assert.Equal("NotATextNote", notNote.Kind);
     }
 
-    [Fact(Skip = WaitsForMepStandIns)]
+    [Fact]
     public async Task Annotate_tag_tags_a_pipe()
     {
-        var drawn = (await revit.Call("insert_pipes", """{"points":[{"x":0,"y":0,"z":9},{"x":20,"y":0,"z":9}]}"""))["pipes"]![0]!;
-        long pipe = (drawn["id"] ?? drawn["pipeId"])!.GetValue<long>();
+        long dcw = (await revit.Call("list_piping_types"))["pipingSystemTypes"]!.AsArray()
+            .First(t => t!["name"]!.GetValue<string>() == "Domestic Cold Water")!["systemTypeId"]!.GetValue<long>();
+        long level = (await revit.Call("list_levels"))["levels"]![0]!["id"]!.GetValue<long>();
+        var drawn = await revit.Call("insert_pipes", $$"""{"points":[{"x":300,"y":0,"z":9},{"x":320,"y":0,"z":9}],"systemTypeId":{{dcw}},"levelId":{{level}}}""");
+        long pipe = drawn["pipes"]![0]!["elementId"]!.GetValue<long>();
         var tag = (await revit.Call("annotate", $$"""{"op":"tag","elementIds":[{{pipe}}]}"""))["tags"]![0]!;
         Assert.Equal(pipe, tag["elementId"]!.GetValue<long>());
     }
