@@ -14,7 +14,7 @@ namespace ZallaNix.MCP.Tools
     {
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            return RevitDispatcher.RunAsync(uiapp =>
+            return RevitDispatcher.RunAsync<JToken>(uiapp =>
             {
                 if (ConnectorLoadsFixtureTools.Fixtures(uiapp, args, out var projectDoc, out var refs))
                     return ConnectorLoadsFixtureTools.Describe(

@@ -66,7 +66,7 @@ namespace ZallaNix.MCP.Tools
             {
                 var doc = DocumentTarget.Resolve(uiapp, args).Document;
                 using (new SuppressRevitWarnings(doc.Application, true))
-                using (new SuppressRevitDialogs(uiapp, TaskDialogResult.Ok))
+                using (new SuppressRevitDialogs(uiapp, (int)TaskDialogResult.Ok))
                 using (var group = new TransactionGroup(doc, "Get connectors (MCP, read-only)"))
                 {
                     group.Start();

@@ -387,7 +387,7 @@ namespace ZallaNix.PipeSizing
                 Curve curve = ((LocationCurve)c.Owner.Location).Curve;
                 XYZ a = curve.GetEndPoint(0), b = curve.GetEndPoint(1);
                 double horizontal = Math.Sqrt((b.X - a.X) * (b.X - a.X) + (b.Y - a.Y) * (b.Y - a.Y));
-                return PipeSizingEngine.IsVertical(PipeSizingEngine.AngleFromHorizontal(horizontal, b.Z - a.Z))
+                return PipeSizingEngine.IsVertical(PipeSizingEngine.AngleFromHorizontal(horizontal, b.Z - a.Z), null)
                        && c.Origin.Z > Math.Min(a.Z, b.Z) + ElevationTolerance;
             }
             catch { return false; }

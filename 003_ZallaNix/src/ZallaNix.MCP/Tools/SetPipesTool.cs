@@ -57,8 +57,8 @@ internal static class SetPipesTool
             var pipes = ids.Select(id => PipeShared.RequirePipe(doc, id, "pipeIds entry")).ToList();
 
             PipingSystemType newSystem = systemTypeId.HasValue
-                ? PipeShared.PipingSystemTypeById(doc, systemTypeId.Value) : null;
-            PipeType newType = pipeTypeId.HasValue ? PipeShared.PipeTypeById(doc, pipeTypeId.Value) : null;
+                ? PipeShared.ResolveSystemType(doc, systemTypeId.Value) : null;
+            PipeType newType = pipeTypeId.HasValue ? PipeShared.ResolvePipeType(doc, pipeTypeId.Value) : null;
             Level fromLevel = fromLevelId.HasValue
                 ? doc.GetElement(new ElementId(fromLevelId.Value)) as Level : null;
 

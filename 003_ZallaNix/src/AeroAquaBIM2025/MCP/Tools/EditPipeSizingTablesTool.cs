@@ -609,8 +609,8 @@ namespace ZallaNix.MCP.Tools
                 string renamedFrom = entry.Value<string>("renamedFrom")?.Trim();
                 if (!string.IsNullOrEmpty(renamedFrom) && !ConnectorLoadNames.SameName(renamedFrom, name))
                 {
-                    List<LoadCategory> before = data.CategoriesFor(systemType.UniqueId)?.Categories ?? new List<LoadCategory>();
-                    if (!before.Any(c => ConnectorLoadNames.SameName(c.Name, renamedFrom)))
+                    List<LoadCategory> had = data.CategoriesFor(systemType.UniqueId)?.Categories ?? new List<LoadCategory>();
+                    if (!had.Any(c => ConnectorLoadNames.SameName(c.Name, renamedFrom)))
                         throw new McpException(McpErrorCodes.InvalidParams,
                             $"categories[{i}].renamedFrom: \"{systemType.Name}\" has no load category \"{renamedFrom}\" (list_pipe_sizing_tables).");
                     renames.Add(new LoadCategoryRename

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Mechanical;
-using Autodesk.Revit.DB.MEP;
 using Autodesk.Revit.DB.Structure;
 using ZallaNix.PipeSizing;
 using ZallaNix.Utilities.Extensions;

@@ -152,7 +152,7 @@ public static class ConnectorLoadsTracker
 		TakeTypeChanges(doc, data, forget: true);
 		var connectors = ConnectorLoadsFamily.PipeConnectors(doc)
 		    .Select(c => ConnectorLoadsFamily.Read(doc, c)).ToList();
-		ConnectorLoadsReconcile.Connectors(data, connectors);
+		ConnectorLoadsReconcile.Connectors(data, connectors, false);
 		if (data.ToJson() != before)
 		{
 			using var transaction = new Transaction(doc, "ZentaNo connector loads");

@@ -2,7 +2,7 @@ using System; using System.Collections.Generic; using System.Linq; using System.
 using System.Threading.Tasks; using Autodesk.Revit.DB; using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.UI; using ZallaNix.PipeSizing;
 using ZallaNix.Utilities.Extensions;
-using Newtonsoft.Json.Linq; using PLUSManaged;
+using Newtonsoft.Json.Linq;
 namespace ZallaNix.MCP.Tools
 {
     // Keeps the sizing stand-ins in this model tied to the architect's fixtures in linked models. Each stand-in

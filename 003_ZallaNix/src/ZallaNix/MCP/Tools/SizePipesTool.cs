@@ -537,7 +537,7 @@ namespace ZallaNix.MCP.Tools
                 // own transaction.
                 var nothing = new JObject { ["resizedCount"] = 0 };
                 string? nothingMemo;
-                var scope = new McpWriteScope(uiapp, expectedCalls: 1);
+                var scope = new McpWriteScope(uiapp);
                 using (scope)
                 {
                     try { nothingMemo = plan.SaveResults(doc, "Size pipes", read, run); }
@@ -553,7 +553,7 @@ namespace ZallaNix.MCP.Tools
                 NotModifiable(plan, nothing);
                 return nothing;
             }
-            var scope2 = new McpWriteScope(uiapp, expectedCalls: 1);
+            var scope2 = new McpWriteScope(uiapp);
             JObject applied;
             using (scope2)
             {

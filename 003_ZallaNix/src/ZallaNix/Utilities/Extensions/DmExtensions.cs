@@ -5,7 +5,7 @@ namespace ZallaNix.Utilities.Extensions
 	/// <summary>
 	/// Element id conversions: an id's value as a long, and a long back to an id.
 	/// </summary>
-	public static class DmExtensions
+	public static partial class DmExtensions
 	{
 		public static long GetIdValue( this ElementId id )
 		{

@@ -16,7 +16,7 @@ namespace ZallaNix.PipeSizing
     ///  pipe whose size comes out different, what could not be changed,
     ///  and what the model shows afterwards.
     /// </summary>
-    public class PipeSizingApply
+    public partial class PipeSizingApply
     {
         /// <summary>New diameter, by pipe id — only the pipes a resize comes out different for.</summary>
         public readonly Dictionary<ElementId, double> SizeFor = new Dictionary<ElementId, double>();

@@ -51,7 +51,7 @@ namespace ZallaNix.MCP.Tools
                 if (refusal != null)
                 {
                     var locked = refusal.First;
-                    string refusalKind = locked.Why != PipeSizingBorrow.LockReason.Available
+                    string refusalKind = locked.Why != PipeSizingBorrow.Why.OwnedByOtherUser
                         ? "ElementNotEditable"
                         : refusal.FamilyHeld ? "FamilyOwnedByOtherUser" : "OwnedByOtherUser";
                     var err = new JObject
