@@ -82,10 +82,87 @@ namespace ZallaNix.MCP
                     "Puts a cap on every open end of the given pipes, ducts, fittings or accessories, or of every member of the given MEP systems. A pipe cap comes from the pipe type's routing preferences (fittings.caps); " +
                     "a duct cap from the duct type's, or capTypeId. Ends that can't be capped are listed in skipped with the reason.",
                     false, false, CapOpenEndsSchema()),
+                Entry("set_pipes",
+                    "Changes existing pipes in one undo step: resizes (diameter) keeping the fittings at their joined ends, sets the slope (the high end stays put), " +
+                    "raises or lowers them (offsetFromLevel), re-types them (pipeTypeId, systemTypeId), and sets their pipe sizing settings: their own sizing table " +
+                    "(sizingTableId, null for Same as Previous), sizeLocked and recirculation. " + MepSetReturns("pipe", true),
+                    false, false, SetPipesSchema()),
+                Entry("get_connectors",
+                    "The connectors of pipes, ducts, fittings, fixtures, equipment and electrical elements (elementIds, or every element of categories / a system / a level): " +
+                    "each connector's id, domain, type, system type, shape and size, flow and flow direction, position and direction, what it is joined to, its MEP system, " +
+                    "a fixture's resolved connector loads, and an electrical connector's circuit. Read-only.",
+                    true, false, GetConnectorsSchema()),
 
                 // MEP systems, types and settings
 
                 // Pipe sizing
+                Entry("size_pipes",
+                    "Sizes a run of pipes from one of its pipes: the run is read from its source (or, for a drain, its outlet), every pipe gets its loads, its sizing table " +
+                    "and the size the table gives, and the summary and notes say what was left out and why. With apply the pipes are resized and their loads and flow " +
+                    "parameters saved, in one undo entry. Set the tables up first (edit_pipe_sizing_tables) and the fixtures' loads (edit_connector_loads).",
+                    false, false, SizePipesSchema(), timeoutSeconds: 300,
+                    outputSchema: SizePipesOut(FeatureFlags.IsOn(FeatureFlag.ABIM_WaterDemandCalculator))),
+                Entry("list_pipe_sizing_tables",
+                    "The project's pipe sizing tables, each with its system type, segment, active flag, vertical angle, rows and the rule it breaks if any, the schedule labels " +
+                    "it is drawn with, and the sizes of its segment it has no row for; every piping system type's load categories and base load unit; the fixture mappings " +
+                    "and the demand curves. Read-only.",
+                    true, false, ListPipeSizingTablesSchema()),
+                Entry("check_linked_fixtures",
+                    "Compares every engineer's fixture stand-in with the architect's fixture in the linked model, and lists every architect's fixture that has no stand-in: " +
+                    "moved, rotated, typeChanged (op follow), replaced (op adopt, then follow), deleted (op unlink), standInMoved, linkMissing. Read-only.",
+                    true, false, CheckLinkedFixturesSchema()),
+                OpEntry("edit_linked_fixtures",
+                    "Keeps the sizing stand-ins in this model tied to the architect's fixtures in linked models: op place makes a stand-in, of the family and type the " +
+                    "fixture mappings name, for every linked fixture that has none yet; op adopt links stand-ins already placed, without moving them; op follow moves (and, " +
+                    "when the mapping names another type, retypes) linked stand-ins to their fixture; op accept restamps stand-ins against their fixture where they are now; " +
+                    "op unlink removes the stamp.",
+                    false, false,
+                    new JObject { ["document"] = Str(DocDesc) },
+                    Op("place", "Place a stand-in for each linked fixture that has none.", LinkedFixturesPlaceSchema()),
+                    Op("adopt", "Link stand-ins already placed to their linked fixtures.", LinkedFixturesAdoptSchema()),
+                    Op("follow", "Move (and retype) stand-ins to their linked fixture.", StandInIdsSchema("The linked stand-ins to move")),
+                    Op("accept", "Restamp stand-ins where they stand now.", StandInIdsSchema("The linked stand-ins to restamp")),
+                    Op("unlink", "Remove the link stamp from stand-ins.", StandInIdsSchema("The stand-ins to unlink"))),
+#if PIPE_SIZING_COMMANDS
+                // These handlers name the ribbon commands (their undo names) and PipeSizingCommandShared, which come
+                // into the build with DMCommand.CheckProjectDocument's licence check (DMLicense and Main).
+                OpEntry("edit_pipe_sizing_tables",
+                    "Creates, copies, edits and deletes the project's pipe sizing tables, load categories, demand curves and fixture mappings, draws a table in a view, " +
+                    "and saves or loads the settings as a file. A table belongs to a piping system type and a pipe segment: a row per nominal size, with the most a " +
+                    "horizontal and a vertical pipe of that size may carry in the system type's base load unit. A table that breaks a sizing rule is refused with the rule " +
+                    "named. Every drawn table follows its table. Sizing tables are the engineer's: AeroAquaBIM ships no code-correct capacities.",
+                    false, false,
+                    new JObject { ["document"] = Str(DocDesc) },
+                    Op("create_table", "Make a sizing table for a system type and segment.", CreateTableSchema()),
+                    Op("edit_table", "Change a table's settings, rows and schedule labels.", EditTableSchema()),
+                    Op("copy_table", "Copy a table, to another system type or segment too.", CopyTableSchema()),
+                    Op("delete_table", "Delete a table (not the last of its system type and segment).", TableIdSchema("The table to delete.")),
+                    Op("set_categories", "Set a system type's load categories.", SetCategoriesSchema()),
+                    Op("set_fixture_mappings", "Set the fixture mapping table.", SetFixtureMappingsSchema()),
+                    Op("delete_orphaned_categories", "Delete the load categories of system types the project no longer has.",
+                        Schema(new JObject { ["systemTypeName"] = Str("Only those of this system type name.") })),
+                    Op("set_demand_curve", "Make or replace a demand curve.", SetDemandCurveSchema()),
+                    Op("delete_demand_curve", "Delete a demand curve no category uses.", Schema(new JObject { ["name"] = Str("The curve.") }, "name")),
+                    Op("import_settings", "Load the settings from a file.", SettingsFileSchema(true)),
+                    Op("insert_schedule", "Draw a table in a view with detail lines and text.", InsertScheduleSchema()),
+                    Op("save_settings", "Save the settings to a file.", SettingsFileSchema(false))),
+                Entry("describe_project_options",
+                    "The Pipe Sizing Tables project options: the text types, line styles and column widths the sizing tables are drawn with, each with its value and default; " +
+                    "options asked for by name come with the project's choices. Read-only.",
+                    true, false, DescribeProjectOptionsSchema()),
+                Entry("set_project_options",
+                    "Sets Pipe Sizing Tables project options and redraws the drawn tables straight away. Every name and value is checked first, so a bad one sets nothing.",
+                    false, false, SetProjectOptionsSchema()),
+                Entry("describe_connector_loads",
+                    "The connector loads of a family: of placed fixtures (instanceIds: each fixture's resolved values, its overrides and the family's), of a project family " +
+                    "(familyId or typeId: each connector and type's values, its settings and the systems it allows), or of an open family document. Read-only.",
+                    true, false, DescribeConnectorLoadsSchema()),
+                Entry("edit_connector_loads",
+                    "What load values a pipe connector gives size_pipes, by the project's load category names: on a family (familyId or typeId; opened, edited and loaded " +
+                    "back in one undo entry) its types' values per connector and totals, connector names, systems, directions and sizes; on placed fixtures (instanceIds) " +
+                    "overrides of their values and flush valve flag; or in an open family document.",
+                    false, false, EditConnectorLoadsSchema()),
+#endif
 
                 // Views, sheets, schedules and annotation
                 OpEntry("edit_views",
