@@ -74,6 +74,10 @@ internal static class SetPipesTool
             PipeSizingProjectData sizingProjectData =
                 sizing.Any ? PipeSizingShared.Read(doc) : null;
 
+            using var scope = new McpWriteScope(ui);
+            using var tx = new Transaction(doc, "Set pipes");
+            tx.Start();
+
             // Phase 1 -- pipe type and system type.
             foreach (var pipe in pipes)
             {
@@ -172,6 +176,7 @@ internal static class SetPipesTool
                 if (reach is not null) changed["alsoRetyped"] = reach;
             }
 
+            scope.Commit(tx, "Set pipes");
             return (JToken)changed;
         });
     }
