@@ -61,7 +61,7 @@ public class PipeSizingTablesTests(RevitSession revit)
             """);
         Assert.True(loads["loaded"]!.GetValue<bool>());
 
-        var sized = await revit.Call("size_pipes", $$"""{"startElementId":{{run.Main}},"apply":true}""");
+        var sized = await revit.Call("size_pipes", $$"""{"startElementId":{{run.Main}},"sourceElementId":{{run.Source}},"apply":true}""");
         var rows = sized["pipes"]!.AsArray();
         Assert.All(rows, r => Assert.Equal("Cold copper", r!["table"]!.GetValue<string>()));
         double Size(JsonNode s, long id) => s["pipes"]!.AsArray().Single(r => Id(r!, "pipeId") == id)!["sizeAfter"]!["value"]!.GetValue<double>();
@@ -82,7 +82,7 @@ public class PipeSizingTablesTests(RevitSession revit)
         Assert.Equal(1.5, described["fixtures"]![0]!["connectors"]!.AsArray()
             .Single(c => c!["description"]!.GetValue<string>() == "Cold Water")!["values"]![0]!["resolved"]!.GetValue<double>());
         await revit.Call("edit_connector_loads", $$$"""{"instanceIds":[{{{run.FixtureB}}}],"connectors":[{"connector":"Cold Water","values":{"Fixture Units":8}}]}""");
-        var again = await revit.Call("size_pipes", $$"""{"startElementId":{{run.Main}},"apply":true}""");
+        var again = await revit.Call("size_pipes", $$"""{"startElementId":{{run.Main}},"sourceElementId":{{run.Source}},"apply":true}""");
         Assert.Equal(9.5, Load(again, source));
         Assert.Equal(1.0, Size(again, source));
     }

@@ -9,10 +9,11 @@ namespace AeroAquaBIM.Tests;
 [Collection("Revit")]
 public class PipeSizingTests(RevitSession revit)
 {
-    internal sealed record Run(long FixtureA, long FixtureB, long Main, long[] Pipes, long SystemTypeId);
+    internal sealed record Run(long FixtureA, long FixtureB, long Main, long Source, long[] Pipes, long SystemTypeId);
 
     // Two lavatories at (x, y) and (x + 10, y), their cold water connectors piped to a main 5 ft behind them that
-    // runs on to an open end (the source) at x + 20. The system type comes from the fixtures' connectors.
+    // runs on to an open end at x + 20: the source, the piece of the main the second lavatory's tee split off. The
+    // system type comes from the fixtures' connectors.
     internal static async Task<Run> PipeTwoFixtures(RevitSession revit, double x, double y, string pipeType = "")
     {
         var symbol = (await revit.Call("list_family_symbols", """{"category":"OST_PlumbingFixtures"}"""))["symbols"]!.AsArray()
@@ -31,21 +32,21 @@ public class PipeSizingTests(RevitSession revit)
         var branch = await revit.Call("insert_pipes", $$"""
             {"startElementId":{{b}},"startConnectorId":1,"points":[{"x":{{x + 9.75}},"y":{{y + 0.75}},"z":1.75},{"x":{{x + 9.75}},"y":{{y + 5}},"z":1.75}],"endElementId":{{mainPipes[1]}}{{pipeType}}}
             """);
-        long[] pipes = mainPipes.Concat(branch["pipes"]!.AsArray().Select(p => p!["elementId"]!.GetValue<long>()))
-            .Concat(branch["connections"]!.AsArray().Select(c => c!["splitNewId"]?.GetValue<long>()).OfType<long>()).ToArray();
-        return new Run(a, b, mainPipes[1], pipes, main["systemTypeId"]!.GetValue<long>());
+        long source = branch["connections"]!.AsArray().Select(c => c!["splitNewId"]?.GetValue<long>()).OfType<long>().Single();
+        long[] pipes = mainPipes.Concat(branch["pipes"]!.AsArray().Select(p => p!["elementId"]!.GetValue<long>())).Append(source).ToArray();
+        return new Run(a, b, mainPipes[1], source, pipes, main["systemTypeId"]!.GetValue<long>());
     }
 
     static JsonNode Row(JsonNode sized, long pipeId) =>
         sized["pipes"]!.AsArray().Single(p => p!["pipeId"]!.GetValue<long>() == pipeId)!;
 
     [Fact]
-    public async Task Size_pipes_reads_the_run_from_its_open_end_and_reports_each_pipe()
+    public async Task Size_pipes_reads_the_run_from_its_source_and_reports_each_pipe()
     {
         var run = await PipeTwoFixtures(revit, 500, 500);
-        var sized = await revit.Call("size_pipes", $$"""{"startElementId":{{run.Main}}}""");
+        var sized = await revit.Call("size_pipes", $$"""{"startElementId":{{run.Main}},"sourceElementId":{{run.Source}}}""");
         Assert.True(sized["dryRun"]!.GetValue<bool>());
-        Assert.Equal("source", sized["source"]!["role"]!.GetValue<string>());
+        Assert.Equal(run.Source, sized["source"]!["elementId"]!.GetValue<long>());
         Assert.Equal(2, sized["fixtureCount"]!.GetValue<int>());
         Assert.Equal(run.Pipes.Length, sized["pipeCount"]!.GetValue<int>());
         Assert.Equal("Fixture Units", sized["systemTypes"]![0]!["baseLoadUnit"]!.GetValue<string>());
@@ -78,7 +79,7 @@ public class PipeSizingTests(RevitSession revit)
         var run = await PipeTwoFixtures(revit, 500, 580);
         var set = await revit.Call("set_pipes", $$"""{"pipeIds":[{{run.Main}}],"sizeLocked":true}""");
         Assert.Equal(new[] { run.Main }, set["changedPipeIds"]!.AsArray().Select(x => x!.GetValue<long>()));
-        var sized = await revit.Call("size_pipes", $$"""{"startElementId":{{run.Main}}}""");
+        var sized = await revit.Call("size_pipes", $$"""{"startElementId":{{run.Main}},"sourceElementId":{{run.Source}}}""");
         Assert.Equal("locked", Row(sized, run.Main)["governedBy"]!.GetValue<string>());
         Assert.True(Row(sized, run.Main)["sizeLocked"]!.GetValue<bool>());
 

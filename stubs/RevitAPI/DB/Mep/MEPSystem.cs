@@ -56,13 +56,12 @@ namespace Autodesk.Revit.DB
         public bool IsValid => MemberIds.Any(id => Document.GetElement(id) != null);
         public bool IsEmpty => !IsValid;
 
-        // The equipment the system starts from: a member that is not a run or a fitting and has a connector of the system's classification that sends flow out.
+        // The equipment the system starts from: a member that is not a run or a fitting and has a connector that sends flow out.
         public Element BaseEquipment => BaseEquipmentConnector?.Owner;
 
         public Connector BaseEquipmentConnector =>
             Elements.List.OfType<FamilyInstance>().Where(fi => !(fi.MEPModel is Autodesk.Revit.DB.Mechanical.MechanicalFitting))
-                .SelectMany(MepConnectors.Of).FirstOrDefault(c => c.Domain == DomainInternal && c.Direction == FlowDirectionType.Out
-                    && c.Classification == ((Document?.GetElement(GetTypeId()) as MEPSystemType)?.SystemClassification ?? c.Classification));
+                .SelectMany(MepConnectors.Of).FirstOrDefault(c => c.Domain == DomainInternal && c.Direction == FlowDirectionType.Out);
 
         public ConnectorManager ConnectorManager => new ConnectorManager(this, () => Enumerable.Empty<Connector>());
 
