@@ -57,8 +57,8 @@ internal static class SetPipesTool
             var pipes = ids.Select(id => PipeShared.RequirePipe(doc, id, "pipeIds entry")).ToList();
 
             PipingSystemType newSystem = systemTypeId.HasValue
-                ? PipeShared.PipingSystemTypeById(doc, systemTypeId.Value) : null;
-            PipeType newType = pipeTypeId.HasValue ? PipeShared.PipeTypeById(doc, pipeTypeId.Value) : null;
+                ? PipeShared.ResolveSystemType(doc, systemTypeId.Value) : null;
+            PipeType newType = pipeTypeId.HasValue ? PipeShared.ResolvePipeType(doc, pipeTypeId.Value) : null;
             Level fromLevel = fromLevelId.HasValue
                 ? doc.GetElement(new ElementId(fromLevelId.Value)) as Level : null;
 
@@ -73,6 +73,10 @@ internal static class SetPipesTool
             // same state. Only needed when the edit changes the sizing settings.
             PipeSizingProjectData sizingProjectData =
                 sizing.Any ? PipeSizingShared.Read(doc) : null;
+
+            using var scope = new McpWriteScope(ui);
+            using var tx = new Transaction(doc, "Set pipes");
+            tx.Start();
 
             // Phase 1 -- pipe type and system type.
             foreach (var pipe in pipes)
@@ -172,6 +176,7 @@ internal static class SetPipesTool
                 if (reach is not null) changed["alsoRetyped"] = reach;
             }
 
+            scope.Commit(tx, "Set pipes");
             return (JToken)changed;
         });
     }
