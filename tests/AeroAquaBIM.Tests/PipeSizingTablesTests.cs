@@ -2,7 +2,6 @@
 // and PipeSizingCommandShared, which join the add-in with DMCommand.CheckProjectDocument's licence check (DMLicense
 // and Main). Until then these tests stay out of the build with their catalog entries; they were run with those two
 // members stood in. Remove the #if when the commands join (and define nothing: the entries' #if goes too).
-#if PIPE_SIZING_COMMANDS
 using System.Text.Json.Nodes;
 using DorleRa.MCPBridge;
 using Xunit;
@@ -122,4 +121,3 @@ public class PipeSizingTablesTests(RevitSession revit)
         Assert.Equal("SetValidation", bad.ErrorData!["kind"]!.GetValue<string>());
     }
 }
-#endif

@@ -7,10 +7,8 @@ namespace ZallaNix.MCP
 {
     internal static partial class McpServerHost
     {
-#if PIPE_SIZING_COMMANDS
         /// <summary>One op of edit_pipe_sizing_tables, to its handler.</summary>
         static (string Op, Func<JObject, Task<JToken>> Run) TablesOp(string op) =>
             (op, args => EditPipeSizingTablesTool.ExecuteAsync(op, args));
-#endif
     }
 }

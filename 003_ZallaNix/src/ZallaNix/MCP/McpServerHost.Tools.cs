@@ -60,7 +60,6 @@ namespace ZallaNix.MCP
             ["edit_linked_fixtures"] = Ops("edit_linked_fixtures", ("place", args => EditLinkedFixturesTool.ExecuteAsync("place", args)),
                 ("adopt", args => EditLinkedFixturesTool.ExecuteAsync("adopt", args)), ("follow", args => EditLinkedFixturesTool.ExecuteAsync("follow", args)),
                 ("accept", args => EditLinkedFixturesTool.ExecuteAsync("accept", args)), ("unlink", args => EditLinkedFixturesTool.ExecuteAsync("unlink", args))),
-#if PIPE_SIZING_COMMANDS
             ["edit_pipe_sizing_tables"] = Ops("edit_pipe_sizing_tables", TablesOp("create_table"), TablesOp("edit_table"), TablesOp("copy_table"),
                 TablesOp("delete_table"), TablesOp("set_categories"), TablesOp("set_fixture_mappings"), TablesOp("delete_orphaned_categories"),
                 TablesOp("set_demand_curve"), TablesOp("delete_demand_curve"), TablesOp("import_settings"), TablesOp("insert_schedule"), TablesOp("save_settings")),
@@ -68,7 +67,6 @@ namespace ZallaNix.MCP
             ["set_project_options"] = PipeSizingProjectOptionsTool.SetAsync,
             ["describe_connector_loads"] = DescribeConnectorLoadsTool.ExecuteAsync,
             ["edit_connector_loads"] = EditConnectorLoadsTool.ExecuteAsync,
-#endif
 
             // Views, sheets, schedules and annotation
             ["edit_views"] = Ops("edit_views", ("edit", EditViewTool.ExecuteAsync), ("duplicate", DuplicateViewTool.ExecuteAsync),

@@ -182,7 +182,6 @@ namespace ZallaNix.MCP
                     Op("follow", "Move (and retype) stand-ins to their linked fixture.", StandInIdsSchema("The linked stand-ins to move")),
                     Op("accept", "Restamp stand-ins where they stand now.", StandInIdsSchema("The linked stand-ins to restamp")),
                     Op("unlink", "Remove the link stamp from stand-ins.", StandInIdsSchema("The stand-ins to unlink"))),
-#if PIPE_SIZING_COMMANDS
                 // These handlers name the ribbon commands (their undo names) and PipeSizingCommandShared, which come
                 // into the build with DMCommand.CheckProjectDocument's licence check (DMLicense and Main).
                 OpEntry("edit_pipe_sizing_tables",
@@ -221,7 +220,6 @@ namespace ZallaNix.MCP
                     "back in one undo entry) its types' values per connector and totals, connector names, systems, directions and sizes; on placed fixtures (instanceIds) " +
                     "overrides of their values and flush valve flag; or in an open family document.",
                     false, false, EditConnectorLoadsSchema()),
-#endif
 
                 // Views, sheets, schedules and annotation
                 OpEntry("edit_views",
