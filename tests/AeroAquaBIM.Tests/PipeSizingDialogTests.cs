@@ -1,3 +1,7 @@
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Plumbing;
+using Autodesk.Revit.DB.Structure;
+using ZallaNix;
 using ZallaNix.PipeSizing;
 using ZallaNix.UIForm;
 using Xunit;
@@ -73,5 +77,68 @@ public class PipeSizingDialogTests
 
         var export = new CustomizationTransferAquaAeroViewModel(false, folder, other) { IncludeProjectOptions = false };
         Assert.Equal("Nothing is ticked to export.", export.Check());
+    }
+
+    static T Named<T>(Document doc, string name) where T : Element =>
+        new FilteredElementCollector(doc).OfClass(typeof(T)).Cast<T>().First(e => e.Name == name);
+
+    static Document NewProject() => new Autodesk.Revit.ApplicationServices.Application().NewProjectDocument(UnitSystem.Imperial);
+
+    [Fact]
+    public void Pipe_edit_shows_differing_pipe_types_as_varying_and_applies_an_edit_to_every_selected_pipe()
+    {
+        Document doc = NewProject();
+        var level = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().First();
+        var pipes = new List<Pipe>();
+        using (var t = new Transaction(doc, "pipes"))
+        {
+            t.Start();
+            foreach (var (y, type) in new[] { (0.0, "Copper"), (5.0, "Standard") })
+                pipes.Add(Pipe.Create(doc, Named<PipingSystemType>(doc, "Domestic Hot Water").Id, Named<PipeType>(doc, type).Id,
+                    level.Id, new XYZ(0, y, 0), new XYZ(10, y, 0)));
+            t.Commit();
+        }
+        // As the Element Edit command opens it.
+        var vm = new PipeInstanceEditViewModel(doc, ProjectData.ReadPipeSizing(doc),
+            pipes.Select(p => new PipeInstanceItem(p, PipeInfo.ReadSizing(p), true, null)).ToList());
+        Assert.Equal("Domestic Hot Water", vm.SystemTypeText);
+        Assert.Equal(PipeInstanceEditViewModel.Varies, vm.PipeTypeText);
+        Assert.Equal(PipeInstanceEditViewModel.Varies, vm.SegmentText);
+        Assert.Equal("Different segments: no sizing tables or sizes offered.", vm.SizeNote);
+        Assert.True(vm.RecirculationEnabled);
+
+        vm.Recirculation = true;
+        Assert.All(pipes, p => Assert.True(PipeInfo.ReadSizing(p).Recirculation));
+    }
+
+    [Fact]
+    public void Fixture_edit_shows_differing_types_as_varying_and_changes_every_selected_fixture()
+    {
+        Document doc = NewProject();
+        var level = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().First();
+        var standard = new FilteredElementCollector(doc).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>()
+            .First(s => s.FamilyName == "Lavatory - Wall Hung");
+        var fixtures = new List<FamilyInstance>();
+        using (var t = new Transaction(doc, "fixtures"))
+        {
+            t.Start();
+            var large = (FamilySymbol)standard.Duplicate("Large");
+            standard.Activate();
+            large.Activate();
+            fixtures.Add(doc.Create.NewFamilyInstance(new XYZ(0, 0, 0), standard, level, StructuralType.NonStructural));
+            fixtures.Add(doc.Create.NewFamilyInstance(new XYZ(5, 0, 0), large, level, StructuralType.NonStructural));
+            t.Commit();
+        }
+        var vm = new FixtureInstanceEditViewModel(ConnectorLoadsFixtures.Open(doc, fixtures));
+        Assert.Equal("Lavatory - Wall Hung", vm.FamilyText);
+        Assert.Equal(FixtureInstanceEditViewModel.Varies, vm.SelectedType);
+        Assert.Equal(new[] { FixtureInstanceEditViewModel.Varies, "Large", "Standard" }, vm.TypeOptions);
+
+        vm.SelectedType = "Large";
+        Assert.All(fixtures, f => Assert.Equal("Large", f.Symbol.Name));
+        Assert.Equal("Large", vm.SelectedType);
+        // Back to what each had.
+        vm.SelectedType = FixtureInstanceEditViewModel.Varies;
+        Assert.Equal(new[] { "Standard", "Large" }, fixtures.Select(f => f.Symbol.Name));
     }
 }

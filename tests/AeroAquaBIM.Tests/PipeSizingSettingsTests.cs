@@ -1,6 +1,3 @@
-// The Settings command's view-model rests on PipeSizingSettingsModel, whose file compiles once the Revit side of
-// pipe sizing is in (PipeSizingShared, PipeInfo, InfoStorage: issue 6). Until then these tests stay out of the build;
-// they were run over the MEP stand-in with that side stood in. Remove the #if when the model's file joins the add-in.
 using Autodesk.Revit.DB;
 using ZallaNix.PipeSizing;
 using ZallaNix.UIForm;

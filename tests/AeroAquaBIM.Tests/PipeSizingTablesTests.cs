@@ -1,7 +1,3 @@
-// edit_pipe_sizing_tables, describe/set_project_options and describe/edit_connector_loads name the ribbon commands
-// and PipeSizingCommandShared, which join the add-in with DMCommand.CheckProjectDocument's licence check (DMLicense
-// and Main). Until then these tests stay out of the build with their catalog entries; they were run with those two
-// members stood in. Remove the #if when the commands join (and define nothing: the entries' #if goes too).
 using System.Text.Json.Nodes;
 using DorleRa.MCPBridge;
 using Xunit;
