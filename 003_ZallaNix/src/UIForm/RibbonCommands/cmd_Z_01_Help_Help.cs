@@ -13,7 +13,7 @@ namespace ZallaNix
     {
         public static string name = "Help";
 
-        // The command reference (Main.sDocBase).
+        // The command reference.
         const string sDocBase = "https://www.vendor.example/help/aeroaquabim/command-reference";
 
         public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
