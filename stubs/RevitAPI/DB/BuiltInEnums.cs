@@ -159,6 +159,10 @@ namespace Autodesk.Revit.DB
         PROJECT_AUTHOR = -1008006,
         PROJECT_ISSUE_DATE = -1008007,
         PROJECT_STATUS = -1008008,
+        // Rehost: a wire's conductor counts
+        RBS_ELEC_WIRE_HOT_ADJUSTMENT = -1008101,
+        RBS_ELEC_WIRE_NEUTRAL_ADJUSTMENT = -1008102,
+        RBS_ELEC_WIRE_GROUND_ADJUSTMENT = -1008103,
     }
 
     public enum BuiltInCategory
@@ -232,5 +236,8 @@ namespace Autodesk.Revit.DB
         OST_ShaftOpening = -2008003,
         OST_SWallRectOpening = -2008004,
         OST_FloorOpening = -2008005,
+        // Rehost: wires
+        OST_Wire = -2008101,
+        OST_WireTags = -2008102,
     }
 }

@@ -170,8 +170,8 @@ namespace Autodesk.Revit.DB
             Unlink(this, connector);
         }
 
-        // A placeholder end or a curve connector can take several joins; an end takes one.
-        internal virtual bool AllowsMany => ConnectorType != ConnectorType.End;
+        // A placeholder end, a curve connector or an electrical connector (its wires) can take several joins; an end takes one.
+        internal virtual bool AllowsMany => ConnectorType != ConnectorType.End || Domain == Domain.DomainElectrical;
 
         internal static void Link(Connector a, Connector b)
         {

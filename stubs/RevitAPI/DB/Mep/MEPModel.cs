@@ -233,13 +233,13 @@ namespace Autodesk.Revit.Creation
         {
             RequirePlaceable(symbol);
             var host = Doc.GetElement(reference) ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The reference is not of an element of the document.");
-            if (!(host is ReferencePlane plane)) throw new Autodesk.Revit.Exceptions.ArgumentException("The reference is not a work plane.");
-            XYZ z = plane.Normal;
+            XYZ z = host is ReferencePlane plane ? plane.Normal : reference.PlanarFaceIn(Doc)?.FaceNormal
+                ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The reference is not a work plane or a planar face.");
             XYZ x = referenceDirection - z * referenceDirection.DotProduct(z);
             if (x.GetLength() < 1e-9) throw new Autodesk.Revit.Exceptions.ArgumentException("The reference direction is normal to the work plane.");
             x = x.Normalize();
             var level = Doc.GetElement(Level.GetNearestLevelId(Doc, location.Z)) as Level;
-            var fi = new FamilyInstance(symbol, location, level) { Host = plane };
+            var fi = new FamilyInstance(symbol, location, level) { Host = host };
             var m = Transform.Identity;
             m.BasisX = x; m.BasisY = z.CrossProduct(x); m.BasisZ = z;
             fi.MepOrientation = m;

@@ -9,8 +9,9 @@ namespace Autodesk.Revit.DB
         public byte Red { get; set; }
         public byte Green { get; set; }
         public byte Blue { get; set; }
-        public bool IsValid => true;
-        public static Color InvalidColorValue => new Color(0, 0, 0);
+        bool _invalid;
+        public bool IsValid => !_invalid;
+        public static Color InvalidColorValue => new Color(0, 0, 0) { _invalid = true };
     }
 
     public partial class LineAndTextAttrSymbol : ElementType
