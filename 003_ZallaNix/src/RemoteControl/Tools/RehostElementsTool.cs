@@ -188,7 +188,7 @@ namespace ZallaNix.MCP.Tools
 
             var pts = new List<XYZ> { path[0] };
             for (int i = 1; i < path.Count - 1; i++)
-                if (!Same(path[i], pts[pts.Count - 1]) && !Same(path[i], path[path.Count - 1]))
+                if (!SamePlan(path[i], pts[pts.Count - 1]) && !SamePlan(path[i], path[path.Count - 1]))
                     pts.Add(path[i]);
             pts.Add(path[path.Count - 1]);
 
@@ -273,7 +273,7 @@ namespace ZallaNix.MCP.Tools
             posts.Add(post);
 
             // The wire's tags are re-made at the same place relative to the wire.
-            XYZ oldAnchor = Anchor(w.Vertices), newAnchor = Anchor(pts);
+            XYZ oldAnchor = Average(w.Vertices), newAnchor = Average(pts);
             Func<XYZ, XYZ> place = farEndPending
                 ? (Func<XYZ, XYZ>)(p => p + move)
                 : p => newAnchor + Reorient(p - oldAnchor, oldOut, newOut);
@@ -427,7 +427,7 @@ namespace ZallaNix.MCP.Tools
                     XYZ loc = (fresh.Location as LocationPoint)?.Point;
                     if (actual != null && loc != null)
                     {
-                        XYZ target = p.Point + new XYZ(p.OldOut.X, p.OldOut.Y, 0).Normalize();
+                        XYZ target = loc + new XYZ(p.OldOut.X, p.OldOut.Y, 0).Normalize();
                         XYZ toTarget = new XYZ(target.X - loc.X, target.Y - loc.Y, 0);
                         double align = toTarget.DotProduct(new XYZ(actual.X, actual.Y, 0));
                         if (Math.Abs(align) > 1e-3) return align < 0;

@@ -88,7 +88,7 @@ namespace ZallaNix.MCP.Tools
         private static void Block(string kind, string message, JArray blockers, JToken elementId) =>
             blockers.Add(new JObject { ["elementId"] = elementId, ["kind"] = kind, ["message"] = message });
 
-        private static JObject Lost(string why, BranchCap sp) =>
+        private static JObject Report(BranchCap sp, string why) =>
             new JObject
             {
                 ["kind"] = sp.Type == CircuitType.Spare ? "spare" : "space",
@@ -100,7 +100,7 @@ namespace ZallaNix.MCP.Tools
         internal static bool Parallel(XYZ a, XYZ b) => a.GetLength() > 1e-6 && b.GetLength() > 1e-6 && Math.Abs(a.Normalize().DotProduct(b.Normalize())) < 0.5;
         internal static bool SamePlan(XYZ a, XYZ b) => Math.Abs(a.X - b.X) < 1e-3 && Math.Abs(a.Y - b.Y) < 1e-3;
         internal static XYZ Average(IList<XYZ> pts) => pts.Aggregate(XYZ.Zero, (a, b) => a + b) / pts.Count;
-        private static JObject Conn(string why, ConnCap c) => new JObject
+        private static JObject Lost(ConnCap c, string why) => new JObject
         {
             ["kind"] = "connection", ["id"] = c.PartnerId, ["connectorId"] = c.ConnectorId,
             ["detail"] = $"Element {c.PartnerId} was connected to the old element's connector {c.ConnectorId} and could not be reconnected ({why}). Reconnect it with connect_runs."

@@ -217,7 +217,7 @@ namespace ZallaNix.MCP.Tools
 
             // Whether the connector is the system's base after the last regenerate.
             bool Stuck() => conn != null && (conn.Owner as FamilyInstance)?.Id == owner.Id && (ps != null
-                ? (conn.PipingSystemType == ps.SystemType
+                ? (conn.PipeSystemType == ps.SystemType
                     && (ps.BaseEquipment?.Id == owner.Id || ps.BaseEquipmentConnector?.Id == conn.Id))
                 : (conn.DuctSystemType == ms.SystemType
                     && (ms.BaseEquipment?.Id == owner.Id || ms.BaseEquipmentConnector?.Id == conn.Id)));
@@ -345,9 +345,9 @@ namespace ZallaNix.MCP.Tools
                     if (nd == null) throw new InvalidOperationException("Revit made nothing");
                     doc.Regenerate();
                     bool live = nd.NumberOfSegments > 1
-                        ? nd.Segments.Cast<DimensionSegment>().All(s => Enumerable(s.Value))
+                        ? nd.Segments.Cast<DimensionSegment>().All(s => Aligned(s.Value))
                             && nd.Segments.Cast<DimensionSegment>().Any(s => s.Value is double v && v > 1e-9)
-                        : Enumerable(nd.Value) && nd.Value is double v0 && v0 > 1e-9;
+                        : Aligned(nd.Value) && nd.Value is double v0 && v0 > 1e-9;
                     if (!live) throw new InvalidOperationException("its references no longer run across the dimension line, most likely because the element now faces another way");
                     // Text overrides: per segment when the original was split, per dimension otherwise (blank
                     // entries keep the automatic value).

@@ -211,7 +211,7 @@ namespace ZallaNix.MCP.Tools
                             var res = RehostOne(uidoc, scope, p, args, location, levelId,
                                 hostElementId, hostLinkInstanceId, hostFaceId, createdByUs, newHosts, index, cbySubtree);
                             created.Add(res);
-                            Accumulate(res, idMap);
+                            Harvest(res, idMap);
                         }
                         if (dryRun) group.RollBack(); else group.Assimilate();
                     }
@@ -229,7 +229,7 @@ namespace ZallaNix.MCP.Tools
                                           ["at"] = new JArray(frames.Cast<object>().ToArray()) });
                     }
                 }
-                var lost = created.OfType<JObject>().Sum(LostCount);
+                var lost = created.OfType<JObject>().Sum(Count);
                 var result = new JObject
                 {
                     ["experimental"] = true,
