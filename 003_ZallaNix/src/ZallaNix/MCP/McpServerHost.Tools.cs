@@ -104,6 +104,7 @@ namespace ZallaNix.MCP
                 ("flip", FlipElementsTool.ExecuteAsync),
                 ("mirror", MirrorElementsTool.ExecuteAsync),
                 ("copy_to_levels", CopyToLevelsTool.ExecuteAsync),
+                ("rehost", RehostElementsTool.ExecuteAsync),
                 ("copy", args => ViewToViewCopy.ExecuteAsync(args, false)),
                 ("move", args => ViewToViewCopy.ExecuteAsync(args, true))),
             ["edit_family"] = Ops("edit_family",

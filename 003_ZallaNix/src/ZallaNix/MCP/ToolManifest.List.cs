@@ -487,8 +487,9 @@ namespace ZallaNix.MCP
                     "Turns, flips, mirrors and copies placed elements. rotate turns them about a line (each about its own position by " +
                     "default); flip works the family's flip controls (facing / hand / work plane) and a wall's orientation; mirror " +
                     "reflects them across a plane (moving them, or making mirrored copies); copy_to_levels copies them to other levels " +
-                    "by the levels' elevation difference; copy and move take view-specific elements (annotation) from their view into " +
-                    "another view. Each call is one undo entry and reports where every element ended up.",
+                    "by the levels' elevation difference; rehost (experimental) rebuilds hosted family instances on another host; copy " +
+                    "and move take view-specific elements (annotation) from their view into another view. Each call is one undo entry " +
+                    "and reports where every element ended up.",
                     false, false,
                     new JObject
                     {
@@ -551,6 +552,29 @@ namespace ZallaNix.MCP
                             ["document"] = Str(DocDesc),
                         }, "elementIds", "targetLevels"),
                         @"{""op"":""copy_to_levels"",""elementIds"":[123],""targetLevels"":[456]}"),
+                    Op("rehost",
+                        "EXPERIMENTAL: put hosted family instances (devices, fixtures, doors; face- or work-plane-based families) on " +
+                        "another host: hostElementId (a wall, floor, ceiling, roof or reference plane of this document; with " +
+                        "hostLinkInstanceId, an element inside that link) or hostFaceId (a faceId from get_face_references). Revit has " +
+                        "no API for it, so each element is deleted and rebuilt on the new host with what is attached to it (parameters, " +
+                        "stored data, tags, dimensions, wires, circuits and their paths, connections, system base, view graphics, a " +
+                        "panel's circuits and schedules, the elements hosted on it): its ELEMENT ID CHANGES (idMap old -> new) and what " +
+                        "could not be rebuilt is listed in each element's lost[]. Each keeps its point, projected onto the new host, " +
+                        "unless location is given (one element only). Keynote tags stop it unless keynoteTags is 'drop'. dryRun carries " +
+                        "it out and rolls it back. Pass reviewRequired on to the user.",
+                        Schema(new JObject
+                        {
+                            ["elementIds"] = Arr("integer", "The hosted family instances to put on the new host."),
+                            ["hostElementId"] = Int("The new host: a wall, floor, ceiling, roof or reference plane of this document; with hostLinkInstanceId, the element's id inside that link."),
+                            ["hostLinkInstanceId"] = Int("The RevitLinkInstance holding hostElementId; a face-based family goes onto its face nearest each element."),
+                            ["hostFaceId"] = Str("Instead of hostElementId: the face to host on, a faceId from get_face_references (face-based families)."),
+                            ["location"] = WithDesc(XyzSchema(), "One element only: where it goes (document length unit), projected onto the new host. Default: its own point."),
+                            ["levelId"] = Int("The level the new instance takes (list_levels). Default: its host's level."),
+                            ["keynoteTags"] = StrEnum("Keynote tags on the elements, which Revit's API cannot place: 'refuse' stops the call; 'drop' goes ahead and lists each in lost[] to re-place by hand.", new[] { "refuse", "drop" }, "refuse"),
+                            ["dryRun"] = Bool("true: carry the rehost out and roll it back, reporting what it would restore and lose."),
+                            ["document"] = Str(DocDesc),
+                        }, "elementIds"),
+                        @"{""op"":""rehost"",""elementIds"":[123],""hostElementId"":456}"),
                     Op("copy",
                         "Copy view-specific elements (annotation) into another view. " + TargetViewIdDesc("Copies"),
                         Schema(new JObject
