@@ -259,8 +259,7 @@ namespace ZallaNix.MCP.Tools
             CaptureAttached(doc, old, p);
             var dims = CaptureDimensions(doc, p, lost);
             var paths = p.Circuits.Select(c => CapturePath(doc, c)).Where(c => c != null).ToList();
-            var oldConnectors = ConnectorsOf(old).Where(c => c.Domain == Domain.DomainElectrical)
-                .GroupBy(c => c.Id).ToDictionary(g => g.Key, g => g.First().Origin);
+            var oldConnectors = ConnectorsOf(old).Where(c => c.Domain == Domain.DomainElectrical).ToDictionary(c => c.Id, c => c.Origin);
 
             FamilyInstance fresh;
             var flipped = new JArray();
