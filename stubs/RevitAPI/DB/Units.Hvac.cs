@@ -21,23 +21,22 @@ namespace Autodesk.Revit.DB
 
     public static partial class UnitTypeId
     {
-        static ForgeTypeId HvacUnit(string name) => new ForgeTypeId("autodesk.unit.unit:" + name + "-1.0.1");
-        public static ForgeTypeId Watts => HvacUnit("watts");
-        public static ForgeTypeId Kilowatts => HvacUnit("kilowatts");
-        public static ForgeTypeId BritishThermalUnitsPerHour => HvacUnit("britishThermalUnitsPerHour");
-        public static ForgeTypeId ThousandBritishThermalUnitsPerHour => HvacUnit("thousandBritishThermalUnitsPerHour");
-        public static ForgeTypeId WattsPerSquareFoot => HvacUnit("wattsPerSquareFoot");
-        public static ForgeTypeId WattsPerSquareMeter => HvacUnit("wattsPerSquareMeter");
-        public static ForgeTypeId CubicFeetPerMinute => HvacUnit("cubicFeetPerMinute");
-        public static ForgeTypeId LitersPerSecond => HvacUnit("litersPerSecond");
-        public static ForgeTypeId CubicMetersPerHour => HvacUnit("cubicMetersPerHour");
-        public static ForgeTypeId CubicMetersPerSecond => HvacUnit("cubicMetersPerSecond");
-        public static ForgeTypeId CubicFeetPerMinuteSquareFoot => HvacUnit("cubicFeetPerMinuteSquareFoot");
-        public static ForgeTypeId LitersPerSecondSquareMeter => HvacUnit("litersPerSecondSquareMeter");
-        public static ForgeTypeId BritishThermalUnitsPerHourSquareFootDegreeFahrenheit => HvacUnit("britishThermalUnitsPerHourSquareFootDegreeFahrenheit");
-        public static ForgeTypeId WattsPerSquareMeterKelvin => HvacUnit("wattsPerSquareMeterKelvin");
-        public static ForgeTypeId HourSquareFootDegreesFahrenheitPerBritishThermalUnit => HvacUnit("hourSquareFootDegreesFahrenheitPerBritishThermalUnit");
-        public static ForgeTypeId SquareMeterKelvinsPerWatt => HvacUnit("squareMeterKelvinsPerWatt");
+        public static ForgeTypeId Watts => Unit("watts");
+        public static ForgeTypeId Kilowatts => Unit("kilowatts");
+        public static ForgeTypeId BritishThermalUnitsPerHour => Unit("britishThermalUnitsPerHour");
+        public static ForgeTypeId ThousandBritishThermalUnitsPerHour => Unit("thousandBritishThermalUnitsPerHour");
+        public static ForgeTypeId WattsPerSquareFoot => Unit("wattsPerSquareFoot");
+        public static ForgeTypeId WattsPerSquareMeter => Unit("wattsPerSquareMeter");
+        public static ForgeTypeId CubicFeetPerMinute => Unit("cubicFeetPerMinute");
+        public static ForgeTypeId LitersPerSecond => Unit("litersPerSecond");
+        public static ForgeTypeId CubicMetersPerHour => Unit("cubicMetersPerHour");
+        public static ForgeTypeId CubicMetersPerSecond => Unit("cubicMetersPerSecond");
+        public static ForgeTypeId CubicFeetPerMinuteSquareFoot => Unit("cubicFeetPerMinuteSquareFoot");
+        public static ForgeTypeId LitersPerSecondSquareMeter => Unit("litersPerSecondSquareMeter");
+        public static ForgeTypeId BritishThermalUnitsPerHourSquareFootDegreeFahrenheit => Unit("britishThermalUnitsPerHourSquareFootDegreeFahrenheit");
+        public static ForgeTypeId WattsPerSquareMeterKelvin => Unit("wattsPerSquareMeterKelvin");
+        public static ForgeTypeId HourSquareFootDegreesFahrenheitPerBritishThermalUnit => Unit("hourSquareFootDegreesFahrenheitPerBritishThermalUnit");
+        public static ForgeTypeId SquareMeterKelvinsPerWatt => Unit("squareMeterKelvinsPerWatt");
     }
 
     public static partial class UnitUtils

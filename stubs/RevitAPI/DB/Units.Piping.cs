@@ -7,13 +7,12 @@ namespace Autodesk.Revit.DB
 {
     public static partial class UnitTypeId
     {
-        static ForgeTypeId FlowUnit(string name) => new ForgeTypeId("autodesk.unit.unit:" + name + "-1.0.1");
-        public static ForgeTypeId UsGallonsPerHour => FlowUnit("usGallonsPerHour");
-        public static ForgeTypeId LitersPerMinute => FlowUnit("litersPerMinute");
-        public static ForgeTypeId CubicFeetPerHour => FlowUnit("cubicFeetPerHour");
-        public static ForgeTypeId Volts => FlowUnit("volts");
-        public static ForgeTypeId VoltAmperes => FlowUnit("voltAmperes");
-        public static ForgeTypeId Amperes => FlowUnit("amperes");
+        public static ForgeTypeId UsGallonsPerHour => Unit("usGallonsPerHour");
+        public static ForgeTypeId LitersPerMinute => Unit("litersPerMinute");
+        public static ForgeTypeId CubicFeetPerHour => Unit("cubicFeetPerHour");
+        public static ForgeTypeId Volts => Unit("volts");
+        public static ForgeTypeId VoltAmperes => Unit("voltAmperes");
+        public static ForgeTypeId Amperes => Unit("amperes");
     }
 
     public static partial class UnitUtils

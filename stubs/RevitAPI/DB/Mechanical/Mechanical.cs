@@ -145,24 +145,11 @@ namespace Autodesk.Revit.DB.Mechanical
     {
         protected MechanicalSystemType() { }
 
-        internal static MechanicalSystemType Template(Document doc, string name, MEPSystemClassification classification, string abbreviation)
-        {
-            var t = new MechanicalSystemType { ClassificationInternal = classification };
-            t.InitName(name);
-            doc.AddTemplate(t);
-            t.InitAbbreviation(abbreviation);
-            return t;
-        }
+        internal static MechanicalSystemType Template(Document doc, string name, MEPSystemClassification classification, string abbreviation) =>
+            AddTemplate(doc, new MechanicalSystemType(), name, classification, abbreviation);
 
-        public static MechanicalSystemType Create(Document ADoc, MEPSystemClassification systemClassification, string name)
-        {
-            if (ADoc.Elements.Values.OfType<MechanicalSystemType>().Any(t => t.Name == name))
-                throw new Autodesk.Revit.Exceptions.ArgumentException("The name \"" + name + "\" is already in use.");
-            var t = new MechanicalSystemType { ClassificationInternal = systemClassification };
-            t.InitName(name);
-            ADoc.Add(t);
-            return t;
-        }
+        public static MechanicalSystemType Create(Document ADoc, MEPSystemClassification systemClassification, string name) =>
+            AddCreated(ADoc, new MechanicalSystemType(), systemClassification, name);
 
         internal override BuiltInCategory? BuiltInCategoryInternal => BuiltInCategory.OST_DuctSystem;
     }
@@ -184,13 +171,7 @@ namespace Autodesk.Revit.DB.Mechanical
         {
             if (!(ADocument.GetElement(systemTypeId) is MechanicalSystemType type))
                 throw new Autodesk.Revit.Exceptions.ArgumentException("systemTypeId is not a mechanical system type.");
-            var s = new MechanicalSystem();
-            s.InitTypeId(systemTypeId);
-            int n = 1;
-            while (ADocument.Elements.Values.OfType<MEPSystem>().Any(x => x.Name == type.Name + " " + n)) n++;
-            s.InitName(string.IsNullOrEmpty(name) ? type.Name + " " + n : name);
-            ADocument.Add(s);
-            return s;
+            return AddNew(ADocument, new MechanicalSystem(), systemTypeId, type.Name, name);
         }
     }
 

@@ -125,12 +125,7 @@ namespace Autodesk.Revit.DB
             var created = new List<ElementId>();
             foreach (var net in networks.Where(n => n != keep))
             {
-                MEPSystem s = DomainInternal == Domain.DomainHvac ? new MechanicalSystem() : new PipingSystem();
-                s.InitTypeId(GetTypeId());
-                int n = 1;
-                while (ADoc.Elements.Values.OfType<MEPSystem>().Any(x => x.Name == typeName + " " + n)) n++;
-                s.InitName(typeName + " " + n);
-                ADoc.Add(s);
+                MEPSystem s = AddNew(ADoc, DomainInternal == Domain.DomainHvac ? new MechanicalSystem() : (MEPSystem)new PipingSystem(), GetTypeId(), typeName, null);
                 foreach (var e in net) { RemoveMember(e); s.AddMember(e); }
                 created.Add(s.Id);
             }

@@ -30,6 +30,27 @@ namespace Autodesk.Revit.DB
         public MEPSystemClassification SystemClassification => ClassificationInternal;
         internal void InitAbbreviation(string abbreviation) => _abbreviation = abbreviation ?? "";
 
+        // A system type of the default template.
+        internal static T AddTemplate<T>(Document doc, T t, string name, MEPSystemClassification classification, string abbreviation) where T : MEPSystemType
+        {
+            t.ClassificationInternal = classification;
+            t.InitName(name);
+            doc.AddTemplate(t);
+            t.InitAbbreviation(abbreviation);
+            return t;
+        }
+
+        // A system type made by Create: no other of its kind has its name.
+        internal static T AddCreated<T>(Document doc, T t, MEPSystemClassification classification, string name) where T : MEPSystemType
+        {
+            if (doc.Elements.Values.OfType<T>().Any(x => x.Name == name))
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The name \"" + name + "\" is already in use.");
+            t.ClassificationInternal = classification;
+            t.InitName(name);
+            doc.Add(t);
+            return t;
+        }
+
         public string Abbreviation
         {
             get => _abbreviation;
@@ -53,6 +74,17 @@ namespace Autodesk.Revit.DB
         protected MEPSystem() { }
 
         public ElementSet Elements => new ElementSet(MemberIds.Select(id => Document.GetElement(id)).Where(e => e != null));
+
+        // A new system of the type: named as given, else the type's name and the first number no system has.
+        internal static T AddNew<T>(Document doc, T s, ElementId typeId, string typeName, string name) where T : MEPSystem
+        {
+            s.InitTypeId(typeId);
+            int n = 1;
+            while (doc.Elements.Values.OfType<MEPSystem>().Any(x => x.Name == typeName + " " + n)) n++;
+            s.InitName(string.IsNullOrEmpty(name) ? typeName + " " + n : name);
+            doc.Add(s);
+            return s;
+        }
         public bool IsValid => MemberIds.Any(id => Document.GetElement(id) != null);
         public bool IsEmpty => !IsValid;
 

@@ -22,21 +22,20 @@ namespace Autodesk.Revit.DB
 
     public static partial class UnitTypeId
     {
-        static ForgeTypeId SystemUnit(string name) => new ForgeTypeId("autodesk.unit.unit:" + name + "-1.0.1");
-        public static ForgeTypeId UsGallonsPerMinute => SystemUnit("usGallonsPerMinute");
-        public static ForgeTypeId FeetPerSecond => SystemUnit("feetPerSecond");
-        public static ForgeTypeId FeetPerMinute => SystemUnit("feetPerMinute");
-        public static ForgeTypeId MetersPerSecond => SystemUnit("metersPerSecond");
-        public static ForgeTypeId Pascals => SystemUnit("pascals");
-        public static ForgeTypeId PoundsForcePerSquareInch => SystemUnit("poundsForcePerSquareInch");
-        public static ForgeTypeId InchesOfWater60DegreesFahrenheit => SystemUnit("inchesOfWater60DegreesFahrenheit");
-        public static ForgeTypeId PascalsPerMeter => SystemUnit("pascalsPerMeter");
-        public static ForgeTypeId FeetOfWater39_2DegreesFahrenheitPer100Feet => SystemUnit("feetOfWater39_2DegreesFahrenheitPer100Feet");
-        public static ForgeTypeId InchesOfWater60DegreesFahrenheitPer100Feet => SystemUnit("inchesOfWater60DegreesFahrenheitPer100Feet");
-        public static ForgeTypeId PascalSeconds => SystemUnit("pascalSeconds");
-        public static ForgeTypeId Centipoises => SystemUnit("centipoises");
-        public static ForgeTypeId KilogramsPerCubicMeter => SystemUnit("kilogramsPerCubicMeter");
-        public static ForgeTypeId PoundsMassPerCubicFoot => SystemUnit("poundsMassPerCubicFoot");
+        public static ForgeTypeId UsGallonsPerMinute => Unit("usGallonsPerMinute");
+        public static ForgeTypeId FeetPerSecond => Unit("feetPerSecond");
+        public static ForgeTypeId FeetPerMinute => Unit("feetPerMinute");
+        public static ForgeTypeId MetersPerSecond => Unit("metersPerSecond");
+        public static ForgeTypeId Pascals => Unit("pascals");
+        public static ForgeTypeId PoundsForcePerSquareInch => Unit("poundsForcePerSquareInch");
+        public static ForgeTypeId InchesOfWater60DegreesFahrenheit => Unit("inchesOfWater60DegreesFahrenheit");
+        public static ForgeTypeId PascalsPerMeter => Unit("pascalsPerMeter");
+        public static ForgeTypeId FeetOfWater39_2DegreesFahrenheitPer100Feet => Unit("feetOfWater39_2DegreesFahrenheitPer100Feet");
+        public static ForgeTypeId InchesOfWater60DegreesFahrenheitPer100Feet => Unit("inchesOfWater60DegreesFahrenheitPer100Feet");
+        public static ForgeTypeId PascalSeconds => Unit("pascalSeconds");
+        public static ForgeTypeId Centipoises => Unit("centipoises");
+        public static ForgeTypeId KilogramsPerCubicMeter => Unit("kilogramsPerCubicMeter");
+        public static ForgeTypeId PoundsMassPerCubicFoot => Unit("poundsMassPerCubicFoot");
     }
 
     public static partial class UnitUtils

@@ -151,24 +151,11 @@ namespace Autodesk.Revit.DB.Plumbing
         double _temperature = 288.7055;
         protected PipingSystemType() { }
 
-        internal static PipingSystemType Template(Document doc, string name, MEPSystemClassification classification, string abbreviation)
-        {
-            var t = new PipingSystemType { ClassificationInternal = classification };
-            t.InitName(name);
-            doc.AddTemplate(t);
-            t.InitAbbreviation(abbreviation);
-            return t;
-        }
+        internal static PipingSystemType Template(Document doc, string name, MEPSystemClassification classification, string abbreviation) =>
+            AddTemplate(doc, new PipingSystemType(), name, classification, abbreviation);
 
-        public static PipingSystemType Create(Document ADoc, MEPSystemClassification systemClassification, string name)
-        {
-            if (ADoc.Elements.Values.OfType<PipingSystemType>().Any(t => t.Name == name))
-                throw new Autodesk.Revit.Exceptions.ArgumentException("The name \"" + name + "\" is already in use.");
-            var t = new PipingSystemType { ClassificationInternal = systemClassification };
-            t.InitName(name);
-            ADoc.Add(t);
-            return t;
-        }
+        public static PipingSystemType Create(Document ADoc, MEPSystemClassification systemClassification, string name) =>
+            AddCreated(ADoc, new PipingSystemType(), systemClassification, name);
 
         internal override BuiltInCategory? BuiltInCategoryInternal => BuiltInCategory.OST_PipingSystem;
 
@@ -212,13 +199,7 @@ namespace Autodesk.Revit.DB.Plumbing
         {
             if (!(ADocument.GetElement(pipingSystemTypeId) is PipingSystemType type))
                 throw new Autodesk.Revit.Exceptions.ArgumentException("pipingSystemTypeId is not a piping system type.");
-            var s = new PipingSystem();
-            s.InitTypeId(pipingSystemTypeId);
-            int n = 1;
-            while (ADocument.Elements.Values.OfType<MEPSystem>().Any(x => x.Name == type.Name + " " + n)) n++;
-            s.InitName(string.IsNullOrEmpty(name) ? type.Name + " " + n : name);
-            ADocument.Add(s);
-            return s;
+            return AddNew(ADocument, new PipingSystem(), pipingSystemTypeId, type.Name, name);
         }
     }
 
