@@ -129,6 +129,23 @@ public class ElementToolsTests(RevitSession revit)
     }
 
     [Fact]
+    public async Task Transform_elements_moves_and_copies_by_a_translation_without_a_target_view()
+    {
+        var ids = await Place("Desk", "OST_Furniture", 145);
+        var moved = await revit.Call("transform_elements", $$$"""{"op":"move","elementIds":[{{{ids[0]}}}],"translation":{"x":5,"y":0,"z":0}}""");
+        Assert.Equal((150.0, true), (moved["elements"]![0]!["location"]!["x"]!.GetValue<double>(), moved["elements"]![0]!["verified"]!.GetValue<bool>()));
+
+        long note = (await revit.Call("annotate", """{"op":"add_text","text":"COPY ME","point":{"x":4,"y":4}}"""))["textNoteId"]!.GetValue<long>();
+        var copied = await revit.Call("transform_elements", $$$"""{"op":"copy","elementIds":[{{{note}}}],"translation":{"x":0,"y":3,"z":0},"count":2}""");
+        var copies = copied["copies"]!.AsArray();
+        Assert.Equal([7.0, 10.0], copies.Select(c => c!["location"]!["y"]!.GetValue<double>()));
+        Assert.All(copies, c => Assert.Equal(note, c!["sourceElementId"]!.GetValue<long>()));
+
+        var missing = await Assert.ThrowsAsync<RevitPipeException>(() => revit.Call("transform_elements", $$"""{"op":"move","elementIds":[{{ids[0]}}]}"""));
+        Assert.Equal("MissingArgument", missing.Kind);
+    }
+
+    [Fact]
     public async Task Transform_elements_refuses_an_unknown_op_and_a_unitless_angle()
     {
         var op = await Assert.ThrowsAsync<RevitPipeException>(() => revit.Call("transform_elements", """{"op":"spin","elementIds":[1]}"""));

@@ -488,7 +488,7 @@ namespace ZallaNix.MCP
                     "default); flip works the family's flip controls (facing / hand / work plane) and a wall's orientation; mirror " +
                     "reflects them across a plane (moving them, or making mirrored copies); copy_to_levels copies them to other levels " +
                     "by the levels' elevation difference; rehost (experimental) rebuilds hosted family instances on another host; copy " +
-                    "and move take view-specific elements (annotation) from their view into another view. Each call is one undo entry " +
+                    "and move copy or move them by a translation, or take view-specific elements (annotation) from their view into another view. Each call is one undo entry " +
                     "and reports where every element ended up.",
                     false, false,
                     new JObject
@@ -576,27 +576,34 @@ namespace ZallaNix.MCP
                         }, "elementIds"),
                         @"{""op"":""rehost"",""elementIds"":[123],""hostElementId"":456}"),
                     Op("copy",
-                        "Copy view-specific elements (annotation) into another view. " + TargetViewIdDesc("Copies"),
+                        "Copy the elements (model or view-specific, in a project or the familyDocument) by translation, count times: " +
+                        "the k-th copy is k × translation away. With targetViewId, copy view-specific elements (annotation) into another view.",
                         Schema(new JObject
                         {
-                            ["elementIds"] = Arr("integer", "The view-specific elements to copy."),
-                            ["targetViewId"] = Int("The view to copy them into (list_views)."),
-                            ["translation"] = WithDesc(XyzSchema(), "Optional shift in the target view (document length unit)."),
+                            ["elementIds"] = Arr("integer", "The elements to copy."),
+                            ["targetViewId"] = Int(TargetViewIdDesc("Copies")),
+                            ["translation"] = WithDesc(XyzSchema(), "The shift of each copy (document length unit); required without targetViewId."),
+                            ["count"] = Int("How many copies (default 1), the k-th shifted by k × translation. Not with targetViewId."),
                             ["detail"] = CopyDetailArg(),
                             ["document"] = Str(DocDesc),
                             ["familyDocument"] = Str(FamilyDocOnGenericDesc),
-                        }, "elementIds", "targetViewId")),
+                        }, "elementIds"),
+                        @"{""op"":""copy"",""elementIds"":[123],""translation"":{""x"":5,""y"":0,""z"":0},""count"":2}"),
                     Op("move",
-                        "Move view-specific elements (annotation) into another view. " + TargetViewIdDesc("Moves"),
+                        "Move the elements (model or view-specific, in a project or the familyDocument) by translation. A face-hosted element " +
+                        "the translation takes off its host face is refused (kind OffHostTranslation) unless allowOffHostTranslation. " +
+                        "With targetViewId, move view-specific elements (annotation) into another view: the sources are deleted once copied, so their ids change.",
                         Schema(new JObject
                         {
-                            ["elementIds"] = Arr("integer", "The view-specific elements to move."),
-                            ["targetViewId"] = Int("The view to move them into (list_views)."),
-                            ["translation"] = WithDesc(XyzSchema(), "Optional shift in the target view (document length unit)."),
+                            ["elementIds"] = Arr("integer", "The elements to move."),
+                            ["targetViewId"] = Int(TargetViewIdDesc("Moves")),
+                            ["translation"] = WithDesc(XyzSchema(), "The shift (document length unit); required without targetViewId."),
+                            ["allowOffHostTranslation"] = Bool("Without targetViewId: move face-hosted elements off their host face anyway (they stay hosted to it)."),
                             ["detail"] = CopyDetailArg(),
                             ["document"] = Str(DocDesc),
                             ["familyDocument"] = Str(FamilyDocOnGenericDesc),
-                        }, "elementIds", "targetViewId"))),
+                        }, "elementIds"),
+                        @"{""op"":""move"",""elementIds"":[123],""translation"":{""x"":5,""y"":0,""z"":0}}")),
                 OpEntry("edit_family",
                     "Edits the types of a family: create_type adds a type (copying another type's values), rename_type renames one, " +
                     "delete_type deletes one, category re-categorises the family. familyDocument names the family: an open family " +
