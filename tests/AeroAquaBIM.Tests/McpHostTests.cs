@@ -47,6 +47,14 @@ public class McpHostTests(RevitSession revit)
         Assert.Equal((-32002, "DocumentNotFound"), (doc.Code, doc.Kind));
         Assert.Contains("'Project1'", doc.Message);
     }
+
+    // Op help describes only the ops named in `ops` (all when none is named).
+    [Fact]
+    public async Task Op_help_describes_only_the_ops_named()
+    {
+        var help = await revit.Call("annotate", """{"op":"help","ops":["tag"]}""");
+        Assert.Equal("tag", Assert.Single(help["ops"]!.AsArray())!["op"]!.GetValue<string>());
+    }
 }
 
 // The user's settings of this process (read-only mode, the dangerous-tools gate): tests that change them take turns.

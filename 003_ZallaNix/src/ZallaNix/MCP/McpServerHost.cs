@@ -228,7 +228,11 @@ namespace ZallaNix.MCP
             string op = args.Value<string>("op");
             IReadOnlyList<JObject> ops = ToolManifest.OpsOf(method);
             if (ops.Count > 0 && op == "help")
-                return new JObject { ["tool"] = method, ["ops"] = new JArray(ops.Select(o => o.DeepClone()).ToArray()) };
+            {
+                string[] named = args["ops"] is JArray list ? list.Values<string>().ToArray() : new string[0];
+                return new JObject { ["tool"] = method, ["ops"] = new JArray(ops.Where(o => named.Length == 0 || named.Contains((string)o["op"]))
+                    .Select(o => o.DeepClone()).ToArray()) };
+            }
 
             if (McpReadOnly.IsReadOnly() && ToolManifest.ChangesModel(method))
                 throw new McpException(McpErrorCodes.ReadOnly, $"{method} changes the model, and this MCP server is in READ-ONLY mode. Only a human can change that, in "
