@@ -220,8 +220,8 @@ namespace ZallaNix.MCP
                 throw new McpException(McpErrorCodes.MethodNotFound, $"Unknown tool '{method}'. tools/list lists the tools this Revit serves.",
                     new JObject { ["kind"] = "UnknownTool" });
             if (ToolManifest.IsDangerousTool(method) && !ToolManifest.AreDangerousToolsEnabled())
-                throw new McpException(McpErrorCodes.Refused, $"{method} is one of the dangerous tools, which are off. Only a human can allow them, in "
-                    + Product + "'s Customization > User Options.", new JObject { ["kind"] = "DangerousToolsDisabled" });
+                throw new McpException(McpErrorCodes.Refused, $"{method} is one of the dangerous tools, which are off. Only a human can allow them, in the registry directly: "
+                    + @"the DWORD value bMcpDangerousTools = 1 under HKEY_CURRENT_USER\Software\DorleRa Software\" + Product + ".", new JObject { ["kind"] = "DangerousToolsDisabled" });
             if (TrialEnded() && !DiscoveryTools.Contains(method))
                 throw new McpException(McpErrorCodes.Refused, (string)TrialModeWarning()["message"], new JObject { ["kind"] = "TrialEnded" });
 
