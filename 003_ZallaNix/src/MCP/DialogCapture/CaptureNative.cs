@@ -6,7 +6,8 @@ using System.Text;
 namespace ZallaNix
 {
     /// <summary>The Windows calls (user32, gdi32, dwmapi, kernel32) the dialog and ribbon captures make:
-    /// window rectangles, messages, the message boxes of this thread, and a window's own pixels.</summary>
+    /// window rectangles, messages, the message boxes of this thread, and a window's own pixels; and the
+    /// window placement the add-in's windows remember (WPFUtil).</summary>
     internal static class CaptureNative
     {
         public const int WM_CLOSE = 0x0010;
@@ -25,6 +26,17 @@ namespace ZallaNix
             public int Top;
             public int Right;
             public int Bottom;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        public struct WINDOWPLACEMENT
+        {
+            public int length;
+            public int flags;
+            public int showCmd;
+            public int minX, minY;      // ptMinPosition
+            public int maxX, maxY;      // ptMaxPosition
+            public RECT normalPosition;
         }
 
         /// <summary>The visible frame of the window on screen, without the invisible resize border; null
@@ -124,6 +136,14 @@ namespace ZallaNix
         [DllImport("user32.dll")]
         [return: MarshalAs(UnmanagedType.Bool)]
         public static extern bool GetWindowRect(IntPtr hwnd, out RECT rect);
+
+        [DllImport("user32.dll")]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        public static extern bool GetWindowPlacement(IntPtr hwnd, ref WINDOWPLACEMENT placement);
+
+        [DllImport("user32.dll")]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        public static extern bool SetWindowPlacement(IntPtr hwnd, ref WINDOWPLACEMENT placement);
 
         [DllImport("user32.dll")]
         public static extern IntPtr GetAncestor(IntPtr hwnd, uint flags);

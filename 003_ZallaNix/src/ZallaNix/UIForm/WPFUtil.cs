@@ -1,10 +1,10 @@
 using System;
 using System.Diagnostics;
-using System.Globalization;
-using System.Linq;
+using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Interop;
+using System.Xml.Linq;
 using Autodesk.Revit.UI;
 
 namespace ZallaNix.UIForm
@@ -32,38 +32,49 @@ namespace ZallaNix.UIForm
 
         /// <summary>
         /// Puts the window where it was last closed; <paramref name="withSize"/> also gives it its last size.
-        /// A placement that no longer lies on the screens is ignored.
+        /// Called from SourceInitialized, when the window has its handle. Windows brings a placement that no
+        /// longer lies on the screens back onto one.
         /// </summary>
         public static void LoadPlacement(Window window, string name = "", bool withSize = true)
         {
-            double[] values = DMUtil.RegGetStr(PlacementName(window, name)).Split(';')
-                .Select(s => double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out double v) ? v : double.NaN)
-                .ToArray();
-            if (values.Length != 4 || values.Any(double.IsNaN) || values[2] <= 0 || values[3] <= 0) return;
-
-            Rect screen = new Rect(SystemParameters.VirtualScreenLeft, SystemParameters.VirtualScreenTop,
-                SystemParameters.VirtualScreenWidth, SystemParameters.VirtualScreenHeight);
-            if (!screen.IntersectsWith(new Rect(values[0], values[1], values[2], values[3]))) return;
-
-            window.WindowStartupLocation = WindowStartupLocation.Manual;
-            window.Left = values[0];
-            window.Top = values[1];
-            if (withSize && window.SizeToContent == SizeToContent.Manual && window.ResizeMode != ResizeMode.NoResize)
+            IntPtr hwnd = new WindowInteropHelper(window).Handle;
+            var placement = new CaptureNative.WINDOWPLACEMENT { length = Marshal.SizeOf<CaptureNative.WINDOWPLACEMENT>() };
+            CaptureNative.RECT r;
+            try
             {
-                window.Width = values[2];
-                window.Height = values[3];
+                XElement normal = XElement.Parse(DMUtil.RegGetStr(PlacementName(window, name)).TrimStart('\uFEFF')).Element("normalPosition");
+                r = new CaptureNative.RECT { Left = (int)normal.Element("Left"), Top = (int)normal.Element("Top"),
+                    Right = (int)normal.Element("Right"), Bottom = (int)normal.Element("Bottom") };
             }
+            catch (Exception)
+            {
+                return; // none saved, or not a placement
+            }
+            if (r.Right <= r.Left || r.Bottom <= r.Top || !CaptureNative.GetWindowPlacement(hwnd, ref placement)) return;
+
+            if (!withSize || window.SizeToContent != SizeToContent.Manual || window.ResizeMode == ResizeMode.NoResize)
+            {
+                r.Right = r.Left + placement.normalPosition.Right - placement.normalPosition.Left;
+                r.Bottom = r.Top + placement.normalPosition.Bottom - placement.normalPosition.Top;
+            }
+            placement.normalPosition = r;
+            window.WindowStartupLocation = WindowStartupLocation.Manual;
+            CaptureNative.SetWindowPlacement(hwnd, ref placement);
         }
 
-        /// <summary>Remembers where the window is, for LoadPlacement.</summary>
+        /// <summary>
+        /// Remembers where the window is, for LoadPlacement: the XML of its Win32 WINDOWPLACEMENT's normal
+        /// position, as dialog_layout reads it (DialogLayoutPreset).
+        /// </summary>
         public static void SavePlacement(Window window, string name = "")
         {
-            Rect r = window.WindowState == WindowState.Normal
-                ? new Rect(window.Left, window.Top, window.ActualWidth, window.ActualHeight)
-                : window.RestoreBounds;
-            if (r.IsEmpty || double.IsNaN(r.Left) || r.Width <= 0 || r.Height <= 0) return;
-            DMUtil.RegPut(PlacementName(window, name), string.Join(";",
-                new[] { r.Left, r.Top, r.Width, r.Height }.Select(v => v.ToString("R", CultureInfo.InvariantCulture))));
+            var placement = new CaptureNative.WINDOWPLACEMENT { length = Marshal.SizeOf<CaptureNative.WINDOWPLACEMENT>() };
+            if (!CaptureNative.GetWindowPlacement(new WindowInteropHelper(window).Handle, ref placement)) return;
+            CaptureNative.RECT r = placement.normalPosition;
+            if (r.Right <= r.Left || r.Bottom <= r.Top) return;
+            DMUtil.RegPut(PlacementName(window, name), new XElement("WINDOWPLACEMENT", new XElement("normalPosition",
+                new XElement("Left", r.Left), new XElement("Top", r.Top), new XElement("Right", r.Right), new XElement("Bottom", r.Bottom)))
+                .ToString(SaveOptions.DisableFormatting));
         }
 
         /// <summary>
