@@ -12,7 +12,7 @@ namespace ZallaNix
 {
     /// <summary>
     /// Sets up Claude Desktop, Claude Code, or Codex to work with AeroAquaBIM: adds AeroAquaBIM's MCP server (mcp-shim,
-    /// installed beside the add-in) to the chosen agent's MCP configuration. The other servers and settings there stay.
+    /// installed beside the add-in) to the agent chosen in AIConfigureAgentDialog. The other servers and settings there stay.
     /// </summary>
     [Transaction(TransactionMode.Manual)]
     public class cmd_AI_ConfigureAgent : IExternalCommand
@@ -22,7 +22,7 @@ namespace ZallaNix
         /// <summary>The name of AeroAquaBIM's server in each agent's configuration.</summary>
         internal const string ServerName = "aeroaquabim";
 
-        static readonly McpHost[] Hosts = { McpHost.ClaudeDesktop, McpHost.ClaudeCode, McpHost.Codex };
+        internal static readonly McpHost[] Hosts = { McpHost.ClaudeDesktop, McpHost.ClaudeCode, McpHost.Codex };
 
         public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
         {
@@ -32,28 +32,7 @@ namespace ZallaNix
                 {
                     DMAnalytics.ArmCommand(name);
 
-                    TaskDialog td = new TaskDialog(name);
-                    td.TitleAutoPrefix = false;
-                    td.MainInstruction = "Which AI agent should work with AeroAquaBIM?";
-                    td.MainContent = "AeroAquaBIM's MCP server is added to the agent's MCP configuration; the other servers there are kept.";
-                    for (int i = 0; i < Hosts.Length; i++)
-                    {
-                        McpHostStatus status = Status(Hosts[i], ConfigPath(Hosts[i]));
-                        td.AddCommandLink(TaskDialogCommandLinkId.CommandLink1 + i, status.Label, status.Detail);
-                    }
-                    td.CommonButtons = TaskDialogCommonButtons.Cancel;
-                    int iHost = td.Show() - TaskDialogResult.CommandLink1;
-                    if (iHost < 0 || iHost >= Hosts.Length)
-                        return Result.Cancelled;
-
-                    McpHost host = Hosts[iHost];
-                    McpConfigureResult result = Configure(host, ConfigPath(host), ShimPath);
-                    TaskDialog done = new TaskDialog(name);
-                    done.TitleAutoPrefix = false;
-                    done.MainInstruction = result.Headline;
-                    done.MainContent = result.Detail;
-                    done.MainIcon = result.Success ? TaskDialogIcon.TaskDialogIconInformation : TaskDialogIcon.TaskDialogIconWarning;
-                    done.Show();
+                    new AIConfigureAgentDialog().ShowDialog();
                 }
                 catch (Exception ex)
                 {
