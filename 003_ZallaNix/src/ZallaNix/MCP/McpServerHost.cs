@@ -220,15 +220,19 @@ namespace ZallaNix.MCP
                 throw new McpException(McpErrorCodes.MethodNotFound, $"Unknown tool '{method}'. tools/list lists the tools this Revit serves.",
                     new JObject { ["kind"] = "UnknownTool" });
             if (ToolManifest.IsDangerousTool(method) && !ToolManifest.AreDangerousToolsEnabled())
-                throw new McpException(McpErrorCodes.Refused, $"{method} is one of the dangerous tools, which are off. Only a human can allow them, in "
-                    + Product + "'s Customization > User Options.", new JObject { ["kind"] = "DangerousToolsDisabled" });
+                throw new McpException(McpErrorCodes.Refused, $"{method} is one of the dangerous tools, which are off. Only a human can allow them, in the registry directly: "
+                    + @"the DWORD value bMcpDangerousTools = 1 under HKEY_CURRENT_USER\Software\DorleRa Software\" + Product + ".", new JObject { ["kind"] = "DangerousToolsDisabled" });
             if (TrialEnded() && !DiscoveryTools.Contains(method))
                 throw new McpException(McpErrorCodes.Refused, (string)TrialModeWarning()["message"], new JObject { ["kind"] = "TrialEnded" });
 
             string op = args.Value<string>("op");
             IReadOnlyList<JObject> ops = ToolManifest.OpsOf(method);
             if (ops.Count > 0 && op == "help")
-                return new JObject { ["tool"] = method, ["ops"] = new JArray(ops.Select(o => o.DeepClone()).ToArray()) };
+            {
+                string[] named = args["ops"] is JArray list ? list.Values<string>().ToArray() : new string[0];
+                return new JObject { ["tool"] = method, ["ops"] = new JArray(ops.Where(o => named.Length == 0 || named.Contains((string)o["op"]))
+                    .Select(o => o.DeepClone()).ToArray()) };
+            }
 
             if (McpReadOnly.IsReadOnly() && ToolManifest.ChangesModel(method))
                 throw new McpException(McpErrorCodes.ReadOnly, $"{method} changes the model, and this MCP server is in READ-ONLY mode. Only a human can change that, in "
