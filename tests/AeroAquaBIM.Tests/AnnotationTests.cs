@@ -95,8 +95,9 @@ public class AnnotationTests(RevitSession revit)
         Assert.Equal((2.0 / 12, 1.0 / 12), (image["widthFeet"]!.GetValue<double>(), image["heightFeet"]!.GetValue<double>()), new Near());
 
         long id = image["imageId"]!.GetValue<long>();
-        var edited = (await revit.Call("annotate", $$"""{"op":"edit_images","edits":[{"imageId":{{id}},"width":0.5}]}"""))["images"]![0]!;
+        var edited = (await revit.Call("annotate", $$"""{"op":"edit_images","edits":[{"imageId":{{id}},"width":0.5,"moveBy":{"x":1,"y":0,"z":0} }]}"""))["images"]![0]!;
         Assert.Equal(0.25, edited["heightFeet"]!.GetValue<double>(), 6);
+        Assert.Equal(image["center"]!["x"]!.GetValue<double>() + 1, edited["center"]!["x"]!.GetValue<double>(), 6);
         File.Delete(png);
     }
 

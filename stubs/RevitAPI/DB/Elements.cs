@@ -18,7 +18,7 @@ namespace Autodesk.Revit.DB
         XYZ _point;
         double _rotation;
         internal LocationPoint(Element owner, XYZ point, double rotation = 0) { _owner = owner; _point = point; _rotation = rotation; }
-        public XYZ Point
+        public virtual XYZ Point
         {
             get => _point;
             set { var old = _point; _owner.Document?.Changed(_owner, () => _point = old); _point = value; }

@@ -62,7 +62,7 @@ namespace Autodesk.Revit.DB
         readonly Func<XYZ> _get;
         readonly Action<XYZ> _set;
         internal BoundLocationPoint(Element owner, Func<XYZ> get, Action<XYZ> set) : base(owner, get()) { _get = get; _set = set; }
-        public override bool Move(XYZ translation) { _set(_get() + translation); return true; }
+        public override XYZ Point { get => _get(); set => _set(value); }
     }
 
     public partial class TextElementType
