@@ -87,6 +87,8 @@ public class ElementToolsTests(RevitSession revit)
         }
         var again = await revit.Call("set_parameter", $$"""{"elementId":{{ids[0]}},"parameter":"Drawer Offset","value":"300 mm"}""");
         Assert.True(again["unchanged"]!.GetValue<bool>());
+        var feet = await revit.Call("set_parameter", $$"""{"elementId":{{ids[0]}},"parameter":"Drawer Offset","value":"2 ft"}""");
+        Assert.Equal(2, feet["value"]!["value"]!.GetValue<double>(), 6);
 
         var readOnly = await Assert.ThrowsAsync<RevitPipeException>(() =>
             revit.Call("set_parameter", $$"""{"elementId":{{ids[0]}},"parameter":"Family","value":"Box"}"""));

@@ -93,6 +93,17 @@ namespace Autodesk.Revit.DB
             [UnitTypeId.Percentage] = (100, 0, "%"),
         };
 
+        // The other symbols Revit has for a unit (SymbolTypeId): a typed value may carry any of them.
+        internal static readonly Dictionary<ForgeTypeId, string[]> OtherSymbols = new()
+        {
+            [UnitTypeId.Feet] = new[] { "ft" },
+            [UnitTypeId.Inches] = new[] { "in" },
+            [UnitTypeId.SquareFeet] = new[] { "ft²", "ft^2" },
+            [UnitTypeId.SquareMeters] = new[] { "m^2" },
+            [UnitTypeId.CubicFeet] = new[] { "ft³", "ft^3" },
+            [UnitTypeId.CubicMeters] = new[] { "m^3" },
+        };
+
         static (double Factor, double Offset, string Symbol) Of(ForgeTypeId unitTypeId) =>
             unitTypeId != null && Table.TryGetValue(unitTypeId, out var u) ? u
                 : throw new Autodesk.Revit.Exceptions.ArgumentException("The unit is not a valid unit: " + unitTypeId);
@@ -113,6 +124,8 @@ namespace Autodesk.Revit.DB
             return list;
         }
         internal static string SymbolOf(ForgeTypeId unitTypeId) => Of(unitTypeId).Symbol;
+        internal static string[] SymbolsOf(ForgeTypeId unitTypeId) =>
+            OtherSymbols.TryGetValue(unitTypeId, out var other) ? [SymbolOf(unitTypeId), .. other] : [SymbolOf(unitTypeId)];
     }
 
     public partial class FormatOptions
@@ -233,8 +246,8 @@ namespace Autodesk.Revit.DB
                 }
             }
             foreach (var kv in UnitUtils.Table)
+            foreach (string sym in UnitUtils.SymbolsOf(kv.Key))
             {
-                string sym = kv.Value.Symbol;
                 if (sym.Length > 0 && s.EndsWith(sym, StringComparison.Ordinal)
                     && double.TryParse(s.Substring(0, s.Length - sym.Length).Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double v))
                 {
