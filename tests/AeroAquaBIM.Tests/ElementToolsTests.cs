@@ -30,12 +30,17 @@ public class ElementToolsTests(RevitSession revit)
     }
 
     [Fact]
-    public async Task Edit_model_geometry_draws_a_wall_and_splits_it_in_two()
+    public async Task Edit_model_geometry_draws_a_wall_splits_it_in_two_and_sleeves_a_pipe_through_it()
     {
         var drawn = await revit.Call("edit_model_geometry", """{"op":"wall","walls":[{"points":[{"x":-200,"y":-200},{"x":-180,"y":-200}]}],"height":10}""");
         long wall = drawn["walls"]![0]!["wallId"]!.GetValue<long>();
         var split = await revit.Call("edit_model_geometry", $$"""{"op":"split_wall","wallId":{{wall}},"distanceFromStart":8}""");
         Assert.Equal((8.0, 12.0), (split["originalWall"]!["length"]!.GetValue<double>(), split["newWall"]!["length"]!.GetValue<double>()));
+        long dcw = (await revit.Call("list_piping_types"))["pipingSystemTypes"]![0]!["systemTypeId"]!.GetValue<long>();
+        var pipe = await revit.Call("insert_pipes", $$"""{"points":[{"x":-190,"y":-205,"z":5},{"x":-190,"y":-195,"z":5}],"systemTypeId":{{dcw}},"levelId":{{await Level("Level 1")}}}""");
+        string sleeve = $$"""{"op":"sleeve","elementIds":[{{pipe["pipes"]![0]!["elementId"]}}]}""";
+        Assert.Equal(split["newWall"]!["wallId"]!.GetValue<long>(), (await revit.Call("edit_model_geometry", sleeve))["sleeves"]![0]!["host"]!["elementId"]!.GetValue<long>());
+        Assert.Equal("already sleeved", (await revit.Call("edit_model_geometry", sleeve))["skipped"]![0]!["reason"]!.GetValue<string>());
         var bad = await Assert.ThrowsAsync<RevitPipeException>(() => revit.Call("edit_model_geometry", """{"op":"bend_wall"}"""));
         Assert.Equal(-32602, bad.Code);
     }

@@ -19,7 +19,7 @@ namespace Autodesk.Revit.DB
 
     public partial class Element
     {
-        // The box around the element's location; null for an element with no place in the model.
+        // The box around the element's location, else its body; null for an element with no place in the model.
         public BoundingBoxXYZ get_BoundingBox(View view)
         {
             if (OwnBox(view) is BoundingBoxXYZ own) return own;
@@ -36,8 +36,19 @@ namespace Autodesk.Revit.DB
                         Max = new XYZ(Math.Max(a.X, b.X) + r, Math.Max(a.Y, b.Y) + r, Math.Max(a.Z, b.Z) + r),
                     };
                 default:
-                    return null;
+                    return BodyBox();
             }
+        }
+
+        // The box around the element's solids, aligned to the model axes; null for an element without a body.
+        internal BoundingBoxXYZ BodyBox()
+        {
+            var boxes = Body()?.OfType<Solid>().Where(s => !s.Faces.IsEmpty).Select(s => s.GetBoundingBox()).ToList();
+            return boxes == null || boxes.Count == 0 ? null : new BoundingBoxXYZ
+            {
+                Min = new XYZ(boxes.Min(b => b.Min.X), boxes.Min(b => b.Min.Y), boxes.Min(b => b.Min.Z)),
+                Max = new XYZ(boxes.Max(b => b.Max.X), boxes.Max(b => b.Max.Y), boxes.Max(b => b.Max.Z)),
+            };
         }
 
         // How far the element's body reaches beyond its location line.

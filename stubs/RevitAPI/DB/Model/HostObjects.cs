@@ -183,7 +183,7 @@ namespace Autodesk.Revit.DB
         // The wall's height: to its top level (and offset) when it has one, else its unconnected height.
         internal double Height => Document?.GetElement(_topLevel) is Level top ? top.Elevation + _topOffset - BaseZ : _height;
         internal double Length => _location?.Curve?.Length ?? 0;
-        internal override double BoxRadius() => Width / 2;
+        internal override BoundingBoxXYZ OwnBox(View view) => BodyBox();
 
         internal override void AddBuiltInParameters()
         {
