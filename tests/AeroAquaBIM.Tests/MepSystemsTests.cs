@@ -223,6 +223,9 @@ public class MepSystemsTests(RevitSession revit)
         Assert.Null(made["baseEquipment"]);
         var again = await revit.Call("edit_mep_system", $$"""{"systemId":{{made["systemId"]}},"addElementIds":[{{lavatory}}]}""");
         Assert.Equal(lavatory, again["alreadyMembers"]![0]!.GetValue<long>());
+        // Its open hot water connector is in no system of its own: a pipe from it takes that connector's type.
+        var hot = await revit.Call("insert_pipes", $$"""{"startElementId":{{lavatory}},"startConnectorId":2,"points":[{"x":0.25,"y":3600.75,"z":1.75},{"x":0.25,"y":3604,"z":1.75}]}""");
+        Assert.Equal("Domestic Hot Water", hot["systemTypeName"]!.GetValue<string>());
 
         long hws = await SystemType("Hydronic Supply");
         var mismatch = await Assert.ThrowsAsync<RevitPipeException>(() => revit.Call("create_mep_system", $$"""{"systemTypeId":{{hws}},"elementIds":[{{lavatory}}]}"""));

@@ -136,8 +136,8 @@ namespace Autodesk.Revit.DB
             }
         }
 
-        // The MEP system the connector's owner belongs to in the connector's domain.
-        public MEPSystem MEPSystem => MEPSystem.Of(Owner, Domain);
+        // The MEP system the connector belongs to: its owner's in the connector's domain and of its classification.
+        public MEPSystem MEPSystem => MEPSystem.Of(Owner, Domain, Classification);
 
         // Connectors joined to this one.
         public ConnectorSet AllRefs => new ConnectorSet(_links.Where(c => c.Owner.IsValidObject));

@@ -148,12 +148,15 @@ namespace Autodesk.Revit.DB
                 () => (Document?.GetElement(GetTypeId()) as MEPSystemType)?.SystemClassification.ToString() ?? "", null));
         }
 
-        // The system of the domain the element belongs to, or null.
-        internal static MEPSystem Of(Element e, Domain domain)
+        // The system of the domain the element belongs to, or null; given a connector's classification, the system of
+        // that classification (a fixture's connectors each join their own), unless the connector takes any (a fitting's).
+        internal static MEPSystem Of(Element e, Domain domain, MEPSystemClassification classification = MEPSystemClassification.Global)
         {
             var doc = e?.Document;
             if (doc == null) return null;
-            return doc.Elements.Values.OfType<MEPSystem>().FirstOrDefault(s => s.DomainInternal == domain && s.MemberIds.Contains(e.Id));
+            bool any = classification is MEPSystemClassification.Global or MEPSystemClassification.Fitting or MEPSystemClassification.UndefinedSystemClassification;
+            return doc.Elements.Values.OfType<MEPSystem>().FirstOrDefault(s => s.DomainInternal == domain && s.MemberIds.Contains(e.Id)
+                && (any || !(doc.GetElement(s.GetTypeId()) is MEPSystemType t) || t.SystemClassification == classification));
         }
 
         // A run drawn in a system type joins the system of that type its network belongs to, or a new one; the
