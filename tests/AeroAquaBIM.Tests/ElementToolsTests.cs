@@ -235,6 +235,9 @@ public class ElementToolsTests(RevitSession revit)
         Assert.Contains(renamed["types"]!.AsArray(), t => t!["name"]!.GetValue<string>() == "Box 2");
         var bad = await Assert.ThrowsAsync<RevitPipeException>(() => revit.Call("rename_type", """{"familyName":"Box","typeName":"Box 2","newName":"a:b"}"""));
         Assert.Equal("NameInvalid", bad.Kind);
+        long copper = (await revit.Call("list_piping_types"))["pipeTypes"]!.AsArray().First(t => t!["name"]!.GetValue<string>() == "Copper")!["pipeTypeId"]!.GetValue<long>();
+        var taken = await Assert.ThrowsAsync<RevitPipeException>(() => revit.Call("rename_type", $$"""{"typeId":{{copper}},"newName":"Standard"}"""));
+        Assert.Contains("already in use", taken.Message);
     }
 
     [Fact]

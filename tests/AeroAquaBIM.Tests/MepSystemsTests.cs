@@ -197,6 +197,7 @@ public class MepSystemsTests(RevitSession revit)
         var described = await revit.Call("describe_mep_system", $$"""{"systemId":{{system}}}""");
         Assert.Equal(new[] { "Pipe Fitting", "Pipes", "Pipes" }, described["members"]!.AsArray().Select(m => m!["category"]!.GetValue<string>()).OrderBy(c => c));
         Assert.Subset(described["members"]!.AsArray().Select(m => m!["elementId"]!.GetValue<long>()).ToHashSet(), pipes.ToHashSet());
+        Assert.All(described["members"]!.AsArray(), m => Assert.Equal("Standard", m!["name"]!.GetValue<string>()));
         Assert.Equal(2, described["openEnds"]!.AsArray().Count);
         Assert.Contains("no base equipment", described["sectionsNote"]!.GetValue<string>());
         Assert.Contains(system, (await revit.Call("list_mep_systems", """{"nameFilter":"Test Loop"}"""))["systems"]!.AsArray().Select(s => s!["systemId"]!.GetValue<long>()));

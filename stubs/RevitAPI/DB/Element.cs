@@ -39,9 +39,10 @@ namespace Autodesk.Revit.DB
             }
         }
 
+        // An element without a name of its own (a pipe, a family instance) is called by its type's name.
         public virtual string Name
         {
-            get => _name;
+            get => _name.Length == 0 && Document?.GetElement(_typeId) is ElementType type ? type.Name : _name;
             set { string old = _name; Document?.Changed(this, () => _name = old); _name = value ?? ""; }
         }
 
@@ -130,6 +131,19 @@ namespace Autodesk.Revit.DB
         public virtual string FamilyName { get; internal set; } = "";
         public bool CanBeDeleted => true;
         public bool CanBeRenamed => true;
+
+        // No other type of its kind (its class and family) may have the name.
+        public override string Name
+        {
+            get => base.Name;
+            set
+            {
+                if (value != base.Name && Document?.Elements.Values.OfType<ElementType>()
+                        .Any(t => t != this && t.GetType() == GetType() && t.FamilyName == FamilyName && t.Name == value) == true)
+                    throw new Autodesk.Revit.Exceptions.ArgumentException("The name \"" + value + "\" is already in use.");
+                base.Name = value;
+            }
+        }
 
         public virtual ElementType Duplicate(string name)
         {
