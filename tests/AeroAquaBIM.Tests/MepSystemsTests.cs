@@ -87,6 +87,7 @@ public class MepSystemsTests(RevitSession revit)
         var rp = await revit.Call("describe_routing_preferences", $$"""{"curveTypeId":{{standard}}}""");
         Assert.Equal("tee", rp["preferredJunction"]!.GetValue<string>());
         Assert.Equal("Tee - Generic: Standard", rp["groups"]!["junctions"]![0]!["partName"]!.GetValue<string>());
+        Assert.Equal("all", rp["groups"]!["junctions"]![0]!["maxSize"]!.GetValue<string>());
         Assert.Equal(12.0, rp["groups"]!["segments"]![0]!["maxSize"]!["value"]!.GetValue<double>());
     }
 

@@ -467,7 +467,7 @@ namespace Autodesk.Revit.DB
         public PrimarySizeCriterion(double minimumSize, double maximumSize) { MinimumSize = minimumSize; MaximumSize = maximumSize; }
         public double MinimumSize { get; set; }
         public double MaximumSize { get; set; }
-        public static PrimarySizeCriterion All() => new PrimarySizeCriterion(0, 1000);
+        public static PrimarySizeCriterion All() => new PrimarySizeCriterion(0, double.MaxValue);
         public static PrimarySizeCriterion None() => new PrimarySizeCriterion(0, 0);
         public bool IsEqual(PrimarySizeCriterion other) => other != null && other.MinimumSize == MinimumSize && other.MaximumSize == MaximumSize;
     }
