@@ -30,12 +30,17 @@ public class ElementToolsTests(RevitSession revit)
     }
 
     [Fact]
-    public async Task Edit_model_geometry_draws_a_wall_and_splits_it_in_two()
+    public async Task Edit_model_geometry_draws_a_wall_splits_it_in_two_and_sleeves_a_pipe_through_it()
     {
         var drawn = await revit.Call("edit_model_geometry", """{"op":"wall","walls":[{"points":[{"x":-200,"y":-200},{"x":-180,"y":-200}]}],"height":10}""");
         long wall = drawn["walls"]![0]!["wallId"]!.GetValue<long>();
         var split = await revit.Call("edit_model_geometry", $$"""{"op":"split_wall","wallId":{{wall}},"distanceFromStart":8}""");
         Assert.Equal((8.0, 12.0), (split["originalWall"]!["length"]!.GetValue<double>(), split["newWall"]!["length"]!.GetValue<double>()));
+        long dcw = (await revit.Call("list_piping_types"))["pipingSystemTypes"]![0]!["systemTypeId"]!.GetValue<long>();
+        var pipe = await revit.Call("insert_pipes", $$"""{"points":[{"x":-190,"y":-205,"z":5},{"x":-190,"y":-195,"z":5}],"systemTypeId":{{dcw}},"levelId":{{await Level("Level 1")}}}""");
+        string sleeve = $$"""{"op":"sleeve","elementIds":[{{pipe["pipes"]![0]!["elementId"]}}]}""";
+        Assert.Equal(split["newWall"]!["wallId"]!.GetValue<long>(), (await revit.Call("edit_model_geometry", sleeve))["sleeves"]![0]!["host"]!["elementId"]!.GetValue<long>());
+        Assert.Equal("already sleeved", (await revit.Call("edit_model_geometry", sleeve))["skipped"]![0]!["reason"]!.GetValue<string>());
         var bad = await Assert.ThrowsAsync<RevitPipeException>(() => revit.Call("edit_model_geometry", """{"op":"bend_wall"}"""));
         Assert.Equal(-32602, bad.Code);
     }
@@ -87,6 +92,8 @@ public class ElementToolsTests(RevitSession revit)
         }
         var again = await revit.Call("set_parameter", $$"""{"elementId":{{ids[0]}},"parameter":"Drawer Offset","value":"300 mm"}""");
         Assert.True(again["unchanged"]!.GetValue<bool>());
+        var feet = await revit.Call("set_parameter", $$"""{"elementId":{{ids[0]}},"parameter":"Drawer Offset","value":"2 ft"}""");
+        Assert.Equal(2, feet["value"]!["value"]!.GetValue<double>(), 6);
 
         var readOnly = await Assert.ThrowsAsync<RevitPipeException>(() =>
             revit.Call("set_parameter", $$"""{"elementId":{{ids[0]}},"parameter":"Family","value":"Box"}"""));
@@ -245,6 +252,9 @@ public class ElementToolsTests(RevitSession revit)
         Assert.Contains(renamed["types"]!.AsArray(), t => t!["name"]!.GetValue<string>() == "Box 2");
         var bad = await Assert.ThrowsAsync<RevitPipeException>(() => revit.Call("rename_type", """{"familyName":"Box","typeName":"Box 2","newName":"a:b"}"""));
         Assert.Equal("NameInvalid", bad.Kind);
+        long copper = (await revit.Call("list_piping_types"))["pipeTypes"]!.AsArray().First(t => t!["name"]!.GetValue<string>() == "Copper")!["pipeTypeId"]!.GetValue<long>();
+        var taken = await Assert.ThrowsAsync<RevitPipeException>(() => revit.Call("rename_type", $$"""{"typeId":{{copper}},"newName":"Standard"}"""));
+        Assert.Contains("already in use", taken.Message);
     }
 
     [Fact]

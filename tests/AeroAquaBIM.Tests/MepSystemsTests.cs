@@ -87,6 +87,7 @@ public class MepSystemsTests(RevitSession revit)
         var rp = await revit.Call("describe_routing_preferences", $$"""{"curveTypeId":{{standard}}}""");
         Assert.Equal("tee", rp["preferredJunction"]!.GetValue<string>());
         Assert.Equal("Tee - Generic: Standard", rp["groups"]!["junctions"]![0]!["partName"]!.GetValue<string>());
+        Assert.Equal("all", rp["groups"]!["junctions"]![0]!["maxSize"]!.GetValue<string>());
         Assert.Equal(12.0, rp["groups"]!["segments"]![0]!["maxSize"]!["value"]!.GetValue<double>());
     }
 
@@ -197,6 +198,7 @@ public class MepSystemsTests(RevitSession revit)
         var described = await revit.Call("describe_mep_system", $$"""{"systemId":{{system}}}""");
         Assert.Equal(new[] { "Pipe Fitting", "Pipes", "Pipes" }, described["members"]!.AsArray().Select(m => m!["category"]!.GetValue<string>()).OrderBy(c => c));
         Assert.Subset(described["members"]!.AsArray().Select(m => m!["elementId"]!.GetValue<long>()).ToHashSet(), pipes.ToHashSet());
+        Assert.All(described["members"]!.AsArray(), m => Assert.Equal("Standard", m!["name"]!.GetValue<string>()));
         Assert.Equal(2, described["openEnds"]!.AsArray().Count);
         Assert.Contains("no base equipment", described["sectionsNote"]!.GetValue<string>());
         Assert.Contains(system, (await revit.Call("list_mep_systems", """{"nameFilter":"Test Loop"}"""))["systems"]!.AsArray().Select(s => s!["systemId"]!.GetValue<long>()));
@@ -223,6 +225,9 @@ public class MepSystemsTests(RevitSession revit)
         Assert.Null(made["baseEquipment"]);
         var again = await revit.Call("edit_mep_system", $$"""{"systemId":{{made["systemId"]}},"addElementIds":[{{lavatory}}]}""");
         Assert.Equal(lavatory, again["alreadyMembers"]![0]!.GetValue<long>());
+        // Its open hot water connector is in no system of its own: a pipe from it takes that connector's type.
+        var hot = await revit.Call("insert_pipes", $$"""{"startElementId":{{lavatory}},"startConnectorId":2,"points":[{"x":0.25,"y":3600.75,"z":1.75},{"x":0.25,"y":3604,"z":1.75}]}""");
+        Assert.Equal("Domestic Hot Water", hot["systemTypeName"]!.GetValue<string>());
 
         long hws = await SystemType("Hydronic Supply");
         var mismatch = await Assert.ThrowsAsync<RevitPipeException>(() => revit.Call("create_mep_system", $$"""{"systemTypeId":{{hws}},"elementIds":[{{lavatory}}]}"""));
