@@ -52,17 +52,7 @@ namespace ZallaNix.MCP.Tools
                 {
                     // A face-hosted element stays on its face: only the part of the translation
                     // along the face keeps it there.
-                    var constrained = new JArray();
-                    foreach (var id in foundIds)
-                    {
-                        var host = TransformHelpers.HostBindingOf(doc.GetElement(id));
-                        if (!host.Constrains) continue;
-                        TransformHelpers.ProjectOntoHostPlane(translation, host.FaceNormal, out double offHost);
-                        if (Math.Abs(offHost) <= TransformHelpers.OffHostTolerance) continue;
-                        var entry = new JObject { ["elementId"] = id.GetIdValue(), ["offHostDistance"] = McpGeom.Len(Math.Abs(offHost)) };
-                        entry.Merge(TransformHelpers.HostJson(host));
-                        constrained.Add(entry);
-                    }
+                    var constrained = TransformHelpers.OffHostElements(doc, foundIds, new[] { translation });
                     if (constrained.Count > 0)
                         throw new McpException(McpErrorCodes.InvalidParams,
                             $"{constrained.Count} of {foundIds.Count} element(s) are FACE-HOSTED and the translation leaves their host face: " +
@@ -71,7 +61,8 @@ namespace ZallaNix.MCP.Tools
                             new JObject { ["kind"] = "OffHostTranslation", ["elements"] = constrained });
                 }
 
-                var before = foundIds.ToDictionary(id => id, id => TransformHelpers.ProbePosition(doc.GetElement(id)));
+                // Where each element is before a move, to check where it lands.
+                var before = copy ? null : foundIds.ToDictionary(id => id, id => TransformHelpers.ProbePosition(doc.GetElement(id)));
                 var familyParamsBefore = TransformHelpers.FamilyParameterSnapshot(doc);
                 var createdIds = new List<ElementId>();
                 var copies = new JArray();
@@ -87,15 +78,20 @@ namespace ZallaNix.MCP.Tools
                         {
                             t.Start();
                             if (!copy)
-                                ElementTransformUtils.MoveElements(doc, foundIds, translation);
-                            for (long k = 1; copy && k <= count; k++)
                             {
-                                var created = ElementTransformUtils.CopyElements(doc, foundIds, translation * k).ToList();
-                                doc.Regenerate();
-                                copies.Merge(TransformHelpers.PairCopies(doc, foundIds, created,
-                                    Transform.CreateTranslation(translation * k), out bool all));
-                                paired &= all;
-                                createdIds.AddRange(created);
+                                ElementTransformUtils.MoveElements(doc, foundIds, translation);
+                            }
+                            else
+                            {
+                                for (long k = 1; k <= count; k++)
+                                {
+                                    var created = ElementTransformUtils.CopyElements(doc, foundIds, translation * k).ToList();
+                                    doc.Regenerate();
+                                    copies.Merge(TransformHelpers.PairCopies(doc, foundIds, created,
+                                        Transform.CreateTranslation(translation * k), out bool all));
+                                    paired &= all;
+                                    createdIds.AddRange(created);
+                                }
                             }
                             doc.Regenerate();
                             rescue.Commit(t, copy ? "Copy elements" : "Move elements");

@@ -198,31 +198,11 @@ internal static class CopyToLevelsTool
             {
                 // A level moves the copy only along Z (0,0,dz). The worst off-host distance per
                 // host across the target levels is reported per constrained element below.
-                var levelOffsets = targetLevelIds
+                var constrained = TransformHelpers.OffHostElements(doc, sourceIds, targetLevelIds
                     .Select(id => TransformHelpers.ResolveLevel(doc, id))
                     .Where(l => l != null)
-                    .Select(l => l!.Elevation - sourceElevation)
-                    .ToList();
-                var constrained = new JArray();
-                foreach (var id in sourceIds)
-                {
-                    var host = TransformHelpers.HostBindingOf(doc.GetElement(id));
-                    if (!host.Constrains) continue;
-                    double worstOffJson = 0.0;
-                    foreach (var dz in levelOffsets)
-                    {
-                        TransformHelpers.ProjectOntoHostPlane(new XYZ(0, 0, dz), host.FaceNormal, out var offJson);
-                        worstOffJson = Math.Max(worstOffJson, Math.Abs(offJson));
-                    }
-                    if (worstOffJson <= 0.001) continue;
-                    var entry = new JObject
-                    {
-                        ["elementId"] = id.GetIdValue(),
-                        ["offHostDistance"] = McpGeom.Len(worstOffJson)
-                    };
-                    entry.Merge(TransformHelpers.HostJson(host));
-                    constrained.Add(entry);
-                }
+                    .Select(l => new XYZ(0, 0, l!.Elevation - sourceElevation))
+                    .ToList());
                 if (constrained.Count > 0)
                 {
                     throw new McpException(-32602,

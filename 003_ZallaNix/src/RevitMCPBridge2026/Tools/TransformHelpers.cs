@@ -212,6 +212,30 @@ namespace ZallaNix.MCP.Tools
             return translation - normal * offHost;
         }
 
+        /// <summary>The face-hosted elements among <paramref name="ids"/> that a translation takes
+        /// off their host face: each with the farthest any of <paramref name="translations"/>
+        /// takes it (offHostDistance) and its host.</summary>
+        public static JArray OffHostElements(Document doc, IEnumerable<ElementId> ids, IList<XYZ> translations)
+        {
+            var offHostElements = new JArray();
+            foreach (ElementId id in ids)
+            {
+                HostBinding host = HostBindingOf(doc.GetElement(id));
+                if (!host.Constrains) continue;
+                double worst = 0.0;
+                foreach (XYZ translation in translations)
+                {
+                    ProjectOntoHostPlane(translation, host.FaceNormal, out double offHost);
+                    worst = Math.Max(worst, Math.Abs(offHost));
+                }
+                if (worst <= OffHostTolerance) continue;
+                var entry = new JObject { ["elementId"] = id.GetIdValue(), ["offHostDistance"] = McpGeom.Len(worst) };
+                entry.Merge(HostJson(host));
+                offHostElements.Add(entry);
+            }
+            return offHostElements;
+        }
+
         /// <summary>The host-relationship fields shared by every affected-element entry.</summary>
         public static JObject HostJson(HostBinding b)
         {
