@@ -43,5 +43,10 @@ public class ShimTests
             "{\"tools\":[{\"name\":\"list_levels\",\"inputSchema\":{\"type\":\"object\"}}]}");
         var cached = await Ask(home, "tools/list");
         Assert.Equal("list_levels", cached["result"]!["tools"]![0]!["name"]!.GetValue<string>());
+
+        // A cache written from an indented reply is still served on one line.
+        File.WriteAllText(Path.Combine(Programs.McpDir(home), "toolscache-AeroAquaBIM.json"),
+            "{\n  \"tools\": [\n    {\"name\": \"list_levels\"}\n  ]\n}");
+        Assert.Equal("list_levels", (await Ask(home, "tools/list"))["result"]!["tools"]![0]!["name"]!.GetValue<string>());
     }
 }

@@ -388,7 +388,7 @@ static class Program
                 using var doc = JsonDocument.Parse(cached);
                 if (doc.RootElement.ValueKind == JsonValueKind.Object)
                 {
-                    served = cached;
+                    served = JsonSerializer.Serialize(doc.RootElement);
                     servedTools = ToolsOf(doc.RootElement) ?? "[]";
                 }
                 else
