@@ -219,9 +219,9 @@ namespace ZallaNix.MCP.DialogCapture
             foreach (var t in _ribbon.Tabs.Cast<RibbonTab>().Where(t => t.IsVisible).ToList())
             {
                 var title = Clean(t.Title) ?? "";
-                var keepTab = _req.KeepTabs != null
+                var keepTab = t == _tab || (_req.KeepTabs != null
                     ? _req.KeepTabs.Any(k => Same(t.Title, k) || Same(t.Id, k))
-                    : title.StartsWith("AeroAquaBIM", StringComparison.OrdinalIgnoreCase);
+                    : title.StartsWith("AeroAquaBIM", StringComparison.OrdinalIgnoreCase));
                 if (keepTab) { _keptTabs.Add(t); tabsShown.Add(new JObject { ["title"] = title, ["shown"] = "kept" }); continue; }
                 if (Merged(t)) { tabsShown.Add(new JObject { ["title"] = title, ["shown"] = "merged: its panels are on this tab" }); continue; }
 
