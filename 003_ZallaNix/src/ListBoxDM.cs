@@ -67,7 +67,7 @@ namespace ZallaNix {
                 SetValue(SelectedItemProperty, value);
                 if (SelectedItemsList != null) {
                     SelectedItemsList.Clear();
-                    SelectedItemsList.Add(value.ToString());
+                    if (value != null) SelectedItemsList.Add(value.ToString());
                     SelectionChangedList?.Invoke(this, null);      // Выбранное значение из Selected Binding превращаем в список и перекидываем в коллекцию
                 }
             }
