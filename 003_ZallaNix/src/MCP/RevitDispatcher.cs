@@ -254,7 +254,7 @@ namespace ZallaNix.MCP
                         using (new DMUtil.WorkeshareCaches())
                         using (McpUnits.Begin(uiApp, _call))
                         {
-                            if (!_readOnly)
+                            if (_readOnly)
                             {
                                 result = _work(uiApp);
                             }
