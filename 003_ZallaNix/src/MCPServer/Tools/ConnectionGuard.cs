@@ -66,6 +66,8 @@ namespace ZallaNix.MCP.Tools
                         {
                             if (r?.Owner == null || r.Owner.Id == owner.Id) continue; // a ref back into the same element is not a join to keep
                             if (!IsPhysical(r)) continue;
+                            if (joints.Any(x => x.OwnerId == r.Owner.Id.GetIdValue() && x.ConnectorId == r.Id
+                                && x.PartnerId == owner.Id.GetIdValue() && x.PartnerConnectorId == c.Id)) continue; // already recorded from the other side
                             joints.Add(new Joint
                             {
                                 OwnerId = owner.Id.GetIdValue(),
