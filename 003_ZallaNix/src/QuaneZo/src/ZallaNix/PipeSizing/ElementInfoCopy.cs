@@ -35,6 +35,7 @@ namespace ZallaNix.PipeSizing
         public static JObject Resolve(JObject info, string uniqueId)
         {
             if (info is null) return null;
+            info = (JObject)info.DeepClone();
             if (IsCopy(info, uniqueId))
             {
                 if (info[PipeSizingSection] is JObject pipeSizing)
