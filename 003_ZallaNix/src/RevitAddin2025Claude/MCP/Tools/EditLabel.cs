@@ -48,6 +48,7 @@ internal sealed class JournalTail
             f.Seek(_pos, SeekOrigin.Begin);
             var buf = new byte[f.Length - _pos];
             var n = f.Read(buf, 0, buf.Length);
+            n -= IncompleteTail(buf, n); // leave a partly written character for the next poll
             _pos += n; // tail the raw bytes and decode per read
             text = _carry + DecodeJournal(buf, n);
         }
@@ -80,6 +81,18 @@ internal sealed class JournalTail
     private static readonly Regex Quoted =
         new("\"((?:[^\"]|\"\")*)\"", RegexOptions.Compiled);
     private static string Unq(string s) => s.Replace("\"\"", "\"");
+
+    private static int IncompleteTail(byte[] buf, int n)
+    {
+        for (var k = 1; k <= 3 && k <= n; k++)
+        {
+            var b = buf[n - k];
+            if ((b & 0xC0) == 0x80) continue;
+            var need = b >= 0xF0 ? 4 : b >= 0xE0 ? 3 : b >= 0xC0 ? 2 : 1;
+            return need > k ? k : 0;
+        }
+        return 0;
+    }
 
     /// <summary>Strict UTF-8 decode, falling back to the default encoding when the bytes
     /// are not valid UTF-8.</summary>
