@@ -299,7 +299,9 @@ namespace ZallaNix.MCP.Tools
             ElementTransformUtils.MoveElement(doc, element.Id, offset);
             doc.Regenerate();
             XYZ corrected = PointLocationOf(element);
-            double residual = corrected == null ? -1 : (pivot - corrected).GetLength();
+            XYZ remaining = corrected == null ? null : pivot - corrected;
+            if (remaining != null && keepAxisOffset) remaining -= axisUnit * remaining.DotProduct(axisUnit);
+            double residual = remaining == null ? -1 : remaining.GetLength();
             changes["correctedBy"] = Pt(offset);
             changes["residual"] = residual < 0 ? -1 : McpGeom.Len(residual);
             changes["verified"] = residual >= 0 && residual <= OffHostTolerance;
