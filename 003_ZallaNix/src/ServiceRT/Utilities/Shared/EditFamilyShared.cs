@@ -28,7 +28,7 @@ namespace ZallaNix.Utilities.Shared
             using (Transaction tx = new Transaction(doc, "Add family type"))
             {
                 tx.Start();
-                if (copyFrom != null) mgr.CurrentType = copyFrom;   // 'pick' / copy from selected type
+                if (copyFrom != null) { mgr.CurrentType = copyFrom; copiedSettings = true; settingsSource = copyFrom.Name; }   // 'pick' / copy from selected type
                 mgr.NewType(newTypeName);
                 tx.Commit();
             }
@@ -51,7 +51,7 @@ namespace ZallaNix.Utilities.Shared
                 mgr.RenameCurrentType(newTypeName);
                 tx.Commit();
             }
-            return false;
+            return true;
         }
 
         // ---------------------------------------------------------------
