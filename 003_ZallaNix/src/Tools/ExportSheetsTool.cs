@@ -253,9 +253,9 @@ namespace ZallaNix.MCP.Tools
         }
 
         /// <summary>
-        /// The file name a view is exported under: a sheet's number and name, otherwise the view's name.
+        /// The file name a view is exported under: a sheet's number and name, otherwise the view's type and name.
         /// </summary>
         internal static string SheetFileName(View v) => SheetShared.SafeFileName(v is ViewSheet s
-            ? $"{s.SheetNumber} - {s.Name}" : v.Name);
+            ? $"{s.SheetNumber} - {s.Name}" : $"{v.ViewType} - {v.Name}");
     }
 }
