@@ -84,13 +84,13 @@ namespace ZallaNix.UIForm
 
         public void Browse()
         {
-            string folder = null;
-            try { folder = Path.GetDirectoryName(_fileLocation); } catch (ArgumentException) { }
+            string folder = null, name = null;
+            try { folder = Path.GetDirectoryName(_fileLocation); name = Path.GetFileName(_fileLocation); } catch (ArgumentException) { }
 
             FileDialog dialog = Import ? (FileDialog)new OpenFileDialog { CheckFileExists = true }
                                        : new SaveFileDialog { OverwritePrompt = true };
             dialog.Filter = "ABIM Customization (*.abimc)|*.abimc|All files (*.*)|*.*";
-            dialog.FileName = string.IsNullOrWhiteSpace(_fileLocation) ? "abim-customization-export.abimc" : Path.GetFileName(_fileLocation);
+            dialog.FileName = string.IsNullOrWhiteSpace(_fileLocation) ? "abim-customization-export.abimc" : name ?? "";
             if (!string.IsNullOrEmpty(folder) && Directory.Exists(folder)) dialog.InitialDirectory = folder;
             if (dialog.ShowDialog() == true) FileLocation = dialog.FileName;
         }
