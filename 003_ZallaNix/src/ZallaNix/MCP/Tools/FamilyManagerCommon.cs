@@ -120,7 +120,7 @@ namespace ZallaNix.MCP.Tools
             return new JArray(TypeList(famDoc).Select(t => (object)new JObject
             {
                 ["name"] = NameOf(t),
-                ["current"] = ReferenceEquals(t, current),
+                ["current"] = current != null && string.Equals(NameOf(t), NameOf(current), StringComparison.Ordinal),
             }).ToArray());
         }
 
