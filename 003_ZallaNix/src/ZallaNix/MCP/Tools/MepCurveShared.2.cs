@@ -367,7 +367,8 @@ namespace ZallaNix.MCP.Tools
                 if (set.Count == 0)
                     return new JObject { ["placeholders"] = 0, ["kind"] = k.Noun + "Placeholder",
                                          ["converted"] = new JArray() };
-                var t = new Transaction(doc, "Convert " + k.Plural + " placeholders");
+                using (var t = new Transaction(doc, "Convert " + k.Plural + " placeholders"))
+                {
                 t.Start();
                 var bySystem = set.Select(id => convert(doc,
                     new List<ElementId> { id })).ToList();
@@ -386,6 +387,7 @@ namespace ZallaNix.MCP.Tools
                 t.Commit();
                 return new JObject { ["placeholders"] = n, ["kind"] = k.Noun + "Placeholder",
                                      ["converted"] = converted };
+                }
             });
         }
 
