@@ -121,8 +121,7 @@ namespace ZallaNix.MCP.Tools
                         catch { }
                         var shifted = pc.Path.Select(p =>
                         {
-                            if (oldConnectors.TryGetValue(-1, out XYZ o0) && p.DistanceTo(o0) < 1e-6) return newConnectors.TryGetValue(-1, out XYZ n0) ? n0 : p;
-                            if (oldConnectors.TryGetValue(-2, out XYZ o1) && p.DistanceTo(o1) < 1e-6) return newConnectors.TryGetValue(-2, out XYZ n1) ? n1 : p;
+                            foreach (var kv in oldConnectors) if (kv.Value != null && p.DistanceTo(kv.Value) < 1e-6) return newConnectors.TryGetValue(kv.Key, out XYZ n) ? n : p;
                             return p;
                         }).ToList();
                         List<XYZ> cur = null;
