@@ -99,8 +99,9 @@ public class ViewsTests(RevitSession revit)
         var placed = (await revit.Call("edit_sheets", $$"""{"op":"place","sheetId":{{sheet}},"items":[{"viewId":{{plan}} }]}"""))["placed"]![0]!;
         long vp = placed["placementId"]!.GetValue<long>();
 
-        var moved = (await revit.Call("edit_sheets", $$"""{"op":"viewports","edits":[{"placementId":{{vp}},"center":{"x":1.5,"y":1.25} }]}"""))["placements"]![0]!;
+        var moved = (await revit.Call("edit_sheets", $$"""{"op":"viewports","edits":[{"placementId":{{vp}},"center":{"x":1.5,"y":1.25},"rotation":"-90"}]}"""))["placements"]![0]!;
         Assert.Equal((1.5, 1.25), (moved["center"]!["x"]!.GetValue<double>(), moved["center"]!["y"]!.GetValue<double>()));
+        Assert.Equal("counterclockwise", moved["rotation"]!.GetValue<string>());
         var on = (await revit.Call("describe_view", $$"""{"viewIds":[{{plan}}]}"""))["views"]![0]!["placedOn"]![0]!;
         Assert.Equal((vp, sheet), (on["placementId"]!.GetValue<long>(), on["sheetId"]!.GetValue<long>()));
     }

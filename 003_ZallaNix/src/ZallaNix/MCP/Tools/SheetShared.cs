@@ -47,7 +47,7 @@ namespace ZallaNix.MCP.Tools
         /// <summary>none, clockwise or counterclockwise (also 0, 90 / cw, -90 / 270 / ccw).</summary>
         public static ViewportRotation ParseRotation(string s)
         {
-            switch ((s ?? "").Trim().ToLowerInvariant().Replace(" ", "").Replace("-", ""))
+            switch ((s ?? "").Trim().ToLowerInvariant().Replace(" ", "").Replace("-90", "270").Replace("-", ""))
             {
                 case "none": case "0": return ViewportRotation.None;
                 case "clockwise": case "cw": case "90": case "90cw": return ViewportRotation.Clockwise;
