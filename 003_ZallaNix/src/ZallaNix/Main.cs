@@ -156,7 +156,7 @@ namespace ZallaNix
                                                         Assembly.GetExecutingAssembly().Location,
                                                         "ZallaNix." + sCommand );
             button.ToolTip = sTooltip;
-            button.SetContextualHelp( new ContextualHelp( ContextualHelpType.ChmFile, sHelpUrl ) );
+            button.SetContextualHelp( new ContextualHelp( ContextualHelpType.Url, sHelpUrl ) );
 
             if ( bAvailable )
             {
@@ -231,7 +231,7 @@ namespace ZallaNix
         {
             PulldownButtonData dataPulldown = new PulldownButtonData( sInternalNamePulldown, sLabelPulldown );
             dataPulldown.ToolTip = sTooltipPulldown;
-            dataPulldown.SetContextualHelp( new ContextualHelp( ContextualHelpType.ChmFile, sHelpUrlPulldown ) );
+            dataPulldown.SetContextualHelp( new ContextualHelp( ContextualHelpType.Url, sHelpUrlPulldown ) );
 
             PulldownButton pulldown = panel.AddItem( dataPulldown ) as PulldownButton;
             AddImages( pulldown, sLargeImage, sSmallImage );
