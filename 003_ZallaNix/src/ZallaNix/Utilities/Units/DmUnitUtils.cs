@@ -210,11 +210,19 @@ namespace ZallaNix.Utilities.Units
         /// </summary>
         public static bool IsImperial(DMUnitType dMUnitType)
         {
-            if (dMUnitType == DMUnitType.FEET
-                || dMUnitType == DMUnitType.INCHES)
+            if (IsFeetBased(dMUnitType)
+                || dMUnitType == DMUnitType.INCHES
+                || dMUnitType == DMUnitType.FRACTIONAL_INCHES)
                 return true;
 
             return false;
+        }
+
+        private static bool IsFeetBased(DMUnitType dMUnitType)
+        {
+            return dMUnitType == DMUnitType.FEET
+                || dMUnitType == DMUnitType.FEET_AND_FRACTIONAL_INCHES
+                || dMUnitType == DMUnitType.US_SURVEY_FEET;
         }
 
         #endregion
@@ -360,20 +368,20 @@ namespace ZallaNix.Utilities.Units
             {
                 // Convert to feet first
                 var valueToConvert = valueFeet;
-                if (fromType == DMUnitType.INCHES)
+                if (!IsFeetBased(fromType))
                 {
                     valueToConvert = InchesToFeet(valueFeet);
                 }
                 
                 if (IsImperial(toType))
                 {
-                    if (toType == DMUnitType.FEET)
+                    if (IsFeetBased(toType))
                     {
                         return valueToConvert;
                     }
                     else
                     {
-                        return FeetToInches(value);
+                        return FeetToInches(valueToConvert);
                     }
                 }
 
@@ -438,7 +446,7 @@ namespace ZallaNix.Utilities.Units
                 {
                     // Convert to imperial
                     var valueFeetValue = MetersToFeet(meterValue);
-                    if (toType == DMUnitType.FEET)
+                    if (IsFeetBased(toType))
                     {
                         return valueFeetValue;
                     }
@@ -487,8 +495,11 @@ namespace ZallaNix.Utilities.Units
                 switch (imperialType)
                 {
                     case DMUnitType.FEET:
+                    case DMUnitType.FEET_AND_FRACTIONAL_INCHES:
+                    case DMUnitType.US_SURVEY_FEET:
                         return FeetToMeters(value);  // 1 ft = 0.3048 m
                     case DMUnitType.INCHES:
+                    case DMUnitType.FRACTIONAL_INCHES:
                         return FeetToMeters(InchesToFeet(value));
                 }
             }
