@@ -90,6 +90,8 @@ namespace ZallaNix
                             string worksheetValue;
                             if (row.MapValue.TryGetValue(colMame.colName, out worksheetValue))
                             {
+                                if (String.IsNullOrEmpty(worksheetValue) && info.PropertyType != typeof(string))
+                                    continue;
                                 TypeConverter convert = TypeDescriptor.GetConverter(info.PropertyType);
                                 info.SetValue(this, convert.ConvertFromString(worksheetValue));
                             }
