@@ -34,7 +34,7 @@ namespace ZallaNix.MCP.Tools
         private static T ResolveType<T>(Document doc, JObject o, JObject defaults, string idKey, string nameKey,
             ElementTypeGroup group, string what) where T : ElementType
         {
-            long? id = (long?)o?[idKey] ?? (long?)defaults?[idKey];
+            long? id = (long?)o?[idKey] ?? (string.IsNullOrWhiteSpace((string)o?[nameKey]) ? (long?)defaults?[idKey] : null);
             string name = (string)o?[nameKey] ?? (string)defaults?[nameKey];
             if (id.HasValue)
             {

@@ -35,7 +35,7 @@ namespace ZallaNix.MCP.Tools
 
         private static T ResolveType<T>(Document doc, JObject o, JObject defaults, string idKey, string nameKey, ElementTypeGroup group, string what) where T : ElementType
         {
-            long? id = o?.Value<long?>(idKey) ?? defaults?.Value<long?>(idKey);
+            long? id = o?.Value<long?>(idKey) ?? (string.IsNullOrWhiteSpace(o?.Value<string>(nameKey)) ? defaults?.Value<long?>(idKey) : null);
             string name = o?.Value<string>(nameKey) ?? defaults?.Value<string>(nameKey);
             if (id.HasValue)
             {
