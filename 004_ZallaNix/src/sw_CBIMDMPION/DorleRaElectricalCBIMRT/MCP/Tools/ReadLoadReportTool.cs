@@ -168,7 +168,7 @@ internal static class ReadLoadReportTool
                                     + "nameFilter for others.";
                             }
                         }
-                        if (includeSpaces)
+                        if (includeSpaces && (spaces.Count > 0 || !string.IsNullOrEmpty(nameFilter)))
                         {
                             o["spaceCount"] = spaces.Count;
                             o["spaces"] = new JArray(spaces.Take(max).ToArray());
