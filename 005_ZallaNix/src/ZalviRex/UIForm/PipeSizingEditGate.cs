@@ -43,7 +43,7 @@ namespace ZallaNix.UIForm
             window.PreviewTextInput += (s, e) =>
             {
                 DependencyObject src = inWindow(e.OriginalSource);
-                if (EditableText(src) != null || EditCombo(src) != null)
+                if (EditableText(src) != null || EditCombo(src) != null || EditCell(src) != null)
                     if (!tryEdit()) e.Handled = true;
             };
             window.PreviewKeyDown += (s, e) =>
@@ -122,6 +122,11 @@ namespace ZallaNix.UIForm
         {
             ComboBox box = Up<ComboBox>(source);
             return box != null && box.IsEnabled && !Marked(box) ? box : null;
+        }
+        static System.Windows.Controls.DataGridCell EditCell(DependencyObject source)
+        {
+            System.Windows.Controls.DataGridCell cell = Up<System.Windows.Controls.DataGridCell>(source);
+            return cell != null && !cell.IsEditing && !cell.IsReadOnly && cell.IsEnabled && !Marked(cell) ? cell : null;
         }
         static System.Windows.Controls.Primitives.ToggleButton EditToggle(DependencyObject source)
         {
