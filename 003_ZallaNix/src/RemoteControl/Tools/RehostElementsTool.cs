@@ -172,10 +172,10 @@ namespace ZallaNix.MCP.Tools
                 XYZ chordV = Flat(path[2] - path[0]);
                 XYZ baseV = Flat(oldFar - oldPin);
                 XYZ legV = Flat(oldOut), newLegV = Flat(newOut);
-                if (bulgeV.GetLength() > 1e-6 && Parallel(chordV, newLegV))
+                if (bulgeV.GetLength() > 1e-6 && Across(chordV, newLegV))
                 {
                     double proj = legV.GetLength() > 1e-6 ? bulgeV.DotProduct(legV.Normalize()) : 0;
-                    bool hasSign = Parallel(baseV, legV) && Math.Abs(proj) > 1e-6;
+                    bool hasSign = Across(baseV, legV) && Math.Abs(proj) > 1e-6;
                     int sign = hasSign ? Math.Sign(proj) : 1;
                     double height = hasSign ? bulgeV.GetLength()
                         : bulgeV.GetLength() * chordV.GetLength() / Math.Max(baseV.GetLength(), 1e-6);

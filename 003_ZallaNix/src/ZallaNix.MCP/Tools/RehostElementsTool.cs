@@ -97,7 +97,7 @@ namespace ZallaNix.MCP.Tools
             };
 
         internal static XYZ Flat(XYZ v) => new XYZ(v.X, v.Y, 0);
-        internal static bool Parallel(XYZ a, XYZ b) => a.GetLength() > 1e-6 && b.GetLength() > 1e-6 && Math.Abs(a.Normalize().DotProduct(b.Normalize())) < 0.5;
+        internal static bool Across(XYZ a, XYZ b) => a.GetLength() > 1e-6 && b.GetLength() > 1e-6 && Math.Abs(a.Normalize().DotProduct(b.Normalize())) < 0.5;
         internal static bool SamePlan(XYZ a, XYZ b) => Math.Abs(a.X - b.X) < 1e-3 && Math.Abs(a.Y - b.Y) < 1e-3;
         internal static XYZ Average(IList<XYZ> pts) => pts.Aggregate(XYZ.Zero, (a, b) => a + b) / pts.Count;
         private static JObject Lost(ConnCap c, string why) => new JObject
