@@ -118,15 +118,15 @@ namespace ZallaNix.MCP.Tools
                     })
                     {
                         ElementId lid = r.GetLevelId(p);
-                        Level plane2 = doc.GetElement(lid) as Level;
+                        Level level = doc.GetElement(lid) as Level;
                         var entry = new JObject
                         {
-                            ["level"] = plane2 != null ? (JToken)plane2.Name
+                            ["level"] = level != null ? (JToken)level.Name
                                 : lid == PlanViewRange.LevelAbove ? (JToken)"levelAbove"
                                 : lid == PlanViewRange.LevelBelow ? (JToken)"levelBelow"
                                 : lid == PlanViewRange.Unlimited ? (JToken)"unlimited"
                                 : lid == PlanViewRange.Current ? (JToken)"viewLevel" : JValue.CreateNull(),
-                            ["levelId"] = plane2 != null ? (JToken)plane2.Id.GetIdValue() : JValue.CreateNull(),
+                            ["levelId"] = level != null ? (JToken)level.Id.GetIdValue() : JValue.CreateNull(),
                         };
                         McpUnits.SetNamedLength(entry, "offset", r.GetOffset(p));
                         pr[plane] = entry;
