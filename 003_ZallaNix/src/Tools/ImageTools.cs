@@ -160,17 +160,17 @@ namespace ZallaNix.MCP.Tools
                     if (region != null)
                     {
                         var (left, bottom, right, top) = region.Value;
-                        double x = left, firstRow = top, tallest = 0;
+                        double x = left, rowTop = top, tallest = 0;
                         int inRow = 0;
                         foreach (var (image, item) in inView)
                         {
                             if (item.Point != null) continue;                       // you placed this one yourself
                             double w = image.Width, h = image.Height;
                             bool newRow = inRow > 0 && ((columns > 0 && inRow >= columns) || (columns == 0 && x + w > right + 1e-9));
-                            if (newRow) { x = left; firstRow -= tallest + gap; tallest = 0; inRow = 0; }
+                            if (newRow) { x = left; rowTop -= tallest + gap; tallest = 0; inRow = 0; }
                             // Top-left corner, so the row's tops line up.
-                            image.SetLocation(new XYZ(x, firstRow, 0), BoxPlacement.TopLeft);
-                            if (x + w > right + 1e-6 || firstRow - h < bottom - 1e-6) outside.Add(image.Id);
+                            image.SetLocation(new XYZ(x, rowTop, 0), BoxPlacement.TopLeft);
+                            if (x + w > right + 1e-6 || rowTop - h < bottom - 1e-6) outside.Add(image.Id);
                             x += w + gap; tallest = Math.Max(tallest, h); inRow++;
                         }
                     }
@@ -272,7 +272,7 @@ namespace ZallaNix.MCP.Tools
 
             // ---- the file: swap it, or re-read it from disk ----------------------
             var changed = new JArray();
-            long? previousTypeId = null;
+            long? previousImageId = null;
             var oldType = doc.GetElement(image.GetTypeId()) as ImageType;
 
             bool wantNewFile = e["path"] != null || e["page"] != null || e["resolution"] != null || e["source"] != null;
@@ -299,21 +299,21 @@ namespace ZallaNix.MCP.Tools
                     if (!(doc.GetElement(image.OwnerViewId) is View owner))
                         throw new McpException(-32003, $"Image {raw} has no owner view to place its new page in.");
 
-                    XYZ corner = image.GetLocation(BoxPlacement.Center);
+                    XYZ center = image.GetLocation(BoxPlacement.Center);
                     double w = image.Width, h = image.Height;
                     bool wasLocked = image.LockProportions;
                     DrawLayer keptLayer = image.DrawLayer;
 
                     doc.Delete(image.Id);
-                    using (var placement = new ImagePlacementOptions(corner, BoxPlacement.Center))
+                    using (var placement = new ImagePlacementOptions(center, BoxPlacement.Center))
                         image = ImageInstance.Create(doc, owner, type.Id, placement);
                     if (wasLocked) { image.LockProportions = true; image.Width = w; }
                     else           { image.LockProportions = false; image.Width = w; image.Height = h; }
                     image.DrawLayer = keptLayer;
-                    image.SetLocation(corner, BoxPlacement.Center);
+                    image.SetLocation(center, BoxPlacement.Center);
 
                     changed.Add(wasNew ? "imageType (loaded)" : "imageType");
-                    previousTypeId = raw;
+                    previousImageId = raw;
                     oldType = type;
                 }
             }
@@ -368,7 +368,7 @@ namespace ZallaNix.MCP.Tools
             doc.Regenerate();
             var result = new JObject();
             ImageShared.Report(doc, image, result);
-            if (previousTypeId != null) result["previousImageId"] = previousTypeId.Value;
+            if (previousImageId != null) result["previousImageId"] = previousImageId.Value;
             result["changed"] = changed;
             return result;
         }
