@@ -387,8 +387,8 @@ namespace ZallaNix.MCP.Tools
                     var tn = new List<string>();
                     int tp = CopyParameters(old, nt, false, tn);
                     if (tp > 0) ok["parameters"] = tp;
-                    bool hideTags = CopyViewGraphics(doc, old.Id, nt, t.ViewId, out string tb);
-                    if (hideTags) ok["viewGraphics"] = true;
+                    bool graphicsCopied = CopyViewGraphics(doc, old.Id, nt, t.ViewId, out string tb);
+                    if (graphicsCopied) ok["viewGraphics"] = true;
 
                     // A pinned tag stays pinned.
                     try { if (old.Pinned) nt.Pinned = true; }
