@@ -261,9 +261,9 @@ namespace ZallaNix.MCP.Tools
                 floor.get_Parameter(BuiltInParameter.FLOOR_PARAM_IS_STRUCTURAL)?.Set(0);
             }
             catch { }
-            var host = fi.get_Parameter(BuiltInParameter.ALL_MODEL_MARK)?.AsString();
+            var mark = fi.get_Parameter(BuiltInParameter.ALL_MODEL_MARK)?.AsString();
             floor.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS)?.Set(
-                PadComment + id + (string.IsNullOrWhiteSpace(host) ? "" : " (" + host + ")"));
+                PadComment + id + (string.IsNullOrWhiteSpace(mark) ? "" : " (" + mark + ")"));
 
             if (raise)
             {
