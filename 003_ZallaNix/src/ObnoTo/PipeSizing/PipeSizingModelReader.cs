@@ -209,11 +209,11 @@ namespace ZallaNix.PipeSizing
         /// </summary>
         private static List<Connector> PassThrough(Element e, Connector entry, bool drainage)
         {
-            List<Connector> out2 = new List<Connector>();
+            List<Connector> onward = new List<Connector>();
             FlowDirectionType entryDir = drainage ? FlowDirectionType.Out : FlowDirectionType.In;
             FlowDirectionType opposite = drainage ? FlowDirectionType.In : FlowDirectionType.Out;
             if (Direction(entry) != entryDir)
-                return out2;
+                return onward;
 
             string entryClassification = Classification(entry);
             foreach (Connector p in Ports(e))
@@ -226,9 +226,9 @@ namespace ZallaNix.PipeSizing
                 if (pClassification == entryClassification
                     || (!drainage && entryClassification == "DomesticColdWater"
                                   && pClassification == "DomesticHotWater"))
-                    out2.Add(p);
+                    onward.Add(p);
             }
-            return out2;
+            return onward;
         }
 
         private static bool IsOpen(Connector c)
@@ -509,7 +509,7 @@ namespace ZallaNix.PipeSizing
                     read.SourceRule = "onlySource";
                 }
             }
-            read.Source = source ?? (Element)outletOpenEnd.Owner;
+            read.Source = source ?? outletOpenEnd.Owner;
 
             Walker walker = new Walker(doc, data, read);
             walker.Walk(source, source == null ? new List<Connector> { outletOpenEnd } : SourceConnectors(network, source, read.Drainage), read.Drainage ? null : classification);
@@ -895,8 +895,8 @@ namespace ZallaNix.PipeSizing
                         if (CurveClassification(element) == "Sanitary")
                             SanitaryPipeCount++;
 
-                        if (step.Via != null && groups.TryGetValue(step.Via, out var grounding))
-                            grounding.Children.Add(parent);
+                        if (step.Via != null && groups.TryGetValue(step.Via, out var group))
+                            group.Children.Add(parent);
                         via = null;
                     }
                     else if (kind == Kind.Flex)
@@ -1374,18 +1374,18 @@ namespace ZallaNix.PipeSizing
                     return; // nothing upstream to carry the load
                 read.Fixtures.Add(e.Id.GetIdValue());
 
-                if (!fixtures.TryGetValue(e.Id, out FixtureEntry entry2))
-                    fixtures[e.Id] = entry2 = ReadFixture(e);
+                if (!fixtures.TryGetValue(e.Id, out FixtureEntry fixtureEntry))
+                    fixtures[e.Id] = fixtureEntry = ReadFixture(e);
 
-                int index = entry2.Ports.FindIndex(c => c.Id == entry.Id);
-                ResolvedConnector rc = index >= 0 ? entry2.Resolved.Connectors[index] : null;
+                int index = fixtureEntry.Ports.FindIndex(c => c.Id == entry.Id);
+                ResolvedConnector rc = index >= 0 ? fixtureEntry.Resolved.Connectors[index] : null;
                 ConnectorReading reading = rc == null
                     ? new ConnectorReading { System = ConnectorLoads.SystemOf(Classification(entry)) }
                     : ConnectorLoads.Connector(rc);
 
                 List<LoadCategory> categories = PipeSizingEngine.CategoriesFor(input, parent.SystemTypeKey);
-                ConnectorLoad cl = ConnectorLoads.Evaluate(categories, entry2.Reading, reading);
-                cl.Load.NoValues = entry2.Resolved.NotSetUp;
+                ConnectorLoad cl = ConnectorLoads.Evaluate(categories, fixtureEntry.Reading, reading);
+                cl.Load.NoValues = fixtureEntry.Resolved.NotSetUp;
 
                 parent.Fixtures.Add(cl.Load);
 
@@ -1413,11 +1413,11 @@ namespace ZallaNix.PipeSizing
                 PipeSizingRead.FixtureNote note = new PipeSizingRead.FixtureNote
                 {
                     ElementId = e.Id.GetIdValue(),
-                    Family = entry2.Reading.Family,
-                    Type = entry2.Reading.Type,
+                    Family = fixtureEntry.Reading.Family,
+                    Type = fixtureEntry.Reading.Type,
                     Connector = Describe(entry)
                 };
-                if (entry2.Resolved.NotSetUp)
+                if (fixtureEntry.Resolved.NotSetUp)
                 {
                     if (!read.FixturesNotSetUp.Any(n => n.ElementId == note.ElementId))
                         read.FixturesNotSetUp.Add(note);
@@ -1430,9 +1430,9 @@ namespace ZallaNix.PipeSizing
                 {
                     read.FixturesWithoutLoad.Add(note);
                 }
-                if (cl.NoTotal && !noTotal.ContainsKey(entry2.Reading.FixtureId))
-                    noTotal[entry2.Reading.FixtureId] = note;
-                foreach (UnreadParameter p in entry2.Resolved.UnreadParameters)
+                if (cl.NoTotal && !noTotal.ContainsKey(fixtureEntry.Reading.FixtureId))
+                    noTotal[fixtureEntry.Reading.FixtureId] = note;
+                foreach (UnreadParameter p in fixtureEntry.Resolved.UnreadParameters)
                     if (!read.UnreadParameters.Any(n => n.ElementId == note.ElementId && n.Name == p.Name && n.Connector == (p.Connector ?? "Total")))
                         read.UnreadParameters.Add(new PipeSizingRead.FixtureNote
                         {
