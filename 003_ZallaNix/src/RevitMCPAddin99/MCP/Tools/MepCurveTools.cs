@@ -152,10 +152,9 @@ namespace ZallaNix.MCP.Tools
                 if (e is null)
                     throw new McpException(-32002, $"elementId {id} does not exist.",
                         new JObject { ["kind"] = "NotFound" });
-                string k = KindOf(e) ?? throw new McpException(-32002,
+                return KindOf(e) ?? throw new McpException(-32002,
                     $"{tool}: elementId {id} ({e.Category?.Name ?? e.GetType().Name}) is not a {Kinds}.",
                     new JObject { ["kind"] = "NotARun", ["elementId"] = id });
-                return k;
             }).ConfigureAwait(false);
             return await byKind(kind)(args).ConfigureAwait(false);
         }
