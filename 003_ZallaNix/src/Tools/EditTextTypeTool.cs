@@ -105,8 +105,7 @@ namespace ZallaNix.MCP.Tools
                 void SetFont(Parameter p) => p.Set(args.Value<string>("font"));
                 void SetSize(Parameter p)
                 {
-                    double m = size.Value;
-                    p.Set(m);
+                    p.Set(size.Value);
                 }
                 void SetBold(Parameter p)   => p.Set(args.Value<bool>("bold")   ? 1 : 0);
                 void SetItalic(Parameter p) => p.Set(args.Value<bool>("italic") ? 1 : 0);
