@@ -174,13 +174,12 @@ namespace ZallaNix.MCP.Tools
                     var seen = new JArray();
                     foreach (var sc in anySpace.SpaceConstruction.SpaceConstructions)
                     {
-                        var jo = new JObject
+                        seen.Add(new JObject
                         {
                             ["constructionSetId"] = sc.Id.GetIdValue(),
                             ["name"] = sc.Name,
                             ["usedBy"] = used.TryGetValue(sc.Id.GetIdValue(), out var n) ? n : 0,
-                        };
-                        seen.Add(jo);
+                        });
                     }
                     o["spaceConstructionSets"] = seen;
                 }
