@@ -54,7 +54,7 @@ namespace ZallaNix.MCP.Tools
             projectDoc = DocumentTarget.Resolve(uiapp, args).Document;
             if (familyGiven)
             {
-                var familyId = (long)args.Value<long>("familyId");
+                var familyId = args.Value<long>("familyId");
                 if (!(projectDoc.GetElement(familyId.MakeElementId()) is Family found))
                 {
                     throw new McpException(-32002,
@@ -65,7 +65,7 @@ namespace ZallaNix.MCP.Tools
             }
             else
             {
-                var typeId = (long)args.Value<long>("typeId");
+                var typeId = args.Value<long>("typeId");
                 if (!(
                         projectDoc.GetElement(typeId.MakeElementId()) is FamilySymbol symbol))
                 {
