@@ -396,7 +396,7 @@ namespace ZallaNix.PipeSizing
         {
             foreach (var x in Slots(row))
                 Fixtures[x.Fixture].Overrides.SetSource(x.ConnectorId, name,
-                    source.Parameter == null ? (LoadSource)new LoadSource { Value = ConnectorLoadsData.Clean(source.Value) } : source);
+                    source.Parameter == null ? new LoadSource { Value = ConnectorLoadsData.Clean(source.Value) } : source);
             return FixturesOf(row);
         }
 
