@@ -205,7 +205,7 @@ public static class LoadCategoryRenames
         int values = 0;
         int collisions = 0;
 
-        var routedFamilies = new Dictionary<ElementId, ConnectorLoadsData>();
+        var familyLoadsBefore = new Dictionary<ElementId, ConnectorLoadsData>();
 
         foreach (var id in plan.Families)
         {
@@ -213,14 +213,14 @@ public static class LoadCategoryRenames
 
             var data = FamilyInfo.ReadConnectorLoads(family);
             if (data == null || data.IsNewerVersion) continue;
-            routedFamilies[id] = data.Clone();
+            familyLoadsBefore[id] = data.Clone();
 
-            int routed = plan.Renames.Sum(
+            int renamed = plan.Renames.Sum(
                 r => data.RenameValues(r.Classification, r.From, r.To, ref collisions));
-            if (routed == 0) continue;
+            if (renamed == 0) continue;
 
             FamilyInfo.WriteConnectorLoads(family, data);
-            values += routed;
+            values += renamed;
         }
 
         foreach (var id in plan.Fixtures)
@@ -231,7 +231,7 @@ public static class LoadCategoryRenames
             var family = fixture.Symbol?.Family;
             if (overrides == null || overrides.IsNewerVersion || family == null) continue;
 
-            if (!routedFamilies.TryGetValue(family.Id, out ConnectorLoadsData data))
+            if (!familyLoadsBefore.TryGetValue(family.Id, out ConnectorLoadsData data))
                 data = FamilyInfo.ReadConnectorLoads(family);
             if (data == null) continue;
 
