@@ -282,8 +282,8 @@ namespace ZallaNix.UIForm
 
         string Show(Func<FixtureLoadsInput, string> value)
         {
-            var start = session.Edit.Fixtures.Select(value).Distinct().ToList();
-            return start.Count == 1 ? start[0] : start.Count == 0 ? "" : Varies;
+            var values = session.Edit.Fixtures.Select(value).Distinct().ToList();
+            return values.Count == 1 ? values[0] : values.Count == 0 ? "" : Varies;
         }
 
         FixtureInstanceEditRow _selectedConnector;
