@@ -124,13 +124,13 @@ namespace ZallaNix.MCP.Tools
                 {
                     XYZ srcDir = CurveOf(src).Direction;
                     bool parallel = Math.Abs(Math.Abs(srcDir.DotProduct(mainLine.Direction)) - 1) < 1e-4;
-                    XYZ target3 = open.Origin;
-                    if (parallel && srcPoint.DistanceTo(target3) > PointTolFt)
+                    XYZ openPoint = open.Origin;
+                    if (parallel && srcPoint.DistanceTo(openPoint) > PointTolFt)
                     {
-                        MoveEnd(src, k.Domain, srcEnd, target3);
-                        result["movedEnd"] = new JObject { ["from"] = McpGeom.Point(srcPoint), ["to"] = McpGeom.Point(target3) };
+                        MoveEnd(src, k.Domain, srcEnd, openPoint);
+                        result["movedEnd"] = new JObject { ["from"] = McpGeom.Point(srcPoint), ["to"] = McpGeom.Point(openPoint) };
                         doc.Regenerate();
-                        srcEnd = EndNear(src, k.Domain, target3);
+                        srcEnd = EndNear(src, k.Domain, openPoint);
                     }
                     var (kind, fittingInst) = Join(doc, k, srcEnd, open);
                     result["kind"] = kind;
