@@ -27,11 +27,11 @@ namespace ZallaNix.MCP.Tools
                 && !detail.Equals("complete", StringComparison.OrdinalIgnoreCase))
                 throw new McpException(-32602, $"Unknown {DetailArg} '{detail}'. Use 'standard' or 'complete'.");
 
-            var kraw = args == null ? null : args.Value<string>(KindArg);
-            if (kraw == null) { kraw = "all"; }
-            var kv = kraw.Trim();
-            if (!new[] { "all", "userCreated", "builtIn", "shared", "family" }.Any(k => k.Equals(kv, StringComparison.OrdinalIgnoreCase)))
-                throw new McpException(-32602, $"Unknown {KindArg} '{kv}'. Use 'all', 'userCreated', 'builtIn', 'shared' or 'family'.");
+            var rawKind = args == null ? null : args.Value<string>(KindArg);
+            if (rawKind == null) { rawKind = "all"; }
+            var kind = rawKind.Trim();
+            if (!new[] { "all", "userCreated", "builtIn", "shared", "family" }.Any(k => k.Equals(kind, StringComparison.OrdinalIgnoreCase)))
+                throw new McpException(-32602, $"Unknown {KindArg} '{kind}'. Use 'all', 'userCreated', 'builtIn', 'shared' or 'family'.");
         }
 
         public static JObject Build(Document famDoc, FamilyType target, JObject args)
