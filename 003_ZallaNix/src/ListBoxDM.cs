@@ -34,12 +34,12 @@ namespace ZallaNix {
                 typeof(ListBoxDM),
                 new FrameworkPropertyMetadata(default(ObservableCollection<string>),
                     FrameworkPropertyMetadataOptions.BindsTwoWayByDefault,
-                    OnSelctedItemsChanged));
+                    OnSelectedItemsChanged));
         public ObservableCollection<string> SelectedItemsList {
             get => (ObservableCollection<string>)GetValue(SelectedItemsListProperty);
             set => SetValue(SelectedItemsListProperty, value);
         }
-        static void OnSelctedItemsChanged(DependencyObject d, DependencyPropertyChangedEventArgs e) {
+        static void OnSelectedItemsChanged(DependencyObject d, DependencyPropertyChangedEventArgs e) {
         }
 
 
