@@ -88,10 +88,10 @@ internal static class CapOpenEndsTool
                 if (e is Autodesk.Revit.DB.Plumbing.Pipe pipe2 && pipe2.PipeType is { } pipeType)
                 {
                     int capRules;
-                    try { capRules = ((MEPCurveType)pipeType).RoutingPreferenceManager.GetNumberOfRules(RoutingPreferenceRuleGroupType.Caps); }
+                    try { capRules = pipeType.RoutingPreferenceManager.GetNumberOfRules(RoutingPreferenceRuleGroupType.Caps); }
                     catch { capRules = 1; }
                     if (capRules == 0)
-                    { Skipped($"pipe type '{pipeType.Name}' (id {((Element)pipeType).Id.GetIdValue()}) has no cap rule in its routing preferences. Add one with edit_mep_settings op routing_preferences " +
+                    { Skipped($"pipe type '{pipeType.Name}' (id {pipeType.Id.GetIdValue()}) has no cap rule in its routing preferences. Add one with edit_mep_settings op routing_preferences " +
                         "(group caps, partId a cap family type: list_family_symbols category OST_PipeFitting), then call this again.", e); continue; }
                 }
 
