@@ -91,8 +91,8 @@ namespace ZallaNix.MCP.Tools
             if (typeId.HasValue)
             {
                 // Same rule as create: a TextNote takes a TextNoteType.
-                var casted = doc.GetElement(typeId.Value.MakeElementId());
-                if (!(casted is TextNoteType))
+                var type = doc.GetElement(typeId.Value.MakeElementId());
+                if (!(type is TextNoteType))
                     throw new McpException(-32002, $"typeId {typeId.Value} is not a TextNoteType (got {AnnotationShared.Describe(doc, typeId.Value)}).",
                         new JObject { ["kind"] = "NotATextNoteType" });
                 note.ChangeTypeId(typeId.Value.MakeElementId());
@@ -127,7 +127,7 @@ namespace ZallaNix.MCP.Tools
             if (typeId == null && locTok == null)
                 throw new McpException(-32602, "nothing to change: a label takes typeId or location.");
 
-            var before = new JObject { ["textNoteId"] = id, ["kind"] = "label", ["before"] = label.Text };
+            var result = new JObject { ["textNoteId"] = id, ["kind"] = "label", ["before"] = label.Text };
             if (typeId != null)
             {
                 var type = doc.GetElement(typeId.Value.MakeElementId());
@@ -147,10 +147,10 @@ namespace ZallaNix.MCP.Tools
                 if (!delta.IsZeroLength()) ElementTransformUtils.MoveElement(doc, label.Id, delta);
             }
             doc.Regenerate();
-            before["after"] = label.Text;
-            before["typeId"] = label.GetTypeId().GetIdValue();
-            before["location"] = TransformHelpers.Pt(label.Coord);
-            return before;
+            result["after"] = label.Text;
+            result["typeId"] = label.GetTypeId().GetIdValue();
+            result["location"] = TransformHelpers.Pt(label.Coord);
+            return result;
         }
     }
 }
