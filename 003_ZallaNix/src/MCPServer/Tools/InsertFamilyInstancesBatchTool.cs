@@ -52,7 +52,7 @@ namespace ZallaNix.MCP.Tools
             {
                 Document doc = DocumentTarget.ResolveAny(uiapp, args).Document;
 
-                using var m = new McpWriteScope(uiapp);
+                using var scope = new McpWriteScope(uiapp);
                 using var tg = new TransactionGroup(doc, "Insert family instances batch");
                 tg.Start();
 
@@ -66,7 +66,7 @@ namespace ZallaNix.MCP.Tools
                     try
                     {
                         FamilyInstance fi = InsertFamilyInstanceTool.InsertOneCore(
-                            doc, req, m, warnings, out JObject json, batch: true);
+                            doc, req, scope, warnings, out JObject json, batch: true);
                         var item = new JObject { ["index"] = i, ["elementId"] = fi.Id.GetIdValue() };
                         item.Merge(json);
                         if (warnings.Count > 0)
@@ -137,7 +137,7 @@ namespace ZallaNix.MCP.Tools
                     "insertedCount is 0 and nothing was created. Items that had already been placed are " +
                     "marked rolledBack:true. Fix the failing request, or pass stopOnError=false to keep " +
                     "the ones that work.";
-                m.AttachWarnings(body);
+                scope.AttachWarnings(body);
                 return body;
             });
         }
