@@ -40,8 +40,8 @@ internal static class InsertAirTerminalOnDuctTool
         return RevitDispatcher.RunAsync(uiApp =>
         {
             var doc = DocumentTarget.Resolve(uiApp, args).Document;
-            var shape1 = DuctShared.Kind;
-            var duct = MepCurveShared.RequireCurve<Duct>(doc, ductId, "ductId", shape1);
+            var kind = DuctShared.Kind;
+            var duct = MepCurveShared.RequireCurve<Duct>(doc, ductId, "ductId", kind);
             var symbol = MepAccessoryShared.RequireSymbol(doc, symbolId,
                 BuiltInCategory.OST_DuctTerminal, "air terminal");
             var placement = FamilyPlacementType.Invalid;
@@ -60,7 +60,7 @@ internal static class InsertAirTerminalOnDuctTool
             if (Math.Abs(line.Direction.Z) > 0.001)
                 throw new McpException(McpErrorCodes.InvalidParams,
                     "The duct is not horizontal; a terminal goes on a face of a horizontal duct.", new JObject { ["kind"] = "DuctNotHorizontal" });
-            var at = MepCurveShared.SplitPoint(duct, shape1, point, dist,
+            var at = MepCurveShared.SplitPoint(duct, kind, point, dist,
                 "a terminal goes along the duct, at least " + MepCurveShared.LenText(0.1) + " in from either end");
             var round = DuctShared.ShapeOf(duct.DuctType) == ConnectorProfileType.Round;
             var halfHeight = round ? duct.Diameter / 2 : duct.Height / 2;
@@ -92,14 +92,14 @@ internal static class InsertAirTerminalOnDuctTool
                         var end = MepCurveShared.EndConnectors(trial, Domain.DomainHvac).FirstOrDefault();
                         if (end is not null && end.CoordinateSystem.BasisZ.DotProduct(outward) < -0.99)
                         {
-                            var flip = (end.Origin - face).DotProduct(outward);
-                            if (Math.Abs(flip) > 1e-06)   // connector off the face: step the plane to the connector, re-place on it
+                            var gap = (end.Origin - face).DotProduct(outward);
+                            if (Math.Abs(gap) > 1e-06)   // connector off the face: step the plane to the connector, re-place on it
                             {
                                 doc.Delete(trial.Id);
                                 doc.Delete(refPlane.Id);
-                                refPlane = InsertFamilyInstanceTool.WorkPlaneThrough(doc, face - outward * flip, outward2);
+                                refPlane = InsertFamilyInstanceTool.WorkPlaneThrough(doc, face - outward * gap, outward2);
                                 trial = doc.Create.NewFamilyInstance(refPlane.GetReference(),
-                                    face - outward * flip, line.Direction, symbol);
+                                    face - outward * gap, line.Direction, symbol);
                                 doc.Regenerate();
                             }
                             instance = trial;
