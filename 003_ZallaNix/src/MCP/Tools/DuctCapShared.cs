@@ -95,11 +95,11 @@ namespace ZallaNix.MCP.Tools
 
             // Line the cap's outward axis up against the end's, then its width axis with the end's.
             XYZ outward = end.CoordinateSystem.BasisZ.Negate();
-            XYZ anim = con.CoordinateSystem.BasisZ;
-            double dot = Math.Max(-1.0, Math.Min(1.0, anim.DotProduct(outward)));
+            XYZ capAxis = con.CoordinateSystem.BasisZ;
+            double dot = Math.Max(-1.0, Math.Min(1.0, capAxis.DotProduct(outward)));
             if (dot < 0.999999999)
             {
-                XYZ axis = dot < -0.999999999 ? end.CoordinateSystem.BasisX : anim.CrossProduct(outward).Normalize();
+                XYZ axis = dot < -0.999999999 ? end.CoordinateSystem.BasisX : capAxis.CrossProduct(outward).Normalize();
                 ElementTransformUtils.RotateElement(doc, cap.Id, Line.CreateBound(con.Origin, con.Origin + axis), Math.Acos(dot));
                 doc.Regenerate();
                 con = Endpoint();
