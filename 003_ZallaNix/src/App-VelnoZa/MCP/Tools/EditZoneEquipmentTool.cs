@@ -140,7 +140,7 @@ namespace ZallaNix.MCP.Tools
                     "(edit_load_settings op energy_settings analysisMode RoomsOrSpaces, exportCategory spaces). Nothing was changed.",
                     new JObject { ["kind"] = "NotInEnergyModel" });
 
-            var fromArr = new JArray();
+            var alreadyIn = new JArray();
             var noSource = new List<Space>();
             var byEquipment = new List<(Space Space, ElementId From)>();
             foreach (var space in spaces)
@@ -148,7 +148,7 @@ namespace ZallaNix.MCP.Tools
                 var fromSet = LS.EquipmentOf(doc, space, analytical);
                 if (fromSet != null && fromSet.Contains(z.Id))
                 {
-                    fromArr.Add(space.Id.GetIdValue());
+                    alreadyIn.Add(space.Id.GetIdValue());
                     continue;
                 }
                 ElementId? from = fromSet != null ? fromSet.FirstOrDefault(id => id != null && id != ElementId.InvalidElementId) : null;
@@ -184,7 +184,7 @@ namespace ZallaNix.MCP.Tools
                 }
             }
 
-            if (fromArr.Count > 0) summary["alreadyInEquipmentSpaceIds"] = fromArr;
+            if (alreadyIn.Count > 0) summary["alreadyInEquipmentSpaceIds"] = alreadyIn;
             return summary;
         }
 
