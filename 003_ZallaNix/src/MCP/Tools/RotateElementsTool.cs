@@ -162,12 +162,12 @@ namespace ZallaNix.MCP.Tools
                                 // Face-hosted devices swung about a caller-chosen axis stay hosted to
                                 // the face they started on while their geometry moves. That is allowed,
                                 // but it must not be silent.
-                                var pre = foundIds.Where(fid => TransformHelpers.HostBindingOf(doc.GetElement(fid)).Constrains)
+                                var faceHosted = foundIds.Where(fid => TransformHelpers.HostBindingOf(doc.GetElement(fid)).Constrains)
                                     .Select(fid => fid.GetIdValue())
                                     .ToList();
-                                if (pre.Count > 0)
-                                    warnings.Add($"{pre.Count} of these elements are FACE-HOSTED ({string.Join(", ", pre.Take(10))}" +
-                                        (pre.Count > 10 ? ", ..." : "") + "). Rotating about an explicit axisPoint swings them around that axis, and Revit " +
+                                if (faceHosted.Count > 0)
+                                    warnings.Add($"{faceHosted.Count} of these elements are FACE-HOSTED ({string.Join(", ", faceHosted.Take(10))}" +
+                                        (faceHosted.Count > 10 ? ", ..." : "") + "). Rotating about an explicit axisPoint swings them around that axis, and Revit " +
                                         "keeps them hosted to the face they started on while their geometry moves — verify them in Revit. Omit axisPoint to " +
                                         "spin each device in place about its own host face normal instead.");
 
