@@ -18,7 +18,7 @@ namespace ZallaNix.MCP.Tools
         public static Task<JToken> ExecuteAsync(JObject args, bool move)
         {
             string op = move ? "move" : "copy";
-            List<long> requestedIds = ((IEnumerable<long>)ArgParse.RequireElementIds(args, "elementIds")).Distinct().ToList();
+            List<long> requestedIds = ArgParse.RequireElementIds(args, "elementIds").Distinct().ToList();
 
             long? targetViewIdArg = args.Value<long?>("targetViewId");
             if (!targetViewIdArg.HasValue)
