@@ -142,10 +142,10 @@ namespace ZallaNix.MCP.Tools
                                 // A panel schedule has no rotation; its origin is
                                 // carried over to the new sheet.
                                 var scheduleId = pss.ScheduleId;
-                                var PointData = pss.Origin;
+                                var origin = pss.Origin;
                                 doc.Delete(pss.Id);
                                 var moved = PanelScheduleSheetInstance.Create(doc, scheduleId, target);
-                                moved.Origin = PointData;
+                                moved.Origin = origin;
                                 elem = moved;
                             }
                             else
