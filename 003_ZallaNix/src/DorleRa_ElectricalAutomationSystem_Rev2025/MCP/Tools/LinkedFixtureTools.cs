@@ -238,8 +238,8 @@ namespace ZallaNix.MCP.Tools
                     var plane = Plane.CreateByNormalAndOrigin(faceNormal, xyz);
                     var sketchPlane = SketchPlane.Create(doc, plane);
                     inst = doc.Create.NewFamilyInstance(xyz, symbol, sketchPlane, StructuralType.NonStructural);
-                    var mark = inst.get_Parameter(BuiltInParameter.ELEM_REFERENCE_LEVEL_PARAM);
-                    if (mark != null && !mark.IsReadOnly) mark.Set(level.Id);
+                    var levelParam = inst.get_Parameter(BuiltInParameter.ELEM_REFERENCE_LEVEL_PARAM);
+                    if (levelParam != null && !levelParam.IsReadOnly) levelParam.Set(level.Id);
                     break;
                 default:
                     throw new McpException(-32003,
