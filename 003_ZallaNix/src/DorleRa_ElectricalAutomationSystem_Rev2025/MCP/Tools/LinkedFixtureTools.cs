@@ -234,8 +234,7 @@ namespace ZallaNix.MCP.Tools
                         ElementTransformUtils.MoveElement(doc, inst.Id, new XYZ(0, 0, drift));
                     break;
                 case FamilyPlacementType.WorkPlaneBased:
-                    var faceNormal = XYZ.BasisZ;
-                    var plane = Plane.CreateByNormalAndOrigin(faceNormal, xyz);
+                    var plane = Plane.CreateByNormalAndOrigin(XYZ.BasisZ, xyz);
                     var sketchPlane = SketchPlane.Create(doc, plane);
                     inst = doc.Create.NewFamilyInstance(xyz, symbol, sketchPlane, StructuralType.NonStructural);
                     var levelParam = inst.get_Parameter(BuiltInParameter.ELEM_REFERENCE_LEVEL_PARAM);
