@@ -271,8 +271,8 @@ namespace ZallaNix.MCP.Tools
 
                     result["familyCategory"] = family.FamilyCategory?.Name;
                     // Reported from the category Revit stored, not from the text looked up above.
-                    var csg = (BuiltInCategory)family.FamilyCategory.Id.GetIdValue();
-                    if (Enum.IsDefined(typeof(BuiltInCategory), csg)) result["builtInCategory"] = csg.ToString();
+                    var storedCategory = (BuiltInCategory)family.FamilyCategory.Id.GetIdValue();
+                    if (Enum.IsDefined(typeof(BuiltInCategory), storedCategory)) result["builtInCategory"] = storedCategory.ToString();
                     result["note"] = "Revit drops subcategories and category-specific parameters that the new category does not have, and connectors keep their own system classification: check them (list_family_connectors; an air terminal's duct connector usually wants Supply Air / Return Air). Load it into the project with manage_families op load_into_project; instances already placed change category with it.";
                     scope.AttachWarnings(result);
                 }
