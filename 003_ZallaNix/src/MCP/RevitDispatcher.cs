@@ -265,7 +265,7 @@ namespace ZallaNix.MCP
                                 result = _work(uiApp);
                                 warningGuard.AttachWarnings(result as JObject);
                             }
-                            McpUnits.AttachReport(result as object);
+                            McpUnits.AttachReport(result);
                         }
                     }
                     finally
