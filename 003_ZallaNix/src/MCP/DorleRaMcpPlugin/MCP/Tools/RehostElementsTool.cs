@@ -266,18 +266,18 @@ namespace ZallaNix.MCP.Tools
                 scope.AttachWarnings(result);
                 // A warning about identical instances in the same place that names an element this call
                 // rebuilt is withdrawn.
-                if (result["warnings"] is JArray jaw)
+                if (result["warnings"] is JArray warnings)
                 {
-                    var rebuilder = new HashSet<string>(idMap.Properties().Select(pr => pr.Name));
-                    foreach (var t in jaw.ToList().Where(x => x.Type == JTokenType.String))
+                    var rebuiltIds = new HashSet<string>(idMap.Properties().Select(pr => pr.Name));
+                    foreach (var t in warnings.ToList().Where(x => x.Type == JTokenType.String))
                     {
                         string w = (string)t;
                         if (w.IndexOf("identical instances in the same place", StringComparison.OrdinalIgnoreCase) < 0) continue; // unrelated note
                         var m = System.Text.RegularExpressions.Regex.Match(w, @"\(elements? ([0-9, ]+)\)");
                         if (m.Success && m.Groups[1].Value.Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries)
-                                .Any(rebuilder.Contains)) t.Remove();
+                                .Any(rebuiltIds.Contains)) t.Remove();
                     }
-                    if (jaw.Count == 0) result.Remove("warnings");
+                    if (warnings.Count == 0) result.Remove("warnings");
                 }
                 return (JToken)result;
             });
