@@ -36,7 +36,7 @@ internal static partial class ToolManifest
         JObject shared, params JObject[] ops)
     {
         var opsArray = new JArray();
-        double banner = 0;
+        double longestTimeout = 0;
         foreach (var op in ops)
         {
             if (op == null) continue;
@@ -46,7 +46,7 @@ internal static partial class ToolManifest
             foreach (var sh in shared.Properties())
                 if (opProps[sh.Name] != null)
                     opProps[sh.Name] = new JObject { ["description"] = "Shared argument, described in the tool's own schema." };
-            banner = Math.Max(banner, op.Value<double?>("timeoutSeconds") ?? 0);
+            longestTimeout = Math.Max(longestTimeout, op.Value<double?>("timeoutSeconds") ?? 0);
             op.Remove("timeoutSeconds");
             if (readOnly || _idempotentWriteTools.Contains(name + "." + (string)op["op"])) op["idempotent"] = true;
             opsArray.Add(op);
@@ -94,7 +94,7 @@ internal static partial class ToolManifest
         related["additionalProperties"] = true; // an op ignores fields meant for the other ops
         var entry = Entry(name,
             description + " Put the op's own fields beside `op`. op 'help' (optionally with ops:[…]) returns each op's fields; an argument error returns them too.",
-            readOnly, destructive, related, banner);
+            readOnly, destructive, related, longestTimeout);
         entry[OpsKey] = opsArray;
         return entry;
     }
