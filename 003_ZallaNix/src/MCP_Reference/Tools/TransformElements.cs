@@ -46,7 +46,7 @@ internal static class MirrorElementsTool
         bool mirrorCopies = args.Value<bool?>("mirrorCopies") ?? false;
         string detail = TransformHelpers.ParseCopyDetail(args);
 
-        Task<JToken> work = RevitDispatcher.RunAsync<JToken>(uiapp =>
+        return RevitDispatcher.RunAsync<JToken>(uiapp =>
         {
             UIDocument uidoc = DocumentTarget.ResolveAny(uiapp, args);
             Document doc = uidoc.Document;
@@ -143,7 +143,6 @@ internal static class MirrorElementsTool
             elevated!.AttachWarnings(result);
             return result;
         });
-        return work;
     }
 }
 
@@ -181,7 +180,7 @@ internal static class CopyToLevelsTool
         bool allowOffHost = args.Value<bool?>("allowOffHostTranslation") ?? false;
         string detail = TransformHelpers.ParseCopyDetail(args);
 
-        Task<JToken> work2 = RevitDispatcher.RunAsync<JToken>(uiapp =>
+        return RevitDispatcher.RunAsync<JToken>(uiapp =>
         {
             UIDocument uidoc = DocumentTarget.Resolve(uiapp, args);
             Document doc = uidoc.Document;
@@ -343,6 +342,5 @@ internal static class CopyToLevelsTool
             elevated!.AttachWarnings(output);
             return output;
         });
-        return work2;
     }
 }
