@@ -248,9 +248,9 @@ namespace ZallaNix.MCP.Tools
             var found = new Dictionary<long, CircuitSnapshot>();
             foreach (var id in ids)
             {
-                FamilyInstance panel = null;
-                try { panel = doc.GetElement(id) as FamilyInstance; } catch { }
-                var mep = panel?.MEPModel;
+                FamilyInstance instance = null;
+                try { instance = doc.GetElement(id) as FamilyInstance; } catch { }
+                var mep = instance?.MEPModel;
                 if (mep == null) continue;
 
                 IEnumerable<ElectricalSystem> circuits;
