@@ -357,9 +357,8 @@ namespace ZallaNix.PipeSizing
                     NoVertical = existing?.NoVertical ?? false,
                 };
             }).ToList();
-            var schedule = incoming;
             if (fileTable.Schedule != null && !fileTable.Schedule.IsDefault)
-                schedule.Schedule = fileTable.Schedule.Copy();
+                incoming.Schedule = fileTable.Schedule.Copy();
 
             var missing = sizes.Where(s => !fileTable.Rows.Any(r => Math.Abs(r.NominalFt - s) < SizeTolFt)).ToList();
             var extra = fileTable.Rows.Where(r => r.Enabled && !sizes.Any(s => Math.Abs(r.NominalFt - s) < SizeTolFt))
@@ -370,10 +369,10 @@ namespace ZallaNix.PipeSizing
             if (missing.Count > 0 && fileTable.Rows.Count > 0)
                 result.Notes.Add($"\"{title}\": the file has no row for {string.Join(", ", missing.Select(options.FormatSize))}, " +
                     $"so {DMUtil.MakePlural(missing.Count, "that size is", "those sizes are")} left at 0 and not Standard Sizes.");
-            if (fileTable.MinDrainFraction.HasValue && !schedule.MinDrainFraction.HasValue)
+            if (fileTable.MinDrainFraction.HasValue && !incoming.MinDrainFraction.HasValue)
                 result.Notes.Add($"\"{title}\": the vent fraction of the drain wasn't imported: " +
                     $"\"{system.Ref.Name}\" is not a Vent system type.");
-            return schedule;
+            return incoming;
         }
 
         // Why a list of load categories can't be imported, or null when it can.
