@@ -284,10 +284,9 @@ namespace ZallaNix.PipeSizing
 
                     // Everything pointing at the target's own element, whatever it is called
                     // there: the sharer's name when it happens to match.
-                    var system2 = system; var segment2 = segment;
                     var tablesForPair = target.Tables.Where(t =>
-                        RefersTo(t.SystemType, system2.Ref, present, s => s.Ref)
-                        && RefersTo(t.Segment, segment2.Ref, segments, s => s.Ref)).ToList();
+                        RefersTo(t.SystemType, system.Ref, present, s => s.Ref)
+                        && RefersTo(t.Segment, segment.Ref, segments, s => s.Ref)).ToList();
                     var existing = tablesForPair.FirstOrDefault(t => SameName(t.Name, fileTable.Name));
 
                     if (existing != null)
