@@ -8,16 +8,16 @@ namespace ZallaNix.MCP
         {
             if (string.IsNullOrEmpty(name)) return name;
 
-            var sb = new System.Collections.Generic.List<string>();
+            var words = new System.Collections.Generic.List<string>();
             foreach (var seg in name.Split('_'))
             {
                 if (seg.Length == 0) continue;
                 string known;
-                sb.Add(_titleCasing.TryGetValue(seg, out known)
+                words.Add(_titleCasing.TryGetValue(seg, out known)
                     ? known
                     : char.ToUpperInvariant(seg[0]) + seg.Substring(1));
             }
-            return string.Join(" ", sb);
+            return string.Join(" ", words);
         }
 
         private static JObject Entry(
