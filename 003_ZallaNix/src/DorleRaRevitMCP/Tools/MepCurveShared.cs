@@ -376,15 +376,15 @@ namespace ZallaNix.MCP.Tools
                     "startConnectorId and endConnectorId both name connector " + startConnectorId + " of element " + startEl.Id.GetIdValue() +
                     "; a run cannot start and end on one connector.",
                     new JObject { ["kind"] = "SameConnector", ["elementId"] = startEl.Id.GetIdValue(), ["connectorId"] = startConnectorId });
-            Connector given_ = endEl != null && endConnectorId != null
+            Connector endById = endEl != null && endConnectorId != null
                 ? ConnectorById(endEl, k, endConnectorId.Value, "endConnectorId", given, notes) : null;
             Connector start = null;
             if (startEl != null)
                 start = startConnectorId == null
-                    ? OpenConnector(startEl, k, points.FirstOrDefault() ?? given_?.Origin ?? PairedStartHint(startEl, endEl, k, given), "startElementId", given, notes,
-                        except: same ? given_ : null)
+                    ? OpenConnector(startEl, k, points.FirstOrDefault() ?? endById?.Origin ?? PairedStartHint(startEl, endEl, k, given), "startElementId", given, notes,
+                        except: same ? endById : null)
                     : ConnectorById(startEl, k, startConnectorId.Value, "startConnectorId", given, notes);
-            var end = given_;
+            var end = endById;
             if (endEl != null && end == null)
             {
                 MEPSystemType prefer = given;
