@@ -387,7 +387,7 @@ namespace ZallaNix.PipeSizing
             CalcProgress.Phase("save", flows ? "Saving the pipes' loads and flows" : "Saving the pipes' loads", run.Pipes.Count);
             var errors = new CollectErrors();
             string problem;
-            var warnings = new List<string>();
+            var elementIds = new List<string>();
 
             using (Transaction t = new Transaction(doc, name))
             {
@@ -410,10 +410,10 @@ namespace ZallaNix.PipeSizing
 
                 if (t.Commit() == TransactionStatus.Committed) return null;
                 problem = errors.Texts.FirstOrDefault() ?? "An error it could not resolve.";
-                warnings = errors.ElementIds.Distinct().Take(10).Select(id => id.GetIdValue().ToString()).ToList();
+                elementIds = errors.ElementIds.Distinct().Take(10).Select(id => id.GetIdValue().ToString()).ToList();
             }
             return "Revit's reason: " + problem
-               + (warnings.Count > 0 ? " (elements " + string.Join(", ", warnings) + ")" : "");
+               + (elementIds.Count > 0 ? " (elements " + string.Join(", ", elementIds) + ")" : "");
         }
 
         /// <summary>Compares the model with what was read before: pipes gone
