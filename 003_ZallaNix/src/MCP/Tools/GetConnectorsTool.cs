@@ -49,10 +49,10 @@ namespace ZallaNix.MCP.Tools
             // Optional per-connector narrowing within the resolved elements, for callers
             // that only want some of an element's connectors.
             HashSet<int> connectorIdFilter = null;
-            if (args["connectorIds"] is JArray connorIdsJson && connorIdsJson.Count > 0)
+            if (args["connectorIds"] is JArray connectorIdsJson && connectorIdsJson.Count > 0)
             {
                 connectorIdFilter = new HashSet<int>();
-                foreach (var tok in connorIdsJson)
+                foreach (var tok in connectorIdsJson)
                 {
                     if (tok == null || tok.Type == JTokenType.Null
                         || !int.TryParse(tok.ToString(), out int cidVal))
