@@ -258,8 +258,7 @@ namespace ZallaNix.MCP.Tools
                     var levelOf = e is MEPCurve mc ? mc.ReferenceLevel?.Id : e.LevelId;
                     if ((levelOf == null || levelOf == ElementId.InvalidElementId) && e is FamilyInstance)
                     {
-                        var lvl = ArgParse.ResolveLevel(doc, e);
-                        levelOf = lvl?.Id;
+                        levelOf = ArgParse.ResolveLevel(doc, e)?.Id;
                     }
                     if (levelOf != levelElementId) continue;
                 }
