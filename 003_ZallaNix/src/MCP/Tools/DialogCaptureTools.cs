@@ -454,7 +454,7 @@ internal static class DialogCaptureTools
             throw new McpException(McpErrorCodes.InvalidParams, "dialog is required: one of " + DialogCatalog.KeyList + ".", null);
         DialogEntry entry = DialogCatalog.Find(key);
         if (entry == null)
-            throw new McpException(-32602,
+            throw new McpException(McpErrorCodes.InvalidParams,
                 $"Unknown dialog '{key}' in AeroAquaBIM. This product has: {DialogCatalog.KeyList}.",
                 new JObject { ["kind"] = "UnknownDialog" });
         return entry;
