@@ -344,7 +344,7 @@ internal static class DialogCaptureTools
                     JArray all = new JArray();
                     foreach (DialogEntry e in DialogCatalog.All)
                     {
-                        JObject item = new JObject
+                        all.Add(new JObject
                         {
                             ["dialog"] = e.Key,
                             ["title"] = e.Title,
@@ -352,8 +352,7 @@ internal static class DialogCaptureTools
                             ["elementIds"] = e.ElementHint ?? "none (the dialog opens on no element)",
                             ["select"] = e.ChooseHint ?? "not available",
                             ["currentLayout"] = DialogLayoutPreset.ReadRegistry(e).Summary()
-                        };
-                        all.Add(item);
+                        });
                     }
                     return (JToken)new JObject { ["product"] = "AeroAquaBIM", ["count"] = all.Count, ["dialogs"] = all };
 
