@@ -161,8 +161,7 @@ internal static class DescribeEnergyModelTool
                     }));
             if (unmatchedAnalytical.Count > 0)
                 result["summary"]["analyticalSpacesWithoutMepSpace"] = new JArray(unmatchedAnalytical.Take(50));
-            int problem = spaceReports.Count(r => r["problems"] is JArray a && a.Count > 0);
-            result["summary"]["spacesWithProblems"] = problem;
+            result["summary"]["spacesWithProblems"] = spaceReports.Count(r => r["problems"] is JArray a && a.Count > 0);
 
             result["count"] = spaceReports.Count;
             result["spaces"] = new JArray(spaceReports.Take(max));
