@@ -477,8 +477,7 @@ internal static class DescribeEnergyModelTool
 
         // -------- Problems --------
         var problems = new JArray();
-        var hasUsableFloor = HasUsableFloor(a);
-        if (!hasUsableFloor)
+        if (!HasUsableFloor(a))
             problems.Add(byType.Keys.Any(k => k.EndsWith("(self-adjacent)", StringComparison.Ordinal) && k.Contains("Floor"))
                 ? "Floor only as a self-adjacent InteriorFloor (no space below it, floor type's Function Interior): "
                   + "Systems Analysis's import drops it, so EnergyPlus sees floor area 0 and drops lights and equipment (W per area)."
