@@ -272,7 +272,7 @@ namespace ZallaNix.MCP.DialogCapture
 
             IntPtr hwnd = new WindowInteropHelper(w).Handle;
             // WM_NCACTIVATE: draw the frame as active.
-            CaptureNative.SendMessage(hwnd, 0x86, new IntPtr(1),
+            CaptureNative.SendMessage(hwnd, CaptureNative.WM_NCACTIVATE, new IntPtr(1),
                 IntPtr.Zero);
             byte[] pixels = CaptureNative.PrintWindowPixels(hwnd,
                 out int width, out int height, out int gpPx, out int guPx);
