@@ -275,7 +275,7 @@ namespace ZallaNix.MCP.DialogCapture
             CaptureNative.SendMessage(hwnd, CaptureNative.WM_NCACTIVATE, new IntPtr(1),
                 IntPtr.Zero);
             byte[] pixels = CaptureNative.PrintWindowPixels(hwnd,
-                out int width, out int height, out int gpPx, out int guPx);
+                out int width, out int height, out int left, out int top);
             PixelWidth = width;
             PixelHeight = height;
 
