@@ -566,9 +566,9 @@ namespace ZallaNix.MCP.DialogCapture
             // without its cue.
             IInputElement keyboard = Keyboard.FocusedElement;
             var fe = keyboard as DependencyObject;
-            bool we = fe != null && (ReferenceEquals(fe, w) || VisualTreeWalk.Ancestors(fe).Contains(w));
+            bool hadFocus = fe != null && (ReferenceEquals(fe, w) || VisualTreeWalk.Ancestors(fe).Contains(w));
             Keyboard.ClearFocus();
-            if (we && !(keyboard is GridSplitter)) keyboard.Focus(); // a splitter is left unfocused
+            if (hadFocus && !(keyboard is GridSplitter)) keyboard.Focus(); // a splitter is left unfocused
             if (SystemParameters.KeyboardCues)
                 Warnings.Add("Windows is set to always underline access keys (Settings > Accessibility > Keyboard), " +
                              "so the dialog's buttons show them. Turn that off for docs shots.");
