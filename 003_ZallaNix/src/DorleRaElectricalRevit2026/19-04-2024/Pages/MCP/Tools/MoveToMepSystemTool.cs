@@ -435,12 +435,12 @@ namespace ZallaNix.MCP.Tools
 
                 void AssignAndSeparate(JObject result_, List<ElementId> created, JObject divide)
                 {
-                    var ids = curveIds.Select(id => doc.GetElement(id)).OfType<MEPCurve>().ToList();
+                    var partCurves = curveIds.Select(id => doc.GetElement(id)).OfType<MEPCurve>().ToList();
                     var memberEls = memberIds.Select(id => doc.GetElement(id)).Where(e => e != null).ToList();
                     MEPSystem wanted = targetEid == null ? null : doc.GetElement(targetEid) as MEPSystem;
 
                     // The part's systems must hold no run that stays, or re-typing would reach it.
-                    var stuck = ids.Select(c => SystemOf(c)).Where(s => s != null)
+                    var stuck = partCurves.Select(c => SystemOf(c)).Where(s => s != null)
                         .GroupBy(s => s.Id).Select(g => g.First()).ToList();
                     foreach (var s in stuck)
                     {
@@ -452,7 +452,7 @@ namespace ZallaNix.MCP.Tools
                                 "somewhere: check cuts, or pass the part as elementIds.",
                                 new JObject { ["kind"] = "NotSeparated", ["systemId"] = s.Id.GetIdValue(), ["strayElementIds"] = McpJson.Ids(wrong), ["divide"] = divide });
                     }
-                    foreach (var c in ids)
+                    foreach (var c in partCurves)
                         if (!SetSystemType(c, targetType.Id))
                             throw new McpException(RevitError, $"Revit would not set the system type on {AnnotationShared.Describe(doc, c.Id.GetIdValue())}. Nothing was changed.",
                                 new JObject { ["kind"] = "ParameterNotSet", ["elementId"] = c.Id.GetIdValue() });
@@ -464,10 +464,10 @@ namespace ZallaNix.MCP.Tools
                         throw new McpException(RevitError,
                             "Re-typing the part also re-typed runs that stay (" + String.Join(", ", leaked) + "...), so it was rolled back. Nothing was changed.",
                             new JObject { ["kind"] = "RetypeLeaked", ["elementIds"] = McpJson.Ids(leaked), ["divide"] = divide,
-                                ["partSystemIds"] = McpJson.Ids(ids.Select(c => SystemOf(c)).Where(s => s != null).Select(s => s.Id.GetIdValue()).Distinct()),
+                                ["partSystemIds"] = McpJson.Ids(partCurves.Select(c => SystemOf(c)).Where(s => s != null).Select(s => s.Id.GetIdValue()).Distinct()),
                                 ["leakedSystemIds"] = McpJson.Ids(leaked.Select(i => SystemOf(doc.GetElement(i.MakeElementId()))).Where(s => s != null).Select(s => s.Id.GetIdValue()).Distinct()) });
 
-                    var sys2 = ids.Select(c => SystemOf(c)).Where(s => s != null)
+                    var sys2 = partCurves.Select(c => SystemOf(c)).Where(s => s != null)
                         .GroupBy(s => s.Id).Select(g => g.First()).ToList();
 
                     var notes = result_["notes"] as JArray ?? new JArray();
@@ -489,7 +489,7 @@ namespace ZallaNix.MCP.Tools
                     }
                     doc.Regenerate();
 
-                    sys2 = ids.Select(c => SystemOf(c)).Where(s => s != null)
+                    sys2 = partCurves.Select(c => SystemOf(c)).Where(s => s != null)
                         .GroupBy(s => s.Id).Select(g => g.First()).ToList();
 
                     // The rest of the source: the systems the staying ends of the cuts are in.
