@@ -467,7 +467,7 @@ namespace ZallaNix.MCP.Tools
                                 ["partSystemIds"] = McpJson.Ids(partCurves.Select(c => SystemOf(c)).Where(s => s != null).Select(s => s.Id.GetIdValue()).Distinct()),
                                 ["leakedSystemIds"] = McpJson.Ids(leaked.Select(i => SystemOf(doc.GetElement(i.MakeElementId()))).Where(s => s != null).Select(s => s.Id.GetIdValue()).Distinct()) });
 
-                    var sys2 = partCurves.Select(c => SystemOf(c)).Where(s => s != null)
+                    var partSystems = partCurves.Select(c => SystemOf(c)).Where(s => s != null)
                         .GroupBy(s => s.Id).Select(g => g.First()).ToList();
 
                     var notes = result_["notes"] as JArray ?? new JArray();
@@ -479,17 +479,17 @@ namespace ZallaNix.MCP.Tools
                     }
                     else if (!String.IsNullOrWhiteSpace(name))
                     {
-                        if (sys2.Count == 1)
+                        if (partSystems.Count == 1)
                         {
-                            try { sys2[0].Name = name.Trim(); }
-                            catch (Exception ex) { notes.Add((JToken)$"Revit would not name the new system '{name.Trim()}' ({ex.Message}); it kept '{sys2[0].Name}'."); }
+                            try { partSystems[0].Name = name.Trim(); }
+                            catch (Exception ex) { notes.Add((JToken)$"Revit would not name the new system '{name.Trim()}' ({ex.Message}); it kept '{partSystems[0].Name}'."); }
                         }
-                        else notes.Add((JToken)$"The part is {sys2.Count} separate networks, so {sys2.Count} systems; name was not applied. " +
+                        else notes.Add((JToken)$"The part is {partSystems.Count} separate networks, so {partSystems.Count} systems; name was not applied. " +
                             $"Rename them with edit_mep_system.");
                     }
                     doc.Regenerate();
 
-                    sys2 = partCurves.Select(c => SystemOf(c)).Where(s => s != null)
+                    partSystems = partCurves.Select(c => SystemOf(c)).Where(s => s != null)
                         .GroupBy(s => s.Id).Select(g => g.First()).ToList();
 
                     // The rest of the source: the systems the staying ends of the cuts are in.
@@ -514,10 +514,10 @@ namespace ZallaNix.MCP.Tools
                         notes.Add((JToken)$"Dividing replaced system {sourceEid.GetIdValue()}: the rest of '{sourceName}' is now systemId {first.Id.GetIdValue()} (remainingSystems).");
                     }
 
-                    result_["resultingSystems"] = new JArray(sys2.Select(s => (JToken)MepSystemShared.Summary(doc, s)).ToArray());
+                    result_["resultingSystems"] = new JArray(partSystems.Select(s => (JToken)MepSystemShared.Summary(doc, s)).ToArray());
                     result_["remainingSystems"] = new JArray(remaining.Select(s => (JToken)MepSystemShared.Summary(doc, s)).ToArray());
                     // Systems the divide made that are neither the part's nor the rest's.
-                    var accounted = new HashSet<ElementId>(sys2.Select(s => s.Id).Concat(remaining.Select(s => s.Id)));
+                    var accounted = new HashSet<ElementId>(partSystems.Select(s => s.Id).Concat(remaining.Select(s => s.Id)));
                     var other = created.Concat(new[] { sourceEid }).Distinct()
                         .Where(id => !accounted.Contains(id) && doc.GetElement(id) is MEPSystem).ToList();
                     if (other.Count > 0)
