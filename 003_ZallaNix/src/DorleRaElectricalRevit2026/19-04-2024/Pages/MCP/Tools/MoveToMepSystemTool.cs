@@ -617,8 +617,8 @@ namespace ZallaNix.MCP.Tools
         /// </summary>
         private static bool SetSystemType(MEPCurve m, ElementId typeId)
         {
-            var ids = new[] { BuiltInParameter.RBS_DUCT_SYSTEM_TYPE_PARAM, BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM };
-            foreach (var b in ids)
+            var typeParams = new[] { BuiltInParameter.RBS_DUCT_SYSTEM_TYPE_PARAM, BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM };
+            foreach (var b in typeParams)
             {
                 var p = m.get_Parameter(b);
                 if (p == null || p.IsReadOnly) continue;
