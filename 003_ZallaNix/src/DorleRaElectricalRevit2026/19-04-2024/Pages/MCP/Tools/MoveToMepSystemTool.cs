@@ -380,7 +380,7 @@ namespace ZallaNix.MCP.Tools
                         ["sourceSystem"] = new JObject { ["systemId"] = source.Id.GetIdValue(), ["name"] = source.Name,
                             ["systemTypeName"] = (doc.GetElement(source.GetTypeId())?.Name), ["physicalNetworks"] = networksBefore },
                         ["target"] = target == null
-                            ? (JObject)new JObject { ["systemTypeId"] = targetType.Id.GetIdValue(), ["systemTypeName"] = targetType.Name,
+                            ? new JObject { ["systemTypeId"] = targetType.Id.GetIdValue(), ["systemTypeName"] = targetType.Name,
                                 ["name"] = String.IsNullOrWhiteSpace(name) ? null : name.Trim() }
                             : new JObject { ["systemId"] = target.Id.GetIdValue(), ["name"] = target.Name,
                                 ["systemTypeId"] = targetType.Id.GetIdValue(), ["systemTypeName"] = targetType.Name }
