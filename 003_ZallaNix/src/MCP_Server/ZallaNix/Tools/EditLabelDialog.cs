@@ -122,8 +122,7 @@ namespace ZallaNix.MCP.Tools
                 if (d != nint.Zero)
                 {
                     var journal = new JournalTail(journalPath);
-                    var dlg = new EditLabelDialog(d, journal, windowsBefore);
-                    return dlg;
+                    return new EditLabelDialog(d, journal, windowsBefore);
                 }
                 // nothing after a second and a half: if Revit opened a different window instead, this is not our dialog
                 if (clock.ElapsedMilliseconds > 1500)
