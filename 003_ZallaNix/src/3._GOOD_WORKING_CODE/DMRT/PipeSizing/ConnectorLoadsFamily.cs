@@ -351,12 +351,11 @@ namespace ZallaNix.PipeSizing
             // The names in the order the offering lists them, then the ones it
             // does not list.
             var offered = record == null ? OfferedTotals() : Offered(record);
-            var rest = offered
+            return offered
                 .Select(o => names.FirstOrDefault(n => ConnectorLoadNames.SameName(n, o.Name)))
                 .Where(n => n != null)
                 .Concat(names.Where(n => !offered.Any(o => ConnectorLoadNames.SameName(o.Name, n))))
                 .ToList();
-            return rest;
         }
 
         /// <summary>Whether the load is offered with no category it belongs to; false when the project has no
