@@ -500,16 +500,16 @@ namespace ZallaNix.MCP
             var applicable = SafeBool(() => f.IsApplicable?.Invoke(vm) ?? true, true);
             d.Applicable = applicable;
 
-            var opts_ = new List<OptionItem>();
+            var options = new List<OptionItem>();
             if (applicable && f.GetOptions != null)
             {
                 var labels = SafeList(() => f.GetOptions(vm));
                 if (labels != null)
                 {
-                    foreach (var label in labels) opts_.Add(Option(f, label));
+                    foreach (var label in labels) options.Add(Option(f, label));
                 }
             }
-            d.Options = opts_;
+            d.Options = options;
 
             // Current value: read when the field applies, or always when the options ask for it.
             string curLabel;
@@ -521,7 +521,7 @@ namespace ZallaNix.MCP
                 {
                     curValue = SafeStr(() => f.GetCurrentValue(vm));
                 }
-                else if (f.GetCustomText != null && IsHoldingCustomValue(f, curLabel, opts_))
+                else if (f.GetCustomText != null && IsHoldingCustomValue(f, curLabel, options))
                 {
                     // A custom value is named from the field's own text rather than the
                     // label's self-fallback.
