@@ -237,9 +237,8 @@ namespace ZallaNix.MCP.Tools
             }
             if (p.IsReadOnly)
             {
-                string rename = RenameHint(p);
                 throw new McpException(-32602,
-                    $"parameter '{p.Definition?.Name}' is read-only." + rename,
+                    $"parameter '{p.Definition?.Name}' is read-only." + RenameHint(p),
                     new JObject { ["kind"] = "ReadOnly" });
             }
         }
