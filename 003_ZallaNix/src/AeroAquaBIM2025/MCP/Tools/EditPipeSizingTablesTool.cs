@@ -714,12 +714,12 @@ namespace ZallaNix.MCP.Tools
                 LoadCategoryRenamePlan renaming = LoadCategoryRenames.Plan(doc, data, renames);
                 if (!renaming.IsEmpty)
                 {
-                    bool? lookup = args.Value<bool?>("renameValuesInFamilies");
-                    if (!lookup.HasValue)
+                    bool? renameValuesInFamilies = args.Value<bool?>("renameValuesInFamilies");
+                    if (!renameValuesInFamilies.HasValue)
                         throw new McpException(McpErrorCodes.InvalidParams,
                             "Renaming a load category leaves the families' values under the old name, where they stop counting. Ask the user whether to rename them too, then call again with renameValuesInFamilies true or false. Nothing was changed.",
                             new JObject { ["kind"] = "RenameValuesInFamiliesNeeded", ["renameInFamilies"] = RenamePlanJson(renaming) });
-                    if (lookup == true)
+                    if (renameValuesInFamilies == true)
                     {
                         LoadCategoryRenames.Apply(doc, renaming);
                         result["renamedInFamilies"] = RenamePlanJson(renaming);
