@@ -550,11 +550,11 @@ namespace ZallaNix.MCP.Tools
                 PipeSizingShared.RequireSizeableHere(systemType, data);
 
             List<SizingTableData> siblings = PipeSizingShared.Siblings(data, table);
-            bool refs = systemType == null || PipeSizingShared.Find<PipeSegment>(doc, table.Segment, out _) == null;
-            if (!refs && siblings.Count == 1)
+            bool refsMissing = systemType == null || PipeSizingShared.Find<PipeSegment>(doc, table.Segment, out _) == null;
+            if (!refsMissing && siblings.Count == 1)
                 throw new McpException(RefusedError, "\"" + table.Name + "\" is the only sizing table for its system type and segment, so it can't be deleted.",
                     new JObject { ["kind"] = "LastTable" });
-            if (!refs && table.Active && !siblings.Any(s => !ReferenceEquals(s, table) && s.Active))
+            if (!refsMissing && table.Active && !siblings.Any(s => !ReferenceEquals(s, table) && s.Active))
                 throw new McpException(RefusedError, "\"" + table.Name + "\" is the only active table for its system type and segment. Make another active first (op edit_table active true).",
                     new JObject { ["kind"] = "LastActiveTable" });
 
