@@ -815,7 +815,7 @@ namespace ZallaNix.MCP.Tools
                 ["categories"] = new JArray(c.Categories.Select(x => (JToken)PipeSizingShared.CategoryJson(x)).ToArray())
             }).ToArray());
             // A name asked for may be a system type still in the project, whose categories aren't orphaned: say so.
-            bool systemType = onlyType != null && new FilteredElementCollector(doc).OfClass(typeof(PipingSystemType))
+            bool stillInProject = onlyType != null && new FilteredElementCollector(doc).OfClass(typeof(PipingSystemType))
                 .Any(t => string.Equals(t.Name, onlyType, StringComparison.OrdinalIgnoreCase));
             var result = new JObject
             {
@@ -823,7 +823,7 @@ namespace ZallaNix.MCP.Tools
                 ["deletedCount"] = orphaned.Count
             };
             if (orphaned.Count == 0)
-                result["note"] = systemType
+                result["note"] = stillInProject
                     ? "\"" + onlyType + "\" is a piping system type in this project, so its categories aren't orphaned: change them with op set_categories."
                     : onlyType != null
                         ? "No categories are kept for a system type \"" + onlyType + "\" that is gone."
