@@ -439,8 +439,8 @@ namespace ZallaNix.MCP.Tools
             bool labelled = args["schedule"] != null;
             if (labelled)
             {
-                if (PipeSizingShared.Find<PipingSystemType>(doc, table.SystemType, out _) is PipingSystemType back)
-                    PipeSizingShared.RequireSizeableHere(back, data);
+                if (PipeSizingShared.Find<PipingSystemType>(doc, table.SystemType, out _) is PipingSystemType systemType)
+                    PipeSizingShared.RequireSizeableHere(systemType, data);
                 PipeSizingShared.ApplySchedule(args, table);
             }
             PipeSizingProjectOptions options;
