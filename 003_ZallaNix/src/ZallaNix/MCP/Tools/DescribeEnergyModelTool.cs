@@ -161,8 +161,7 @@ internal static class DescribeEnergyModelTool
                     }));
             if (unmatchedAnalytical.Count > 0)
                 result["summary"]["analyticalSpacesWithoutMepSpace"] = new JArray(unmatchedAnalytical.Take(50));
-            int problem = spaceReports.Count(r => r["problems"] is JArray a && a.Count > 0);
-            result["summary"]["spacesWithProblems"] = problem;
+            result["summary"]["spacesWithProblems"] = spaceReports.Count(r => r["problems"] is JArray a && a.Count > 0);
 
             result["count"] = spaceReports.Count;
             result["spaces"] = new JArray(spaceReports.Take(max));
@@ -478,8 +477,7 @@ internal static class DescribeEnergyModelTool
 
         // -------- Problems --------
         var problems = new JArray();
-        var hasUsableFloor = HasUsableFloor(a);
-        if (!hasUsableFloor)
+        if (!HasUsableFloor(a))
             problems.Add(byType.Keys.Any(k => k.EndsWith("(self-adjacent)", StringComparison.Ordinal) && k.Contains("Floor"))
                 ? "Floor only as a self-adjacent InteriorFloor (no space below it, floor type's Function Interior): "
                   + "Systems Analysis's import drops it, so EnergyPlus sees floor area 0 and drops lights and equipment (W per area)."

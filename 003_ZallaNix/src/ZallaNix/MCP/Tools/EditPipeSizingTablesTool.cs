@@ -439,8 +439,8 @@ namespace ZallaNix.MCP.Tools
             bool labelled = args["schedule"] != null;
             if (labelled)
             {
-                if (PipeSizingShared.Find<PipingSystemType>(doc, table.SystemType, out _) is PipingSystemType back)
-                    PipeSizingShared.RequireSizeableHere(back, data);
+                if (PipeSizingShared.Find<PipingSystemType>(doc, table.SystemType, out _) is PipingSystemType systemType)
+                    PipeSizingShared.RequireSizeableHere(systemType, data);
                 PipeSizingShared.ApplySchedule(args, table);
             }
             PipeSizingProjectOptions options;
@@ -550,11 +550,11 @@ namespace ZallaNix.MCP.Tools
                 PipeSizingShared.RequireSizeableHere(systemType, data);
 
             List<SizingTableData> siblings = PipeSizingShared.Siblings(data, table);
-            bool refs = systemType == null || PipeSizingShared.Find<PipeSegment>(doc, table.Segment, out _) == null;
-            if (!refs && siblings.Count == 1)
+            bool refsMissing = systemType == null || PipeSizingShared.Find<PipeSegment>(doc, table.Segment, out _) == null;
+            if (!refsMissing && siblings.Count == 1)
                 throw new McpException(RefusedError, "\"" + table.Name + "\" is the only sizing table for its system type and segment, so it can't be deleted.",
                     new JObject { ["kind"] = "LastTable" });
-            if (!refs && table.Active && !siblings.Any(s => !ReferenceEquals(s, table) && s.Active))
+            if (!refsMissing && table.Active && !siblings.Any(s => !ReferenceEquals(s, table) && s.Active))
                 throw new McpException(RefusedError, "\"" + table.Name + "\" is the only active table for its system type and segment. Make another active first (op edit_table active true).",
                     new JObject { ["kind"] = "LastActiveTable" });
 
@@ -714,12 +714,12 @@ namespace ZallaNix.MCP.Tools
                 LoadCategoryRenamePlan renaming = LoadCategoryRenames.Plan(doc, data, renames);
                 if (!renaming.IsEmpty)
                 {
-                    bool? lookup = args.Value<bool?>("renameValuesInFamilies");
-                    if (!lookup.HasValue)
+                    bool? renameValuesInFamilies = args.Value<bool?>("renameValuesInFamilies");
+                    if (!renameValuesInFamilies.HasValue)
                         throw new McpException(McpErrorCodes.InvalidParams,
                             "Renaming a load category leaves the families' values under the old name, where they stop counting. Ask the user whether to rename them too, then call again with renameValuesInFamilies true or false. Nothing was changed.",
                             new JObject { ["kind"] = "RenameValuesInFamiliesNeeded", ["renameInFamilies"] = RenamePlanJson(renaming) });
-                    if (lookup == true)
+                    if (renameValuesInFamilies == true)
                     {
                         LoadCategoryRenames.Apply(doc, renaming);
                         result["renamedInFamilies"] = RenamePlanJson(renaming);
@@ -815,7 +815,7 @@ namespace ZallaNix.MCP.Tools
                 ["categories"] = new JArray(c.Categories.Select(x => (JToken)PipeSizingShared.CategoryJson(x)).ToArray())
             }).ToArray());
             // A name asked for may be a system type still in the project, whose categories aren't orphaned: say so.
-            bool systemType = onlyType != null && new FilteredElementCollector(doc).OfClass(typeof(PipingSystemType))
+            bool stillInProject = onlyType != null && new FilteredElementCollector(doc).OfClass(typeof(PipingSystemType))
                 .Any(t => string.Equals(t.Name, onlyType, StringComparison.OrdinalIgnoreCase));
             var result = new JObject
             {
@@ -823,7 +823,7 @@ namespace ZallaNix.MCP.Tools
                 ["deletedCount"] = orphaned.Count
             };
             if (orphaned.Count == 0)
-                result["note"] = systemType
+                result["note"] = stillInProject
                     ? "\"" + onlyType + "\" is a piping system type in this project, so its categories aren't orphaned: change them with op set_categories."
                     : onlyType != null
                         ? "No categories are kept for a system type \"" + onlyType + "\" that is gone."

@@ -234,12 +234,11 @@ namespace ZallaNix.MCP.Tools
                         ElementTransformUtils.MoveElement(doc, inst.Id, new XYZ(0, 0, drift));
                     break;
                 case FamilyPlacementType.WorkPlaneBased:
-                    var faceNormal = XYZ.BasisZ;
-                    var plane = Plane.CreateByNormalAndOrigin(faceNormal, xyz);
+                    var plane = Plane.CreateByNormalAndOrigin(XYZ.BasisZ, xyz);
                     var sketchPlane = SketchPlane.Create(doc, plane);
                     inst = doc.Create.NewFamilyInstance(xyz, symbol, sketchPlane, StructuralType.NonStructural);
-                    var mark = inst.get_Parameter(BuiltInParameter.ELEM_REFERENCE_LEVEL_PARAM);
-                    if (mark != null && !mark.IsReadOnly) mark.Set(level.Id);
+                    var levelParam = inst.get_Parameter(BuiltInParameter.ELEM_REFERENCE_LEVEL_PARAM);
+                    if (levelParam != null && !levelParam.IsReadOnly) levelParam.Set(level.Id);
                     break;
                 default:
                     throw new McpException(-32003,

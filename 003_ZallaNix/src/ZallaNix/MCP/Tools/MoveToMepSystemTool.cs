@@ -380,7 +380,7 @@ namespace ZallaNix.MCP.Tools
                         ["sourceSystem"] = new JObject { ["systemId"] = source.Id.GetIdValue(), ["name"] = source.Name,
                             ["systemTypeName"] = (doc.GetElement(source.GetTypeId())?.Name), ["physicalNetworks"] = networksBefore },
                         ["target"] = target == null
-                            ? (JObject)new JObject { ["systemTypeId"] = targetType.Id.GetIdValue(), ["systemTypeName"] = targetType.Name,
+                            ? new JObject { ["systemTypeId"] = targetType.Id.GetIdValue(), ["systemTypeName"] = targetType.Name,
                                 ["name"] = String.IsNullOrWhiteSpace(name) ? null : name.Trim() }
                             : new JObject { ["systemId"] = target.Id.GetIdValue(), ["name"] = target.Name,
                                 ["systemTypeId"] = targetType.Id.GetIdValue(), ["systemTypeName"] = targetType.Name }
@@ -435,12 +435,12 @@ namespace ZallaNix.MCP.Tools
 
                 void AssignAndSeparate(JObject result_, List<ElementId> created, JObject divide)
                 {
-                    var ids = curveIds.Select(id => doc.GetElement(id)).OfType<MEPCurve>().ToList();
+                    var partCurves = curveIds.Select(id => doc.GetElement(id)).OfType<MEPCurve>().ToList();
                     var memberEls = memberIds.Select(id => doc.GetElement(id)).Where(e => e != null).ToList();
                     MEPSystem wanted = targetEid == null ? null : doc.GetElement(targetEid) as MEPSystem;
 
                     // The part's systems must hold no run that stays, or re-typing would reach it.
-                    var stuck = ids.Select(c => SystemOf(c)).Where(s => s != null)
+                    var stuck = partCurves.Select(c => SystemOf(c)).Where(s => s != null)
                         .GroupBy(s => s.Id).Select(g => g.First()).ToList();
                     foreach (var s in stuck)
                     {
@@ -452,7 +452,7 @@ namespace ZallaNix.MCP.Tools
                                 "somewhere: check cuts, or pass the part as elementIds.",
                                 new JObject { ["kind"] = "NotSeparated", ["systemId"] = s.Id.GetIdValue(), ["strayElementIds"] = McpJson.Ids(wrong), ["divide"] = divide });
                     }
-                    foreach (var c in ids)
+                    foreach (var c in partCurves)
                         if (!SetSystemType(c, targetType.Id))
                             throw new McpException(RevitError, $"Revit would not set the system type on {AnnotationShared.Describe(doc, c.Id.GetIdValue())}. Nothing was changed.",
                                 new JObject { ["kind"] = "ParameterNotSet", ["elementId"] = c.Id.GetIdValue() });
@@ -464,10 +464,10 @@ namespace ZallaNix.MCP.Tools
                         throw new McpException(RevitError,
                             "Re-typing the part also re-typed runs that stay (" + String.Join(", ", leaked) + "...), so it was rolled back. Nothing was changed.",
                             new JObject { ["kind"] = "RetypeLeaked", ["elementIds"] = McpJson.Ids(leaked), ["divide"] = divide,
-                                ["partSystemIds"] = McpJson.Ids(ids.Select(c => SystemOf(c)).Where(s => s != null).Select(s => s.Id.GetIdValue()).Distinct()),
+                                ["partSystemIds"] = McpJson.Ids(partCurves.Select(c => SystemOf(c)).Where(s => s != null).Select(s => s.Id.GetIdValue()).Distinct()),
                                 ["leakedSystemIds"] = McpJson.Ids(leaked.Select(i => SystemOf(doc.GetElement(i.MakeElementId()))).Where(s => s != null).Select(s => s.Id.GetIdValue()).Distinct()) });
 
-                    var sys2 = ids.Select(c => SystemOf(c)).Where(s => s != null)
+                    var partSystems = partCurves.Select(c => SystemOf(c)).Where(s => s != null)
                         .GroupBy(s => s.Id).Select(g => g.First()).ToList();
 
                     var notes = result_["notes"] as JArray ?? new JArray();
@@ -479,17 +479,17 @@ namespace ZallaNix.MCP.Tools
                     }
                     else if (!String.IsNullOrWhiteSpace(name))
                     {
-                        if (sys2.Count == 1)
+                        if (partSystems.Count == 1)
                         {
-                            try { sys2[0].Name = name.Trim(); }
-                            catch (Exception ex) { notes.Add((JToken)$"Revit would not name the new system '{name.Trim()}' ({ex.Message}); it kept '{sys2[0].Name}'."); }
+                            try { partSystems[0].Name = name.Trim(); }
+                            catch (Exception ex) { notes.Add((JToken)$"Revit would not name the new system '{name.Trim()}' ({ex.Message}); it kept '{partSystems[0].Name}'."); }
                         }
-                        else notes.Add((JToken)$"The part is {sys2.Count} separate networks, so {sys2.Count} systems; name was not applied. " +
+                        else notes.Add((JToken)$"The part is {partSystems.Count} separate networks, so {partSystems.Count} systems; name was not applied. " +
                             $"Rename them with edit_mep_system.");
                     }
                     doc.Regenerate();
 
-                    sys2 = ids.Select(c => SystemOf(c)).Where(s => s != null)
+                    partSystems = partCurves.Select(c => SystemOf(c)).Where(s => s != null)
                         .GroupBy(s => s.Id).Select(g => g.First()).ToList();
 
                     // The rest of the source: the systems the staying ends of the cuts are in.
@@ -514,10 +514,10 @@ namespace ZallaNix.MCP.Tools
                         notes.Add((JToken)$"Dividing replaced system {sourceEid.GetIdValue()}: the rest of '{sourceName}' is now systemId {first.Id.GetIdValue()} (remainingSystems).");
                     }
 
-                    result_["resultingSystems"] = new JArray(sys2.Select(s => (JToken)MepSystemShared.Summary(doc, s)).ToArray());
+                    result_["resultingSystems"] = new JArray(partSystems.Select(s => (JToken)MepSystemShared.Summary(doc, s)).ToArray());
                     result_["remainingSystems"] = new JArray(remaining.Select(s => (JToken)MepSystemShared.Summary(doc, s)).ToArray());
                     // Systems the divide made that are neither the part's nor the rest's.
-                    var accounted = new HashSet<ElementId>(sys2.Select(s => s.Id).Concat(remaining.Select(s => s.Id)));
+                    var accounted = new HashSet<ElementId>(partSystems.Select(s => s.Id).Concat(remaining.Select(s => s.Id)));
                     var other = created.Concat(new[] { sourceEid }).Distinct()
                         .Where(id => !accounted.Contains(id) && doc.GetElement(id) is MEPSystem).ToList();
                     if (other.Count > 0)
@@ -617,8 +617,8 @@ namespace ZallaNix.MCP.Tools
         /// </summary>
         private static bool SetSystemType(MEPCurve m, ElementId typeId)
         {
-            var ids = new[] { BuiltInParameter.RBS_DUCT_SYSTEM_TYPE_PARAM, BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM };
-            foreach (var b in ids)
+            var typeParams = new[] { BuiltInParameter.RBS_DUCT_SYSTEM_TYPE_PARAM, BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM };
+            foreach (var b in typeParams)
             {
                 var p = m.get_Parameter(b);
                 if (p == null || p.IsReadOnly) continue;
