@@ -54,7 +54,7 @@ namespace ZallaNix
                 string s = reader.ReadLine();  // get the build num
 
                 // Is the remote file later than us?
-                // Case 2784, this was referencing years on 2-digit level. The build numbers switched up to 5 digit s when Revit year hit 2020, and would be 4-digit before then
+                // This was referencing years on 2-digit level. The build numbers switched up to 5 digit s when Revit year hit 2020, and would be 4-digit before then
                 // Acceptable future behavior to display this message at the end of next year whenever you're on the last build.
                 if ( DMUtil.atoi(s) > iCurrentVersion)
                 {
