@@ -61,7 +61,7 @@ namespace ZallaNix
                     long ticksForCheck = DMUtil.RegGetLong( "iNextUpdateCheckDate" );
                     string sBuildToIgnore = DMUtil.RegGetStr( "sBuildToIgnore" );
 
-                    if ( ( ticksForCheck < ((DateTime) DateTime.Today.ToUniversalTime()).Ticks  &&
+                    if ( ( ticksForCheck < DateTime.Today.ToUniversalTime().Ticks  &&
                         sBuildToIgnore != s ) || bDisplayError )
                     {
                         // Do not display the next two:
@@ -89,15 +89,15 @@ namespace ZallaNix
                         else if ( TaskDialogResult.CommandLink2 == tResult )
                         {
                             // Remind again tomorrow
-                            DMUtil.RegPut( "iNextUpdateCheckDate", ( ( DateTime ) DateTime.Today.AddDays( 1 ).ToUniversalTime() ).Ticks );
+                            DMUtil.RegPut( "iNextUpdateCheckDate", DateTime.Today.AddDays( 1 ).ToUniversalTime().Ticks );
                         }
                         else if ( TaskDialogResult.CommandLink3 == tResult )
                         {
-                            DMUtil.RegPut( "iNextUpdateCheckDate", ( ( DateTime ) DateTime.Today.AddDays( 7 ).ToUniversalTime() ).Ticks );
+                            DMUtil.RegPut( "iNextUpdateCheckDate", DateTime.Today.AddDays( 7 ).ToUniversalTime().Ticks );
                         }
                         else if ( TaskDialogResult.CommandLink4 == tResult )
                         {
-                            DMUtil.RegPut( "iNextUpdateCheckDate", ( ( DateTime ) DateTime.Today.AddDays( 1 ).ToUniversalTime() ).Ticks );
+                            DMUtil.RegPut( "iNextUpdateCheckDate", DateTime.Today.AddDays( 1 ).ToUniversalTime().Ticks );
                             DMUtil.RegPut( "sBuildToIgnore", s );
                         }
                     }
