@@ -12,8 +12,7 @@ namespace ZallaNix
 
         static string  DownloadVersionFile()
         {
-            string sRemoteFile = DMUtil.DownloadFile( "https://files.vendor.example/aeroaquabim-beta.txt", "" );
-            return sRemoteFile;
+            return DMUtil.DownloadFile( "https://files.vendor.example/aeroaquabim-beta.txt", "" );
         }
 
         public static string Name
