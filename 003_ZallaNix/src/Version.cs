@@ -50,18 +50,18 @@ namespace ZallaNix
             {
                 // The remote file is the version of the installer that the Web site has stored
                 StreamReader reader = File.OpenText( sRemoteFile );
-                string s = reader.ReadLine();  // get the build num
+                string sRemoteBuild = reader.ReadLine();  // get the build num
 
                 // Is the remote file later than us?
                 // This was referencing years on 2-digit level. The build numbers switched up to 5 digit s when Revit year hit 2020, and would be 4-digit before then
                 // Acceptable future behavior to display this message at the end of next year whenever you're on the last build.
-                if ( DMUtil.atoi(s) > iCurrentVersion)
+                if ( DMUtil.atoi(sRemoteBuild) > iCurrentVersion)
                 {
                     long ticksForCheck = DMUtil.RegGetLong( "iNextUpdateCheckDate" );
                     string sBuildToIgnore = DMUtil.RegGetStr( "sBuildToIgnore" );
 
                     if ( ( ticksForCheck < DateTime.Today.ToUniversalTime().Ticks  &&
-                        sBuildToIgnore != s ) || bDisplayError )
+                        sBuildToIgnore != sRemoteBuild ) || bDisplayError )
                     {
                         // Do not display the next two:
                         string sDate = reader.ReadLine();  // get the date
@@ -72,7 +72,7 @@ namespace ZallaNix
                         taskDialog.TitleAutoPrefix = false;
                         taskDialog.MainInstruction = "A newer version of AeroAquaBIM is available.";
                         taskDialog.MainContent =
-                              "Current Version: " + Name + " (Build " + Build + ")\n\n" + "New Version: " + sVer + " (Build " + s + ")";
+                              "Current Version: " + Name + " (Build " + Build + ")\n\n" + "New Version: " + sVer + " (Build " + sRemoteBuild + ")";
 
                         taskDialog.AddCommandLink( TaskDialogCommandLinkId.CommandLink1, "Visit the update page on our website" );
                         taskDialog.AddCommandLink( TaskDialogCommandLinkId.CommandLink2, "Remind me tomorrow" );
@@ -97,7 +97,7 @@ namespace ZallaNix
                         else if ( TaskDialogResult.CommandLink4 == tResult )
                         {
                             DMUtil.RegPut( "iNextUpdateCheckDate", DateTime.Today.AddDays( 1 ).ToUniversalTime().Ticks );
-                            DMUtil.RegPut( "sBuildToIgnore", s );
+                            DMUtil.RegPut( "sBuildToIgnore", sRemoteBuild );
                         }
                     }
                 }
@@ -108,7 +108,7 @@ namespace ZallaNix
                     {
                         DMUtil.MessageBox(    "You are running the latest version of AeroAquaBIM.\n\n"
                                             + Name + "\n" + Build + "\nRevit Version: " + app.VersionNumber.ToString()
-                                            + "\n\nWebsite Build: " + s );
+                                            + "\n\nWebsite Build: " + sRemoteBuild );
                     }
                 }
                 reader.Close();
