@@ -34,9 +34,9 @@ namespace ZallaNix.MCP.Tools
                     out typeIdFromProject))
                 {
                     // No project in this call, so it edits the family document.
-                    var loaded = ConnectorLoadsShared.FamilyDocument(uiapp, args);
+                    var familyDoc = ConnectorLoadsShared.FamilyDocument(uiapp, args);
                     ConnectorLoadsFamily ignored;
-                    var out1 = Edit(uiapp, loaded, args, out ignored);
+                    var out1 = Edit(uiapp, familyDoc, args, out ignored);
                     out1["note"] = "Saved on the family document; load the family into the project for size_pipes to use it (manage_families op load_into_project).";
                     return out1;
                 }
@@ -66,9 +66,9 @@ namespace ZallaNix.MCP.Tools
                     throw new McpException(-32003, refusal.Message, err);
                 }
 
-                var editUnits = new JObject();
+                var warnings = new JObject();
                 using (var session = ConnectorLoadsShared.OpenFromProject(
-                    uiapp, project, familyFromProject, typeIdFromProject, editUnits))
+                    uiapp, project, familyFromProject, typeIdFromProject, warnings))
                 {
                     var r = Edit(uiapp, session.FamilyDoc, args, out _, project);
                     if (!session.Changed)
@@ -95,7 +95,7 @@ namespace ZallaNix.MCP.Tools
                             writeScope.AttachWarnings(r);
                         }
                     }
-                    ConnectorLoadsShared.AddProject(r, session, editUnits);
+                    ConnectorLoadsShared.AddProject(r, session, warnings);
                     return r;
                 }
             });
@@ -211,9 +211,9 @@ namespace ZallaNix.MCP.Tools
                         {
                             var name = namedValue.Item1;
                             var source = namedValue.Item2;
-                            var given = FamilySource(session, source,
+                            var resolved = FamilySource(session, source,
                                 string.Format("connectors[{0}].values[\"{1}\"]", i, name));
-                            try { session.SetSource(connectorRecord, name, types, given); }
+                            try { session.SetSource(connectorRecord, name, types, resolved); }
                             catch (InvalidOperationException bad)
                             {
                                 throw new McpException(-32003,
@@ -222,7 +222,7 @@ namespace ZallaNix.MCP.Tools
                             }
                             changes.Add(ConnectorLoadsShared.Change("\"" + connectorRecord.Description + "\" ", name, source,
                                 "for " + string.Join(", ", types)));
-                            if (!given.IsNone && session.ProjectNames != null
+                            if (!resolved.IsNone && session.ProjectNames != null
                                 && !rowNames.Any(o => !o.NoCategory &&
                                     ConnectorLoadNames.SameName(o.Name, name)))
                                 noCategory.Add(new JObject
@@ -246,9 +246,9 @@ namespace ZallaNix.MCP.Tools
                         changes.Add(ConnectorLoadsShared.Change("Total ", name, source,
                             "for " + string.Join(", ", types)));
                     }
-                bool ignoredEcho;
-                var flushValve = ConnectorLoadsShared.FlushValve(args, false, out ignoredEcho);
-                if (ignoredEcho)
+                bool flushWanted;
+                var flushValve = ConnectorLoadsShared.FlushValve(args, false, out flushWanted);
+                if (flushWanted)
                 {
                     session.SetFlushValve(types, flushValve.Value);
                     changes.Add((flushValve.Value ? "Flush valve fixture" : "Not a flush valve fixture")
