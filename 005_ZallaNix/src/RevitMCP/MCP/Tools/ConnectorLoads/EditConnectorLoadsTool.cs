@@ -36,9 +36,9 @@ namespace ZallaNix.MCP.Tools
                     // No project in this call, so it edits the family document.
                     var familyDoc = ConnectorLoadsShared.FamilyDocument(uiapp, args);
                     ConnectorLoadsFamily ignored;
-                    var out1 = Edit(uiapp, familyDoc, args, out ignored);
-                    out1["note"] = "Saved on the family document; load the family into the project for size_pipes to use it (manage_families op load_into_project).";
-                    return out1;
+                    var result = Edit(uiapp, familyDoc, args, out ignored);
+                    result["note"] = "Saved on the family document; load the family into the project for size_pipes to use it (manage_families op load_into_project).";
+                    return result;
                 }
 
                 if (typeIdFromProject == null
@@ -115,9 +115,9 @@ namespace ZallaNix.MCP.Tools
                     : ConnectorLoadsProject.CategoryNames(unitsDoc);
                 ConnectorLoadsFamily session;
                 try { session = ConnectorLoadsFamily.Open(doc, false, units, false); }
-                catch (InvalidOperationException isf)
+                catch (InvalidOperationException ex)
                 {
-                    throw new McpException(-32003, isf.Message,
+                    throw new McpException(-32003, ex.Message,
                         new JObject { { "kind", "ConnectorLoadsUnreadable" } });
                 }
                 if (session.Data.IsNewerVersion)
@@ -256,18 +256,18 @@ namespace ZallaNix.MCP.Tools
                 }
                 if (noCategory.Count > 0) noCategoryOut = noCategory;
                 var firstLoads = new JArray();
-                ConnectorRecord connectorRecord2;
-                string name2;
+                ConnectorRecord givenConnector;
+                string givenName;
                 foreach (var gave in session.GiveFirstLoads())
                 {
-                    connectorRecord2 = gave.Item1; name2 = gave.Item2;
+                    givenConnector = gave.Item1; givenName = gave.Item2;
                     firstLoads.Add(new JObject
                     {
-                        { "connector", connectorRecord2.Description }, { "name", name2 }
+                        { "connector", givenConnector.Description }, { "name", givenName }
                     });
                     changes.Add(string.Format(
                         "\"{0}\" had no load in any type and the call gave it none: given {1} in every type, from the connector's own Revit field where it has a value, else {2}.",
-                        connectorRecord2.Description, name2, 1d));
+                        givenConnector.Description, givenName, 1d));
                 }
 
                 session.Exit();
