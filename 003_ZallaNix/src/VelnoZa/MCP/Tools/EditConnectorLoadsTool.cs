@@ -57,10 +57,10 @@ internal static class EditConnectorLoadsTool
                 throw new McpException(-32003, stop.Message, refusalData);
             }
 
-            JObject loaded = new();
-            using ConnectorLoadsProject project_ = ConnectorLoadsShared.OpenFromProject(uiapp, project, family, onKey!, loaded);
-            JObject result = Edit(uiapp, project_.FamilyDoc, args, out _, project);
-            if (!project_.Changed)
+            JObject warnings = new();
+            using ConnectorLoadsProject session = ConnectorLoadsShared.OpenFromProject(uiapp, project, family, onKey!, warnings);
+            JObject result = Edit(uiapp, session.FamilyDoc, args, out _, project);
+            if (!session.Changed)
             {
                 result["loaded"] = false;
                 result["note"] = "Nothing changed, so the family was not loaded back into the project.";
@@ -68,7 +68,7 @@ internal static class EditConnectorLoadsTool
             else
             {
                 using var guard = new McpWriteScope(uiapp, attempts: 1);
-                try { project_.Reload(); }
+                try { session.Reload(); }
                 catch (McpException) { throw; }
                 catch (Exception e)
                 {
@@ -79,7 +79,7 @@ internal static class EditConnectorLoadsTool
                 result["note"] = "Loaded back into the project, one undo entry there. size_pipes reads the new values.";
                 guard.AttachWarnings(result);
             }
-            ConnectorLoadsShared.AddProject(result, project_, loaded);
+            ConnectorLoadsShared.AddProject(result, session, warnings);
             return result;
         });
     }
