@@ -250,8 +250,7 @@ internal static class EditConnectorLoadsTool
         if (found is null)
             throw new McpException(-32002, $"{path}: the family has no parameter \"{given.Parameter}\". Add it to the family first (edit_family op add_parameter), then base the load on it.",
                 new JObject { ["kind"] = "ParameterNotFound" });
-        FamilyParameter param = found;
-        return new LoadSource { Parameter = param.IsShared ? param.GUID.ToString() : param.Definition.Name };
+        return new LoadSource { Parameter = found.IsShared ? found.GUID.ToString() : found.Definition.Name };
     }
 
     private static List<string> Types(ConnectorLoadsFamily session, JObject args)
@@ -271,8 +270,7 @@ internal static class EditConnectorLoadsTool
                 throw new McpException(-32002,
                     $"No type \"{item}\" in the family. Types: {string.Join(", ", every)}.",
                     new JObject { ["kind"] = "TypeNotFound" });
-            string spelled = hit;
-            if (!picked.Contains(spelled)) picked.Add(spelled);
+            if (!picked.Contains(hit)) picked.Add(hit);
         }
         return picked;
     }
