@@ -269,12 +269,12 @@ internal static class ReadLoadReportTool
         }
 
         var temp = Path.GetTempPath();
-        var find = Directory.Exists(temp)
+        var newest = Directory.Exists(temp)
             ? new DirectoryInfo(temp).GetFiles("ILR*.htm")
                 .Where(f => f.Length > 1000 && f.LastWriteTime >= since)
                 .OrderByDescending(f => f.LastWriteTimeUtc).FirstOrDefault()
             : null;
-        if (find == null)
+        if (newest == null)
         {
             o["contentNote"] = "Revit generates the Heating and Cooling Loads report when its view is "
                 + "shown" + (shownHere
@@ -283,8 +283,8 @@ internal static class ReadLoadReportTool
             return null;
         }
 
-        o["contentFile"] = find.FullName;
-        return File.ReadAllText(find.FullName);
+        o["contentFile"] = newest.FullName;
+        return File.ReadAllText(newest.FullName);
     }
 
     /// <summary>
@@ -362,11 +362,11 @@ internal static class ReadLoadReportTool
         var (json, script) = EmbeddedJson(File.ReadAllText(jsPath));
         JObject all;
         try { all = JObject.Parse(json); }
-        catch (JsonException jsonFromFile)
+        catch (JsonException parseError)
         {
             // oddities: the value as it sat in the script, its quote escapes put back
             try { all = JObject.Parse(script.Replace("\\'", "'")); }
-            catch (JsonException) { throw jsonFromFile; }
+            catch (JsonException) { throw parseError; }
         }
 
         var byNumber = LoadShared.AllSpaces(doc)
@@ -469,11 +469,11 @@ internal static class ReadLoadReportTool
                 if (failed.Count > 0) o["failedSteps"] = failed;
             }
             // EnergyPlus's error file: its Severe / Fatal lines explain a failed or wrong run
-            var eio = Directory.GetFiles(folder!, "eplusout.err", SearchOption.AllDirectories)
+            var errFile = Directory.GetFiles(folder!, "eplusout.err", SearchOption.AllDirectories)
                 .Select(f => new FileInfo(f)).OrderByDescending(f => f.LastWriteTimeUtc).FirstOrDefault();
-            if (eio != null)
+            if (errFile != null)
             {
-                var lines = File.ReadAllLines(eio.FullName)
+                var lines = File.ReadAllLines(errFile.FullName)
                     .Where(l => l.Contains("** Severe") || l.Contains("**  Fatal")).Select(l => l.Trim()).Distinct();
                 var sevs = lines.Take(15).ToList();
                 if (sevs.Count > 0)
@@ -624,8 +624,8 @@ internal static class ReadLoadReportTool
         return o;
     }
 
-    private static JToken? LoadValue(Document doc, double? gfa) =>
-        gfa == null ? null : LoadShared.Q(doc, SpecTypeId.CoolingLoad, UnitUtils.ConvertToInternalUnits(gfa.Value, UnitTypeId.Watts));
+    private static JToken? LoadValue(Document doc, double? watts) =>
+        watts == null ? null : LoadShared.Q(doc, SpecTypeId.CoolingLoad, UnitUtils.ConvertToInternalUnits(watts.Value, UnitTypeId.Watts));
 
     private static JToken? FlowValue(Document doc, double? m3s) =>
         m3s == null ? null : LoadShared.Q(doc, SpecTypeId.AirFlow, UnitUtils.ConvertToInternalUnits(m3s.Value, UnitTypeId.CubicMetersPerSecond));
