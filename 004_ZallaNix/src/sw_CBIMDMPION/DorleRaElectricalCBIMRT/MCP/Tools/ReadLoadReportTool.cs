@@ -557,9 +557,9 @@ internal static class ReadLoadReportTool
 
         foreach (Match row in Row.Matches(section))
         {
-            var cellsm = CellRx.Matches(row.Groups[1].Value).Cast<Match>().Select(c => CellText(c.Groups[1].Value)!).ToList();
-            if (cellsm.Count == 0) continue;
-            var label = cellsm[0];
+            var cells = CellRx.Matches(row.Groups[1].Value).Cast<Match>().Select(c => CellText(c.Groups[1].Value)!).ToList();
+            if (cells.Count == 0) continue;
+            var label = cells[0];
 
             if (label.StartsWith("Cooling Components", StringComparison.Ordinal)
                 || label.StartsWith("Heating Components", StringComparison.Ordinal))
@@ -567,11 +567,11 @@ internal static class ReadLoadReportTool
                 currentRaw = label.StartsWith("Cooling Components", StringComparison.Ordinal) ? cooling : heating;
                 current = new JObject();
                 // the unit the section's own "Total" row is stated in
-                var head = cellsm.Select(c => LabelUnit.Match(c)).FirstOrDefault(x => x.Success && x.Groups[1].Value.EndsWith("Total", StringComparison.Ordinal));
+                var head = cells.Select(c => LabelUnit.Match(c)).FirstOrDefault(x => x.Success && x.Groups[1].Value.EndsWith("Total", StringComparison.Ordinal));
                 if (head != null) currentUnit = head.Groups[2].Value;
                 continue;
             }
-            if (cellsm.Count < 2) continue;
+            if (cells.Count < 2) continue;
 
             if (current == null)
             {
@@ -579,7 +579,7 @@ internal static class ReadLoadReportTool
                 var lm = LabelUnit.Match(label);
                 var field = lm.Success ? lm.Groups[1].Value : label;
                 var unit = lm.Success ? lm.Groups[2].Value : null;
-                var value = cellsm[1];
+                var value = cells[1];
                 switch (field)
                 {
                     case "Peak Cooling Total Load": cooling["peakTotalLoad"] = LoadValue(unit, value, true, dec, doc); break;
@@ -613,9 +613,9 @@ internal static class ReadLoadReportTool
                 continue;
             }
             // Each component's value; a zero contribution is left out.
-            var m = Num(cellsm[1], dec);
+            var m = Num(cells[1], dec);
             if (components && m != null && Math.Abs(m.Value) >= 0.005)
-                current[char.ToLowerInvariant(label[0]) + label.Substring(1).Replace(" ", "")] = LoadValue(currentUnit, cellsm[1], true, dec, doc);
+                current[char.ToLowerInvariant(label[0]) + label.Substring(1).Replace(" ", "")] = LoadValue(currentUnit, cells[1], true, dec, doc);
             continue;
         }
 
