@@ -81,8 +81,7 @@ internal static class ReadLoadReportTool
 
         return RevitDispatcher.RunAsync<JToken>(uiapp =>
         {
-            var t = DocumentTarget.Resolve(uiapp, args);
-            var doc = t.Document;
+            var doc = DocumentTarget.Resolve(uiapp, args).Document;
             View? view = id != null
                 ? doc.GetElement(id.Value.MakeElementId()) as View
                 : DescribeLoadSettingsTool.ReportViews(doc).LastOrDefault();
@@ -294,8 +293,7 @@ internal static class ReadLoadReportTool
     internal static (JObject? Building, List<JToken> Zones, List<JToken> Spaces) ParseLoadsHtml(
         Document doc, string html, bool components, string? filter)
     {
-        var units = doc.GetUnits();
-        var dec = units.DecimalSymbol == DecimalSymbol.Comma ? ',' : '.';
+        var dec = doc.GetUnits().DecimalSymbol == DecimalSymbol.Comma ? ',' : '.';
         var byNumber = LoadShared.AllSpaces(doc)
             .GroupBy(sp => (sp.Number ?? "").Trim()).Where(g => g.Count() == 1)
             .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
