@@ -47,7 +47,7 @@ namespace ZallaNix.MCP.Tools
             }
 
             // A zone name's first word is matched to a space number; only a number held by a single space maps to it.
-            var byNameOnly = LoadShared.AllSpaces(doc).GroupBy(sp => (sp.Number ?? "").Trim())
+            var byNumber = LoadShared.AllSpaces(doc).GroupBy(sp => (sp.Number ?? "").Trim())
                 .Where(g => g.Count() == 1).ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
 
             var list = new List<JToken>();
@@ -58,7 +58,7 @@ namespace ZallaNix.MCP.Tools
                 var z = prop.Value as JObject;
                 var zo = new JObject { ["zone"] = prop.Name };
                 string prefix = prop.Name.Split(' ')[0];
-                if (byNameOnly.TryGetValue(prefix, out Space sp)) zo["spaceId"] = sp.Id.GetIdValue();
+                if (byNumber.TryGetValue(prefix, out Space sp)) zo["spaceId"] = sp.Id.GetIdValue();
                 zo["cooling"] = SideLoad(z?["cooling"] as JObject, ref doc, components);
                 zo["heating"] = SideLoad(z?["heating"] as JObject, ref doc, components);
                 var eng = z?["cooling"]?["engineering_check"] as JObject;
