@@ -1044,12 +1044,12 @@ namespace ZallaNix.PipeSizing
             /// the pipe flagged an overflow. The size is then raised to the largest
             /// same-system size below it, the lookup minimum, a vent's share of the
             /// drain it serves and a connector's size.
-            private void PickSize(PipeSection section, PipeSection upstream, SizingTable upstreamTable, SizingTable table, double? downstreamMinFt, LookupMinimum lookupMinFt, double? drainServedFt, PipeSizingResult pipe, PipeSizingRunResult target)
+            private void PickSize(PipeSection section, PipeSection upstream, SizingTable upstreamTable, SizingTable table, double? downstreamMinFt, LookupMinimum lookupMinimum, double? drainServedFt, PipeSizingResult pipe, PipeSizingRunResult target)
             {
                 pipe.Column = table != null && !table.HorizontalOnly && IsVertical(section.AngleDeg, table)
                     ? SizingColumn.Vertical
                     : SizingColumn.NonVertical;
-                double? lookupMin = lookupMinFt?.For(pipe.Column == SizingColumn.Vertical);
+                double? lookupMin = lookupMinimum?.For(pipe.Column == SizingColumn.Vertical);
 
                 if (section.SizeLocked)
                 {
