@@ -177,10 +177,10 @@ namespace ZallaNix.MCP.Tools
                                 long? partId = c.Value<long?>("partId");
                                 if (partId is null) throw new McpException(McpErrorCodes.InvalidParams, where + ": add needs partId.");
                                 Element part = doc.GetElement(partId.Value.MakeElementId());
-                                bool isSegment = group == RoutingPreferenceRuleGroupType.Segments
+                                bool partFits = group == RoutingPreferenceRuleGroupType.Segments
                                     ? part is Segment && target is PipeType
                                     : part is FamilySymbol fs && fs.Category is not null && fs.Category.GetBuiltInCategory() == categoryWant;
-                                if (!isSegment)
+                                if (!partFits)
                                     throw new McpException(McpErrorCodes.InvalidParams,
                                         group == RoutingPreferenceRuleGroupType.Segments
                                             ? $"{where}: partId {partId} is not a pipe segment (list_pipe_segments)."
