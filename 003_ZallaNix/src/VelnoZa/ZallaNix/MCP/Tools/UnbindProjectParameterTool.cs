@@ -28,8 +28,7 @@ namespace ZallaNix.MCP.Tools
 
             return RevitDispatcher.RunAsync<JToken>(uiapp =>
             {
-                var target = DocumentTarget.Resolve(uiapp, args);
-                var doc = target.Document;
+                var doc = DocumentTarget.Resolve(uiapp, args).Document;
                 if (doc.IsReadOnly)
                     throw new McpException(McpErrorCodes.ErrDocumentReadOnly, "'" + doc.Title + "' is read-only.",
                         new JObject { ["kind"] = "DocumentReadOnly" });
