@@ -572,18 +572,18 @@ namespace ZallaNix.MCP.Tools
         private static EditLabelDialog OpenDialog(Prep prep)
         {
             EditLabelDialog dlg = null;
-            string mismatch = null;
+            string blocker = null;
             if (prep.OpenedBy == "PostCommand")
                 dlg = EditLabelDialog.WaitForOpen(prep.JournalPath, prep.WindowsBefore, 6000,
-                    () => DescribeBlocker(), out mismatch);
-            if (dlg == null && mismatch == null)
+                    () => DescribeBlocker(), out blocker);
+            if (dlg == null && blocker == null)
             {
                 // The ribbon fallback, pressed on Revit's main thread; bounded in attempts
                 // and time.
                 prep.OpenedBy = prep.OpenedBy == "PostCommand" ? "PostCommand, then ribbon" : "ribbon";
                 var last = new[] { "not run" };
                 var clock = System.Diagnostics.Stopwatch.StartNew();
-                for (int attempt = 0; attempt < 20 && dlg == null && mismatch == null; attempt++)
+                for (int attempt = 0; attempt < 20 && dlg == null && blocker == null; attempt++)
                 {
                     var done = new ManualResetEventSlim(false);
                     prep.UiDispatcher.BeginInvoke((Action)(() => PressRibbonButton(EditLabelCommands, last, done)));
@@ -591,7 +591,7 @@ namespace ZallaNix.MCP.Tools
                     if (last[0].StartsWith("invoking", StringComparison.Ordinal))
                     {
                         dlg = EditLabelDialog.WaitForOpen(prep.JournalPath, prep.WindowsBefore, 8000,
-                            () => DescribeBlocker(), out mismatch);
+                            () => DescribeBlocker(), out blocker);
                         break;                              // the item reacted, whatever came of it
                     }
                     if (clock.ElapsedMilliseconds > 8000)
@@ -603,8 +603,8 @@ namespace ZallaNix.MCP.Tools
             }
             if (dlg == null)
                 throw new McpException(RevitFailed,
-                    mismatch != null
-                        ? "Revit showed " + mismatch + " instead of the Edit Label dialog."
+                    blocker != null
+                        ? "Revit showed " + blocker + " instead of the Edit Label dialog."
                         : $"Revit's Edit Label dialog did not open (tried {prep.OpenedBy}). Is the label selected in the family's active view?",
                     new JObject { ["kind"] = "EditLabelDialogNotOpened", ["openedBy"] = prep.OpenedBy, ["postCommand"] = prep.PostNote });
             dlg.Trace.Add("dialog opened by " + prep.OpenedBy);
