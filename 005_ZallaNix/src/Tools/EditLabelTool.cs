@@ -765,7 +765,7 @@ namespace ZallaNix.MCP.Tools
             return rows;
         }
 
-        private static JArray RowsJson(List<GridRow> rows) => new JArray(rows.Select(r => (JObject)new JObject
+        private static JArray RowsJson(List<GridRow> rows) => new JArray(rows.Select(r => new JObject
         {
             ["parameter"] = r.Name,
             ["parameterId"] = r.Id,
