@@ -411,12 +411,12 @@ internal static class EditLabelTool
         {
             var ribbon = Autodesk.Windows.ComponentManager.Ribbon;
             if (ribbon == null) return "no ribbon";
-            var queue = new Stack<DependencyObject>();
-            queue.Push(ribbon);
+            var stack = new Stack<DependencyObject>();
+            stack.Push(ribbon);
             int scanned = 0;
-            while (queue.Count > 0)
+            while (stack.Count > 0)
             {
-                var node = queue.Pop();
+                var node = stack.Pop();
                 scanned++;
                 if (node is UIElement ue)
                 {
@@ -440,12 +440,12 @@ internal static class EditLabelTool
                 }
                 int kids = 0;
                 try { kids = VisualTreeHelper.GetChildrenCount(node); } catch { /* item containers may refuse */ }
-                for (int c = 0; c < kids; c++) queue.Push(VisualTreeHelper.GetChild(node, c));
+                for (int c = 0; c < kids; c++) stack.Push(VisualTreeHelper.GetChild(node, c));
             }
             // Not on screen: select the tab holding one of the command's controls.
-            var select = ShowTabHolding(automationIds);
-            return select != null
-                ? $"switched the ribbon to tab '{select}', which holds the button ({scanned} searched)"
+            var tabHolding = ShowTabHolding(automationIds);
+            return tabHolding != null
+                ? $"switched the ribbon to tab '{tabHolding}', which holds the button ({scanned} searched)"
                 : $"no ribbon element has that automation id, and no tab holds it ({scanned} searched)";
         }
         catch (Exception ex) { return "failed: " + (ex.InnerException ?? ex).Message; }
