@@ -226,7 +226,7 @@ namespace ZallaNix.MCP.Tools
             Send(Dialog, WM_COMMAND, (IntPtr)((LBN_SELCHANGE << 16) | IdList), _list);
             int selected = (int)Send(_list, LB_GETSELCOUNT, IntPtr.Zero, IntPtr.Zero);
             if (selected != 1 || (int)Send(_list, LB_GETSEL, (IntPtr)item.Index, IntPtr.Zero) <= 0
-                || (int)(IntPtr)Send(_list, LB_GETITEMDATA, (IntPtr)item.Index, IntPtr.Zero) != item.Id)
+                || (int)Send(_list, LB_GETITEMDATA, (IntPtr)item.Index, IntPtr.Zero) != item.Id)
                 throw Fail("select", $"could not select '{item.Name}' in the parameter list ({selected} selected)");
             Trace.Add($"list: selected '{item.Name}' ({item.Id})");
 
@@ -258,7 +258,7 @@ namespace ZallaNix.MCP.Tools
                 if (g < 0)
                     throw Fail("add parameter", "the Shared Parameters dialog has no group '" + group + "' (it lists: "
                         + string.Join(", ", groups) + ")");
-                if ((int)(IntPtr)Send(cb, CB_GETCURSEL, IntPtr.Zero, IntPtr.Zero) != g)
+                if ((int)Send(cb, CB_GETCURSEL, IntPtr.Zero, IntPtr.Zero) != g)
                 {
                     Send(cb, CB_SETCURSEL, (IntPtr)g, IntPtr.Zero);
                     Send(shared, WM_COMMAND, (IntPtr)((CBN_SELCHANGE << 16) | IdSharedGroup), cb);
@@ -272,7 +272,7 @@ namespace ZallaNix.MCP.Tools
                         + "' (it lists: " + string.Join(", ", items) + ")");
                 Send(list, LB_SETCURSEL, (IntPtr)p, IntPtr.Zero);
                 Send(shared, WM_COMMAND, (IntPtr)((LBN_SELCHANGE << 16) | IdSharedList), list);
-                if ((int)(IntPtr)Send(list, LB_GETCURSEL, IntPtr.Zero, IntPtr.Zero) != p)
+                if ((int)Send(list, LB_GETCURSEL, IntPtr.Zero, IntPtr.Zero) != p)
                     throw Fail("add parameter", "could not select '" + name + "' in the Shared Parameters dialog");
 
                 CloseOwned(shared, IdOk, "Shared Parameters OK");
@@ -346,7 +346,7 @@ namespace ZallaNix.MCP.Tools
             EnumWindows((h, l) =>
             {
                 uint p; GetWindowThreadProcessId(h, out p);
-                if (p == pid && IsWindowVisible(h) && (IntPtr)GetWindow(h, GW_OWNER) == owner) all.Add(h);
+                if (p == pid && IsWindowVisible(h) && GetWindow(h, GW_OWNER) == owner) all.Add(h);
                 return true;
             }, IntPtr.Zero);
             return all;
@@ -675,7 +675,7 @@ namespace ZallaNix.MCP.Tools
             {
                 uint p; GetWindowThreadProcessId(h, out p);
                 if (p == pid && h != Dialog && IsWindowVisible(h) && !_windowsBefore.Contains(h)
-                    && (ClassOf(h) == "#32770" || (IntPtr)GetWindow(h, GW_OWNER) == Dialog))
+                    && (ClassOf(h) == "#32770" || GetWindow(h, GW_OWNER) == Dialog))
                     found.Add(h);
                 return true;
             }, IntPtr.Zero);
