@@ -137,8 +137,7 @@ namespace ZallaNix.MCP.Tools
                 IntPtr dialog = FindDialog();
                 if (dialog != IntPtr.Zero)
                 {
-                    var journal = new JournalTail(journalPath);
-                    return new EditLabelDialog(dialog, journal, windowsBefore);
+                    return new EditLabelDialog(dialog, new JournalTail(journalPath), windowsBefore);
                 }
                 // Not our dialog after a second and a half: report what opened instead of guessing.
                 if (watch.ElapsedMilliseconds > 1500)
@@ -722,8 +721,7 @@ namespace ZallaNix.MCP.Tools
                 }
                 return true;
             }, IntPtr.Zero);
-            string title = GetText(h);
-            return "'" + title + "'" + (texts.Count > 0 ? ": " + string.Join(" | ", texts) : "");
+            return "'" + GetText(h) + "'" + (texts.Count > 0 ? ": " + string.Join(" | ", texts) : "");
         }
 
         public EditLabelException Fail(string step, string message) => new EditLabelException(step, message);
