@@ -99,13 +99,13 @@ internal static class AnnotationShared
     public static HashSet<ElementId> UnderlayOnly(
         Document doc, View view, ICollection<ElementId> candidates)
     {
-        var none = new HashSet<ElementId>();
-        if (view is not ViewPlan plan || candidates.Count == 0) return none;
+        var result = new HashSet<ElementId>();
+        if (view is not ViewPlan plan || candidates.Count == 0) return result;
 
         ElementId baseLevel;
         try { baseLevel = plan.GetUnderlayBaseLevel(); }
-        catch { return none; }
-        if (baseLevel == null || baseLevel == ElementId.InvalidElementId) return none;
+        catch { return result; }
+        if (baseLevel == null || baseLevel == ElementId.InvalidElementId) return result;
 
         HashSet<ElementId> shown = null;
         Transaction txn = null;
@@ -127,13 +127,13 @@ internal static class AnnotationShared
             txn?.Dispose();
         }
 
-        if (shown == null || shown.Count == 0) return none;       // genuinely empty, or unobservable
+        if (shown == null || shown.Count == 0) return result;       // genuinely empty, or unobservable
 
         foreach (var id in candidates)
         {
-            if (!shown.Contains(id)) none.Add(id);
+            if (!shown.Contains(id)) result.Add(id);
         }
-        return none;
+        return result;
     }
 
     /// <summary>Distinct categories of the given elements that are hidden in this view.</summary>
