@@ -195,11 +195,11 @@ internal static class SetPipesTool
                 var curve = MepCurveShared.CurveOf(p);
                 var p0 = curve.GetEndPoint(0);
                 var p1 = curve.GetEndPoint(1);
-                var pipeLength = Math.Sqrt((p0.X - p1.X) * (p0.X - p1.X) + (p0.Y - p1.Y) * (p0.Y - p1.Y));
-                if (pipeLength < 1e-6) continue; // vertical pipe, slope doesn't apply
+                var planLength = Math.Sqrt((p0.X - p1.X) * (p0.X - p1.X) + (p0.Y - p1.Y) * (p0.Y - p1.Y));
+                if (planLength < 1e-6) continue; // vertical pipe, slope doesn't apply
                 
-                var currentSlope = Math.Abs(p0.Z - p1.Z) / pipeLength;
-                var slopeDelta = Math.Abs(slope - currentSlope) * pipeLength;
+                var currentSlope = Math.Abs(p0.Z - p1.Z) / planLength;
+                var slopeDelta = Math.Abs(slope - currentSlope) * planLength;
                 if (slopeDelta < 1e-4) continue; // no real effect
                 
                 var ends = MepCurveShared.EndConnectors(p, Domain.DomainPiping);
