@@ -458,7 +458,7 @@ namespace ZallaNix.MCP
         public static void Complete(JObject result)
         {
             Tools.McpUnits.AttachReport(result);
-            string op, reason;
+            string operation, op;
             DateTime startUtc;
             bool? isWs;
             bool afterReset;
@@ -466,15 +466,15 @@ namespace ZallaNix.MCP
             {
                 _running = false;
                 _lastResult = result;
-                op = _operation;
-                reason = _op;
+                operation = _operation;
+                op = _op;
                 startUtc = _startUtc;
                 isWs = _isWorkshared;
                 afterReset = _resetWhileRunning;
                 _resetWhileRunning = false;
                 DeleteMarker();
             }
-            TrackCompletion(op, reason, startUtc, result, isWs, afterReset);
+            TrackCompletion(operation, op, startUtc, result, isWs, afterReset);
         }
 
         static void TrackCompletion(string operation, string op, DateTime startUtc, JObject result, bool? isWorkshared, bool afterReset)
@@ -515,20 +515,20 @@ namespace ZallaNix.MCP
         /// as abandoned instead of silently dropped.</summary>
         public static void OnShutdown()
         {
-            string op, reason;
+            string operation, op;
             DateTime startUtc;
             bool? isWs;
             lock (_lock)
             {
                 if (!_running) return;
                 _running = false;
-                op = _operation;
-                reason = _op;
+                operation = _operation;
+                op = _op;
                 startUtc = _startUtc;
                 isWs = _isWorkshared;
                 DeleteMarker();
             }
-            TrackAbandoned(op, reason, (long)(DateTime.UtcNow - startUtc).TotalMilliseconds, isWs, AbandonReason.RevitClosed);
+            TrackAbandoned(operation, op, (long)(DateTime.UtcNow - startUtc).TotalMilliseconds, isWs, AbandonReason.RevitClosed);
         }
 
         static void WriteMarker(DateTime lastSeenUtc)
@@ -610,7 +610,7 @@ namespace ZallaNix.MCP
         /// lastResult unless the next job overwrites it.</summary>
         public static void ForceReset()
         {
-            string op, reason;
+            string operation, op;
             DateTime startUtc;
             bool? isWs;
             lock (_lock)
@@ -618,13 +618,13 @@ namespace ZallaNix.MCP
                 if (!_running) return;
                 _running = false;
                 _resetWhileRunning = true;
-                op = _operation;
-                reason = _op;
+                operation = _operation;
+                op = _op;
                 startUtc = _startUtc;
                 isWs = _isWorkshared;
                 DeleteMarker();
             }
-            TrackAbandoned(op, reason, (long)(DateTime.UtcNow - startUtc).TotalMilliseconds, isWs, AbandonReason.Reset);
+            TrackAbandoned(operation, op, (long)(DateTime.UtcNow - startUtc).TotalMilliseconds, isWs, AbandonReason.Reset);
         }
 
         public static JObject Status()
