@@ -112,12 +112,12 @@ namespace ZallaNix.MCP.Tools
                         def.IsFilteredBySheet = filterBySheet.Value;
                     }
                     if (!string.IsNullOrWhiteSpace(name)) vs.Name = name!.Trim();
-                    var horizontals = RevitScheduleShared.ApplyColumns(def, columnArgs);
+                    var widthSet = RevitScheduleShared.ApplyColumns(def, columnArgs);
                     JArray? autoFitted = null;
                     if (autoWidth)
                     {
                         doc.Regenerate();
-                        autoFitted = RevitScheduleShared.AutoFit(vs, horizontals);
+                        autoFitted = RevitScheduleShared.AutoFit(vs, widthSet);
                     }
                     var data = RevitScheduleShared.DescribeFields(def);
                     var built = new JObject
