@@ -49,14 +49,13 @@ namespace ZallaNix.MCP.Tools
             var shown = string.IsNullOrWhiteSpace(nameFilter)
                 ? available
                 : available.Where(f => f.Item1.IndexOf(nameFilter!.Trim(), System.StringComparison.OrdinalIgnoreCase) >= 0).ToList();
-            var payload = new JObject
+            return new JObject
             {
                 ["category"] = cat != null ? ViewFilterShared.CategoryKey(cat) : RevitScheduleShared.CategoryName(doc, vs.Definition.CategoryId),
                 ["totalFieldCount"] = available.Count,
                 ["fieldCount"] = shown.Count,
                 ["fields"] = new JArray(shown.Select(f => (JToken)new JObject { ["name"] = f.Item1, ["fieldType"] = f.Item2.FieldType.ToString() })),
             };
-            return payload;
         }
     }
 }
