@@ -465,13 +465,13 @@ namespace ZallaNix.MCP.Tools
 
             var report = McpWriteScope.Write(uiapp, doc, "Split wall (MCP)", delegate
             {
-                // the backup: a copy translated zero away carries copies of the inserts
+                // the twin: a copy translated zero away carries copies of the inserts
                 ElementId copyId = ElementTransformUtils.CopyElement(doc, wall.Id, XYZ.Zero).FirstOrDefault(i => doc.GetElement(i) is Wall);
-                if (!(doc.GetElement(copyId) is Wall backup)) throw new McpException(-32000, "Revit did not copy the wall.",
+                if (!(doc.GetElement(copyId) is Wall twin)) throw new McpException(-32000, "Revit did not copy the wall.",
                     new JObject { ["kind"] = "CopyFailed" });
                 doc.Regenerate();
                 // the copy's inserts, with where each sits along the wall
-                var copyInserts = backup.FindInserts(true, false, false, false)
+                var copyInserts = twin.FindInserts(true, false, false, false)
                     .Select(i => doc.GetElement(i)).OfType<FamilyInstance>()
                     .Where(f => f.Location is LocationPoint)
                     .Select(f => (fi: f, ti: (((LocationPoint)f.Location).Point - p0).DotProduct(dir))).ToList();
@@ -479,25 +479,25 @@ namespace ZallaNix.MCP.Tools
                 var jlists = new List<(Wall wall, int end)>();
                 foreach (Wall other in new FilteredElementCollector(doc).OfClass(typeof(Wall)).Cast<Wall>())
                 {
-                    if (other.Id == wall.Id || other.Id == backup.Id) continue;
+                    if (other.Id == wall.Id || other.Id == twin.Id) continue;
                     if (!(other.Location is LocationCurve olc)) continue;
                     for (int end = 0; end < 2; end++)
                     {
                         bool mine = false;
-                        try { foreach (Element e in olc.get_ElementsAtJoin(end)) if (e.Id == wall.Id || e.Id == backup.Id) { mine = true; break; } } catch { }
+                        try { foreach (Element e in olc.get_ElementsAtJoin(end)) if (e.Id == wall.Id || e.Id == twin.Id) { mine = true; break; } } catch { }
                         if (mine) { WallUtils.DisallowWallJoinAtEnd(other, end); jlists.Add((other, end)); }
                     }
                 }
                 // the geometry joins of both pieces are lifted too, and their partners kept
                 var neighbours = new List<ElementId>();
-                foreach (Wall half in new Wall[] { wall, backup })
+                foreach (Wall half in new Wall[] { wall, twin })
                     foreach (ElementId nid in JoinGeometryUtils.GetJoinedElements(doc, half).ToList())
                         try { JoinGeometryUtils.UnjoinGeometry(doc, half, doc.GetElement(nid)); if (!neighbours.Contains(nid)) neighbours.Add(nid); } catch { }
                 WallUtils.DisallowWallJoinAtEnd(wall, 1);
-                WallUtils.DisallowWallJoinAtEnd(backup, 0);
+                WallUtils.DisallowWallJoinAtEnd(twin, 0);
                 // move the pieces apart first, then re-join a neighbour only once both
                 // halves are where they belong
-                ((LocationCurve)backup.Location).Curve = Line.CreateBound(split, p1);
+                ((LocationCurve)twin.Location).Curve = Line.CreateBound(split, p1);
                 ((LocationCurve)wall.Location).Curve = Line.CreateBound(p0, split);
                 doc.Regenerate();
                 foreach (var (wallJ, end) in jlists) WallUtils.AllowWallJoinAtEnd(wallJ, end);
@@ -506,12 +506,12 @@ namespace ZallaNix.MCP.Tools
                 {
                     var partner = doc.GetElement(nid);
                     if (partner == null) continue;
-                    foreach (Wall half in new Wall[] { wall, backup })
+                    foreach (Wall half in new Wall[] { wall, twin })
                         try { if (Touch(half, partner) && !JoinGeometryUtils.AreElementsJoined(doc, half, partner)) JoinGeometryUtils.JoinGeometry(doc, half, partner); } catch { }
                 }
                 // inserts (doors, windows…) past the split point now belong to the
-                // backup, which holds copies of them: delete the originals there, and
-                // the backup's copies that fall before the split
+                // twin, which holds copies of them: delete the originals there, and
+                // the twin's copies that fall before the split
                 var moved = new JArray();
                 var drop = new List<ElementId>();
                 foreach (var (fi, ti) in inserts.Where(x => x.ti > t))
@@ -526,7 +526,7 @@ namespace ZallaNix.MCP.Tools
                 foreach (var (fi, ti) in copyInserts.Where(x => x.ti < t)) { if (doc.GetElement(fi.Id) != null) drop.Add(fi.Id); }
                 if (drop.Count > 0) doc.Delete(drop);
                 WallUtils.AllowWallJoinAtEnd(wall, 1);
-                WallUtils.AllowWallJoinAtEnd(backup, 0);
+                WallUtils.AllowWallJoinAtEnd(twin, 0);
                 doc.Regenerate();
                 // where each face-hosted element past the split is hosted now
                 var ride = new JArray();
@@ -541,7 +541,7 @@ namespace ZallaNix.MCP.Tools
                 var j = new JObject
                 {
                     ["originalWall"] = WallJson(doc, wall),
-                    ["newWall"] = WallJson(doc, backup),
+                    ["newWall"] = WallJson(doc, twin),
                     ["splitPoint"] = McpGeom.Point(split),
                     ["distanceFromStart"] = McpGeom.Len(t),
                 };
