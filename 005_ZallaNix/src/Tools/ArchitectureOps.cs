@@ -476,7 +476,7 @@ namespace ZallaNix.MCP.Tools
                     .Where(f => f.Location is LocationPoint)
                     .Select(f => (fi: f, ti: (((LocationPoint)f.Location).Point - p0).DotProduct(dir))).ToList();
 
-                var jlists = new List<(Wall wall, int end)>();
+                var parted = new List<(Wall wall, int end)>();
                 foreach (Wall other in new FilteredElementCollector(doc).OfClass(typeof(Wall)).Cast<Wall>())
                 {
                     if (other.Id == wall.Id || other.Id == twin.Id) continue;
@@ -485,7 +485,7 @@ namespace ZallaNix.MCP.Tools
                     {
                         bool mine = false;
                         try { foreach (Element e in olc.get_ElementsAtJoin(end)) if (e.Id == wall.Id || e.Id == twin.Id) { mine = true; break; } } catch { }
-                        if (mine) { WallUtils.DisallowWallJoinAtEnd(other, end); jlists.Add((other, end)); }
+                        if (mine) { WallUtils.DisallowWallJoinAtEnd(other, end); parted.Add((other, end)); }
                     }
                 }
                 // the geometry joins of both pieces are lifted too, and their partners kept
@@ -500,7 +500,7 @@ namespace ZallaNix.MCP.Tools
                 ((LocationCurve)twin.Location).Curve = Line.CreateBound(split, p1);
                 ((LocationCurve)wall.Location).Curve = Line.CreateBound(p0, split);
                 doc.Regenerate();
-                foreach (var (wallJ, end) in jlists) WallUtils.AllowWallJoinAtEnd(wallJ, end);
+                foreach (var (wallJ, end) in parted) WallUtils.AllowWallJoinAtEnd(wallJ, end);
                 // a join that cannot form is skipped
                 foreach (ElementId nid in neighbours)
                 {
@@ -529,12 +529,12 @@ namespace ZallaNix.MCP.Tools
                 WallUtils.AllowWallJoinAtEnd(twin, 0);
                 doc.Regenerate();
                 // where each face-hosted element past the split is hosted now
-                var ride = new JArray();
+                var devices = new JArray();
                 foreach (ElementId id in hostedPast)
                 {
                     if (!(doc.GetElement(id) is FamilyInstance fi)) continue;
                     Element host = fi.Host;
-                    ride.Add(new JObject { ["elementId"] = id.GetIdValue(), ["category"] = fi.Category?.Name,
+                    devices.Add(new JObject { ["elementId"] = id.GetIdValue(), ["category"] = fi.Category?.Name,
                         ["family"] = fi.Symbol?.FamilyName,
                         ["hostNow"] = host == null ? (JToken)JValue.CreateNull() : host.Id.GetIdValue() });
                 }
@@ -551,10 +551,10 @@ namespace ZallaNix.MCP.Tools
                     j["movedInsertsNote"] = "Doors and windows past the split point now belong to the new wall: they were " +
                         "re-created there (newId), so tags or schedules keyed to the old ids need checking.";
                 }
-                if (ride.Count > 0)
+                if (devices.Count > 0)
                 {
-                    j["devicesPastSplit"] = ride;
-                    int stuck = ride.Count(s => s["hostNow"].Type == JTokenType.Null);
+                    j["devicesPastSplit"] = devices;
+                    int stuck = devices.Count(s => s["hostNow"].Type == JTokenType.Null);
                     j["devicesPastSplitNote"] = "These face-hosted elements were on the wall past the split point; " +
                         "hostNow is where each is now. Revit usually moves one onto the new wall itself, but can leave " +
                         "it in place with no host" + (stuck > 0 ? $" ({stuck} here have hostNow null): put those on the " +
