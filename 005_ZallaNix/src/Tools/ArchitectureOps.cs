@@ -463,7 +463,7 @@ namespace ZallaNix.MCP.Tools
                 .Where(f => f.Location is LocationPoint lpx && (lpx.Point - p0).DotProduct(dir) > t + 0.01)
                 .Select(f => f.Id).ToList();
 
-            var report = McpWriteScope.Write(uiapp, doc, "Split wall (MCP)", delegate
+            return McpWriteScope.Write(uiapp, doc, "Split wall (MCP)", delegate
             {
                 // the twin: a copy translated zero away carries copies of the inserts
                 ElementId copyId = ElementTransformUtils.CopyElement(doc, wall.Id, XYZ.Zero).FirstOrDefault(i => doc.GetElement(i) is Wall);
@@ -562,7 +562,6 @@ namespace ZallaNix.MCP.Tools
                 }
                 return j;
             });
-            return report;
         }
     }
 }
