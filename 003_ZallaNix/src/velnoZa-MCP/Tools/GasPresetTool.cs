@@ -150,7 +150,7 @@ internal static class GasPresetTool
 
                 doc.Regenerate();
 
-                var result = new JObject
+                var pipeTypeJson = new JObject
                 {
                     ["pipeTypeId"] = pipeType.Id.GetIdValue(),
                     ["name"]       = pipeType.Name,
@@ -158,13 +158,13 @@ internal static class GasPresetTool
                     ["segments"]   = Segments(doc, pipeType)
                 };
                 if (source is not null)
-                    result["copiedFrom"] = new JObject { ["pipeTypeId"] = source.Id.GetIdValue(), ["name"] = source.Name };
+                    pipeTypeJson["copiedFrom"] = new JObject { ["pipeTypeId"] = source.Id.GetIdValue(), ["name"] = source.Name };
 
                 var payload = new JObject
                 {
                     ["systemType"]        = EditSystemTypeTool.SystemTypeJson(doc, system),
                     ["systemTypeCreated"] = systemCreated,
-                    ["pipeType"]          = result,
+                    ["pipeType"]          = pipeTypeJson,
                     ["next"] =
                         $"Draw gas with insert_pipes systemTypeId {system.Id.GetIdValue()} and " +
                         $"pipeTypeId {pipeType.Id.GetIdValue()}. " +
