@@ -183,18 +183,18 @@ internal class Program
 
         app.Use(async (context, next) =>
         {
-            string? auth = CheckRequest(
+            string? refusal = CheckRequest(
                 context.Request.Headers.Origin.ToString(),
                 context.Request.Host.Host,
                 context.Request.Host.Port,
                 context.Connection.LocalPort,
                 context.Request.Headers.Authorization.ToString(),
                 expectedAuth, out int status);
-            if (auth != null)
+            if (refusal != null)
             {
                 context.Response.StatusCode = status;
                 context.Response.ContentType = "text/plain";
-                await context.Response.WriteAsync(auth);
+                await context.Response.WriteAsync(refusal);
                 return;
             }
             await next();
