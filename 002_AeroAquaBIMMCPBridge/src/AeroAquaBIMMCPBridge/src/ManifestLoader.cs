@@ -66,9 +66,9 @@ internal static class ManifestLoader
         }
 
         var tools = new List<McpServerTool>();
-        if (manifestNode is JsonArray arr2)
+        if (manifestNode is JsonArray descriptors)
         {
-            foreach (var node in arr2)
+            foreach (var node in descriptors)
             {
                 if (node is not JsonObject obj) continue;
 
