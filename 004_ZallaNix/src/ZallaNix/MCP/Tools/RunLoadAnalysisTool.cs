@@ -145,7 +145,7 @@ namespace ZallaNix.MCP.Tools
 
                 // ----- Systems Analysis (EnergyPlus) -------------------------------------------------
 
-                var options2 = new SystemsAnalysisOptions();
+                var analysisOptions = new SystemsAnalysisOptions();
 
                 if (!string.IsNullOrEmpty(weatherFile))
                 {
@@ -153,7 +153,7 @@ namespace ZallaNix.MCP.Tools
                         throw new McpException(-32602,
                             "weatherFile '" + weatherFile + "' does not exist (an EnergyPlus .epw file).",
                             null);
-                    options2.WeatherFile = weatherFile;
+                    analysisOptions.WeatherFile = weatherFile;
                 }
 
                 if (!string.IsNullOrEmpty(workflow))
@@ -175,7 +175,7 @@ namespace ZallaNix.MCP.Tools
                                 null);
                         file = hit.Value.Value;
                     }
-                    options2.WorkflowFile = file;
+                    analysisOptions.WorkflowFile = file;
                 }
 
                 bool ownFolder = string.IsNullOrEmpty(outputFolder);
@@ -189,7 +189,7 @@ namespace ZallaNix.MCP.Tools
                         "outputFolder '" + outputFolder + "' could not be created: " + ex.Message,
                         null);
                 }
-                options2.OutputFolder = outputFolder;
+                analysisOptions.OutputFolder = outputFolder;
                 result["outputFolder"] = outputFolder;
 
                 ViewSystemsAnalysisReport report = null;
@@ -203,7 +203,7 @@ namespace ZallaNix.MCP.Tools
                     if (!string.IsNullOrEmpty(style))
                         report.ReportStyle = LoadShared.ParseEnum<SystemsAnalysisReportStyle>(style, "reportStyle");
 
-                    try { report.RequestSystemsAnalysis(options2); }
+                    try { report.RequestSystemsAnalysis(analysisOptions); }
                     catch (Exception ex)
                     {
                         if (ownFolder)
@@ -240,9 +240,9 @@ namespace ZallaNix.MCP.Tools
                 }
                 result["reportViewId"] = report.Id.GetIdValue();
                 result["reportName"] = report.Name;
-                bool completed2 = false;
-                try { completed2 = report.IsAnalysisCompleted(); } catch { }
-                result["completed"] = completed2;
+                bool systemsCompleted = false;
+                try { systemsCompleted = report.IsAnalysisCompleted(); } catch { }
+                result["completed"] = systemsCompleted;
                 result["next"] = "Systems Analysis runs in the background (EnergyPlus; minutes). Call"
                     + " read_load_report reportViewId " + report.Id.GetIdValue()
                     + " until completed is true: its zones are the results (per-zone peak cooling / heating"
