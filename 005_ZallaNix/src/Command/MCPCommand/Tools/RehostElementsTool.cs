@@ -146,7 +146,7 @@ namespace ZallaNix.MCP.Tools
                 }
             }
             doc.Regenerate();
-            for (int moveLeft = 0; moveLeft < 4; moveLeft++)
+            for (int pass = 0; pass < 4; pass++)
             {
                 bool justMoved = false;
                 foreach (BranchCap b in p.Branches.Where(x => moved.Contains(x.Id)).OrderBy(x => x.Slot))
