@@ -541,18 +541,18 @@ namespace ZallaNix.MCP.DialogCapture
             var list = w.Descendants().OfType<ItemsControl>()
                         .FirstOrDefault(ic => ic.Items.Cast<object>().Any(i =>
                         {
-                            bool notItem;
-                            return IsHeaderItem(i, out notItem) &&
+                            bool topLevel;
+                            return IsHeaderItem(i, out topLevel) &&
                                    i.GetType().GetProperty("RowType") != null;
                         }));
             if (list == null)
                 return Problem("isolateSection: " + _req.WindowType + " has no list of section rows (it works in Project Options).");
             var rows = list.Items.Cast<object>().ToList();
             int hi = rows.FindIndex(i =>
-            { bool notItem; return IsHeaderItem(i, out notItem) && string.Equals(ItemLabel(i), want, StringComparison.OrdinalIgnoreCase); });
+            { bool topLevel; return IsHeaderItem(i, out topLevel) && string.Equals(ItemLabel(i), want, StringComparison.OrdinalIgnoreCase); });
             bool exact = hi >= 0;
             if (hi < 0) hi = rows.FindIndex(i =>
-            { bool notItem; return IsHeaderItem(i, out notItem) && ItemLabel(i).IndexOf(want, StringComparison.OrdinalIgnoreCase) >= 0; });
+            { bool topLevel; return IsHeaderItem(i, out topLevel) && ItemLabel(i).IndexOf(want, StringComparison.OrdinalIgnoreCase) >= 0; });
             if (hi < 0)
                 return Problem("isolateSection: no section header '" + section + "'. Sections: " +
                                string.Join(", ", rows.Where(i => { bool topLevel; return IsHeaderItem(i, out topLevel) & topLevel; }).Select(ItemLabel)) + ".");
@@ -562,7 +562,7 @@ namespace ZallaNix.MCP.DialogCapture
             IsHeaderItem(rows[hi], out top);
             int end = rows.Count;
             for (int i = hi + 1; i < rows.Count; i++)
-                if (IsHeaderItem(rows[i], out bool nc) && (nc || !top)) { end = i; break; }
+                if (IsHeaderItem(rows[i], out bool nextTopLevel) && (nextTopLevel || !top)) { end = i; break; }
 
             int hidden = 0, unbuilt = 0;
             for (int i = 0; i < rows.Count; i++)
