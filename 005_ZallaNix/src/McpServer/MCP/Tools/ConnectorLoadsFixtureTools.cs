@@ -286,8 +286,8 @@ namespace ZallaNix.MCP.Tools
 
                 if (args["totals"] != null)
                 {
-                    int fixtures2about = session.Edit.TotalFixtures.Count();
-                    if (fixtures2about == 0)
+                    int totalFixtures = session.Edit.TotalFixtures.Count();
+                    if (totalFixtures == 0)
                         throw new McpException(OperationFailed,
                             "None of the fixtures' families has a cold and a hot connector, so none takes a "
                             + "total.", new JObject {["kind"] = "ValueRefused"});
@@ -297,7 +297,7 @@ namespace ZallaNix.MCP.Tools
                         LoadSource given = FixtureSource(session, null, value, "totals[\"" + name + "\"]");
                         session.SetOverrideSource(null, name, given);
                         string scope =
-                            $"on {fixtures2about} fixture{(fixtures2about == 1 ? "" : "s")}";
+                            $"on {totalFixtures} fixture{(totalFixtures == 1 ? "" : "s")}";
                         changes.Add(value.IsNone
                             ? $"Total {name} override cleared {scope}."
                             : ConnectorLoadsShared.Change("Total ", name, value, scope));
