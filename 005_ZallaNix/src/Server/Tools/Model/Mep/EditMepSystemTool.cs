@@ -41,8 +41,7 @@ namespace ZallaNix.MCP.Tools
 
             return RevitDispatcher.RunAsync<JToken>(uiapp =>
             {
-                var ctx = DocumentTarget.Resolve(uiapp, args);
-                Document doc = ctx.Document;
+                Document doc = DocumentTarget.Resolve(uiapp, args).Document;
                 MEPSystem system = MepSystemShared.RequireSystem(doc, systemId);
                 MEPSystemType systemType = (MEPSystemType)doc.GetElement(system.GetTypeId());
 

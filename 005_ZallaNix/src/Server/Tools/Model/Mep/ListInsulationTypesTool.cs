@@ -19,8 +19,7 @@ namespace ZallaNix.MCP.Tools
             if (args == null) throw new McpException(McpException.InvalidParams, "request is required.");
             return RevitDispatcher.RunAsync<JToken>(uiapp =>
             {
-                var ctx = DocumentTarget.Resolve(uiapp, args);
-                Document doc = ctx.Document;
+                Document doc = DocumentTarget.Resolve(uiapp, args).Document;
 
                 System.Func<System.Type, JArray> list = t =>
                 {
