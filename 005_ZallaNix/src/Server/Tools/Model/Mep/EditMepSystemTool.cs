@@ -76,8 +76,8 @@ namespace ZallaNix.MCP.Tools
                         new JObject { ["kind"] = "NotAMember", ["elementIds"] = McpJson.Ids(notMembers) });
                 foreach (long r in remove)
                 {
-                    Element r2 = doc.GetElement(r.MakeElementId());
-                    if (r2 != null && MepSystemShared.ConnectedToNetwork(r2, system))
+                    Element element = doc.GetElement(r.MakeElementId());
+                    if (element != null && MepSystemShared.ConnectedToNetwork(element, system))
                         throw new McpException(-32003,
                             $"Element {r} ({AnnotationShared.Describe(doc, r)}) is piped into system {systemId}'s network, and Revit keeps a connected element " +
                             $"in its system, so it cannot be removed from it. Disconnect it first (disconnect_connectors with elementIds [{r}]). (To make equipment the system's source, " +
