@@ -141,7 +141,7 @@ namespace ZallaNix.MCP.Tools
                     c => PipeShared.SystemTypeFromConnector(doc, c), runNotes);
                 // The system type comes from an explicit systemTypeId, else from the
                 // start/end connector, else from the pipe the run tees into.
-                PipingSystemType systemType2 = systemType
+                PipingSystemType runSystemType = systemType
                     ?? (startCon is null ? null : PipeShared.SystemTypeFromConnector(doc, startCon))
                     ?? (endCon is null ? null : PipeShared.SystemTypeFromConnector(doc, endCon))
                     ?? (startTie == null ? null : MepCurveShared.SystemTypeOf(startTie.Main) as PipingSystemType)
@@ -222,34 +222,34 @@ namespace ZallaNix.MCP.Tools
                 JToken result = McpWriteScope.Write(uiapp, doc, placeholder ? "Insert pipe placeholders" : "Insert pipes", () =>
                 {
                     var fittings = new JArray();
-                    var requests = new JArray();
+                    var connections = new JArray();
                     var curves = MepCurveShared.DrawRun(doc, kind, pts,
                         (a, b) =>
                         {
                             var p = placeholder
-                                ? Pipe.CreatePlaceholder(doc, systemType2.Id, pipeType.Id, level.Id, a, b)
-                                : Pipe.Create(doc, systemType2.Id, pipeType.Id, level.Id, a, b);
+                                ? Pipe.CreatePlaceholder(doc, runSystemType.Id, pipeType.Id, level.Id, a, b)
+                                : Pipe.Create(doc, runSystemType.Id, pipeType.Id, level.Id, a, b);
                             if (size.HasValue) MepCurveShared.SetOrFail(p, kind, BuiltInParameter.RBS_PIPE_DIAMETER_PARAM, "the diameter", prm => prm.Set(size.Value));
                             return p;
                         },
-                        startCon, endCon, fittings, requests);
-                    if (startTie != null) MepCurveShared.TeeRunEnd(doc, kind, startTie, curves[0], "start", fittings, requests, runNotes);
-                    if (endTie != null) MepCurveShared.TeeRunEnd(doc, kind, endTie, curves[curves.Count - 1], "end", fittings, requests, runNotes);
+                        startCon, endCon, fittings, connections);
+                    if (startTie != null) MepCurveShared.TeeRunEnd(doc, kind, startTie, curves[0], "start", fittings, connections, runNotes);
+                    if (endTie != null) MepCurveShared.TeeRunEnd(doc, kind, endTie, curves[curves.Count - 1], "end", fittings, connections, runNotes);
                     doc.Regenerate();
 
                     var json = new JObject
                     {
                         ["pipeTypeId"] = pipeType.Id.GetIdValue(),
                         ["pipeTypeName"] = pipeType.Name,
-                        ["systemTypeId"] = systemType2.Id.GetIdValue(),
-                        ["systemTypeName"] = systemType2.Name,
+                        ["systemTypeId"] = runSystemType.Id.GetIdValue(),
+                        ["systemTypeName"] = runSystemType.Name,
                         ["levelId"] = level.Id.GetIdValue(),
                         ["levelName"] = level.Name,
                         ["placeholder"] = placeholder,
                         ["pipeCount"] = curves.Count,
                         ["pipes"] = new JArray(curves.Select(p => (JToken)PipeShared.PipeJson((Pipe)p))),
                         ["fittings"] = fittings,
-                        ["connections"] = requests,
+                        ["connections"] = connections,
                     };
                     if (runNotes.Count > 0) json["notes"] = runNotes;
                     return json;
