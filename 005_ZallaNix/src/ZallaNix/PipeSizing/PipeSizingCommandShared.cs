@@ -779,20 +779,20 @@ namespace ZallaNix
 
             // Changed labels are saved only when the sizing data can be borrowed.
             string note = null;
-            var refocusLabels = false;
+            var saveLabels = false;
             if (vm.SelectedTable.LabelsChanged)
             {
                 var locked = ProjectData.BorrowPipeSizing(doc);
                 if (locked.Count > 0)
                     note = "The table is drawn as it was saved: the changes to its labels and widths weren't kept. " + PipeSizingBorrow.Refusal(locked[0]);
-                else refocusLabels = true;
+                else saveLabels = true;
             }
 
             var labels = vm.SelectedTable.LabelsToSave;
             using (var tx = new TransactionGroup(doc, cmd_PipeSizing_4_PlaceSizingTable.name))
             {
                 tx.Start();
-                if (refocusLabels)
+                if (saveLabels)
                 {
                     // Saved before the drawing reads the labels.
                     chosen.Schedule = labels;
@@ -809,7 +809,7 @@ namespace ZallaNix
 
             if (note != null) DMUtil.MessageBoxWarning(note);
 
-            if (refocusLabels) SizingTableDrawings.UpdateAndAlert(doc, false);
+            if (saveLabels) SizingTableDrawings.UpdateAndAlert(doc, false);
         }
 
         /// <summary>
