@@ -754,8 +754,7 @@ namespace ZallaNix
             {
                 try
                 {
-                    var read = PipeInfo.ReadSizing(selected[0]);
-                    initialKey = read.SizingTableId;
+                    initialKey = PipeInfo.ReadSizing(selected[0]).SizingTableId;
                 }
                 catch (InvalidOperationException) { }
             }
