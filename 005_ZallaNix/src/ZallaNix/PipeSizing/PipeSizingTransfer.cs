@@ -116,7 +116,7 @@ namespace ZallaNix.PipeSizing
                 foreach (DemandCurve curve in data.DemandCurves.Where(c => !string.IsNullOrWhiteSpace(c.Name)))
                 {
                     int existing = target.DemandCurves.FindIndex(c => SameName(c.Name, curve.Name));
-                    DemandCurve point = new DemandCurve
+                    DemandCurve imported = new DemandCurve
                     {
                         Name = curve.Name.Trim(),
                         FlushTank = curve.FlushTank.Select(p => new CurvePoint { FixtureUnits = p.FixtureUnits, Flow = p.Flow }).ToList(),
@@ -124,14 +124,14 @@ namespace ZallaNix.PipeSizing
                     };
                     if (existing >= 0)
                     {
-                        point.Name = target.DemandCurves[existing].Name;
-                        target.DemandCurves[existing] = point;
-                        result.CurvesReplaced.Add(point.Name);
+                        imported.Name = target.DemandCurves[existing].Name;
+                        target.DemandCurves[existing] = imported;
+                        result.CurvesReplaced.Add(imported.Name);
                     }
                     else
                     {
-                        target.DemandCurves.Add(point);
-                        result.CurvesAdded.Add(point.Name);
+                        target.DemandCurves.Add(imported);
+                        result.CurvesAdded.Add(imported.Name);
                     }
                 }
             }
