@@ -178,7 +178,7 @@ namespace ZallaNix.PipeSizing
             string type = null;
             try
             {
-                type = (e as FamilyInstance) is FamilyInstance fi
+                type = e is FamilyInstance fi
                     ? fi.Symbol?.FamilyName + " : " + fi.Symbol?.Name
                     : e.Name;
             }
