@@ -213,8 +213,8 @@ namespace ZallaNix.PipeSizing
             if (reasons.Contains(Why.InGroup)) steps.Add("ungroup those in a group");
 
             if (steps.Count == 0) return "";
-            string and = string.Join(steps.Count == 2 ? " and " : ", ", steps) + ", then try again.";
-            return char.ToUpperInvariant(and[0]) + and.Substring(1);
+            string sentence = string.Join(steps.Count == 2 ? " and " : ", ", steps) + ", then try again.";
+            return char.ToUpperInvariant(sentence[0]) + sentence.Substring(1);
         }
 
         /// <summary>One element's clause for the user, and the step that clears it.</summary>
