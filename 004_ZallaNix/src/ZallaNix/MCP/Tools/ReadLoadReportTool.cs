@@ -81,8 +81,7 @@ internal static class ReadLoadReportTool
 
         return RevitDispatcher.RunAsync<JToken>(uiapp =>
         {
-            var t = DocumentTarget.Resolve(uiapp, args);
-            var doc = t.Document;
+            var doc = DocumentTarget.Resolve(uiapp, args).Document;
             View? view = id != null
                 ? doc.GetElement(id.Value.MakeElementId()) as View
                 : DescribeLoadSettingsTool.ReportViews(doc).LastOrDefault();
@@ -269,12 +268,12 @@ internal static class ReadLoadReportTool
         }
 
         var temp = Path.GetTempPath();
-        var find = Directory.Exists(temp)
+        var newest = Directory.Exists(temp)
             ? new DirectoryInfo(temp).GetFiles("ILR*.htm")
                 .Where(f => f.Length > 1000 && f.LastWriteTime >= since)
                 .OrderByDescending(f => f.LastWriteTimeUtc).FirstOrDefault()
             : null;
-        if (find == null)
+        if (newest == null)
         {
             o["contentNote"] = "Revit generates the Heating and Cooling Loads report when its view is "
                 + "shown" + (shownHere
@@ -283,8 +282,8 @@ internal static class ReadLoadReportTool
             return null;
         }
 
-        o["contentFile"] = find.FullName;
-        return File.ReadAllText(find.FullName);
+        o["contentFile"] = newest.FullName;
+        return File.ReadAllText(newest.FullName);
     }
 
     /// <summary>
@@ -294,8 +293,7 @@ internal static class ReadLoadReportTool
     internal static (JObject? Building, List<JToken> Zones, List<JToken> Spaces) ParseLoadsHtml(
         Document doc, string html, bool components, string? filter)
     {
-        var units = doc.GetUnits();
-        var dec = units.DecimalSymbol == DecimalSymbol.Comma ? ',' : '.';
+        var dec = doc.GetUnits().DecimalSymbol == DecimalSymbol.Comma ? ',' : '.';
         var byNumber = LoadShared.AllSpaces(doc)
             .GroupBy(sp => (sp.Number ?? "").Trim()).Where(g => g.Count() == 1)
             .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
@@ -362,11 +360,11 @@ internal static class ReadLoadReportTool
         var (json, script) = EmbeddedJson(File.ReadAllText(jsPath));
         JObject all;
         try { all = JObject.Parse(json); }
-        catch (JsonException jsonFromFile)
+        catch (JsonException parseError)
         {
             // oddities: the value as it sat in the script, its quote escapes put back
             try { all = JObject.Parse(script.Replace("\\'", "'")); }
-            catch (JsonException) { throw jsonFromFile; }
+            catch (JsonException) { throw parseError; }
         }
 
         var byNumber = LoadShared.AllSpaces(doc)
@@ -469,11 +467,11 @@ internal static class ReadLoadReportTool
                 if (failed.Count > 0) o["failedSteps"] = failed;
             }
             // EnergyPlus's error file: its Severe / Fatal lines explain a failed or wrong run
-            var eio = Directory.GetFiles(folder!, "eplusout.err", SearchOption.AllDirectories)
+            var errFile = Directory.GetFiles(folder!, "eplusout.err", SearchOption.AllDirectories)
                 .Select(f => new FileInfo(f)).OrderByDescending(f => f.LastWriteTimeUtc).FirstOrDefault();
-            if (eio != null)
+            if (errFile != null)
             {
-                var lines = File.ReadAllLines(eio.FullName)
+                var lines = File.ReadAllLines(errFile.FullName)
                     .Where(l => l.Contains("** Severe") || l.Contains("**  Fatal")).Select(l => l.Trim()).Distinct();
                 var sevs = lines.Take(15).ToList();
                 if (sevs.Count > 0)
@@ -557,9 +555,9 @@ internal static class ReadLoadReportTool
 
         foreach (Match row in Row.Matches(section))
         {
-            var cellsm = CellRx.Matches(row.Groups[1].Value).Cast<Match>().Select(c => CellText(c.Groups[1].Value)!).ToList();
-            if (cellsm.Count == 0) continue;
-            var label = cellsm[0];
+            var cells = CellRx.Matches(row.Groups[1].Value).Cast<Match>().Select(c => CellText(c.Groups[1].Value)!).ToList();
+            if (cells.Count == 0) continue;
+            var label = cells[0];
 
             if (label.StartsWith("Cooling Components", StringComparison.Ordinal)
                 || label.StartsWith("Heating Components", StringComparison.Ordinal))
@@ -567,11 +565,11 @@ internal static class ReadLoadReportTool
                 currentRaw = label.StartsWith("Cooling Components", StringComparison.Ordinal) ? cooling : heating;
                 current = new JObject();
                 // the unit the section's own "Total" row is stated in
-                var head = cellsm.Select(c => LabelUnit.Match(c)).FirstOrDefault(x => x.Success && x.Groups[1].Value.EndsWith("Total", StringComparison.Ordinal));
+                var head = cells.Select(c => LabelUnit.Match(c)).FirstOrDefault(x => x.Success && x.Groups[1].Value.EndsWith("Total", StringComparison.Ordinal));
                 if (head != null) currentUnit = head.Groups[2].Value;
                 continue;
             }
-            if (cellsm.Count < 2) continue;
+            if (cells.Count < 2) continue;
 
             if (current == null)
             {
@@ -579,7 +577,7 @@ internal static class ReadLoadReportTool
                 var lm = LabelUnit.Match(label);
                 var field = lm.Success ? lm.Groups[1].Value : label;
                 var unit = lm.Success ? lm.Groups[2].Value : null;
-                var value = cellsm[1];
+                var value = cells[1];
                 switch (field)
                 {
                     case "Peak Cooling Total Load": cooling["peakTotalLoad"] = LoadValue(unit, value, true, dec, doc); break;
@@ -613,9 +611,9 @@ internal static class ReadLoadReportTool
                 continue;
             }
             // Each component's value; a zero contribution is left out.
-            var m = Num(cellsm[1], dec);
+            var m = Num(cells[1], dec);
             if (components && m != null && Math.Abs(m.Value) >= 0.005)
-                current[char.ToLowerInvariant(label[0]) + label.Substring(1).Replace(" ", "")] = LoadValue(currentUnit, cellsm[1], true, dec, doc);
+                current[char.ToLowerInvariant(label[0]) + label.Substring(1).Replace(" ", "")] = LoadValue(currentUnit, cells[1], true, dec, doc);
             continue;
         }
 
@@ -624,8 +622,8 @@ internal static class ReadLoadReportTool
         return o;
     }
 
-    private static JToken? LoadValue(Document doc, double? gfa) =>
-        gfa == null ? null : LoadShared.Q(doc, SpecTypeId.CoolingLoad, UnitUtils.ConvertToInternalUnits(gfa.Value, UnitTypeId.Watts));
+    private static JToken? LoadValue(Document doc, double? watts) =>
+        watts == null ? null : LoadShared.Q(doc, SpecTypeId.CoolingLoad, UnitUtils.ConvertToInternalUnits(watts.Value, UnitTypeId.Watts));
 
     private static JToken? FlowValue(Document doc, double? m3s) =>
         m3s == null ? null : LoadShared.Q(doc, SpecTypeId.AirFlow, UnitUtils.ConvertToInternalUnits(m3s.Value, UnitTypeId.CubicMetersPerSecond));

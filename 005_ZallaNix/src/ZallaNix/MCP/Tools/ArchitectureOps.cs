@@ -463,55 +463,55 @@ namespace ZallaNix.MCP.Tools
                 .Where(f => f.Location is LocationPoint lpx && (lpx.Point - p0).DotProduct(dir) > t + 0.01)
                 .Select(f => f.Id).ToList();
 
-            var report = McpWriteScope.Write(uiapp, doc, "Split wall (MCP)", delegate
+            return McpWriteScope.Write(uiapp, doc, "Split wall (MCP)", delegate
             {
-                // the backup: a copy translated zero away carries copies of the inserts
+                // the twin: a copy translated zero away carries copies of the inserts
                 ElementId copyId = ElementTransformUtils.CopyElement(doc, wall.Id, XYZ.Zero).FirstOrDefault(i => doc.GetElement(i) is Wall);
-                if (!(doc.GetElement(copyId) is Wall backup)) throw new McpException(-32000, "Revit did not copy the wall.",
+                if (!(doc.GetElement(copyId) is Wall twin)) throw new McpException(-32000, "Revit did not copy the wall.",
                     new JObject { ["kind"] = "CopyFailed" });
                 doc.Regenerate();
                 // the copy's inserts, with where each sits along the wall
-                var copyInserts = backup.FindInserts(true, false, false, false)
+                var copyInserts = twin.FindInserts(true, false, false, false)
                     .Select(i => doc.GetElement(i)).OfType<FamilyInstance>()
                     .Where(f => f.Location is LocationPoint)
                     .Select(f => (fi: f, ti: (((LocationPoint)f.Location).Point - p0).DotProduct(dir))).ToList();
 
-                var jlists = new List<(Wall wall, int end)>();
+                var parted = new List<(Wall wall, int end)>();
                 foreach (Wall other in new FilteredElementCollector(doc).OfClass(typeof(Wall)).Cast<Wall>())
                 {
-                    if (other.Id == wall.Id || other.Id == backup.Id) continue;
+                    if (other.Id == wall.Id || other.Id == twin.Id) continue;
                     if (!(other.Location is LocationCurve olc)) continue;
                     for (int end = 0; end < 2; end++)
                     {
                         bool mine = false;
-                        try { foreach (Element e in olc.get_ElementsAtJoin(end)) if (e.Id == wall.Id || e.Id == backup.Id) { mine = true; break; } } catch { }
-                        if (mine) { WallUtils.DisallowWallJoinAtEnd(other, end); jlists.Add((other, end)); }
+                        try { foreach (Element e in olc.get_ElementsAtJoin(end)) if (e.Id == wall.Id || e.Id == twin.Id) { mine = true; break; } } catch { }
+                        if (mine) { WallUtils.DisallowWallJoinAtEnd(other, end); parted.Add((other, end)); }
                     }
                 }
                 // the geometry joins of both pieces are lifted too, and their partners kept
                 var neighbours = new List<ElementId>();
-                foreach (Wall half in new Wall[] { wall, backup })
+                foreach (Wall half in new Wall[] { wall, twin })
                     foreach (ElementId nid in JoinGeometryUtils.GetJoinedElements(doc, half).ToList())
                         try { JoinGeometryUtils.UnjoinGeometry(doc, half, doc.GetElement(nid)); if (!neighbours.Contains(nid)) neighbours.Add(nid); } catch { }
                 WallUtils.DisallowWallJoinAtEnd(wall, 1);
-                WallUtils.DisallowWallJoinAtEnd(backup, 0);
+                WallUtils.DisallowWallJoinAtEnd(twin, 0);
                 // move the pieces apart first, then re-join a neighbour only once both
                 // halves are where they belong
-                ((LocationCurve)backup.Location).Curve = Line.CreateBound(split, p1);
+                ((LocationCurve)twin.Location).Curve = Line.CreateBound(split, p1);
                 ((LocationCurve)wall.Location).Curve = Line.CreateBound(p0, split);
                 doc.Regenerate();
-                foreach (var (wallJ, end) in jlists) WallUtils.AllowWallJoinAtEnd(wallJ, end);
+                foreach (var (wallJ, end) in parted) WallUtils.AllowWallJoinAtEnd(wallJ, end);
                 // a join that cannot form is skipped
                 foreach (ElementId nid in neighbours)
                 {
                     var partner = doc.GetElement(nid);
                     if (partner == null) continue;
-                    foreach (Wall half in new Wall[] { wall, backup })
+                    foreach (Wall half in new Wall[] { wall, twin })
                         try { if (Touch(half, partner) && !JoinGeometryUtils.AreElementsJoined(doc, half, partner)) JoinGeometryUtils.JoinGeometry(doc, half, partner); } catch { }
                 }
                 // inserts (doors, windows…) past the split point now belong to the
-                // backup, which holds copies of them: delete the originals there, and
-                // the backup's copies that fall before the split
+                // twin, which holds copies of them: delete the originals there, and
+                // the twin's copies that fall before the split
                 var moved = new JArray();
                 var drop = new List<ElementId>();
                 foreach (var (fi, ti) in inserts.Where(x => x.ti > t))
@@ -526,22 +526,22 @@ namespace ZallaNix.MCP.Tools
                 foreach (var (fi, ti) in copyInserts.Where(x => x.ti < t)) { if (doc.GetElement(fi.Id) != null) drop.Add(fi.Id); }
                 if (drop.Count > 0) doc.Delete(drop);
                 WallUtils.AllowWallJoinAtEnd(wall, 1);
-                WallUtils.AllowWallJoinAtEnd(backup, 0);
+                WallUtils.AllowWallJoinAtEnd(twin, 0);
                 doc.Regenerate();
                 // where each face-hosted element past the split is hosted now
-                var ride = new JArray();
+                var devices = new JArray();
                 foreach (ElementId id in hostedPast)
                 {
                     if (!(doc.GetElement(id) is FamilyInstance fi)) continue;
                     Element host = fi.Host;
-                    ride.Add(new JObject { ["elementId"] = id.GetIdValue(), ["category"] = fi.Category?.Name,
+                    devices.Add(new JObject { ["elementId"] = id.GetIdValue(), ["category"] = fi.Category?.Name,
                         ["family"] = fi.Symbol?.FamilyName,
                         ["hostNow"] = host == null ? (JToken)JValue.CreateNull() : host.Id.GetIdValue() });
                 }
                 var j = new JObject
                 {
                     ["originalWall"] = WallJson(doc, wall),
-                    ["newWall"] = WallJson(doc, backup),
+                    ["newWall"] = WallJson(doc, twin),
                     ["splitPoint"] = McpGeom.Point(split),
                     ["distanceFromStart"] = McpGeom.Len(t),
                 };
@@ -551,10 +551,10 @@ namespace ZallaNix.MCP.Tools
                     j["movedInsertsNote"] = "Doors and windows past the split point now belong to the new wall: they were " +
                         "re-created there (newId), so tags or schedules keyed to the old ids need checking.";
                 }
-                if (ride.Count > 0)
+                if (devices.Count > 0)
                 {
-                    j["devicesPastSplit"] = ride;
-                    int stuck = ride.Count(s => s["hostNow"].Type == JTokenType.Null);
+                    j["devicesPastSplit"] = devices;
+                    int stuck = devices.Count(s => s["hostNow"].Type == JTokenType.Null);
                     j["devicesPastSplitNote"] = "These face-hosted elements were on the wall past the split point; " +
                         "hostNow is where each is now. Revit usually moves one onto the new wall itself, but can leave " +
                         "it in place with no host" + (stuck > 0 ? $" ({stuck} here have hostNow null): put those on the " +
@@ -562,7 +562,6 @@ namespace ZallaNix.MCP.Tools
                 }
                 return j;
             });
-            return report;
         }
     }
 }

@@ -34,11 +34,11 @@ namespace ZallaNix.MCP.Tools
                     out typeIdFromProject))
                 {
                     // No project in this call, so it edits the family document.
-                    var loaded = ConnectorLoadsShared.FamilyDocument(uiapp, args);
+                    var familyDoc = ConnectorLoadsShared.FamilyDocument(uiapp, args);
                     ConnectorLoadsFamily ignored;
-                    var out1 = Edit(uiapp, loaded, args, out ignored);
-                    out1["note"] = "Saved on the family document; load the family into the project for size_pipes to use it (manage_families op load_into_project).";
-                    return out1;
+                    var result = Edit(uiapp, familyDoc, args, out ignored);
+                    result["note"] = "Saved on the family document; load the family into the project for size_pipes to use it (manage_families op load_into_project).";
+                    return result;
                 }
 
                 if (typeIdFromProject == null
@@ -66,9 +66,9 @@ namespace ZallaNix.MCP.Tools
                     throw new McpException(-32003, refusal.Message, err);
                 }
 
-                var editUnits = new JObject();
+                var warnings = new JObject();
                 using (var session = ConnectorLoadsShared.OpenFromProject(
-                    uiapp, project, familyFromProject, typeIdFromProject, editUnits))
+                    uiapp, project, familyFromProject, typeIdFromProject, warnings))
                 {
                     var r = Edit(uiapp, session.FamilyDoc, args, out _, project);
                     if (!session.Changed)
@@ -95,7 +95,7 @@ namespace ZallaNix.MCP.Tools
                             writeScope.AttachWarnings(r);
                         }
                     }
-                    ConnectorLoadsShared.AddProject(r, session, editUnits);
+                    ConnectorLoadsShared.AddProject(r, session, warnings);
                     return r;
                 }
             });
@@ -115,9 +115,9 @@ namespace ZallaNix.MCP.Tools
                     : ConnectorLoadsProject.CategoryNames(unitsDoc);
                 ConnectorLoadsFamily session;
                 try { session = ConnectorLoadsFamily.Open(doc, false, units, false); }
-                catch (InvalidOperationException isf)
+                catch (InvalidOperationException ex)
                 {
-                    throw new McpException(-32003, isf.Message,
+                    throw new McpException(-32003, ex.Message,
                         new JObject { { "kind", "ConnectorLoadsUnreadable" } });
                 }
                 if (session.Data.IsNewerVersion)
@@ -211,9 +211,9 @@ namespace ZallaNix.MCP.Tools
                         {
                             var name = namedValue.Item1;
                             var source = namedValue.Item2;
-                            var given = FamilySource(session, source,
+                            var resolved = FamilySource(session, source,
                                 string.Format("connectors[{0}].values[\"{1}\"]", i, name));
-                            try { session.SetSource(connectorRecord, name, types, given); }
+                            try { session.SetSource(connectorRecord, name, types, resolved); }
                             catch (InvalidOperationException bad)
                             {
                                 throw new McpException(-32003,
@@ -222,7 +222,7 @@ namespace ZallaNix.MCP.Tools
                             }
                             changes.Add(ConnectorLoadsShared.Change("\"" + connectorRecord.Description + "\" ", name, source,
                                 "for " + string.Join(", ", types)));
-                            if (!given.IsNone && session.ProjectNames != null
+                            if (!resolved.IsNone && session.ProjectNames != null
                                 && !rowNames.Any(o => !o.NoCategory &&
                                     ConnectorLoadNames.SameName(o.Name, name)))
                                 noCategory.Add(new JObject
@@ -246,9 +246,9 @@ namespace ZallaNix.MCP.Tools
                         changes.Add(ConnectorLoadsShared.Change("Total ", name, source,
                             "for " + string.Join(", ", types)));
                     }
-                bool ignoredEcho;
-                var flushValve = ConnectorLoadsShared.FlushValve(args, false, out ignoredEcho);
-                if (ignoredEcho)
+                bool flushWanted;
+                var flushValve = ConnectorLoadsShared.FlushValve(args, false, out flushWanted);
+                if (flushWanted)
                 {
                     session.SetFlushValve(types, flushValve.Value);
                     changes.Add((flushValve.Value ? "Flush valve fixture" : "Not a flush valve fixture")
@@ -256,18 +256,18 @@ namespace ZallaNix.MCP.Tools
                 }
                 if (noCategory.Count > 0) noCategoryOut = noCategory;
                 var firstLoads = new JArray();
-                ConnectorRecord connectorRecord2;
-                string name2;
+                ConnectorRecord givenConnector;
+                string givenName;
                 foreach (var gave in session.GiveFirstLoads())
                 {
-                    connectorRecord2 = gave.Item1; name2 = gave.Item2;
+                    givenConnector = gave.Item1; givenName = gave.Item2;
                     firstLoads.Add(new JObject
                     {
-                        { "connector", connectorRecord2.Description }, { "name", name2 }
+                        { "connector", givenConnector.Description }, { "name", givenName }
                     });
                     changes.Add(string.Format(
                         "\"{0}\" had no load in any type and the call gave it none: given {1} in every type, from the connector's own Revit field where it has a value, else {2}.",
-                        connectorRecord2.Description, name2, 1d));
+                        givenConnector.Description, givenName, 1d));
                 }
 
                 session.Exit();
