@@ -296,11 +296,11 @@ namespace ZallaNix.MCP
                     ["type"] = new JArray("integer", "string"),
                     ["description"] = "The breaker: a leafId from describe_breaker_curve's catalog or search_breaker_catalog, or a name / 'manufacturer series name' words matching exactly one breaker that fits. Omit to keep the stored breaker and change only settings.",
                 },
-                ["ltDelay"] = bng("Long-time delay"),
-                ["stPickup"] = bng("Short-time pickup"),
-                ["stDelay"] = bng("Short-time delay"),
-                ["i2t"] = bng("I2t (also 'on' / 'off')"),
-                ["instPickup"] = bng("Instantaneous pickup"),
+                ["ltDelay"] = BreakerSetting("Long-time delay"),
+                ["stPickup"] = BreakerSetting("Short-time pickup"),
+                ["stDelay"] = BreakerSetting("Short-time delay"),
+                ["i2t"] = BreakerSetting("I2t (also 'on' / 'off')"),
+                ["instPickup"] = BreakerSetting("Instantaneous pickup"),
             };
             JObject schema = Schema(props);
             schema["description"] = "The breaker to select and its settings, e.g. {\"leaf\": 1234, \"ltDelay\": \"4\", \"instPickup\": 10}.";

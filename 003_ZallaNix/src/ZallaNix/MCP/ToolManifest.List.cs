@@ -1267,6 +1267,6 @@ namespace ZallaNix.MCP
         }), "");
 
         // A breaker setting: a number or a keyword (the electrical product's breaker-curve schema).
-        private static JObject bng(string description) => NumOrStr(description);
+        private static JObject BreakerSetting(string description) => NumOrStr(description);
     }
 }
