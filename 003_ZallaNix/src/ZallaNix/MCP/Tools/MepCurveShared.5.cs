@@ -431,7 +431,7 @@ namespace ZallaNix.MCP.Tools
         /// <summary>Whether Revit places a tee on long copies of the main and the branch with the
         /// branch <paramref name="offDeg"/> degrees off square, leaning the way <paramref name="sign"/>
         /// says along the main; the test is rolled back.</summary>
-        private static bool TryN(double offDeg, Document doc, MepCurveKind k, MEPCurve main, MEPCurve branch, XYZ at, XYZ m, XYZ bp, int sign)
+        private static bool TeePlacesAt(double offDeg, Document doc, MepCurveKind k, MEPCurve main, MEPCurve branch, XYZ at, XYZ m, XYZ bp, int sign)
         {
             double a = offDeg * Math.PI / 180.0;
             XYZ dir = (bp * Math.Cos(a) + m * (sign * Math.Sin(a))).Normalize();

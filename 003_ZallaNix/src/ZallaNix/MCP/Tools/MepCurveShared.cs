@@ -207,12 +207,12 @@ internal static partial class MepCurveShared
         int sign = Math.Sign(bd.DotProduct(m));
         try
         {
-            if (!TryN(0.0, doc, k, main, branch, at, m, bp, sign)) return -1.0;
+            if (!TeePlacesAt(0.0, doc, k, main, branch, at, m, bp, sign)) return -1.0;
             double lo = 0.0, hi = offSquareDeg;
             for (int i = 0; i < 7 && hi - lo > 0.05; i++)
             {
                 double mid = (lo + hi) / 2;
-                if (TryN(mid, doc, k, main, branch, at, m, bp, sign)) lo = mid; else hi = mid;
+                if (TeePlacesAt(mid, doc, k, main, branch, at, m, bp, sign)) lo = mid; else hi = mid;
             }
             return lo;
         }
