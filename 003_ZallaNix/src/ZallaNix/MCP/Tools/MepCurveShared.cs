@@ -165,12 +165,12 @@ internal static partial class MepCurveShared
                 var runFar = FarEnd(m2, pivot);
                 var runNear = cl.GetEndPoint(0).IsAlmostEqualTo(runFar) ? cl.GetEndPoint(1) : cl.GetEndPoint(0);
                 var along = (runFar - runNear).Normalize();
-                double sqd = 180.0 - Math.Acos(Math.Max(-1.0, Math.Min(1.0, along.DotProduct(dir)))) * 180.0 / Math.PI;
-                if (sqd > 90.01)
-                    throw new McpException(-32003, $"reachBy 'reslope' would leave {FittingText(fi)} at the other end of {k.Noun} {mainId} turning {McpUnits.Inv(Math.Round(sqd, 2))}°, and Revit's elbows turn at most 90°: " +
+                double turnDeg = 180.0 - Math.Acos(Math.Max(-1.0, Math.Min(1.0, along.DotProduct(dir)))) * 180.0 / Math.PI;
+                if (turnDeg > 90.01)
+                    throw new McpException(-32003, $"reachBy 'reslope' would leave {FittingText(fi)} at the other end of {k.Noun} {mainId} turning {McpUnits.Inv(Math.Round(turnDeg, 2))}°, and Revit's elbows turn at most 90°: " +
                         $"the swing tilts the {k.Noun} back over {k.Noun} {m2.Id.GetIdValue()}. It can't be squared from this side by re-sloping. " +
                         "Pass fittingTypeId with a fitting that takes the angle (a wye, or a sanitary tee whose branch allows slope adjustments), or re-route the run so it meets the main from the other side. Nothing was changed.",
-                        new JObject { ["kind"] = "ReslopeElbowPast90", ["elementId"] = mainId, ["fittingId"] = fi.Id.GetIdValue(), ["turnDegrees"] = Math.Round(sqd, 2) });
+                        new JObject { ["kind"] = "ReslopeElbowPast90", ["elementId"] = mainId, ["fittingId"] = fi.Id.GetIdValue(), ["turnDegrees"] = Math.Round(turnDeg, 2) });
             }
             refits.Add(refit);
         }
