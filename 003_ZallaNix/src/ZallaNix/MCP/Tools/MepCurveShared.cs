@@ -232,13 +232,13 @@ internal static partial class MepCurveShared
             if (target.Shape == ConnectorProfileType.Round)
             {
                 double n = target.Radius * 2;
-                double? have2 = null;
-                try { have2 = curve.Diameter; } catch { }
-                if (have2.HasValue && Same(n, have2.Value)) return null;
+                double? curveDiameter = null;
+                try { curveDiameter = curve.Diameter; } catch { }
+                if (curveDiameter.HasValue && Same(n, curveDiameter.Value)) return null;
                 want = Inch(n, spec) + " " + sym + " round";
-                have = have2 == null
+                have = curveDiameter == null
                     ? $"{Inch(curve.Width, spec)} x {Inch(curve.Height, spec)} {sym}"
-                    : $"{Inch(have2.Value, spec)} {sym}";
+                    : $"{Inch(curveDiameter.Value, spec)} {sym}";
             }
             else
             {
