@@ -245,14 +245,14 @@ namespace ZallaNix.MCP.Tools
         /// </summary>
         private static JObject RehostOne(UIDocument uidoc, McpWriteScope scope, Plan p, JObject args, JObject location,
             long? levelId, long? hostElementId, long? hostLinkInstanceId, string hostFaceId, bool createdByUs,
-            Dictionary<long, JObject> newHosts, ReferenceIndex index, HashSet<long> cbySubtree)
+            Dictionary<long, JObject> newHosts, ReferenceIndex index, HashSet<long> pending)
         {
             Document doc = uidoc.Document;
             var old = doc.GetElement(p.OldId) as FamilyInstance
                 ?? throw new McpException(-32003, "Element " + p.Old + " was deleted earlier in this call, with another " +
                     "element being rehosted; nothing was changed. Rehost it on its own.",
                     new JObject { ["kind"] = "RehostedWithAnother", ["elementId"] = p.Old });
-            cbySubtree.Remove(p.Old);
+            pending.Remove(p.Old);
             JArray lost = p.Lost;
 
             // What is attached now, and the dimensions its deletion takes (a probe, outside any transaction).
@@ -285,7 +285,7 @@ namespace ZallaNix.MCP.Tools
             var children = new JArray();
             foreach (var child in p.Children)
                 children.Add(RehostOne(uidoc, scope, child, args, null, null, fresh.Id.GetIdValue(), null, null, true,
-                    newHosts, index, cbySubtree));
+                    newHosts, index, pending));
 
             XYZ newPoint = (fresh.Location as LocationPoint)?.Point ?? p.Point;
             XYZ newOut = OutOf(fresh);
@@ -340,7 +340,7 @@ namespace ZallaNix.MCP.Tools
                 foreach (var w in p.Wires)
                 {
                     foreach (var k in w.Tags.Where(x => x.Keynote)) lost.Add(KeynoteLost(WireKeynoteJson(p, w, k)));
-                    bool farEndPending = w.OtherOwnerId.HasValue && cbySubtree.Contains(w.OtherOwnerId.Value);
+                    bool farEndPending = w.OtherOwnerId.HasValue && pending.Contains(w.OtherOwnerId.Value);
                     RebuildWire(doc, fresh, w, p.OldOut, newOut, farEndPending, wires, lost, newHosts, index, posts);
                 }
                 if (wires.Count > 0) restored["wires"] = wires;
@@ -444,7 +444,7 @@ namespace ZallaNix.MCP.Tools
                 if (connections.Count > 0) restored["connections"] = connections;
                 var dimensions = new JArray();
                 foreach (var d in dims)
-                    RebuildDimension(doc, p, fresh, d, p.Point, newPoint, newOut, cbySubtree, dimensions, lost, newHosts);
+                    RebuildDimension(doc, p, fresh, d, p.Point, newPoint, newOut, pending, dimensions, lost, newHosts);
                 if (dimensions.Count > 0) restored["dimensions"] = dimensions;
                 var circuitPaths = new JArray();
                 foreach (var pc in paths) RestorePath(doc, fresh, pc, oldConnectors, circuitPaths, lost);

@@ -205,11 +205,11 @@ namespace ZallaNix.MCP.Tools
                             ["elementsSwept"] = index.ElementsSwept,
                             ["referencedIds"] = index.ReferencedIds
                         };
-                        var cbySubtree = new HashSet<long>(plans.SelectMany(Flatten).Select(x => x.Old));
+                        var pending = new HashSet<long>(plans.SelectMany(Flatten).Select(x => x.Old));
                         foreach (var p in plans)
                         {
                             var res = RehostOne(uidoc, scope, p, args, location, levelId,
-                                hostElementId, hostLinkInstanceId, hostFaceId, createdByUs, newHosts, index, cbySubtree);
+                                hostElementId, hostLinkInstanceId, hostFaceId, createdByUs, newHosts, index, pending);
                             created.Add(res);
                             Harvest(res, idMap);
                         }
