@@ -111,9 +111,9 @@ namespace ZallaNix.MCP.Tools
         {
             double size = legs.Max(l => CrossSize(l.curve));
             var dirs = legs.Select(l => (FarEnd(l.curve, at) - at)).ToList();
-            bool deadEnd = !dirs.Any(a => dirs.Any(b => !ReferenceEquals(a, b) && Sharp(a, b)))
+            bool plentyOfRoom = !dirs.Any(a => dirs.Any(b => !ReferenceEquals(a, b) && Sharp(a, b)))
                 && legs.All(l => FarEnd(l.curve, at).DistanceTo(at) > 6.0 * size);
-            if (deadEnd) return;
+            if (plentyOfRoom) return;
             var data = new JObject { ["kind"] = "FittingFailed", ["fittingKind"] = kind };
             string note = ReachNote(doc, k, kind, at, legs, data);
             if ((string)data["kind"] != "LegTooShort") return;
