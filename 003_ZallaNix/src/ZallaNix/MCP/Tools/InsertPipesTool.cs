@@ -186,11 +186,11 @@ internal static class InsertPipesTool
         int n = verts.Count;
         bool startFixed  = verts[0].Fixed;
         bool endFixed    = verts[n - 1].Fixed;
-        int lastSloping  = -1;
-        for (int i = n - 1; i >= 1 && lastSloping < 0; i--)
-            if (IsTopRun(i)) lastSloping = i;                       // the vertical leg nearest the end
+        int lastLeg      = -1;
+        for (int i = n - 1; i >= 1 && lastLeg < 0; i--)
+            if (IsVerticalLeg(i)) lastLeg = i;                      // the vertical leg nearest the end
 
-        if (!endFixed || (startFixed && lastSloping < 0))
+        if (!endFixed || (startFixed && lastLeg < 0))
         {
             Lay(n - 1);                                             // run on to the end
             if (offsetGiven) notes.Add(startFixed
@@ -199,23 +199,23 @@ internal static class InsertPipesTool
             return;
         }
 
-        for (int i = n - 2; i >= Math.Max(lastSloping, 0); i--)
+        for (int i = n - 2; i >= Math.Max(lastLeg, 0); i--)
         {
             if (verts[i].Fixed) continue;
             XYZ a = verts[i].P, b = verts[i + 1].P;
             verts[i] = (new XYZ(a.X, a.Y, b.Z - sign * slope * Hop(a, b)), false);
         }
-        if (lastSloping < 0)
+        if (lastLeg < 0)
         {
             notes.Add($"The slope was laid back from {endWhat}, which fixes the run's end elevation: the first point is at z = {MepCurveShared.LenText(verts[0].P.Z)}."
                       + (offsetGiven ? " offsetFromLevel was not used." : ""));
             return;
         }
-        Lay(lastSloping - 1);                                       // the leg climbing back to the fixed end sets itself
-        double fromSloped = given[lastSloping].Z - given[lastSloping - 1].Z;
-        double legZ = verts[lastSloping].P.Z - verts[lastSloping - 1].P.Z;
+        Lay(lastLeg - 1);                                           // the leg climbing back to the fixed end sets itself
+        double fromSloped = given[lastLeg].Z - given[lastLeg - 1].Z;
+        double legZ = verts[lastLeg].P.Z - verts[lastLeg - 1].P.Z;
         string leg = string.Format(System.Globalization.CultureInfo.InvariantCulture,
-            "the vertical leg at ({0}, {1}) {2}", McpGeom.Len(given[lastSloping].X), McpGeom.Len(given[lastSloping].Y), McpUnits.LengthSymbol);
+            "the vertical leg at ({0}, {1}) {2}", McpGeom.Len(given[lastLeg].X), McpGeom.Len(given[lastLeg].Y), McpUnits.LengthSymbol);
         if (Math.Abs(legZ) < 0.01 || Math.Sign(legZ) != Math.Sign(fromSloped))
         {
             var info = new JObject { ["kind"] = "SlopeCannotFit" };
@@ -230,7 +230,7 @@ internal static class InsertPipesTool
         static double Hop(XYZ a, XYZ b) => Math.Sqrt((b.X - a.X) * (b.X - a.X) + (b.Y - a.Y) * (b.Y - a.Y));
 
         // A vertical leg the caller drew: no horizontal length, but a change in height.
-        bool IsTopRun(int i) => Hop(given[i - 1], given[i]) < 0.01
+        bool IsVerticalLeg(int i) => Hop(given[i - 1], given[i]) < 0.01
                              && Math.Abs(given[i].Z - given[i - 1].Z) > 0.01;
 
         void Lay(int last)
@@ -239,7 +239,7 @@ internal static class InsertPipesTool
             {
                 if (verts[i].Fixed) continue;                        // a connector's elevation is the fitting's
                 XYZ a = verts[i - 1].P, b = verts[i].P;
-                double drop = IsTopRun(i) ? given[i].Z - given[i - 1].Z : sign * slope * Hop(a, b);
+                double drop = IsVerticalLeg(i) ? given[i].Z - given[i - 1].Z : sign * slope * Hop(a, b);
                 verts[i] = (new XYZ(b.X, b.Y, a.Z + drop), false);
             }
         }
