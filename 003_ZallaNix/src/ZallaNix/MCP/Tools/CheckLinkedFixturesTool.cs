@@ -159,8 +159,8 @@ internal static class CheckLinkedFixturesTool
 					.OrderBy(x => x.Distance).FirstOrDefault();
 				if (replacement.Fixture is null) continue;
 				claimed.Add((linkKey, replacement.Fixture.UniqueId));
-				var rows = (JArray)json["findings"]!;
-				var changedFindings = rows.Select(t => (string?)t)
+				var findings = (JArray)json["findings"]!;
+				var changedFindings = findings.Select(t => (string?)t)
 					.Select(f => f == "deleted" ? "replaced" : f)
 					.ToList();
 				json["findings"] = new JArray(changedFindings.Cast<object>().ToArray());
