@@ -25,7 +25,7 @@ namespace ZallaNix.MCP.Tools
             var u = McpUnits.ForInput().Length;
             return u.Metric
                 ? FormattableString.Invariant($"{u.ToReport(ft)} m ({Math.Round(ft * MmPerFoot)} mm)")
-                : FormattableString.Invariant($"{Math.Round(ft, 2)} ft ({Math.Round(ft * 12, 1)}\")");
+                : FormattableString.Invariant($"{Math.Round(ft, 2)} ft ({Math.Round(ft * InchesPerFoot, 1)}\")");
         }
 
         /// <summary>Least-squares intersection of two lines, returned as the point half-way

@@ -211,7 +211,7 @@ internal static partial class MepCurveShared
         try
         {
             if (a.Shape != b.Shape) return false;
-            const double tol = 0.01 / 12.0;
+            const double tol = 0.01 / InchesPerFoot;
             if (a.Shape == ConnectorProfileType.Round)
                 return Math.Abs(a.Radius - b.Radius) < tol;
             return Math.Abs(a.Width - b.Width) < tol && Math.Abs(a.Height - b.Height) < tol;
