@@ -284,8 +284,8 @@ namespace ZallaNix.MCP.Tools
                     .GroupBy(v => v.ToString(Newtonsoft.Json.Formatting.None))
                     .Select(g => new JObject { ["value"] = g.First().DeepClone(), ["count"] = g.Count() })
                     .OrderByDescending(o => o.Value<int>("count")).ToList();
-                resulting[f.Path] = new JArray(groups.Take(20).ToArray());
-                if (groups.Count > 20) omitted[f.Path] = groups.Skip(20).Sum(o => o.Value<int>("count"));
+                resulting[f.Path] = new JArray(groups.Take(MaxResultingGroups).ToArray());
+                if (groups.Count > MaxResultingGroups) omitted[f.Path] = groups.Skip(MaxResultingGroups).Sum(o => o.Value<int>("count"));
             }
             if (resulting.Count > 0) result["resulting"] = resulting;
             if (omitted.Count > 0) result["resultingOmitted"] = omitted;
