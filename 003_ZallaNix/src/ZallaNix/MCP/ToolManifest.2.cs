@@ -56,7 +56,7 @@ internal static partial class ToolManifest
         foreach (JObject tool in BuildList())
         {
             JToken timeout = tool["timeoutSeconds"];
-            dictionary[(string)tool["name"]] = timeout != null ? (double)timeout : 60;
+            dictionary[(string)tool["name"]] = timeout != null ? (double)timeout : DefaultTimeoutSeconds;
         }
         return dictionary;
     });
