@@ -72,11 +72,11 @@ internal static class EditFluidTypeTool
                 var stApply = new FilteredElementCollector(doc).OfClass(typeof(PipingSystemType)).Cast<PipingSystemType>().Where(st => st.FluidType == fluid.Id).ToList();
                 foreach (double want in remove)
                 {
-                    var row = stored.Where(r => Math.Abs(r - want) <= 0.006).OrderBy(r => Math.Abs(r - want)).Select(r => (double?)r).FirstOrDefault();
+                    var row = stored.Where(r => Math.Abs(r - want) <= MepSettingsShared.RowTolK).OrderBy(r => Math.Abs(r - want)).Select(r => (double?)r).FirstOrDefault();
                     if (row == null) { removeNotFound.Add(MepSettingsShared.Temperature(want)); continue; }
                     double t = row.Value;
                     var used = stApply.Where(st => Math.Abs(st.FluidTemperature - t) < 0.001).ToList();
-                    if (used.Count > 0 && !add.Any(a => Math.Abs(a.Temperature - t) <= 0.006))
+                    if (used.Count > 0 && !add.Any(a => Math.Abs(a.Temperature - t) <= MepSettingsShared.RowTolK))
                         throw new McpException(-32003, MepSettingsShared.TemperatureText(t) + " is the fluid temperature of system type(s) " + string.Join(", ", used.Select(st => "'" + st.Name + "'"))
                             + "; removing it would silently move them to another row. Set them to another temperature first (edit_mep_settings op system_type), or replace the row with addTemperatures.",
                             new JObject { ["kind"] = "TemperatureInUse", ["systemTypeIds"] = McpJson.Ids(used.Select(st => st.Id.GetIdValue()).ToList()) });
@@ -86,7 +86,7 @@ internal static class EditFluidTypeTool
                 {
                     FluidTemperature t = a;
                     double? existing = null;
-                    try { foreach (FluidTemperature row in fluid) if (Math.Abs(row.Temperature - t.Temperature) <= 0.006) { existing = row.Temperature; break; } } catch { }
+                    try { foreach (FluidTemperature row in fluid) if (Math.Abs(row.Temperature - t.Temperature) <= MepSettingsShared.RowTolK) { existing = row.Temperature; break; } } catch { }
                     if (existing == null) { fluid.AddTemperature(t); continue; }
                     t = new FluidTemperature(existing.Value, t.Viscosity, t.Density);
                     double old = existing.Value;
