@@ -176,8 +176,8 @@ namespace ZallaNix.MCP
             };
             if (!FeatureFlags.IsOn(FeatureFlag.ABIM_WaterDemandCalculator))
             {
-                ((JObject)((JObject)category["properties"])).Remove("flow");
-                ((JObject)((JObject)category["properties"])).Remove("probability");
+                ((JObject)category["properties"]).Remove("flow");
+                ((JObject)category["properties"]).Remove("probability");
             }
             return Schema(p, "systemTypeId", "categories");
         }
