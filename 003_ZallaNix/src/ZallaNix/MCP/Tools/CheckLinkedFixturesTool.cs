@@ -30,7 +30,7 @@ internal static class CheckLinkedFixturesTool
 {
 	public static Task<JToken?> ExecuteAsync(JObject? args)
 	{
-		if (args is null) throw new McpException(-32602, "request is required.");
+		if (args is null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
 		var one = args!.Value<long?>("linkInstanceId");
 		var includeUnchanged = args!.Value<bool?>("includeUnchanged") ?? false;
 		var maxResults = ArgParse.ReadMaxResults(args, 200);

@@ -30,7 +30,7 @@ namespace ZallaNix.MCP.Tools
             if (string.IsNullOrEmpty(name))
             {
                 if (families.Count == 1) return families[0];
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     families.Count == 0
                         ? "familyDocument is required: the family to edit (an open family document, or the name of a family loaded in the project, which is then opened from it)."
                         : $"{families.Count} family documents are open; pass familyDocument with one of: {string.Join(", ", families.Select(d => "'" + d.Title + "'"))}.",
@@ -207,7 +207,7 @@ namespace ZallaNix.MCP.Tools
             if (hit != null) return (ForgeTypeId)hit.GetValue(null);
             var byId = groups.Select(p => (ForgeTypeId)p.GetValue(null)).FirstOrDefault(g => string.Equals(g.TypeId, groupName.Trim(), StringComparison.OrdinalIgnoreCase));
             if (byId != null) return byId;
-            throw new McpException(-32602, $"group '{groupName}' is not a parameter group. Groups: {string.Join(", ", groups.Select(p => p.Name))}.",
+            throw new McpException(McpErrorCodes.InvalidParams, $"group '{groupName}' is not a parameter group. Groups: {string.Join(", ", groups.Select(p => p.Name))}.",
                 new JObject { ["kind"] = "UnknownGroup" });
         }
 

@@ -28,24 +28,24 @@ namespace ZallaNix.MCP.Tools
             out JObject json, bool batch = false)
         {
             if (req == null)
-                throw new McpException(-32602, "each request must be an object {symbolId, location, levelId, …}.", new JObject { ["kind"] = "BadRequest" });
+                throw new McpException(McpErrorCodes.InvalidParams, "each request must be an object {symbolId, location, levelId, …}.", new JObject { ["kind"] = "BadRequest" });
             foreach (string key in NotHere)
                 if (req[key] != null && req[key].Type != JTokenType.Null)
-                    throw new McpException(-32602, $"{key} is not supported by this placement: host on an element of this document with hostElementId, or place unhosted.",
+                    throw new McpException(McpErrorCodes.InvalidParams, $"{key} is not supported by this placement: host on an element of this document with hostElementId, or place unhosted.",
                         new JObject { ["kind"] = "UnsupportedPlacement", ["argument"] = key });
 
             long symbolId = req.Value<long?>("symbolId")
-                ?? throw new McpException(-32602, "symbolId is required (list_family_symbols gives the ids).", new JObject { ["kind"] = "SymbolRequired" });
+                ?? throw new McpException(McpErrorCodes.InvalidParams, "symbolId is required (list_family_symbols gives the ids).", new JObject { ["kind"] = "SymbolRequired" });
             if (!(doc.GetElement(symbolId.MakeElementId()) is FamilySymbol symbol))
-                throw new McpException(-32602, $"symbolId {symbolId} is not a family type (list_family_symbols).", new JObject { ["kind"] = "NotAFamilySymbol" });
+                throw new McpException(McpErrorCodes.InvalidParams, $"symbolId {symbolId} is not a family type (list_family_symbols).", new JObject { ["kind"] = "NotAFamilySymbol" });
 
             Level level = null;
             long? levelId = req.Value<long?>("levelId");
             if (levelId.HasValue)
                 level = doc.GetElement(levelId.Value.MakeElementId()) as Level
-                    ?? throw new McpException(-32602, $"levelId {levelId.Value} is not a level (list_levels).", new JObject { ["kind"] = "NotALevel" });
+                    ?? throw new McpException(McpErrorCodes.InvalidParams, $"levelId {levelId.Value} is not a level (list_levels).", new JObject { ["kind"] = "NotALevel" });
             else if (!doc.IsFamilyDocument)
-                throw new McpException(-32602, "levelId is required in a project (list_levels).", new JObject { ["kind"] = "LevelRequired" });
+                throw new McpException(McpErrorCodes.InvalidParams, "levelId is required in a project (list_levels).", new JObject { ["kind"] = "LevelRequired" });
 
             double baseZ = level?.Elevation ?? 0;
             XYZ location = ArgParse.ReadPoint(req["location"], "location", required: true, defaultZ: baseZ, checkRange: true);
@@ -56,9 +56,9 @@ namespace ZallaNix.MCP.Tools
             long? hostId = req.Value<long?>("hostElementId");
             if (hostId.HasValue)
                 host = doc.GetElement(hostId.Value.MakeElementId())
-                    ?? throw new McpException(-32602, $"hostElementId {hostId.Value} is not an element of '{doc.Title}'.", new JObject { ["kind"] = "HostNotFound" });
+                    ?? throw new McpException(McpErrorCodes.InvalidParams, $"hostElementId {hostId.Value} is not an element of '{doc.Title}'.", new JObject { ["kind"] = "HostNotFound" });
             if (host == null && symbol.Family?.FamilyPlacementType == FamilyPlacementType.OneLevelBasedHosted)
-                throw new McpException(-32602, $"'{symbol.FamilyName}: {symbol.Name}' is hosted (a door, a window…): pass hostElementId (the wall).",
+                throw new McpException(McpErrorCodes.InvalidParams, $"'{symbol.FamilyName}: {symbol.Name}' is hosted (a door, a window…): pass hostElementId (the wall).",
                     new JObject { ["kind"] = "HostRequired" });
 
             double? rotation = ArgParse.ReadAngleRadians(req, "rotationZDegrees", "rotationZRadians");
@@ -125,7 +125,7 @@ namespace ZallaNix.MCP.Tools
         {
             string name = a?.Value<string>("name");
             if (string.IsNullOrWhiteSpace(name) || a["value"] == null)
-                throw new McpException(-32602, "each parameters entry is {name, value}.", new JObject { ["kind"] = "BadParameterAssignment" });
+                throw new McpException(McpErrorCodes.InvalidParams, "each parameters entry is {name, value}.", new JObject { ["kind"] = "BadParameterAssignment" });
             string value = SetParameterTool.ValueText(a["value"]);
             var row = new JObject { ["name"] = name, ["requested"] = a["value"] };
             Parameter p = ArgParse.ResolveParameterOnElement(fi, name);
@@ -148,7 +148,7 @@ namespace ZallaNix.MCP.Tools
             try { readBack = SetParameterTool.SetTyped(p, value); }
             catch (McpException ex)
             {
-                throw new McpException(-32602, $"parameters '{name}': {ex.Message} Nothing was placed.", new JObject { ["kind"] = "ParameterValueInvalid", ["parameter"] = name });
+                throw new McpException(McpErrorCodes.InvalidParams, $"parameters '{name}': {ex.Message} Nothing was placed.", new JObject { ["kind"] = "ParameterValueInvalid", ["parameter"] = name });
             }
             row["name"] = p.Definition.Name;
             row["applied"] = readBack;

@@ -23,7 +23,7 @@ internal static class InsertPipesTool
 {
     public static Task<JToken> ExecuteAsync(JObject args)
     {
-        if (args == null) throw new McpException(-32602, "request is required.", null);
+        if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.", null);
         List<XYZ> points = MepCurveShared.ReadPoints(args["points"], "points");
         long? startElementId = args.Value<long?>("startElementId");
         long? endElementId = args.Value<long?>("endElementId");
@@ -38,10 +38,10 @@ internal static class InsertPipesTool
         bool placeholder = args.Value<bool?>("placeholder") ?? false;
         string slopeDir = (args.Value<string>("slopeDirection") ?? "down").Trim().ToLowerInvariant();
         if (slopeDir != "down" && slopeDir != "up")
-            throw new McpException(-32602, "slopeDirection must be 'down' (default: falls from the first point toward the last) or 'up'.", null);
+            throw new McpException(McpErrorCodes.InvalidParams, "slopeDirection must be 'down' (default: falls from the first point toward the last) or 'up'.", null);
         int total = points.Count + (startElementId.HasValue ? 1 : 0) + (endElementId.HasValue ? 1 : 0);
         if (total < 2)
-            throw new McpException(-32602, "A run needs at least 2 points in total (points, plus the start/end element's connector when given).", null);
+            throw new McpException(McpErrorCodes.InvalidParams, "A run needs at least 2 points in total (points, plus the start/end element's connector when given).", null);
 
         return RevitDispatcher.RunAsync<JToken>(uiapp =>
         {
@@ -55,7 +55,7 @@ internal static class InsertPipesTool
             var startTie = MepCurveShared.RunEndTie<Pipe>(startElement, startConnectorId, points.FirstOrDefault());
             var endTie = MepCurveShared.RunEndTie<Pipe>(endElement, endConnectorId, points.LastOrDefault());
             if (startTie != null && endTie != null && startElement!.Id == endElement!.Id)
-                throw new McpException(-32602, $"The run would tee into pipe {startElementId} at both ends; draw it to one end only, then connect_runs the other.",
+                throw new McpException(McpErrorCodes.InvalidParams, $"The run would tee into pipe {startElementId} at both ends; draw it to one end only, then connect_runs the other.",
                     new JObject { ["kind"] = "TeeAtBothEnds" });
 
             Pipe? ownPipe = (startTie == null ? startElement as Pipe : null) ?? (endTie == null ? endElement as Pipe : null);
@@ -77,7 +77,7 @@ internal static class InsertPipesTool
                 ?? (endCon != null ? PipeShared.SystemTypeFromConnector(doc, endCon) : null)
                 ?? (startTie != null ? MepCurveShared.SystemTypeOf(startTie.Main) as PipingSystemType : null)
                 ?? (endTie != null ? MepCurveShared.SystemTypeOf(endTie.Main) as PipingSystemType : null)
-                ?? throw new McpException(-32602, "systemTypeId is required (it could not be taken from a start/end connector). See list_piping_types.",
+                ?? throw new McpException(McpErrorCodes.InvalidParams, "systemTypeId is required (it could not be taken from a start/end connector). See list_piping_types.",
                     new JObject { ["kind"] = "SystemTypeRequired" });
 
             var verts = new List<(XYZ P, bool Fixed)>();
@@ -91,7 +91,7 @@ internal static class InsertPipesTool
             }
             if (endCon != null) verts.Add((endCon.Origin, true));
             else if (endTie != null) verts.Add((endTie.Point, endTie.FixedZ));
-            if (verts.Count < 2) throw new McpException(-32602, "The points collapse to a single location; a pipe needs length.", null);
+            if (verts.Count < 2) throw new McpException(McpErrorCodes.InvalidParams, "The points collapse to a single location; a pipe needs length.", null);
 
             Level level = MepCurveShared.ResolveLevel(doc, levelId, startElement ?? endElement, verts[0].P.Z);
             List<XYZ> given = verts.Select(v => v.P).ToList();
@@ -125,7 +125,7 @@ internal static class InsertPipesTool
                 XYZ after = (pts[i + 1] - pts[i]).Normalize();
                 if (before.DotProduct(after) > 0.999999) pts.RemoveAt(i);   // a straight-through point
             }
-            if (pts.Count < 2) throw new McpException(-32602, "The points collapse to a single location; a pipe needs length.", null);
+            if (pts.Count < 2) throw new McpException(McpErrorCodes.InvalidParams, "The points collapse to a single location; a pipe needs length.", null);
 
             if (slope.HasValue)
             {

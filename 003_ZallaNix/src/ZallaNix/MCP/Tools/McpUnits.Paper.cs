@@ -25,12 +25,12 @@ namespace ZallaNix.MCP.Tools
             bool hasIn = inches != null && inches.Type != JTokenType.Null, hasMm = mm != null && mm.Type != JTokenType.Null;
             if (!hasIn && !hasMm) return null;
             if (hasIn && hasMm)
-                throw new McpException(-32602, $"{what}: pass {stem}Inches OR {stem}Mm, not both.", new JObject { ["kind"] = "ConflictingArguments" });
+                throw new McpException(McpErrorCodes.InvalidParams, $"{what}: pass {stem}Inches OR {stem}Mm, not both.", new JObject { ["kind"] = "ConflictingArguments" });
             JToken t = hasIn ? inches : mm;
             double v;
             if (!(t.Type == JTokenType.Integer || t.Type == JTokenType.Float
                   || (t.Type == JTokenType.String && double.TryParse(t.Value<string>(), NumberStyles.Float, CultureInfo.InvariantCulture, out _))))
-                throw new McpException(-32602, $"{what}: {stem}{(hasIn ? "Inches" : "Mm")} must be a number.", new JObject { ["kind"] = "BadNumber" });
+                throw new McpException(McpErrorCodes.InvalidParams, $"{what}: {stem}{(hasIn ? "Inches" : "Mm")} must be a number.", new JObject { ["kind"] = "BadNumber" });
             v = t.Type == JTokenType.String ? double.Parse(t.Value<string>(), CultureInfo.InvariantCulture) : t.Value<double>();
             return hasIn ? v : v / 25.4;
         }

@@ -32,7 +32,7 @@ namespace ZallaNix.MCP.Tools
                 return ForInput().Length.ToInternal(tok.Value<double>());
             if (TryParseBareNumber(tok.ToString(), out double bare)) return ForInput().Length.ToInternal(bare);
             if (TryParseLengthText(tok.ToString(), out double ft)) return ft;
-            throw new McpException(-32602, $"{name}: '{tok}' is not a length; give a number in {LengthSymbol} or text with its unit (\"150 mm\", \"6 in\").",
+            throw new McpException(McpErrorCodes.InvalidParams, $"{name}: '{tok}' is not a length; give a number in {LengthSymbol} or text with its unit (\"150 mm\", \"6 in\").",
                 new JObject { ["kind"] = "BadLength" });
         }
     }

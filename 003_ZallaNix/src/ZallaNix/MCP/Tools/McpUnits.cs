@@ -150,7 +150,7 @@ namespace ZallaNix.MCP.Tools
                 return parsed;
             }
             ReportUnit unit = For(doc, spec);
-            throw new McpException(-32602, $"{what}: '{text}' is not a quantity; give a number in {unit?.Symbol ?? "the project's unit"} or text with its unit.",
+            throw new McpException(McpErrorCodes.InvalidParams, $"{what}: '{text}' is not a quantity; give a number in {unit?.Symbol ?? "the project's unit"} or text with its unit.",
                 new JObject { ["kind"] = "BadQuantity" });
         }
 

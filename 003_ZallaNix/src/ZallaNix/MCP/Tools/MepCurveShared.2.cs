@@ -333,13 +333,13 @@ namespace ZallaNix.MCP.Tools
             Func<Document, ICollection<ElementId>, ICollection<ElementId>> convert)
             where T : MEPCurve
         {
-            if (args == null) throw new McpException(-32602, "request is required.");
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
             string idsKey = k.Id + "Ids";
             bool all = args.Value<bool?>("all") == true;
             var ids = args[idsKey] != null && args[idsKey].Type != JTokenType.Null
                 ? ArgParse.RequireElementIds(args, idsKey) : new List<long>();
             if (all == (ids.Count > 0))
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     $"Pass {idsKey} (the placeholders to convert) OR all=true (every " +
                     $"{k.Noun} placeholder in the document), not both and not neither.");
             return RevitDispatcher.RunAsync<JToken>(app =>

@@ -261,7 +261,7 @@ internal static partial class MepCurveShared
         if (dist is { } d)
         {
             if (d <= 0 || d >= line.Length)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     $"distanceFromStart must be between 0 and the {k.Noun}'s length ({LenText(line.Length)}).");
             at = line.Evaluate(d / line.Length, normalized: true);
         }
@@ -269,7 +269,7 @@ internal static partial class MepCurveShared
 
         var from0 = at.DistanceTo(line.GetEndPoint(0));
         if (from0 < 0.1 || line.Length - from0 < 0.1)
-            throw new McpException(-32602, $"The point is at (or within {LenText(0.1)} of) an end of the {k.Noun}; {atEndReason}.",
+            throw new McpException(McpErrorCodes.InvalidParams, $"The point is at (or within {LenText(0.1)} of) an end of the {k.Noun}; {atEndReason}.",
                 new JObject { ["kind"] = "SplitAtEnd" });
         return at;
     }
@@ -284,20 +284,20 @@ internal static partial class MepCurveShared
                                                   Action<Document, MEPCurve, JObject> finish = null)
         where T : MEPCurve
     {
-        if (args == null) throw new McpException(-32602, "request is required.");
+        if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
         var runId = args.Value<long?>("elementId")
-            ?? throw new McpException(-32602, "elementId is required.");
+            ?? throw new McpException(McpErrorCodes.InvalidParams, "elementId is required.");
         var targetId = args.Value<long?>("targetId")
-            ?? throw new McpException(-32602, "targetId is required.");
-        if (runId == targetId) throw new McpException(-32602, "elementId and targetId are the same element.");
+            ?? throw new McpException(McpErrorCodes.InvalidParams, "targetId is required.");
+        if (runId == targetId) throw new McpException(McpErrorCodes.InvalidParams, "elementId and targetId are the same element.");
         var fittingTypeId = args.Value<long?>("fittingTypeId");
         var targetConnectorId = args.Value<int?>("targetConnectorId");
         var joinAs = (args.Value<string?>("joinAs") ?? "auto").Trim().ToLowerInvariant();
         if (joinAs is not ("auto" or "end" or "branch"))
-            throw new McpException(-32602, "joinAs must be 'auto' (default), 'end' or 'branch'.");
+            throw new McpException(McpErrorCodes.InvalidParams, "joinAs must be 'auto' (default), 'end' or 'branch'.");
         var reachBy = (args.Value<string?>("reachBy") ?? "move").Trim().ToLowerInvariant();
         if (!ReachByValues.Contains(reachBy))
-            throw new McpException(-32602, "reachBy must be 'move' (default), 'leg' or 'reslope'.");
+            throw new McpException(McpErrorCodes.InvalidParams, "reachBy must be 'move' (default), 'leg' or 'reslope'.");
 
         return RevitDispatcher.RunAsync<JToken>(uiapp =>
         {

@@ -302,13 +302,13 @@ namespace ZallaNix.MCP.Tools
         /// pieces again, with a union where the run's type has one, so the run stays connected.</summary>
         public static Task<JToken> SplitRunAsync<T>(JObject args, MepCurveKind k) where T : MEPCurve
         {
-            if (args == null) throw new McpException(-32602, "request is required.");
-            long id = args.Value<long?>("elementId") ?? throw new McpException(-32602, "elementId is required.");
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
+            long id = args.Value<long?>("elementId") ?? throw new McpException(McpErrorCodes.InvalidParams, "elementId is required.");
             var pointJo = args["point"] as JObject;
             XYZ point = pointJo != null ? ArgParse.ReadPoint(pointJo, "point", true, 0d, false) : null;
             double? dist = ArgParse.ReadNamedLength(args, "distanceFromStart");
             if ((point == null) == !dist.HasValue)
-                throw new McpException(-32602, "Pass exactly one of point {x,y,z} or distanceFromStart (distanceFromStartFeet / distanceFromStartMeters).");
+                throw new McpException(McpErrorCodes.InvalidParams, "Pass exactly one of point {x,y,z} or distanceFromStart (distanceFromStartFeet / distanceFromStartMeters).");
 
             return RevitDispatcher.RunAsync<JToken>(uiapp =>
             {
@@ -409,7 +409,7 @@ namespace ZallaNix.MCP.Tools
         {
             var group = GroupOf(PartTypeOf(fitting));
             if (group == RoutingPreferenceRuleGroupType.Undefined)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     $"fittingTypeId {fitting.Id.GetIdValue()} ('{fitting.FamilyName}: {fitting.Name}') is not an elbow, tee, tap, cross, transition or union.",
                     new JObject { ["kind"] = "NotAFittingType" });
             var managers = around.Select(m => doc.GetElement(m.GetTypeId())).OfType<MEPCurveType>()

@@ -46,7 +46,7 @@ namespace ZallaNix.MCP.Tools
             }
             // A requested element that cannot take a host at all is a wrong request, refused at once.
             Plan Refuse(string kind, string message) => depth > 0 ? Stop(kind, message)
-                : throw new McpException(-32602, "Element " + old + ": " + message, new JObject { ["kind"] = kind, ["elementId"] = old });
+                : throw new McpException(McpErrorCodes.InvalidParams, "Element " + old + ": " + message, new JObject { ["kind"] = kind, ["elementId"] = old });
             if (!(e is FamilyInstance fi))
                 return Refuse("NotAFamilyInstance", "it is " + (e?.Category?.Name ?? e?.GetType().Name ?? "gone") +
                     ", not a family instance; rehost moves hosted family instances (devices, fixtures, doors ...) between hosts.");
@@ -496,16 +496,16 @@ namespace ZallaNix.MCP.Tools
             Level level = null;
             if (levelId.HasValue)
                 level = doc.GetElement(levelId.Value.MakeElementId()) as Level
-                    ?? throw new McpException(-32602, "levelId " + levelId.Value + " is not a level (list_levels).", new JObject { ["kind"] = "NotALevel" });
+                    ?? throw new McpException(McpErrorCodes.InvalidParams, "levelId " + levelId.Value + " is not a level (list_levels).", new JObject { ["kind"] = "NotALevel" });
 
             if (!p.FaceBased)
             {
                 if (hostFaceId != null || hostLinkInstanceId != null)
-                    throw new McpException(-32602, "'" + p.SymbolLabel + "' is hosted by a wall, floor or ceiling of this document: " +
+                    throw new McpException(McpErrorCodes.InvalidParams, "'" + p.SymbolLabel + "' is hosted by a wall, floor or ceiling of this document: " +
                         "name it with hostElementId alone (not a face, nor an element of a link).", new JObject { ["kind"] = "HostKindMismatch" });
                 Element host = HostInDocument(doc, hostElementId.Value);
                 if (!(host is Wall || host is CeilingAndFloor || host is RoofBase))
-                    throw new McpException(-32602, "hostElementId " + hostElementId.Value + " is " + (host.Category?.Name ?? host.GetType().Name) +
+                    throw new McpException(McpErrorCodes.InvalidParams, "hostElementId " + hostElementId.Value + " is " + (host.Category?.Name ?? host.GetType().Name) +
                         ": '" + p.SymbolLabel + "' hosts on a wall, floor, ceiling or roof.", new JObject { ["kind"] = "HostKindMismatch" });
                 level = level ?? doc.GetElement(host.LevelId) as Level ?? doc.GetElement(p.LevelId) as Level;
                 return doc.Create.NewFamilyInstance(point, symbol, host, level, StructuralType.NonStructural);
@@ -518,23 +518,23 @@ namespace ZallaNix.MCP.Tools
                 try { hostRef = Reference.ParseFromStableRepresentation(doc, hostFaceId); }
                 catch
                 {
-                    throw new McpException(-32602, "hostFaceId is not a faceId of '" + doc.Title + "' (get_face_references gives them).",
+                    throw new McpException(McpErrorCodes.InvalidParams, "hostFaceId is not a faceId of '" + doc.Title + "' (get_face_references gives them).",
                         new JObject { ["kind"] = "BadFaceId" });
                 }
                 if (!FaceOf(doc, hostRef, hostFaceId, out origin, out normal))
-                    throw new McpException(-32602, "hostFaceId names no planar face: a device hosts on a flat face.", new JObject { ["kind"] = "NotAPlanarFace" });
+                    throw new McpException(McpErrorCodes.InvalidParams, "hostFaceId names no planar face: a device hosts on a flat face.", new JObject { ["kind"] = "NotAPlanarFace" });
             }
             else if (hostLinkInstanceId.HasValue)
             {
                 var link = doc.GetElement(hostLinkInstanceId.Value.MakeElementId()) as RevitLinkInstance
-                    ?? throw new McpException(-32602, "hostLinkInstanceId " + hostLinkInstanceId.Value + " is not a RevitLinkInstance.", new JObject { ["kind"] = "NotALinkInstance" });
+                    ?? throw new McpException(McpErrorCodes.InvalidParams, "hostLinkInstanceId " + hostLinkInstanceId.Value + " is not a RevitLinkInstance.", new JObject { ["kind"] = "NotALinkInstance" });
                 Document linked = link.GetLinkDocument()
                     ?? throw new McpException(-32003, "The link " + hostLinkInstanceId.Value + " is not loaded; reload it first.", new JObject { ["kind"] = "LinkNotLoaded" });
                 Element inLink = linked.GetElement(hostElementId.Value.MakeElementId())
-                    ?? throw new McpException(-32602, "hostElementId " + hostElementId.Value + " is not an element of link '" + linked.Title + "'.", new JObject { ["kind"] = "HostNotFound" });
+                    ?? throw new McpException(McpErrorCodes.InvalidParams, "hostElementId " + hostElementId.Value + " is not an element of link '" + linked.Title + "'.", new JObject { ["kind"] = "HostNotFound" });
                 Transform toHost = link.GetTotalTransform();
                 PlanarFace face = NearestFace(inLink, toHost.Inverse.OfPoint(point))
-                    ?? throw new McpException(-32602, "Element " + hostElementId.Value + " of the link has no planar face to host on.", new JObject { ["kind"] = "NoFace" });
+                    ?? throw new McpException(McpErrorCodes.InvalidParams, "Element " + hostElementId.Value + " of the link has no planar face to host on.", new JObject { ["kind"] = "NoFace" });
                 hostRef = face.Reference.CreateLinkReference(link);
                 origin = toHost.OfPoint(face.Origin); normal = toHost.OfVector(face.FaceNormal).Normalize();
             }
@@ -548,7 +548,7 @@ namespace ZallaNix.MCP.Tools
                 else
                 {
                     PlanarFace face = NearestFace(host, point)
-                        ?? throw new McpException(-32602, "Element " + hostElementId.Value + " has no planar face to host on.", new JObject { ["kind"] = "NoFace" });
+                        ?? throw new McpException(McpErrorCodes.InvalidParams, "Element " + hostElementId.Value + " has no planar face to host on.", new JObject { ["kind"] = "NoFace" });
                     hostRef = face.Reference; origin = face.Origin; normal = face.FaceNormal;
                 }
             }
@@ -566,7 +566,7 @@ namespace ZallaNix.MCP.Tools
 
         private static Element HostInDocument(Document doc, long hostElementId) =>
             doc.GetElement(hostElementId.MakeElementId())
-            ?? throw new McpException(-32602, "hostElementId " + hostElementId + " is not an element of '" + doc.Title + "'.",
+            ?? throw new McpException(McpErrorCodes.InvalidParams, "hostElementId " + hostElementId + " is not an element of '" + doc.Title + "'.",
                 new JObject { ["kind"] = "HostNotFound" });
 
         /// <summary>The direction at <paramref name="angle"/> in the plane of <paramref name="normal"/>, measured as InPlaneAngle measures it.</summary>

@@ -21,9 +21,9 @@ namespace ZallaNix.MCP.Tools
     {
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            if (args == null) throw new McpException(-32602, "request is required.");
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
             var startId = args.Value<long?>("startElementId")
-                ?? throw new McpException(-32602,
+                ?? throw new McpException(McpErrorCodes.InvalidParams,
                     "startElementId is required: a pipe in the run.");
             var sourceId = args.Value<long?>("sourceElementId");
             var apply = args.Value<bool?>("apply") ?? false;
