@@ -62,7 +62,7 @@ namespace ZallaNix.MCP.Tools
             try {
                 return ConnectorLoadsFixtures.Open(doc, fixtures);
             } catch (InvalidOperationException e) {
-                throw new McpException(-32003, e.Message,
+                throw new McpException(McpErrorCodes.Refused, e.Message,
                     new JObject { ["kind"] = "ConnectorLoadsUnreadable" });
             }
         }
@@ -169,7 +169,7 @@ namespace ZallaNix.MCP.Tools
 
             ConnectorLoadsFixtures session = Open(doc, fixtures);
             if (session.Edit.Usable.Count == 0)
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.Refused,
                     "None of the fixtures can take overrides: " + string.Join(" ", session.Notes),
                     new JObject { ["kind"] = "NoEditableFixtures" });
 
@@ -196,7 +196,7 @@ namespace ZallaNix.MCP.Tools
                                 + string.Join(", ", session.Edit.Rows.Select(r => session.Edit.BySystem ? r.System : r.Label)) + ".",
                             new JObject { ["kind"] = "ConnectorNotFound" });
                     if (row.Targets.Count == 0)
-                        throw new McpException(-32003,
+                        throw new McpException(McpErrorCodes.Refused,
                             $"connectors[{i}]: none of the fixtures has \"{row.Label}\" (notes).",
                             new JObject { ["kind"] = "ConnectorNotFound" });
                     string n = row.Targets.Count == 1 ? "1 fixture" : $"{row.Targets.Count} fixtures";
@@ -214,7 +214,7 @@ namespace ZallaNix.MCP.Tools
                 if (args["totals"] != null) {
                     int fixturesCount = session.Edit.TotalFixtures.Count();
                     if (fixturesCount == 0)
-                        throw new McpException(-32003,
+                        throw new McpException(McpErrorCodes.Refused,
                             "None of the fixtures' families has a cold and a hot connector, so none takes a total.",
                             new JObject { ["kind"] = "ValueRefused" });
 

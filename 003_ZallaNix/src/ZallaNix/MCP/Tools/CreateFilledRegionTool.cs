@@ -59,7 +59,7 @@ namespace ZallaNix.MCP.Tools
                     {
                         // A filled region boundary must be a closed, non-self-intersecting loop lying in one
                         // plane; Revit's refusal is the part the agent needs.
-                        throw new McpException(-32003,
+                        throw new McpException(McpErrorCodes.Refused,
                             $"Revit refused the boundary: {ex.Message} Each loop must be closed and not cross itself or another loop " +
                             $"(an inner loop is a hole), and view '{view.Name}' must accept filled regions.",
                             new JObject { ["kind"] = "BadBoundary" });
@@ -213,7 +213,7 @@ namespace ZallaNix.MCP.Tools
                 var def = doc.GetDefaultElementTypeId(ElementTypeGroup.FilledRegionType);
                 if (def is not null && def != ElementId.InvalidElementId) return def;
                 return types.FirstOrDefault()?.Id
-                    ?? throw new McpException(-32003, $"'{doc.Title}' has no filled region types.",
+                    ?? throw new McpException(McpErrorCodes.Refused, $"'{doc.Title}' has no filled region types.",
                         new JObject { ["kind"] = "NoFillTypes" });
             }
 

@@ -183,7 +183,7 @@ namespace ZallaNix.MCP.Tools
         private static void SetIsReference(ReferencePlane rp, string want, ref Dictionary<string, int>? values)
         {
             if (rp.get_Parameter(BuiltInParameter.ELEM_REFERENCE_NAME) is not { } p)
-                throw new McpException(-32003, "This plane has no Is Reference parameter.",
+                throw new McpException(McpErrorCodes.Refused, "This plane has no Is Reference parameter.",
                     new JObject { ["kind"] = "NoIsReference" });
 
             if (values is null)

@@ -185,7 +185,7 @@ namespace ZallaNix.MCP.Tools
                         $"viewFamilyTypeName '{vftName}' is not a {family} view type. Those are: {string.Join(", ", types.Select(x => x.Name))}.",
                         new JObject { ["kind"] = "WrongViewFamilyType" });
             return types.FirstOrDefault()
-                ?? throw new McpException(-32003, $"This project has no {family} view type.", new JObject { ["kind"] = "NoViewFamilyType" });
+                ?? throw new McpException(McpErrorCodes.Refused, $"This project has no {family} view type.", new JObject { ["kind"] = "NoViewFamilyType" });
         }
     }
 }

@@ -57,14 +57,14 @@ internal static class EditFluidTypeTool
                 else
                 {
                     if (FluidType.GetFluidType(doc, name.Trim()) != null)
-                        throw new McpException(-32003, $"A fluid named '{name.Trim()}' already exists.",
+                        throw new McpException(McpErrorCodes.Refused, $"A fluid named '{name.Trim()}' already exists.",
                             new JObject { ["kind"] = "NameRejected" });
                     fluid = fromId != null ? FluidType.Create(doc, name.Trim(), MepSettingsShared.Require<FluidType>(doc, fromId.Value, "duplicateFromFluidTypeId", "list_fluid_types")) : FluidType.Create(doc, name.Trim());
                 }
                 var before = created ? null : FluidShared.FluidJson(doc, fluid);
                 if (!created && !string.IsNullOrWhiteSpace(name) && fluid.Name != name.Trim())
                     try { fluid.Name = name.Trim(); }
-                    catch (Exception ex) { throw new McpException(-32003, "Revit would not rename the fluid: " + ex.Message, new JObject { ["kind"] = "NameRejected" }); }
+                    catch (Exception ex) { throw new McpException(McpErrorCodes.Refused, "Revit would not rename the fluid: " + ex.Message, new JObject { ["kind"] = "NameRejected" }); }
 
                 var removeNotFound = new JArray();
                 var stored = new List<double>();
@@ -77,7 +77,7 @@ internal static class EditFluidTypeTool
                     double t = row.Value;
                     var used = stApply.Where(st => Math.Abs(st.FluidTemperature - t) < 0.001).ToList();
                     if (used.Count > 0 && !add.Any(a => Math.Abs(a.Temperature - t) <= MepSettingsShared.RowTolK))
-                        throw new McpException(-32003, MepSettingsShared.TemperatureText(t) + " is the fluid temperature of system type(s) " + string.Join(", ", used.Select(st => "'" + st.Name + "'"))
+                        throw new McpException(McpErrorCodes.Refused, MepSettingsShared.TemperatureText(t) + " is the fluid temperature of system type(s) " + string.Join(", ", used.Select(st => "'" + st.Name + "'"))
                             + "; removing it would silently move them to another row. Set them to another temperature first (edit_mep_settings op system_type), or replace the row with addTemperatures.",
                             new JObject { ["kind"] = "TemperatureInUse", ["systemTypeIds"] = McpJson.Ids(used.Select(st => st.Id.GetIdValue()).ToList()) });
                     if (used.Count == 0) fluid.RemoveTemperature(t);

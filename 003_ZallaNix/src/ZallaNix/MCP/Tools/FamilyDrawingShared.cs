@@ -119,7 +119,7 @@ namespace ZallaNix.MCP.Tools
                 throw new McpException(McpErrorCodes.InvalidParams,
                     "visibleParameter ties an element's visibility to a family parameter, so it applies in a family document only.",
                     new JObject { ["kind"] = "NotInFamily" });
-            throw new McpException(-32003,
+            throw new McpException(McpErrorCodes.Refused,
                 $"This Revit cannot tie '{AnnotationShared.SafeName(element)}' to the family parameter '{visibleParameter}' through its API here.",
                 new JObject { ["kind"] = "VisibilityNotAssociated" });
         }

@@ -52,7 +52,7 @@ namespace ZallaNix.MCP.Tools
                     $"'{name}' is neither an open family document nor a family loaded in '{project.Title}'. Open: {(families.Count == 0 ? "none" : string.Join(", ", families.Select(d => "'" + d.Title + "'")))}; list_family_symbols lists the loaded families.",
                     new JObject { ["kind"] = "FamilyNotFound" });
             if (!family.IsEditable)
-                throw new McpException(-32003, $"Family '{family.Name}' cannot be edited (a system or in-place family).",
+                throw new McpException(McpErrorCodes.Refused, $"Family '{family.Name}' cannot be edited (a system or in-place family).",
                     new JObject { ["kind"] = "FamilyNotEditable" });
             Document famDoc;
             try { famDoc = project.EditFamily(family); }
@@ -69,11 +69,11 @@ namespace ZallaNix.MCP.Tools
         public static void RequireWritable(Document famDoc)
         {
             if (famDoc.IsReadOnly)
-                throw new McpException(-32003, $"'{famDoc.Title}' is read-only.", new JObject { ["kind"] = "DocumentReadOnly" });
+                throw new McpException(McpErrorCodes.Refused, $"'{famDoc.Title}' is read-only.", new JObject { ["kind"] = "DocumentReadOnly" });
             if (famDoc.IsModifiable)
-                throw new McpException(-32003, $"'{famDoc.Title}' has a transaction open; finish it first.", new JObject { ["kind"] = "TransactionOpen" });
+                throw new McpException(McpErrorCodes.Refused, $"'{famDoc.Title}' has a transaction open; finish it first.", new JObject { ["kind"] = "TransactionOpen" });
             if (famDoc.FamilyManager == null)
-                throw new McpException(-32003, $"'{famDoc.Title}' is not a family document.", new JObject { ["kind"] = "NotAFamilyDocument" });
+                throw new McpException(McpErrorCodes.Refused, $"'{famDoc.Title}' is not a family document.", new JObject { ["kind"] = "NotAFamilyDocument" });
         }
 
         /// <summary>The family's types, in catalog order.</summary>

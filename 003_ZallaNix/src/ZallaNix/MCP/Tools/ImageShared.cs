@@ -85,7 +85,7 @@ namespace ZallaNix.MCP.Tools
             }
             catch (Exception ex) when (!(ex is McpException))
             {
-                throw new McpException(-32003, $"Revit could not load '{Path.GetFileName(path)}'{(IsPdf(path) ? " page " + page : "")}: {ex.Message}",
+                throw new McpException(McpErrorCodes.Refused, $"Revit could not load '{Path.GetFileName(path)}'{(IsPdf(path) ? " page " + page : "")}: {ex.Message}",
                     new JObject { ["kind"] = "ImageLoadFailed", ["path"] = path });
             }
         }

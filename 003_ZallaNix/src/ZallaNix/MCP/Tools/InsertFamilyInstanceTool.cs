@@ -98,7 +98,7 @@ namespace ZallaNix.MCP.Tools
             }
 
             if (req.Value<bool?>("requireHostElementId") == true && hostId.HasValue && fi.Host?.Id.GetIdValue() != hostId.Value)
-                throw new McpException(-32003, $"The instance is not hosted on element {hostId.Value}" + (fi.Host == null ? " (it has no host)." : $" but on {fi.Host.Id.GetIdValue()}."),
+                throw new McpException(McpErrorCodes.Refused, $"The instance is not hosted on element {hostId.Value}" + (fi.Host == null ? " (it has no host)." : $" but on {fi.Host.Id.GetIdValue()}."),
                     new JObject { ["kind"] = fi.Host == null ? "HostElementNotApplied" : "HostElementMismatch" });
 
             json = Describe(doc, fi);

@@ -220,7 +220,7 @@ internal static class InsertPipesTool
         {
             var info = new JObject { ["kind"] = "SlopeCannotFit" };
             McpUnits.SetNamedLength(info, "legRise", legZ);
-            throw new McpException(-32003, $"At this slope {leg} cannot take up the difference between the start and {endWhat}: it would "
+            throw new McpException(McpErrorCodes.Refused, $"At this slope {leg} cannot take up the difference between the start and {endWhat}: it would "
                 + (Math.Abs(legZ) < 0.01 ? "have no length" : $"{(legZ < 0 ? "drop" : "rise")} {MepCurveShared.LenText(Math.Abs(legZ))}, the other way from the {MepCurveShared.LenText(Math.Abs(fromSloped))} {(fromSloped < 0 ? "drop" : "rise")} drawn")
                 + ". Change the slope or move the points. Nothing was drawn.", info);
         }

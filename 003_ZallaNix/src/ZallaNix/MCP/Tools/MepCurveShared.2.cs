@@ -117,7 +117,7 @@ namespace ZallaNix.MCP.Tools
             var data = new JObject { ["kind"] = "FittingFailed", ["fittingKind"] = kind };
             string note = ReachNote(doc, k, kind, at, legs, data);
             if ((string)data["kind"] != "LegTooShort") return;
-            throw new McpException(-32003,
+            throw new McpException(McpErrorCodes.Refused,
                 $"The {kind} {where} will not fit.{note} Nothing was changed.", data);
         }
 
@@ -261,7 +261,7 @@ namespace ZallaNix.MCP.Tools
             if (pa == pb) return pa;
             var ph = pa ? a : b;
             var real = pa ? b : a;
-            throw new McpException(-32003,
+            throw new McpException(McpErrorCodes.Refused,
                 $"{k.Noun} {ph.Id.GetIdValue()} is a PLACEHOLDER and {k.Noun} " +
                 $"{real.Id.GetIdValue()} is not; Revit cannot join the two. " +
                 $"Convert the placeholders first (convert_{k.Id}_placeholders), then " +
@@ -357,7 +357,7 @@ namespace ZallaNix.MCP.Tools
                         if (e == null)
                             throw new McpException(-32004, $"No element with id {id}.");
                         if (!(e is T) || !IsPlaceholder(k, e as MEPCurve))
-                            throw new McpException(-32003,
+                            throw new McpException(McpErrorCodes.Refused,
                                 $"Element {id} is not a {k.Noun} placeholder" +
                                 (ids.Count == 1 ? "" : " (not converted; the others were)."));
                         var clobber = ClobberCheck(doc, e, editTool, isConvert: true);

@@ -376,7 +376,7 @@ namespace ZallaNix.MCP.Tools
 
         /// <summary>Refuses to make a tee a cross, saying why; nothing has been changed yet.</summary>
         private static bool MccRefusePlacement(string why, string kind) =>
-            throw new McpException(-32003, "The tee can't be made a cross: " + why + " Nothing was changed.",
+            throw new McpException(McpErrorCodes.Refused, "The tee can't be made a cross: " + why + " Nothing was changed.",
                 new JObject { ["kind"] = kind });
 
         /// <summary>A fitting type the kind's runs can take: a family type of its fitting category.</summary>
@@ -476,12 +476,12 @@ namespace ZallaNix.MCP.Tools
             double along = (foot - ml.GetEndPoint(0)).DotProduct(ml.Direction);
             double zone = EndZone(main);
             if (along <= zone || along >= ml.Length - zone)
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.Refused,
                     $"reachBy 'leg': a leg square to {k.Noun} {main.Id.GetIdValue()} from the end of {k.Noun} {src.Id.GetIdValue()} meets it " +
                     $"{(along <= 0 || along >= ml.Length ? "past its end" : "within " + FtIn(zone) + " of its end")}, so there is no {k.Noun} on both sides to tee into. Nothing was changed.",
                     new JObject { ["kind"] = "BranchNotOnRun" });
             if (e.DistanceTo(foot) < PointTolFt)
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.Refused,
                     $"reachBy 'leg': {k.Noun} {src.Id.GetIdValue()} already ends on the centerline of {k.Noun} {main.Id.GetIdValue()}, at an angle, so a square leg has no length. " +
                     "Use reachBy 'reslope', or end the branch short of the main. Nothing was changed.",
                     new JObject { ["kind"] = "LegTooShort" });
@@ -506,7 +506,7 @@ namespace ZallaNix.MCP.Tools
         }
 
         private static McpException ClobberError(Document doc, Element e, string editTool, string clobber) =>
-            new McpException(-32003,
+            new McpException(McpErrorCodes.Refused,
                 $"{AnnotationShared.Describe(doc, e.Id.GetIdValue())} {e.Id.GetIdValue()} can't be changed: {clobber}. " +
                 $"Unpin or ungroup it first (or set it up with {editTool}), then call again. Nothing was changed.",
                 new JObject { ["kind"] = "ElementLocked", ["elementId"] = e.Id.GetIdValue(), ["reason"] = clobber });

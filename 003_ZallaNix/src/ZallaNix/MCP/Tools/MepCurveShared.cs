@@ -18,11 +18,11 @@ internal static partial class MepCurveShared
         mismatch = false;
         var all = EndConnectors(e, kind.Domain).Where(c => { try { return !c.IsConnected; } catch { return false; } }).ToList();
         if (except != null && all.RemoveAll(c => c.Id.Equals(except.Id)) > 0 && all.Count == 0)
-            throw new McpException(-32003, $"{role} {e.Id.GetIdValue()} ({AnnotationShared.Describe(e.Document, e.Id.GetIdValue())}): its only open {kind.Noun} connector, {ConnectorLabel(except)}, " +
+            throw new McpException(McpErrorCodes.Refused, $"{role} {e.Id.GetIdValue()} ({AnnotationShared.Describe(e.Document, e.Id.GetIdValue())}): its only open {kind.Noun} connector, {ConnectorLabel(except)}, " +
                 "is already the run's other end. A run cannot start and end on one connector.",
                 new JObject { ["kind"] = "SameConnector", ["elementId"] = e.Id.GetIdValue(), ["connectorId"] = except.Id });
         if (all.Count == 0)
-            throw new McpException(-32003, $"{role} {e.Id.GetIdValue()} ({AnnotationShared.Describe(e.Document, e.Id.GetIdValue())}) has no OPEN {kind.Noun} connector " +
+            throw new McpException(McpErrorCodes.Refused, $"{role} {e.Id.GetIdValue()} ({AnnotationShared.Describe(e.Document, e.Id.GetIdValue())}) has no OPEN {kind.Noun} connector " +
                 "(none at all, or all already connected)." +
                 (SurfaceConnectors(e, kind.Domain).Count > 0
                     ? $" Its {kind.Noun} connections are FACE connectors (connect anywhere on a face): end the run near the element, pointing at the face, and {kind.ConnectTool} it to {e.Id.GetIdValue()} to land it on the face."
@@ -61,7 +61,7 @@ internal static partial class MepCurveShared
         if (swing > Math.PI / 180.0 && heldBy.Count > 0)
         {
             string what = m.GetType().Name == "CableTray" ? "cable tray" : m.GetType().Name.ToLowerInvariant();
-            throw new McpException(-32003, $"Reaching {Xyz(to)} would swing {what} {m.Id.GetIdValue()} {McpUnits.Inv(Math.Round(swing * 180.0 / Math.PI, 1))}° about its other end, " +
+            throw new McpException(McpErrorCodes.Refused, $"Reaching {Xyz(to)} would swing {what} {m.Id.GetIdValue()} {McpUnits.Inv(Math.Round(swing * 180.0 / Math.PI, 1))}° about its other end, " +
                 $"which is joined to {string.Join(", ", heldBy.Select(p => $"{p.Owner.Category?.Name} {p.Owner.Id.GetIdValue()}"))}; Revit cannot keep that joint. " +
                 $"Either draw the {what} so its end lies in line with the target, or leave it and run a connecting leg from its open end (the insert tool with startElementId = {m.Id.GetIdValue()} and the target as endElementId, or a short run then connect). " +
                 (what == "pipe" || what == "duct" ? "connect_runs does either itself: reachBy 'leg' adds the connecting leg (square to the main, for a branch), reachBy 'reslope' swings the run and re-makes the elbow at its other end at the new angle. " : "") +
@@ -118,7 +118,7 @@ internal static partial class MepCurveShared
     static MEPCurve CopyLeg(Document doc, MEPCurve like, XYZ a, XYZ b)
     {
         if (a.DistanceTo(b) < PointTolFt)
-            throw new McpException(-32003, $"The connecting leg would be {FtIn(a.DistanceTo(b))} long, too short to draw.",
+            throw new McpException(McpErrorCodes.Refused, $"The connecting leg would be {FtIn(a.DistanceTo(b))} long, too short to draw.",
                 new JObject { ["kind"] = "LegTooShort" });
         var leg = (MEPCurve)doc.GetElement(ElementTransformUtils.CopyElement(doc, like.Id, XYZ.Zero).First());
         ((LocationCurve)leg.Location).Curve = Line.CreateBound(a, b);
@@ -137,7 +137,7 @@ internal static partial class MepCurveShared
         double swingDeg = SwingOf(m, k.Domain, end, to) * 180.0 / Math.PI;
         long mainId = m.Id.GetIdValue();
         if (swingDeg > MaxReslopeDegrees)
-            throw new McpException(-32003,
+            throw new McpException(McpErrorCodes.Refused,
                 $"reachBy 'reslope' would swing {k.Noun} {mainId} {McpUnits.Inv(Math.Round(swingDeg, 1))}° about its other end; it re-slopes up to {MaxReslopeDegrees}°. " +
                 $"Use reachBy 'leg', or draw the run again. Nothing was changed.",
                 new JObject { ["kind"] = "ReslopeTooFar", ["elementId"] = mainId, ["swingDegrees"] = Math.Round(swingDeg, 2) });
@@ -148,13 +148,13 @@ internal static partial class MepCurveShared
         {
             if (!(p.Owner is FamilyInstance fi) || RefitKind(PartTypeOf(fi)) != "elbow")
             {
-                throw new McpException(-32003, $"reachBy 'reslope' re-makes an elbow at the other end of {k.Noun} {mainId}, but it is joined there to {p.Owner.Category?.Name} {p.Owner.Id.GetIdValue()}" + (p.Owner is FamilyInstance o ? " (" + FittingText(o) + ")" : "") + ", which can't follow the new angle. Use reachBy 'leg'. Nothing was changed.",
+                throw new McpException(McpErrorCodes.Refused, $"reachBy 'reslope' re-makes an elbow at the other end of {k.Noun} {mainId}, but it is joined there to {p.Owner.Category?.Name} {p.Owner.Id.GetIdValue()}" + (p.Owner is FamilyInstance o ? " (" + FittingText(o) + ")" : "") + ", which can't follow the new angle. Use reachBy 'leg'. Nothing was changed.",
                     new JObject { ["kind"] = "ReslopeNeedsElbow", ["elementId"] = mainId, ["heldBy"] = p.Owner.Id.GetIdValue() });
             }
             var partner = new HashSet<ElementId>(EndConnectors(fi, k.Domain).SelectMany(Partners).Select(q => q.Owner.Id));
             var refit = Refit.Plan(fi, k, partner, out string why);
             if (refit == null)
-                throw new McpException(-32003, $"reachBy 'reslope' can't re-make {FittingText(fi)}: {why} Use reachBy 'leg'. Nothing was changed.",
+                throw new McpException(McpErrorCodes.Refused, $"reachBy 'reslope' can't re-make {FittingText(fi)}: {why} Use reachBy 'leg'. Nothing was changed.",
                     new JObject { ["kind"] = "ReslopeNeedsElbow", ["elementId"] = mainId, ["heldBy"] = fi.Id.GetIdValue() });
             // The elbow's turn onto each of its other runs, with this run pointing at the new point.
             var pivot = far.Origin;
@@ -167,7 +167,7 @@ internal static partial class MepCurveShared
                 var along = (runFar - runNear).Normalize();
                 double turnDeg = 180.0 - Math.Acos(Math.Max(-1.0, Math.Min(1.0, along.DotProduct(dir)))) * 180.0 / Math.PI;
                 if (turnDeg > 90.01)
-                    throw new McpException(-32003, $"reachBy 'reslope' would leave {FittingText(fi)} at the other end of {k.Noun} {mainId} turning {McpUnits.Inv(Math.Round(turnDeg, 2))}°, and Revit's elbows turn at most 90°: " +
+                    throw new McpException(McpErrorCodes.Refused, $"reachBy 'reslope' would leave {FittingText(fi)} at the other end of {k.Noun} {mainId} turning {McpUnits.Inv(Math.Round(turnDeg, 2))}°, and Revit's elbows turn at most 90°: " +
                         $"the swing tilts the {k.Noun} back over {k.Noun} {m2.Id.GetIdValue()}. It can't be squared from this side by re-sloping. " +
                         "Pass fittingTypeId with a fitting that takes the angle (a wye, or a sanitary tee whose branch allows slope adjustments), or re-route the run so it meets the main from the other side. Nothing was changed.",
                         new JObject { ["kind"] = "ReslopeElbowPast90", ["elementId"] = mainId, ["fittingId"] = fi.Id.GetIdValue(), ["turnDegrees"] = Math.Round(turnDeg, 2) });

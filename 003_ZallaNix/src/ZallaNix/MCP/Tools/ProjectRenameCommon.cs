@@ -22,12 +22,12 @@ internal static class ProjectRenameCommon
         var resolved = DocumentTarget.Resolve(uiapp, args);
         var doc = resolved.Document;
         if (doc.IsFamilyDocument)
-            throw new McpException(-32003,
+            throw new McpException(McpErrorCodes.Refused,
                 $"'{doc.Title}' is a family document. This tool renames in a PROJECT; inside an open family use " +
                 $"{familySideTool}.",
                 new JObject { ["kind"] = "NotAProjectDocument" });
         if (doc.IsReadOnly)
-            throw new McpException(-32003,
+            throw new McpException(McpErrorCodes.Refused,
                 $"'{doc.Title}' is read-only, so nothing in it can be renamed.",
                 new JObject { ["kind"] = "DocumentReadOnly" });
         return doc;

@@ -249,7 +249,7 @@ namespace ZallaNix.MCP.Tools
         {
             Document doc = uidoc.Document;
             var old = doc.GetElement(p.OldId) as FamilyInstance
-                ?? throw new McpException(-32003, "Element " + p.Old + " was deleted earlier in this call, with another " +
+                ?? throw new McpException(McpErrorCodes.Refused, "Element " + p.Old + " was deleted earlier in this call, with another " +
                     "element being rehosted; nothing was changed. Rehost it on its own.",
                     new JObject { ["kind"] = "RehostedWithAnother", ["elementId"] = p.Old });
             pending.Remove(p.Old);
@@ -490,7 +490,7 @@ namespace ZallaNix.MCP.Tools
             long? hostLinkInstanceId, string hostFaceId)
         {
             var symbol = doc.GetElement(p.SymbolId) as FamilySymbol
-                ?? throw new McpException(-32003, "The type of element " + p.Old + " is gone.", new JObject { ["kind"] = "NotAFamilySymbol" });
+                ?? throw new McpException(McpErrorCodes.Refused, "The type of element " + p.Old + " is gone.", new JObject { ["kind"] = "NotAFamilySymbol" });
             if (!symbol.IsActive) symbol.Activate();
             XYZ point = location != null ? ArgParse.ReadPoint(location, "location", defaultZ: p.Point?.Z ?? 0) : p.Point;
             Level level = null;
@@ -529,7 +529,7 @@ namespace ZallaNix.MCP.Tools
                 var link = doc.GetElement(hostLinkInstanceId.Value.MakeElementId()) as RevitLinkInstance
                     ?? throw new McpException(McpErrorCodes.InvalidParams, "hostLinkInstanceId " + hostLinkInstanceId.Value + " is not a RevitLinkInstance.", new JObject { ["kind"] = "NotALinkInstance" });
                 Document linked = link.GetLinkDocument()
-                    ?? throw new McpException(-32003, "The link " + hostLinkInstanceId.Value + " is not loaded; reload it first.", new JObject { ["kind"] = "LinkNotLoaded" });
+                    ?? throw new McpException(McpErrorCodes.Refused, "The link " + hostLinkInstanceId.Value + " is not loaded; reload it first.", new JObject { ["kind"] = "LinkNotLoaded" });
                 Element inLink = linked.GetElement(hostElementId.Value.MakeElementId())
                     ?? throw new McpException(McpErrorCodes.InvalidParams, "hostElementId " + hostElementId.Value + " is not an element of link '" + linked.Title + "'.", new JObject { ["kind"] = "HostNotFound" });
                 Transform toHost = link.GetTotalTransform();

@@ -130,7 +130,7 @@ internal static class RenameTypeTool
                             symbol, oldName, ProjectRenameCommon.SafeName(symbol), out dmHad);
 
                     if (dmHad && !dmMoved)
-                        throw new McpException(-32003,
+                        throw new McpException(McpErrorCodes.Refused,
                             $"'{oldName}' has DorleRa per-type settings, but family '{familyName}' cannot be edited here " +
                             $"(in a workshared model it is probably owned by another user), so the settings could not follow the new name. " +
                             $"Nothing was renamed. Get the family element relinquished, then retry.",

@@ -56,7 +56,7 @@ namespace ZallaNix.MCP.Tools
                 {
                     var error = new JObject { ["kind"] = ex.Kind };
                     if (ex.ElementIds.Count > 0) error["elementIds"] = Ids(ex.ElementIds);
-                    throw new McpException(-32003, ex.Message, error);
+                    throw new McpException(McpErrorCodes.Refused, ex.Message, error);
                 }
 
                 var payload = new JObject

@@ -131,7 +131,7 @@ namespace ZallaNix.MCP.Tools
                 var doc = DocumentTarget.Resolve(uiapp, args).Document;
                 var spaces = ids.Distinct().Select(id => SpaceShared.RequireSpace(doc, id, "spaceIds entry")).ToList();
                 if (!(doc.GetElement(spaces[0].LevelId) is Level level))
-                    throw new McpException(-32003, $"Space {spaces[0].Id.GetIdValue()} has no level.",
+                    throw new McpException(McpErrorCodes.Refused, $"Space {spaces[0].Id.GetIdValue()} has no level.",
                         new JObject { ["kind"] = "NoLevel" });
                 Phase phase = null;
                 try { phase = doc.GetElement(spaces[0].get_Parameter(BuiltInParameter.ROOM_PHASE)?.AsElementId() ?? ElementId.InvalidElementId) as Phase; }

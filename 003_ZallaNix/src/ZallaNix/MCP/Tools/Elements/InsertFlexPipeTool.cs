@@ -39,7 +39,7 @@ namespace ZallaNix.MCP.Tools
                     && doc.GetElement(defaultId) is FlexPipeType fallback) return fallback;
                 var any = new FilteredElementCollector(doc).OfClass(typeof(FlexPipeType)).Cast<FlexPipeType>().FirstOrDefault();
                 if (any == null)
-                    throw new McpException(-32003,
+                    throw new McpException(McpErrorCodes.Refused,
                         "The document has no flex pipe types.", new JObject { ["kind"] = "NoFlexPipeType" });
                 return any;
             },
@@ -102,7 +102,7 @@ namespace ZallaNix.MCP.Tools
                     && doc.GetElement(defaultId) is FlexDuctType fallback) return fallback;
                 var any = new FilteredElementCollector(doc).OfClass(typeof(FlexDuctType)).Cast<FlexDuctType>().FirstOrDefault();
                 if (any == null)
-                    throw new McpException(-32003,
+                    throw new McpException(McpErrorCodes.Refused,
                         "The document has no flex duct types.", new JObject { ["kind"] = "NoFlexDuctType" });
                 return any;
             },
