@@ -155,7 +155,7 @@ namespace ZallaNix.MCP.Tools
                     lastError = ex;
                 }
             }
-            throw new McpException(-32000,
+            throw new McpException(McpErrorCodes.ErrRevitApi,
                 $"Could not create a horizontal reference plane at elevation {McpUnits.Inv(McpGeom.Len(from.Z))} {McpUnits.LengthSymbol}: " +
                 $"{lastError?.Message ?? "no view to draw it in"}.",
                 new JObject { ["kind"] = "RevitApiFailed" });

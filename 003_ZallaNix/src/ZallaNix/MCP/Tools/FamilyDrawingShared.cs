@@ -58,7 +58,7 @@ namespace ZallaNix.MCP.Tools
             }
             catch (Exception ex)
             {
-                throw new McpException(-32000, $"{key}[{index}]: {ex.Message} {rolledBack}",
+                throw new McpException(McpErrorCodes.ErrRevitApi, $"{key}[{index}]: {ex.Message} {rolledBack}",
                     new JObject { ["kind"] = "RevitApiFailed", ["index"] = index });
             }
         }

@@ -58,7 +58,7 @@ namespace ZallaNix.MCP.Tools
             try { famDoc = project.EditFamily(family); }
             catch (Exception ex)
             {
-                throw new McpException(-32000, $"Revit could not open family '{family.Name}' for editing: {ex.Message}",
+                throw new McpException(McpErrorCodes.ErrRevitApi, $"Revit could not open family '{family.Name}' for editing: {ex.Message}",
                     new JObject { ["kind"] = "EditFamilyFailed" });
             }
             FamilyDocOrigin.MarkFromProject(famDoc, family.Name);

@@ -285,7 +285,7 @@ namespace ZallaNix.MCP.Tools
             }
             catch (Exception e) { err = e.Message; }
             if (err != null)
-                throw new McpException(-32000,
+                throw new McpException(McpErrorCodes.ErrRevitApi,
                     $"Revit could not join placeholder {k.Noun}s {ma.Id.GetIdValue()} and " +
                     $"{mb.Id.GetIdValue()} at an {kind}: {err}. " +
                     $"Placeholder ends must meet (or be coplanar so they can be extended to " +
@@ -314,7 +314,7 @@ namespace ZallaNix.MCP.Tools
             }
             catch (Exception e) { err = e.Message; }
             if (err != null)
-                throw new McpException(-32000,
+                throw new McpException(McpErrorCodes.ErrRevitApi,
                     $"Revit could not tee placeholder {k.Noun} {branch.Id.GetIdValue()} into " +
                     $"placeholder {k.Noun} {main.Id.GetIdValue()}: {err}. The branch must end " +
                     $"on the main's centerline (it was moved there) and share its system type.",

@@ -61,7 +61,7 @@ namespace ZallaNix.MCP.Tools
                     // The radius is the widest run end.
                     double r = _mains.Max(i => EndNear(Ends[i].M, K.Domain, Ends[i].End).Radius);
                     if (!SetFittingRadius(_fitting, K, r))
-                        throw new McpException(-32000,
+                        throw new McpException(McpErrorCodes.ErrRevitApi,
                             $"Revit can't place tee {OldId.GetIdValue()} again, because its branch " +
                             "is not square to the run (NewTeeFitting makes only square tees), " +
                             "and its family has no size parameter to resize it in place. " +
@@ -134,7 +134,7 @@ namespace ZallaNix.MCP.Tools
                 {
                     // side sizes a tee cannot be squared from, no such fitting in the family, a
                     // radius the family's tolerance refuses — Revit says which.
-                    throw new McpException(-32000,
+                    throw new McpException(McpErrorCodes.ErrRevitApi,
                         $"After the resize, Revit could not place the {PlacedKind} again " +
                         $"(replacing fitting {OldId.GetIdValue()}): {e.Message} " +
                         $"Nothing was changed (rolled back). " +
@@ -175,7 +175,7 @@ namespace ZallaNix.MCP.Tools
                 catch (McpException) { throw; }
                 catch (Exception e)
                 {
-                    throw new McpException(-32000,
+                    throw new McpException(McpErrorCodes.ErrRevitApi,
                         $"After the resize, Revit could not join the pipes to tee " +
                         $"{OldId.GetIdValue()} again (resized in place, its branch not being " +
                         $"square to the run): {e.Message} Nothing was changed (rolled back).",

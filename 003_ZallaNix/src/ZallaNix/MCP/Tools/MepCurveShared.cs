@@ -312,7 +312,7 @@ internal static partial class MepCurveShared
             var d = new JObject { ["kind"] = "FittingFailed", ["fittingKind"] = method };
             XYZ at = method == "elbow" ? Intersection(CurveOf(ca), CurveOf(cb)) : (a.Origin + b.Origin) / 2;
             string hint = method == "union" ? "" : ReachNote(doc, k, method, at, new List<(MEPCurve, string)>{ (ca, $"{k.Noun} {ca.Id.GetIdValue()}"), (cb, $"{k.Noun} {cb.Id.GetIdValue()}") }, d);
-            throw new McpException(-32000,
+            throw new McpException(McpErrorCodes.ErrRevitApi,
                 $"Revit could not place the {method} between {k.Noun}s {ca.Id.GetIdValue()} and {cb.Id.GetIdValue()}: {ex.Message}{hint} " +
                 $"The fitting comes from {k.Noun} type '{type}' — {k.ListTool} shows which fittings it has.", d);
         }

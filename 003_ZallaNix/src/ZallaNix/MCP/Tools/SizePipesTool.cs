@@ -543,7 +543,7 @@ namespace ZallaNix.MCP.Tools
                     try { nothingMemo = plan.SaveResults(doc, "Size pipes", read, run); }
                     catch (Exception ex) when (ex is not McpException)
                     {
-                        throw new McpException(-32000,
+                        throw new McpException(McpErrorCodes.ErrRevitApi,
                             "Size pipes failed; nothing was changed (rolled back): " + ex.Message,
                             new JObject { ["kind"] = "RevitApiFailed" });
                     }
@@ -570,7 +570,7 @@ namespace ZallaNix.MCP.Tools
                 catch (Exception ex)
                 {
                     try { group.RollBack(); } catch { }
-                    throw new McpException(-32000,
+                    throw new McpException(McpErrorCodes.ErrRevitApi,
                         "Size pipes failed; nothing was changed (rolled back): " + ex.Message,
                         new JObject { ["kind"] = "RevitApiFailed" });
                 }

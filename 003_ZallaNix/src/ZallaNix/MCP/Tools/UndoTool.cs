@@ -29,7 +29,7 @@ internal static class UndoTool
             var active = uidoc.Document?.Title ?? "";
 
             var undo = RevitCommandId.LookupPostableCommandId(PostableCommand.Undo)
-                       ?? throw new McpException(-32000,
+                       ?? throw new McpException(McpErrorCodes.ErrRevitApi,
                            "Revit did not provide the Undo command id.",
                            new JObject { ["kind"] = "RevitReturnedNothing" });
 
