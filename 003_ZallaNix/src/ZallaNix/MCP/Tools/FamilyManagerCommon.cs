@@ -107,8 +107,7 @@ namespace ZallaNix.MCP.Tools
                 ["family"] = famDoc.OwnerFamily?.Name ?? System.IO.Path.GetFileNameWithoutExtension(famDoc.Title),
             };
             try { o["category"] = famDoc.OwnerFamily?.FamilyCategory?.Name; } catch { }
-            bool fromProject = FamilyDocOrigin.IsFromProject(famDoc);
-            o["openedFromProject"] = fromProject;
+            o["openedFromProject"] = FamilyDocOrigin.IsFromProject(famDoc);
             return o;
         }
 

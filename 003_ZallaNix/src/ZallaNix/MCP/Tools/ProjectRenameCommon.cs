@@ -19,8 +19,7 @@ internal static class ProjectRenameCommon
     /// pointed to the family-side tool instead.
     public static Document ResolveProject(UIApplication uiapp, JObject args, string familySideTool)
     {
-        var resolved = DocumentTarget.Resolve(uiapp, args);
-        var doc = resolved.Document;
+        var doc = DocumentTarget.Resolve(uiapp, args).Document;
         if (doc.IsFamilyDocument)
             throw new McpException(McpErrorCodes.Refused,
                 $"'{doc.Title}' is a family document. This tool renames in a PROJECT; inside an open family use " +

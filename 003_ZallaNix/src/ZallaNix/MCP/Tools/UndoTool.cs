@@ -80,8 +80,7 @@ internal static class UndoTool
         {
             if (!_subscribed)
             {
-                var app = uiapp.Application;
-                app.DocumentChanged += OnChanged;
+                uiapp.Application.DocumentChanged += OnChanged;
                 _subscribed = true;
             }
 

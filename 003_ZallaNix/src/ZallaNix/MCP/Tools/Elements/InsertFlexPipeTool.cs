@@ -232,8 +232,7 @@ namespace ZallaNix.MCP.Tools
         /// <summary>The input unit for piping temperatures, or null when there is none.</summary>
         private static McpUnits.ReportUnit TempUnit()
         {
-            var inputs = McpUnits.ForInput();
-            return inputs.BySpec.TryGetValue(McpTypeIds.Bare(SpecTypeId.PipingTemperature), out McpUnits.ReportUnit u) ? u : null;
+            return McpUnits.ForInput().BySpec.TryGetValue(McpTypeIds.Bare(SpecTypeId.PipingTemperature), out McpUnits.ReportUnit u) ? u : null;
         }
 
         /// <summary>A bare temperature argument → internal K: in the input temperature unit when
