@@ -30,7 +30,7 @@ internal static class CheckLinkedFixturesTool
 {
 	public static Task<JToken?> ExecuteAsync(JObject? args)
 	{
-		if (args is null) throw new McpException(-32602, "request is required.");
+		if (args is null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
 		var one = args!.Value<long?>("linkInstanceId");
 		var includeUnchanged = args!.Value<bool?>("includeUnchanged") ?? false;
 		var maxResults = ArgParse.ReadMaxResults(args, 200);
@@ -159,8 +159,8 @@ internal static class CheckLinkedFixturesTool
 					.OrderBy(x => x.Distance).FirstOrDefault();
 				if (replacement.Fixture is null) continue;
 				claimed.Add((linkKey, replacement.Fixture.UniqueId));
-				var rows = (JArray)json["findings"]!;
-				var changedFindings = rows.Select(t => (string?)t)
+				var findings = (JArray)json["findings"]!;
+				var changedFindings = findings.Select(t => (string?)t)
 					.Select(f => f == "deleted" ? "replaced" : f)
 					.ToList();
 				json["findings"] = new JArray(changedFindings.Cast<object>().ToArray());

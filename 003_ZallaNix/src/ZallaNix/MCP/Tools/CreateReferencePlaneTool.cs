@@ -155,7 +155,7 @@ namespace ZallaNix.MCP.Tools
                     lastError = ex;
                 }
             }
-            throw new McpException(-32000,
+            throw new McpException(McpErrorCodes.ErrRevitApi,
                 $"Could not create a horizontal reference plane at elevation {McpUnits.Inv(McpGeom.Len(from.Z))} {McpUnits.LengthSymbol}: " +
                 $"{lastError?.Message ?? "no view to draw it in"}.",
                 new JObject { ["kind"] = "RevitApiFailed" });
@@ -183,7 +183,7 @@ namespace ZallaNix.MCP.Tools
         private static void SetIsReference(ReferencePlane rp, string want, ref Dictionary<string, int>? values)
         {
             if (rp.get_Parameter(BuiltInParameter.ELEM_REFERENCE_NAME) is not { } p)
-                throw new McpException(-32003, "This plane has no Is Reference parameter.",
+                throw new McpException(McpErrorCodes.Refused, "This plane has no Is Reference parameter.",
                     new JObject { ["kind"] = "NoIsReference" });
 
             if (values is null)

@@ -30,7 +30,7 @@ namespace ZallaNix.MCP.Tools
             if (string.IsNullOrEmpty(name))
             {
                 if (families.Count == 1) return families[0];
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     families.Count == 0
                         ? "familyDocument is required: the family to edit (an open family document, or the name of a family loaded in the project, which is then opened from it)."
                         : $"{families.Count} family documents are open; pass familyDocument with one of: {string.Join(", ", families.Select(d => "'" + d.Title + "'"))}.",
@@ -52,13 +52,13 @@ namespace ZallaNix.MCP.Tools
                     $"'{name}' is neither an open family document nor a family loaded in '{project.Title}'. Open: {(families.Count == 0 ? "none" : string.Join(", ", families.Select(d => "'" + d.Title + "'")))}; list_family_symbols lists the loaded families.",
                     new JObject { ["kind"] = "FamilyNotFound" });
             if (!family.IsEditable)
-                throw new McpException(-32003, $"Family '{family.Name}' cannot be edited (a system or in-place family).",
+                throw new McpException(McpErrorCodes.Refused, $"Family '{family.Name}' cannot be edited (a system or in-place family).",
                     new JObject { ["kind"] = "FamilyNotEditable" });
             Document famDoc;
             try { famDoc = project.EditFamily(family); }
             catch (Exception ex)
             {
-                throw new McpException(-32000, $"Revit could not open family '{family.Name}' for editing: {ex.Message}",
+                throw new McpException(McpErrorCodes.ErrRevitApi, $"Revit could not open family '{family.Name}' for editing: {ex.Message}",
                     new JObject { ["kind"] = "EditFamilyFailed" });
             }
             FamilyDocOrigin.MarkFromProject(famDoc, family.Name);
@@ -69,11 +69,11 @@ namespace ZallaNix.MCP.Tools
         public static void RequireWritable(Document famDoc)
         {
             if (famDoc.IsReadOnly)
-                throw new McpException(-32003, $"'{famDoc.Title}' is read-only.", new JObject { ["kind"] = "DocumentReadOnly" });
+                throw new McpException(McpErrorCodes.Refused, $"'{famDoc.Title}' is read-only.", new JObject { ["kind"] = "DocumentReadOnly" });
             if (famDoc.IsModifiable)
-                throw new McpException(-32003, $"'{famDoc.Title}' has a transaction open; finish it first.", new JObject { ["kind"] = "TransactionOpen" });
+                throw new McpException(McpErrorCodes.Refused, $"'{famDoc.Title}' has a transaction open; finish it first.", new JObject { ["kind"] = "TransactionOpen" });
             if (famDoc.FamilyManager == null)
-                throw new McpException(-32003, $"'{famDoc.Title}' is not a family document.", new JObject { ["kind"] = "NotAFamilyDocument" });
+                throw new McpException(McpErrorCodes.Refused, $"'{famDoc.Title}' is not a family document.", new JObject { ["kind"] = "NotAFamilyDocument" });
         }
 
         /// <summary>The family's types, in catalog order.</summary>
@@ -107,8 +107,7 @@ namespace ZallaNix.MCP.Tools
                 ["family"] = famDoc.OwnerFamily?.Name ?? System.IO.Path.GetFileNameWithoutExtension(famDoc.Title),
             };
             try { o["category"] = famDoc.OwnerFamily?.FamilyCategory?.Name; } catch { }
-            bool fromProject = FamilyDocOrigin.IsFromProject(famDoc);
-            o["openedFromProject"] = fromProject;
+            o["openedFromProject"] = FamilyDocOrigin.IsFromProject(famDoc);
             return o;
         }
 
@@ -207,7 +206,7 @@ namespace ZallaNix.MCP.Tools
             if (hit != null) return (ForgeTypeId)hit.GetValue(null);
             var byId = groups.Select(p => (ForgeTypeId)p.GetValue(null)).FirstOrDefault(g => string.Equals(g.TypeId, groupName.Trim(), StringComparison.OrdinalIgnoreCase));
             if (byId != null) return byId;
-            throw new McpException(-32602, $"group '{groupName}' is not a parameter group. Groups: {string.Join(", ", groups.Select(p => p.Name))}.",
+            throw new McpException(McpErrorCodes.InvalidParams, $"group '{groupName}' is not a parameter group. Groups: {string.Join(", ", groups.Select(p => p.Name))}.",
                 new JObject { ["kind"] = "UnknownGroup" });
         }
 

@@ -39,7 +39,7 @@ namespace ZallaNix.MCP.Tools
                     && doc.GetElement(defaultId) is FlexPipeType fallback) return fallback;
                 var any = new FilteredElementCollector(doc).OfClass(typeof(FlexPipeType)).Cast<FlexPipeType>().FirstOrDefault();
                 if (any == null)
-                    throw new McpException(-32003,
+                    throw new McpException(McpErrorCodes.Refused,
                         "The document has no flex pipe types.", new JObject { ["kind"] = "NoFlexPipeType" });
                 return any;
             },
@@ -102,7 +102,7 @@ namespace ZallaNix.MCP.Tools
                     && doc.GetElement(defaultId) is FlexDuctType fallback) return fallback;
                 var any = new FilteredElementCollector(doc).OfClass(typeof(FlexDuctType)).Cast<FlexDuctType>().FirstOrDefault();
                 if (any == null)
-                    throw new McpException(-32003,
+                    throw new McpException(McpErrorCodes.Refused,
                         "The document has no flex duct types.", new JObject { ["kind"] = "NoFlexDuctType" });
                 return any;
             },
@@ -232,8 +232,7 @@ namespace ZallaNix.MCP.Tools
         /// <summary>The input unit for piping temperatures, or null when there is none.</summary>
         private static McpUnits.ReportUnit TempUnit()
         {
-            var inputs = McpUnits.ForInput();
-            return inputs.BySpec.TryGetValue(McpTypeIds.Bare(SpecTypeId.PipingTemperature), out McpUnits.ReportUnit u) ? u : null;
+            return McpUnits.ForInput().BySpec.TryGetValue(McpTypeIds.Bare(SpecTypeId.PipingTemperature), out McpUnits.ReportUnit u) ? u : null;
         }
 
         /// <summary>A bare temperature argument → internal K: in the input temperature unit when

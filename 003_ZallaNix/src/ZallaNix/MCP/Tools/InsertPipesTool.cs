@@ -23,7 +23,7 @@ internal static class InsertPipesTool
 {
     public static Task<JToken> ExecuteAsync(JObject args)
     {
-        if (args == null) throw new McpException(-32602, "request is required.", null);
+        if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.", null);
         List<XYZ> points = MepCurveShared.ReadPoints(args["points"], "points");
         long? startElementId = args.Value<long?>("startElementId");
         long? endElementId = args.Value<long?>("endElementId");
@@ -38,10 +38,10 @@ internal static class InsertPipesTool
         bool placeholder = args.Value<bool?>("placeholder") ?? false;
         string slopeDir = (args.Value<string>("slopeDirection") ?? "down").Trim().ToLowerInvariant();
         if (slopeDir != "down" && slopeDir != "up")
-            throw new McpException(-32602, "slopeDirection must be 'down' (default: falls from the first point toward the last) or 'up'.", null);
+            throw new McpException(McpErrorCodes.InvalidParams, "slopeDirection must be 'down' (default: falls from the first point toward the last) or 'up'.", null);
         int total = points.Count + (startElementId.HasValue ? 1 : 0) + (endElementId.HasValue ? 1 : 0);
         if (total < 2)
-            throw new McpException(-32602, "A run needs at least 2 points in total (points, plus the start/end element's connector when given).", null);
+            throw new McpException(McpErrorCodes.InvalidParams, "A run needs at least 2 points in total (points, plus the start/end element's connector when given).", null);
 
         return RevitDispatcher.RunAsync<JToken>(uiapp =>
         {
@@ -55,7 +55,7 @@ internal static class InsertPipesTool
             var startTie = MepCurveShared.RunEndTie<Pipe>(startElement, startConnectorId, points.FirstOrDefault());
             var endTie = MepCurveShared.RunEndTie<Pipe>(endElement, endConnectorId, points.LastOrDefault());
             if (startTie != null && endTie != null && startElement!.Id == endElement!.Id)
-                throw new McpException(-32602, $"The run would tee into pipe {startElementId} at both ends; draw it to one end only, then connect_runs the other.",
+                throw new McpException(McpErrorCodes.InvalidParams, $"The run would tee into pipe {startElementId} at both ends; draw it to one end only, then connect_runs the other.",
                     new JObject { ["kind"] = "TeeAtBothEnds" });
 
             Pipe? ownPipe = (startTie == null ? startElement as Pipe : null) ?? (endTie == null ? endElement as Pipe : null);
@@ -77,7 +77,7 @@ internal static class InsertPipesTool
                 ?? (endCon != null ? PipeShared.SystemTypeFromConnector(doc, endCon) : null)
                 ?? (startTie != null ? MepCurveShared.SystemTypeOf(startTie.Main) as PipingSystemType : null)
                 ?? (endTie != null ? MepCurveShared.SystemTypeOf(endTie.Main) as PipingSystemType : null)
-                ?? throw new McpException(-32602, "systemTypeId is required (it could not be taken from a start/end connector). See list_piping_types.",
+                ?? throw new McpException(McpErrorCodes.InvalidParams, "systemTypeId is required (it could not be taken from a start/end connector). See list_piping_types.",
                     new JObject { ["kind"] = "SystemTypeRequired" });
 
             var verts = new List<(XYZ P, bool Fixed)>();
@@ -91,7 +91,7 @@ internal static class InsertPipesTool
             }
             if (endCon != null) verts.Add((endCon.Origin, true));
             else if (endTie != null) verts.Add((endTie.Point, endTie.FixedZ));
-            if (verts.Count < 2) throw new McpException(-32602, "The points collapse to a single location; a pipe needs length.", null);
+            if (verts.Count < 2) throw new McpException(McpErrorCodes.InvalidParams, "The points collapse to a single location; a pipe needs length.", null);
 
             Level level = MepCurveShared.ResolveLevel(doc, levelId, startElement ?? endElement, verts[0].P.Z);
             List<XYZ> given = verts.Select(v => v.P).ToList();
@@ -125,7 +125,7 @@ internal static class InsertPipesTool
                 XYZ after = (pts[i + 1] - pts[i]).Normalize();
                 if (before.DotProduct(after) > 0.999999) pts.RemoveAt(i);   // a straight-through point
             }
-            if (pts.Count < 2) throw new McpException(-32602, "The points collapse to a single location; a pipe needs length.", null);
+            if (pts.Count < 2) throw new McpException(McpErrorCodes.InvalidParams, "The points collapse to a single location; a pipe needs length.", null);
 
             if (slope.HasValue)
             {
@@ -186,11 +186,11 @@ internal static class InsertPipesTool
         int n = verts.Count;
         bool startFixed  = verts[0].Fixed;
         bool endFixed    = verts[n - 1].Fixed;
-        int lastSloping  = -1;
-        for (int i = n - 1; i >= 1 && lastSloping < 0; i--)
-            if (IsTopRun(i)) lastSloping = i;                       // the vertical leg nearest the end
+        int lastLeg      = -1;
+        for (int i = n - 1; i >= 1 && lastLeg < 0; i--)
+            if (IsVerticalLeg(i)) lastLeg = i;                      // the vertical leg nearest the end
 
-        if (!endFixed || (startFixed && lastSloping < 0))
+        if (!endFixed || (startFixed && lastLeg < 0))
         {
             Lay(n - 1);                                             // run on to the end
             if (offsetGiven) notes.Add(startFixed
@@ -199,28 +199,28 @@ internal static class InsertPipesTool
             return;
         }
 
-        for (int i = n - 2; i >= Math.Max(lastSloping, 0); i--)
+        for (int i = n - 2; i >= Math.Max(lastLeg, 0); i--)
         {
             if (verts[i].Fixed) continue;
             XYZ a = verts[i].P, b = verts[i + 1].P;
             verts[i] = (new XYZ(a.X, a.Y, b.Z - sign * slope * Hop(a, b)), false);
         }
-        if (lastSloping < 0)
+        if (lastLeg < 0)
         {
             notes.Add($"The slope was laid back from {endWhat}, which fixes the run's end elevation: the first point is at z = {MepCurveShared.LenText(verts[0].P.Z)}."
                       + (offsetGiven ? " offsetFromLevel was not used." : ""));
             return;
         }
-        Lay(lastSloping - 1);                                       // the leg climbing back to the fixed end sets itself
-        double fromSloped = given[lastSloping].Z - given[lastSloping - 1].Z;
-        double legZ = verts[lastSloping].P.Z - verts[lastSloping - 1].P.Z;
+        Lay(lastLeg - 1);                                           // the leg climbing back to the fixed end sets itself
+        double fromSloped = given[lastLeg].Z - given[lastLeg - 1].Z;
+        double legZ = verts[lastLeg].P.Z - verts[lastLeg - 1].P.Z;
         string leg = string.Format(System.Globalization.CultureInfo.InvariantCulture,
-            "the vertical leg at ({0}, {1}) {2}", McpGeom.Len(given[lastSloping].X), McpGeom.Len(given[lastSloping].Y), McpUnits.LengthSymbol);
+            "the vertical leg at ({0}, {1}) {2}", McpGeom.Len(given[lastLeg].X), McpGeom.Len(given[lastLeg].Y), McpUnits.LengthSymbol);
         if (Math.Abs(legZ) < 0.01 || Math.Sign(legZ) != Math.Sign(fromSloped))
         {
             var info = new JObject { ["kind"] = "SlopeCannotFit" };
             McpUnits.SetNamedLength(info, "legRise", legZ);
-            throw new McpException(-32003, $"At this slope {leg} cannot take up the difference between the start and {endWhat}: it would "
+            throw new McpException(McpErrorCodes.Refused, $"At this slope {leg} cannot take up the difference between the start and {endWhat}: it would "
                 + (Math.Abs(legZ) < 0.01 ? "have no length" : $"{(legZ < 0 ? "drop" : "rise")} {MepCurveShared.LenText(Math.Abs(legZ))}, the other way from the {MepCurveShared.LenText(Math.Abs(fromSloped))} {(fromSloped < 0 ? "drop" : "rise")} drawn")
                 + ". Change the slope or move the points. Nothing was drawn.", info);
         }
@@ -230,7 +230,7 @@ internal static class InsertPipesTool
         static double Hop(XYZ a, XYZ b) => Math.Sqrt((b.X - a.X) * (b.X - a.X) + (b.Y - a.Y) * (b.Y - a.Y));
 
         // A vertical leg the caller drew: no horizontal length, but a change in height.
-        bool IsTopRun(int i) => Hop(given[i - 1], given[i]) < 0.01
+        bool IsVerticalLeg(int i) => Hop(given[i - 1], given[i]) < 0.01
                              && Math.Abs(given[i].Z - given[i - 1].Z) > 0.01;
 
         void Lay(int last)
@@ -239,7 +239,7 @@ internal static class InsertPipesTool
             {
                 if (verts[i].Fixed) continue;                        // a connector's elevation is the fitting's
                 XYZ a = verts[i - 1].P, b = verts[i].P;
-                double drop = IsTopRun(i) ? given[i].Z - given[i - 1].Z : sign * slope * Hop(a, b);
+                double drop = IsVerticalLeg(i) ? given[i].Z - given[i - 1].Z : sign * slope * Hop(a, b);
                 verts[i] = (new XYZ(b.X, b.Y, a.Z + drop), false);
             }
         }

@@ -284,8 +284,8 @@ namespace ZallaNix.MCP.Tools
                     .GroupBy(v => v.ToString(Newtonsoft.Json.Formatting.None))
                     .Select(g => new JObject { ["value"] = g.First().DeepClone(), ["count"] = g.Count() })
                     .OrderByDescending(o => o.Value<int>("count")).ToList();
-                resulting[f.Path] = new JArray(groups.Take(20).ToArray());
-                if (groups.Count > 20) omitted[f.Path] = groups.Skip(20).Sum(o => o.Value<int>("count"));
+                resulting[f.Path] = new JArray(groups.Take(MaxResultingGroups).ToArray());
+                if (groups.Count > MaxResultingGroups) omitted[f.Path] = groups.Skip(MaxResultingGroups).Sum(o => o.Value<int>("count"));
             }
             if (resulting.Count > 0) result["resulting"] = resulting;
             if (omitted.Count > 0) result["resultingOmitted"] = omitted;
@@ -302,13 +302,13 @@ namespace ZallaNix.MCP.Tools
         /// pieces again, with a union where the run's type has one, so the run stays connected.</summary>
         public static Task<JToken> SplitRunAsync<T>(JObject args, MepCurveKind k) where T : MEPCurve
         {
-            if (args == null) throw new McpException(-32602, "request is required.");
-            long id = args.Value<long?>("elementId") ?? throw new McpException(-32602, "elementId is required.");
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
+            long id = args.Value<long?>("elementId") ?? throw new McpException(McpErrorCodes.InvalidParams, "elementId is required.");
             var pointJo = args["point"] as JObject;
             XYZ point = pointJo != null ? ArgParse.ReadPoint(pointJo, "point", true, 0d, false) : null;
             double? dist = ArgParse.ReadNamedLength(args, "distanceFromStart");
             if ((point == null) == !dist.HasValue)
-                throw new McpException(-32602, "Pass exactly one of point {x,y,z} or distanceFromStart (distanceFromStartFeet / distanceFromStartMeters).");
+                throw new McpException(McpErrorCodes.InvalidParams, "Pass exactly one of point {x,y,z} or distanceFromStart (distanceFromStartFeet / distanceFromStartMeters).");
 
             return RevitDispatcher.RunAsync<JToken>(uiapp =>
             {
@@ -376,7 +376,7 @@ namespace ZallaNix.MCP.Tools
 
         /// <summary>Refuses to make a tee a cross, saying why; nothing has been changed yet.</summary>
         private static bool MccRefusePlacement(string why, string kind) =>
-            throw new McpException(-32003, "The tee can't be made a cross: " + why + " Nothing was changed.",
+            throw new McpException(McpErrorCodes.Refused, "The tee can't be made a cross: " + why + " Nothing was changed.",
                 new JObject { ["kind"] = kind });
 
         /// <summary>A fitting type the kind's runs can take: a family type of its fitting category.</summary>
@@ -409,7 +409,7 @@ namespace ZallaNix.MCP.Tools
         {
             var group = GroupOf(PartTypeOf(fitting));
             if (group == RoutingPreferenceRuleGroupType.Undefined)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     $"fittingTypeId {fitting.Id.GetIdValue()} ('{fitting.FamilyName}: {fitting.Name}') is not an elbow, tee, tap, cross, transition or union.",
                     new JObject { ["kind"] = "NotAFittingType" });
             var managers = around.Select(m => doc.GetElement(m.GetTypeId())).OfType<MEPCurveType>()
@@ -431,7 +431,7 @@ namespace ZallaNix.MCP.Tools
         /// <summary>Whether Revit places a tee on long copies of the main and the branch with the
         /// branch <paramref name="offDeg"/> degrees off square, leaning the way <paramref name="sign"/>
         /// says along the main; the test is rolled back.</summary>
-        private static bool TryN(double offDeg, Document doc, MepCurveKind k, MEPCurve main, MEPCurve branch, XYZ at, XYZ m, XYZ bp, int sign)
+        private static bool TeePlacesAt(double offDeg, Document doc, MepCurveKind k, MEPCurve main, MEPCurve branch, XYZ at, XYZ m, XYZ bp, int sign)
         {
             double a = offDeg * Math.PI / 180.0;
             XYZ dir = (bp * Math.Cos(a) + m * (sign * Math.Sin(a))).Normalize();
@@ -476,12 +476,12 @@ namespace ZallaNix.MCP.Tools
             double along = (foot - ml.GetEndPoint(0)).DotProduct(ml.Direction);
             double zone = EndZone(main);
             if (along <= zone || along >= ml.Length - zone)
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.Refused,
                     $"reachBy 'leg': a leg square to {k.Noun} {main.Id.GetIdValue()} from the end of {k.Noun} {src.Id.GetIdValue()} meets it " +
                     $"{(along <= 0 || along >= ml.Length ? "past its end" : "within " + FtIn(zone) + " of its end")}, so there is no {k.Noun} on both sides to tee into. Nothing was changed.",
                     new JObject { ["kind"] = "BranchNotOnRun" });
             if (e.DistanceTo(foot) < PointTolFt)
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.Refused,
                     $"reachBy 'leg': {k.Noun} {src.Id.GetIdValue()} already ends on the centerline of {k.Noun} {main.Id.GetIdValue()}, at an angle, so a square leg has no length. " +
                     "Use reachBy 'reslope', or end the branch short of the main. Nothing was changed.",
                     new JObject { ["kind"] = "LegTooShort" });
@@ -506,7 +506,7 @@ namespace ZallaNix.MCP.Tools
         }
 
         private static McpException ClobberError(Document doc, Element e, string editTool, string clobber) =>
-            new McpException(-32003,
+            new McpException(McpErrorCodes.Refused,
                 $"{AnnotationShared.Describe(doc, e.Id.GetIdValue())} {e.Id.GetIdValue()} can't be changed: {clobber}. " +
                 $"Unpin or ungroup it first (or set it up with {editTool}), then call again. Nothing was changed.",
                 new JObject { ["kind"] = "ElementLocked", ["elementId"] = e.Id.GetIdValue(), ["reason"] = clobber });

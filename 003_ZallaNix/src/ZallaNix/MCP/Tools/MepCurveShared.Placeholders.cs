@@ -25,7 +25,7 @@ namespace ZallaNix.MCP.Tools
             var u = McpUnits.ForInput().Length;
             return u.Metric
                 ? FormattableString.Invariant($"{u.ToReport(ft)} m ({Math.Round(ft * MmPerFoot)} mm)")
-                : FormattableString.Invariant($"{Math.Round(ft, 2)} ft ({Math.Round(ft * 12, 1)}\")");
+                : FormattableString.Invariant($"{Math.Round(ft, 2)} ft ({Math.Round(ft * InchesPerFoot, 1)}\")");
         }
 
         /// <summary>Least-squares intersection of two lines, returned as the point half-way
@@ -111,13 +111,13 @@ namespace ZallaNix.MCP.Tools
         {
             double size = legs.Max(l => CrossSize(l.curve));
             var dirs = legs.Select(l => (FarEnd(l.curve, at) - at)).ToList();
-            bool deadEnd = !dirs.Any(a => dirs.Any(b => !ReferenceEquals(a, b) && Sharp(a, b)))
+            bool plentyOfRoom = !dirs.Any(a => dirs.Any(b => !ReferenceEquals(a, b) && Sharp(a, b)))
                 && legs.All(l => FarEnd(l.curve, at).DistanceTo(at) > 6.0 * size);
-            if (deadEnd) return;
+            if (plentyOfRoom) return;
             var data = new JObject { ["kind"] = "FittingFailed", ["fittingKind"] = kind };
             string note = ReachNote(doc, k, kind, at, legs, data);
             if ((string)data["kind"] != "LegTooShort") return;
-            throw new McpException(-32003,
+            throw new McpException(McpErrorCodes.Refused,
                 $"The {kind} {where} will not fit.{note} Nothing was changed.", data);
         }
 
@@ -261,7 +261,7 @@ namespace ZallaNix.MCP.Tools
             if (pa == pb) return pa;
             var ph = pa ? a : b;
             var real = pa ? b : a;
-            throw new McpException(-32003,
+            throw new McpException(McpErrorCodes.Refused,
                 $"{k.Noun} {ph.Id.GetIdValue()} is a PLACEHOLDER and {k.Noun} " +
                 $"{real.Id.GetIdValue()} is not; Revit cannot join the two. " +
                 $"Convert the placeholders first (convert_{k.Id}_placeholders), then " +
@@ -285,7 +285,7 @@ namespace ZallaNix.MCP.Tools
             }
             catch (Exception e) { err = e.Message; }
             if (err != null)
-                throw new McpException(-32000,
+                throw new McpException(McpErrorCodes.ErrRevitApi,
                     $"Revit could not join placeholder {k.Noun}s {ma.Id.GetIdValue()} and " +
                     $"{mb.Id.GetIdValue()} at an {kind}: {err}. " +
                     $"Placeholder ends must meet (or be coplanar so they can be extended to " +
@@ -314,7 +314,7 @@ namespace ZallaNix.MCP.Tools
             }
             catch (Exception e) { err = e.Message; }
             if (err != null)
-                throw new McpException(-32000,
+                throw new McpException(McpErrorCodes.ErrRevitApi,
                     $"Revit could not tee placeholder {k.Noun} {branch.Id.GetIdValue()} into " +
                     $"placeholder {k.Noun} {main.Id.GetIdValue()}: {err}. The branch must end " +
                     $"on the main's centerline (it was moved there) and share its system type.",
@@ -333,13 +333,13 @@ namespace ZallaNix.MCP.Tools
             Func<Document, ICollection<ElementId>, ICollection<ElementId>> convert)
             where T : MEPCurve
         {
-            if (args == null) throw new McpException(-32602, "request is required.");
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
             string idsKey = k.Id + "Ids";
             bool all = args.Value<bool?>("all") == true;
             var ids = args[idsKey] != null && args[idsKey].Type != JTokenType.Null
                 ? ArgParse.RequireElementIds(args, idsKey) : new List<long>();
             if (all == (ids.Count > 0))
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     $"Pass {idsKey} (the placeholders to convert) OR all=true (every " +
                     $"{k.Noun} placeholder in the document), not both and not neither.");
             return RevitDispatcher.RunAsync<JToken>(app =>
@@ -357,7 +357,7 @@ namespace ZallaNix.MCP.Tools
                         if (e == null)
                             throw new McpException(-32004, $"No element with id {id}.");
                         if (!(e is T) || !IsPlaceholder(k, e as MEPCurve))
-                            throw new McpException(-32003,
+                            throw new McpException(McpErrorCodes.Refused,
                                 $"Element {id} is not a {k.Noun} placeholder" +
                                 (ids.Count == 1 ? "" : " (not converted; the others were)."));
                         var clobber = ClobberCheck(doc, e, editTool, isConvert: true);

@@ -18,11 +18,11 @@ internal static partial class MepCurveShared
         mismatch = false;
         var all = EndConnectors(e, kind.Domain).Where(c => { try { return !c.IsConnected; } catch { return false; } }).ToList();
         if (except != null && all.RemoveAll(c => c.Id.Equals(except.Id)) > 0 && all.Count == 0)
-            throw new McpException(-32003, $"{role} {e.Id.GetIdValue()} ({AnnotationShared.Describe(e.Document, e.Id.GetIdValue())}): its only open {kind.Noun} connector, {ConnectorLabel(except)}, " +
+            throw new McpException(McpErrorCodes.Refused, $"{role} {e.Id.GetIdValue()} ({AnnotationShared.Describe(e.Document, e.Id.GetIdValue())}): its only open {kind.Noun} connector, {ConnectorLabel(except)}, " +
                 "is already the run's other end. A run cannot start and end on one connector.",
                 new JObject { ["kind"] = "SameConnector", ["elementId"] = e.Id.GetIdValue(), ["connectorId"] = except.Id });
         if (all.Count == 0)
-            throw new McpException(-32003, $"{role} {e.Id.GetIdValue()} ({AnnotationShared.Describe(e.Document, e.Id.GetIdValue())}) has no OPEN {kind.Noun} connector " +
+            throw new McpException(McpErrorCodes.Refused, $"{role} {e.Id.GetIdValue()} ({AnnotationShared.Describe(e.Document, e.Id.GetIdValue())}) has no OPEN {kind.Noun} connector " +
                 "(none at all, or all already connected)." +
                 (SurfaceConnectors(e, kind.Domain).Count > 0
                     ? $" Its {kind.Noun} connections are FACE connectors (connect anywhere on a face): end the run near the element, pointing at the face, and {kind.ConnectTool} it to {e.Id.GetIdValue()} to land it on the face."
@@ -61,7 +61,7 @@ internal static partial class MepCurveShared
         if (swing > Math.PI / 180.0 && heldBy.Count > 0)
         {
             string what = m.GetType().Name == "CableTray" ? "cable tray" : m.GetType().Name.ToLowerInvariant();
-            throw new McpException(-32003, $"Reaching {Xyz(to)} would swing {what} {m.Id.GetIdValue()} {McpUnits.Inv(Math.Round(swing * 180.0 / Math.PI, 1))}° about its other end, " +
+            throw new McpException(McpErrorCodes.Refused, $"Reaching {Xyz(to)} would swing {what} {m.Id.GetIdValue()} {McpUnits.Inv(Math.Round(swing * 180.0 / Math.PI, 1))}° about its other end, " +
                 $"which is joined to {string.Join(", ", heldBy.Select(p => $"{p.Owner.Category?.Name} {p.Owner.Id.GetIdValue()}"))}; Revit cannot keep that joint. " +
                 $"Either draw the {what} so its end lies in line with the target, or leave it and run a connecting leg from its open end (the insert tool with startElementId = {m.Id.GetIdValue()} and the target as endElementId, or a short run then connect). " +
                 (what == "pipe" || what == "duct" ? "connect_runs does either itself: reachBy 'leg' adds the connecting leg (square to the main, for a branch), reachBy 'reslope' swings the run and re-makes the elbow at its other end at the new angle. " : "") +
@@ -118,7 +118,7 @@ internal static partial class MepCurveShared
     static MEPCurve CopyLeg(Document doc, MEPCurve like, XYZ a, XYZ b)
     {
         if (a.DistanceTo(b) < PointTolFt)
-            throw new McpException(-32003, $"The connecting leg would be {FtIn(a.DistanceTo(b))} long, too short to draw.",
+            throw new McpException(McpErrorCodes.Refused, $"The connecting leg would be {FtIn(a.DistanceTo(b))} long, too short to draw.",
                 new JObject { ["kind"] = "LegTooShort" });
         var leg = (MEPCurve)doc.GetElement(ElementTransformUtils.CopyElement(doc, like.Id, XYZ.Zero).First());
         ((LocationCurve)leg.Location).Curve = Line.CreateBound(a, b);
@@ -137,7 +137,7 @@ internal static partial class MepCurveShared
         double swingDeg = SwingOf(m, k.Domain, end, to) * 180.0 / Math.PI;
         long mainId = m.Id.GetIdValue();
         if (swingDeg > MaxReslopeDegrees)
-            throw new McpException(-32003,
+            throw new McpException(McpErrorCodes.Refused,
                 $"reachBy 'reslope' would swing {k.Noun} {mainId} {McpUnits.Inv(Math.Round(swingDeg, 1))}° about its other end; it re-slopes up to {MaxReslopeDegrees}°. " +
                 $"Use reachBy 'leg', or draw the run again. Nothing was changed.",
                 new JObject { ["kind"] = "ReslopeTooFar", ["elementId"] = mainId, ["swingDegrees"] = Math.Round(swingDeg, 2) });
@@ -148,13 +148,13 @@ internal static partial class MepCurveShared
         {
             if (!(p.Owner is FamilyInstance fi) || RefitKind(PartTypeOf(fi)) != "elbow")
             {
-                throw new McpException(-32003, $"reachBy 'reslope' re-makes an elbow at the other end of {k.Noun} {mainId}, but it is joined there to {p.Owner.Category?.Name} {p.Owner.Id.GetIdValue()}" + (p.Owner is FamilyInstance o ? " (" + FittingText(o) + ")" : "") + ", which can't follow the new angle. Use reachBy 'leg'. Nothing was changed.",
+                throw new McpException(McpErrorCodes.Refused, $"reachBy 'reslope' re-makes an elbow at the other end of {k.Noun} {mainId}, but it is joined there to {p.Owner.Category?.Name} {p.Owner.Id.GetIdValue()}" + (p.Owner is FamilyInstance o ? " (" + FittingText(o) + ")" : "") + ", which can't follow the new angle. Use reachBy 'leg'. Nothing was changed.",
                     new JObject { ["kind"] = "ReslopeNeedsElbow", ["elementId"] = mainId, ["heldBy"] = p.Owner.Id.GetIdValue() });
             }
             var partner = new HashSet<ElementId>(EndConnectors(fi, k.Domain).SelectMany(Partners).Select(q => q.Owner.Id));
             var refit = Refit.Plan(fi, k, partner, out string why);
             if (refit == null)
-                throw new McpException(-32003, $"reachBy 'reslope' can't re-make {FittingText(fi)}: {why} Use reachBy 'leg'. Nothing was changed.",
+                throw new McpException(McpErrorCodes.Refused, $"reachBy 'reslope' can't re-make {FittingText(fi)}: {why} Use reachBy 'leg'. Nothing was changed.",
                     new JObject { ["kind"] = "ReslopeNeedsElbow", ["elementId"] = mainId, ["heldBy"] = fi.Id.GetIdValue() });
             // The elbow's turn onto each of its other runs, with this run pointing at the new point.
             var pivot = far.Origin;
@@ -165,12 +165,12 @@ internal static partial class MepCurveShared
                 var runFar = FarEnd(m2, pivot);
                 var runNear = cl.GetEndPoint(0).IsAlmostEqualTo(runFar) ? cl.GetEndPoint(1) : cl.GetEndPoint(0);
                 var along = (runFar - runNear).Normalize();
-                double sqd = 180.0 - Math.Acos(Math.Max(-1.0, Math.Min(1.0, along.DotProduct(dir)))) * 180.0 / Math.PI;
-                if (sqd > 90.01)
-                    throw new McpException(-32003, $"reachBy 'reslope' would leave {FittingText(fi)} at the other end of {k.Noun} {mainId} turning {McpUnits.Inv(Math.Round(sqd, 2))}°, and Revit's elbows turn at most 90°: " +
+                double turnDeg = 180.0 - Math.Acos(Math.Max(-1.0, Math.Min(1.0, along.DotProduct(dir)))) * 180.0 / Math.PI;
+                if (turnDeg > 90.01)
+                    throw new McpException(McpErrorCodes.Refused, $"reachBy 'reslope' would leave {FittingText(fi)} at the other end of {k.Noun} {mainId} turning {McpUnits.Inv(Math.Round(turnDeg, 2))}°, and Revit's elbows turn at most 90°: " +
                         $"the swing tilts the {k.Noun} back over {k.Noun} {m2.Id.GetIdValue()}. It can't be squared from this side by re-sloping. " +
                         "Pass fittingTypeId with a fitting that takes the angle (a wye, or a sanitary tee whose branch allows slope adjustments), or re-route the run so it meets the main from the other side. Nothing was changed.",
-                        new JObject { ["kind"] = "ReslopeElbowPast90", ["elementId"] = mainId, ["fittingId"] = fi.Id.GetIdValue(), ["turnDegrees"] = Math.Round(sqd, 2) });
+                        new JObject { ["kind"] = "ReslopeElbowPast90", ["elementId"] = mainId, ["fittingId"] = fi.Id.GetIdValue(), ["turnDegrees"] = Math.Round(turnDeg, 2) });
             }
             refits.Add(refit);
         }
@@ -207,12 +207,12 @@ internal static partial class MepCurveShared
         int sign = Math.Sign(bd.DotProduct(m));
         try
         {
-            if (!TryN(0.0, doc, k, main, branch, at, m, bp, sign)) return -1.0;
+            if (!TeePlacesAt(0.0, doc, k, main, branch, at, m, bp, sign)) return -1.0;
             double lo = 0.0, hi = offSquareDeg;
             for (int i = 0; i < 7 && hi - lo > 0.05; i++)
             {
                 double mid = (lo + hi) / 2;
-                if (TryN(mid, doc, k, main, branch, at, m, bp, sign)) lo = mid; else hi = mid;
+                if (TeePlacesAt(mid, doc, k, main, branch, at, m, bp, sign)) lo = mid; else hi = mid;
             }
             return lo;
         }
@@ -232,13 +232,13 @@ internal static partial class MepCurveShared
             if (target.Shape == ConnectorProfileType.Round)
             {
                 double n = target.Radius * 2;
-                double? have2 = null;
-                try { have2 = curve.Diameter; } catch { }
-                if (have2.HasValue && Same(n, have2.Value)) return null;
+                double? curveDiameter = null;
+                try { curveDiameter = curve.Diameter; } catch { }
+                if (curveDiameter.HasValue && Same(n, curveDiameter.Value)) return null;
                 want = Inch(n, spec) + " " + sym + " round";
-                have = have2 == null
+                have = curveDiameter == null
                     ? $"{Inch(curve.Width, spec)} x {Inch(curve.Height, spec)} {sym}"
-                    : $"{Inch(have2.Value, spec)} {sym}";
+                    : $"{Inch(curveDiameter.Value, spec)} {sym}";
             }
             else
             {
@@ -312,7 +312,7 @@ internal static partial class MepCurveShared
             var d = new JObject { ["kind"] = "FittingFailed", ["fittingKind"] = method };
             XYZ at = method == "elbow" ? Intersection(CurveOf(ca), CurveOf(cb)) : (a.Origin + b.Origin) / 2;
             string hint = method == "union" ? "" : ReachNote(doc, k, method, at, new List<(MEPCurve, string)>{ (ca, $"{k.Noun} {ca.Id.GetIdValue()}"), (cb, $"{k.Noun} {cb.Id.GetIdValue()}") }, d);
-            throw new McpException(-32000,
+            throw new McpException(McpErrorCodes.ErrRevitApi,
                 $"Revit could not place the {method} between {k.Noun}s {ca.Id.GetIdValue()} and {cb.Id.GetIdValue()}: {ex.Message}{hint} " +
                 $"The fitting comes from {k.Noun} type '{type}' — {k.ListTool} shows which fittings it has.", d);
         }

@@ -19,15 +19,14 @@ internal static class ProjectRenameCommon
     /// pointed to the family-side tool instead.
     public static Document ResolveProject(UIApplication uiapp, JObject args, string familySideTool)
     {
-        var resolved = DocumentTarget.Resolve(uiapp, args);
-        var doc = resolved.Document;
+        var doc = DocumentTarget.Resolve(uiapp, args).Document;
         if (doc.IsFamilyDocument)
-            throw new McpException(-32003,
+            throw new McpException(McpErrorCodes.Refused,
                 $"'{doc.Title}' is a family document. This tool renames in a PROJECT; inside an open family use " +
                 $"{familySideTool}.",
                 new JObject { ["kind"] = "NotAProjectDocument" });
         if (doc.IsReadOnly)
-            throw new McpException(-32003,
+            throw new McpException(McpErrorCodes.Refused,
                 $"'{doc.Title}' is read-only, so nothing in it can be renamed.",
                 new JObject { ["kind"] = "DocumentReadOnly" });
         return doc;

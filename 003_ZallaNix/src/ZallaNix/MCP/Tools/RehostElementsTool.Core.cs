@@ -46,7 +46,7 @@ namespace ZallaNix.MCP.Tools
             }
             // A requested element that cannot take a host at all is a wrong request, refused at once.
             Plan Refuse(string kind, string message) => depth > 0 ? Stop(kind, message)
-                : throw new McpException(-32602, "Element " + old + ": " + message, new JObject { ["kind"] = kind, ["elementId"] = old });
+                : throw new McpException(McpErrorCodes.InvalidParams, "Element " + old + ": " + message, new JObject { ["kind"] = kind, ["elementId"] = old });
             if (!(e is FamilyInstance fi))
                 return Refuse("NotAFamilyInstance", "it is " + (e?.Category?.Name ?? e?.GetType().Name ?? "gone") +
                     ", not a family instance; rehost moves hosted family instances (devices, fixtures, doors ...) between hosts.");
@@ -245,14 +245,14 @@ namespace ZallaNix.MCP.Tools
         /// </summary>
         private static JObject RehostOne(UIDocument uidoc, McpWriteScope scope, Plan p, JObject args, JObject location,
             long? levelId, long? hostElementId, long? hostLinkInstanceId, string hostFaceId, bool createdByUs,
-            Dictionary<long, JObject> newHosts, ReferenceIndex index, HashSet<long> cbySubtree)
+            Dictionary<long, JObject> newHosts, ReferenceIndex index, HashSet<long> pending)
         {
             Document doc = uidoc.Document;
             var old = doc.GetElement(p.OldId) as FamilyInstance
-                ?? throw new McpException(-32003, "Element " + p.Old + " was deleted earlier in this call, with another " +
+                ?? throw new McpException(McpErrorCodes.Refused, "Element " + p.Old + " was deleted earlier in this call, with another " +
                     "element being rehosted; nothing was changed. Rehost it on its own.",
                     new JObject { ["kind"] = "RehostedWithAnother", ["elementId"] = p.Old });
-            cbySubtree.Remove(p.Old);
+            pending.Remove(p.Old);
             JArray lost = p.Lost;
 
             // What is attached now, and the dimensions its deletion takes (a probe, outside any transaction).
@@ -285,7 +285,7 @@ namespace ZallaNix.MCP.Tools
             var children = new JArray();
             foreach (var child in p.Children)
                 children.Add(RehostOne(uidoc, scope, child, args, null, null, fresh.Id.GetIdValue(), null, null, true,
-                    newHosts, index, cbySubtree));
+                    newHosts, index, pending));
 
             XYZ newPoint = (fresh.Location as LocationPoint)?.Point ?? p.Point;
             XYZ newOut = OutOf(fresh);
@@ -340,7 +340,7 @@ namespace ZallaNix.MCP.Tools
                 foreach (var w in p.Wires)
                 {
                     foreach (var k in w.Tags.Where(x => x.Keynote)) lost.Add(KeynoteLost(WireKeynoteJson(p, w, k)));
-                    bool farEndPending = w.OtherOwnerId.HasValue && cbySubtree.Contains(w.OtherOwnerId.Value);
+                    bool farEndPending = w.OtherOwnerId.HasValue && pending.Contains(w.OtherOwnerId.Value);
                     RebuildWire(doc, fresh, w, p.OldOut, newOut, farEndPending, wires, lost, newHosts, index, posts);
                 }
                 if (wires.Count > 0) restored["wires"] = wires;
@@ -444,7 +444,7 @@ namespace ZallaNix.MCP.Tools
                 if (connections.Count > 0) restored["connections"] = connections;
                 var dimensions = new JArray();
                 foreach (var d in dims)
-                    RebuildDimension(doc, p, fresh, d, p.Point, newPoint, newOut, cbySubtree, dimensions, lost, newHosts);
+                    RebuildDimension(doc, p, fresh, d, p.Point, newPoint, newOut, pending, dimensions, lost, newHosts);
                 if (dimensions.Count > 0) restored["dimensions"] = dimensions;
                 var circuitPaths = new JArray();
                 foreach (var pc in paths) RestorePath(doc, fresh, pc, oldConnectors, circuitPaths, lost);
@@ -490,22 +490,22 @@ namespace ZallaNix.MCP.Tools
             long? hostLinkInstanceId, string hostFaceId)
         {
             var symbol = doc.GetElement(p.SymbolId) as FamilySymbol
-                ?? throw new McpException(-32003, "The type of element " + p.Old + " is gone.", new JObject { ["kind"] = "NotAFamilySymbol" });
+                ?? throw new McpException(McpErrorCodes.Refused, "The type of element " + p.Old + " is gone.", new JObject { ["kind"] = "NotAFamilySymbol" });
             if (!symbol.IsActive) symbol.Activate();
             XYZ point = location != null ? ArgParse.ReadPoint(location, "location", defaultZ: p.Point?.Z ?? 0) : p.Point;
             Level level = null;
             if (levelId.HasValue)
                 level = doc.GetElement(levelId.Value.MakeElementId()) as Level
-                    ?? throw new McpException(-32602, "levelId " + levelId.Value + " is not a level (list_levels).", new JObject { ["kind"] = "NotALevel" });
+                    ?? throw new McpException(McpErrorCodes.InvalidParams, "levelId " + levelId.Value + " is not a level (list_levels).", new JObject { ["kind"] = "NotALevel" });
 
             if (!p.FaceBased)
             {
                 if (hostFaceId != null || hostLinkInstanceId != null)
-                    throw new McpException(-32602, "'" + p.SymbolLabel + "' is hosted by a wall, floor or ceiling of this document: " +
+                    throw new McpException(McpErrorCodes.InvalidParams, "'" + p.SymbolLabel + "' is hosted by a wall, floor or ceiling of this document: " +
                         "name it with hostElementId alone (not a face, nor an element of a link).", new JObject { ["kind"] = "HostKindMismatch" });
                 Element host = HostInDocument(doc, hostElementId.Value);
                 if (!(host is Wall || host is CeilingAndFloor || host is RoofBase))
-                    throw new McpException(-32602, "hostElementId " + hostElementId.Value + " is " + (host.Category?.Name ?? host.GetType().Name) +
+                    throw new McpException(McpErrorCodes.InvalidParams, "hostElementId " + hostElementId.Value + " is " + (host.Category?.Name ?? host.GetType().Name) +
                         ": '" + p.SymbolLabel + "' hosts on a wall, floor, ceiling or roof.", new JObject { ["kind"] = "HostKindMismatch" });
                 level = level ?? doc.GetElement(host.LevelId) as Level ?? doc.GetElement(p.LevelId) as Level;
                 return doc.Create.NewFamilyInstance(point, symbol, host, level, StructuralType.NonStructural);
@@ -518,23 +518,23 @@ namespace ZallaNix.MCP.Tools
                 try { hostRef = Reference.ParseFromStableRepresentation(doc, hostFaceId); }
                 catch
                 {
-                    throw new McpException(-32602, "hostFaceId is not a faceId of '" + doc.Title + "' (get_face_references gives them).",
+                    throw new McpException(McpErrorCodes.InvalidParams, "hostFaceId is not a faceId of '" + doc.Title + "' (get_face_references gives them).",
                         new JObject { ["kind"] = "BadFaceId" });
                 }
                 if (!FaceOf(doc, hostRef, hostFaceId, out origin, out normal))
-                    throw new McpException(-32602, "hostFaceId names no planar face: a device hosts on a flat face.", new JObject { ["kind"] = "NotAPlanarFace" });
+                    throw new McpException(McpErrorCodes.InvalidParams, "hostFaceId names no planar face: a device hosts on a flat face.", new JObject { ["kind"] = "NotAPlanarFace" });
             }
             else if (hostLinkInstanceId.HasValue)
             {
                 var link = doc.GetElement(hostLinkInstanceId.Value.MakeElementId()) as RevitLinkInstance
-                    ?? throw new McpException(-32602, "hostLinkInstanceId " + hostLinkInstanceId.Value + " is not a RevitLinkInstance.", new JObject { ["kind"] = "NotALinkInstance" });
+                    ?? throw new McpException(McpErrorCodes.InvalidParams, "hostLinkInstanceId " + hostLinkInstanceId.Value + " is not a RevitLinkInstance.", new JObject { ["kind"] = "NotALinkInstance" });
                 Document linked = link.GetLinkDocument()
-                    ?? throw new McpException(-32003, "The link " + hostLinkInstanceId.Value + " is not loaded; reload it first.", new JObject { ["kind"] = "LinkNotLoaded" });
+                    ?? throw new McpException(McpErrorCodes.Refused, "The link " + hostLinkInstanceId.Value + " is not loaded; reload it first.", new JObject { ["kind"] = "LinkNotLoaded" });
                 Element inLink = linked.GetElement(hostElementId.Value.MakeElementId())
-                    ?? throw new McpException(-32602, "hostElementId " + hostElementId.Value + " is not an element of link '" + linked.Title + "'.", new JObject { ["kind"] = "HostNotFound" });
+                    ?? throw new McpException(McpErrorCodes.InvalidParams, "hostElementId " + hostElementId.Value + " is not an element of link '" + linked.Title + "'.", new JObject { ["kind"] = "HostNotFound" });
                 Transform toHost = link.GetTotalTransform();
                 PlanarFace face = NearestFace(inLink, toHost.Inverse.OfPoint(point))
-                    ?? throw new McpException(-32602, "Element " + hostElementId.Value + " of the link has no planar face to host on.", new JObject { ["kind"] = "NoFace" });
+                    ?? throw new McpException(McpErrorCodes.InvalidParams, "Element " + hostElementId.Value + " of the link has no planar face to host on.", new JObject { ["kind"] = "NoFace" });
                 hostRef = face.Reference.CreateLinkReference(link);
                 origin = toHost.OfPoint(face.Origin); normal = toHost.OfVector(face.FaceNormal).Normalize();
             }
@@ -548,7 +548,7 @@ namespace ZallaNix.MCP.Tools
                 else
                 {
                     PlanarFace face = NearestFace(host, point)
-                        ?? throw new McpException(-32602, "Element " + hostElementId.Value + " has no planar face to host on.", new JObject { ["kind"] = "NoFace" });
+                        ?? throw new McpException(McpErrorCodes.InvalidParams, "Element " + hostElementId.Value + " has no planar face to host on.", new JObject { ["kind"] = "NoFace" });
                     hostRef = face.Reference; origin = face.Origin; normal = face.FaceNormal;
                 }
             }
@@ -566,7 +566,7 @@ namespace ZallaNix.MCP.Tools
 
         private static Element HostInDocument(Document doc, long hostElementId) =>
             doc.GetElement(hostElementId.MakeElementId())
-            ?? throw new McpException(-32602, "hostElementId " + hostElementId + " is not an element of '" + doc.Title + "'.",
+            ?? throw new McpException(McpErrorCodes.InvalidParams, "hostElementId " + hostElementId + " is not an element of '" + doc.Title + "'.",
                 new JObject { ["kind"] = "HostNotFound" });
 
         /// <summary>The direction at <paramref name="angle"/> in the plane of <paramref name="normal"/>, measured as InPlaneAngle measures it.</summary>

@@ -21,9 +21,9 @@ namespace ZallaNix.MCP.Tools
     {
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            if (args == null) throw new McpException(-32602, "request is required.");
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
             var startId = args.Value<long?>("startElementId")
-                ?? throw new McpException(-32602,
+                ?? throw new McpException(McpErrorCodes.InvalidParams,
                     "startElementId is required: a pipe in the run.");
             var sourceId = args.Value<long?>("sourceElementId");
             var apply = args.Value<bool?>("apply") ?? false;
@@ -56,7 +56,7 @@ namespace ZallaNix.MCP.Tools
                 {
                     var error = new JObject { ["kind"] = ex.Kind };
                     if (ex.ElementIds.Count > 0) error["elementIds"] = Ids(ex.ElementIds);
-                    throw new McpException(-32003, ex.Message, error);
+                    throw new McpException(McpErrorCodes.Refused, ex.Message, error);
                 }
 
                 var payload = new JObject
@@ -543,7 +543,7 @@ namespace ZallaNix.MCP.Tools
                     try { nothingMemo = plan.SaveResults(doc, "Size pipes", read, run); }
                     catch (Exception ex) when (ex is not McpException)
                     {
-                        throw new McpException(-32000,
+                        throw new McpException(McpErrorCodes.ErrRevitApi,
                             "Size pipes failed; nothing was changed (rolled back): " + ex.Message,
                             new JObject { ["kind"] = "RevitApiFailed" });
                     }
@@ -570,7 +570,7 @@ namespace ZallaNix.MCP.Tools
                 catch (Exception ex)
                 {
                     try { group.RollBack(); } catch { }
-                    throw new McpException(-32000,
+                    throw new McpException(McpErrorCodes.ErrRevitApi,
                         "Size pipes failed; nothing was changed (rolled back): " + ex.Message,
                         new JObject { ["kind"] = "RevitApiFailed" });
                 }
