@@ -84,11 +84,11 @@ namespace ZallaNix
 
                     if (attribute != null)
                     {
-                        TsvColumnName colMame = (TsvColumnName)attribute;
-                        if (!String.IsNullOrEmpty(colMame.colName))
+                        TsvColumnName colName = (TsvColumnName)attribute;
+                        if (!String.IsNullOrEmpty(colName.colName))
                         {
                             string worksheetValue;
-                            if (row.MapValue.TryGetValue(colMame.colName, out worksheetValue))
+                            if (row.MapValue.TryGetValue(colName.colName, out worksheetValue))
                             {
                                 if (String.IsNullOrEmpty(worksheetValue) && info.PropertyType != typeof(string))
                                     continue;
