@@ -11,7 +11,7 @@ namespace ZallaNix.Utilities.Units
     {
         #region Units String
 
-        private static readonly string _sUknown = "N/A";
+        private static readonly string _sUnknown = "N/A";
 
         public static string VoltsUnit { get { return "volts"; } }
         public static string VoltAmpsUnit { get { return "volt amps"; } }
@@ -47,7 +47,7 @@ namespace ZallaNix.Utilities.Units
             { DMUnitType.AMPERES,                   "A" },
             { DMUnitType.MILLIAMPERES,              "mA" },
             { DMUnitType.KILOAMPERES,               "kA" },
-            { DMUnitType.CUSTOM,                    _sUknown }
+            { DMUnitType.CUSTOM,                    _sUnknown }
         };
 
         #endregion
@@ -94,7 +94,7 @@ namespace ZallaNix.Utilities.Units
         {
             return DisplayAbbreviations.TryGetValue(unitType, out string sValue)
                 ? sValue
-                : DmUnitUtils._sUknown;
+                : DmUnitUtils._sUnknown;
         }
 
         #endregion
