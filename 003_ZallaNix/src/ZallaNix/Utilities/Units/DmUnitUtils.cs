@@ -344,19 +344,19 @@ namespace ZallaNix.Utilities.Units
         /// <summary>
         /// convert given decimeters value to meters
         /// </summary>
-        public static double DecimetersToMeters(double cm)
+        public static double DecimetersToMeters(double dm)
         {
-            return cm * 0.1;
+            return dm * 0.1;
         }
 
         /// <summary>
         ///  convert given millimeters value to meters
         /// </summary>
-        /// <param name="cm"></param>
+        /// <param name="mm"></param>
         /// <returns></returns>
-        public static double MillimetersToMeters(double cm)
+        public static double MillimetersToMeters(double mm)
         {
-            return cm * 0.001;
+            return mm * 0.001;
         }
 
         public static double ConvertUnit(double value, DMUnitType fromType, DMUnitType toType)
