@@ -126,7 +126,7 @@ namespace ZallaNix.PipeSizing
 
                 // Nothing paired by id, yet the records hold ids: the ids have
                 // all changed, so the pairing by name below is not a redraw.
-                bool paperTrail = paired.Count == 0 && connectors.Count > 0
+                bool idsAllChanged = paired.Count == 0 && connectors.Count > 0
                     && data.LiveConnectors.Any(r => r.ElementId != null);
 
                 // A connector not paired by id takes the unpaired record of
@@ -141,14 +141,14 @@ namespace ZallaNix.PipeSizing
                     {
                         adopted.ElementId = reading.ElementId;
                         paired[reading] = adopted;
-                        if (!paperTrail) result.Notes.Add($"\"{description}\" was deleted and drawn again: its values are kept.");
+                        if (!idsAllChanged) result.Notes.Add($"\"{description}\" was deleted and drawn again: its values are kept.");
                     }
                     else unclaimed.Add(reading);
                 }
 
                 // Where the ids have all changed and a system has one
                 // unclaimed connector and one free record, they are paired.
-                if (paperTrail)
+                if (idsAllChanged)
                 {
                     foreach (var system in unclaimed.Select(r => r.System).Distinct().ToList())
                     {
