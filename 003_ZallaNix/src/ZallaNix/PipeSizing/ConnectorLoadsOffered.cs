@@ -35,11 +35,11 @@ namespace ZallaNix.PipeSizing
             {
                 projectNames.TryGetValue(system, out names);
             }
-            var implicitNames = (names == null || names.Count == 0)
+            var projectOrImplicitNames = (names == null || names.Count == 0)
                 ? PipeSizingClassification.ImplicitCategories(system)
                     .Select(c => c.Name).ToList()
                 : names;
-            foreach (var name in implicitNames)
+            foreach (var name in projectOrImplicitNames)
             {
                 Add(offered, name, false);
             }
