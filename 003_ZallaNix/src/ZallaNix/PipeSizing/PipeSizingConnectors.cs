@@ -9,8 +9,7 @@ namespace ZallaNix.PipeSizing
         {
             try
             {
-                var type = c.PipeSystemType;
-                return type.ToString();
+                return c.PipeSystemType.ToString();
             }
             catch { return null; }
         }
