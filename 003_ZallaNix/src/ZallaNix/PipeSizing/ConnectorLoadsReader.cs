@@ -60,8 +60,7 @@ namespace ZallaNix.PipeSizing
                 case StorageType.Integer: return p.AsInteger();
                 case StorageType.String: return Parse(p.AsString());
                 case StorageType.Double:
-                    var parsed = Parse(p.AsValueString());
-                    return parsed ?? p.AsDouble();
+                    return Parse(p.AsValueString()) ?? p.AsDouble();
                 default: return null;
             }
         }
