@@ -69,7 +69,7 @@ internal static class FlexShared
 
             var startTangent = startCon != null ? Direction(startCon) : (pts[1] - pts[0]).Normalize();
             var endTangent = endCon != null ? Direction(endCon).Negate() : (pts[pts.Count - 1] - pts[pts.Count - 2]).Normalize();
-            var level = MepCurveShared.ResolveLevel(doc, levelId, (Element?)startElement ?? endElement, pts[0].Z);
+            var level = MepCurveShared.ResolveLevel(doc, levelId, startElement ?? endElement, pts[0].Z);
 
             return McpWriteScope.Write(uiapp, doc, "Insert " + spec.Noun, () =>
             {
