@@ -80,7 +80,7 @@ internal static class FlexShared
                 }
                 catch (Exception ex)
                 {
-                    throw new McpException(-32000, "Revit refused the " + spec.Noun + ": " + ex.Message,
+                    throw new McpException(McpErrorCodes.ErrRevitApi, "Revit refused the " + spec.Noun + ": " + ex.Message,
                         new JObject { ["kind"] = "RevitApiFailed" });
                 }
                 doc.Regenerate();
@@ -121,7 +121,7 @@ internal static class FlexShared
         }
         catch (Exception ex)
         {
-            throw new McpException(-32000, $"Revit would not connect the {noun}'s {which} to element {target.Owner.Id.GetIdValue()}: {ex.Message}",
+            throw new McpException(McpErrorCodes.ErrRevitApi, $"Revit would not connect the {noun}'s {which} to element {target.Owner.Id.GetIdValue()}: {ex.Message}",
                 new JObject { ["kind"] = "ConnectFailed", ["end"] = which });
         }
         connections.Add(new JObject { ["end"] = which, ["elementId"] = target.Owner.Id.GetIdValue() });
