@@ -180,7 +180,7 @@ namespace ZallaNix.UIForm
                 }
                 if ((IsMultiplier || IsWaterDemand) && string.IsNullOrWhiteSpace(_multiplierText)) _multiplierText = "1";
                 if (IsWaterDemand && string.IsNullOrWhiteSpace(_flowText)) _flowText = "1";
-                if (IsWaterDemand && string.IsNullOrWhiteSpace(_probabilityText)) _probabilityText = "2";
+                if (IsWaterDemand && string.IsNullOrWhiteSpace(_probabilityText)) _probabilityText = DefaultProbabilityPercent;
                 if (IsLookup && string.IsNullOrWhiteSpace(_eachAdditionalText)) _eachAdditionalText = "0";
                 RaisePropertyChanged("MultiplierText");
                 RaisePropertyChanged("FlowText");
