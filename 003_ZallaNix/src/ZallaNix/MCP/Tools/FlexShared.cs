@@ -69,7 +69,7 @@ internal static class FlexShared
 
             var startTangent = startCon != null ? Direction(startCon) : (pts[1] - pts[0]).Normalize();
             var endTangent = endCon != null ? Direction(endCon).Negate() : (pts[pts.Count - 1] - pts[pts.Count - 2]).Normalize();
-            var level = MepCurveShared.ResolveLevel(doc, levelId, (Element?)startElement ?? endElement, pts[0].Z);
+            var level = MepCurveShared.ResolveLevel(doc, levelId, startElement ?? endElement, pts[0].Z);
 
             return McpWriteScope.Write(uiapp, doc, "Insert " + spec.Noun, () =>
             {
@@ -80,7 +80,7 @@ internal static class FlexShared
                 }
                 catch (Exception ex)
                 {
-                    throw new McpException(-32000, "Revit refused the " + spec.Noun + ": " + ex.Message,
+                    throw new McpException(McpErrorCodes.ErrRevitApi, "Revit refused the " + spec.Noun + ": " + ex.Message,
                         new JObject { ["kind"] = "RevitApiFailed" });
                 }
                 doc.Regenerate();
@@ -121,7 +121,7 @@ internal static class FlexShared
         }
         catch (Exception ex)
         {
-            throw new McpException(-32000, $"Revit would not connect the {noun}'s {which} to element {target.Owner.Id.GetIdValue()}: {ex.Message}",
+            throw new McpException(McpErrorCodes.ErrRevitApi, $"Revit would not connect the {noun}'s {which} to element {target.Owner.Id.GetIdValue()}: {ex.Message}",
                 new JObject { ["kind"] = "ConnectFailed", ["end"] = which });
         }
         connections.Add(new JObject { ["end"] = which, ["elementId"] = target.Owner.Id.GetIdValue() });

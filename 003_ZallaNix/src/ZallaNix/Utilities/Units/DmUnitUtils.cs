@@ -11,7 +11,7 @@ namespace ZallaNix.Utilities.Units
     {
         #region Units String
 
-        private static readonly string _sUknown = "N/A";
+        private static readonly string _sUnknown = "N/A";
 
         public static string VoltsUnit { get { return "volts"; } }
         public static string VoltAmpsUnit { get { return "volt amps"; } }
@@ -47,7 +47,7 @@ namespace ZallaNix.Utilities.Units
             { DMUnitType.AMPERES,                   "A" },
             { DMUnitType.MILLIAMPERES,              "mA" },
             { DMUnitType.KILOAMPERES,               "kA" },
-            { DMUnitType.CUSTOM,                    _sUknown }
+            { DMUnitType.CUSTOM,                    _sUnknown }
         };
 
         #endregion
@@ -94,7 +94,7 @@ namespace ZallaNix.Utilities.Units
         {
             return DisplayAbbreviations.TryGetValue(unitType, out string sValue)
                 ? sValue
-                : DmUnitUtils._sUknown;
+                : DmUnitUtils._sUnknown;
         }
 
         #endregion
@@ -344,19 +344,19 @@ namespace ZallaNix.Utilities.Units
         /// <summary>
         /// convert given decimeters value to meters
         /// </summary>
-        public static double DecimetersToMeters(double cm)
+        public static double DecimetersToMeters(double dm)
         {
-            return cm * 0.1;
+            return dm * 0.1;
         }
 
         /// <summary>
         ///  convert given millimeters value to meters
         /// </summary>
-        /// <param name="cm"></param>
+        /// <param name="mm"></param>
         /// <returns></returns>
-        public static double MillimetersToMeters(double cm)
+        public static double MillimetersToMeters(double mm)
         {
-            return cm * 0.001;
+            return mm * 0.001;
         }
 
         public static double ConvertUnit(double value, DMUnitType fromType, DMUnitType toType)
